@@ -1,0 +1,481 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using LorviNex.ModdingAPI.Core;
+using LorviNex.Online;
+using UnityEngine;
+
+namespace LorviNex.Airport
+{
+internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
+{
+    private void LbbCard(UnityEngine.Rect r, WorkshopLibrary.Entry e, ValueTuple<WorkshopPanel.LbMapUse, UnityEngine.Color, string, WorkshopPanel.LbbAction> u, bool showMode, bool create, string lobbyRoot)
+    {
+        bool flag = e == _lbMapEntry;
+        bool hot = Hot(r);
+        Fill(r, flag ? new UnityEngine.Color(Ws.Accent.r, Ws.Accent.g, Ws.Accent.b, 0.12f) : (hot ? Ws.CardHover : Ws.Card), 12f);
+        if (flag)
+        {
+            Stroke(r, new UnityEngine.Color(Ws.Accent.r, Ws.Accent.g, Ws.Accent.b, 0.7f), 1.5f, 12f);
+        }
+
+        // The preview keeps a 16:9 shape inside 8 px padding and is capped at 150 px. A 300 px
+        // card gives round(284 × 9 / 16) = 160, which the cap cuts to 150.
+        UnityEngine.Rect rect = new UnityEngine.Rect(r.x + 8f, r.y + 8f, r.width - 16f, UnityEngine.Mathf.Round((r.width - 16f) * 9f / 16f));
+        if (rect.height > 150f)
+        {
+            rect.height = 150f;
+        }
+
+        // Maps that cannot be used are drawn at 45 % opacity. Their title is drawn muted further
+        // down.
+        Image(rect, MapImage(e), 9f, ScaleMode.ScaleAndCrop, u.Item1 == WorkshopPanel.LbMapUse.No ? 0.45f : 1f);
+        float num = rect.x + 8f;
+        string text = LbbOrigin(e);
+        if (text == "online")
+        {
+            num += Badge(num, rect.y + 8f, OnlineLabel, Ws.Blue, true, 11) + 6f;
+        }
+        else if (text == "download")
+        {
+            num += IconBadge(num, rect.y + 8f, DownloadedLabel, Ws.Green, Icon.Check) + 6f;
+        }
+
+        if (flag)
+        {
+            num += Badge(num, rect.y + 8f, Loc.Tr("GEWÄHLT", "SELECTED"), Ws.Accent, true, 11) + 6f;
+        }
+
+        // -1 means "not in the show". While creating, or when the playlist is empty, the lookup is
+        // skipped. Every later use of num2 tests for >= 0, so -1 turns off all show badges and
+        // buttons.
+        int num2 = (create || LobbyPlaylist.List.Count == 0) ? -1 : LobbyPlaylist.IndexOf(LobbyRel(e, lobbyRoot));
+        if (num2 >= 0)
+        {
+            string text2 = string.Format("SHOW #{0}", num2 + 1);
+            float num3 = rect.y + 8f;
+            // If the SHOW badge would run past the right edge of the preview after the origin and
+            // selected badges, it moves to a second row 24 px lower, starting again at the left
+            // padding.
+            if (num + BadgeWidth(text2, 11) > rect.xMax - 8f)
+            {
+                num = rect.x + 8f;
+                num3 += 24f;
+            }
+
+            Badge(num, num3, text2, Ws.Green, true, 11);
+        }
+
+        float num4 = r.x + 14f;
+        float num5 = r.width - 28f;
+        float num6 = rect.yMax + 10f;
+        Label(new UnityEngine.Rect(num4, num6, num5, 22f), TerminalText.Esc(Clip(e.Title ?? e.Id, 40)), St(F.Body, 15, u.Item1 == WorkshopPanel.LbMapUse.No ? Ws.Muted : Ws.Text, TextAnchor.MiddleLeft, bold: true));
+        num6 += 24f;
+        string text3 = LbbModeName(e.Mode) + " · " + LbbLineupName(e.Lineup);
+        string text4 = LbbPlayers(e);
+        if (text4 != null)
+        {
+            text3 = text3 + " · " + text4;
+        }
+
+        Label(new UnityEngine.Rect(num4, num6, num5, 18f), TerminalText.Esc(text3), St(F.Body, 12, Ws.Accent, TextAnchor.MiddleLeft));
+        num6 += 20f;
+        if (!string.IsNullOrEmpty(e.Author))
+        {
+            Label(new UnityEngine.Rect(num4, num6, num5, 16f), Loc.Tr("von " + TerminalText.Esc(e.Author), "by " + TerminalText.Esc(e.Author)), St(F.Body, 11, Ws.Muted, TextAnchor.MiddleLeft));
+            num6 += 18f;
+        }
+
+        // The bottom 44 px are kept for the action button. The status text fills what is left
+        // above it, but is never shorter than 14 px, even on a crowded card.
+        float num7 = r.yMax - 44f;
+        UnityEngine.GUIStyle st = St(F.Body, 11, u.Item2, TextAnchor.UpperLeft, wrap: true);
+        Label(new UnityEngine.Rect(num4, num6, num5, UnityEngine.Mathf.Max(14f, num7 - num6 - 4f)), u.Item3, st);
+        UnityEngine.Rect rect2 = new UnityEngine.Rect(r.x + 10f, num7, r.width - 20f, 34f);
+        bool running = LobbyPlaylist.Running;
+        // The small extra "Show" button appears only for the lobby host outside create mode, and
+        // only on cards that can be chosen or downloaded.
+        bool flag2 = !create && _lobbyHost && (u.Item4 == WorkshopPanel.LbbAction.Choose || u.Item4 == WorkshopPanel.LbbAction.Download);
+        // In show mode a map that is already queued shows only its show slot and returns early, so
+        // no choose, download or other action is drawn for it. Removing is disabled while the
+        // playlist is running.
+        if (showMode && num2 >= 0 && u.Item4 != WorkshopPanel.LbbAction.Publish)
+        {
+            // The index is copied into a local so the deferred removal acts on this card's slot.
+            int idx = num2;
+            if (Button(rect2, running ? Loc.Tr(string.Format("In der Show (#{0})", idx + 1), string.Format("In the show (#{0})", idx + 1)) : Loc.Tr(string.Format("In der Show (#{0}) – entfernen", idx + 1), string.Format("In the show (#{0}) – remove", idx + 1)), Btn.Secondary, Icon.Check, !running, 12))
+            {
+                Later(delegate {
+                    LobbyPlaylist.RemoveAt(idx);
+                });
+            }
+            return;
+        }
+
+        switch (u.Item4)
+        {
+            case WorkshopPanel.LbbAction.Choose:
+                if (showMode)
+                {
+                    if (Button(rect2, Loc.Tr("Zur Show hinzufügen", "Add to the show"), Btn.Primary, Icon.Plus, LobbyPlaylist.CanAdd, 13))
+                    {
+                        WorkshopLibrary.Entry entry = e;
+                        Later(delegate {
+                            // Add fails when the show is full, and that failure is reported as an
+                            // error. The button itself is already disabled when CanAdd is false.
+                            if (!LobbyPlaylist.Add(LobbyRel(entry), entry.Title))
+                            {
+                                Say(Loc.Tr("Show ist voll (höchstens 12 Karten).", "The show is full (12 maps at most)."), error: true);
+                            }
+                        });
+                    }
+                    break;
+                }
+
+                {
+                    // When the extra button is shown, the main button gives up 92 px: 86 for the
+                    // side button plus a 6 px gap.
+                    UnityEngine.Rect r2 = (flag2 ? new UnityEngine.Rect(rect2.x, rect2.y, rect2.width - 92f, rect2.height) : rect2);
+                    if (Button(r2, flag ? Loc.Tr("Gewählt", "Selected") : Loc.Tr("Wählen", "Choose"), Btn.Primary, flag ? Icon.Check : Icon.Select, !flag, 13))
+                    {
+                        WorkshopLibrary.Entry pick = e;
+                        Later(() => PickLobbyMap(pick));
+                    }
+
+                    if (flag2)
+                    {
+                        UnityEngine.Rect r3 = new UnityEngine.Rect(rect2.xMax - 86f, rect2.y, 86f, rect2.height);
+                        if (num2 >= 0)
+                        {
+                            Label(r3, Loc.Tr(string.Format("Show #{0}", num2 + 1), string.Format("Show #{0}", num2 + 1)), St(F.Body, 12, Ws.Green, TextAnchor.MiddleCenter, wrap: false, bold: true));
+                        }
+                        else if (Button(r3, Loc.Tr("Show", "Show"), Btn.Secondary, Icon.Plus, LobbyPlaylist.CanAdd, 12))
+                        {
+                            WorkshopLibrary.Entry entry = e;
+                            Later(delegate {
+                                // Only a successful add is confirmed. A failed one stays silent
+                                // here.
+                                if (LobbyPlaylist.Add(LobbyRel(entry), entry.Title))
+                                {
+                                    Say(Loc.Tr("„" + entry.Title + "“ an die Show gehängt.", "“" + entry.Title + "” added to the show."));
+                                }
+                            });
+                        }
+                    }
+                    break;
+                }
+            case WorkshopPanel.LbbAction.Publish:
+                if (Button(rect2, Loc.Tr("Veröffentlichen", "Publish"), Btn.Secondary, Icon.Upload, !_lobbyOnly, 12))
+                {
+                    WorkshopLibrary.Entry go = e;
+                    Later(delegate {
+                        OpenLobbyMapPublish(go);
+                    });
+                }
+                break;
+            case WorkshopPanel.LbbAction.Download:
+                {
+                    // Takes the most recent unfinished download whose id matches this map,
+                    // ignoring case. A map without a remote record never has a job, so it falls
+                    // through to the download buttons, which are then disabled.
+                    LorviNex.Online.DownloadJob downloadJob = ((e.Remote == null) ? null : LorviNex.Online.MapDownloader.Jobs.LastOrDefault((LorviNex.Online.DownloadJob j) => j.Ref != null && !j.Finished && string.Equals(j.Ref.Id, e.Remote.Id, StringComparison.OrdinalIgnoreCase)));
+                    if (downloadJob != null)
+                    {
+                        Button(rect2, Loc.Tr(string.Format("Lädt … {0} %", Mathf.RoundToInt(downloadJob.Fraction01 * 100f)), string.Format("Downloading … {0} %", Mathf.RoundToInt(downloadJob.Fraction01 * 100f))), Btn.Blue, Icon.Download, interactable: false, 13);
+                    }
+                    else if (showMode)
+                    {
+                        if (Button(rect2, Loc.Tr("Laden & zur Show", "Download & add to show"), Btn.Blue, Icon.Download, e.Remote != null && LobbyPlaylist.CanAdd, 13))
+                        {
+                            LorviNex.Online.OnlineCatalog.Remote rem = e.Remote;
+                            Later(delegate {
+                                // The id is stored before the download starts with choose: false.
+                                // This marks the download as one meant for the show rather than
+                                // for picking the map.
+                                _pendingShowId = rem.Id;
+                                StartRemoteDownload(rem, choose: false);
+                            });
+                        }
+                    }
+                    else
+                    {
+                        UnityEngine.Rect r4 = (flag2 ? new UnityEngine.Rect(rect2.x, rect2.y, rect2.width - 92f, rect2.height) : rect2);
+                        if (Button(r4, Loc.Tr("Laden & wählen", "Download & choose"), Btn.Blue, Icon.Download, e.Remote != null, 13))
+                        {
+                            LorviNex.Online.OnlineCatalog.Remote rem = e.Remote;
+                            Later(delegate {
+                                StartRemoteDownload(rem, choose: true);
+                            });
+                        }
+
+                        if (flag2 && Button(new UnityEngine.Rect(rect2.xMax - 86f, rect2.y, 86f, rect2.height), Loc.Tr("Show", "Show"), Btn.Secondary, Icon.Plus, e.Remote != null && LobbyPlaylist.CanAdd, 12))
+                        {
+                            LorviNex.Online.OnlineCatalog.Remote rem = e.Remote;
+                            Later(delegate {
+                                _pendingShowId = rem.Id;
+                                StartRemoteDownload(rem, choose: false);
+                            });
+                        }
+                    }
+                    break;
+                }
+            default:
+                Label(rect2, Loc.Tr("nicht wählbar", "not available"), St(F.Body, 12, Ws.Muted, TextAnchor.MiddleCenter));
+                break;
+        }
+    }
+
+    IEnumerable<WorkshopLibrary.Entry> SortMaps(IEnumerable<WorkshopLibrary.Entry> src, WorkshopPanel.Sort sort)
+    {
+        // Every order except Name breaks ties on later keys. The default (Popular) ranks by vote
+        // score, then by showcase value, then by the newest change. Name compares titles without
+        // regard to case.
+        return sort switch
+        {
+            WorkshopPanel.Sort.MostPlayed => src.OrderByDescending((WorkshopLibrary.Entry e) => e.Remote?.Plays ?? 0).ThenByDescending((WorkshopLibrary.Entry e) => Score(e.Average, e.VoteCount)).ThenByDescending((WorkshopLibrary.Entry e) => e.Modified), 
+            WorkshopPanel.Sort.MostVotes => from e in src
+                                             orderby e.VoteCount descending, Score(e.Average, e.VoteCount) descending
+                                             select e, 
+            WorkshopPanel.Sort.Newest => src.OrderByDescending((WorkshopLibrary.Entry e) => e.Created), 
+            WorkshopPanel.Sort.Updated => src.OrderByDescending((WorkshopLibrary.Entry e) => e.Modified), 
+            WorkshopPanel.Sort.Name => src.OrderBy((WorkshopLibrary.Entry e) => e.Title, System.StringComparer.OrdinalIgnoreCase), 
+            _ => src.OrderByDescending((WorkshopLibrary.Entry e) => Score(e.Average, e.VoteCount)).ThenByDescending(MapShowcase).ThenByDescending((WorkshopLibrary.Entry e) => e.Modified), 
+        };
+    }
+
+    static bool MapHasThumb(WorkshopLibrary.Entry e)
+    {
+        // A map counts as having a picture if it has a loaded texture or a nonzero thumbnail
+        // stamp. Only when it has neither does the remote record decide. A map with no remote
+        // record then has no picture.
+        if (!(e.Thumb != null) && e.ThumbStamp == 0)
+        {
+            return e.Remote?.HasThumb == true;
+        }
+
+        return true;
+    }
+
+    static bool MapLooksTest(WorkshopLibrary.Entry e)
+    {
+        if (!TestWord.IsMatch(e.Title ?? ""))
+        {
+            return TestWord.IsMatch(e.Id ?? "");
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// The value ranges from -2 to 3. A map with an online or remote link and a picture with a 20+
+    /// character description scores 3. A bare local map whose title or id looks like a test scores
+    /// -2.
+    /// </summary>
+    static int MapShowcase(WorkshopLibrary.Entry e)
+    {
+        int num = 0;
+        if (e.OnlineOnly || e.Downloaded || e.Online != null || e.Remote != null)
+        {
+            num += 2;
+        }
+
+        if (MapHasThumb(e) && (e.Description ?? "").Trim().Length >= 20)
+        {
+            num++;
+        }
+
+        if (MapLooksTest(e))
+        {
+            num -= 2;
+        }
+
+        return num;
+    }
+
+    private static bool MapOwnOnline(WorkshopLibrary.Entry e)
+    {
+        // True only for a map kept in a local folder that has an online record but was neither
+        // downloaded nor marked online-only. These are the player's own published maps.
+        if (!e.OnlineOnly && !e.Downloaded && e.Dir != null)
+        {
+            return e.Online != null;
+        }
+
+        return false;
+    }
+
+    private string DownloadedLabel
+    {
+        get
+        {
+            return Loc.Tr("HERUNTERGELADEN", "DOWNLOADED");
+        }
+    }
+
+    bool MapMatches(WorkshopLibrary.Entry e)
+    {
+        FilterState mapFilter = this._mapFilter;
+        // Excluded categories are checked first, so a map in both the excluded and the included
+        // sets is dropped.
+        if (mapFilter.CatOut.Count > 0 && InCat(mapFilter.CatOut, e))
+        {
+            return false;
+        }
+
+        if (mapFilter.Cat.Count > 0 && !InCat(mapFilter.Cat, e))
+        {
+            return false;
+        }
+
+        if (mapFilter.Diff.Count > 0 && !mapFilter.Diff.Contains(e.Difficulty))
+        {
+            return false;
+        }
+
+        // Every chosen tag must be present, compared without regard to case. Chosen difficulties,
+        // by contrast, match any one.
+        if (mapFilter.Tags.Count > 0 && !mapFilter.Tags.All((string t) => e.Tags.Contains(t, StringComparer.OrdinalIgnoreCase)))
+        {
+            return false;
+        }
+
+        if (mapFilter.Origins.Count > 0)
+        {
+            string item = (e.OnlineOnly ? "online" : (e.Downloaded ? "download" : MapLocal));
+            // The player's own published maps pass the "online" origin filter even though their
+            // origin counts as local.
+            if (!mapFilter.Origins.Contains(item) && !(mapFilter.Origins.Contains("online") && MapOwnOnline(e)))
+            {
+                return false;
+            }
+        }
+
+        // An empty or all-space search matches every map. Otherwise any one field containing the
+        // text, ignoring case, is enough.
+        string text = _search.Trim();
+        if (text.Length > 0 && !Has(e.Title, text) && !Has(e.Author, text) && !Has(e.Description, text) && !Has(e.Category, text) && !Has(WorkshopLibrary.DisplayCategory(e.Category), text) && !Has(e.Id, text) && !e.Tags.Any((string t) => Has(t, text)))
+        {
+            return false;
+        }
+
+        return true;
+    }
+
+    static bool InCat(ICollection<string> set, WorkshopLibrary.Entry e)
+    {
+        // Biome maps also match the shared biome category, whatever their own category is.
+        return set.Contains(e.Category) || (e.IsBiome && set.Contains(BiomeCat));
+    }
+
+    static bool Has(string s, string q)
+    {
+        // Null or empty fields never match.
+        return !string.IsNullOrEmpty(s) && s.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0;
+    }
+
+    void BrowseMaps(Action<FilterState> setup)
+    {
+        Later(delegate
+        {
+            // The filter is cleared before setup runs, so the browse page shows only the preset,
+            // not earlier choices.
+            _mapFilter.Clear();
+            setup?.Invoke(_mapFilter);
+            // The current view is pushed to history before the section and page change, so going
+            // back returns to the home page.
+            PushHistory();
+            _section = WorkshopPanel.Section.Maps;
+            _page = WorkshopPanel.Page.Browse;
+            _map = null;
+            _asset = null;
+            _scroll = UnityEngine.Vector2.zero;
+        });
+    }
+
+    float DrawMapHome(float x, float y, float w)
+    {
+        y += OnlineStatusLine(x, y, w, "map");
+        List<WorkshopLibrary.Entry> mapsAll = MapsAll;
+        if (mapsAll.Count == 0)
+        {
+            y += Empty(x, y, w, Icon.Map, Loc.Tr("Noch keine Karten", "No maps yet"), Workshop ? Loc.Tr("Leg deine erste Karte an – der Assistent fragt nur das Nötigste und bringt dich danach direkt in den Editor.", "Create your first map – the wizard asks only what it needs and then takes you straight into the editor.") : Loc.Tr("Karten kommen in den Ordner „maps“ des Mods.", "Maps go into the mod’s “maps” folder."), (Workshop && CanDepart && !GuestView) ? Loc.Tr("Karte erstellen", "Create map") : null, StartWizard);
+            return y;
+        }
+
+        WorkshopPanel.ViewCache<WorkshopLibrary.Entry> mapHomeView = _mapHomeView;
+        // The lists are rebuilt only when the cache key changes, not on every frame.
+        if (mapHomeView.Stale(ViewKey(null, 201)))
+        {
+            // Featured maps need a picture, a description of at least 20 characters and a title
+            // that doesn't look like a test. If no map qualifies, the six most popular are used
+            // instead, so the hero section always has content.
+            List<WorkshopLibrary.Entry> list = SortMaps(mapsAll.Where((WorkshopLibrary.Entry e) => MapHasThumb(e) && (e.Description ?? "").Trim().Length >= 20 && !MapLooksTest(e)), WorkshopPanel.Sort.Popular)
+                                                .OrderByDescending(MapShowcase).Take(6).ToList();
+            if (list.Count == 0)
+            {
+                list = SortMaps(mapsAll, WorkshopPanel.Sort.Popular).Take(6).ToList();
+            }
+
+            mapHomeView.Lists["featured"] = Featured("map", mapsAll, list, (WorkshopLibrary.Entry e) => e.Remote, 6);
+            mapHomeView.Lists["popular"] = SortMaps(mapsAll, WorkshopPanel.Sort.Popular).Take(6).ToList();
+            mapHomeView.Lists["newest"] = SortMaps(mapsAll, WorkshopPanel.Sort.Newest).Take(6).ToList();
+            mapHomeView.Lists["updated"] = SortMaps(mapsAll, WorkshopPanel.Sort.Updated).Take(6).ToList();
+            // Categories are grouped without regard to case, and maps with no category are left
+            // out. The largest groups come first.
+            List<ValueTuple<string, string, int>> list2 = (from g in mapsAll.Where((WorkshopLibrary.Entry e) => e.Category.Length > 0).GroupBy((WorkshopLibrary.Entry e) => e.Category, StringComparer.OrdinalIgnoreCase)
+                                                           orderby g.Count() descending
+                                                           select new ValueTuple<string, string, int>(g.Key, WorkshopLibrary.DisplayCategory(g.Key), g.Count())).ToList();
+            int num = mapsAll.Count((WorkshopLibrary.Entry e) => e.IsBiome);
+            if (num > 0)
+            {
+                // Any real category with the biome name is replaced by one tile that counts every
+                // biome map. This tile goes at the end, outside the size order.
+                list2.RemoveAll((ValueTuple<string, string, int> c) => string.Equals(c.Item1, BiomeCat, StringComparison.OrdinalIgnoreCase));
+                list2.Add(new ValueTuple<string, string, int>(BiomeCat, BiomeCat, num));
+            }
+
+            mapHomeView.Extra = list2;
+        }
+
+        y += MapHero(x, y, w, mapHomeView.List("featured")) + 36f;
+        y += Strip(x, y, w, Loc.Tr("Beliebt", "Popular"), Loc.Tr("von der Gemeinschaft hoch bewertet", "rated highly by the community"), mapHomeView.List("popular"), MapCard, delegate
+        {
+            BrowseMaps(delegate (FilterState f)
+            {
+                f.Sort = WorkshopPanel.Sort.Popular;
+            });
+        });
+        y += Strip(x, y, w, Loc.Tr("Neu", "New"), Loc.Tr("frisch angelegt", "freshly created"), mapHomeView.List("newest"), MapCard, delegate
+        {
+            BrowseMaps(delegate (FilterState f)
+            {
+                f.Sort = WorkshopPanel.Sort.Newest;
+            });
+        });
+        y += Strip(x, y, w, Loc.Tr("Zuletzt aktualisiert", "Recently updated"), Loc.Tr("gerade noch im Editor", "just out of the editor"), mapHomeView.List("updated"), MapCard, delegate
+        {
+            BrowseMaps(delegate (FilterState f)
+            {
+                f.Sort = WorkshopPanel.Sort.Updated;
+            });
+        });
+        // Extra always holds this list once the cache has been built above. An empty map set
+        // returns earlier, before this point.
+        List<ValueTuple<string, string, int>> list3 = (List<ValueTuple<string, string, int>>)mapHomeView.Extra;
+        if (list3.Count > 0)
+        {
+            y += SectionTitle(x, y, w, Loc.Tr("Kategorien", "Categories"), Loc.Tr("stöbern nach Art", "browse by type")) + 12f;
+            y += CategoryTiles(x, y, w, list3, delegate (string key)
+            {
+                BrowseMaps(delegate (FilterState f)
+                {
+                    f.Cat.Add(key);
+                });
+            }) + 20f;
+        }
+
+        return y;
+    }
+}
+}

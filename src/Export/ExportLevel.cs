@@ -1,0 +1,7 @@
+namespace LorviNex.Export
+{
+    /// <summary>
+    /// How much detail an export includes.
+    /// </summary>
+    internal enum ExportLevel { Summary, Gameplay, Full }
+}
