@@ -15,6 +15,22 @@ namespace Photon.Realtime
         public LoadBalancingPeer(ConnectionProtocol protocolType) : base(protocolType) { }
     }
 
+    /// <summary>A summary of this system's connection, taken when it ends.</summary>
+    public class SystemConnectionSummary
+    {
+        public readonly ConnectionProtocol UsedProtocol;
+        public readonly string AppVersion;
+        public readonly int SocketErrorCode;
+
+        public SystemConnectionSummary(LoadBalancingClient client)
+        {
+            UsedProtocol = client.LoadBalancingPeer.TransportProtocol;
+            AppVersion = client.AppVersion;
+        }
+
+        public override string ToString() => "SCS " + UsedProtocol + " " + AppVersion + " local service, socket error " + SocketErrorCode;
+    }
+
     public class LoadBalancingClient
     {
         private ClientState state = ClientState.PeerCreated;
@@ -77,6 +93,8 @@ namespace Photon.Realtime
         public ServerConnection Server { get; private set; }
         public AuthenticationValues AuthValues { get; set; }
         public DisconnectCause DisconnectedCause { get; protected set; }
+        public string DisconnectMessage { get; private set; }
+        public SystemConnectionSummary SystemConnectionSummary { get; private set; }
         public string CloudRegion { get; private set; }
         public string CurrentCluster { get; private set; }
         public RegionHandler RegionHandler { get; private set; }
@@ -220,6 +238,8 @@ namespace Photon.Realtime
         {
             if (IsConnected) return false;
             DisconnectedCause = DisconnectCause.None;
+            DisconnectMessage = null;
+            SystemConnectionSummary = null;
             Server = ServerConnection.NameServer;
             State = ClientState.ConnectingToNameServer;
             LoadBalancingPeer.SetState(PeerStateValue.Connecting);
@@ -239,6 +259,8 @@ namespace Photon.Realtime
         {
             if (State == ClientState.Disconnected || State == ClientState.PeerCreated) return;
             DisconnectedCause = cause;
+            DisconnectMessage = null;
+            SystemConnectionSummary = new SystemConnectionSummary(this);
             State = ClientState.Disconnecting;
             LoadBalancingPeer.SetState(PeerStateValue.Disconnecting);
             LoadBalancingPeer.DropIncoming();
