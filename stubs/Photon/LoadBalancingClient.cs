@@ -2,7 +2,7 @@
 // connection state, callback targets and operations. The operations go to the in-process LocalService;
 // its answers arrive through the peer's incoming queue and reach OnOperationResponse, OnEvent and
 // OnStatusChanged when the queue is dispatched, as with the real service. In offline mode the client
-// enters rooms at once and only the callbacks wait for the next dispatch.
+// enters rooms and stores properties at once; callbacks and events wait for the next dispatch.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -512,8 +512,7 @@ namespace Photon.Realtime
             var ev = new EventData { Code = eventCode };
             ev.Sender = LocalPlayer.ActorNumber;
             if (customEventContent != null) ev.CustomData = LocalService.Copy(customEventContent);
-            if (IsOffline) OnEvent(ev);
-            else LoadBalancingPeer.Receive(() => OnEvent(ev));
+            LoadBalancingPeer.Receive(() => OnEvent(ev), IsOffline ? 0 : 16);
             return true;
         }
 
