@@ -670,6 +670,17 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Calls a message without arguments on a ScriptableObject, if it has it.</summary>
+        internal static void SendMessageTo(ScriptableObject target, string methodName)
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            for (Type t = target.GetType(); t != null && t != typeof(ScriptableObject); t = t.BaseType)
+            {
+                var m = t.GetMethod(methodName, flags, null, Type.EmptyTypes, null);
+                if (m != null) { Invoke(target, m, null); return; }
+            }
+        }
+
         internal static bool SendMessageTo(GameObject go, string methodName, object value)
         {
             if (!go.activeInHierarchy) return false;

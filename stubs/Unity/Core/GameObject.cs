@@ -304,6 +304,7 @@ namespace UnityEngine
             try
             {
                 clone = CopyNode(map, copies);
+                clone.name = name + "(Clone)";
                 Transform ct = clone.m_Transform;
                 if (position.HasValue)
                 {

@@ -119,7 +119,7 @@ namespace UnityEngine
         {
             angle %= 360f;
             if (angle < 0f) angle += 360f;
-            return angle >= 360f ? 0f : angle;
+            return angle >= 360f ? 0f : angle + 0f;
         }
 
         internal static Quaternion FromBasis(Vector3 right, Vector3 up, Vector3 forward)
