@@ -102,7 +102,8 @@ namespace Photon.Realtime
 
         private static void Purge()
         {
-            foreach (var r in Rooms.Values.Where(r => r.ActiveCount == 0 && DateTime.UtcNow >= r.EmptySince.AddMilliseconds(Math.Max(0, r.EmptyRoomTtl))).ToList())
+            foreach (var r in Rooms.Values.Where(r => r.ActiveCount == 0 && r.EmptySince != DateTime.MaxValue
+                                                      && DateTime.UtcNow >= r.EmptySince.AddMilliseconds(Math.Max(0, r.EmptyRoomTtl))).ToList())
                 Rooms.Remove(r.Name);
         }
 
