@@ -267,6 +267,14 @@ namespace Photon.Realtime
             LoadBalancingPeer.Receive(() => OnStatusChanged(StatusCode.Disconnect));
         }
 
+        /// <summary>Stand-in only: completes a requested disconnect now instead of at the next dispatch.</summary>
+        internal void FinishDisconnect()
+        {
+            if (State != ClientState.Disconnecting) return;
+            LoadBalancingPeer.DropIncoming();
+            OnStatusChanged(StatusCode.Disconnect);
+        }
+
         /// <summary>Stand-in only: enters or leaves offline mode without a service.</summary>
         internal void SetOffline(bool offline)
         {

@@ -149,6 +149,9 @@ namespace Photon.Pun
             set
             {
                 if (value == NetworkingClient.IsOffline) return;
+                // A disconnect that was asked for is finished here, so a client may disconnect and go
+                // offline in one step.
+                if (value && NetworkingClient.State == ClientState.Disconnecting) NetworkingClient.FinishDisconnect();
                 if (value && NetworkingClient.IsConnected)
                 {
                     Debug.LogError("Can't start OFFLINE mode while connected!");
