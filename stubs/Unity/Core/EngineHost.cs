@@ -50,6 +50,12 @@ namespace UnityEngine
         /// </summary>
         internal static Action<Action> GuiPass;
 
+        /// <summary>
+        /// Also filled by the IMGUI part: wraps the OnGUI call of one behaviour (given its instance id), so
+        /// that each behaviour gets its own GUI state and layout.
+        /// </summary>
+        internal static Action<int, Action> GuiCall;
+
         // ---- the frame ----
 
         static bool s_QuitDone;
@@ -103,7 +109,18 @@ namespace UnityEngine
         static void RunOnGUI()
         {
             if (!s_Behaviours.Any(b => Messages.For(b.GetType()).OnGUI != null)) return;
-            Action run = () => Broadcast(m => m.OnGUI);
+            Action run = () =>
+            {
+                foreach (var b in SortedBehaviours())
+                {
+                    var m = Messages.For(b.GetType()).OnGUI;
+                    if (m == null || !b.m_Started || !b.m_OnEnableCalled || b.m_Destroyed || !b.m_GameObject.activeInHierarchy) continue;
+                    var call = GuiCall;
+                    if (call == null) { Invoke(b, m, null); continue; }
+                    try { call(b.m_InstanceID, () => Invoke(b, m, null)); }
+                    catch (Exception e) { Debug.LogException(e, b); }
+                }
+            };
             if (GuiPass != null)
             {
                 try { GuiPass(run); }

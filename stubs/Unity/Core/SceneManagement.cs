@@ -27,6 +27,26 @@ namespace UnityEngine.SceneManagement
         public CreateSceneParameters(LocalPhysicsMode physicsMode) { localPhysicsMode = physicsMode; }
     }
 
+    /// <summary>The id of a scene: converts to int, and back explicitly.</summary>
+    [Serializable]
+    public readonly struct SceneHandle : IEquatable<SceneHandle>
+    {
+        readonly int m_Value;
+
+        SceneHandle(int value) { m_Value = value; }
+
+        public static SceneHandle None => default;
+
+        public static implicit operator int(SceneHandle handle) => handle.m_Value;
+        public static explicit operator SceneHandle(int value) => new SceneHandle(value);
+        public static bool operator ==(SceneHandle lhs, SceneHandle rhs) => lhs.m_Value == rhs.m_Value;
+        public static bool operator !=(SceneHandle lhs, SceneHandle rhs) => lhs.m_Value != rhs.m_Value;
+        public override bool Equals(object obj) => obj is SceneHandle h && h.m_Value == m_Value;
+        public bool Equals(SceneHandle other) => other.m_Value == m_Value;
+        public override int GetHashCode() => m_Value;
+        public override string ToString() => m_Value.ToString();
+    }
+
     [Serializable]
     public struct Scene : IEquatable<Scene>
     {
@@ -36,7 +56,7 @@ namespace UnityEngine.SceneManagement
 
         SceneManager.SceneData Data => SceneManager.Find(m_Handle);
 
-        public int handle => m_Handle;
+        public SceneHandle handle => (SceneHandle)m_Handle;
         public string name
         {
             get => Data?.name;
