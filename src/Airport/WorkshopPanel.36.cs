@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using LorviNex.Build.Models;
 using LorviNex.Format;
-using LorviNex.Plugin;
+using static LorviNex.Plugin;
 using UnityEngine;
 using static LorviNex.Airport.Ui;
 using static LorviNex.Airport.WorkshopPanel;

@@ -8,7 +8,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.UnifiedRayTracing;
-using Plugin = LorviNex.Build.Plugin;
+using Plugin = LorviNex.Plugin;
 
 namespace LorviNex.Build
 {

@@ -1,0 +1,35 @@
+using System;
+using System.IO;
+using LorviNex.Example;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LorviNex.Tests
+{
+    /// <summary>
+    /// One game for all tests: the plug-in is started once, the way example/ starts it, in a fresh
+    /// working folder (Harmony patches and the plug-in's statics are process-wide).
+    /// </summary>
+    public sealed class GameFixture
+    {
+        public string Root { get; }
+
+        public GameFixture()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "lorvinex-tests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(Root);
+            ExampleHost.Start(Root);
+            Frames(5);
+        }
+
+        public void Frames(int n)
+        {
+            for (int i = 0; i < n; i++) EngineHost.Frame();
+        }
+    }
+
+    [CollectionDefinition("game")]
+    public sealed class GameCollection : ICollectionFixture<GameFixture> { }
+}
