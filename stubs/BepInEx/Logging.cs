@@ -16,6 +16,9 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
+        /// <summary>Off for the engine's own messages, which the engine prints itself.</summary>
+        internal bool ToConsole { get; set; } = true;
+
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void Log(LogLevel level, object data)
@@ -23,7 +26,7 @@ namespace BepInEx.Logging
             string line = $"[{level,-7}:{SourceName,10}] {data}";
             lock (Lock)
             {
-                Console.WriteLine(line);
+                if (ToConsole) Console.WriteLine(line);
                 try
                 {
                     string path = Path.Combine(Paths.BepInExRootPath, "LogOutput.log");

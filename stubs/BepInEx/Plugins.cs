@@ -68,6 +68,9 @@ namespace BepInEx.Bootstrap
                     ? Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories) : Array.Empty<string>();
             if (ManagerObject == null)
             {
+                var unityLog = new ManualLogSource("Unity Log") { ToConsole = false };
+                Application.logMessageReceivedThreaded += (message, _, type) => unityLog.Log(
+                    type == LogType.Log ? LogLevel.Info : type == LogType.Warning ? LogLevel.Warning : LogLevel.Error, message);
                 ManagerObject = new GameObject("BepInEx_Manager");
                 UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
             }
