@@ -283,7 +283,7 @@ namespace OnlineServer
             var l = HostLobby(c, lid);
             if (c.BodySize < 8) throw new ApiException(400, "invalid_request", "No placement recording.");
             var head = new byte[4];
-            using (var fs = File.OpenRead(c.BodyFile)) fs.Read(head, 0, 4);
+            using (var fs = File.OpenRead(c.BodyFile)) fs.ReadExactly(head, 0, 4);
             if (Encoding.ASCII.GetString(head) != "PMFC") throw new ApiException(400, "invalid_request", "Not a placement recording (PMFC).");
             Store.AdoptBlob(c.BodyFile, c.BodySha);
             int? seed = int.TryParse(c.Q["seed"], out int sd) ? sd : (int?)null;
@@ -355,6 +355,9 @@ namespace OnlineServer
                 {
                     deck.AddRange(pool);
                     for (int k = deck.Count - 1; k > 0; k--) { int j = rng.Next(k + 1); (deck[k], deck[j]) = (deck[j], deck[k]); }
+                    // A fresh round does not start with the biome the last round ended on.
+                    if (deck.Count > 1 && stages.LastOrDefault(t => t.Value<string>("kind") == "workshop")?.Value<string>("id") == deck[deck.Count - 1].Id)
+                        (deck[0], deck[deck.Count - 1]) = (deck[deck.Count - 1], deck[0]);
                 }
                 var x = deck[deck.Count - 1];
                 deck.RemoveAt(deck.Count - 1);

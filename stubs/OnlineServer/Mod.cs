@@ -50,7 +50,7 @@ namespace OnlineServer
                     ["moderator"] = c.IsModerator, ["enabled"] = Enabled, ["levelOk"] = c.Session.Level == "ticket",
                     ["level"] = c.Session.Level, ["requiredLevel"] = "ticket", ["lockedForSec"] = LockedForSec(u.SteamId),
                     ["unlocked"] = c.ModUnlocked,
-                    ["attemptsLeft"] = MaxAttempts - (Attempts.TryGetValue(u.SteamId, out var a) ? a.failures : 0),
+                    ["attemptsLeft"] = LockedForSec(u.SteamId) > 0 ? 0 : MaxAttempts - (Attempts.TryGetValue(u.SteamId, out var a) ? a.failures : 0),
                 });
             if (s.Length == 2 && s[1] == "unlock" && m == "POST") return Unlock(c);
             if (s.Length == 2 && s[1] == "lock" && m == "POST")

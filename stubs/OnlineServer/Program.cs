@@ -379,7 +379,7 @@ namespace OnlineServer
                 return;
             }
             var o = r.Json ?? new JObject();
-            if (r.Status == 429 && o is JObject eo && eo.Value<int?>("retryAfterSec") is int ra) rs.Headers["Retry-After"] = ra.ToString();
+            if (r.Status >= 400 && o is JObject eo && eo.Value<int?>("retryAfterSec") is int ra) rs.Headers["Retry-After"] = ra.ToString();
             var bytes = new UTF8Encoding(false).GetBytes(o.ToString(Formatting.None));
             rs.StatusCode = r.Status;
             rs.ContentType = "application/json; charset=utf-8";
