@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: the canvas side of UGUI that lives in UnityEngine: Canvas, CanvasGroup,
-// RenderMode, RectTransform and RectTransformUtility. Nothing is drawn; a RectTransform works out its
-// rectangle from anchors, pivot and size within its parent (a root canvas covers the screen).
+// CanvasRenderer, RenderMode, RectTransform and RectTransformUtility. Nothing is drawn; a RectTransform
+// works out its rectangle from anchors, pivot and size within its parent (a root canvas covers the screen).
 using System;
 
 namespace UnityEngine
@@ -47,6 +47,22 @@ namespace UnityEngine
             Transform parent = transform.parent;
             return parent != null ? parent.GetComponentInParent<Canvas>() : null;
         }
+    }
+
+    // The per-object draw state of a UI graphic: its color and alpha, held as set.
+    public sealed class CanvasRenderer : Component
+    {
+        private Color m_Color = Color.white;
+
+        public bool cull { get; set; }
+
+        public void SetColor(Color color) => m_Color = color;
+
+        public Color GetColor() => m_Color;
+
+        public void SetAlpha(float alpha) => m_Color.a = alpha;
+
+        public float GetAlpha() => m_Color.a;
     }
 
     public sealed class CanvasGroup : Behaviour
