@@ -1,0 +1,338 @@
+// Stand-in for the engine's physics queries: the world has no physics shapes, so casts and overlaps
+// find nothing (NonAlloc forms return 0, arrays are empty); settings are held. Closest points are
+// computed from the collider shapes themselves.
+using System;
+using System.Collections.Generic;
+using Unity.Collections;
+using Unity.Jobs;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+
+    public enum SimulationMode { FixedUpdate = 0, Update = 1, Script = 2 }
+
+    public struct RaycastHit
+    {
+        internal Vector3 m_Point;
+        internal Vector3 m_Normal;
+        internal float m_Distance;
+        internal Collider m_Collider;
+
+        public Vector3 point { get => m_Point; set => m_Point = value; }
+        public Vector3 normal { get => m_Normal; set => m_Normal = value; }
+        public float distance { get => m_Distance; set => m_Distance = value; }
+        public Vector3 barycentricCoordinate { get; set; }
+        public int triangleIndex => -1;
+        public Vector2 textureCoord => Vector2.zero;
+        public Vector2 textureCoord2 => Vector2.zero;
+        public Vector2 lightmapCoord => Vector2.zero;
+        public Collider collider => m_Collider;
+        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
+        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
+        public Transform transform => m_Collider != null ? (m_Collider.attachedRigidbody != null ? m_Collider.attachedRigidbody.transform : m_Collider.transform) : null;
+    }
+
+    public static class Physics
+    {
+        public const int IgnoreRaycastLayer = 4;
+        public const int DefaultRaycastLayers = -5;
+        public const int AllLayers = -1;
+
+        private static readonly HashSet<(int, int)> s_IgnoredPairs = new HashSet<(int, int)>();
+        private static readonly uint[] s_LayerIgnore = new uint[32];
+
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
+        public static bool autoSimulation { get => simulationMode != SimulationMode.Script; set => simulationMode = value ? SimulationMode.FixedUpdate : SimulationMode.Script; }
+        public static bool autoSyncTransforms { get; set; }
+        public static bool queriesHitBackfaces { get; set; }
+        public static bool queriesHitTriggers { get; set; } = true;
+        public static bool reuseCollisionCallbacks { get; set; } = true;
+        public static float defaultContactOffset { get; set; } = 0.01f;
+        public static float bounceThreshold { get; set; } = 2f;
+        public static float sleepThreshold { get; set; } = 0.005f;
+        public static int defaultSolverIterations { get; set; } = 6;
+        public static int defaultSolverVelocityIterations { get; set; } = 1;
+        public static float defaultMaxAngularSpeed { get; set; } = 50f;
+        public static float defaultMaxDepenetrationVelocity { get; set; } = 10f;
+        public static bool invokeCollisionCallbacks { get; set; } = true;
+        public static PhysicsScene defaultPhysicsScene => default;
+
+        public static void SyncTransforms() { }
+        public static void Simulate(float step) { }
+
+        // ----- rays -------------------------------------------------------------------------
+
+        public static bool Raycast(Vector3 origin, Vector3 direction) => false;
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance) => false;
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo) => Miss(out hitInfo);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => Miss(out hitInfo);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => Miss(out hitInfo);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Miss(out hitInfo);
+        public static bool Raycast(Ray ray) => false;
+        public static bool Raycast(Ray ray, float maxDistance) => false;
+        public static bool Raycast(Ray ray, float maxDistance, int layerMask) => false;
+        public static bool Raycast(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo) => Miss(out hitInfo);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Miss(out hitInfo);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) => Miss(out hitInfo);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Miss(out hitInfo);
+
+        public static RaycastHit[] RaycastAll(Ray ray) => Array.Empty<RaycastHit>();
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) => Array.Empty<RaycastHit>();
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask) => Array.Empty<RaycastHit>();
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Array.Empty<RaycastHit>();
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction) => Array.Empty<RaycastHit>();
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance) => Array.Empty<RaycastHit>();
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Array.Empty<RaycastHit>();
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Array.Empty<RaycastHit>();
+
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results) => 0;
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance) => 0;
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask) => 0;
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => 0;
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results) => 0;
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance) => 0;
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => 0;
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => 0;
+
+        public static bool Linecast(Vector3 start, Vector3 end) => false;
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => false;
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo) => Miss(out hitInfo);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask) => Miss(out hitInfo);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Miss(out hitInfo);
+
+        // ----- swept shapes -----------------------------------------------------------------
+
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo) => Miss(out hitInfo);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => Miss(out hitInfo);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => Miss(out hitInfo);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Miss(out hitInfo);
+        public static bool SphereCast(Ray ray, float radius) => false;
+        public static bool SphereCast(Ray ray, float radius, float maxDistance) => false;
+        public static bool SphereCast(Ray ray, float radius, float maxDistance, int layerMask) => false;
+        public static bool SphereCast(Ray ray, float radius, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo) => Miss(out hitInfo);
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance) => Miss(out hitInfo);
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance, int layerMask) => Miss(out hitInfo);
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Miss(out hitInfo);
+
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<RaycastHit>();
+        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<RaycastHit>();
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Miss(out hitInfo);
+        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<RaycastHit>();
+        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+
+        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction) => false;
+        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo) => Miss(out hitInfo);
+        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Miss(out hitInfo);
+        public static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<RaycastHit>();
+        public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results) => 0;
+        public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+
+        // ----- overlaps ---------------------------------------------------------------------
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<Collider>();
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<Collider>();
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<Collider>();
+        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+
+        private static bool Miss(out RaycastHit hitInfo)
+        {
+            hitInfo = default;
+            return false;
+        }
+
+        // ----- pairs ------------------------------------------------------------------------
+
+        /// <summary>Shapes never touch here, so no pair overlaps.</summary>
+        public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
+        {
+            direction = Vector3.zero;
+            distance = 0f;
+            return false;
+        }
+
+        /// <summary>The point of the collider (placed at position/rotation) closest to point.</summary>
+        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
+        {
+            if (collider == null) throw new ArgumentNullException(nameof(collider));
+            return collider.ClosestPointAt(point, Matrix4x4.TRS(position, rotation, collider.transform.lossyScale));
+        }
+
+        public static void IgnoreCollision(Collider collider1, Collider collider2) => IgnoreCollision(collider1, collider2, true);
+
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
+        {
+            if (collider1 == null || collider2 == null) return;
+            var key = Pair(collider1, collider2);
+            lock (s_IgnoredPairs)
+            {
+                if (ignore) s_IgnoredPairs.Add(key);
+                else s_IgnoredPairs.Remove(key);
+            }
+        }
+
+        public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
+        {
+            if (collider1 == null || collider2 == null) return false;
+            lock (s_IgnoredPairs) return s_IgnoredPairs.Contains(Pair(collider1, collider2));
+        }
+
+        private static (int, int) Pair(Collider a, Collider b)
+        {
+            int x = a.GetInstanceID(), y = b.GetInstanceID();
+            return x < y ? (x, y) : (y, x);
+        }
+
+        public static void IgnoreLayerCollision(int layer1, int layer2) => IgnoreLayerCollision(layer1, layer2, true);
+
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore)
+        {
+            if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) throw new ArgumentException("layer numbers must be between 0 and 31");
+            if (ignore) { s_LayerIgnore[layer1] |= 1u << layer2; s_LayerIgnore[layer2] |= 1u << layer1; }
+            else { s_LayerIgnore[layer1] &= ~(1u << layer2); s_LayerIgnore[layer2] &= ~(1u << layer1); }
+        }
+
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2)
+        {
+            if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) throw new ArgumentException("layer numbers must be between 0 and 31");
+            return (s_LayerIgnore[layer1] & (1u << layer2)) != 0;
+        }
+    }
+
+    /// <summary>The default physics scene; as empty as the rest of the physics world.</summary>
+    public struct PhysicsScene
+    {
+        public bool IsValid() => true;
+        public bool IsEmpty() => true;
+        public void Simulate(float step) { }
+        public bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = Physics.DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+
+        public bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = Physics.DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default;
+            return false;
+        }
+
+        public int Raycast(Vector3 origin, Vector3 direction, RaycastHit[] raycastHits, float maxDistance = float.PositiveInfinity, int layerMask = Physics.DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public int OverlapSphere(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => 0;
+    }
+
+    public struct QueryParameters
+    {
+        public int layerMask;
+        public bool hitMultipleFaces;
+        public QueryTriggerInteraction hitTriggers;
+        public bool hitBackfaces;
+
+        public QueryParameters(int layerMask = Physics.DefaultRaycastLayers, bool hitMultipleFaces = false, QueryTriggerInteraction hitTriggers = QueryTriggerInteraction.UseGlobal, bool hitBackfaces = false)
+        {
+            this.layerMask = layerMask;
+            this.hitMultipleFaces = hitMultipleFaces;
+            this.hitTriggers = hitTriggers;
+            this.hitBackfaces = hitBackfaces;
+        }
+
+        public static QueryParameters Default => new QueryParameters(Physics.DefaultRaycastLayers, false, QueryTriggerInteraction.UseGlobal, false);
+    }
+
+    public struct ColliderHit
+    {
+        public int instanceID => collider != null ? collider.GetInstanceID() : 0;
+        public Collider collider { get; internal set; }
+    }
+
+    // Batched queries: run at once when scheduled; every result slot reads as "no hit".
+    internal static class Batch
+    {
+        internal static JobHandle Clear<T>(NativeArray<T> results) where T : struct
+        {
+            for (int i = 0; i < results.Length; i++) results[i] = default;
+            return default;
+        }
+    }
+
+    public struct RaycastCommand
+    {
+        public RaycastCommand(Vector3 from, Vector3 direction, QueryParameters queryParameters, float distance = float.MaxValue)
+            : this(default, from, direction, queryParameters, distance) { }
+
+        public RaycastCommand(PhysicsScene physicsScene, Vector3 from, Vector3 direction, QueryParameters queryParameters, float distance = float.MaxValue)
+        {
+            this.from = from;
+            this.direction = direction;
+            this.queryParameters = queryParameters;
+            this.distance = distance;
+            this.physicsScene = physicsScene;
+        }
+
+        [Obsolete("This struct signature is no longer supported. Use struct with a QueryParameters instead")]
+        public RaycastCommand(Vector3 from, Vector3 direction, float distance = float.MaxValue, int layerMask = Physics.DefaultRaycastLayers, int maxHits = 1)
+            : this(from, direction, new QueryParameters(layerMask), distance) { }
+
+        public Vector3 from { get; set; }
+        public Vector3 direction { get; set; }
+        public float distance { get; set; }
+        public QueryParameters queryParameters;
+        public PhysicsScene physicsScene { get; set; }
+
+        public static JobHandle ScheduleBatch(NativeArray<RaycastCommand> commands, NativeArray<RaycastHit> results, int minCommandsPerJob, int maxHits, JobHandle dependsOn = default) => Batch.Clear(results);
+        public static JobHandle ScheduleBatch(NativeArray<RaycastCommand> commands, NativeArray<RaycastHit> results, int minCommandsPerJob, JobHandle dependsOn = default) => Batch.Clear(results);
+    }
+
+    public struct SpherecastCommand
+    {
+        public SpherecastCommand(Vector3 origin, float radius, Vector3 direction, QueryParameters queryParameters, float distance = float.MaxValue)
+        {
+            this.origin = origin;
+            this.radius = radius;
+            this.direction = direction;
+            this.queryParameters = queryParameters;
+            this.distance = distance;
+            physicsScene = default;
+        }
+
+        public Vector3 origin { get; set; }
+        public float radius { get; set; }
+        public Vector3 direction { get; set; }
+        public float distance { get; set; }
+        public QueryParameters queryParameters;
+        public PhysicsScene physicsScene { get; set; }
+
+        public static JobHandle ScheduleBatch(NativeArray<SpherecastCommand> commands, NativeArray<RaycastHit> results, int minCommandsPerJob, int maxHits, JobHandle dependsOn = default) => Batch.Clear(results);
+        public static JobHandle ScheduleBatch(NativeArray<SpherecastCommand> commands, NativeArray<RaycastHit> results, int minCommandsPerJob, JobHandle dependsOn = default) => Batch.Clear(results);
+    }
+
+    public struct OverlapSphereCommand
+    {
+        public OverlapSphereCommand(Vector3 point, float radius, QueryParameters queryParameters)
+        {
+            this.point = point;
+            this.radius = radius;
+            this.queryParameters = queryParameters;
+            physicsScene = default;
+        }
+
+        public Vector3 point { get; set; }
+        public float radius { get; set; }
+        public QueryParameters queryParameters;
+        public PhysicsScene physicsScene { get; set; }
+
+        public static JobHandle ScheduleBatch(NativeArray<OverlapSphereCommand> commands, NativeArray<ColliderHit> results, int minCommandsPerJob, int maxHits, JobHandle dependsOn = default) => Batch.Clear(results);
+    }
+}
