@@ -41,7 +41,6 @@ namespace UnityEngine
         public int renderingLayerMask { get; set; } = 1;
         public Texture cookie { get; set; }
         public float cookieSize { get; set; } = 10f;
-        public Flare flare { get; set; }
         public Vector2 areaSize { get; set; } = Vector2.one;
         public bool useBoundingSphereOverride { get; set; }
         public Vector4 boundingSphereOverride { get; set; }
@@ -61,7 +60,6 @@ namespace UnityEngine
         public void RemoveAllCommandBuffers() { }
     }
 
-    public sealed class Flare : Object { }
 
     public enum LightShadowCasterMode { Default = 0, NonLightmappedOnly = 1, Everything = 2 }
 }
