@@ -108,3 +108,11 @@ namespace UnityEngine.EventSystems
         }
     }
 }
+
+namespace UnityEngine.InputSystem.UI
+{
+    // Stand-in for the Input System package's UI input module; it sends no pointer events.
+    public class InputSystemUIInputModule : UnityEngine.EventSystems.BaseInputModule
+    {
+    }
+}
