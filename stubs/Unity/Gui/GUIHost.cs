@@ -15,8 +15,10 @@ namespace UnityEngine
         private static readonly Event s_Layout = new Event { type = EventType.Layout };
         private static readonly Event s_Repaint = new Event { type = EventType.Repaint };
 
+#pragma warning disable CA2255 // the stand-in installs its GUI pass when the assembly loads
         [ModuleInitializer]
         internal static void Install() => EngineHost.GuiPass = RunOnGUI;
+#pragma warning restore CA2255
 
         internal static void RunOnGUI(Action invokeAll)
         {
