@@ -147,6 +147,17 @@ namespace TMPro
             set => m_SharedMaterial = value;
         }
 
+        public float alpha
+        {
+            get => color.a;
+            set
+            {
+                Color c = color;
+                c.a = value;
+                color = c;
+            }
+        }
+
         public float fontSize { get; set; } = 36f;
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;

@@ -104,6 +104,7 @@ namespace UnityEngine.UI
         public bool fillClockwise { get; set; } = true;
         public bool fillCenter { get; set; } = true;
         public bool preserveAspect { get; set; }
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
 
         public float fillAmount
         {
