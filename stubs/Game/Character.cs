@@ -1,0 +1,433 @@
+// Stand-in for the game's Character: the player figure with its data (alive, dead, climbing,
+// stamina, look direction …), its references to the parts (movement, climbing, afflictions, items,
+// ragdoll and body parts …) and its RPCs (death, revive, pass-out, warp) that go through its
+// PhotonView. The figure has no art: a root object with the parts as components and one child object
+// per body part.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using UnityEngine;
+
+/// <summary>The body parts of a character.</summary>
+public enum BodypartType
+{
+    Hip, Mid, Torso, Head, Arm_L, Elbow_L, Hand_L, Arm_R, Elbow_R, Hand_R, Leg_L, Knee_L, Foot_L, Leg_R, Knee_R, Foot_R
+}
+
+/// <summary>One body part: its type and rigidbody.</summary>
+public class Bodypart : MonoBehaviour
+{
+    public BodypartType partType;
+    public Rigidbody rig;
+    public Character character;
+
+    private void Awake()
+    {
+        if (rig == null) rig = GetComponent<Rigidbody>();
+        if (character == null) character = GetComponentInParent<Character>();
+    }
+
+    public void AddForce(Vector3 force, ForceMode mode) { if (rig != null) rig.AddForce(force, mode); }
+
+    /// <summary>The parasol's drag on this part's velocity.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ParasolDrag(float drag, float xzDrag, bool ignoreRagdoll)
+    {
+        if (rig == null) return;
+        var v = rig.linearVelocity;
+        if (v.y < 0f) v.y *= 1f - drag * Time.fixedDeltaTime;
+        v.x *= 1f - xzDrag * Time.fixedDeltaTime;
+        v.z *= 1f - xzDrag * Time.fixedDeltaTime;
+        rig.linearVelocity = v;
+    }
+}
+
+/// <summary>The player figure.</summary>
+public class Character : MonoBehaviourPun
+{
+    /// <summary>What a character knows about itself each frame.</summary>
+    [Serializable]
+    public class CharacterData
+    {
+        public bool dead;
+        public bool passedOut;
+        public bool fullyPassedOut;
+        public bool fullyConscious = true;
+        public bool zombified;
+        public bool isGrounded = true;
+        public bool isJumping;
+        public bool isClimbing;
+        public bool isRopeClimbing;
+        public bool isVineClimbing;
+        public bool isKicking;
+        public bool isInvincible;
+        public bool isInFog;
+        public bool isScoutmaster;
+        public bool isSprinting;
+        public bool isCrouching;
+        public bool isReaching;
+        public float sinceGrounded;
+        public float sinceJump;
+        public float sinceUnstuck;
+        public float sincePressReach;
+        public float sinceDied;
+        public float fallSeconds;
+        public float passOutValue;
+        public float currentStamina = 1f;
+        public float extraStamina;
+        public float staminaDelta;
+        public float targetHipHeight = 1f;
+        public float currentRagdollControll = 1f;
+        public float lowGravAmount;
+        public int climbingSpikeCount;
+        public Vector3 lookDirection = Vector3.forward;
+        public Vector3 lookDirection_Flat = Vector3.forward;
+        public Vector3 lookDirection_Right = Vector3.right;
+        public Vector3 lookDirection_Up = Vector3.up;
+        public Vector2 lookValues;
+        public Vector3 avarageVelocity;
+        public Vector3 groundPos;
+        public Vector3 groundNormal = Vector3.up;
+        public Vector3 climbPos;
+        public Vector3 climbNormal;
+        public RaycastHit climbHit;
+        public Item currentItem;
+        public ClimbHandle currentClimbHandle;
+        public JungleVine heldVine;
+        public Rope heldRope;
+        public Character carriedPlayer;
+        public Character carrier;
+
+        public bool isClimbingAnything => isClimbing || isRopeClimbing || isVineClimbing;
+    }
+
+    /// <summary>The parts of a character.</summary>
+    [Serializable]
+    public class CharacterRefs
+    {
+        public PhotonView view;
+        public CharacterMovement movement;
+        public CharacterClimbing climbing;
+        public CharacterVineClimbing vineClimbing;
+        public CharacterAfflictions afflictions;
+        public CharacterItems items;
+        public CharacterRagdoll ragdoll;
+        public CharacterBalloons balloons;
+        public CharacterCustomization customization;
+        public CharacterGrabbing grabbing;
+        public CharacterBackpackHandler backpackHandler;
+        public CharacterSyncer syncer;
+        public CharacterStats stats;
+        public CharacterAnimations animations;
+        public CharacterInteractible interactible;
+        public Animator animator;
+        public Transform animationLookTransform;
+        public Bodypart hip;
+        public Bodypart head;
+        public Renderer[] PlayerRenderers = Array.Empty<Renderer>();
+        public Renderer[] EyeRenderers = Array.Empty<Renderer>();
+    }
+
+    public static Character localCharacter;
+    public static Character observedCharacter;
+    public static readonly List<Character> AllCharacters = new List<Character>();
+    public static readonly List<Character> AllBotCharacters = new List<Character>();
+    public static bool forceWin;
+
+    public CharacterData data = new CharacterData();
+    public CharacterRefs refs = new CharacterRefs();
+    public CharacterInput input;
+    public Player player;
+    public string characterName = "Scout";
+    public bool isBot;
+    public bool isZombie;
+    public bool warping;
+    public bool inAirport;
+    public Photon.Realtime.Player overridePhotonPlayer;
+
+    public bool IsLocal => photonView != null && photonView.IsMine && !isBot;
+
+    public Vector3 Center => refs.hip != null ? refs.hip.transform.position : transform.position;
+
+    public Vector3 Head => refs.head != null ? refs.head.transform.position : transform.position + Vector3.up * 0.8f;
+
+    public Vector3 HipPos() => Center;
+
+    public Vector3 TorsoPos() => GetBodypart(BodypartType.Torso) is Bodypart b && b != null ? b.transform.position : Center;
+
+    public bool IsPlayerControlled => !isBot && !isZombie;
+
+    public bool OutOfStamina() => GetTotalStamina() <= 0.005f;
+
+    private void Awake()
+    {
+        if (refs.view == null) refs.view = photonView;
+        if (input == null) input = GetComponent<CharacterInput>();
+        refs.movement ??= GetComponent<CharacterMovement>();
+        refs.climbing ??= GetComponent<CharacterClimbing>();
+        refs.vineClimbing ??= GetComponent<CharacterVineClimbing>();
+        refs.afflictions ??= GetComponent<CharacterAfflictions>();
+        refs.items ??= GetComponent<CharacterItems>();
+        refs.ragdoll ??= GetComponent<CharacterRagdoll>();
+        refs.balloons ??= GetComponent<CharacterBalloons>();
+        refs.customization ??= GetComponent<CharacterCustomization>();
+        refs.grabbing ??= GetComponent<CharacterGrabbing>();
+        refs.backpackHandler ??= GetComponent<CharacterBackpackHandler>();
+        refs.syncer ??= GetComponent<CharacterSyncer>();
+        refs.stats ??= GetComponent<CharacterStats>();
+        refs.animations ??= GetComponent<CharacterAnimations>();
+        refs.interactible ??= GetComponent<CharacterInteractible>();
+        foreach (var part in GetComponentsInChildren<Bodypart>(true))
+        {
+            if (part.partType == BodypartType.Hip) refs.hip = part;
+            if (part.partType == BodypartType.Head) refs.head = part;
+        }
+        if (!AllCharacters.Contains(this)) AllCharacters.Add(this);
+        if (photonView != null && photonView.IsMine && !isBot) localCharacter = this;
+        inAirport = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == GameFlow.AirportScene;
+    }
+
+    private void OnDestroy()
+    {
+        AllCharacters.Remove(this);
+        AllBotCharacters.Remove(this);
+        if (localCharacter == this) localCharacter = null;
+        if (observedCharacter == this) observedCharacter = null;
+    }
+
+    private void Start()
+    {
+        if (observedCharacter == null && IsLocal) observedCharacter = this;
+    }
+
+    private void Update()
+    {
+        if (data.dead) data.sinceDied += Time.deltaTime;
+        if (data.isGrounded) data.sinceGrounded = 0f; else data.sinceGrounded += Time.deltaTime;
+        data.sinceJump += Time.deltaTime;
+        data.sinceUnstuck += Time.deltaTime;
+        data.sincePressReach += Time.deltaTime;
+        if (data.fallSeconds > 0f)
+        {
+            data.fallSeconds = Mathf.Max(0f, data.fallSeconds - Time.deltaTime);
+            data.currentRagdollControll = data.fallSeconds > 0f ? 0f : 1f;
+        }
+    }
+
+    private void FixedUpdate() => UpdateVariablesFixed();
+
+    /// <summary>Per physics step: look directions from the look values, the average velocity.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateVariablesFixed()
+    {
+        var rot = Quaternion.Euler(-data.lookValues.y, data.lookValues.x, 0f);
+        data.lookDirection = rot * Vector3.forward;
+        data.lookDirection_Flat = new Vector3(data.lookDirection.x, 0f, data.lookDirection.z).normalized;
+        if (data.lookDirection_Flat == Vector3.zero) data.lookDirection_Flat = Vector3.forward;
+        data.lookDirection_Right = Vector3.Cross(Vector3.up, data.lookDirection_Flat).normalized;
+        data.lookDirection_Up = Vector3.Cross(data.lookDirection, data.lookDirection_Right).normalized;
+        var hip = GetBodypartRig(BodypartType.Hip);
+        if (hip != null) data.avarageVelocity = Vector3.Lerp(data.avarageVelocity, hip.linearVelocity, 0.1f);
+    }
+
+    public Bodypart GetBodypart(BodypartType type)
+    {
+        if (refs.ragdoll != null)
+            foreach (var part in refs.ragdoll.partList)
+                if (part != null && part.partType == type) return part;
+        foreach (var part in GetComponentsInChildren<Bodypart>(true))
+            if (part.partType == type) return part;
+        return null;
+    }
+
+    public Rigidbody GetBodypartRig(BodypartType type) => GetBodypart(type)?.rig;
+
+    // ---- stamina ----
+
+    public float GetMaxStamina() => Mathf.Max(0f, 1f - (refs.afflictions != null ? refs.afflictions.statusSum : 0f));
+
+    public float GetTotalStamina() => data.currentStamina + data.extraStamina;
+
+    public bool UseStamina(float usage, bool useBonusStamina = true, bool ignoreInfiniteStamina = false)
+    {
+        if (data.isInvincible && !ignoreInfiniteStamina) return true;
+        if (useBonusStamina && data.extraStamina > 0f)
+        {
+            float fromExtra = Mathf.Min(data.extraStamina, usage);
+            data.extraStamina -= fromExtra;
+            usage -= fromExtra;
+        }
+        data.currentStamina = Mathf.Max(0f, data.currentStamina - usage);
+        return data.currentStamina > 0f;
+    }
+
+    public void AddStamina(float add) => data.currentStamina = Mathf.Min(GetMaxStamina(), data.currentStamina + add);
+
+    public void AddExtraStamina(float add) => data.extraStamina = Mathf.Clamp01(data.extraStamina + add);
+
+    public void SetExtraStamina(float amt) => data.extraStamina = Mathf.Clamp01(amt);
+
+    public void ClampStamina() => data.currentStamina = Mathf.Clamp(data.currentStamina, 0f, GetMaxStamina());
+
+    // ---- forces ----
+
+    public void AddForce(Vector3 force, float minRandomMultiplier = 1f, float maxRandomMultiplier = 1f)
+    {
+        float k = UnityEngine.Random.Range(minRandomMultiplier, maxRandomMultiplier);
+        if (refs.ragdoll != null)
+            foreach (var part in refs.ragdoll.partList)
+                if (part != null && part.rig != null) part.rig.AddForce(force * k, ForceMode.Acceleration);
+    }
+
+    public void AddForceAtPosition(Vector3 force, Vector3 position, float radius)
+    {
+        if (refs.ragdoll == null) return;
+        foreach (var part in refs.ragdoll.partList)
+            if (part != null && part.rig != null && Vector3.Distance(part.transform.position, position) <= radius)
+                part.rig.AddForce(force, ForceMode.Acceleration);
+    }
+
+    // ---- falling, passing out, death, revive ----
+
+    public void Fall(float seconds, float screenShake = 0f)
+    {
+        if (photonView != null) photonView.RPC(nameof(RPCA_Fall), RpcTarget.All, seconds);
+        else RPCA_Fall(seconds);
+    }
+
+    [PunRPC]
+    public void RPCA_Fall(float seconds)
+    {
+        data.fallSeconds = Mathf.Max(data.fallSeconds, seconds);
+        data.currentRagdollControll = 0f;
+    }
+
+    [PunRPC]
+    public void RPCA_Fall(float seconds, float screenShake) => RPCA_Fall(seconds);
+
+    public void PassOutInstantly()
+    {
+        if (photonView != null) photonView.RPC(nameof(RPCA_PassOut), RpcTarget.All);
+        else RPCA_PassOut();
+    }
+
+    [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_PassOut()
+    {
+        data.passedOut = true;
+        data.fullyPassedOut = true;
+        data.fullyConscious = false;
+    }
+
+    [PunRPC]
+    public void RPCA_UnPassOut()
+    {
+        data.passedOut = false;
+        data.fullyPassedOut = false;
+        data.fullyConscious = true;
+    }
+
+    /// <summary>Death: drops the held item, marks the character dead and checks whether the run ended.</summary>
+    [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_Die()
+    {
+        if (data.dead) return;
+        RPCA_SetDead();
+        if (refs.items != null) refs.items.DropAllItems(true);
+        CheckEndGame();
+    }
+
+    [PunRPC]
+    public void RPCA_SetDead()
+    {
+        data.dead = true;
+        data.sinceDied = 0f;
+        data.passedOut = false;
+        data.fullyPassedOut = false;
+        data.fullyConscious = false;
+    }
+
+    /// <summary>Revives the character where it stands (or at the last spawn point).</summary>
+    [PunRPC]
+    public void ReviveCharacter(bool applyStatus = true)
+    {
+        RPCA_ReviveAtPosition(data.dead ? DeathRevivePosition() : Center, applyStatus, -1);
+    }
+
+    [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_ReviveAtPosition(Vector3 position, bool applyStatus, int segmentToRevive = -1)
+    {
+        data.dead = false;
+        data.passedOut = false;
+        data.fullyPassedOut = false;
+        data.fullyConscious = true;
+        data.currentStamina = 1f;
+        if (applyStatus && refs.afflictions != null) refs.afflictions.ClearAllStatus(false);
+        WarpPlayerRPC(position, true);
+    }
+
+    Vector3 DeathRevivePosition()
+    {
+        var spawn = MapHandler.CurrentBaseCampSpawnPoint;
+        return spawn != null ? spawn.position : transform.position;
+    }
+
+    /// <summary>Where the dead are kept out of the way.</summary>
+    public static Vector3 DeathPos() => new Vector3(0f, -1000f, 0f);
+
+    public void WarpPlayer(Vector3 position, bool poof)
+    {
+        if (photonView != null) photonView.RPC(nameof(WarpPlayerRPC), RpcTarget.All, position, poof);
+        else WarpPlayerRPC(position, poof);
+    }
+
+    [PunRPC]
+    public void WarpPlayerRPC(Vector3 position, bool poof)
+    {
+        warping = true;
+        var delta = position - Center;
+        transform.position += delta;
+        if (refs.ragdoll != null)
+            foreach (var part in refs.ragdoll.partList)
+                if (part != null && part.rig != null) part.rig.linearVelocity = Vector3.zero;
+        warping = false;
+    }
+
+    // ---- end of the run ----
+
+    public static bool CheckWinCondition(Character c) => c != null && !c.data.dead && MountainProgressHandler.Instance != null && MountainProgressHandler.Instance.IsAtPeak(c.Center);
+
+    public static bool CheckAllDead()
+    {
+        foreach (var c in AllCharacters)
+            if (c != null && !c.data.dead) return false;
+        return AllCharacters.Count > 0;
+    }
+
+    void CheckEndGame()
+    {
+        if (!PhotonNetwork.IsMasterClient && !PhotonNetwork.OfflineMode) return;
+        if (CheckAllDead() && localCharacter != null && localCharacter.photonView != null)
+            localCharacter.photonView.RPC(nameof(RPCEndGame), RpcTarget.All);
+    }
+
+    [PunRPC]
+    public void RPCEndGame() => EndGame(false);
+
+    [PunRPC]
+    public void RPCEndGame_ForceWin() => EndGame(true);
+
+    void EndGame(bool win)
+    {
+        forceWin = win;
+        if (GUIManager.instance != null && GUIManager.instance.endScreen != null) GUIManager.instance.endScreen.Open();
+    }
+
+
+
+}

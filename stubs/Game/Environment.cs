@@ -1,0 +1,250 @@
+// Stand-in for the game's surroundings: the ambience music by height and biome (AmbienceAudio), day
+// and night (DayNightManager and its profiles), the fog that rises through the segments
+// (OrbFogHandler, FogSphere and its origins, cut-out zones), the baked light volume, wind chill and
+// the void biome. Values that move with time; nothing is rendered or heard.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using UnityEngine;
+using Zorro.Core;
+
+/// <summary>Music and ambience by height: each biome's theme plays once when first reached.</summary>
+public class AmbienceAudio : MonoBehaviour
+{
+    private static readonly int ANIM_HEIGHT = 0x48454947;
+
+    public Animator ambienceVolumes;
+    private int t;
+    private bool playedBeach;
+    private bool playedTropicsOrRoots;
+    private bool playedAlpineOrMesa;
+    private bool playedCalderaOrGloom;
+    private bool playedKiln;
+    private bool playedNadir;
+    private bool playedPeak;
+    private bool playedTomb;
+    public string lastPlayed = "";
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start()
+    {
+        if (ambienceVolumes == null) ambienceVolumes = gameObject.AddComponent<Animator>();
+        t = 0;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        t++;
+        var c = Character.localCharacter;
+        if (c == null || MapHandler.Instance == null) return;
+        switch ((Segment)MapHandler.Instance.currentSegment)
+        {
+            case Segment.Beach: Play(ref playedBeach, "beach"); break;
+            case Segment.Tropics: Play(ref playedTropicsOrRoots, "tropics"); break;
+            case Segment.Alpine: Play(ref playedAlpineOrMesa, "alpine"); break;
+            case Segment.Caldera: Play(ref playedCalderaOrGloom, "caldera"); break;
+            case Segment.TheKiln: Play(ref playedKiln, "kiln"); break;
+            case Segment.Peak: Play(ref playedPeak, "peak"); break;
+        }
+        if (MapHandler.Instance.inNadir) Play(ref playedNadir, "nadir");
+    }
+
+    void Play(ref bool played, string theme)
+    {
+        if (played) return;
+        played = true;
+        lastPlayed = theme;
+    }
+}
+
+/// <summary>The look of the sky and light for a segment.</summary>
+public class DayNightProfile : ScriptableObject
+{
+    public Color topColor = new Color(0.3f, 0.5f, 0.9f);
+    public Color midColor = new Color(0.6f, 0.7f, 0.9f);
+    public Color bottomColor = new Color(0.9f, 0.8f, 0.7f);
+    public Color sunColor = Color.white;
+    public float sunIntensity = 1f;
+    public float fogDensity = 0.01f;
+}
+
+/// <summary>The time of day and the sky.</summary>
+public class DayNightManager : MonoBehaviourPun
+{
+    public static DayNightManager instance;
+
+    public float timeOfDay = 9f;
+    public float dayLengthInMinutes = 20f;
+    public float specialDaySkyBlend;
+    public Color specialTopColor, specialMidColor, specialBottomColor;
+    public DayNightProfile currentProfile;
+    public DayNightProfile newProfile;
+    public Light sun;
+    public Light moon;
+
+    public bool isDay => timeOfDay >= 6f && timeOfDay < 20f;
+
+    private void Awake()
+    {
+        instance = this;
+        if (currentProfile == null) currentProfile = ScriptableObject.CreateInstance<DayNightProfile>();
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    private void Update()
+    {
+        timeOfDay += Time.deltaTime * 24f / (dayLengthInMinutes * 60f);
+        if (timeOfDay >= 24f) timeOfDay -= 24f;
+        if (newProfile != null) { currentProfile = newProfile; newProfile = null; }
+    }
+
+    public string TimeOfDayString() => $"{(int)timeOfDay:00}:{(int)((timeOfDay % 1f) * 60f):00}";
+}
+
+/// <summary>Where the fog sphere sits for a segment, and its size.</summary>
+public class FogSphereOrigin : MonoBehaviour
+{
+    public float size = 800f;
+    public float moveOnHeight;
+    public float moveOnForward;
+    public bool disableFog;
+}
+
+/// <summary>The fog sphere's look.</summary>
+public class FogSphere : MonoBehaviour
+{
+    public Vector3 center;
+    public float currentSize = 800f;
+    public float radius = 800f;
+    public float ENABLE;
+    public float REVEAL_AMOUNT;
+}
+
+/// <summary>The fog that closes in around each segment until the campfire is lit.</summary>
+public class OrbFogHandler : Singleton<OrbFogHandler>
+{
+    public FogSphereOrigin[] origins = Array.Empty<FogSphereOrigin>();
+    public FogSphere sphere;
+    public int currentID;
+    public float currentSize = 800f;
+    public float speed = 0.3f;
+    public float maxWaitTime = 300f;
+    public float currentWaitTime;
+    public bool isMoving;
+    public bool hasArrived;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        if (sphere == null) sphere = gameObject.AddComponent<FogSphere>();
+    }
+
+    private void Update()
+    {
+        if (!Ascents.fogEnabled || origins.Length == 0) return;
+        var origin = origins[Mathf.Clamp(currentID, 0, origins.Length - 1)];
+        if (origin == null) return;
+        if (!isMoving)
+        {
+            currentWaitTime += Time.deltaTime;
+            if (currentWaitTime >= maxWaitTime) isMoving = true;
+            return;
+        }
+        currentSize = Mathf.MoveTowards(currentSize, 0f, speed * Time.deltaTime);
+        sphere.currentSize = currentSize;
+        sphere.center = origin.transform.position;
+        hasArrived = currentSize <= 0f;
+    }
+
+    public void SetFogOrigin(int id)
+    {
+        currentID = id;
+        currentWaitTime = 0f;
+        isMoving = false;
+        hasArrived = false;
+        if (id >= 0 && id < origins.Length && origins[id] != null) currentSize = origins[id].size;
+    }
+}
+
+/// <summary>A zone where the fog is cut away (a cave, a camp).</summary>
+public class FogCutoutZone : MonoBehaviour
+{
+    public float size = 20f;
+    public float transitionDistance = 10f;
+    public float amount = 1f;
+}
+
+/// <summary>Picks the fog cut-out zone nearest the camera.</summary>
+public class FogCutoutHandler : MonoBehaviour
+{
+    public List<FogCutoutZone> zones = new List<FogCutoutZone>();
+    public FogCutoutZone currentZone;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update()
+    {
+        var c = Character.localCharacter;
+        if (c == null) return;
+        currentZone = null;
+        float best = float.MaxValue;
+        foreach (var z in FindObjectsByType<FogCutoutZone>(FindObjectsSortMode.None))
+        {
+            float d = Vector3.Distance(z.transform.position, c.Center);
+            if (d < best && d < z.size + z.transitionDistance) { best = d; currentZone = z; }
+        }
+    }
+}
+
+/// <summary>The baked light of the level, sampled by position (0 dark … 1 lit).</summary>
+public class LightVolume : MonoBehaviour
+{
+    public static LightVolume instance;
+
+    [SerializeField] private LightMapData lightMapData;
+    public float raySpacing = 4f;
+    public Vector3Int gridRes = new Vector3Int(32, 32, 32);
+
+    public static LightVolume Instance() => instance;
+
+    private void Awake() => instance = this;
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float SamplePosition(Vector3 worldPos)
+    {
+        if (lightMapData == null) return 1f;
+        return lightMapData.Sample(worldPos);
+    }
+
+    /// <summary>The baked grid: textures of slices and where the grid sits.</summary>
+    [Serializable]
+    public class LightMapData
+    {
+        public Texture2D[] rgbMapSlices = Array.Empty<Texture2D>();
+        public Texture2D[] alphaChannelSlices = Array.Empty<Texture2D>();
+
+        public Unity.Mathematics.int3 gridRes { get; set; }
+        public Vector3 gridOffset { get; set; }
+
+        public float Sample(Vector3 worldPos) => 1f;
+    }
+}
+
+/// <summary>Cold wind in a zone.</summary>
+public class WindChillZone : MonoBehaviourPun
+{
+    public static WindChillZone instance;
+
+    public bool windActive;
+    public Vector3 currentWindDirection = Vector3.forward;
+    public float windForce = 1f;
+    public float statusApplicationPerSecond = 0.01f;
+
+    private void Awake() => instance = this;
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+}

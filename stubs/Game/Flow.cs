@@ -1,0 +1,540 @@
+// Stand-in for the game's flow: the scenes (title, airport, island levels) and what each holds, the
+// loading screen and its handler, GameHandler with its services and statuses. Scenes hold no art: each
+// is a handful of objects with the game's components, laid out plainly.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Photon.Pun;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Audio;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Zorro.Core;
+
+/// <summary>
+/// Boots the stand-in game: registers its scenes with the engine and loads the title scene. The host
+/// calls <see cref="Boot"/> once after EngineHost.Init and then runs frames.
+/// </summary>
+public static class GameFlow
+{
+    public const string TitleScene = "Title";
+    public const string AirportScene = "Airport";
+    public const string IslandScene = "WilIsland";
+
+    /// <summary>Number of the numbered level scenes (Level_0 …), the ones MapBaker lists.</summary>
+    public const int LevelCount = 8;
+
+    static bool _registered;
+
+    /// <summary>Registers the scenes (once) and loads the title scene.</summary>
+    public static void Boot()
+    {
+        RegisterScenes();
+        SceneManager.LoadScene(TitleScene);
+    }
+
+    /// <summary>Registers Title, Airport, WilIsland and Level_0 … Level_{LevelCount-1}.</summary>
+    public static void RegisterScenes()
+    {
+        if (_registered) return;
+        _registered = true;
+        EngineHost.RegisterScene(TitleScene, PopulateTitle);
+        EngineHost.RegisterScene(AirportScene, PopulateAirport);
+        EngineHost.RegisterScene(IslandScene, PopulateLevel);
+        for (int i = 0; i < LevelCount; i++) EngineHost.RegisterScene("Level_" + i, PopulateLevel);
+    }
+
+    /// <summary>
+    /// Solo start as the main menu does it: offline room, then the airport scene behind the loading
+    /// screen.
+    /// </summary>
+    public static void StartSolo()
+    {
+        var menu = UnityEngine.Object.FindAnyObjectByType<MainMenu>();
+        if (menu != null) menu.StartSoloSession();
+        else MainMenu.StartOfflineAirport();
+    }
+
+    /// <summary>Flies from the airport: the first check-in kiosk's StartGame with the current ascent.</summary>
+    public static bool FlyFromAirport()
+    {
+        var kiosk = UnityEngine.Object.FindAnyObjectByType<AirportCheckInKiosk>();
+        if (kiosk == null) return false;
+        kiosk.StartGame(Math.Max(0, Ascents.currentAscent));
+        return true;
+    }
+
+    // ---- scenes ----
+
+    static GameObject Make(string name, Transform parent = null, Vector3 position = default)
+    {
+        var go = new GameObject(name);
+        if (parent != null) go.transform.SetParent(parent, false);
+        go.transform.position = position;
+        return go;
+    }
+
+    static void EnsurePersistent()
+    {
+        if (GameHandler.Instance != null) return;
+        var go = new GameObject("GameHandler");
+        UnityEngine.Object.DontDestroyOnLoad(go);
+        go.AddComponent<GameHandler>();
+    }
+
+    static void PopulateTitle(Scene scene)
+    {
+        EnsurePersistent();
+        var root = Make("MainMenu");
+        var menu = root.AddComponent<MainMenu>();
+        var main = Make("MainPage", root.transform).AddComponent<MainMenuMainPage>();
+        var join = Make("JoinRoomPage", root.transform).AddComponent<MainMenuJoinRoomPage>();
+        menu.mainPage = main;
+        menu.joinRoomPage = join;
+        join.gameObject.SetActive(false);
+    }
+
+    /// <summary>The objects every played scene has: GUI, camera, interaction, spawner.</summary>
+    static CharacterSpawner PopulateCommon(Transform root, Vector3 spawn)
+    {
+        EnsurePersistent();
+        Make("GUIManager", root).AddComponent<GUIManager>();
+        Make("MainCamera", root).AddComponent<MainCameraMovement>();
+        Make("Interaction", root).AddComponent<Interaction>();
+        Make("PlayerConnectionLog", root).AddComponent<PlayerConnectionLog>();
+        Make("UIPlayerNames", root).AddComponent<UIPlayerNames>();
+        Make("StaminaBar", root).AddComponent<StaminaBar>();
+        Make("AmbienceAudio", root).AddComponent<AmbienceAudio>();
+        Make("DayNightManager", root).AddComponent<DayNightManager>();
+        var point = Make("SpawnPoint", root, spawn).AddComponent<SpawnPoint>();
+        point.index = 0;
+        var spawner = Make("CharacterSpawner", root).AddComponent<CharacterSpawner>();
+        spawner.gameObject.AddComponent<PhotonView>().ViewID = 2;
+        return spawner;
+    }
+
+    static void PopulateAirport(Scene scene)
+    {
+        var root = Make("Airport").transform;
+        PopulateCommon(root, new Vector3(0f, 1f, 0f));
+        var kiosk = Make("AirportCheckInKiosk", root, new Vector3(0f, 0f, 6f));
+        kiosk.AddComponent<PhotonView>().ViewID = 3;
+        kiosk.AddComponent<AirportCheckInKiosk>();
+        Make("AirportInviteFriendsKiosk", root, new Vector3(4f, 0f, 6f));
+        Make("AirportPhotoboothKiosk", root, new Vector3(-4f, 0f, 6f));
+    }
+
+    /// <summary>
+    /// An island level: MapHandler with one segment per biome (each a parent object with a campfire
+    /// and the wall to the next), the scout statue at base camp, spawners, the summit, fog, light.
+    /// MapHandler's Start runs InitializeMap; CharacterSpawner then puts the local character at the
+    /// spawn point.
+    /// </summary>
+    static void PopulateLevel(Scene scene)
+    {
+        var root = Make("Map").transform;
+        var mapGo = Make("MapHandler", root);
+        mapGo.AddComponent<PhotonView>().ViewID = 4;
+        var map = mapGo.AddComponent<MapHandler>();
+        map.globalParent = Make("GlobalParent", root).transform;
+
+        var kinds = (Segment[])Enum.GetValues(typeof(Segment));
+        var segments = new List<MapHandler.MapSegment>();
+        var biomes = new List<Biome.BiomeType>();
+        int viewId = 10;
+        for (int i = 0; i < kinds.Length; i++)
+        {
+            var kind = kinds[i];
+            float z = i * 200f;
+            var parent = Make(kind.ToString(), root, new Vector3(0f, i * 100f, z));
+            var segment = new MapHandler.MapSegment
+            {
+                _segmentParent = parent,
+                _biome = (Biome.BiomeType)i,
+                wallNext = Make("WallNext", parent.transform, new Vector3(0f, i * 100f, z + 150f)),
+                wallPrevious = Make("WallPrevious", parent.transform, new Vector3(0f, i * 100f, z - 50f)),
+                reconnectSpawnPos = Make("ReconnectSpawn", parent.transform, new Vector3(0f, i * 100f + 1f, z)).transform,
+            };
+            if (kind != Segment.Peak)
+            {
+                var fire = Make("Campfire", parent.transform, new Vector3(0f, i * 100f + 90f, z + 120f));
+                fire.AddComponent<PhotonView>().ViewID = viewId++;
+                var campfire = fire.AddComponent<Campfire>();
+                campfire.advanceToSegment = (Segment)(i + 1);
+                segment.segmentCampfire = fire;
+            }
+            var spawnerGo = Make("ItemSpawner", parent.transform, new Vector3(2f, i * 100f + 1f, z + 5f));
+            spawnerGo.AddComponent<PhotonView>().ViewID = viewId++;
+            spawnerGo.AddComponent<SingleItemSpawner>();
+            var props = Make("PropSpawner", parent.transform, new Vector3(0f, i * 100f, z + 50f));
+            props.AddComponent<PropSpawner>();
+            segments.Add(segment);
+            biomes.Add((Biome.BiomeType)i);
+        }
+        map.segments = segments.ToArray();
+        map.biomes = biomes;
+
+        var beach = segments[0].segmentParent.transform;
+        var statue = Make("ScoutStatue", beach, new Vector3(3f, 0f, 3f));
+        statue.AddComponent<PhotonView>().ViewID = viewId++;
+        statue.AddComponent<RespawnChest>();
+
+        var peak = Make("PeakHandler", root, new Vector3(0f, kinds.Length * 100f, kinds.Length * 200f));
+        peak.AddComponent<PeakHandler>();
+        var progress = Make("MountainProgressHandler", root);
+        progress.AddComponent<MountainProgressHandler>();
+        Make("OrbFogHandler", root).AddComponent<OrbFogHandler>();
+        Make("FogCutoutHandler", root).AddComponent<FogCutoutHandler>();
+        Make("LightVolume", root).AddComponent<LightVolume>();
+        Make("WindChillZone", root).AddComponent<WindChillZone>();
+        Make("LevelGeneration", root).AddComponent<LevelGeneration>();
+        Make("GameOverHandler", root).AddComponent<GameOverHandler>();
+        PopulateCommon(root, new Vector3(0f, 1f, -10f));
+    }
+}
+
+// ---- loading screens ----
+
+/// <summary>The loading screen shown while a scene loads (an object with a canvas and no art).</summary>
+public class LoadingScreen : MonoBehaviour
+{
+    public enum LoadingScreenType { Basic, Plane }
+
+    public LoadingScreenType type;
+    public Canvas canvas;
+    public CanvasGroup group;
+
+    private void Awake()
+    {
+        if (canvas == null) canvas = gameObject.AddComponent<Canvas>();
+        if (group == null) group = gameObject.AddComponent<CanvasGroup>();
+    }
+
+    public IEnumerator LoadingRoutine(Action runAfter, IEnumerator[] processes)
+    {
+        foreach (var process in processes)
+            if (process != null) yield return process;
+        runAfter?.Invoke();
+    }
+
+    public void Close() => Destroy(gameObject);
+}
+
+/// <summary>The plane animation of the flight's loading screen: a progress bar that fills.</summary>
+public class LoadingScreenAnimation : MonoBehaviour
+{
+    public float fillAmount;
+    public Image barFill;
+    public TextMeshProUGUI loadingText;
+    public float speed = 0.25f;
+
+    private void Awake()
+    {
+        if (barFill == null) barFill = new GameObject("BarFill").AddComponent<Image>();
+        barFill.transform.SetParent(transform, false);
+    }
+
+    private void Update()
+    {
+        fillAmount = Mathf.MoveTowards(fillAmount, LoadingScreenHandler.loading ? 0.9f : 1f, speed * Time.unscaledDeltaTime);
+        if (barFill != null) barFill.fillAmount = fillAmount;
+    }
+}
+
+/// <summary>
+/// Runs loads behind a loading screen: shows it, runs the processes (scene loads), waits for the local
+/// character to spawn, hides it.
+/// </summary>
+public class LoadingScreenHandler : RetrievableResourceSingleton<LoadingScreenHandler>
+{
+    public static bool loading;
+
+    public LoadingScreen _lastActiveLoadingScreen;
+
+    public void Load(LoadingScreen.LoadingScreenType type, Action runAfter, params IEnumerator[] processes)
+    {
+        StartCoroutine(LoadRoutine(type, runAfter, processes));
+    }
+
+    private IEnumerator LoadRoutine(LoadingScreen.LoadingScreenType type, Action runAfter, IEnumerator[] processes)
+    {
+        loading = true;
+        var go = new GameObject("LoadingScreen_" + type);
+        DontDestroyOnLoad(go);
+        var screen = go.AddComponent<LoadingScreen>();
+        screen.type = type;
+        if (type == LoadingScreen.LoadingScreenType.Plane) go.AddComponent<LoadingScreenAnimation>();
+        _lastActiveLoadingScreen = screen;
+        yield return screen.LoadingRoutine(runAfter, processes);
+        yield return WaitForCharacterSpawn();
+        loading = false;
+        if (screen != null) screen.Close();
+    }
+
+    /// <summary>Waits until the local character stands (or the scene has no character spawner).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private IEnumerator WaitForCharacterSpawn()
+    {
+        float until = Time.realtimeSinceStartup + 120f;
+        while (Character.localCharacter == null && FindAnyObjectByType<CharacterSpawner>() != null
+               && Time.realtimeSinceStartup < until)
+            yield return null;
+    }
+
+    /// <summary>Loads a scene (single) and waits until it is there.</summary>
+    public IEnumerator LoadSceneProcess(string sceneName, bool networked, bool yieldForCharacterSpawn = false, float extraYieldTimeOnEnd = 0f)
+    {
+        if (networked && PhotonNetwork.IsMasterClient && PhotonNetwork.InRoom)
+            PhotonNetwork.LoadLevel(sceneName);
+        else if (!networked || !PhotonNetwork.InRoom)
+            SceneManager.LoadScene(sceneName);
+        while (SceneManager.GetActiveScene().name != sceneName) yield return null;
+        if (extraYieldTimeOnEnd > 0f) yield return new WaitForSecondsRealtime(extraYieldTimeOnEnd);
+    }
+
+    public static void KillCurrentLoadingScreen()
+    {
+        var handler = GetInstanceWithoutCreating();
+        if (handler == null) return;
+        handler.StopAllCoroutines();
+        if (handler._lastActiveLoadingScreen != null) handler._lastActiveLoadingScreen.Close();
+        handler._lastActiveLoadingScreen = null;
+        loading = false;
+    }
+}
+
+// ---- GameHandler, services, statuses ----
+
+/// <summary>A service that GameHandler holds (one per type).</summary>
+public abstract class GameService
+{
+    public virtual void Update() { }
+}
+
+/// <summary>A status flag that GameHandler holds (one per type).</summary>
+public abstract class GameStatus { }
+
+public class SceneSwitchingStatus : GameStatus { }
+
+public class IsDisconnectingForRegionSwap : GameStatus { }
+
+/// <summary>The game's persistent root: services, statuses, settings.</summary>
+public class GameHandler : MonoBehaviour
+{
+    static GameHandler _instance;
+    static readonly Dictionary<Type, GameService> Services = new Dictionary<Type, GameService>();
+    static readonly Dictionary<Type, GameStatus> Statuses = new Dictionary<Type, GameStatus>();
+
+    public static GameHandler Instance => _instance;
+
+    public SettingsHandler SettingsHandler = new SettingsHandler();
+
+    public static bool IsOnIsland
+    {
+        get
+        {
+            string scene = SceneManager.GetActiveScene().name;
+            return scene == GameFlow.IslandScene || scene.StartsWith("Level_", StringComparison.Ordinal);
+        }
+    }
+
+    /// <summary>True once a character has left the beach segment.</summary>
+    public static bool PlayersHaveLeftShore
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        get => MapHandler.Instance != null && MapHandler.Instance.currentSegment > 0;
+    }
+
+    private void Awake()
+    {
+        if (_instance != null && _instance != this) { Destroy(gameObject); return; }
+        _instance = this;
+    }
+
+    private void Update()
+    {
+        foreach (var service in Services.Values) service.Update();
+    }
+
+    public static T GetService<T>() where T : GameService, new()
+    {
+        if (!Services.TryGetValue(typeof(T), out var service)) Services[typeof(T)] = service = new T();
+        return (T)service;
+    }
+
+    public static bool TryGetStatus<T>(out T status) where T : GameStatus
+    {
+        bool found = Statuses.TryGetValue(typeof(T), out var s);
+        status = found ? (T)s : null;
+        return found;
+    }
+
+    public static void AddStatus<T>(T status) where T : GameStatus => Statuses[typeof(T)] = status;
+
+    public static void ClearStatus<T>() where T : GameStatus => Statuses.Remove(typeof(T));
+
+    /// <summary>Joins a room by its code in a region, as an invite does.</summary>
+    public IEnumerator JoinRoomViaInvite(string region, string code)
+    {
+        GetService<ConnectionService>().StateMachine.SwitchState<JoinSpecificRoomState>(false).RoomName = code;
+        yield return null;
+        PhotonNetwork.JoinRoom(code);
+    }
+}
+
+/// <summary>The game's settings: typed settings made on first use.</summary>
+public class SettingsHandler
+{
+    public static AudioMixer OriginalMixer;
+
+    readonly Dictionary<Type, object> _settings = new Dictionary<Type, object>();
+
+    public T GetSetting<T>() where T : new()
+    {
+        if (!_settings.TryGetValue(typeof(T), out var s)) _settings[typeof(T)] = s = new T();
+        return (T)s;
+    }
+}
+
+public class CrossPlatformSetting
+{
+    public bool Value = true;
+}
+
+public class LobbyTypeSetting
+{
+    public enum LobbyType { FriendsOnly, InviteOnly, Public }
+
+    public LobbyType Value = LobbyType.FriendsOnly;
+}
+
+/// <summary>Connection states of the game's network state machine.</summary>
+public abstract class ConnectionState
+{
+    public virtual void Enter() { }
+}
+
+public class DefaultConnectionState : ConnectionState { }
+
+public class DisconnectingState : ConnectionState
+{
+    public override void Enter()
+    {
+        if (PhotonNetwork.IsConnected || PhotonNetwork.OfflineMode) PhotonNetwork.Disconnect();
+    }
+}
+
+public class JoinSpecificRoomState : ConnectionState
+{
+    public string RoomName;
+}
+
+public class HostState : ConnectionState { }
+
+public class KickedState : ConnectionState
+{
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public override void Enter() => DisplayModal();
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void DisplayModal()
+    {
+        Zorro.UI.Modal.Modal.OpenModal(new Zorro.UI.Modal.DefaultHeaderModalOption("KICKED", "Getting booted!!"),
+            new Zorro.UI.Modal.ModalButtonsOption(new[] { new Zorro.UI.Modal.ModalButtonsOption.Option("OK", () => { }) }), null);
+    }
+}
+
+public class ConnectionStateMachine
+{
+    public ConnectionState CurrentState = new DefaultConnectionState();
+
+    public T SwitchState<T>(bool force = false) where T : ConnectionState, new()
+    {
+        var state = new T();
+        CurrentState = state;
+        state.Enter();
+        return state;
+    }
+}
+
+public class ConnectionService : GameService
+{
+    public ConnectionStateMachine StateMachine = new ConnectionStateMachine();
+}
+
+/// <summary>Which level the next flight goes to.</summary>
+public class NextLevelService : GameService
+{
+    public static int debugLevelIndexOffset;
+
+    public int NextLevelIndex = -1;
+
+    public int NextLevelIndexOrFallback => NextLevelIndex >= 0 ? NextLevelIndex : 0;
+}
+
+/// <summary>The level bundles: loading one is immediate here (the scenes are registered).</summary>
+public class MapBundleService : GameService
+{
+    public object LoadBundlesNearestIndex(int index, bool unloadOthers) => null;
+
+    public bool IsLoading(int index) => false;
+}
+
+public class PersistentPlayerDataService : GameService
+{
+    readonly Dictionary<int, PersistentPlayerData> _data = new Dictionary<int, PersistentPlayerData>();
+
+    public PersistentPlayerData GetPlayerData(Photon.Realtime.Player player) => GetPlayerData(player.ActorNumber);
+
+    public PersistentPlayerData GetPlayerData(int actorNumber)
+    {
+        if (!_data.TryGetValue(actorNumber, out var d)) _data[actorNumber] = d = new PersistentPlayerData();
+        return d;
+    }
+
+    public void SetPlayerData(Photon.Realtime.Player player, PersistentPlayerData data) => _data[player.ActorNumber] = data;
+}
+
+public class PersistentPlayerData
+{
+    public CharacterCustomizationData customizationData = new CharacterCustomizationData();
+}
+
+/// <summary>The list of level scenes a flight can go to.</summary>
+public class MapBaker : SingletonAsset<MapBaker>
+{
+    public string[] ScenePaths;
+
+    public MapBaker()
+    {
+        ScenePaths = new string[GameFlow.LevelCount];
+        for (int i = 0; i < ScenePaths.Length; i++) ScenePaths[i] = "Assets/Scenes/Level_" + i + ".unity";
+    }
+
+    /// <summary>The scene name of level index (wrapping around the list).</summary>
+    public string GetLevel(int index)
+    {
+        if (ScenePaths.Length == 0) return GameFlow.IslandScene;
+        int i = ((index % ScenePaths.Length) + ScenePaths.Length) % ScenePaths.Length;
+        return System.IO.Path.GetFileNameWithoutExtension(ScenePaths[i]);
+    }
+}
+
+/// <summary>The ascent (difficulty) chosen at the kiosk and its rules.</summary>
+public static class Ascents
+{
+    public static int currentAscent;
+
+    public static bool fogEnabled => true;
+}
+
+/// <summary>Ends a run: back to the airport.</summary>
+public class GameOverHandler : Singleton<GameOverHandler>
+{
+    public void LoadAirport()
+    {
+        RetrievableResourceSingleton<LoadingScreenHandler>.Instance.Load(LoadingScreen.LoadingScreenType.Basic, null,
+            RetrievableResourceSingleton<LoadingScreenHandler>.Instance.LoadSceneProcess(GameFlow.AirportScene, true));
+    }
+}

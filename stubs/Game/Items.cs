@@ -1,0 +1,550 @@
+// Stand-in for the game's items: Item (a world object that can lie on the ground or be held), its
+// per-instance data (ItemInstanceData with keyed entries: uses, fuel, flare, backpack contents), the
+// item database, the item actions (ItemActionBase/ItemAction and the Action_* components), cooking,
+// and the backpack. Items are prefabs registered with the Photon pool by name; no art.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Peak.Afflictions;
+using Photon.Pun;
+using UnityEngine;
+using Zorro.Core;
+
+public enum ItemState : byte { Ground, Held, InBackpack }
+
+/// <summary>The keys of an item's data entries.</summary>
+public enum DataEntryKey : byte
+{
+    None = 0, BackpackData = 1, ItemUses = 2, FlareActive = 3, Color = 4, CookedAmount = 5, PetterItemData = 6,
+    UseRemainingPercentage = 7, InstanceID = 8, SpawnedFrom = 9, Fuel = 10, Backpack = 11,
+}
+
+/// <summary>One value stored in an item's data.</summary>
+public abstract class DataEntryValue
+{
+    public abstract DataEntryValue Copy();
+}
+
+public class FloatItemData : DataEntryValue
+{
+    public float Value;
+    public override DataEntryValue Copy() => new FloatItemData { Value = Value };
+    public override string ToString() => Value.ToString();
+}
+
+public class IntItemData : DataEntryValue
+{
+    public int Value;
+    public override DataEntryValue Copy() => new IntItemData { Value = Value };
+    public override string ToString() => Value.ToString();
+}
+
+public class BoolItemData : DataEntryValue
+{
+    public bool Value;
+    public override DataEntryValue Copy() => new BoolItemData { Value = Value };
+    public override string ToString() => Value.ToString();
+}
+
+public class OptionableIntItemData : DataEntryValue
+{
+    public bool HasData;
+    public int Value;
+    public override DataEntryValue Copy() => new OptionableIntItemData { HasData = HasData, Value = Value };
+    public override string ToString() => HasData ? Value.ToString() : "none";
+}
+
+/// <summary>The contents of a backpack: its own item slots.</summary>
+public class BackpackData : DataEntryValue
+{
+    public ItemSlot[] itemSlots;
+
+    public BackpackData()
+    {
+        itemSlots = new ItemSlot[4];
+        for (byte i = 0; i < itemSlots.Length; i++) itemSlots[i] = new ItemSlot(i);
+    }
+
+    public int FilledSlotCount()
+    {
+        int n = 0;
+        foreach (var s in itemSlots) if (!s.IsEmpty()) n++;
+        return n;
+    }
+
+    public override DataEntryValue Copy()
+    {
+        var copy = new BackpackData();
+        for (int i = 0; i < itemSlots.Length; i++) copy.itemSlots[i].SetItem(itemSlots[i].prefab, itemSlots[i].data);
+        return copy;
+    }
+}
+
+/// <summary>The data of one item instance: keyed entries.</summary>
+public class ItemInstanceData
+{
+    public Guid guid;
+    public Dictionary<DataEntryKey, DataEntryValue> data = new Dictionary<DataEntryKey, DataEntryValue>();
+
+    public ItemInstanceData(Guid guid) { this.guid = guid; }
+
+    public bool HasData(DataEntryKey key) => data.ContainsKey(key);
+
+    public T RegisterNewEntry<T>(DataEntryKey key) where T : DataEntryValue, new()
+    {
+        var value = new T();
+        data[key] = value;
+        return value;
+    }
+
+    public bool TryGetDataEntry<T>(DataEntryKey key, out T value) where T : DataEntryValue
+    {
+        if (data.TryGetValue(key, out var v) && v is T t) { value = t; return true; }
+        value = null;
+        return false;
+    }
+
+    public ItemInstanceData Copy()
+    {
+        var copy = new ItemInstanceData(Guid.NewGuid());
+        foreach (var kv in data) copy.data[kv.Key] = kv.Value.Copy();
+        return copy;
+    }
+}
+
+/// <summary>A slot of a player's inventory (or of a backpack).</summary>
+public class ItemSlot
+{
+    public byte itemSlotID;
+    public Item prefab;
+    public ItemInstanceData data;
+
+    public ItemSlot(byte slotID) { itemSlotID = slotID; }
+
+    public bool IsEmpty() => prefab == null;
+
+    public void SetItem(Item itemPrefab, ItemInstanceData itemData)
+    {
+        prefab = itemPrefab;
+        data = itemData ?? new ItemInstanceData(Guid.NewGuid());
+    }
+
+    public void EmptyOut()
+    {
+        prefab = null;
+        data = null;
+    }
+
+    public virtual string GetPrefabName() => prefab != null ? prefab.gameObject.name : "";
+
+    public override string ToString() => itemSlotID + ": " + (IsEmpty() ? "empty" : GetPrefabName());
+}
+
+/// <summary>The slot on a player's back that holds a backpack.</summary>
+public class BackpackSlot : ItemSlot
+{
+    public bool hasBackpack => !IsEmpty();
+
+    public BackpackSlot(byte slotID) : base(slotID) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override string GetPrefabName() => prefab != null ? prefab.gameObject.name : "Backpack";
+}
+
+/// <summary>Every item of the game by id.</summary>
+public class ItemDatabase : SingletonAsset<ItemDatabase>
+{
+    public List<Item> Objects = new List<Item>();
+    public Dictionary<ushort, Item> itemLookup = new Dictionary<ushort, Item>();
+
+    /// <summary>Adds an item prefab (and registers it with the network pool under its name).</summary>
+    public void Add(Item item)
+    {
+        if (item == null) return;
+        Objects.Add(item);
+        itemLookup[item.itemID] = item;
+        if (PhotonNetwork.PrefabPool is DefaultPool pool) pool.Register(item.gameObject.name, item.gameObject);
+    }
+
+    public static bool TryGetItem(ushort itemID, out Item item) => Instance.itemLookup.TryGetValue(itemID, out item);
+
+    public static Item GetItem(string name)
+    {
+        foreach (var item in Instance.Objects)
+            if (item != null && item.gameObject.name == name) return item;
+        return null;
+    }
+}
+
+/// <summary>An item: on the ground, held or in a backpack.</summary>
+public class Item : MonoBehaviourPun, IInteractible
+{
+    [Serializable]
+    public class ItemUIData
+    {
+        public string itemName = "";
+        public Texture2D icon;
+        public bool hasMainInteract = true;
+        public string mainInteractPrompt = "";
+        public bool hasSecondInteract;
+        public string secondaryInteractPrompt = "";
+        public bool hasScrollingInteract;
+        public string scrollInteractPrompt = "";
+        public bool canDrop = true;
+        public bool canPocket = true;
+        public bool canBackpack = true;
+        public bool canThrow = true;
+        public bool isShootable;
+    }
+
+    public static readonly List<Item> ALL_ACTIVE_ITEMS = new List<Item>();
+
+    public ushort itemID;
+    public ItemUIData UIData = new ItemUIData();
+    public ItemState itemState;
+    public ItemInstanceData data;
+    public Rigidbody rig;
+    public ItemCooking cooking;
+    public Character holderCharacter;
+    public Character trueHolderCharacter;
+    public Character lastHolderCharacter;
+    public Character lastThrownCharacter;
+    public float lastThrownTime;
+    public int totalUses = -1;
+    public float usingTimePrimary;
+    public float castProgress;
+    public bool isUsingPrimary;
+    public bool isUsingSecondary;
+    public int CarryWeight = 1;
+    public float mass = 1f;
+    public Vector3 defaultPos = new Vector3(0.3f, -0.2f, 0.5f);
+    public Vector3 defaultForward = Vector3.forward;
+    public Optionable<bool> overrideUsability;
+
+    public Action OnPrimaryStarted;
+    public Action OnPrimaryHeld;
+    public Action OnPrimaryFinishedCast;
+    public Action OnPrimaryCancelled;
+    public Action OnSecondaryStarted;
+    public Action OnSecondaryHeld;
+    public Action OnSecondaryFinishedCast;
+    public Action OnSecondaryCancelled;
+    public Action<float> OnScrolled;
+    public Action OnConsumed;
+    public Action onStashAction;
+
+    private void Awake()
+    {
+        if (rig == null) rig = GetComponent<Rigidbody>();
+        if (cooking == null) cooking = GetComponent<ItemCooking>();
+        if (data == null) data = new ItemInstanceData(Guid.NewGuid());
+    }
+
+    private void OnEnable() { if (!ALL_ACTIVE_ITEMS.Contains(this)) ALL_ACTIVE_ITEMS.Add(this); }
+
+    private void OnDisable() => ALL_ACTIVE_ITEMS.Remove(this);
+
+    /// <summary>Makes an instance of an item prefab in the world (through the network pool).</summary>
+    public static Item Spawn(Item prefab, Vector3 position, Quaternion rotation)
+    {
+        GameObject go = null;
+        if (PhotonNetwork.InRoom || PhotonNetwork.OfflineMode) go = PhotonNetwork.Instantiate(prefab.gameObject.name, position, rotation);
+        if (go == null) go = Instantiate(prefab.gameObject, position, rotation);
+        return go.GetComponent<Item>();
+    }
+
+    public T GetData<T>(DataEntryKey key) where T : DataEntryValue, new() => GetData(key, () => new T());
+
+    public T GetData<T>(DataEntryKey key, Func<T> createDefault) where T : DataEntryValue
+    {
+        data ??= new ItemInstanceData(Guid.NewGuid());
+        if (data.TryGetDataEntry(key, out T value)) return value;
+        value = createDefault();
+        data.data[key] = value;
+        return value;
+    }
+
+    public bool HasData(DataEntryKey key) => data != null && data.HasData(key);
+
+    public string GetItemName(ItemInstanceData data = null) => string.IsNullOrEmpty(UIData.itemName) ? gameObject.name : UIData.itemName;
+
+    public void SetState(ItemState state, Character holder = null)
+    {
+        itemState = state;
+        holderCharacter = state == ItemState.Held ? holder : null;
+        if (holder != null) { trueHolderCharacter = holder; lastHolderCharacter = holder; }
+        if (rig != null) rig.isKinematic = state != ItemState.Ground;
+    }
+
+    public void SetUseRemainingPercentage(float percentage) => GetData<FloatItemData>(DataEntryKey.UseRemainingPercentage).Value = percentage;
+
+    public void ForceSyncForFrames(int frames = 10) { }
+
+    // ---- picking up ----
+
+    public bool holdOnFinish => false;
+    public bool IsInteractible(Character interactor) => itemState == ItemState.Ground;
+    public void Interact(Character interactor)
+    {
+        if (interactor != null && interactor.photonView != null) RequestPickup(interactor.photonView);
+    }
+    public void HoverEnter() { }
+    public void HoverExit() { }
+    public Vector3 Center() => transform.position;
+    public Transform GetTransform() => transform;
+    public string GetInteractionText() => "PICK UP";
+    public string GetName() => GetItemName();
+
+    /// <summary>A character asks to pick this item up; the master adds it to the player's inventory.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RequestPickup(PhotonView characterView)
+    {
+        var character = characterView != null ? characterView.GetComponent<Character>() : null;
+        if (character == null || character.player == null || itemState != ItemState.Ground) return;
+        if (character.player.AddItem(itemID, data, out ItemSlot slot))
+        {
+            character.refs.items?.EquipSlot(Optionable<byte>.Some(slot.itemSlotID));
+            if (PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode) PhotonNetwork.Destroy(gameObject);
+            else Destroy(gameObject);
+        }
+    }
+
+    public void Consume(int consumerID = -1)
+    {
+        OnConsumed?.Invoke();
+        var holder = holderCharacter;
+        if (holder != null && holder.refs.items != null) holder.refs.items.DestroyHeldItemRpc();
+    }
+}
+
+/// <summary>A component that gives an item behaviour (subscribes to its events).</summary>
+public class ItemActionBase : MonoBehaviourPun
+{
+    public Item item;
+
+    public Character character => item != null ? item.holderCharacter : null;
+
+    public virtual void Awake() => item = GetComponent<Item>();
+
+    public virtual void OnEnable() => Subscribe();
+
+    public virtual void OnDisable() => Unsubscribe();
+
+    public virtual void Start() { }
+
+    public virtual void Subscribe() { }
+
+    public virtual void Unsubscribe() { }
+}
+
+/// <summary>An item action that runs when the primary (or secondary) use is pressed or finished.</summary>
+public class ItemAction : ItemActionBase
+{
+    public bool OnPressed;
+    public bool OnHeld;
+    public bool OnReleased;
+    public bool OnCastFinished = true;
+    public bool OnCancelled;
+    public bool OnConsumed;
+
+    public override void Subscribe()
+    {
+        if (item == null) return;
+        if (OnPressed) item.OnPrimaryStarted += RunAction;
+        if (OnHeld) item.OnPrimaryHeld += RunAction;
+        if (OnCastFinished) item.OnPrimaryFinishedCast += RunAction;
+        if (OnCancelled) item.OnPrimaryCancelled += RunAction;
+        if (OnConsumed) item.OnConsumed += RunAction;
+    }
+
+    public override void Unsubscribe()
+    {
+        if (item == null) return;
+        item.OnPrimaryStarted -= RunAction;
+        item.OnPrimaryHeld -= RunAction;
+        item.OnPrimaryFinishedCast -= RunAction;
+        item.OnPrimaryCancelled -= RunAction;
+        item.OnConsumed -= RunAction;
+    }
+
+    public virtual void RunAction() { }
+}
+
+public class Action_ReduceUses : ItemAction
+{
+    public override void RunAction()
+    {
+        var uses = item.GetData<OptionableIntItemData>(DataEntryKey.ItemUses);
+        if (!uses.HasData) { uses.HasData = true; uses.Value = item.totalUses; }
+        if (uses.Value > 0) uses.Value--;
+        if (item.totalUses > 0) item.SetUseRemainingPercentage(uses.Value / (float)item.totalUses);
+        if (uses.Value == 0 && item.totalUses > 0) item.Consume();
+    }
+}
+
+public class Action_ApplyAffliction : ItemAction
+{
+    public Affliction affliction;
+    public Affliction[] extraAfflictions = Array.Empty<Affliction>();
+
+    public override void RunAction()
+    {
+        var target = character;
+        if (target == null || target.refs.afflictions == null) return;
+        if (affliction != null) target.refs.afflictions.AddAffliction(affliction);
+        foreach (var extra in extraAfflictions) target.refs.afflictions.AddAffliction(extra);
+    }
+}
+
+public class Action_ApplyMassAffliction : Action_ApplyAffliction
+{
+    public float radius = 5f;
+
+    public override void RunAction()
+    {
+        var center = character != null ? character.Center : transform.position;
+        foreach (var c in Character.AllCharacters)
+        {
+            if (c == null || c.refs.afflictions == null || Vector3.Distance(c.Center, center) > radius) continue;
+            if (affliction != null) c.refs.afflictions.AddAffliction(affliction);
+            foreach (var extra in extraAfflictions) c.refs.afflictions.AddAffliction(extra);
+        }
+    }
+}
+
+public class Action_ModifyStatus : ItemAction
+{
+    public CharacterAfflictions.STATUSTYPE statusType;
+    public float changeAmount;
+
+    public override void RunAction() => character?.refs.afflictions?.AdjustStatus(statusType, changeAmount);
+}
+
+public class Action_RestoreHunger : ItemAction
+{
+    public float restorationAmount;
+
+    public override void RunAction() => character?.refs.afflictions?.SubtractStatus(CharacterAfflictions.STATUSTYPE.Hunger, restorationAmount);
+}
+
+public class Action_GiveExtraStamina : ItemAction
+{
+    public float amount;
+
+    public override void RunAction() => character?.AddExtraStamina(amount);
+}
+
+public class Action_Spawn : ItemAction
+{
+    public GameObject objectToSpawn;
+    public Transform spawnPoint;
+
+    public override void RunAction()
+    {
+        if (objectToSpawn == null) return;
+        var at = spawnPoint != null ? spawnPoint : transform;
+        Instantiate(objectToSpawn, at.position, at.rotation);
+    }
+}
+
+public class Action_RaycastDart : ItemAction
+{
+    public float maxDistance = 30f;
+    public Affliction[] afflictionsOnHit = Array.Empty<Affliction>();
+
+    public override void RunAction()
+    {
+        var from = character;
+        if (from == null) return;
+        if (Physics.Raycast(from.Head, from.data.lookDirection, out RaycastHit hit, maxDistance)) { }
+    }
+}
+
+public class Action_RandomMushroomEffect : ItemAction
+{
+    public override void RunAction() => RunRandomEffect();
+
+    private void RunRandomEffect()
+    {
+        var target = character;
+        if (target == null) return;
+        target.AddForce(Vector3.up * UnityEngine.Random.Range(0f, 20f));
+    }
+}
+
+/// <summary>Cooking an item at a fire; too much makes some explode.</summary>
+public class ItemCooking : MonoBehaviourPun
+{
+    public Item item;
+    public int timesCookedLocal;
+    public bool canBeCooked = true;
+    public bool explodeWhenCooked;
+
+    private void Awake() => item = GetComponent<Item>();
+
+    public void FinishCooking()
+    {
+        timesCookedLocal++;
+        if (item != null) item.GetData<IntItemData>(DataEntryKey.CookedAmount).Value = timesCookedLocal;
+        if (explodeWhenCooked) CookingExplodeImpl();
+    }
+
+    private void CookingExplodeImpl()
+    {
+        if (item != null) Destroy(item.gameObject);
+    }
+}
+
+/// <summary>A backpack item: holds its own slots.</summary>
+public class Backpack : Item
+{
+    public float fuel;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void AddFuel(float amount) => fuel += amount;
+}
+
+/// <summary>Where a backpack is: worn by a character or lying as an item.</summary>
+public struct BackpackReference
+{
+    public enum BackpackType { Item, Equipped }
+
+    public BackpackType type;
+    public PhotonView view;
+
+    public static BackpackReference GetFromBackpackItem(Item item) => new BackpackReference { type = BackpackType.Item, view = item != null ? item.photonView : null };
+
+    public static BackpackReference GetFromEquippedBackpack(Character character) => new BackpackReference { type = BackpackType.Equipped, view = character != null ? character.photonView : null };
+
+    public BackpackData GetData()
+    {
+        if (view == null) return null;
+        if (type == BackpackType.Item)
+        {
+            var item = view.GetComponent<Item>();
+            return item != null ? item.GetData<BackpackData>(DataEntryKey.BackpackData) : null;
+        }
+        var player = view.GetComponent<Character>()?.player;
+        if (player == null || player.backpackSlot.IsEmpty()) return null;
+        return player.backpackSlot.data.TryGetDataEntry(DataEntryKey.BackpackData, out BackpackData d) ? d : player.backpackSlot.data.RegisterNewEntry<BackpackData>(DataEntryKey.BackpackData);
+    }
+
+    public BackpackVisuals GetVisuals() => view != null ? view.GetComponentInChildren<BackpackVisuals>() : null;
+}
+
+/// <summary>The look of a backpack's contents (the items shown on it).</summary>
+public class BackpackVisuals : MonoBehaviour
+{
+    public Transform[] backpackSlots = Array.Empty<Transform>();
+
+    public void RefreshVisuals() { }
+}
+
+/// <summary>The backpack shown on a character's back.</summary>
+public class BackpackOnBackVisuals : BackpackVisuals
+{
+    public Character character;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetName() => character != null ? character.characterName + "'s backpack" : "Backpack";
+}

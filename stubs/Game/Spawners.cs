@@ -1,0 +1,489 @@
+// Stand-in for the game's spawners: item spawners (Spawner: luggage and other spots that get items
+// from a pool; SingleItemSpawner), the prop scatterers (PropSpawner with its constraints, modifiers
+// and post-constraints, PSC_*/PSM_* kinds) and DecorSpawner. They place objects by rays against the
+// scene (which here hit nothing unless the mod adds colliders).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using UnityEngine;
+
+/// <summary>Something that spawns items when its segment starts.</summary>
+public interface ISpawner
+{
+    void TrySpawnItems();
+}
+
+/// <summary>Spawns items from a pool at its spots (luggage, berry bushes …).</summary>
+public class Spawner : MonoBehaviourPun, ISpawner
+{
+    public List<Transform> spawnSpots = new List<Transform>();
+    public List<GameObject> possibleItems = new List<GameObject>();
+    public bool spawnOnStart;
+    public bool canRepeatSpawns = true;
+    public bool isKinematic;
+    public float baseSpawnChance = 1f;
+    [SerializeField] private bool _hasTriedToSpawn;
+
+    private void Start()
+    {
+        if (spawnOnStart) TrySpawnItems();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TrySpawnItems()
+    {
+        if (_hasTriedToSpawn || !(PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode)) return;
+        _hasTriedToSpawn = true;
+        SpawnItems(GetSpawnSpots());
+    }
+
+    public virtual List<PhotonView> SpawnItems(List<Transform> spots)
+    {
+        var views = new List<PhotonView>();
+        var objects = GetObjectsToSpawn(spots.Count, canRepeatSpawns);
+        for (int i = 0; i < spots.Count && i < objects.Count; i++)
+        {
+            var prefab = objects[i];
+            if (prefab == null || UnityEngine.Random.value > baseSpawnChance) continue;
+            var go = PhotonNetwork.InstantiateItemRoom(prefab.name, spots[i].position, spots[i].rotation);
+            if (go == null) continue;
+            InitializePhysics(go);
+            views.Add(go.GetComponent<PhotonView>());
+        }
+        return views;
+    }
+
+    private void InitializePhysics(GameObject spawned)
+    {
+        var rig = spawned.GetComponent<Rigidbody>();
+        if (rig != null) rig.isKinematic = isKinematic;
+        spawned.transform.position += Vector3.up * 0.1f;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual List<Transform> GetSpawnSpots()
+    {
+        var spots = new List<Transform>(spawnSpots);
+        if (spots.Count == 0) spots.Add(transform);
+        return spots;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual List<GameObject> GetObjectsToSpawn(int spawnCount, bool canRepeatSpawns)
+    {
+        var list = new List<GameObject>();
+        var pool = new List<GameObject>(possibleItems);
+        if (pool.Count == 0)
+            foreach (var item in ItemDatabase.Instance.Objects)
+                if (item != null) pool.Add(item.gameObject);
+        for (int i = 0; i < spawnCount && pool.Count > 0; i++)
+        {
+            int pick = UnityEngine.Random.Range(0, pool.Count);
+            list.Add(pool[pick]);
+            if (!canRepeatSpawns) pool.RemoveAt(pick);
+        }
+        return list;
+    }
+}
+
+/// <summary>Spawns one given item at its place.</summary>
+public class SingleItemSpawner : MonoBehaviourPun, ISpawner
+{
+    public GameObject prefab;
+    public bool isKinematic;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TrySpawnItems()
+    {
+        if (prefab == null || !(PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode)) return;
+        PhotonNetwork.InstantiateItemRoom(prefab.name, transform.position, transform.rotation);
+    }
+}
+
+/// <summary>Scatters props over an area by rays; constraints accept or reject points, modifiers shape the copies.</summary>
+public class PropSpawner : MonoBehaviour
+{
+    /// <summary>A candidate point of the scatter.</summary>
+    public class SpawnData
+    {
+        public Vector3 pos;
+        public Vector3 normal = Vector3.up;
+        public Vector3 rayDir = Vector3.down;
+        public RaycastHit hit;
+        public Transform spawnerTransform;
+        public int spawnCount;
+        public float placementDistance;
+    }
+
+    public GameObject[] props = Array.Empty<GameObject>();
+    public List<GameObject> overridePropsList = new List<GameObject>();
+    public bool overrideProps;
+    public Vector2 area = new Vector2(50f, 50f);
+    public float rayLength = 5000f;
+    public bool raycastPosition = true;
+    public float rayNearCutoff;
+    public Vector3 rayDirectionOffset;
+    public int nrOfSpawns = 100;
+    public int currentSpawns;
+    public bool syncTransforms = true;
+    public float chanceToUseSpawner = 1f;
+    public bool cullRandomly;
+    public HelperFunctions.LayerType layerType = HelperFunctions.LayerType.TerrainMap;
+    public List<PropSpawnerConstraint> constraints = new List<PropSpawnerConstraint>();
+    public List<PropSpawnerMod> modifiers = new List<PropSpawnerMod>();
+    public List<PropSpawnerConstraintPost> postConstraints = new List<PropSpawnerConstraintPost>();
+    public List<MonoBehaviour> postSpawnBehaviors = new List<MonoBehaviour>();
+    public Dictionary<GameObject, SpawnData> SpawnDataMap = new Dictionary<GameObject, SpawnData>();
+
+    /// <summary>Removes every spawned copy.</summary>
+    public virtual void Clear()
+    {
+        for (int i = transform.childCount - 1; i >= 0; i--)
+        {
+            var child = transform.GetChild(i).gameObject;
+            if (Application.isPlaying) Destroy(child); else DestroyImmediate(child);
+        }
+        SpawnDataMap.Clear();
+        currentSpawns = 0;
+    }
+
+    /// <summary>Fills the area up to nrOfSpawns (a bounded number of attempts).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Go()
+    {
+        Clear();
+        if (UnityEngine.Random.value > chanceToUseSpawner) return;
+        int attempts = nrOfSpawns * 20;
+        for (int i = 0; i < attempts && currentSpawns < nrOfSpawns; i++)
+            if (TryToSpawn()) currentSpawns++;
+    }
+
+    public void Spawn() => Go();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool TryToSpawn()
+    {
+        var pool = overrideProps && overridePropsList.Count > 0 ? overridePropsList.ToArray() : props;
+        if (pool.Length == 0) return false;
+        var data = GetRandomPoint();
+        if (data == null) return false;
+        foreach (var c in constraints)
+            if (c != null && !c.mute && !c.CheckConstraint(data)) return false;
+        var prefab = pool[UnityEngine.Random.Range(0, pool.Length)];
+        if (prefab == null) return false;
+        var spawned = HelperFunctions.SpawnPrefab(prefab, data.pos, Quaternion.LookRotation(Vector3.forward, data.normal), transform);
+        foreach (var m in modifiers)
+            if (m != null && !m.mute) m.ModifyObject(spawned, data);
+        foreach (var p in postConstraints)
+            if (p != null && !p.mute && !p.CheckConstraint(spawned, data)) { DestroyImmediate(spawned); return false; }
+        SpawnDataMap[spawned] = data;
+        return true;
+    }
+
+    /// <summary>A random point of the area cast down onto the ground (null when nothing is hit).</summary>
+    public virtual SpawnData GetRandomPoint()
+    {
+        var local = new Vector3(UnityEngine.Random.Range(-area.x, area.x) * 0.5f, 0f, UnityEngine.Random.Range(-area.y, area.y) * 0.5f);
+        var from = transform.TransformPoint(local);
+        var dir = (transform.rotation * Quaternion.Euler(rayDirectionOffset)) * Vector3.down;
+        var data = new SpawnData { pos = from, rayDir = dir, spawnerTransform = transform };
+        if (!raycastPosition) return data;
+        if (!Physics.Raycast(from + dir * rayNearCutoff, dir, out RaycastHit hit, rayLength)) return null;
+        data.hit = hit;
+        data.pos = hit.point;
+        data.normal = hit.normal;
+        return data;
+    }
+}
+
+[Serializable]
+public abstract class PropSpawnerConstraint
+{
+    public string name;
+    public bool mute;
+
+    public abstract bool CheckConstraint(PropSpawner.SpawnData spawnData);
+
+    public virtual void ShowGizmos(Transform transform) { }
+}
+
+[Serializable]
+public abstract class PropSpawnerMod
+{
+    public string name;
+    public bool mute;
+
+    public abstract void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData);
+}
+
+[Serializable]
+public abstract class PropSpawnerConstraintPost
+{
+    public string name;
+    public bool mute;
+
+    public abstract bool CheckConstraint(GameObject spawned, PropSpawner.SpawnData spawnData);
+}
+
+/// <summary>Places decoration under its root (a coroutine over frames).</summary>
+public class DecorSpawner : MonoBehaviour
+{
+    public GameObject[] decor = Array.Empty<GameObject>();
+    public int count = 20;
+    public float radius = 10f;
+
+    public void Spawn() => StartCoroutine(Execute());
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public IEnumerator Execute()
+    {
+        for (int i = 0; i < count && decor.Length > 0; i++)
+        {
+            var at = transform.position + new Vector3(UnityEngine.Random.Range(-radius, radius), 0f, UnityEngine.Random.Range(-radius, radius));
+            HelperFunctions.SpawnPrefab(decor[i % decor.Length], at, Quaternion.identity, transform);
+            if (i % 10 == 9) yield return null;
+        }
+    }
+}
+
+/// <summary>Checks that a spot has something solid behind it (a rock's spine), for spawned props.</summary>
+public class SpineCheck : MonoBehaviour
+{
+    public float distance = 2f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CheckCondition() => Physics.Raycast(transform.position, -transform.up, out RaycastHit _, distance);
+}
+
+// ---- the constraint and modifier kinds ----
+
+[Serializable]
+public class PSC_Normal : PropSpawnerConstraint
+{
+    public float minAngle;
+    public float maxAngle = 90f;
+
+    public override bool CheckConstraint(PropSpawner.SpawnData spawnData)
+    {
+        float angle = Vector3.Angle(spawnData.normal, Vector3.up);
+        return angle >= minAngle && angle <= maxAngle;
+    }
+}
+
+[Serializable]
+public class PSC_Height : PropSpawnerConstraint
+{
+    public float minHeight = float.NegativeInfinity;
+    public float maxHeight = float.PositiveInfinity;
+
+    public override bool CheckConstraint(PropSpawner.SpawnData spawnData) => spawnData.pos.y >= minHeight && spawnData.pos.y <= maxHeight;
+}
+
+[Serializable]
+public class PSC_Perlin : PropSpawnerConstraint
+{
+    public float scale = 0.1f;
+    public float minValue = 0.5f;
+    public float maxValue = 1f;
+
+    public override bool CheckConstraint(PropSpawner.SpawnData spawnData)
+    {
+        float v = Mathf.PerlinNoise(spawnData.pos.x * scale, spawnData.pos.z * scale);
+        return v >= minValue && v <= maxValue;
+    }
+}
+
+[Serializable]
+public class PSC_SameTypeDistance : PropSpawnerConstraint
+{
+    public float minDistance = 1f;
+
+    public override bool CheckConstraint(PropSpawner.SpawnData spawnData) => true;
+}
+
+[Serializable]
+public class PSC_CircleMask : PropSpawnerConstraint
+{
+    public float radius = 10f;
+    public bool inverted;
+
+    public override bool CheckConstraint(PropSpawner.SpawnData spawnData)
+    {
+        if (spawnData.spawnerTransform == null) return true;
+        var d = spawnData.pos - spawnData.spawnerTransform.position;
+        bool inside = new Vector2(d.x, d.z).magnitude <= radius;
+        return inside != inverted;
+    }
+}
+
+[Serializable]
+public class PSC_NearObject : PropSpawnerConstraint
+{
+    public float distance = 2f;
+
+    public override bool CheckConstraint(PropSpawner.SpawnData spawnData) => true;
+}
+
+[Serializable]
+public class PSC_LineCheck : PropSpawnerConstraint
+{
+    public Vector3 offset = Vector3.up;
+
+    public override bool CheckConstraint(PropSpawner.SpawnData spawnData) => !Physics.Raycast(spawnData.pos, offset.normalized, out RaycastHit _, offset.magnitude);
+}
+
+[Serializable]
+public class PSC_Embedded : PropSpawnerConstraint
+{
+    public override bool CheckConstraint(PropSpawner.SpawnData spawnData) => true;
+}
+
+[Serializable]
+public class PSC_SpawnZone : PropSpawnerConstraint
+{
+    public override bool CheckConstraint(PropSpawner.SpawnData spawnData) => true;
+}
+
+[Serializable]
+public class PSC_SurfaceRestrictions : PropSpawnerConstraint
+{
+    public override bool CheckConstraint(PropSpawner.SpawnData spawnData) => true;
+}
+
+[Serializable]
+public class PSC_BannedMaterial : PropSpawnerConstraint
+{
+    public List<Material> materials = new List<Material>();
+
+    public override bool CheckConstraint(PropSpawner.SpawnData spawnData) => true;
+}
+
+[Serializable]
+public class PSC_RequiredMaterial : PropSpawnerConstraint
+{
+    public List<Material> materials = new List<Material>();
+
+    public override bool CheckConstraint(PropSpawner.SpawnData spawnData) => true;
+}
+
+[Serializable]
+public class PSC_VolumeLight : PropSpawnerConstraint
+{
+    public float minLight;
+    public float maxLight = 1f;
+
+    public override bool CheckConstraint(PropSpawner.SpawnData spawnData) => true;
+}
+
+[Serializable]
+public class PSM_RandomScale : PropSpawnerMod
+{
+    public float minScale = 1f;
+    public float maxScale = 1f;
+
+    public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData)
+        => spawned.transform.localScale *= UnityEngine.Random.Range(minScale, maxScale);
+}
+
+[Serializable]
+public class PSM_RandomRotation : PropSpawnerMod
+{
+    public Vector3 rotation = new Vector3(0f, 360f, 0f);
+
+    public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData)
+        => spawned.transform.Rotate(new Vector3(UnityEngine.Random.Range(-rotation.x, rotation.x), UnityEngine.Random.Range(-rotation.y, rotation.y), UnityEngine.Random.Range(-rotation.z, rotation.z)), Space.Self);
+}
+
+[Serializable]
+public class PSM_NormalOffset : PropSpawnerMod
+{
+    public float minOffset;
+    public float maxOffset;
+
+    public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData)
+        => spawned.transform.position += spawnData.normal * UnityEngine.Random.Range(minOffset, maxOffset);
+}
+
+[Serializable]
+public class PSM_SetUpRotationToNormal : PropSpawnerMod
+{
+    public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData)
+        => spawned.transform.rotation = Quaternion.FromToRotation(Vector3.up, spawnData.normal) * spawned.transform.rotation;
+}
+
+[Serializable]
+public class PSM_SetForwardRotationToNormal : PropSpawnerMod
+{
+    public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData)
+        => spawned.transform.rotation = Quaternion.LookRotation(spawnData.normal);
+}
+
+[Serializable]
+public class PSM_UpLerp : PropSpawnerMod
+{
+    public float lerp = 0.5f;
+
+    public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData)
+        => spawned.transform.up = Vector3.Lerp(spawned.transform.up, Vector3.up, lerp);
+}
+
+[Serializable]
+public class PSM_LocalOffset : PropSpawnerMod
+{
+    public Vector3 offset;
+
+    public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData) => spawned.transform.localPosition += offset;
+}
+
+[Serializable]
+public class PSM_PerlinOffset : PropSpawnerMod
+{
+    public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData) { }
+}
+
+[Serializable]
+public class PSM_PitonNormal : PropSpawnerMod
+{
+    public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData) { }
+}
+
+[Serializable]
+public class PSM_PlacementOffset : PropSpawnerMod
+{
+    public Vector3 offset;
+
+    public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData) => spawned.transform.position += offset;
+}
+
+[Serializable]
+public class PSM_RandomOffset : PropSpawnerMod
+{
+    public Vector3 offset;
+
+    public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData)
+        => spawned.transform.position += Vector3.Scale(offset, new Vector3(UnityEngine.Random.Range(-1f, 1f), UnityEngine.Random.Range(-1f, 1f), UnityEngine.Random.Range(-1f, 1f)));
+}
+
+[Serializable]
+public class PSM_RayDirectionOffset : PropSpawnerMod
+{
+    public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData) { }
+}
+
+[Serializable]
+public class PSM_SnapPosition : PropSpawnerMod
+{
+    public float snap = 1f;
+
+    public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData) { }
+}
+
+[Serializable]
+public class PSM_SpecificRotation : PropSpawnerMod
+{
+    public Vector3 rotation;
+
+    public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData) => spawned.transform.rotation = Quaternion.Euler(rotation);
+}
