@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using LorviNex.Build;
+using LorviNex.Format;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityObject = UnityEngine.Object;

@@ -495,6 +495,9 @@ namespace LorviNex.Format
             public string TitleEn;
             public string PitchDe;
             public string PitchEn;
+
+            /// <summary>Der Katalog-Schluessel unter anderem Namen (wie <see cref="Id"/>).</summary>
+            public string Name => Id;
         }
     }
 }
