@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LorviNex.Online;
-using LorviNex.Shared;
+using LorviNex.Format;
 using UnityEngine;
 
 namespace LorviNex.Airport;

@@ -41,6 +41,9 @@ public sealed class ExpeditionStageSpec
     [JsonProperty("minutes", NullValueHandling = NullValueHandling.Ignore)] public float? Minutes;
     [JsonProperty("fogSpeed", NullValueHandling = NullValueHandling.Ignore)] public float? FogSpeed;
 
+    /// <summary>Size of the fog sphere; null = from the stage's length.</summary>
+    [JsonProperty("fogSize", NullValueHandling = NullValueHandling.Ignore)] public float? FogSize;
+
     /// <summary>Native segment of the base island; null = not native.</summary>
     [JsonProperty("native", NullValueHandling = NullValueHandling.Ignore)] public int? Native;
 
