@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using LorviNex.Generation;
 using System;
 using UnityEngine;
 

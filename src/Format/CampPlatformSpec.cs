@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using LorviNex.Expedition;
 using System.Collections.Generic;
 
 namespace LorviNex.Format;

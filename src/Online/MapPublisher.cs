@@ -161,9 +161,7 @@ namespace LorviNex.Online {
     }
 
     /// <summary>Extensions the workshop accepts.</summary>
-    internal static readonly HashSet<string> AllowedExt = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase) {
-      ".json", ".gltf", ".obj", ".mtl", ".md", ".txt", ".png", ".jpg", ".jpeg", ".glb", ".ogg", ".wav", ".mp3", ".fbx", ".tga", ".bin", ".pmfc"
-    };
+    internal static readonly HashSet<string> AllowedExt = PackRules.AllowedExt;
     /// <summary>Already-compressed formats don't shrink further — in the estimate they count at full size.</summary>
     internal static readonly HashSet<string> Compressed = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase) { ".png", ".jpg", ".jpeg", ".ogg", ".mp3", ".glb", ".bundle" };
 
