@@ -215,6 +215,11 @@ namespace UnityEngine
         public void SetUVs(int channel, Vector2[] uvs) => SetUV2(Channel(channel), uvs);
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV2(Channel(channel), uvs?.ToArray());
 
+        public void SetUVs(int channel, List<Vector2> uvs, int start, int length) => SetUV2(Channel(channel), uvs?.GetRange(start, length).ToArray());
+        public void SetUVs(int channel, Vector2[] uvs, int start, int length) => SetUV2(Channel(channel), Slice(uvs, start, length));
+        public void SetNormals(List<Vector3> inNormals, int start, int length) => normals = inNormals?.GetRange(start, length).ToArray();
+        public void SetColors(List<Color> inColors, int start, int length) => colors = inColors?.GetRange(start, length).ToArray();
+
         public void SetUVs(int channel, Vector3[] uvs) => SetUV4(channel, uvs == null ? null : Array.ConvertAll(uvs, v => new Vector4(v.x, v.y, v.z, 0f)), 3);
         public void SetUVs(int channel, List<Vector3> uvs) => SetUVs(channel, uvs?.ToArray());
         public void SetUVs(int channel, Vector4[] uvs) => SetUV4(channel, uvs, 4);
@@ -346,6 +351,18 @@ namespace UnityEngine
             }
             SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
         }
+
+        public void SetTriangles(int[] triangles, int trianglesStart, int trianglesLength, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
+            SetTriangles(Slice(triangles, trianglesStart, trianglesLength), submesh, calculateBounds, baseVertex);
+
+        public void SetTriangles(List<int> triangles, int trianglesStart, int trianglesLength, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
+            SetTriangles(triangles.GetRange(trianglesStart, trianglesLength).ToArray(), submesh, calculateBounds, baseVertex);
+
+        public void SetIndices(int[] indices, int indicesStart, int indicesLength, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
+            SetIndices(Slice(indices, indicesStart, indicesLength), topology, submesh, calculateBounds, baseVertex);
+
+        public void SetIndices(List<int> indices, int indicesStart, int indicesLength, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
+            SetIndices(indices.GetRange(indicesStart, indicesLength).ToArray(), topology, submesh, calculateBounds, baseVertex);
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true, 0);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetIndices(indices, topology, submesh, calculateBounds, 0);
