@@ -86,11 +86,18 @@ namespace UnityEngine
                 return v.Count - 1;
             }
 
-            // Two triangles, wound clockwise seen from the front (the engine's front faces).
+            // Two triangles, wound clockwise seen from the front (the engine's front faces); a
+            // triangle without area (at a pole) is left out.
             internal void Quad(int a, int b, int c, int d)
             {
+                Tri(a, b, c);
+                Tri(a, c, d);
+            }
+
+            private void Tri(int a, int b, int c)
+            {
+                if (Vector3.Cross(v[b] - v[a], v[c] - v[a]).sqrMagnitude < 1e-12f) return;
                 t.Add(a); t.Add(b); t.Add(c);
-                t.Add(a); t.Add(c); t.Add(d);
             }
 
             internal Mesh Build()
@@ -137,6 +144,7 @@ namespace UnityEngine
                     float a = s / (float)segments * Mathf.PI * 2f;
                     float cx = Mathf.Cos(a), cz = Mathf.Sin(a);
                     var (y, r, nrm) = rings[i];
+                    if (Math.Abs(r) < 1e-6f) r = 0f;
                     b.Add(new Vector3(cx * r, y, cz * r), new Vector3(cx * nrm.x, nrm.y, cz * nrm.x).normalized,
                           new Vector2(1f - s / (float)segments, i / (float)(rings.Count - 1)));
                 }
