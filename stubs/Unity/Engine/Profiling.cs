@@ -14,7 +14,29 @@ namespace UnityEngine.Profiling
         public static long GetTotalReservedMemoryLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
         public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
         public static long GetMonoHeapSizeLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
-        public static long GetRuntimeMemorySizeLong(Object o) => 0;
+        /// <summary>The bytes the object's own data takes here (pixels, vertex streams, samples).</summary>
+        public static long GetRuntimeMemorySizeLong(Object o)
+        {
+            switch (o)
+            {
+                case null: return 0;
+                case Texture2D t: return t.m_Store.data.Length;
+                case Texture3D t: return t.m_Store.data.Length;
+                case Texture2DArray t: return t.m_Store.data.Length;
+                case Cubemap t: return t.m_Store.data.Length;
+                case RenderTexture r: return r.IsCreated() ? (long)r.width * r.height * r.volumeDepth * 16 : 0;
+                case Mesh m:
+                {
+                    long perVertex = 12 + (m.HasVertexAttribute(Rendering.VertexAttribute.Normal) ? 12 : 0) + (m.HasVertexAttribute(Rendering.VertexAttribute.Tangent) ? 16 : 0)
+                                     + (m.HasVertexAttribute(Rendering.VertexAttribute.Color) ? 16 : 0) + (m.HasVertexAttribute(Rendering.VertexAttribute.TexCoord0) ? 16 : 0);
+                    long indices = 0;
+                    for (int i = 0; i < m.subMeshCount; i++) indices += m.GetIndexCount(i);
+                    return m.vertexCount * perVertex + indices * 4;
+                }
+                case AudioClip c: return (long)c.samples * c.channels * 4;
+                default: return 0;
+            }
+        }
     }
 }
 
