@@ -28,16 +28,16 @@ namespace UnityEngine
 
     public sealed class AnimationClip : Motion
     {
-        internal readonly List<(string path, Type type, string property, AnimationCurve curve)> m_Curves = new List<(string, Type, string, AnimationCurve)>();
-        private readonly List<AnimationEvent> m_Events = new List<AnimationEvent>();
+        internal List<(string path, Type type, string property, AnimationCurve curve)> m_Curves = new List<(string, Type, string, AnimationCurve)>();
+        private List<AnimationEvent> m_Events = new List<AnimationEvent>();
 
         public AnimationClip() { }
 
         internal override Object CloneAsset()
         {
             var copy = (AnimationClip)base.CloneAsset();
-            System.Runtime.CompilerServices.Unsafe.AsRef(in copy.m_Curves) = new List<(string, Type, string, AnimationCurve)>(m_Curves);
-            System.Runtime.CompilerServices.Unsafe.AsRef(in copy.m_Events) = new List<AnimationEvent>(m_Events);
+            copy.m_Curves = new List<(string, Type, string, AnimationCurve)>(m_Curves);
+            copy.m_Events = new List<AnimationEvent>(m_Events);
             return copy;
         }
 

@@ -61,6 +61,13 @@ namespace UnityEngine
 
         private AudioClip() { }
 
+        internal override Object CloneAsset()
+        {
+            var copy = (AudioClip)base.CloneAsset();
+            copy.m_Data = (float[])m_Data?.Clone();
+            return copy;
+        }
+
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             Create(name, lengthSamples, channels, frequency, stream, null, null);
 

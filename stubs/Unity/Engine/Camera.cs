@@ -40,7 +40,7 @@ namespace UnityEngine
         private Matrix4x4? m_WorldToCamera;
         private Rect m_Rect = new Rect(0f, 0f, 1f, 1f);
         private float[] m_LayerCullDistances = new float[32];
-        private readonly Dictionary<CameraEvent, List<CommandBuffer>> m_Buffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
+        private Dictionary<CameraEvent, List<CommandBuffer>> m_Buffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
 
         public Camera()
         {
@@ -51,7 +51,7 @@ namespace UnityEngine
         {
             base.ResetForCopy();
             m_LayerCullDistances = (float[])m_LayerCullDistances.Clone();
-            System.Runtime.CompilerServices.Unsafe.AsRef(in m_Buffers) = new Dictionary<CameraEvent, List<CommandBuffer>>();
+            m_Buffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
             lock (s_Cameras) s_Cameras.Add(this);
         }
 

@@ -64,11 +64,11 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        internal readonly PropertySheet m_Sheet = new PropertySheet();
+        internal PropertySheet m_Sheet = new PropertySheet();
         private Shader m_Shader;
-        private readonly List<string> m_Keywords = new List<string>();
-        private readonly Dictionary<string, string> m_Tags = new Dictionary<string, string>(StringComparer.Ordinal);
-        private readonly HashSet<string> m_DisabledPasses = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private List<string> m_Keywords = new List<string>();
+        private Dictionary<string, string> m_Tags = new Dictionary<string, string>(StringComparer.Ordinal);
+        private HashSet<string> m_DisabledPasses = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private int m_RenderQueue = -1;
 
         public Material(Shader shader)
@@ -114,10 +114,10 @@ namespace UnityEngine
         // A shallow copy shares the tables; the copy gets its own before CopyAll fills them.
         private void ReinitCollections()
         {
-            System.Runtime.CompilerServices.Unsafe.AsRef(in m_Sheet) = new PropertySheet();
-            System.Runtime.CompilerServices.Unsafe.AsRef(in m_Keywords) = new List<string>();
-            System.Runtime.CompilerServices.Unsafe.AsRef(in m_Tags) = new Dictionary<string, string>(StringComparer.Ordinal);
-            System.Runtime.CompilerServices.Unsafe.AsRef(in m_DisabledPasses) = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            m_Sheet = new PropertySheet();
+            m_Keywords = new List<string>();
+            m_Tags = new Dictionary<string, string>(StringComparer.Ordinal);
+            m_DisabledPasses = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         }
 
         public Shader shader
