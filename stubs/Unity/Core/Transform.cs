@@ -48,6 +48,12 @@ namespace UnityEngine
             m_LocalPosition = other.m_LocalPosition;
             m_LocalRotation = other.m_LocalRotation;
             m_LocalScale = other.m_LocalScale;
+            hasChanged = other.hasChanged;
+            // The fields of a derived transform (e.g. RectTransform) are copied as they are.
+            for (Type t = other.GetType(); t != typeof(Transform) && t.IsInstanceOfType(this); t = t.BaseType)
+                foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
+                                              | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                    if (!f.IsInitOnly) f.SetValue(this, f.GetValue(other));
         }
         internal void AttachTo(Transform parent)
         {
