@@ -9,6 +9,8 @@ using LorviNex.Teams;
 
 namespace LorviNex.Airport
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Vorgemerkter Abflug: vom Gastgeber geklickt, startet sobald alle die Karte haben.
     /// Mitspieler laden von selbst nach. Der Merker liegt als Raum-Eigenschaft (pmf.arm) im Raum

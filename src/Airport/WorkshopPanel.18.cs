@@ -13,6 +13,8 @@ using Pi = LorviNex.Build.Items.ItemDef;
 
 namespace LorviNex.Airport
 {
+    using Player = Photon.Realtime.Player;
+
     internal sealed partial class WorkshopPanel : MonoBehaviour
     {
         /// <summary>

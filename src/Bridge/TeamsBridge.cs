@@ -18,6 +18,8 @@ using UnityEngine;
 
 namespace LorviNex.Bridge
 {
+    using Player = Photon.Realtime.Player;
+
     /// Bridge-Methoden für die Team-Schicht.
     /// teams.get / teams.set bearbeiten die Blöcke teams und players der offenen Karte (speichern: map.save).
     /// teams.state zeigt den Live-Stand im Photon-Raum; teams.config (pmf.tcfg) und teams.assign (pmf.teams) gehen nur beim Host.

@@ -11,6 +11,8 @@ using UnityEngine;
 
 namespace LorviNex.Build
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Spawnpunkte der Karte: jeder Punkt aus dem Plan wird ein SpawnPoint unter einem eigenen Wurzelobjekt und in die Spawn-Liste des Spiels gelegt. Beim Start setzt der Client die Startposition auf den Punkt, den ihm Modus, Rang und gegebenenfalls seine Mannschaft zuweisen.
     /// Ohne Spawnpunkte im Plan bleiben die Spawnpunkte des Spiels unangetastet.

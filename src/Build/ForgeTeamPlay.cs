@@ -7,6 +7,8 @@ using UnityEngine;
 
 namespace LorviNex.Build
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Team play: the teams come from the team config — this class only asks where somebody stands.
     ///

@@ -13,6 +13,8 @@ using Zorro.Core;
 
 namespace LorviNex.Net
 {
+    using Player = Photon.Realtime.Player;
+
     // Mid-round joins. Behaviour "ghost" keeps a latecomer watching as a ghost
     // until the next round; behaviour "play" revives them and lets them play
     // the current round with the rest of the team.

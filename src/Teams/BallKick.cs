@@ -12,6 +12,8 @@ using UnityEngine;
 
 namespace LorviNex.Teams
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Ersetzt den Vanilla-Tritt, solange Bergfußball oder der Mutator „kick“ aktiv ist: der Tritt kostet
     /// Ausdauer, trifft nach der Ausholzeit den Ball (nur im Bergfußball) und wirft – je nach Regeln –

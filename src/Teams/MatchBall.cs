@@ -16,6 +16,8 @@ using UnityEngine;
 
 namespace LorviNex.Teams;
 
+using Player = Photon.Realtime.Player;
+
 // The arena's ball (game:"soccer") – a PHYSICAL ball:
 //   * it is a RIGIDBODY (size, bounciness and model from the ball rules), so it rolls along slopes and bounces off
 //     walls, ramps and props;

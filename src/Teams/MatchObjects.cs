@@ -12,6 +12,8 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace LorviNex.Teams;
 
+using Player = Photon.Realtime.Player;
+
 /// <summary>
 /// Spielobjekte für die Objekt-Modi: Flagge, Schatz, Abschuss-Marker, Bergungskiste und
 /// heiße Kartoffel.

@@ -14,6 +14,8 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace LorviNex.Teams
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>The race game mode: an individual course race (a team or solo).
     /// Falling in the race either means respawning at your last checkpoint or
     /// being eliminated outright (fall rule "eliminate").</summary>

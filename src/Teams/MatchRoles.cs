@@ -15,6 +15,8 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace LorviNex.Teams
 {
+    using Player = Photon.Realtime.Player;
+
     /// Rollenrunden: jede*r ist Normal, Besondere/r oder VIP.
     /// Host-autoritativ: der Master führt die Tabelle, Gäste lesen den Raum-Spiegel.
     internal static class MatchRoles

@@ -16,6 +16,8 @@ using UnityEngine;
 
 namespace LorviNex.Teams
 {
+    using Player = Photon.Realtime.Player;
+
     // Runden-Engine fürs Team-Match (Spec-Engine "rounds"): einfache Runden und Taktik-Runden
     // (Bombe/Geisel – Sondersiege liegen in MatchTactic). Der Master entscheidet: nach der Vorbereitung
     // (mindestens 3 s) endet eine Runde durch Ausschalten der Gegner, Bomben-Zündung, entschärfte Bombe,
@@ -471,7 +473,7 @@ namespace LorviNex.Teams
         {
             try
             {
-                var p = Player.localPlayer;
+                var p = global::Player.localPlayer;
                 if (p == null) return;
                 if (me.data.currentItem != null) me.refs.items.photonView.RPC("DestroyHeldItemRpc", RpcTarget.All);
                 for (int i = 0; i < p.itemSlots.Length; i++)

@@ -12,6 +12,8 @@ using UnityEngine;
 
 namespace LorviNex.Teams
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Wer steht wo: die Teamliste links oben (im Teammodus mit KotH-Balken je Team), Marker über
     /// entfernten Teamkameraden sowie Schonzeit-, Restzeit- und Siegbanner.

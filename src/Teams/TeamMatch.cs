@@ -8,6 +8,8 @@ using UnityEngine;
 
 namespace LorviNex.Teams
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Runde mit Teams: wer einsteigt und wer schon drin ist, wird einem Team zugeteilt und
     /// die Runde ausgewertet. Die Entscheidung liegt bei EINEM: beim Master-Client. Er meldet

@@ -11,6 +11,8 @@ using LorviNex.Net;
 
 namespace LorviNex.Teams
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>F7: Übersicht, wer in welchem Team ist — lebend jetzt (grün), bewusstlos (gelb),
     /// tot (rot). Sie beantwortet auf der Insel die eine Frage, die sonst über "Sieger: Team 3"
     /// geradeheraus gar nicht zu beantworten ist: wie viele der anderen noch dem Team angehören.

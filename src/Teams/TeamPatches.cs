@@ -13,6 +13,8 @@ using UnityEngine;
 
 namespace LorviNex.Teams
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Teamregeln in mehreren Schichten. Die Quellen bauen den Kontext auf (wer Unheil stiftet),
     /// die Wächter liegen am Statussystem und am Sterbeweg und setzen die Regeln durch.

@@ -8,6 +8,8 @@ using LorviNex.Net;
 
 namespace LorviNex.Teams
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>Wer gerade einen Schlag führt — der gemeinsame Kontext der Teamregeln.
     ///
     /// Ein Stapel aus Angreifer und Herkunftspfad, gültig nur im Frame, in dem er gefüllt wurde.

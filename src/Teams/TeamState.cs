@@ -21,6 +21,8 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace LorviNex.Teams
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Team setup, assignment and result of a team match.
     ///

@@ -7,6 +7,8 @@ using UnityEngine.Rendering;
 
 namespace LorviNex.Build.Items;
 
+using Player = Photon.Realtime.Player;
+
 // Schaltbares Leuchten für Werkstatt-Items: eine Taschenlampe (Spot) oder eine Punktlampe
 // (Farbe einstellbar, optional flackernd), mit optionaler Brenndauer und sichtbarem Lichtkegel im Nebel.
 public sealed class ForgeLight : MonoBehaviourPunCallbacks

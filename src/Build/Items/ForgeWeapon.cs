@@ -8,6 +8,8 @@ using UnityEngine;
 
 namespace LorviNex.Build.Items
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Forge-Waffe: Nahkampf, Fernkampf (Projektile, Magazin, Nachladen) und Wurf
     /// mit optionaler Explosion. Angriffe löst immer der Besitzer aus; Bewegung,
