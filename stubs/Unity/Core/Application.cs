@@ -28,7 +28,7 @@ namespace UnityEngine
 
         internal static string s_DataFolder;
         internal static int s_MainThreadId = -1;
-        internal static bool s_QuitRequested;
+        internal static volatile bool s_QuitRequested;
         static readonly ConcurrentQueue<(string, string, LogType)> s_PendingLogs = new ConcurrentQueue<(string, string, LogType)>();
 
         /// <summary>Whether Debug messages are also written to the console (stdout).</summary>

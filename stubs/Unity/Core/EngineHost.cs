@@ -66,6 +66,7 @@ namespace UnityEngine
         {
             if (s_QuitDone) return;
             if (Application.s_MainThreadId < 0) Application.s_MainThreadId = Thread.CurrentThread.ManagedThreadId;
+            if (Application.s_QuitRequested) { DoQuit(); return; }
 
             float dt = Step;
             Time.s_FrameCount++;

@@ -326,7 +326,8 @@ namespace UnityEngine.SceneManagement
 
         internal static void Process()
         {
-            while (s_Pending.Count > 0)
+            // A load asked for while this runs (e.g. from sceneLoaded) waits for the next frame.
+            for (int n = s_Pending.Count; n > 0 && s_Pending.Count > 0; n--)
             {
                 var r = s_Pending[0];
                 if (r.op != null && !r.unload)
