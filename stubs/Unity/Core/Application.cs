@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine: Application (paths under the data folder given to EngineHost.Init,
-// log events, quitting).
+// Stand-in for the Unity engine: Application (dataPath is the data folder given to EngineHost.Init,
+// the other paths lie under it; log events, quitting).
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -42,9 +42,10 @@ namespace UnityEngine
         public static event Action<bool> focusChanged;
         public static event LowMemoryCallback lowMemory;
 
-        static string Folder => s_DataFolder ?? Path.Combine(Path.GetTempPath(), "unity-stand-in");
+        static string Folder => s_DataFolder ?? Path.Combine(Path.GetTempPath(), "unity-stand-in", "Game_Data");
 
-        public static string dataPath => Path.Combine(Folder, "Game_Data");
+        // The data folder given to EngineHost.Init; the other folders lie under it.
+        public static string dataPath => Folder;
         public static string persistentDataPath => Path.Combine(Folder, "Persistent");
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
         public static string temporaryCachePath => Path.Combine(Folder, "Temp");
