@@ -115,12 +115,5 @@ namespace UnityEngine.InputSystem
         OEM4 = 109,
         OEM5 = 110,
         IMESelected = 111,
-        AltGr = RightAlt,
-        LeftWindows = LeftMeta,
-        LeftApple = LeftMeta,
-        LeftCommand = LeftMeta,
-        RightWindows = RightMeta,
-        RightApple = RightMeta,
-        RightCommand = RightMeta,
     }
 }
