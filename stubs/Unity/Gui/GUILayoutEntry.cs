@@ -164,34 +164,56 @@ namespace UnityEngine
     internal sealed class GUIWordWrapSizer : GUILayoutEntry
     {
         private readonly GUIContent m_Content;
-        private readonly bool m_ForcedWidth, m_ForcedHeight;
-        private readonly float m_ForcedMinHeight, m_ForcedMaxHeight;
+        private readonly float m_ForcedMinWidth, m_ForcedMaxWidth, m_ForcedMinHeight, m_ForcedMaxHeight;
 
         public GUIWordWrapSizer(GUIStyle style, GUIContent content, GUILayoutOption[] options)
             : base(0f, 0f, 0f, 0f, style)
         {
             m_Content = new GUIContent(content ?? GUIContent.none);
             ApplyOptions(options);
-            m_ForcedWidth = minWidth != 0f || maxWidth != 0f;
-            m_ForcedHeight = minHeight != 0f || maxHeight != 0f;
-            m_ForcedMinHeight = minHeight;
-            m_ForcedMaxHeight = maxHeight;
+            if (options == null) return;
+            foreach (GUILayoutOption option in options)
+            {
+                if (option == null) continue;
+                switch (option.type)
+                {
+                    case GUILayoutOption.Type.fixedWidth:
+                        m_ForcedMinWidth = m_ForcedMaxWidth = option.value;
+                        break;
+                    case GUILayoutOption.Type.minWidth:
+                        m_ForcedMinWidth = option.value;
+                        break;
+                    case GUILayoutOption.Type.maxWidth:
+                        m_ForcedMaxWidth = option.value;
+                        break;
+                    case GUILayoutOption.Type.fixedHeight:
+                        m_ForcedMinHeight = m_ForcedMaxHeight = option.value;
+                        break;
+                    case GUILayoutOption.Type.minHeight:
+                        m_ForcedMinHeight = option.value;
+                        break;
+                    case GUILayoutOption.Type.maxHeight:
+                        m_ForcedMaxHeight = option.value;
+                        break;
+                }
+            }
         }
 
         public override void CalcWidth()
         {
-            if (m_ForcedWidth && minWidth != 0f && maxWidth != 0f) return;
             style.CalcMinMaxWidth(m_Content, out float min, out float max);
-            if (minWidth == 0f) minWidth = min;
-            if (maxWidth == 0f) maxWidth = Mathf.Max(max, minWidth);
+            minWidth = m_ForcedMinWidth != 0f ? m_ForcedMinWidth : min;
+            maxWidth = m_ForcedMaxWidth != 0f ? m_ForcedMaxWidth : max;
+            if (maxWidth < minWidth) maxWidth = minWidth;
         }
 
         public override void CalcHeight()
         {
-            if (m_ForcedHeight && m_ForcedMinHeight != 0f && m_ForcedMaxHeight != 0f) return;
-            float h = style.CalcHeight(m_Content, rect.width);
-            minHeight = m_ForcedMinHeight != 0f ? Mathf.Max(h, m_ForcedMinHeight) : h;
-            maxHeight = m_ForcedMaxHeight != 0f ? Mathf.Min(h, m_ForcedMaxHeight) : h;
+            float h = m_ForcedMinHeight != 0f && m_ForcedMinHeight == m_ForcedMaxHeight
+                ? m_ForcedMinHeight
+                : style.CalcHeight(m_Content, rect.width);
+            minHeight = m_ForcedMinHeight != 0f ? m_ForcedMinHeight : h;
+            maxHeight = m_ForcedMaxHeight != 0f ? m_ForcedMaxHeight : h;
             if (maxHeight < minHeight) maxHeight = minHeight;
         }
     }
