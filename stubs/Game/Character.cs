@@ -82,6 +82,17 @@ public class Character : MonoBehaviourPun
         public float currentRagdollControll = 1f;
         public float lowGravAmount;
         public int climbingSpikeCount;
+        public bool hasClimbedSinceGrounded;
+        public bool staticClimbCost;
+        public float outOfStaminaClimbingFor;
+        public float sinceClimbHandle;
+        public float sinceClimbJump;
+        public float sinceGrabFriend;
+        public float sinceStartClimb;
+        public float slippy;
+        public float staminaMod = 1f;
+        public ClimbModifierSurface climbMod;
+        public List<int> checkpointFlags = new List<int>();
         public Vector3 lookDirection = Vector3.forward;
         public Vector3 lookDirection_Flat = Vector3.forward;
         public Vector3 lookDirection_Right = Vector3.right;
@@ -101,6 +112,9 @@ public class Character : MonoBehaviourPun
         public Character carrier;
 
         public bool isClimbingAnything => isClimbing || isRopeClimbing || isVineClimbing;
+
+        /// <summary>Forgets the checkpoints (campfires) this character passed.</summary>
+        public void DestroyCheckpointFlags() => checkpointFlags.Clear();
     }
 
     /// <summary>The parts of a character.</summary>
@@ -137,6 +151,11 @@ public class Character : MonoBehaviourPun
     public static bool forceWin;
 
     public CharacterData data = new CharacterData();
+    public PhotonView view;
+    public bool gameOver;
+    public bool infiniteStam;
+    public float timeLastWarped;
+    public float stuckFor;
     public CharacterRefs refs = new CharacterRefs();
     public CharacterInput input;
     public Player player;
@@ -161,9 +180,31 @@ public class Character : MonoBehaviourPun
 
     public bool OutOfStamina() => GetTotalStamina() <= 0.005f;
 
+    /// <summary>Whether this character takes input now (alive, conscious, no menu).</summary>
+    public bool CanDoInput() => !data.dead && !data.fullyPassedOut && !(GUIManager.instance != null && GUIManager.instance.pauseMenuOpen);
+
+    public void ClampSinceGrounded(float max) => data.sinceGrounded = Mathf.Min(data.sinceGrounded, max);
+
+    public bool IsStuck() => stuckFor > 1f;
+
+    public void UnStick()
+    {
+        stuckFor = 0f;
+        data.sinceUnstuck = 0f;
+        WarpPlayer(Center + Vector3.up * 0.5f, false);
+    }
+
+    /// <summary>Called when a climb starts.</summary>
+    public void OnStartClimb()
+    {
+        data.sinceStartClimb = 0f;
+        data.hasClimbedSinceGrounded = true;
+    }
+
     private void Awake()
     {
         if (refs.view == null) refs.view = photonView;
+        if (view == null) view = photonView;
         if (input == null) input = GetComponent<CharacterInput>();
         refs.movement ??= GetComponent<CharacterMovement>();
         refs.climbing ??= GetComponent<CharacterClimbing>();
@@ -207,6 +248,12 @@ public class Character : MonoBehaviourPun
         if (data.dead) data.sinceDied += Time.deltaTime;
         if (data.isGrounded) data.sinceGrounded = 0f; else data.sinceGrounded += Time.deltaTime;
         data.sinceJump += Time.deltaTime;
+        data.sinceClimbHandle += Time.deltaTime;
+        data.sinceClimbJump += Time.deltaTime;
+        data.sinceGrabFriend += Time.deltaTime;
+        data.sinceStartClimb += Time.deltaTime;
+        if (data.isGrounded) data.hasClimbedSinceGrounded = false;
+        if (infiniteStam) data.currentStamina = GetMaxStamina();
         data.sinceUnstuck += Time.deltaTime;
         data.sincePressReach += Time.deltaTime;
         if (data.fallSeconds > 0f)
@@ -390,6 +437,7 @@ public class Character : MonoBehaviourPun
     public void WarpPlayerRPC(Vector3 position, bool poof)
     {
         warping = true;
+        timeLastWarped = Time.time;
         var delta = position - Center;
         transform.position += delta;
         if (refs.ragdoll != null)
@@ -409,7 +457,7 @@ public class Character : MonoBehaviourPun
         return AllCharacters.Count > 0;
     }
 
-    void CheckEndGame()
+    private void CheckEndGame()
     {
         if (!PhotonNetwork.IsMasterClient && !PhotonNetwork.OfflineMode) return;
         if (CheckAllDead() && localCharacter != null && localCharacter.photonView != null)
@@ -422,9 +470,10 @@ public class Character : MonoBehaviourPun
     [PunRPC]
     public void RPCEndGame_ForceWin() => EndGame(true);
 
-    void EndGame(bool win)
+    public void EndGame(bool win = false)
     {
         forceWin = win;
+        gameOver = true;
         if (GUIManager.instance != null && GUIManager.instance.endScreen != null) GUIManager.instance.endScreen.Open();
     }
 

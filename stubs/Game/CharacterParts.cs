@@ -21,6 +21,18 @@ public class CharacterMovement : MonoBehaviourPun
     public float maxGravity = -20f;
     public float jetpackFuel;
     public bool jetpackOn;
+    public float balloonFloatMultiplier = 1f;
+    public float balloonJumpMultiplier = 1f;
+    public bool rocketActive;
+    public bool rocketExploded;
+
+    /// <summary>A parasol's drag on the whole body.</summary>
+    public void ApplyParasolDrag(float drag, float xzDrag, bool ignoreRagdoll)
+    {
+        if (character.refs.ragdoll == null) return;
+        foreach (var part in character.refs.ragdoll.partList)
+            if (part != null) part.ParasolDrag(drag, xzDrag, ignoreRagdoll);
+    }
 
     private void Awake() => character = GetComponent<Character>();
 
@@ -59,6 +71,8 @@ public class CharacterMovement : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RocketExplodeRPC()
     {
+        rocketActive = false;
+        rocketExploded = true;
         StartCoroutine(RocketRoutine());
     }
 
@@ -103,7 +117,14 @@ public class CharacterClimbing : MonoBehaviourPun
 {
     public Character character;
     public float climbSpeed = 1f;
+    public float climbSpeedMod = 1f;
     public float maxAngle = 60f;
+    public Vector2 playerSlide;
+    public float outOfStamAttachSlide = 1f;
+    public AnimationCurve convertFallVelToSlideCurve = AnimationCurve.Linear(0f, 0f, 20f, 2f);
+    public float maxOutOfStamClimbTimeOnStartClimb = 1f;
+    public float newSlideToOutOfStamClimbTimeFactor = 0.5f;
+    public float climbDrag;
 
     private void Awake() => character = GetComponent<Character>();
 
@@ -133,8 +154,30 @@ public class CharacterClimbing : MonoBehaviourPun
     private void StartClimbRpc(Vector3 climbPos, Vector3 climbNormal)
     {
         character.data.isClimbing = true;
+        character.OnStartClimb();
         character.data.climbPos = climbPos;
         character.data.climbNormal = climbNormal;
+    }
+
+    public Vector3 RaycastPos() => character.Center + character.data.climbNormal * 0.5f;
+
+    public Vector3 GetVisualClimberPos(Vector3 climbPos, Vector3 climbNormal) => climbPos + climbNormal * 0.4f + Vector3.down * 0.5f;
+
+    public void CheckFallDamage(RaycastHit hit)
+    {
+        float fall = -character.data.avarageVelocity.y;
+        if (fall > 15f) character.refs.afflictions?.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, (fall - 15f) * 0.02f);
+    }
+
+    public void UpdateClimbDrag(ClimbModifierSurface modifier) => climbDrag = modifier != null ? modifier.slipModifier : 0f;
+
+    public void StopAnyClimbing()
+    {
+        if (character.data.isClimbing) photonView.RPC(nameof(StopClimbingRpc), RpcTarget.All, 0f);
+        character.data.isRopeClimbing = false;
+        character.data.isVineClimbing = false;
+        character.data.heldVine = null;
+        character.data.heldRope = null;
     }
 
     [PunRPC]
@@ -238,7 +281,7 @@ public class CharacterAfflictions : MonoBehaviourPun
         var player = character != null ? character.player : null;
         if (player != null)
             foreach (var slot in player.itemSlots)
-                if (slot != null && !slot.IsEmpty() && slot.prefab != null) weight += slot.prefab.CarryWeight * 0.025f;
+                if (slot != null && !slot.IsEmpty() && slot.prefab != null) weight += slot.prefab.carryWeight * 0.025f;
         SetStatus(STATUSTYPE.Weight, weight);
     }
 
@@ -301,6 +344,7 @@ public class CharacterInput : MonoBehaviour
     public bool sprintIsPressed, sprintWasPressed;
     public bool crouchWasPressed, crouchIsPressed;
     public bool interactWasPressed, interactIsPressed, interactWasReleased;
+    public bool sprintToggleIsPressed, sprintToggleWasPressed, crouchToggleWasPressed;
     public bool usePrimaryWasPressed, usePrimaryIsPressed, usePrimaryWasReleased;
     public bool useSecondaryWasPressed, useSecondaryIsPressed, useSecondaryWasReleased;
     public bool dropWasPressed, dropIsPressed, dropWasReleased;
@@ -330,6 +374,7 @@ public class CharacterInput : MonoBehaviour
     {
         movementInput = lookInput = Vector2.zero;
         jumpWasPressed = jumpIsPressed = sprintIsPressed = sprintWasPressed = crouchWasPressed = crouchIsPressed = false;
+        sprintToggleIsPressed = sprintToggleWasPressed = crouchToggleWasPressed = false;
         interactWasPressed = interactIsPressed = interactWasReleased = false;
         usePrimaryWasPressed = usePrimaryIsPressed = usePrimaryWasReleased = false;
         useSecondaryWasPressed = useSecondaryIsPressed = useSecondaryWasReleased = false;
@@ -353,6 +398,7 @@ public class CharacterItems : MonoBehaviourPun
     public Character character;
     public Optionable<byte> currentSelectedSlot;
     public float timeSinceLastDrop;
+    public RaycastHit climbingSpikeHit;
 
     private void Awake() => character = GetComponent<Character>();
 
@@ -420,7 +466,13 @@ public class CharacterItems : MonoBehaviourPun
 
     private void InstantiateClimbingSpikePreview() { }
 
-    private void HammerClimbingSpike(RaycastHit hit) => character.data.climbingSpikeCount++;
+    /// <summary>Looks for a wall in front to hammer a climbing spike into.</summary>
+    public bool RaycastClimbingSpikeStart()
+    {
+        return Physics.Raycast(character.Head, character.data.lookDirection, out climbingSpikeHit, 2.5f);
+    }
+
+    public void HammerClimbingSpike(RaycastHit hit) => character.data.climbingSpikeCount++;
 
     /// <summary>Drag of a held parasol on the whole body.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -462,6 +514,13 @@ public class CharacterRagdoll : MonoBehaviour
             if (part != null) part.transform.position += delta;
     }
 
+    /// <summary>The character a collider belongs to (one of its body parts).</summary>
+    public static bool TryGetCharacterFromCollider(Collider collider, out Character character)
+    {
+        character = collider != null ? collider.GetComponentInParent<Character>() : null;
+        return character != null;
+    }
+
     public void HaltBodyVelocity()
     {
         foreach (var part in partList)
@@ -475,6 +534,17 @@ public class CharacterBalloons : MonoBehaviourPun
     public Character character;
     public List<TiedBalloon> tiedBalloons = new List<TiedBalloon>();
     public float balloonFloatMultiplier = 1f;
+    public Material[] balloonColors = Array.Empty<Material>();
+    public float balloonFloatAmount = 0.25f;
+    public float lowGravFloatAmount = 0.1f;
+    public float extraFloatUpwardMultiplier = 0.5f;
+    public float balloonJumpAmount = 0.25f;
+    public float lowGravJumpAmount = 0.2f;
+    public bool parachuteOpen;
+
+    public int currentBalloonCount => tiedBalloons.Count;
+
+    public void SetParachute(bool open) => parachuteOpen = open;
 
     public int heldBalloonCount => tiedBalloons.Count;
 
@@ -501,8 +571,28 @@ public class CharacterBalloons : MonoBehaviourPun
 public class CharacterCustomization : MonoBehaviourPun
 {
     public Character character;
+    public static readonly int SkinColor = Shader.PropertyToID("_SkinColor");
+
     public CustomizationRefs refs = new CustomizationRefs();
     public int skinIndex;
+    public bool ignorePlayerCosmetics;
+    public bool isHuman = true;
+    public Photon.Realtime.Player overridePhotonPlayer;
+
+    public Character _character => character;
+
+    /// <summary>Applies a player's chosen look.</summary>
+    public void OnPlayerDataChange(PersistentPlayerData playerData)
+    {
+        if (ignorePlayerCosmetics || playerData == null) return;
+        skinIndex = playerData.customizationData.currentSkin;
+        var color = PlayerColor;
+        foreach (var r in refs.PlayerRenderers)
+            if (r != null) r.material.SetColor(SkinColor, color);
+    }
+
+    /// <summary>Back to a plain human look (after being a zombie).</summary>
+    public void BecomeHuman() => isHuman = true;
 
     public Color PlayerColor
     {
@@ -520,7 +610,10 @@ public class CharacterCustomization : MonoBehaviourPun
 [Serializable]
 public class CustomizationRefs
 {
+    public string name = "Scout";
+    public GameObject gameObject;
     public Renderer mainRenderer;
+    public Renderer mouthRenderer;
     public Renderer[] PlayerRenderers = Array.Empty<Renderer>();
     public Renderer[] EyeRenderers = Array.Empty<Renderer>();
 }
@@ -548,6 +641,7 @@ public class CharacterGrabbing : MonoBehaviourPun
 {
     public Character character;
     public Character grabbedCharacter;
+    public ParticleSystem kickParticle;
 
     private void Awake() => character = GetComponent<Character>();
 
@@ -590,6 +684,8 @@ public class CharacterBackpackHandler : MonoBehaviourPun
     public Character character;
     public float rocketFuse;
     public bool rocketLit;
+    public BackpackOnBackVisuals activeBackpackVisuals;
+    public JetpackItem jetpack;
 
     private void Awake() => character = GetComponent<Character>();
 
@@ -616,6 +712,9 @@ public class CharacterSyncer : MonoBehaviourPun
 {
     public Character character;
     public Vector3 lastReceivedPosition;
+    public Vector3 tPos;
+
+    public Character m_character => character;
 
     private void Awake() => character = GetComponent<Character>();
 
@@ -628,7 +727,8 @@ public class CharacterSyncer : MonoBehaviourPun
     private void InterpolateRigPositions()
     {
         if (lastReceivedPosition == Vector3.zero) return;
-        transform.position = Vector3.Lerp(transform.position, lastReceivedPosition, 0.5f);
+        tPos = lastReceivedPosition;
+        transform.position = Vector3.Lerp(transform.position, tPos, 0.5f);
     }
 }
 
@@ -637,6 +737,7 @@ public class CharacterStats : MonoBehaviour
 {
     public Character character;
     public List<float> heightRecords = new List<float>();
+    public bool won;
     public float recordEvery = 5f;
     float _sinceRecord;
 
@@ -669,6 +770,9 @@ public class CharacterAnimations : MonoBehaviourPun
 {
     public Character character;
     public float lookAngle;
+    public int AN_VELOCITY_Y = 0x56454C59;
+    public int AN_LOOK_Y = 0x4C4F4F4B;
+    public Transform lookRef;
 
     private void Awake() => character = GetComponent<Character>();
 
@@ -698,6 +802,27 @@ public class CharacterInteractible : MonoBehaviour, IInteractibleConstant
     private void Awake() => character = GetComponent<Character>();
 
     public bool IsInteractible(Character interactor) => character != null && character.data.fullyPassedOut && interactor != character;
+
+    public bool IsPrimaryInteractible(Character interactor) => IsInteractible(interactor) && CanBeCarried();
+
+    public bool IsSecondaryInteractible(Character interactor) => character != null && character.data.dead && IsCannibal(interactor);
+
+    public bool CanBeCarried() => character != null && !character.data.dead && character.data.carrier == null;
+
+    public bool CarriedByLocalCharacter() => character != null && character.data.carrier != null && character.data.carrier == Character.localCharacter;
+
+    public bool IsCannibal() => IsCannibal(Character.localCharacter);
+
+    bool IsCannibal(Character interactor) => interactor != null && interactor.refs.afflictions != null
+        && interactor.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger) > 0.9f;
+
+    /// <summary>Another character eats this one (the hunger of the eater goes).</summary>
+    public void GetEaten(Character eater)
+    {
+        if (eater == null) return;
+        eater.refs.afflictions?.SubtractStatus(CharacterAfflictions.STATUSTYPE.Hunger, 1f);
+        if (character != null && character.photonView != null) character.photonView.RPC("RPCA_Die", RpcTarget.All);
+    }
     public bool IsConstantlyInteractable(Character interactor) => IsInteractible(interactor);
     public float GetInteractTime(Character interactor) => 1f;
     public void Interact(Character interactor) { }

@@ -3,6 +3,7 @@
 // (OrbFogHandler, FogSphere and its origins, cut-out zones), the baked light volume, wind chill and
 // the void biome. Values that move with time; nothing is rendered or heard.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -12,9 +13,18 @@ using Zorro.Core;
 /// <summary>Music and ambience by height: each biome's theme plays once when first reached.</summary>
 public class AmbienceAudio : MonoBehaviour
 {
-    private static readonly int ANIM_HEIGHT = 0x48454947;
+    private int ANIM_HEIGHT = 0x48454947;
 
     public Animator ambienceVolumes;
+    public AudioSource mainMusic;
+    public AudioSource stingerSource;
+    public float beachStingerZ = 100f;
+    public float tropicsStingerZ = 300f;
+    public float alpineStingerZ = 500f;
+    public float calderaStingerZ = 700f;
+    public float peaksTingerZ = 1000f;
+    public float kilnStingerY = 800f;
+    public float nadirStingerY = -100f;
     private int t;
     private bool playedBeach;
     private bool playedTropicsOrRoots;
@@ -30,6 +40,8 @@ public class AmbienceAudio : MonoBehaviour
     private void Start()
     {
         if (ambienceVolumes == null) ambienceVolumes = gameObject.AddComponent<Animator>();
+        if (mainMusic == null) mainMusic = gameObject.AddComponent<AudioSource>();
+        if (stingerSource == null) stingerSource = gameObject.AddComponent<AudioSource>();
         t = 0;
     }
 
@@ -62,6 +74,25 @@ public class AmbienceAudio : MonoBehaviour
 /// <summary>The look of the sky and light for a segment.</summary>
 public class DayNightProfile : ScriptableObject
 {
+    /// <summary>A shader parameter set by the profile.</summary>
+    [Serializable]
+    public class ShaderFloat
+    {
+        public DayNightManager.ShaderParams parameter;
+        public float paramValue;
+    }
+
+    /// <summary>A shader parameter that follows a curve over the day.</summary>
+    [Serializable]
+    public class AnimatedShaderFloat
+    {
+        public DayNightManager.ShaderParams parameter;
+        public AnimationCurve paramValue = new AnimationCurve();
+    }
+
+    public List<ShaderFloat> globalShaderFloats = new List<ShaderFloat>();
+    public List<ShaderFloat> globalStaticShaderFloats = new List<ShaderFloat>();
+    public List<AnimatedShaderFloat> animatedGlobalShaderFloats = new List<AnimatedShaderFloat>();
     public Color topColor = new Color(0.3f, 0.5f, 0.9f);
     public Color midColor = new Color(0.6f, 0.7f, 0.9f);
     public Color bottomColor = new Color(0.9f, 0.8f, 0.7f);
@@ -73,6 +104,8 @@ public class DayNightProfile : ScriptableObject
 /// <summary>The time of day and the sky.</summary>
 public class DayNightManager : MonoBehaviourPun
 {
+    public enum ShaderParams { HeightFogHeight, HeightFogDensity, FogColor, SkyTopColor, SkyMidColor, SkyBottomColor, SunIntensity }
+
     public static DayNightManager instance;
 
     public float timeOfDay = 9f;
@@ -99,6 +132,18 @@ public class DayNightManager : MonoBehaviourPun
         timeOfDay += Time.deltaTime * 24f / (dayLengthInMinutes * 60f);
         if (timeOfDay >= 24f) timeOfDay -= 24f;
         if (newProfile != null) { currentProfile = newProfile; newProfile = null; }
+    }
+
+    /// <summary>Moves the time on and blends towards a new profile.</summary>
+    public void UpdateCycle()
+    {
+        if (newProfile != null) BlendProfiles(1f);
+    }
+
+    public void BlendProfiles(float t)
+    {
+        if (newProfile == null) return;
+        if (t >= 1f) { currentProfile = newProfile; newProfile = null; }
     }
 
     public string TimeOfDayString() => $"{(int)timeOfDay:00}:{(int)((timeOfDay % 1f) * 60f):00}";
@@ -135,6 +180,41 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
     public float currentWaitTime;
     public bool isMoving;
     public bool hasArrived;
+    public bool currentCloseFog;
+
+    /// <summary>True while everyone sits at a lit campfire (the fog waits).</summary>
+    public bool PlayersAreResting
+    {
+        get
+        {
+            var fire = MapHandler.CurrentCampfire;
+            return fire != null && fire.Lit && fire.EveryoneInRange();
+        }
+    }
+
+    /// <summary>Puts the fog sphere at an origin.</summary>
+    public void InitNewSphere(FogSphereOrigin origin)
+    {
+        if (origin == null) return;
+        currentSize = origin.size;
+        sphere.center = origin.transform.position;
+        sphere.currentSize = currentSize;
+        hasArrived = false;
+        isMoving = false;
+        currentWaitTime = 0f;
+    }
+
+    /// <summary>Waits until the fog has reached its current size.</summary>
+    public IEnumerator WaitForFogCatchUp()
+    {
+        while (sphere != null && Mathf.Abs(sphere.currentSize - currentSize) > 0.01f) yield return null;
+    }
+
+    /// <summary>Waits until the next segment is revealed (the fog moved on).</summary>
+    public IEnumerator WaitForReveal()
+    {
+        yield return null;
+    }
 
     protected override void Awake()
     {
@@ -180,8 +260,14 @@ public class FogCutoutZone : MonoBehaviour
 /// <summary>Picks the fog cut-out zone nearest the camera.</summary>
 public class FogCutoutHandler : MonoBehaviour
 {
-    public List<FogCutoutZone> zones = new List<FogCutoutZone>();
+    public FogCutoutZone[] cutoutZones = Array.Empty<FogCutoutZone>();
+    public int index;
     public FogCutoutZone currentZone;
+
+    public void setFogCutoutZone(int zoneIndex)
+    {
+        currentZone = zoneIndex >= 0 && zoneIndex < cutoutZones.Length ? cutoutZones[zoneIndex] : null;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
@@ -203,8 +289,21 @@ public class LightVolume : MonoBehaviour
 {
     public static LightVolume instance;
 
-    [SerializeField] private LightMapData lightMapData;
+    public LightMapData lightMapData;
     public float raySpacing = 4f;
+    public float brightness = 1f;
+    public float ambienceStrength = 1f;
+    public float ambienceMin = 0.1f;
+
+    public Vector3 gridOffset => lightMapData != null ? lightMapData.gridOffset : transform.position;
+
+    public static bool TryGetInstance(out LightVolume volume)
+    {
+        volume = instance;
+        return volume != null;
+    }
+
+    public float SamplePositionAlpha(Vector3 worldPos, bool clamp = true) => lightMapData == null ? 1f : lightMapData.Sample(worldPos);
     public Vector3Int gridRes = new Vector3Int(32, 32, 32);
 
     public static LightVolume Instance() => instance;
@@ -230,6 +329,8 @@ public class LightVolume : MonoBehaviour
         public Unity.Mathematics.int3 gridRes { get; set; }
         public Vector3 gridOffset { get; set; }
 
+        public bool HasCompressedData => rgbMapSlices.Length > 0;
+
         public float Sample(Vector3 worldPos) => 1f;
     }
 }
@@ -243,6 +344,8 @@ public class WindChillZone : MonoBehaviourPun
     public Vector3 currentWindDirection = Vector3.forward;
     public float windForce = 1f;
     public float statusApplicationPerSecond = 0.01f;
+    public CharacterAfflictions.STATUSTYPE statusType = CharacterAfflictions.STATUSTYPE.Cold;
+    public Bounds windZoneBounds = new Bounds(Vector3.zero, new Vector3(500f, 500f, 500f));
 
     private void Awake() => instance = this;
 

@@ -202,6 +202,7 @@ public class LoadingScreen : MonoBehaviour
     public enum LoadingScreenType { Basic, Plane }
 
     public LoadingScreenType type;
+    public bool runningProcess;
     public Canvas canvas;
     public CanvasGroup group;
 
@@ -213,8 +214,10 @@ public class LoadingScreen : MonoBehaviour
 
     public IEnumerator LoadingRoutine(Action runAfter, IEnumerator[] processes)
     {
+        runningProcess = true;
         foreach (var process in processes)
             if (process != null) yield return process;
+        runningProcess = false;
         runAfter?.Invoke();
     }
 
@@ -226,6 +229,11 @@ public class LoadingScreenAnimation : MonoBehaviour
 {
     public float fillAmount;
     public Image barFill;
+    public Vector2 barFillMinMax = new Vector2(0f, 1f);
+    public RectTransform planeRotation;
+    public Vector2 planeRotationMinMax = new Vector2(-10f, 10f);
+    public string loadingString = "LOADING...";
+    public int defaultLoadingStringLength = 7;
     public TextMeshProUGUI loadingText;
     public float speed = 0.25f;
 
@@ -504,12 +512,27 @@ public class PersistentPlayerData
 /// <summary>The list of level scenes a flight can go to.</summary>
 public class MapBaker : SingletonAsset<MapBaker>
 {
+    /// <summary>The biomes chosen for one day's level.</summary>
+    [Serializable]
+    public class BiomeResult
+    {
+        public List<Biome.BiomeType> biomeTypes = new List<Biome.BiomeType>();
+    }
+
     public string[] ScenePaths;
+    public List<BiomeResult> selectedBiomes = new List<BiomeResult>();
 
     public MapBaker()
     {
         ScenePaths = new string[GameFlow.LevelCount];
-        for (int i = 0; i < ScenePaths.Length; i++) ScenePaths[i] = "Assets/Scenes/Level_" + i + ".unity";
+        for (int i = 0; i < ScenePaths.Length; i++)
+        {
+            ScenePaths[i] = "Assets/Scenes/Level_" + i + ".unity";
+            var day = new BiomeResult();
+            day.biomeTypes.AddRange(new[] { Biome.BiomeType.Shore, i % 2 == 0 ? Biome.BiomeType.Tropics : Biome.BiomeType.Roots,
+                i % 3 == 0 ? Biome.BiomeType.Mesa : Biome.BiomeType.Alpine, Biome.BiomeType.Volcano, Biome.BiomeType.Peak });
+            selectedBiomes.Add(day);
+        }
     }
 
     /// <summary>The scene name of level index (wrapping around the list).</summary>

@@ -17,7 +17,7 @@ public class ClimbHandle : MonoBehaviourPun
 }
 
 /// <summary>A hanging vine between two points, built along a quadratic Bezier curve.</summary>
-public class JungleVine : MonoBehaviourPun
+public class JungleVine : CustomSpawnCondition
 {
     public GameObject colliderRoot;
     public Vector3 from;
@@ -26,6 +26,14 @@ public class JungleVine : MonoBehaviourPun
     public float hang = 3f;
     public float radius = 0.3f;
     public int segments = 20;
+    public float minDist = 5f;
+    public float maxDist = 30f;
+    public float maxHeightDifference = 10f;
+    public GameObject startPoint;
+    public GameObject endcap;
+
+    /// <summary>A point along the vine (0 start … 1 end), with weights for the side points.</summary>
+    public Vector3 GetPosition(float percent, int fromWeight = 1, int toWeight = 1) => BezierCurve.QuadraticBezier(from, mid, to, Mathf.Clamp01(percent));
 
     private void Awake()
     {
@@ -51,7 +59,7 @@ public class JungleVine : MonoBehaviourPun
     }
 
     /// <summary>As a scatter condition: a vine fits from this point.</summary>
-    public bool CheckCondition(PropSpawner.SpawnData data) => CheckVinePath(data.pos, data.pos + Vector3.forward * 10f, hang, out _, radius);
+    public override bool CheckCondition(PropSpawner.SpawnData data) => CheckVinePath(data.pos, data.pos + Vector3.forward * 10f, hang, out _, radius);
 
     /// <summary>Builds the vine's segments along the curve.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -103,6 +111,8 @@ public class RopeSegment : MonoBehaviour
 /// <summary>A rope hanging from an anchor.</summary>
 public class Rope : MonoBehaviourPun
 {
+    public const int MaxSegments = 40;
+
     public List<RopeSegment> segments = new List<RopeSegment>();
     public float segmentLength = 0.5f;
     public bool attachedToAnchor;
@@ -135,6 +145,9 @@ public class RopeClimbingAPI : MonoBehaviour
 public class RopeShooter : ItemActionBase
 {
     public float maxLength = 40f;
+    public float length = 20f;
+    public int startAmmo = 1;
+    public GameObject ropeAnchorWithRopePref;
 
     public override void Subscribe() { if (item != null) item.OnPrimaryFinishedCast += OnPrimaryFinishedCast; }
 
@@ -152,6 +165,7 @@ public class RopeShooter : ItemActionBase
 public class VineShooter : ItemActionBase
 {
     public float maxLength = 30f;
+    public GameObject vinePrefab;
 
     public override void Subscribe() { if (item != null) item.OnPrimaryFinishedCast += OnPrimaryFinishedCast; }
 
@@ -175,7 +189,10 @@ public class VineShooter : ItemActionBase
 public class ScoutCannon : MonoBehaviourPun
 {
     public Transform barrel;
+    public Transform tube;
     public float launchForce = 50f;
+    public float fallFor = 1f;
+    public float fireTime = 3f;
     public Character target;
 
     [PunRPC]
@@ -185,7 +202,8 @@ public class ScoutCannon : MonoBehaviourPun
         var view = PhotonView.Find(targetID);
         var c = view != null ? view.GetComponent<Character>() : null;
         if (c == null) return;
-        c.AddForce((barrel != null ? barrel.forward : transform.forward) * launchForce);
+        c.Fall(fallFor);
+        c.AddForce((tube != null ? tube.forward : barrel != null ? barrel.forward : transform.forward) * launchForce);
     }
 }
 
@@ -235,6 +253,9 @@ public class Breakable : MonoBehaviourPun
 {
     public float breakOnCollisionSpeed = 10f;
     public bool isBroken;
+    public Item item;
+
+    private void Awake() => item = GetComponent<Item>();
     public List<GameObject> instantiateOnBreak = new List<GameObject>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -257,6 +278,7 @@ public class Breakable : MonoBehaviourPun
 public class Constructable : ItemActionBase
 {
     public GameObject constructedPrefab;
+    public GameObject currentPreview;
     public float maxPreviewDistance = 5f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -275,6 +297,7 @@ public class Dynamite : ItemActionBase
     public float explosionRadius = 6f;
     public bool lit;
     public float startingFuseTime;
+    public GameObject explosionPrefab;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
@@ -290,6 +313,7 @@ public class Dynamite : ItemActionBase
     private void RPC_Explode()
     {
         lit = false;
+        if (explosionPrefab != null) Instantiate(explosionPrefab, transform.position, Quaternion.identity);
         foreach (var c in Character.AllCharacters)
             if (c != null && Vector3.Distance(c.Center, transform.position) < explosionRadius)
                 c.refs.afflictions?.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.5f);
@@ -313,10 +337,13 @@ public class MagicBean : ItemActionBase
 public class CactusBall : ItemActionBase
 {
     public float thornsAmount = 0.05f;
+    public bool stuck;
 
     private void OnCollide(Character character, CollisionModifier modifier, Collision collision, Bodypart bodypart)
     {
-        character?.refs.afflictions?.AddStatus(CharacterAfflictions.STATUSTYPE.Thorns, thornsAmount);
+        if (character == null || stuck) return;
+        stuck = true;
+        character.refs.afflictions?.AddStatus(CharacterAfflictions.STATUSTYPE.Thorns, thornsAmount);
     }
 }
 
@@ -325,6 +352,7 @@ public class CollisionModifier : MonoBehaviour
 {
     public float damage;
     public float knockback;
+    public float standableRange = 45f;
     public bool applyEffects = true;
     public Action<Character, CollisionModifier, Collision, Bodypart> onCollide;
 
@@ -358,7 +386,9 @@ public class Antlion : MonoBehaviourPun
     public Animator anim;
     public GameObject slideObj;
     public Transform head;
-    public PhysicsMaterial slideMat;
+    public Material slideMat;
+    public PhotonView view;
+    public float str = 1f;
     public float attackRange = 3f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -382,6 +412,8 @@ public class SpiderManager : MonoBehaviour
 
     public List<Spider> spiders = new List<Spider>();
 
+    public void Register(Spider spider) { if (spider != null && !spiders.Contains(spider)) spiders.Add(spider); }
+
     private void Awake() => instance = this;
 
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -399,7 +431,7 @@ public class Spider : MonoBehaviourPun
     private void Start()
     {
         if (startPoint == null) startPoint = transform;
-        SpiderManager.instance?.spiders.Add(this);
+        SpiderManager.instance?.Register(this);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -469,7 +501,11 @@ public class TriggerEvent : MonoBehaviour
 /// <summary>A mushroom zombie (a character that walks on its own).</summary>
 public class MushroomZombie : MonoBehaviourPun
 {
+    public enum State { Sleeping, WakingUp, Chasing, Lunging, Dying }
+
     public Character character;
+    public State currentState = State.Sleeping;
+    public float lifetime = 120f;
     public float sinceSeenPlayer;
     public float disableAfter = 30f;
 
@@ -478,11 +514,19 @@ public class MushroomZombie : MonoBehaviourPun
     private void Update()
     {
         sinceSeenPlayer += Time.deltaTime;
+        lifetime -= Time.deltaTime;
+        if (lifetime <= 0f && currentState != State.Dying) currentState = State.Dying;
         if (ReadyToDisable()) gameObject.SetActive(false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool ReadyToDisable() => sinceSeenPlayer > disableAfter;
+    public bool ReadyToDisable() => currentState == State.Sleeping && sinceSeenPlayer > disableAfter;
+
+    public void DestroyZombie()
+    {
+        if (PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode) PhotonNetwork.Destroy(gameObject);
+        else Destroy(gameObject);
+    }
 }
 
 /// <summary>An area effect: pushes and hurts characters in its range once.</summary>

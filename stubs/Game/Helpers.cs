@@ -5,7 +5,7 @@ using UnityEngine;
 
 public static class HelperFunctions
 {
-    public enum LayerType { AllPhysical, TerrainMap, Terrain, Map, Default, CharacterAndDefault, AllPhysicalExceptCharacter }
+    public enum LayerType { AllPhysical, TerrainMap, Terrain, Map, Default, CharacterAndDefault, AllPhysicalExceptCharacter, All_Objects }
 
     public static readonly LayerMask terrainMapMask = GetMask(LayerType.TerrainMap);
     public static readonly LayerMask CharacterMask = LayerMask.GetMask("Character");

@@ -38,6 +38,8 @@ public class Interaction : MonoBehaviour
     public float currentInteractableHeldTime;
     public float currentConstantInteractableTime;
     public bool readyToInteract = true;
+    public CharacterInteractible bestCharacter;
+    public bool hasValidTargetCharacter;
     public float distance = 3f;
 
     private void Awake() => instance = this;
@@ -56,6 +58,8 @@ public class Interaction : MonoBehaviour
             currentHovered = found;
             currentHovered?.HoverEnter();
         }
+        bestCharacter = currentHovered as CharacterInteractible;
+        hasValidTargetCharacter = bestCharacter != null && bestCharacter.character != null;
         DoInteraction(currentHovered);
     }
 

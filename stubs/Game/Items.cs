@@ -3,6 +3,7 @@
 // item database, the item actions (ItemActionBase/ItemAction and the Action_* components), cooking,
 // and the backpack. Items are prefabs registered with the Photon pool by name; no art.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Peak.Afflictions;
@@ -58,6 +59,11 @@ public class OptionableIntItemData : DataEntryValue
 public class BackpackData : DataEntryValue
 {
     public ItemSlot[] itemSlots;
+
+    public void AddItem(Item prefab, ItemInstanceData data, byte slotID)
+    {
+        if (slotID < itemSlots.Length) itemSlots[slotID].SetItem(prefab, data);
+    }
 
     public BackpackData()
     {
@@ -143,6 +149,10 @@ public class ItemSlot
 /// <summary>The slot on a player's back that holds a backpack.</summary>
 public class BackpackSlot : ItemSlot
 {
+    public enum BackpackType { Backpack, Fannypack, Jetpack, Rocketpack, TEAM }
+
+    public BackpackType backpackType;
+
     public bool hasBackpack => !IsEmpty();
 
     public BackpackSlot(byte slotID) : base(slotID) { }
@@ -198,6 +208,8 @@ public class Item : MonoBehaviourPun, IInteractible
     }
 
     public static readonly List<Item> ALL_ACTIVE_ITEMS = new List<Item>();
+    public static readonly List<Item> ALL_ITEMS = new List<Item>();
+    public static readonly int PROPERTY_INTERACTABLE = Shader.PropertyToID("_Interactable");
 
     public ushort itemID;
     public ItemUIData UIData = new ItemUIData();
@@ -215,7 +227,11 @@ public class Item : MonoBehaviourPun, IInteractible
     public float castProgress;
     public bool isUsingPrimary;
     public bool isUsingSecondary;
-    public int CarryWeight = 1;
+    public int carryWeight = 1;
+    public bool canUseOnFriend;
+    public bool finishedCast;
+    public bool gliderHold;
+    public bool rightHandOnly;
     public float mass = 1f;
     public Vector3 defaultPos = new Vector3(0.3f, -0.2f, 0.5f);
     public Vector3 defaultForward = Vector3.forward;
@@ -232,13 +248,17 @@ public class Item : MonoBehaviourPun, IInteractible
     public Action<float> OnScrolled;
     public Action OnConsumed;
     public Action onStashAction;
+    public Action<ItemState> OnStateChange;
 
     private void Awake()
     {
         if (rig == null) rig = GetComponent<Rigidbody>();
         if (cooking == null) cooking = GetComponent<ItemCooking>();
         if (data == null) data = new ItemInstanceData(Guid.NewGuid());
+        ALL_ITEMS.Add(this);
     }
+
+    private void OnDestroy() => ALL_ITEMS.Remove(this);
 
     private void OnEnable() { if (!ALL_ACTIVE_ITEMS.Contains(this)) ALL_ACTIVE_ITEMS.Add(this); }
 
@@ -271,6 +291,7 @@ public class Item : MonoBehaviourPun, IInteractible
     public void SetState(ItemState state, Character holder = null)
     {
         itemState = state;
+        OnStateChange?.Invoke(state);
         holderCharacter = state == ItemState.Held ? holder : null;
         if (holder != null) { trueHolderCharacter = holder; lastHolderCharacter = holder; }
         if (rig != null) rig.isKinematic = state != ItemState.Ground;
@@ -307,6 +328,26 @@ public class Item : MonoBehaviourPun, IInteractible
             if (PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode) PhotonNetwork.Destroy(gameObject);
             else Destroy(gameObject);
         }
+    }
+
+    public void CancelUseSecondary()
+    {
+        if (!isUsingSecondary) return;
+        isUsingSecondary = false;
+        OnSecondaryCancelled?.Invoke();
+    }
+
+    /// <summary>The secondary use finished (feeding a friend, for instance).</summary>
+    public void FinishCastSecondary()
+    {
+        isUsingSecondary = false;
+        OnSecondaryFinishedCast?.Invoke();
+    }
+
+    public IEnumerator ConsumeDelayed(bool ignoreActions = false)
+    {
+        yield return null;
+        Consume();
     }
 
     public void Consume(int consumerID = -1)
@@ -462,6 +503,13 @@ public class Action_RaycastDart : ItemAction
 
 public class Action_RandomMushroomEffect : ItemAction
 {
+    public static int[] BadEffects = { 0, 2, 5 };
+    public static int[] GoodEffects = { 1, 3, 4 };
+
+    public int mushroomTypeIndex;
+    public bool useDebugEffect;
+    public int debugEffect;
+
     public override void RunAction() => RunRandomEffect();
 
     private void RunRandomEffect()
@@ -495,10 +543,30 @@ public class ItemCooking : MonoBehaviourPun
     }
 }
 
+/// <summary>Which mushroom does what in this run.</summary>
+public class MushroomManager : MonoBehaviour
+{
+    public static MushroomManager instance;
+
+    public int[] mushroomEffects = { 0, 1, 2, 3, 4, 5 };
+
+    private void Awake() => instance = this;
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+}
+
+/// <summary>The jetpack worn on the back.</summary>
+public class JetpackItem : Item
+{
+    public AudioSource jetpackLoop;
+}
+
 /// <summary>A backpack item: holds its own slots.</summary>
 public class Backpack : Item
 {
     public float fuel;
+    public BackpackSlot.BackpackType backpackType;
+    public int slotCount = 4;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void AddFuel(float amount) => fuel += amount;
@@ -544,6 +612,9 @@ public class BackpackVisuals : MonoBehaviour
 public class BackpackOnBackVisuals : BackpackVisuals
 {
     public Character character;
+    public BackpackSlot.BackpackType backpackType;
+
+    public bool IsInteractible(Character interactor) => interactor != null && interactor != character;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetName() => character != null ? character.characterName + "'s backpack" : "Backpack";

@@ -49,16 +49,19 @@ public class MapHandler : Singleton<MapHandler>
     public class MapSegment
     {
         public GameObject _segmentParent;
-        public GameObject segmentCampfire;
+        public GameObject _segmentCampfire;
+        public DayNightProfile _dayNightProfile;
+        public bool isVariant;
         public GameObject wallNext;
         public GameObject wallPrevious;
         public Transform reconnectSpawnPos;
         public Biome.BiomeType _biome;
         public bool hasVariant;
         public int variantBiomeIndex = -1;
-        public DayNightProfile dayNightProfile;
 
         public GameObject segmentParent => _segmentParent;
+        public GameObject segmentCampfire { get => _segmentCampfire; set => _segmentCampfire = value; }
+        public DayNightProfile dayNightProfile => _dayNightProfile;
         public Biome.BiomeType biome => _biome;
     }
 
@@ -66,6 +69,7 @@ public class MapHandler : Singleton<MapHandler>
     public MapSegment[] variantSegments = Array.Empty<MapSegment>();
     public List<Biome.BiomeType> biomes = new List<Biome.BiomeType>();
     public Transform globalParent;
+    public Transform respawnThePeak;
     public int currentSegment;
     public bool inNadir;
     public bool hasFinishedStartRoutine;
@@ -132,6 +136,13 @@ public class MapHandler : Singleton<MapHandler>
         var fire = segment < segments.Length ? segments[segment].segmentCampfire : null;
         if (fire == null) return;
         foreach (var spawner in fire.GetComponentsInChildren<ISpawner>(true)) spawner.TrySpawnItems();
+    }
+
+    /// <summary>Turns the summit segment on (for an ending reached another way).</summary>
+    public void ForceEnablePeak()
+    {
+        int last = segments.Length - 1;
+        if (last >= 0 && segments[last].segmentParent != null) segments[last].segmentParent.SetActive(true);
     }
 
     public void DetectBiomes()
@@ -269,6 +280,17 @@ public class Campfire : MonoBehaviourPun, IInteractibleConstant
 
     public bool Lit => state == FireState.Lit;
 
+    /// <summary>True when every living character is near the fire.</summary>
+    public bool EveryoneInRange()
+    {
+        foreach (var c in Character.AllCharacters)
+            if (c != null && !c.data.dead && Vector3.Distance(c.Center, transform.position) > 15f) return false;
+        return true;
+    }
+
+    /// <summary>Lights the fire at once (for testing).</summary>
+    public void DebugLight() => Light_Rpc(true);
+
     public bool holdOnFinish => false;
 
     public bool IsInteractible(Character interactor) => state == FireState.Off;
@@ -306,6 +328,9 @@ public class RespawnChest : MonoBehaviourPun, IInteractibleConstant
 {
     [SerializeField] private Segment segmentNumber;
 
+    /// <summary>Raised when the statue revives someone.</summary>
+    public event Action<Character> ReviveUsed;
+
     public Segment SegmentNumber
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -328,11 +353,17 @@ public class RespawnChest : MonoBehaviourPun, IInteractibleConstant
     public string GetInteractionText() => "REVIVE";
     public string GetName() => "SCOUT STATUE";
 
+    void RevivePlayer(Character character)
+    {
+        character.photonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, transform.position + Vector3.up * 2f, true, (int)SegmentNumber);
+        ReviveUsed?.Invoke(character);
+    }
+
     public void RevivePlayers()
     {
         foreach (var character in Character.AllCharacters)
             if (character != null && character.data.dead)
-                character.photonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, transform.position + Vector3.up * 2f, true);
+                RevivePlayer(character);
         if (SegmentNumber == Segment.Beach && MapHandler.Instance != null) MapHandler.Instance.baseCampRevived = true;
     }
 }
@@ -341,6 +372,8 @@ public class RespawnChest : MonoBehaviourPun, IInteractibleConstant
 public class PeakHandler : Singleton<PeakHandler>
 {
     public bool summonedHelicopter;
+    public bool isPlayingCinematic;
+    public GameObject peakSequence;
     public bool endCutsceneStarted;
 
     public void SummonHelicopter() => summonedHelicopter = true;
@@ -363,6 +396,8 @@ public class MountainProgressHandler : Singleton<MountainProgressHandler>
         public string localizedTitle;
         public Transform transform;
         public Segment segment;
+        public Biome.BiomeType biome;
+        public AudioClip clip;
         public bool Reached;
         public float height;
     }
@@ -430,6 +465,9 @@ public class SpawnPoint : MonoBehaviour
 
     public int index;
     public bool startPassedOut;
+
+    /// <summary>The spawn point of the local player.</summary>
+    public static SpawnPoint LocalSpawnPoint => GetSpawnPoint(PhotonNetwork.LocalPlayer != null ? PhotonNetwork.LocalPlayer.ActorNumber : 1);
 
     private void OnEnable() { if (!allSpawnPoints.Contains(this)) allSpawnPoints.Add(this); }
 

@@ -15,6 +15,7 @@ public class Player : MonoBehaviourPun
 
     public ItemSlot[] itemSlots;
     public BackpackSlot backpackSlot;
+    public ItemSlot tempFullSlot = new ItemSlot(250);
     public Character character;
     public CharacterCustomizationData customizationData = new CharacterCustomizationData();
     public bool hasClosedEndScreen;
@@ -151,6 +152,8 @@ public static class PlayerHandler
 public class PlayerConnectionLog : MonoBehaviourPunCallbacks
 {
     public readonly List<string> messages = new List<string>();
+    public Color joinedColor = new Color(0.6f, 1f, 0.6f);
+    public Color leftColor = new Color(1f, 0.6f, 0.6f);
 
     public override void OnPlayerEnteredRoom(Photon.Realtime.Player newPlayer) => AddMessage(newPlayer.NickName + " joined");
 

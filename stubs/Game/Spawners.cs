@@ -115,6 +115,7 @@ public class PropSpawner : MonoBehaviour
         public Transform spawnerTransform;
         public int spawnCount;
         public float placementDistance;
+        public Vector2 placement;
     }
 
     public GameObject[] props = Array.Empty<GameObject>();
@@ -149,15 +150,25 @@ public class PropSpawner : MonoBehaviour
         currentSpawns = 0;
     }
 
-    /// <summary>Fills the area up to nrOfSpawns (a bounded number of attempts).</summary>
+    /// <summary>Fills the area up to nrOfSpawns (a bounded number of attempts) at once.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Go()
     {
-        Clear();
-        if (UnityEngine.Random.value > chanceToUseSpawner) return;
+        var steps = SpawnNew(true);
+        while (steps.MoveNext()) { }
+    }
+
+    /// <summary>Fills the area step by step (one attempt per step).</summary>
+    public IEnumerator SpawnNew(bool clear)
+    {
+        if (clear) Clear();
+        if (UnityEngine.Random.value > chanceToUseSpawner) yield break;
         int attempts = nrOfSpawns * 20;
         for (int i = 0; i < attempts && currentSpawns < nrOfSpawns; i++)
+        {
             if (TryToSpawn()) currentSpawns++;
+            yield return null;
+        }
     }
 
     public void Spawn() => Go();
@@ -204,6 +215,8 @@ public abstract class PropSpawnerConstraint
     public string name;
     public bool mute;
 
+    public bool Muted => mute;
+
     public abstract bool CheckConstraint(PropSpawner.SpawnData spawnData);
 
     public virtual void ShowGizmos(Transform transform) { }
@@ -230,31 +243,46 @@ public abstract class PropSpawnerConstraintPost
 /// <summary>Places decoration under its root (a coroutine over frames).</summary>
 public class DecorSpawner : MonoBehaviour
 {
-    public GameObject[] decor = Array.Empty<GameObject>();
+    public GameObject[] props = Array.Empty<GameObject>();
+    public List<GameObject> spawnedObjects = new List<GameObject>();
     public int count = 20;
     public float radius = 10f;
 
     public void Spawn() => StartCoroutine(Execute());
 
+    public void Clear()
+    {
+        foreach (var go in spawnedObjects) if (go != null) DestroyImmediate(go);
+        spawnedObjects.Clear();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator Execute()
     {
-        for (int i = 0; i < count && decor.Length > 0; i++)
+        for (int i = 0; i < count && props.Length > 0; i++)
         {
             var at = transform.position + new Vector3(UnityEngine.Random.Range(-radius, radius), 0f, UnityEngine.Random.Range(-radius, radius));
-            HelperFunctions.SpawnPrefab(decor[i % decor.Length], at, Quaternion.identity, transform);
+            if (props[i % props.Length] != null) spawnedObjects.Add(HelperFunctions.SpawnPrefab(props[i % props.Length], at, Quaternion.identity, transform));
             if (i % 10 == 9) yield return null;
         }
     }
 }
 
 /// <summary>Checks that a spot has something solid behind it (a rock's spine), for spawned props.</summary>
-public class SpineCheck : MonoBehaviour
+public class SpineCheck : CustomSpawnCondition
 {
     public float distance = 2f;
+    public Transform spine;
+    public UnityEngine.Events.UnityEvent successEvent = new UnityEngine.Events.UnityEvent();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool CheckCondition() => Physics.Raycast(transform.position, -transform.up, out RaycastHit _, distance);
+    public override bool CheckCondition(PropSpawner.SpawnData data)
+    {
+        var from = spine != null ? spine : transform;
+        bool ok = Physics.Raycast(from.position, -from.up, out RaycastHit _, distance);
+        if (ok) successEvent?.Invoke();
+        return ok;
+    }
 }
 
 // ---- the constraint and modifier kinds ----
@@ -284,14 +312,14 @@ public class PSC_Height : PropSpawnerConstraint
 [Serializable]
 public class PSC_Perlin : PropSpawnerConstraint
 {
-    public float scale = 0.1f;
-    public float minValue = 0.5f;
-    public float maxValue = 1f;
+    public float perlinSize = 10f;
+    public Vector2 perlinOffset;
+    public Vector2 minMax = new Vector2(0.5f, 1f);
 
     public override bool CheckConstraint(PropSpawner.SpawnData spawnData)
     {
-        float v = Mathf.PerlinNoise(spawnData.pos.x * scale, spawnData.pos.z * scale);
-        return v >= minValue && v <= maxValue;
+        float v = Mathf.PerlinNoise(spawnData.pos.x / perlinSize + perlinOffset.x, spawnData.pos.z / perlinSize + perlinOffset.y);
+        return v >= minMax.x && v <= minMax.y;
     }
 }
 
@@ -299,6 +327,8 @@ public class PSC_Perlin : PropSpawnerConstraint
 public class PSC_SameTypeDistance : PropSpawnerConstraint
 {
     public float minDistance = 1f;
+    public bool findAllSpawners;
+    public Vector3 axisMultipliers = Vector3.one;
 
     public override bool CheckConstraint(PropSpawner.SpawnData spawnData) => true;
 }
@@ -306,14 +336,15 @@ public class PSC_SameTypeDistance : PropSpawnerConstraint
 [Serializable]
 public class PSC_CircleMask : PropSpawnerConstraint
 {
-    public float radius = 10f;
+    public float circleSize = 10f;
+    public Vector3 offset;
     public bool inverted;
 
     public override bool CheckConstraint(PropSpawner.SpawnData spawnData)
     {
         if (spawnData.spawnerTransform == null) return true;
-        var d = spawnData.pos - spawnData.spawnerTransform.position;
-        bool inside = new Vector2(d.x, d.z).magnitude <= radius;
+        var d = spawnData.pos - (spawnData.spawnerTransform.position + offset);
+        bool inside = new Vector2(d.x, d.z).magnitude <= circleSize;
         return inside != inverted;
     }
 }
@@ -380,20 +411,20 @@ public class PSC_VolumeLight : PropSpawnerConstraint
 [Serializable]
 public class PSM_RandomScale : PropSpawnerMod
 {
-    public float minScale = 1f;
-    public float maxScale = 1f;
+    public float minScaleMult = 1f;
+    public float maxScaleMult = 1f;
 
     public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData)
-        => spawned.transform.localScale *= UnityEngine.Random.Range(minScale, maxScale);
+        => spawned.transform.localScale *= UnityEngine.Random.Range(minScaleMult, maxScaleMult);
 }
 
 [Serializable]
 public class PSM_RandomRotation : PropSpawnerMod
 {
-    public Vector3 rotation = new Vector3(0f, 360f, 0f);
+    public Vector3 maxRotation = new Vector3(0f, 360f, 0f);
 
     public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData)
-        => spawned.transform.Rotate(new Vector3(UnityEngine.Random.Range(-rotation.x, rotation.x), UnityEngine.Random.Range(-rotation.y, rotation.y), UnityEngine.Random.Range(-rotation.z, rotation.z)), Space.Self);
+        => spawned.transform.Rotate(new Vector3(UnityEngine.Random.Range(-maxRotation.x, maxRotation.x), UnityEngine.Random.Range(-maxRotation.y, maxRotation.y), UnityEngine.Random.Range(-maxRotation.z, maxRotation.z)), Space.Self);
 }
 
 [Serializable]
@@ -409,8 +440,11 @@ public class PSM_NormalOffset : PropSpawnerMod
 [Serializable]
 public class PSM_SetUpRotationToNormal : PropSpawnerMod
 {
+    public float minEffect = 1f;
+    public float maxEffect = 1f;
+
     public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData)
-        => spawned.transform.rotation = Quaternion.FromToRotation(Vector3.up, spawnData.normal) * spawned.transform.rotation;
+        => spawned.transform.rotation = Quaternion.Slerp(spawned.transform.rotation, Quaternion.FromToRotation(Vector3.up, spawnData.normal) * spawned.transform.rotation, UnityEngine.Random.Range(minEffect, maxEffect));
 }
 
 [Serializable]
@@ -423,10 +457,12 @@ public class PSM_SetForwardRotationToNormal : PropSpawnerMod
 [Serializable]
 public class PSM_UpLerp : PropSpawnerMod
 {
-    public float lerp = 0.5f;
+    public float minUpLerp;
+    public float maxUpLerp = 1f;
+    public float randomPow = 1f;
 
     public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData)
-        => spawned.transform.up = Vector3.Lerp(spawned.transform.up, Vector3.up, lerp);
+        => spawned.transform.up = Vector3.Lerp(spawned.transform.up, Vector3.up, Mathf.Lerp(minUpLerp, maxUpLerp, Mathf.Pow(UnityEngine.Random.value, randomPow)));
 }
 
 [Serializable]

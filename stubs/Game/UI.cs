@@ -92,7 +92,7 @@ public class MainMenuJoinRoomPage : MonoBehaviour
     public string roomCode = "";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void JoinRoom(string room)
+    public void JoinRoom(string room)
     {
         if (string.IsNullOrEmpty(room)) return;
         NetworkingUtilities.EnteringRoom = true;
@@ -191,7 +191,7 @@ public class GUIManager : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OpenBackpackWheel(BackpackReference backpackReference, int slotCount = 4, BackpackReference.BackpackType backpackType = BackpackReference.BackpackType.Equipped)
+    public void OpenBackpackWheel(BackpackReference backpackReference, int slotCount = 4, BackpackSlot.BackpackType backpackType = BackpackSlot.BackpackType.Backpack)
     {
         wheelActive = true;
         backpackWheel.gameObject.SetActive(true);
@@ -305,6 +305,23 @@ public class BackpackWheelSlice : MonoBehaviour
 public class StaminaBar : MonoBehaviour
 {
     public float staminaValue;
+    public RectTransform fullBar;
+    public RectTransform extraBar;
+
+    private void Awake()
+    {
+        fullBar = Bar("FullBar");
+        extraBar = Bar("ExtraBar");
+    }
+
+    RectTransform Bar(string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(transform, false);
+        var rt = go.AddComponent<RectTransform>();
+        rt.sizeDelta = new Vector2(600f, 20f);
+        return rt;
+    }
     public float extraStaminaValue;
 
     private void Update()
@@ -321,6 +338,7 @@ public class PlayerName : MonoBehaviour
 {
     public TextMeshProUGUI text;
     public Character character;
+    public CharacterInteractible characterInteractable;
     public CanvasGroup group;
 
     private void Awake()
@@ -361,6 +379,7 @@ public class UIPlayerNames : MonoBehaviour
         var tag = playerNameText[index];
         var c = index < Character.AllCharacters.Count ? Character.AllCharacters[index] : null;
         tag.character = c;
+        tag.characterInteractable = c != null ? c.refs.interactible : null;
         tag.text.text = c != null ? c.characterName : "";
         tag.transform.position = position;
         tag.gameObject.SetActive(visible);
@@ -432,6 +451,9 @@ public class MainCameraMovement : MonoBehaviour
 {
     public static Character specCharacter;
     public static bool isSpectating;
+
+    public Quaternion physicsRot = Quaternion.identity;
+    public float ragdollCam;
 
     private void Awake()
     {
