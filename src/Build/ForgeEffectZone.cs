@@ -6,7 +6,6 @@ using LorviNex.Editor;
 using LorviNex.Format;
 using LorviNex.Npc;
 using LorviNex.Teams;
-using LorviNex.UI;
 
 namespace LorviNex.Build
 {

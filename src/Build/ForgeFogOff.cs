@@ -10,7 +10,6 @@ using BepInEx;
 using LorviNex.Editor;
 using LorviNex.Expedition;
 using LorviNex.Format;
-using LorviNex.Update;
 
 namespace LorviNex.Build
 {

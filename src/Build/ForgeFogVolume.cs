@@ -13,7 +13,6 @@ using Zorro.Core;
 using LorviNex.Editor;
 using LorviNex.Expedition;
 using LorviNex.Format;
-using LorviNex.Update;
 using Object = UnityEngine.Object;
 
 namespace LorviNex.Build

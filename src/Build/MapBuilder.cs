@@ -184,11 +184,11 @@ internal static class MapBuilder
             total > 0 ? (float)finished / total : 1f);
 
     /// <summary>Ein Felsgebilde bauen, markieren und gestalten.</summary>
-    internal static GameObject BuildRock(PeakMap map, int i, Transform root, BuildReport report, bool keep = false)
+    internal static GameObject BuildRock(PeakMap map, int i, Transform root, BuildReport report, bool keepReport = false)
     {
         var spec = map.Rocks[i];
         if (spec == null) return null;
-        var go = RockBuilder.Build(spec, root, report, keep);
+        var go = RockBuilder.Build(spec, root, report, keepReport);
         if (go == null) return null;
         ForgeTag.Attach(go, ForgeTag.Kind.Rock, i, ForgeTag.MarkerType.SpawnPoint);
         if (!RuntimeGenerator.InBuild) TerrainCut.ApplyAll(map, root);

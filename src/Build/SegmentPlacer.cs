@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using LorviNex.Format;
-using LorviNex.Utility;
 using LorviNex.Generation;
 
 /// <summary>

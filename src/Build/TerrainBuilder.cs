@@ -706,7 +706,7 @@ namespace LorviNex.Build
             int n = 0;
             foreach (var tag in root.GetComponentsInChildren<ForgeTag>(true))
             {
-                if (tag.kind != PartKind.Terrain) continue;
+                if (tag.kind != ForgeTag.Kind.Terrain) continue;
                 var mf = tag.GetComponent<MeshFilter>();
                 if (mf == null || mf.sharedMesh == null) continue;
                 Apply(tag.gameObject, mf.sharedMesh);

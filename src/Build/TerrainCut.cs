@@ -25,7 +25,7 @@ namespace LorviNex.Build
             if (root == null) return;
             foreach (var tag in root.GetComponentsInChildren<ForgeTag>(true))
             {
-                if (tag.kind == PartKind.Terrain) Apply(tag.gameObject, map);
+                if (tag.kind == ForgeTag.Kind.Terrain) Apply(tag.gameObject, map);
             }
         }
 
