@@ -18,6 +18,8 @@ namespace LorviNex.Build
         internal static readonly int Terrain = LayerMask.GetMask("Terrain");
         internal static readonly int TerrainMap = LayerMask.GetMask("Terrain", "Map");
         internal static readonly int TerrainMapDefault = LayerMask.GetMask("Terrain", "Map", "Default");
+        /// <summary>What a piece set over the map can rest on: the forge's own parts (terrain layer) over the map's ground.</summary>
+        internal static readonly int TerrainOverMap = LayerMask.GetMask("Terrain", "Map");
         /// <summary>
         /// This is a layer index, not a bitmask like the fields above, and it is -1 if no layer
         /// named "Terrain" exists.

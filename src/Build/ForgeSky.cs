@@ -124,6 +124,10 @@ internal sealed class ForgeSky : MonoBehaviour
         return null;
     }
 
+    /// <summary>A deep copy of a sky (JSON round trip), so a stage's own sky never shares fields with the map's.</summary>
+    internal static SkySpec Clone(SkySpec sky) =>
+        sky == null ? null : JsonConvert.DeserializeObject<SkySpec>(JsonConvert.SerializeObject(sky));
+
     /// <summary>Creates the persistent driver the first time it is called. Later calls do nothing.</summary>
     internal static void Ensure()
     {

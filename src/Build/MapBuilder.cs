@@ -192,7 +192,7 @@ internal static class MapBuilder
         if (go == null) return null;
         ForgeTag.Attach(go, ForgeTag.Kind.Rock, i, ForgeTag.MarkerType.SpawnPoint);
         if (!RuntimeGenerator.InBuild) TerrainCut.ApplyAll(map, root);
-        LookApplier.Apply(go, spec.Look, report, spec.Id, materialsExact: true);
+        LookApplier.Apply(go, spec.Look, report, spec.Id, worldUv: true);
         if (spec.Planet != null) ForgePlanet.Attach(go, spec.Planet, report, spec.Id);
         return go;
     }
@@ -213,7 +213,7 @@ internal static class MapBuilder
         RockMeshCleanup.ById[tag.Id] = tag;
 
         TerrainCut.Apply(go, map);
-        LookApplier.Apply(go, spec.Look, report, spec.Id, materialsExact: true);
+        LookApplier.Apply(go, spec.Look, report, spec.Id, worldUv: true);
 
         // Bewegt die Einheit das Stück, bekommt es keine eigene Bewegung dazu.
         if (!ForgeUnits.Moves(map, spec.Unit)) ForgeMotion.Attach(go, spec.Motion, report, spec.Id);
