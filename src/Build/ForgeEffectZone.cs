@@ -682,7 +682,7 @@ namespace LorviNex.Build
                         // Actions that fail still count as done.
                         if (e.Once == true && NpcManager.FlagOn(key)) break;
                         if (!mgr0.Check(e.If)) break;
-                        if (e.Once == true) mgr0.RunAction("flag:" + key);   // als erledigt merken
+                        if (e.Once == true) mgr0.RunAction("flag:" + key, null);   // als erledigt merken
                         mgr0.RunActions(e.Actions);
                         ForgeInteractUi.Say(e.Say, e.SayEn, false);
                         break;

@@ -21,6 +21,15 @@ namespace LorviNex.Build
         internal static UnitSpec? SpecOf(PeakMap? map, string? unit)
             => !string.IsNullOrEmpty(unit) && map?.Units != null && map.Units.TryGetValue(unit!, out var u) ? u : null;
 
+        /// Eintrag des Verbands in map.Units, angelegt, wenn es noch keinen gibt – etwa um ihm eine
+        /// Bewegung zu geben.
+        internal static UnitSpec MotionFor(PeakMap map, string unit)
+        {
+            map.Units ??= new Dictionary<string, UnitSpec>();
+            if (!map.Units.TryGetValue(unit, out var u)) map.Units[unit] = u = new UnitSpec();
+            return u;
+        }
+
         /// <summary>
         /// A unit moves if its motion has content or only a hit setting.
         /// </summary>
@@ -172,7 +181,7 @@ namespace LorviNex.Build
             }
             // Varianten-Vorschau nur außerhalb des Spiel-Aufbaus.
             if (!RuntimeGenerator.InBuild)
-                ForgeVariants.Apply(map, root, ForgeVariants.PreviewRoll);
+                ForgeVariants.Apply(map, root, ForgeVariants.PreviewRoll, false);
         }
 
         /// ForgeHit, ForgeMotion und einen kinematischen Rigidbody vom Objekt

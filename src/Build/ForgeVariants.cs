@@ -103,6 +103,20 @@ namespace LorviNex.Build
             return hide;
         }
 
+        /// <summary>
+        /// A fresh random roll like the one at take-off. Up to eight draws are tried for one whose
+        /// hidden set differs from the current preview's, so rolling again shows a change when the
+        /// map allows one.
+        /// </summary>
+        internal static int Roll(PeakMap map)
+        {
+            var shown = PreviewRoll.HasValue ? Hidden(map, PreviewRoll.Value) : null;
+            int roll = UnityEngine.Random.Range(1, int.MaxValue);
+            for (int i = 0; i < 8 && shown != null && Hidden(map, roll).SetEquals(shown); i++)
+                roll = UnityEngine.Random.Range(1, int.MaxValue);
+            return roll;
+        }
+
         /// <summary>FNV-1a based hash to 0..1 (the same roll and key always give the same value).</summary>
         internal static float Hash01(int roll, string key)
         {

@@ -110,7 +110,7 @@ namespace LorviNex.Build
         }
 
         /// <summary>Warp a character exactly like the cheat does (<c>poof</c> = Peak's teleport dust).</summary>
-        internal static void To(Character c, Vector3 spot, bool poof, float? yaw = null, bool allowVoid = false)
+        internal static void To(Character c, Vector3 spot, bool poof = true, float? yaw = null, bool allowVoid = false)
         {
             if (c == null) return;
             // Starting a warp while one is running could be overwritten; the call is repeated

@@ -355,7 +355,7 @@ namespace LorviNex.Build
                 return null;
             }
             // Only standing pieces are checked for tilt; other shapes never get a warning here.
-            if (profile.Shape != PlacementProfiles.Shape.Standing) return null;
+            if (profile.Shape != PlacementProfiles.Form.Steher) return null;
             var tilt = TiltOf(s);
             if (tilt == Tilt.Zufaellig)
                 return english

@@ -46,7 +46,7 @@ namespace LorviNex.Build
                     list.Add(found);
                     continue;
                 }
-                var close = PrefabCatalog.Suggest(name, limit: 5);
+                var close = PrefabCatalog.Suggest(name, max: 5);
                 report.Warn($"scatter '{spec.Name}': Prefab '{name}' unbekannt."
                             + (close.Count > 0 ? $" Ähnlich: {string.Join(", ", close)}" : ""));
             }
@@ -61,7 +61,7 @@ namespace LorviNex.Build
                 report.Error($"scatter '{spec.Name}': kein einziges Prefab auflösbar — Streufläche entfällt.");
                 return null;
             }
-            string parkedBy = PlacementSetup.CheckIn(spec);
+            string parkedBy = PlacementSetup.CheckIn(spec, false);
             if (parkedBy != null)
                 report.Warn($"scatter '{spec.Name}': " + parkedBy);
 
