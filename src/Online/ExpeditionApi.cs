@@ -48,7 +48,7 @@ namespace LorviNex.Online
             // sent authenticated.
             bool session = false;
             yield return PmfSession.Ensure(v => session = v);
-            yield return PmfApi.Send("POST", "/expeditions/roll", body, ok, fail, auth: session);
+            yield return PmfApi.Send("POST", "/expeditions/roll", body, ok, fail, session: session);
         }
 
         /// <summary>GET /expeditions/code/{code} – same list as the roll.</summary>
@@ -107,7 +107,7 @@ namespace LorviNex.Online
                 JObject created = null;
                 ApiError err = null;
                 yield return PmfApi.Send("POST", "/uploads", request,
-                    (Action<JObject>)(r => created = r), (Action<ApiError>)(x => err = x), auth: true);
+                    (Action<JObject>)(r => created = r), (Action<ApiError>)(x => err = x), session: true);
                 if (err != null) { fail(err); yield break; }
 
                 string uploadId = (string)created?["uploadId"] ?? "";
@@ -123,7 +123,7 @@ namespace LorviNex.Online
 
                 JObject fin = null;
                 yield return PmfApi.Send("POST", "/uploads/" + uploadId + "/finalize", new JObject(),
-                    (Action<JObject>)(r => fin = r), (Action<ApiError>)(x => err = x), auth: true);
+                    (Action<JObject>)(r => fin = r), (Action<ApiError>)(x => err = x), session: true);
                 if (err != null) { fail(err); yield break; }
 
                 // The HTTP call can succeed while the server still rejects the file; only state
@@ -222,8 +222,8 @@ namespace LorviNex.Online
         {
             JObject res = null; ApiError e = null;
             yield return PmfApi.Send("POST", "/expeditions/started", body,
-                (Action<JObject>)(v => res = v), (Action<ApiError>)(x => e = x), auth: true,
-                extraHeaders: Moderation.Unlocked ? Moderation.TokenHeaders() : null);
+                (Action<JObject>)(v => res = v), (Action<ApiError>)(x => e = x), session: true,
+                headers: Moderation.Unlocked ? Moderation.TokenHeaders() : null);
             if (e != null) Plugin.Log.LogWarning($"[Forge/Online] Expeditionsstart melden: {e}");
             else Plugin.Log.LogInfo($"[Forge/Online] Expeditionsstart gemeldet ({(lobby ? $"Lobby, {players} Spieler" : "solo")}, {stages} Biome, " +
                 $"{(res?.Value<bool?>("counted") == true ? "gezählt" : "nicht gezählt")}{(Moderation.Unlocked ? ", als Moderations-Test" : "")}).");

@@ -152,8 +152,8 @@ namespace LorviNex.Online
             Manifest got = null;
             ApiError err = null;
             yield return PmfApi.Get<Manifest>(ManifestPath(r), m => got = m,
-                e => err = e, withUser: true,
-                extraHeaders: PmfApi.GrantHeaders(r.Grant));
+                e => err = e, session: true,
+                headers: PmfApi.GrantHeaders(r.Grant));
             if (err != null)
             {
                 fail?.Invoke(err);
@@ -466,7 +466,7 @@ namespace LorviNex.Online
                             // correct after the task leaves the active list. Example: baseDone 10
                             // MB, a 4 MB file finishes, baseDone becomes 14 MB.
                             baseDone += a.File.Size;
-                            p.FileDone();
+                            p.FileDone(skipped: false);
                         }
                     }
                     yield return null;
@@ -958,8 +958,8 @@ namespace LorviNex.Online
                     // Downloads go to a ".dl" temp file. The target is replaced only after the
                     // size and hash checks below pass.
                     yield return PmfApi.Download(MapDownloader.FilePath(File.Sha256), temp, null, Child, () => Job.CancelRequested,
-                        () => ok = true, e => err = e, withUser: true,
-                        extraHeaders: PmfApi.GrantHeaders(Job.Ref?.Grant));
+                        () => ok = true, e => err = e, session: true,
+                        headers: PmfApi.GrantHeaders(Job.Ref?.Grant));
                     if (Job.CancelRequested)
                     {
                         break;

@@ -112,10 +112,10 @@ namespace LorviNex.Online {
           if (peak.IsBiome) {
             var state = BiomeFinish.StatusOf(peak, mapDir, out var rec);
             if (state != BiomeFinish.State.Done)
-              P("biome_not_finished", state == BiomeFinish.State.Missing
+              P("biome_not_finished", state == BiomeFinish.State.Never
                   ? "Das Biom ist noch nicht fertig gerechnet – im Editor Karte › Biom › „Fertig rechnen“, dann veröffentlichen."
                   : "Fertig gerechnet ist veraltet (Inhalt seitdem geändert) – im Editor Karte › Biom › „Fertig rechnen“, dann veröffentlichen.",
-                state == BiomeFinish.State.Missing
+                state == BiomeFinish.State.Never
                   ? "The biome isn't finished yet – in the editor Map › Biome › “Finish biome”, then publish."
                   : "The finish is out of date (content changed since) – in the editor Map › Biome › “Finish biome”, then publish.");
             else if (rec != null && rec.Errors > 0)
@@ -283,9 +283,9 @@ namespace LorviNex.Online {
       // whether it was found as an absolute path or built from a map-relative "/" path.
       var skip = new HashSet<string>(pending.Select(p => Path.GetFullPath(p.File)), System.StringComparer.OrdinalIgnoreCase);
       var missing = ModelRefs.MissingUnder(dir)
-        .Where(m => (usage == null || !usage.IsUnused(m.Rel)) && !skip.Contains(Path.GetFullPath(Path.Combine(dir, m.Rel.Replace('/', Path.DirectorySeparatorChar))))).ToList();
+        .Where(m => (usage == null || !usage.IsUnused(m.Model)) && !skip.Contains(Path.GetFullPath(Path.Combine(dir, m.Model.Replace('/', Path.DirectorySeparatorChar))))).ToList();
       if (missing.Count == 0) return;
-      var names = string.Join(", ", missing.Take(3).Select(m => m.Cache)) + (missing.Count > 3 ? " …" : "");
+      var names = string.Join(", ", missing.Take(3).Select(m => m.Missing)) + (missing.Count > 3 ? " …" : "");
       c.Problems.Add(("model_file_missing", $"{missing.Count} Datei(en), auf die ein 3D-Modell verweist, fehlen ({names}) – ohne sie wäre das Modell bei allen anderen weiß. Das Modell neu aus dem 3D-Asset übernehmen.",
         $"{missing.Count} file(s) a 3D model points to are missing ({names}) – without them the model would be white for everyone else. Take the model over from the 3D asset again."));
     }
@@ -403,7 +403,7 @@ namespace LorviNex.Online {
       src.Check = (limits, gameBuild) => Check(mapDir, limits, gameBuild);
       // The Files delegate ignores the id, because a map folder's file set does not depend on the
       // workshop id.
-      src.Files = _ => UploadFiles(mapDir, null, MapUsage.Of(mapDir), out _);
+      src.Files = _ => UploadFiles(mapDir, null, MapUsage.Of(mapDir), out int _);
       src.Generated = _ => {
         var gen = new Dictionary<string, byte[]>(System.StringComparer.Ordinal);
         var credits = CreditsJson(mapDir);

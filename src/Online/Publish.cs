@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using LorviNex.MapFormat;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -79,12 +78,12 @@ namespace LorviNex.Online
         internal long LargestFileBytes;
         internal string LargestFile = "";
         internal int FileCount;
-        internal readonly List<(string code, string path, string detail)> Problems =
+        internal readonly List<(string code, string de, string en)> Problems =
             new List<(string, string, string)>();
         internal readonly List<(string rel, int w, int h)> OversizeTextures   = new List<(string, int, int)>();
-        internal readonly List<(string rel, string shaders, string prefab, long bytes)> UnoptimizedModels =
+        internal readonly List<(string rel, string why, string whyEn, long bytes)> UnoptimizedModels =
             new List<(string, string, string, long)>();
-        internal readonly List<(string code, string detail)> Notes            = new List<(string, string)>();
+        internal readonly List<(string de, string en)> Notes            = new List<(string, string)>();
     }
 
     internal sealed class OnlineLink
