@@ -303,7 +303,9 @@ namespace LorviNex.Tests
             {
                 var r = CatalogueEntry("map", map.Id);
                 bool? voted = null, reported = null;
-                OnlineCatalog.Vote(r, 4, (ok, de, en) => voted = ok);
+                // The entry may have been loaded as the author before (Mine sticks), so the vote
+                // is forced and the server judges whose it is.
+                OnlineCatalog.Vote(r, 4, (ok, de, en) => voted = ok, force: true);
                 Assert.True(Until(() => voted != null) && voted == true, "vote refused");
                 Assert.Equal(4, r.MyVote);
                 Assert.True(r.VoteCount >= 1);
