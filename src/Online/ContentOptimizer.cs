@@ -22,7 +22,6 @@ namespace LorviNex.Online
         /// <summary>One model that still needs optimizing.</summary>
         internal sealed class Pending
         {
-            internal string Kind = "";
             /// <summary>The content folder the model belongs to.</summary>
             internal string Dir = "";
             /// <summary>Path relative to <see cref="Dir"/>, with '/'.</summary>
@@ -37,8 +36,9 @@ namespace LorviNex.Online
 
         /// <summary>
         /// Models below <paramref name="dir"/> that need optimizing under <paramref name="settings"/>
-        /// (null = defaults). With a <paramref name="usage"/> report, models the map no longer uses
-        /// are left out; downloaded content is never listed (it is not changed).
+        /// (null = defaults). Every <paramref name="kind"/> (map, asset, item) is searched the same
+        /// way; with a <paramref name="usage"/> report, models the map no longer uses are left out;
+        /// downloaded content is never listed (it is not changed).
         /// </summary>
         internal static List<Pending> Find(string kind, string dir, ModelOptimizer.Settings settings, MapUsage usage)
         {
@@ -54,7 +54,6 @@ namespace LorviNex.Online
                 if (info.IsOptimized(settings.MaxTextureLarge, settings.MaxTriangles, out string whyDe, out string whyEn)) continue;
                 list.Add(new Pending
                 {
-                    Kind = kind ?? "",
                     Dir = dir,
                     Rel = rel,
                     File = file.FullName,
