@@ -20,27 +20,39 @@ public enum BodypartType
 public class Bodypart : MonoBehaviour
 {
     public BodypartType partType;
-    public Rigidbody rig;
+    public Rigidbody Rig;
     public Character character;
+    Vector3 _restLocalPosition;
+    Quaternion _restLocalRotation;
 
     private void Awake()
     {
-        if (rig == null) rig = GetComponent<Rigidbody>();
+        if (Rig == null) Rig = GetComponent<Rigidbody>();
+        _restLocalPosition = transform.localPosition;
+        _restLocalRotation = transform.localRotation;
         if (character == null) character = GetComponentInParent<Character>();
     }
 
-    public void AddForce(Vector3 force, ForceMode mode) { if (rig != null) rig.AddForce(force, mode); }
+    public void AddForce(Vector3 force, ForceMode mode) { if (Rig != null) Rig.AddForce(force, mode); }
+
+    /// <summary>Back to the part's rest pose under the character.</summary>
+    public void ResetTransform()
+    {
+        transform.localPosition = _restLocalPosition;
+        transform.localRotation = _restLocalRotation;
+        if (Rig != null) Rig.linearVelocity = Vector3.zero;
+    }
 
     /// <summary>The parasol's drag on this part's velocity.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ParasolDrag(float drag, float xzDrag, bool ignoreRagdoll)
     {
-        if (rig == null) return;
-        var v = rig.linearVelocity;
+        if (Rig == null) return;
+        var v = Rig.linearVelocity;
         if (v.y < 0f) v.y *= 1f - drag * Time.fixedDeltaTime;
         v.x *= 1f - xzDrag * Time.fixedDeltaTime;
         v.z *= 1f - xzDrag * Time.fixedDeltaTime;
-        rig.linearVelocity = v;
+        Rig.linearVelocity = v;
     }
 }
 
@@ -289,7 +301,7 @@ public class Character : MonoBehaviourPun
         return null;
     }
 
-    public Rigidbody GetBodypartRig(BodypartType type) => GetBodypart(type)?.rig;
+    public Rigidbody GetBodypartRig(BodypartType type) => GetBodypart(type)?.Rig;
 
     // ---- stamina ----
 
@@ -325,15 +337,15 @@ public class Character : MonoBehaviourPun
         float k = UnityEngine.Random.Range(minRandomMultiplier, maxRandomMultiplier);
         if (refs.ragdoll != null)
             foreach (var part in refs.ragdoll.partList)
-                if (part != null && part.rig != null) part.rig.AddForce(force * k, ForceMode.Acceleration);
+                if (part != null && part.Rig != null) part.Rig.AddForce(force * k, ForceMode.Acceleration);
     }
 
     public void AddForceAtPosition(Vector3 force, Vector3 position, float radius)
     {
         if (refs.ragdoll == null) return;
         foreach (var part in refs.ragdoll.partList)
-            if (part != null && part.rig != null && Vector3.Distance(part.transform.position, position) <= radius)
-                part.rig.AddForce(force, ForceMode.Acceleration);
+            if (part != null && part.Rig != null && Vector3.Distance(part.transform.position, position) <= radius)
+                part.Rig.AddForce(force, ForceMode.Acceleration);
     }
 
     // ---- falling, passing out, death, revive ----
@@ -442,7 +454,7 @@ public class Character : MonoBehaviourPun
         transform.position += delta;
         if (refs.ragdoll != null)
             foreach (var part in refs.ragdoll.partList)
-                if (part != null && part.rig != null) part.rig.linearVelocity = Vector3.zero;
+                if (part != null && part.Rig != null) part.Rig.linearVelocity = Vector3.zero;
         warping = false;
     }
 

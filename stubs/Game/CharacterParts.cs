@@ -504,8 +504,8 @@ public class CharacterRagdoll : MonoBehaviour
     {
         if (character == null) return;
         foreach (var part in partList)
-            if (part != null && part.rig != null && !part.rig.isKinematic && character.data.currentRagdollControll > 0f)
-                part.rig.linearVelocity = Vector3.Lerp(part.rig.linearVelocity, character.data.avarageVelocity, 0.1f);
+            if (part != null && part.Rig != null && !part.Rig.isKinematic && character.data.currentRagdollControll > 0f)
+                part.Rig.linearVelocity = Vector3.Lerp(part.Rig.linearVelocity, character.data.avarageVelocity, 0.1f);
     }
 
     public void MoveAllRigsInDirection(Vector3 delta)
@@ -524,7 +524,7 @@ public class CharacterRagdoll : MonoBehaviour
     public void HaltBodyVelocity()
     {
         foreach (var part in partList)
-            if (part != null && part.rig != null) part.rig.linearVelocity = Vector3.zero;
+            if (part != null && part.Rig != null) part.Rig.linearVelocity = Vector3.zero;
     }
 }
 

@@ -303,6 +303,9 @@ public class LightVolume : MonoBehaviour
         return volume != null;
     }
 
+    /// <summary>Fits the volume to the level's bounds.</summary>
+    public void SetSize() { }
+
     public float SamplePositionAlpha(Vector3 worldPos, bool clamp = true) => lightMapData == null ? 1f : lightMapData.Sample(worldPos);
     public Vector3Int gridRes = new Vector3Int(32, 32, 32);
 
@@ -330,6 +333,7 @@ public class LightVolume : MonoBehaviour
         public Vector3 gridOffset { get; set; }
 
         public bool HasCompressedData => rgbMapSlices.Length > 0;
+        public Texture3D Uncompressed;
 
         public float Sample(Vector3 worldPos) => 1f;
     }

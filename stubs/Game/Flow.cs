@@ -517,6 +517,7 @@ public class MapBaker : SingletonAsset<MapBaker>
     public class BiomeResult
     {
         public List<Biome.BiomeType> biomeTypes = new List<Biome.BiomeType>();
+        public List<string> variantNames = new List<string>();
     }
 
     public string[] ScenePaths;

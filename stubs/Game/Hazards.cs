@@ -29,6 +29,8 @@ public class JungleVine : CustomSpawnCondition
     public float minDist = 5f;
     public float maxDist = 30f;
     public float maxHeightDifference = 10f;
+    public float minDown = 1f;
+    public float maxDown = 4f;
     public GameObject startPoint;
     public GameObject endcap;
 

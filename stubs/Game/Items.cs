@@ -228,6 +228,8 @@ public class Item : MonoBehaviourPun, IInteractible
     public bool isUsingPrimary;
     public bool isUsingSecondary;
     public int carryWeight = 1;
+
+    public int CarryWeight => carryWeight;
     public bool canUseOnFriend;
     public bool finishedCast;
     public bool gliderHold;

@@ -47,6 +47,8 @@ public class SpawnConnectingBridge : CustomSpawnCondition
 /// <summary>Something a prop does after it was spawned.</summary>
 public abstract class PostSpawnBehavior : MonoBehaviour
 {
+    public bool mute;
+
     public abstract void RunBehavior(IEnumerable<GameObject> spawned);
 }
 
@@ -95,11 +97,13 @@ public class PropGrouper : MonoBehaviour
 public class SFX_Settings
 {
     public float volume = 1f;
+    public float volume_Variation;
     public float pitch = 1f;
     public float pitch_Variation;
+    public float dopplerLevel = 1f;
     public float range = 40f;
     public float cooldown;
-    public bool spatialBlend = true;
+    public float spatialBlend = 1f;
 }
 
 /// <summary>A sound effect asset: clips and settings.</summary>
@@ -121,6 +125,11 @@ public class Luggage : Spawner, IInteractibleConstant
 {
     public string displayName = "LUGGAGE";
     public bool opened;
+
+    public bool IsOpen => opened;
+
+    /// <summary>Opens without telling anyone (and without the sound).</summary>
+    public void OpenImmediatelyNoNotify() => OpenLuggageRPC(true);
 
     public bool holdOnFinish => false;
     public bool IsInteractible(Character interactor) => !opened;
@@ -160,6 +169,7 @@ public enum SpawnPool
 /// <summary>A shelf mushroom on a wall: something to stand on.</summary>
 public class ShelfShroom : MonoBehaviourPun
 {
+    public GameObject instantiateOnBreak;
     public float lifetime = 30f;
 }
 
@@ -172,7 +182,7 @@ public class CloudFungus : MonoBehaviourPun
 /// <summary>A placeholder for an item in a prop (shows the item, is not one).</summary>
 public class FakeItem : MonoBehaviour
 {
-    public Item realItem;
+    public Item realItemPrefab;
     public string itemName = "";
 }
 
@@ -196,6 +206,8 @@ public class Balloon : ItemActionBase
 public class Glider : ItemActionBase
 {
     public float extraDrag = 0.9f;
+    public float extraYDrag = 0.9f;
+    public GameObject sfxLoop;
     public float extraXZDrag = 0.98f;
     public float soarForwardForce = 5f;
 }
@@ -204,6 +216,8 @@ public class Glider : ItemActionBase
 public class Parasol : ItemActionBase
 {
     public bool isOpen;
+    public float extraYDrag = 0.9f;
+    public float extraXZDrag = 0.95f;
     public float drag = 2f;
     public float xzDrag = 0.5f;
 }
@@ -217,6 +231,7 @@ public class Parachute : MonoBehaviourPun
 /// <summary>A rope spool: an item that lays a rope where it is used.</summary>
 public class RopeSpool : ItemActionBase
 {
+    public bool isAntiRope;
     public float ropeLength = 20f;
     public int segments = 20;
 }
@@ -224,6 +239,7 @@ public class RopeSpool : ItemActionBase
 /// <summary>The hook that pulls a friend up to the user.</summary>
 public class RescueHook : ItemActionBase
 {
+    public float maxWallHookTime = 1.5f;
     public float range = 30f;
     public float pullForce = 20f;
 }
@@ -270,6 +286,13 @@ public class ClimbModifierSurface : MonoBehaviour
 public class BreakableBridge : MonoBehaviourPun
 {
     public float breakTime = 3f;
+
+    /// <summary>Gives each plank a collision modifier (so stepping on it counts).</summary>
+    public void AddCollisionModifiers()
+    {
+        foreach (var c in GetComponentsInChildren<Collider>(true))
+            if (c.GetComponent<CollisionModifier>() == null) c.gameObject.AddComponent<CollisionModifier>();
+    }
 }
 
 // ---- zones and weather ----
@@ -283,6 +306,9 @@ public class WaterZone : MonoBehaviour
 /// <summary>A zone with a special day's look.</summary>
 public class SpecialDayZone : MonoBehaviour
 {
+    public Bounds bounds = new Bounds(Vector3.zero, Vector3.one * 100f);
+    public Bounds outerBounds = new Bounds(Vector3.zero, Vector3.one * 140f);
+    public float blendSize = 40f;
     public DayNightProfile profile;
     public float blend = 1f;
 }
@@ -314,7 +340,7 @@ public class StormVisual : MonoBehaviour
 /// <summary>The gloom's status field (drowsiness in the dark).</summary>
 public class StatusFieldGloom : MonoBehaviour
 {
-    public float radius = 20f;
+    public Vector3 size = new Vector3(200f, 80f, 200f);
     public float statusAmountPerSecond = 0.01f;
 }
 
@@ -336,24 +362,43 @@ public class EruptionSpawner : MonoBehaviourPun
 /// <summary>Lava that rises over time in the caldera.</summary>
 public class LavaRising : MonoBehaviourPun
 {
-    public float startHeight;
-    public float endHeight = 100f;
+    public enum RisingFieldType { Lava, Water, Fog }
+
+    public RisingFieldType risingFieldType;
+    public Segment requiredSegment = Segment.Caldera;
+    public bool waitForEvent;
+    public bool started;
+    public Transform heightMinimumTransform;
+    public Transform lava;
+    public Transform topTransform;
+    public float initialWaitTime = 60f;
     public float travelTime = 600f;
+    public float timeTraveled;
+
+    private void Update()
+    {
+        if (!started)
+        {
+            if (waitForEvent || MapHandler.Instance == null || MapHandler.Instance.currentSegment < (int)requiredSegment) return;
+            initialWaitTime -= Time.deltaTime;
+            if (initialWaitTime > 0f) return;
+            started = true;
+        }
+        if (lava == null || topTransform == null || timeTraveled >= travelTime) return;
+        timeTraveled += Time.deltaTime;
+        float from = heightMinimumTransform != null ? heightMinimumTransform.position.y : lava.position.y;
+        var p = lava.position;
+        p.y = Mathf.Lerp(from, topTransform.position.y, timeTraveled / travelTime);
+        lava.position = p;
+    }
 }
 
 /// <summary>Spawns mushroom zombies.</summary>
 public class MushroomZombieSpawner : MonoBehaviourPun
 {
+    public bool cullRandomly = true;
     public GameObject zombiePrefab;
     public float spawnRadius = 5f;
-}
-
-/// <summary>Takes screenshots of the game view.</summary>
-public class Screenshotter : MonoBehaviour
-{
-    public static Screenshotter Instance;
-
-    private void Awake() => Instance = this;
 }
 
 /// <summary>The game's version shown in a corner.</summary>
@@ -390,12 +435,14 @@ namespace Peak
     public class ScoutStatue : MonoBehaviourPun
     {
         public int[] hasAmulets = new int[3];
+        public Transform gemSpot;
+        [SerializeField] private GameObject spawnedGem_master;
     }
 
     /// <summary>The area where a status field applies (bounds).</summary>
     public class StatusFieldBounds : MonoBehaviour
     {
-        public Bounds bounds = new Bounds(Vector3.zero, Vector3.one * 20f);
+        public Vector3 size = Vector3.one * 20f;
     }
 
     /// <summary>The void below the island.</summary>
@@ -404,6 +451,9 @@ namespace Peak
         public static VoidBiome instance;
 
         public static bool VoidBiomeActive => instance != null && instance.gameObject.activeInHierarchy;
+
+        public MapHandler.MapSegment segment;
+        public Transform[] spawnPoints = Array.Empty<Transform>();
 
         private void Awake() => instance = this;
     }
@@ -419,9 +469,29 @@ namespace Peak
     }
 
     /// <summary>The portal through the summit's gate.</summary>
-    public class PeakGatePortal : MonoBehaviourPun
+    public class PeakGatePortal : MonoBehaviourPun, IInteractibleConstant
     {
         public Transform destination;
+
+        public bool holdOnFinish => false;
+        public bool IsInteractible(Character interactor) => true;
+        public bool IsConstantlyInteractable(Character interactor) => true;
+        public float GetInteractTime(Character interactor) => 1f;
+        public void Interact(Character interactor) { }
+        public void CancelCast(Character interactor) { }
+        public void ReleaseInteract(Character interactor) { }
+        public void HoverEnter() { }
+        public void HoverExit() { }
+        public UnityEngine.Vector3 Center() => transform.position;
+        public Transform GetTransform() => transform;
+        public string GetInteractionText() => "ENTER";
+        public string GetName() => "GATE";
+
+        /// <summary>Takes the character through to the destination.</summary>
+        public void Interact_CastFinished(Character interactor)
+        {
+            if (interactor != null && destination != null) interactor.WarpPlayer(destination.position, true);
+        }
     }
 
     /// <summary>The parachute item.</summary>
@@ -490,5 +560,7 @@ namespace Peak.Island
     public class RavenPerch : MonoBehaviour
     {
         [SerializeField] private bool isAmbiencePerch;
+
+        public GameObject PerchedRaven;
     }
 }
