@@ -503,6 +503,91 @@ public class Action_RaycastDart : ItemAction
     }
 }
 
+public class Action_SuperJumpAmulet : Action_ApplyAffliction
+{
+    public float petrifyPerUse = 0.1f;
+}
+
+public class Action_InflictPoison : ItemAction
+{
+    public float poisonPerSecond = 0.05f;
+    public float inflictionTime = 5f;
+
+    public override void RunAction()
+    {
+        var target = character;
+        if (target?.refs.afflictions == null) return;
+        target.refs.afflictions.AddAffliction(new Affliction_PoisonOverTime { totalTime = inflictionTime, statusPerSecond = poisonPerSecond });
+    }
+}
+
+public class Action_Die : ItemAction
+{
+    public override void RunAction()
+    {
+        var target = character;
+        if (target != null && target.photonView != null) target.photonView.RPC("RPCA_Die", RpcTarget.All);
+    }
+}
+
+public class Action_SacrificeFriend : ItemAction { }
+
+public class Action_Numb : ItemAction
+{
+    public float numbTime = 10f;
+}
+
+public class Action_CallScoutmaster : ItemAction { }
+
+public class Action_AddOrRemoveThorns : ItemAction
+{
+    public int thornCount = 1;
+
+    public override void RunAction() => character?.refs.afflictions?.AdjustStatus(CharacterAfflictions.STATUSTYPE.Thorns, thornCount * 0.05f);
+}
+
+public class Action_ClearAllStatus : ItemAction
+{
+    public bool excludeCurse = true;
+
+    public override void RunAction() => character?.refs.afflictions?.ClearAllStatus(excludeCurse);
+}
+
+public class Action_ApplyInfiniteStamina : ItemAction
+{
+    public float buffTime = 10f;
+
+    public override void RunAction() => character?.refs.afflictions?.AddAffliction(new Affliction_InfiniteStamina { totalTime = buffTime });
+}
+
+public class Action_HealingGem : ItemAction
+{
+    public float healAmount = 0.5f;
+
+    public override void RunAction() => character?.refs.afflictions?.SubtractStatus(CharacterAfflictions.STATUSTYPE.Injury, healAmount);
+}
+
+public class Action_MoraleBoost : ItemAction
+{
+    public float boostRadius = 10f;
+    public float staminaAdd = 0.25f;
+
+    public override void RunAction()
+    {
+        var from = character;
+        if (from == null) return;
+        foreach (var c in Character.AllCharacters)
+            if (c != null && Vector3.Distance(c.Center, from.Center) <= boostRadius) c.AddExtraStamina(staminaAdd);
+    }
+}
+
+public class Action_LaunchPlayer : ItemAction
+{
+    public float launchForce = 30f;
+
+    public override void RunAction() => character?.AddForce(Vector3.up * launchForce);
+}
+
 public class Action_RandomMushroomEffect : ItemAction
 {
     public static int[] BadEffects = { 0, 2, 5 };

@@ -182,8 +182,40 @@ public class CloudFungus : MonoBehaviourPun
 /// <summary>A placeholder for an item in a prop (shows the item, is not one).</summary>
 public class FakeItem : MonoBehaviour
 {
+    public int index;
     public Item realItemPrefab;
     public string itemName = "";
+}
+
+/// <summary>Keeps the fake items (shrine offerings) of a level by index.</summary>
+public class FakeItemManager : MonoBehaviour
+{
+    public static FakeItemManager Instance;
+
+    public readonly Dictionary<int, FakeItem> fakeItems = new Dictionary<int, FakeItem>();
+
+    private void Awake()
+    {
+        Instance = this;
+        RefreshList();
+    }
+
+    private void OnDestroy() { if (Instance == this) Instance = null; }
+
+    public void RefreshList()
+    {
+        fakeItems.Clear();
+        foreach (var f in FindObjectsByType<FakeItem>(FindObjectsInactive.Include, FindObjectsSortMode.None)) fakeItems[f.index] = f;
+    }
+
+    public bool TryGetFakeItem(int index, out FakeItem item) => fakeItems.TryGetValue(index, out item);
+}
+
+/// <summary>Gives the rocks under some parents another material.</summary>
+public class RockMaterialSwapper : MonoBehaviour
+{
+    public Material mat;
+    public Transform[] parents = Array.Empty<Transform>();
 }
 
 /// <summary>How an item looks when used (the animation name).</summary>
