@@ -56,79 +56,78 @@ public class Bodypart : MonoBehaviour
     }
 }
 
+/// <summary>What a character knows about itself each frame.</summary>
+public class CharacterData : MonoBehaviour
+{
+    public bool dead;
+    public bool passedOut;
+    public bool fullyPassedOut;
+    public bool fullyConscious = true;
+    public bool zombified;
+    public bool isGrounded = true;
+    public bool isJumping;
+    public bool isClimbing;
+    public bool isRopeClimbing;
+    public bool isVineClimbing;
+    public bool isKicking;
+    public bool isInvincible;
+    public bool isInFog;
+    public bool isScoutmaster;
+    public bool isSprinting;
+    public bool isCrouching;
+    public bool isReaching;
+    public float sinceGrounded;
+    public float sinceJump;
+    public float sinceUnstuck;
+    public float sincePressReach;
+    public float sinceDied;
+    public float fallSeconds;
+    public float passOutValue;
+    public float currentStamina = 1f;
+    public float extraStamina;
+    public float staminaDelta;
+    public float targetHipHeight = 1f;
+    public float currentRagdollControll = 1f;
+    public float lowGravAmount;
+    public int climbingSpikeCount;
+    public bool hasClimbedSinceGrounded;
+    public bool staticClimbCost;
+    public float outOfStaminaClimbingFor;
+    public float sinceClimbHandle;
+    public float sinceClimbJump;
+    public float sinceGrabFriend;
+    public float sinceStartClimb;
+    public float slippy;
+    public float staminaMod = 1f;
+    public ClimbModifierSurface climbMod;
+    public List<int> checkpointFlags = new List<int>();
+    public Vector3 lookDirection = Vector3.forward;
+    public Vector3 lookDirection_Flat = Vector3.forward;
+    public Vector3 lookDirection_Right = Vector3.right;
+    public Vector3 lookDirection_Up = Vector3.up;
+    public Vector2 lookValues;
+    public Vector3 avarageVelocity;
+    public Vector3 groundPos;
+    public Vector3 groundNormal = Vector3.up;
+    public Vector3 climbPos;
+    public Vector3 climbNormal;
+    public RaycastHit climbHit;
+    public Item currentItem;
+    public ClimbHandle currentClimbHandle;
+    public JungleVine heldVine;
+    public Rope heldRope;
+    public Character carriedPlayer;
+    public Character carrier;
+
+    public bool isClimbingAnything => isClimbing || isRopeClimbing || isVineClimbing;
+
+    /// <summary>Forgets the checkpoints (campfires) this character passed.</summary>
+    public void DestroyCheckpointFlags() => checkpointFlags.Clear();
+}
+
 /// <summary>The player figure.</summary>
 public class Character : MonoBehaviourPun
 {
-    /// <summary>What a character knows about itself each frame.</summary>
-    [Serializable]
-    public class CharacterData
-    {
-        public bool dead;
-        public bool passedOut;
-        public bool fullyPassedOut;
-        public bool fullyConscious = true;
-        public bool zombified;
-        public bool isGrounded = true;
-        public bool isJumping;
-        public bool isClimbing;
-        public bool isRopeClimbing;
-        public bool isVineClimbing;
-        public bool isKicking;
-        public bool isInvincible;
-        public bool isInFog;
-        public bool isScoutmaster;
-        public bool isSprinting;
-        public bool isCrouching;
-        public bool isReaching;
-        public float sinceGrounded;
-        public float sinceJump;
-        public float sinceUnstuck;
-        public float sincePressReach;
-        public float sinceDied;
-        public float fallSeconds;
-        public float passOutValue;
-        public float currentStamina = 1f;
-        public float extraStamina;
-        public float staminaDelta;
-        public float targetHipHeight = 1f;
-        public float currentRagdollControll = 1f;
-        public float lowGravAmount;
-        public int climbingSpikeCount;
-        public bool hasClimbedSinceGrounded;
-        public bool staticClimbCost;
-        public float outOfStaminaClimbingFor;
-        public float sinceClimbHandle;
-        public float sinceClimbJump;
-        public float sinceGrabFriend;
-        public float sinceStartClimb;
-        public float slippy;
-        public float staminaMod = 1f;
-        public ClimbModifierSurface climbMod;
-        public List<int> checkpointFlags = new List<int>();
-        public Vector3 lookDirection = Vector3.forward;
-        public Vector3 lookDirection_Flat = Vector3.forward;
-        public Vector3 lookDirection_Right = Vector3.right;
-        public Vector3 lookDirection_Up = Vector3.up;
-        public Vector2 lookValues;
-        public Vector3 avarageVelocity;
-        public Vector3 groundPos;
-        public Vector3 groundNormal = Vector3.up;
-        public Vector3 climbPos;
-        public Vector3 climbNormal;
-        public RaycastHit climbHit;
-        public Item currentItem;
-        public ClimbHandle currentClimbHandle;
-        public JungleVine heldVine;
-        public Rope heldRope;
-        public Character carriedPlayer;
-        public Character carrier;
-
-        public bool isClimbingAnything => isClimbing || isRopeClimbing || isVineClimbing;
-
-        /// <summary>Forgets the checkpoints (campfires) this character passed.</summary>
-        public void DestroyCheckpointFlags() => checkpointFlags.Clear();
-    }
-
     /// <summary>The parts of a character.</summary>
     [Serializable]
     public class CharacterRefs
@@ -162,7 +161,7 @@ public class Character : MonoBehaviourPun
     public static readonly List<Character> AllBotCharacters = new List<Character>();
     public static bool forceWin;
 
-    public CharacterData data = new CharacterData();
+    public CharacterData data;
     public PhotonView view;
     public bool gameOver;
     public bool infiniteStam;
@@ -215,6 +214,7 @@ public class Character : MonoBehaviourPun
 
     private void Awake()
     {
+        if (data == null) data = GetComponent<CharacterData>() ?? gameObject.AddComponent<CharacterData>();
         if (refs.view == null) refs.view = photonView;
         if (view == null) view = photonView;
         if (input == null) input = GetComponent<CharacterInput>();

@@ -137,13 +137,15 @@ public class DayNightManager : MonoBehaviourPun
     /// <summary>Moves the time on and blends towards a new profile.</summary>
     public void UpdateCycle()
     {
-        if (newProfile != null) BlendProfiles(1f);
+        if (newProfile != null) BlendProfiles(newProfile);
     }
 
-    public void BlendProfiles(float t)
+    /// <summary>Takes on a profile (the blend is immediate here).</summary>
+    public void BlendProfiles(DayNightProfile profile)
     {
-        if (newProfile == null) return;
-        if (t >= 1f) { currentProfile = newProfile; newProfile = null; }
+        if (profile == null) return;
+        currentProfile = profile;
+        newProfile = null;
     }
 
     public string TimeOfDayString() => $"{(int)timeOfDay:00}:{(int)((timeOfDay % 1f) * 60f):00}";

@@ -384,7 +384,7 @@ public class FrogTongue : MonoBehaviourPun
 public class Antlion : MonoBehaviourPun
 {
     public CollisionModifier collisionModifier;
-    public GameObject climbModifierSurface;
+    public ClimbModifierSurface climbModifierSurface;
     public Animator anim;
     public GameObject slideObj;
     public Transform head;

@@ -103,7 +103,7 @@ public class SingleItemSpawner : MonoBehaviourPun, ISpawner
 }
 
 /// <summary>Scatters props over an area by rays; constraints accept or reject points, modifiers shape the copies.</summary>
-public class PropSpawner : MonoBehaviour
+public class PropSpawner : LevelGenStep
 {
     /// <summary>A candidate point of the scatter.</summary>
     public class SpawnData
@@ -135,11 +135,11 @@ public class PropSpawner : MonoBehaviour
     public List<PropSpawnerConstraint> constraints = new List<PropSpawnerConstraint>();
     public List<PropSpawnerMod> modifiers = new List<PropSpawnerMod>();
     public List<PropSpawnerConstraintPost> postConstraints = new List<PropSpawnerConstraintPost>();
-    public List<MonoBehaviour> postSpawnBehaviors = new List<MonoBehaviour>();
+    public List<PostSpawnBehavior> postSpawnBehaviors = new List<PostSpawnBehavior>();
     public Dictionary<GameObject, SpawnData> SpawnDataMap = new Dictionary<GameObject, SpawnData>();
 
     /// <summary>Removes every spawned copy.</summary>
-    public virtual void Clear()
+    public override void Clear()
     {
         for (int i = transform.childCount - 1; i >= 0; i--)
         {
@@ -152,7 +152,7 @@ public class PropSpawner : MonoBehaviour
 
     /// <summary>Fills the area up to nrOfSpawns (a bounded number of attempts) at once.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Go()
+    public override void Go()
     {
         var steps = SpawnNew(true);
         while (steps.MoveNext()) { }

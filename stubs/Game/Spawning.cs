@@ -46,6 +46,7 @@ public class GamePrefabPool : IPunPrefabPool
             partGo.AddComponent<Rigidbody>();
             partGo.AddComponent<Bodypart>().partType = type;
         }
+        go.AddComponent<CharacterData>();
         go.AddComponent<CharacterInput>();
         go.AddComponent<CharacterMovement>();
         go.AddComponent<CharacterClimbing>();

@@ -72,22 +72,15 @@ public class PropGrouper : MonoBehaviour
     public void ClearAll()
     {
         foreach (var step in GetComponentsInChildren<LevelGenStep>(true)) step.Clear();
-        foreach (var spawner in GetComponentsInChildren<PropSpawner>(true)) spawner.Clear();
     }
 
     public void RunAll()
     {
         foreach (var step in GetComponentsInChildren<LevelGenStep>(true)) step.Go();
-        foreach (var spawner in GetComponentsInChildren<PropSpawner>(true)) spawner.Go();
     }
 
-    /// <summary>Runs every generation step under a root at once.</summary>
-    public static void RunImmediatelySimple(GameObject root)
-    {
-        if (root == null) return;
-        foreach (var step in root.GetComponentsInChildren<LevelGenStep>(true)) step.Go();
-        foreach (var spawner in root.GetComponentsInChildren<PropSpawner>(true)) spawner.Go();
-    }
+    /// <summary>Runs every generation step under this root at once.</summary>
+    public void RunImmediatelySimple() => RunAll();
 }
 
 // ---- sounds ----
