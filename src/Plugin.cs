@@ -55,6 +55,8 @@ namespace LorviNex
             Log.LogInfo($"[Forge] {Name} {Version} startet (Awake).");
             _harmony = new Harmony(Guid);
             ApplyPlainPatches(_harmony);
+            Online.OnlineConfig.Bind(Config);
+            gameObject.AddComponent<Online.OnlineRunner>();
         }
 
         private static void BindSettings(ConfigFile cfg)
