@@ -151,21 +151,24 @@ namespace UnityEngine
 
         // ---- finding ----
 
+        internal static bool IsDontSave(Object o) => (o.hideFlags & HideFlags.DontSave) == HideFlags.DontSave;
+
+        // As in the engine, the Find functions skip objects marked DontSave (and the components of such objects).
         static IEnumerable<Object> FindCore(Type type, bool includeInactive)
         {
             if (typeof(GameObject).IsAssignableFrom(type))
-                return EngineHost.AllGameObjects().Where(g => includeInactive || g.activeInHierarchy);
+                return EngineHost.AllGameObjects().Where(g => (includeInactive || g.activeInHierarchy) && !IsDontSave(g));
             if (typeof(Component).IsAssignableFrom(type) || type.IsInterface)
             {
                 var found = EngineHost.AllGameObjects()
-                    .Where(g => includeInactive || g.activeInHierarchy)
+                    .Where(g => (includeInactive || g.activeInHierarchy) && !IsDontSave(g))
                     .SelectMany(g => g.m_Components)
-                    .Where(c => type.IsInstanceOfType(c) && IsAlive(c))
+                    .Where(c => type.IsInstanceOfType(c) && IsAlive(c) && !IsDontSave(c))
                     .Cast<Object>();
                 if (!type.IsInterface) return found;
-                return found.Concat(AllLive(typeof(Object)).Where(o => !(o is Component) && !(o is GameObject) && type.IsInstanceOfType(o)));
+                return found.Concat(AllLive(typeof(Object)).Where(o => !(o is Component) && !(o is GameObject) && type.IsInstanceOfType(o) && !IsDontSave(o)));
             }
-            return AllLive(type);
+            return AllLive(type).Where(o => !IsDontSave(o));
         }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object

@@ -377,8 +377,9 @@ namespace UnityEngine.SceneManagement
         {
             if (!s_Scenes.ContainsKey(d.handle)) return;
             var scene = new Scene(d.handle);
+            // Objects marked DontSave outlive their scene, as in the engine.
             foreach (var root in EngineHost.AllGameObjects().Where(g => g.m_Transform.m_Parent == null && g.m_SceneHandle == d.handle).ToList())
-                root.DestroyNow();
+                if (!Object.IsDontSave(root)) root.DestroyNow();
             d.isLoaded = false;
             s_Order.Remove(d);
             if (s_ActiveHandle == d.handle)
