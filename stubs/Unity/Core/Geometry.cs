@@ -122,11 +122,24 @@ namespace UnityEngine
             return names;
         }
 
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] ?? "" : "";
+        public static string LayerToName(int layer)
+        {
+            lock (s_Names) return layer >= 0 && layer < 32 ? s_Names[layer] ?? "" : "";
+        }
+        /// <summary>
+        /// The layer of that name. The project's own layers are not known beforehand: a name asked for the
+        /// first time takes the next free layer from 6 on (-1 once all are taken).
+        /// </summary>
         public static int NameToLayer(string layerName)
         {
-            for (int i = 0; i < 32; i++) if (s_Names[i] != null && s_Names[i] == layerName) return i;
-            return -1;
+            if (string.IsNullOrEmpty(layerName)) return -1;
+            lock (s_Names)
+            {
+                for (int i = 0; i < 32; i++) if (s_Names[i] == layerName) return i;
+                for (int i = 6; i < 32; i++)
+                    if (s_Names[i] == null) { s_Names[i] = layerName; return i; }
+                return -1;
+            }
         }
         public static int GetMask(params string[] layerNames)
         {
