@@ -437,8 +437,9 @@ namespace UnityEngine
                         if (c is MonoBehaviour b) b.CancelDestroyToken();
                     }
                     g.m_Destroyed = true;
-                    s_GameObjects.Remove(g);
                 }
+                if (all.Count == 1) s_GameObjects.Remove(go);
+                else s_GameObjects.RemoveAll(g => g.m_Destroyed);
                 s_Sorted = null;
             }
             finally { s_Destroying.Remove(go); }
