@@ -78,7 +78,30 @@ namespace UnityEngine
             Application.FlushPendingLogs();
             SceneManager.Process();
             RunStarts();
+            // The frame's script phases run where the current player loop holds their systems, so
+            // a loop without them (a frozen world) skips them.
+            UnityEngine.LowLevel.PlayerLoop.RunFrame(system =>
+            {
+                if (system == typeof(UnityEngine.PlayerLoop.FixedUpdate.ScriptRunBehaviourFixedUpdate)) RunFixedSteps();
+                else if (system == typeof(UnityEngine.PlayerLoop.Update.ScriptRunBehaviourUpdate))
+                {
+                    RunStarts();
+                    Broadcast(m => m.Update);
+                    RunInvokes();
+                }
+                else if (system == typeof(UnityEngine.PlayerLoop.Update.ScriptRunDelayedDynamicFrameRate)) ResumeCoroutines(CoroutineWait.NextFrame);
+                else if (system == typeof(UnityEngine.PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate)) Broadcast(m => m.LateUpdate);
+            });
+            RunOnGUI();
+            UnityEngine.Rendering.RenderPipelineManager.RenderFrame();
+            ResumeCoroutines(CoroutineWait.EndOfFrame);
+            ProcessDestroyQueue();
+            s_Coroutines.RemoveAll(c => c.m_Done);
+            if (Application.s_QuitRequested) DoQuit();
+        }
 
+        static void RunFixedSteps()
+        {
             float fixedStep = Time.fixedDeltaTime;
             int steps = 0;
             while (Time.s_FixedTime + fixedStep <= Time.s_Time + 1e-9 && steps++ < 50)
@@ -94,17 +117,6 @@ namespace UnityEngine
                 finally { Time.s_InFixedTimeStep = false; }
             }
             if (steps >= 50) Time.s_FixedTime = Time.s_Time;
-
-            RunStarts();
-            Broadcast(m => m.Update);
-            RunInvokes();
-            ResumeCoroutines(CoroutineWait.NextFrame);
-            Broadcast(m => m.LateUpdate);
-            RunOnGUI();
-            ResumeCoroutines(CoroutineWait.EndOfFrame);
-            ProcessDestroyQueue();
-            s_Coroutines.RemoveAll(c => c.m_Done);
-            if (Application.s_QuitRequested) DoQuit();
         }
 
         static void RunOnGUI()

@@ -17,7 +17,11 @@ namespace UnityEngine
 
 #pragma warning disable CA2255 // the stand-in installs its GUI pass when the assembly loads
         [ModuleInitializer]
-        internal static void Install() => EngineHost.GuiPass = RunOnGUI;
+        internal static void Install()
+        {
+            EngineHost.GuiPass = RunOnGUI;
+            EngineHost.GuiCall = Call;
+        }
 #pragma warning restore CA2255
 
         internal static void RunOnGUI(Action invokeAll)
