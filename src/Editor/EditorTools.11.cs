@@ -3,8 +3,6 @@ using Newtonsoft.Json;
 using Photon.Pun;
 using UnityEngine;
 using LorviNex.Build;
-using LorviNex.Runtime;
-using LorviNex.Tooling;
 
 namespace LorviNex.Editor
 {
@@ -119,13 +117,6 @@ namespace LorviNex.Editor
         {
             public Vector3 point;
             public Vector3 gUp;
-        }
-
-        internal sealed class AlignItem
-        {
-            internal Bounds Box;
-            internal readonly List<Sel> Parts = new List<Sel>();
-            internal string Unit;
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Photon.Pun;
-using LorviNex.Custom;
 using LorviNex.Format;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -10,8 +10,6 @@ namespace LorviNex.Editor
     {
         // ---------------- which tool / how it acts ----------------
 
-        internal enum Tool { Select, Move, Terrain, DrawHazard, Place, Rock, Align }
-
         internal Sel? AlignKey;
         private Bounds _alignFrameBox;
         private AlignItem _alignKeyItem;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LorviNex.Build;
-using LorviNex.Data;
 using LorviNex.Format;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -9,24 +9,6 @@ namespace LorviNex.Editor;
 
 internal sealed partial class EditorUi : MonoBehaviour
 {
-    internal EditorCamera Camera;
-
-    private static readonly (string Kind, string NameG, string NameE, float Default)[] EffectKinds =
-    {
-        ("snow", "Schneefall", "Snowfall", 1.0f),
-        ("rain", "Regen", "Rain", 1.0f),
-        ("fire", "Feuer", "Fire", 1.0f),
-        ("dark", "Dunkelheit", "Darkness", 0.85f),
-        ("fog", "Nebel", "Fog", 0.85f),
-        ("aurora", "Aurora", "Aurora", 0.7f),
-        ("wind", "Wind & Sturm", "Wind & storm", 1.0f),
-        ("shake", "Erdbeben", "Earthquake", 1.0f),
-    };
-
-    private static readonly float[] InZero3 = { 0, 0, 0 };
-
-    private EditorTools Tools => EditorTools.Instance;
-
     // ==== sections ============================================================
 
     private void DrawTeleport(HazardSpec h)

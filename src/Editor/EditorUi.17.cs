@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Text; using UnityEngine; using Photon.Pun; using Newtonsoft.Json; using LorviNex.Format; using LorviNex.Build; using LorviNex.Weather; using LorviNex.Play; using LorviNex.Icarus; using LorviNex.Npc; using LorviNex.Voice; using LorviNex.Dialog;
+using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Text; using UnityEngine; using Photon.Pun; using Newtonsoft.Json; using LorviNex.Format; using LorviNex.Build; using LorviNex.Npc;
 
 namespace LorviNex.Editor;
 

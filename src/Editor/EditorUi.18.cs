@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using LorviNex.Build;
 using LorviNex.Format;
-using LorviNex.Gen;
 using LorviNex.Npc;
 using UnityEngine;
-using static LorviNex.Editor.EditorCore;
 
 namespace LorviNex.Editor;
 

@@ -5,7 +5,7 @@ using LorviNex.Editor;
 using LorviNex.Format;
 using UnityEngine;
 using static LorviNex.Editor.ForgeTag;
-using static LorviNex.Editor.GuiText;
+using static LorviNex.GuiText;
 
 namespace LorviNex.Editor
 {

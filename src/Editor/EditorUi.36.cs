@@ -4,14 +4,9 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
 using LorviNex.Build;
-using LorviNex.Build.Camp;
-using LorviNex.Build.Deco;
 using LorviNex.Build.Items;
-using LorviNex.Build.Survival;
 using LorviNex.Format;
 using LorviNex.Generation;
-using LorviNex.Runtime.Mp;
-using LorviNex.Runtime.Survival;
 
 namespace LorviNex.Editor
 {

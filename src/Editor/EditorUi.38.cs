@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using LorviNex.Core;
-using LorviNex.Runtime;
 using UnityEngine;
 
 namespace LorviNex.Editor;

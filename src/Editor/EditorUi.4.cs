@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using LorviNex.Build;
-using LorviNex.Game;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using LorviNex.Build;
-using LorviNex.Editor.Editing;
-using LorviNex.Editor.Paint;
 using LorviNex.Format;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -139,7 +139,7 @@ namespace LorviNex.Editor
         /// repeat ("hot" appears twice, once with a negative value that drains heat), so the key
         /// alone does not identify a row.
         /// </summary>
-        private static readonly System.ValueTuple<string, string, string, float>[] EffectKinds =
+        private static readonly (string Kind, string NameG, string NameE, float Default)[] EffectKinds =
         {
             ("hot", "Hitze", "Heat", 0.02f), ("hot", "Kühlen (Hitze abbauen)", "Cooling (drain heat)", -0.05f),
             ("cold", "Kälte", "Cold", 0.02f),

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LorviNex.Build;
-using LorviNex.I18n;
 using LorviNex.Format;
 using UnityEngine;
 using Object = UnityEngine.Object;

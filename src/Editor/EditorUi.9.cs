@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LorviNex.Build;
 using LorviNex.Build.Models;
-using LorviNex.Build.Prefabs;
-using LorviNex.Core;
 using LorviNex.Export;
 using LorviNex.Format;
 using UnityEngine;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LorviNex.Build;
 using LorviNex.Format;
-using LorviNex.Meta;
 using UnityEngine;
 
 namespace LorviNex.Editor

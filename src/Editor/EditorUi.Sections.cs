@@ -4,7 +4,6 @@ using LorviNex.Build;
 using LorviNex.Format;
 using UnityEngine;
 using static LorviNex.Editor.EditorUi;
-using static LorviNex.Editor.EditorGui;
 using static LorviNex.Editor.EditorSession;
 
 namespace LorviNex.Editor

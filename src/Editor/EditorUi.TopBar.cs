@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using LorviNex.Authoring;
 using LorviNex.Build;
 using UnityEngine;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using LorviNex.Airport;
 using LorviNex.Build;
 using LorviNex.Format;
-using LorviNex.World;
 using UnityEngine;
 
 namespace LorviNex.Editor
