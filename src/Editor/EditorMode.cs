@@ -405,7 +405,7 @@ namespace LorviNex.Editor
 
             // The playtest guard learns the target before the player is placed there.
             PlaytestGuard.LastPlayTarget = point;
-            EditorSession.TeleportPlayer(point, respawnLostPlayers: false);
+            EditorSession.TeleportPlayer(point);
             StartCoroutine(LandingGuard(point));
 
             try
@@ -469,7 +469,7 @@ namespace LorviNex.Editor
         /// Where “Spielen” drops the player: the given spot, else whatever the camera points at,
         /// else the selection, else the camera position – each settled onto ground.
         /// </summary>
-        internal Vector3? ResolvePlayPoint(Vector3? at)
+        internal Vector3? ResolvePlayPoint(Vector3? at = null)
         {
             // An explicit spot that finds no ground falls through to the camera ray rather than
             // failing.

@@ -231,17 +231,17 @@ internal static partial class EditorSession {
             using (SnapBatch()) {
                 foreach (var kv in plan.HeightsOnly) {
                     if (kv.Key >= Map.Terrain.Count || !TerrainResnap.ApplyHeights(kv.Value, Map.Terrain[kv.Key], ObjectOf(new Sel(ForgeTag.Kind.Terrain, kv.Key)))) {
-                        RebuildTerrain(kv.Key, reopen: true);
+                        RebuildTerrain(kv.Key, dependents: true);
                         RebuildDependents(kv.Value);
                     }
                 }
-                foreach (var s in plan.Build.Where(x => x.Kind == ForgeTag.Kind.Terrain)) RebuildTerrain(s.Index, reopen: true);
+                foreach (var s in plan.Build.Where(x => x.Kind == ForgeTag.Kind.Terrain)) RebuildTerrain(s.Index, dependents: true);
                 foreach (var t in plan.OldTerrain) RebuildDependents(t);
                 foreach (var s in plan.Build.Where(x => x.Kind == ForgeTag.Kind.Prop || x.Kind == ForgeTag.Kind.Hazard || x.Kind == ForgeTag.Kind.Rock))
-                    RebuildOne(s, refresh: false);
+                    RebuildOne(s, live: false);
             }
             // Scatters are built after the batch closes, once the terrain changes are in place.
-            foreach (var s in plan.Build.Where(x => x.Kind == ForgeTag.Kind.Scatter)) RebuildOne(s, refresh: false);
+            foreach (var s in plan.Build.Where(x => x.Kind == ForgeTag.Kind.Scatter)) RebuildOne(s, live: false);
             foreach (var g in plan.Rerun.GroupBy(x => x.Item1))
                 RerunGroup(g.Key, g.Min(x => x.Item2));
             if (plan.Markers) {
@@ -251,7 +251,7 @@ internal static partial class EditorSession {
                     MarkerOverrides.Apply(Map.Markers, new BuildReport());
                     NativeStripper.StripWeather(Map, null);
                 }
-                StageFires.Apply(Map, null, print: false);
+                StageFires.Apply(Map, null, build: false);
                 try { LorviNex.Build.EndingPlacer.Apply(Map, Zorro.Core.Singleton<MapHandler>.Instance); }
                 catch (Exception e) { Plugin.Log.LogWarning($"[Forge/Editor] Ende: {e.Message}"); }
                 SummitMarker.Sync(Map);
@@ -269,7 +269,7 @@ internal static partial class EditorSession {
             } else if (plan.HeightsOnly.Count > 0) {
                 // eingesenkte Flächen: der Himmel muss sich auf sie einstellen
                 Physics.SyncTransforms();
-                RefreshSky(rebake: true);
+                RefreshSky(onlyIfOutgrown: false);
             }
             if (plan.Build.Any(x => x.Kind == ForgeTag.Kind.Terrain || x.Kind == ForgeTag.Kind.Prop)
                 || plan.Splices.Any(s => s.Item1 == ForgeTag.Kind.Terrain || s.Item1 == ForgeTag.Kind.Prop))

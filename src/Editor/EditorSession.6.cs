@@ -353,7 +353,7 @@ internal static partial class EditorSession
             // during ground snapping or scatter runs.
             if (live2 != null) MapBuilder.DestroyPlaced(live2);
             var rep = new BuildReport();
-            if (sel.Kind == ForgeTag.Kind.Prop && sel.Index < Map.Props.Count) { MapBuilder.BuildProp(Map, sel.Index, root, rep, skipHole: false); NoteSnapBuilt(sel.Index); }
+            if (sel.Kind == ForgeTag.Kind.Prop && sel.Index < Map.Props.Count) { MapBuilder.BuildProp(Map, sel.Index, root, rep); NoteSnapBuilt(sel.Index); }
             else if (sel.Kind == ForgeTag.Kind.Scatter && sel.Index < Map.Scatters.Count)
             {
                 var st = MapBuilder.BuildScatter(Map, sel.Index, root, rep);
@@ -366,7 +366,7 @@ internal static partial class EditorSession
                 MapBuilder.RerunScattersAbove(Map, root, Map.Scatters[sel.Index].Group ?? "", Map.Scatters[sel.Index].Layer);
             }
             else if (sel.Kind == ForgeTag.Kind.Hazard && sel.Index < Map.Hazards.Count) MapBuilder.BuildHazard(Map, sel.Index, root, rep);
-            else if (sel.Kind == ForgeTag.Kind.Rock && Map.Rocks != null && sel.Index < Map.Rocks.Count) { MapBuilder.BuildRock(Map, sel.Index, root, rep, keepReport: true); QueueRockScatters(Map.Rocks[sel.Index], false, add: true); }
+            else if (sel.Kind == ForgeTag.Kind.Rock && Map.Rocks != null && sel.Index < Map.Rocks.Count) { MapBuilder.BuildRock(Map, sel.Index, root, rep, keep: true); QueueRockScatters(Map.Rocks[sel.Index], false, full: true); }
             Physics.SyncTransforms();
             ForgeSpawnerFill.FillNew(root);
         }

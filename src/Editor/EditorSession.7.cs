@@ -605,7 +605,7 @@ internal static partial class EditorSession
     }
 
     private static LorviNex.Format.PropSpec PitchStrip(PitchFrame f, Vector2 a, Vector2 b,
-        float width, float top, string unit, string group, string material, string color)
+        float width, float top, string unit, string group, string material, string color = null)
     {
         var mid = (a + b) * 0.5f;
         var d = b - a;

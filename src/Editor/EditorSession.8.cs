@@ -503,7 +503,7 @@ namespace LorviNex.Editor
                 if (m == null) return false;
                 SetPlanetOf(m.Value, null);
                 Commit();
-                ForgePlanet.Attach(ObjectOf(m.Value), null, null);
+                ForgePlanet.Attach(ObjectOf(m.Value), null, null, null);
                 return true;
             }
             // Without a unit only the first selected part is considered.
@@ -511,7 +511,7 @@ namespace LorviNex.Editor
             var s = Selection[0];
             SetPlanetOf(s, null);
             Commit();
-            ForgePlanet.Attach(ObjectOf(s), null, null);
+            ForgePlanet.Attach(ObjectOf(s), null, null, null);
             return true;
         }
     }

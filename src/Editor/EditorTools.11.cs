@@ -14,6 +14,8 @@ namespace LorviNex.Editor
         internal enum Tool
         {
             Select,
+            // Edit is the select tool under the name the overlay uses.
+            Edit = Select,
             Place,
             Move,
             Rotate,
@@ -36,6 +38,8 @@ namespace LorviNex.Editor
         internal enum RockBrushMode
         {
             Add,
+            // Build lays rock on like Add.
+            Build = Add,
             Sub,
             Smooth,
             Raise,
@@ -60,6 +64,8 @@ namespace LorviNex.Editor
         internal enum DrawShape
         {
             Rect,
+            // Plot draws the rectangle corner by corner, as Rect does.
+            Plot = Rect,
             Round,
             Free,
         }

@@ -352,7 +352,7 @@ namespace LorviNex.Editor
                 return;
             }
             PeakMap map = EditorSession.Map;
-            NativeSpec spec = NativeCatalog.SpecOf(map, index);
+            NativeSpec spec = NativeCatalog.SpecOf(map, index, false);
             bool hidden = spec != null && spec.Hidden;
             // Segment 99 is labelled Nadir. Other segments are shown starting from 1.
             string headerCount = (entry.Segment == 99 ? "Nadir" : $"Segment {entry.Segment + 1}")

@@ -661,7 +661,7 @@ namespace LorviNex.Editor
                     list.Add(k == "loot" && EditorSession.HasMap
                                  && EditorSession.Map.LootPools != null && EditorSession.Map.LootPools.Count > 0
                         ? "loot:" + (EditorSession.Map.LootPools.Keys.OrderBy(x => x).First())
-                        : ((k == "give" || k == "take") ? k + ":" + ItemCatalog.All[0].id
+                        : ((k == "give" || k == "take") ? k + ":" + ItemCatalog.All[0].Prefab
                            : (k == "flag" || k == "unflag") ? k + ":merkmal"
                            : (k == "add" || k == "sub") ? k + ":" + (DlgAllCounters().FirstOrDefault() ?? "glocken")
                            : k == "teleport" ? "teleport:stufe1"
@@ -729,12 +729,12 @@ namespace LorviNex.Editor
             }
             foreach (var it in ItemCatalog.All
                          .Where(x => _dlgSearch.Length == 0
-                             || x.label.IndexOf(_dlgSearch, StringComparison.OrdinalIgnoreCase) >= 0
-                             || x.id.IndexOf(_dlgSearch, StringComparison.OrdinalIgnoreCase) >= 0)
+                             || x.Name.IndexOf(_dlgSearch, StringComparison.OrdinalIgnoreCase) >= 0
+                             || x.Prefab.IndexOf(_dlgSearch, StringComparison.OrdinalIgnoreCase) >= 0)
                          .Take(_dlgSearch.Length == 0 ? 8 : 12).ToList())
             {
-                string pick = it.id;
-                if (ListRow(Line(), it.label, it.id, false, IconId.Box))
+                string pick = it.Prefab;
+                if (ListRow(Line(), it.Name, it.Prefab, false, IconId.Box))
                 {
                     Later(() =>
                     {

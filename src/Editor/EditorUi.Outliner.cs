@@ -547,7 +547,7 @@ internal sealed partial class EditorUi
     }
 
     private static bool OlMovable(Sel s) =>
-        s.Kind == ForgeTag.Kind.Landmark || s.Kind == ForgeTag.Kind.Prop || s.Kind == ForgeTag.Kind.Scatter
+        s.Kind == ForgeTag.Kind.Terrain || s.Kind == ForgeTag.Kind.Prop || s.Kind == ForgeTag.Kind.Scatter
         || s.Kind == ForgeTag.Kind.Hazard || s.Kind == ForgeTag.Kind.Rock;
 }
 }

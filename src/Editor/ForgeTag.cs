@@ -18,7 +18,9 @@ namespace LorviNex.Editor
 
         public enum MarkerType
         {
-            SpawnPoint, Campfire, FogOrigin, FogWall, Weather, Summit, NadirStatue, BiomeStart, BiomeEnd
+            SpawnPoint, Campfire, FogOrigin, FogWall, Weather, Summit, NadirStatue, BiomeStart, BiomeEnd,
+            // No marker at all; Spawn is the map's spawn point under its short name.
+            None, Spawn = SpawnPoint
         }
 
         /// <summary>

@@ -125,7 +125,7 @@ namespace LorviNex.Editor
             // The list is built once and reused until Invalidate is called.
             if (_categoryPresets != null) return _categoryPresets;
             var list = new List<ScatterPreset>();
-            var byCategory = PrefabCategories.Grouped();
+            var byCategory = PrefabCategories.Grouped(null);
 
             foreach (var p in Plans) // Kategorie × alle Prefabs dieser Gruppe
             {
@@ -133,7 +133,7 @@ namespace LorviNex.Editor
                 if (!byCategory.TryGetValue(p.Category, out var names) || names.Count == 0) continue;
                 // The German label uses the raw category name. The English one uses its display
                 // name.
-                var group = PrefabCategories.DisplayIn(p.Category, en: true);
+                var group = PrefabCategories.DisplayIn(p.Category, english: true);
                 // Ids look like "cat_rocks". The prefix keeps them apart from fixed ids such as
                 // "rocks" and "trees".
                 list.Add(Make(p, "cat_" + p.Key,
@@ -155,7 +155,7 @@ namespace LorviNex.Editor
                     if (native.Count == 0) continue;
                     // Die Kachel zeigt das Biom, aus dem sie nimmt: „Strand · Felsen“ heißt biom-tauglicher Felsen.
                     var b = CtBiome(biome, false); var be = CtBiome(biome, true);
-                    var group = PrefabCategories.DisplayIn(p.Category, en: true);
+                    var group = PrefabCategories.DisplayIn(p.Category, english: true);
                     // Ids combine the lowercased biome and the plan key, e.g. "Shore" and "rocks"
                     // give "shore_rocks".
                     list.Add(Make(p, biome.ToLowerInvariant() + "_" + p.Key,

@@ -198,7 +198,7 @@ namespace LorviNex.Editor
         /// <summary>
         /// Spielreihenfolge der Abschnitte, Kopien eingeschlossen.
         /// </summary>
-        internal static List<int> Ordered() => SegmentChain.PlayOrder(EditorSession.Map, includeCopies: true);
+        internal static List<int> Ordered() => SegmentChain.PlayOrder(EditorSession.Map, includeOff: false);
 
         internal static void Set(int focus)
         {
