@@ -85,7 +85,7 @@ internal sealed partial class EditorTools : MonoBehaviour
         trial.Ops.Add(desired);
         try
         {
-            EditorSession.PreviewRock(target, showSupport: true);
+            EditorSession.PreviewRock(target, live: true);
         }
         finally
         {
@@ -105,7 +105,7 @@ internal sealed partial class EditorTools : MonoBehaviour
         _previewKey = null;
         if (rock >= 0)
         {
-            EditorSession.PreviewRock(rock, showSupport: false);
+            EditorSession.PreviewRock(rock, live: false);
         }
     }
 
