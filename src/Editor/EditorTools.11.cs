@@ -3,8 +3,6 @@ using Newtonsoft.Json;
 using Photon.Pun;
 using UnityEngine;
 using LorviNex.Build;
-using LorviNex.Runtime;
-using LorviNex.Tooling;
 
 namespace LorviNex.Editor
 {
@@ -16,6 +14,8 @@ namespace LorviNex.Editor
         internal enum Tool
         {
             Select,
+            // Edit is the select tool under the name the overlay uses.
+            Edit = Select,
             Place,
             Move,
             Rotate,
@@ -38,6 +38,8 @@ namespace LorviNex.Editor
         internal enum RockBrushMode
         {
             Add,
+            // Build lays rock on like Add.
+            Build = Add,
             Sub,
             Smooth,
             Raise,
@@ -62,6 +64,8 @@ namespace LorviNex.Editor
         internal enum DrawShape
         {
             Rect,
+            // Plot draws the rectangle corner by corner, as Rect does.
+            Plot = Rect,
             Round,
             Free,
         }
@@ -119,13 +123,6 @@ namespace LorviNex.Editor
         {
             public Vector3 point;
             public Vector3 gUp;
-        }
-
-        internal sealed class AlignItem
-        {
-            internal Bounds Box;
-            internal readonly List<Sel> Parts = new List<Sel>();
-            internal string Unit;
         }
     }
 }

@@ -20,27 +20,39 @@ public enum BodypartType
 public class Bodypart : MonoBehaviour
 {
     public BodypartType partType;
-    public Rigidbody rig;
+    public Rigidbody Rig;
     public Character character;
+    Vector3 _restLocalPosition;
+    Quaternion _restLocalRotation;
 
     private void Awake()
     {
-        if (rig == null) rig = GetComponent<Rigidbody>();
+        if (Rig == null) Rig = GetComponent<Rigidbody>();
+        _restLocalPosition = transform.localPosition;
+        _restLocalRotation = transform.localRotation;
         if (character == null) character = GetComponentInParent<Character>();
     }
 
-    public void AddForce(Vector3 force, ForceMode mode) { if (rig != null) rig.AddForce(force, mode); }
+    public void AddForce(Vector3 force, ForceMode mode) { if (Rig != null) Rig.AddForce(force, mode); }
+
+    /// <summary>Back to the part's rest pose under the character.</summary>
+    public void ResetTransform()
+    {
+        transform.localPosition = _restLocalPosition;
+        transform.localRotation = _restLocalRotation;
+        if (Rig != null) Rig.linearVelocity = Vector3.zero;
+    }
 
     /// <summary>The parasol's drag on this part's velocity.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ParasolDrag(float drag, float xzDrag, bool ignoreRagdoll)
     {
-        if (rig == null) return;
-        var v = rig.linearVelocity;
+        if (Rig == null) return;
+        var v = Rig.linearVelocity;
         if (v.y < 0f) v.y *= 1f - drag * Time.fixedDeltaTime;
         v.x *= 1f - xzDrag * Time.fixedDeltaTime;
         v.z *= 1f - xzDrag * Time.fixedDeltaTime;
-        rig.linearVelocity = v;
+        Rig.linearVelocity = v;
     }
 }
 
@@ -82,6 +94,17 @@ public class Character : MonoBehaviourPun
         public float currentRagdollControll = 1f;
         public float lowGravAmount;
         public int climbingSpikeCount;
+        public bool hasClimbedSinceGrounded;
+        public bool staticClimbCost;
+        public float outOfStaminaClimbingFor;
+        public float sinceClimbHandle;
+        public float sinceClimbJump;
+        public float sinceGrabFriend;
+        public float sinceStartClimb;
+        public float slippy;
+        public float staminaMod = 1f;
+        public ClimbModifierSurface climbMod;
+        public List<int> checkpointFlags = new List<int>();
         public Vector3 lookDirection = Vector3.forward;
         public Vector3 lookDirection_Flat = Vector3.forward;
         public Vector3 lookDirection_Right = Vector3.right;
@@ -101,6 +124,9 @@ public class Character : MonoBehaviourPun
         public Character carrier;
 
         public bool isClimbingAnything => isClimbing || isRopeClimbing || isVineClimbing;
+
+        /// <summary>Forgets the checkpoints (campfires) this character passed.</summary>
+        public void DestroyCheckpointFlags() => checkpointFlags.Clear();
     }
 
     /// <summary>The parts of a character.</summary>
@@ -137,6 +163,11 @@ public class Character : MonoBehaviourPun
     public static bool forceWin;
 
     public CharacterData data = new CharacterData();
+    public PhotonView view;
+    public bool gameOver;
+    public bool infiniteStam;
+    public float timeLastWarped;
+    public float stuckFor;
     public CharacterRefs refs = new CharacterRefs();
     public CharacterInput input;
     public Player player;
@@ -161,9 +192,31 @@ public class Character : MonoBehaviourPun
 
     public bool OutOfStamina() => GetTotalStamina() <= 0.005f;
 
+    /// <summary>Whether this character takes input now (alive, conscious, no menu).</summary>
+    public bool CanDoInput() => !data.dead && !data.fullyPassedOut && !(GUIManager.instance != null && GUIManager.instance.pauseMenuOpen);
+
+    public void ClampSinceGrounded(float max) => data.sinceGrounded = Mathf.Min(data.sinceGrounded, max);
+
+    public bool IsStuck() => stuckFor > 1f;
+
+    public void UnStick()
+    {
+        stuckFor = 0f;
+        data.sinceUnstuck = 0f;
+        WarpPlayer(Center + Vector3.up * 0.5f, false);
+    }
+
+    /// <summary>Called when a climb starts.</summary>
+    public void OnStartClimb()
+    {
+        data.sinceStartClimb = 0f;
+        data.hasClimbedSinceGrounded = true;
+    }
+
     private void Awake()
     {
         if (refs.view == null) refs.view = photonView;
+        if (view == null) view = photonView;
         if (input == null) input = GetComponent<CharacterInput>();
         refs.movement ??= GetComponent<CharacterMovement>();
         refs.climbing ??= GetComponent<CharacterClimbing>();
@@ -207,6 +260,12 @@ public class Character : MonoBehaviourPun
         if (data.dead) data.sinceDied += Time.deltaTime;
         if (data.isGrounded) data.sinceGrounded = 0f; else data.sinceGrounded += Time.deltaTime;
         data.sinceJump += Time.deltaTime;
+        data.sinceClimbHandle += Time.deltaTime;
+        data.sinceClimbJump += Time.deltaTime;
+        data.sinceGrabFriend += Time.deltaTime;
+        data.sinceStartClimb += Time.deltaTime;
+        if (data.isGrounded) data.hasClimbedSinceGrounded = false;
+        if (infiniteStam) data.currentStamina = GetMaxStamina();
         data.sinceUnstuck += Time.deltaTime;
         data.sincePressReach += Time.deltaTime;
         if (data.fallSeconds > 0f)
@@ -242,7 +301,7 @@ public class Character : MonoBehaviourPun
         return null;
     }
 
-    public Rigidbody GetBodypartRig(BodypartType type) => GetBodypart(type)?.rig;
+    public Rigidbody GetBodypartRig(BodypartType type) => GetBodypart(type)?.Rig;
 
     // ---- stamina ----
 
@@ -278,15 +337,15 @@ public class Character : MonoBehaviourPun
         float k = UnityEngine.Random.Range(minRandomMultiplier, maxRandomMultiplier);
         if (refs.ragdoll != null)
             foreach (var part in refs.ragdoll.partList)
-                if (part != null && part.rig != null) part.rig.AddForce(force * k, ForceMode.Acceleration);
+                if (part != null && part.Rig != null) part.Rig.AddForce(force * k, ForceMode.Acceleration);
     }
 
     public void AddForceAtPosition(Vector3 force, Vector3 position, float radius)
     {
         if (refs.ragdoll == null) return;
         foreach (var part in refs.ragdoll.partList)
-            if (part != null && part.rig != null && Vector3.Distance(part.transform.position, position) <= radius)
-                part.rig.AddForce(force, ForceMode.Acceleration);
+            if (part != null && part.Rig != null && Vector3.Distance(part.transform.position, position) <= radius)
+                part.Rig.AddForce(force, ForceMode.Acceleration);
     }
 
     // ---- falling, passing out, death, revive ----
@@ -390,11 +449,12 @@ public class Character : MonoBehaviourPun
     public void WarpPlayerRPC(Vector3 position, bool poof)
     {
         warping = true;
+        timeLastWarped = Time.time;
         var delta = position - Center;
         transform.position += delta;
         if (refs.ragdoll != null)
             foreach (var part in refs.ragdoll.partList)
-                if (part != null && part.rig != null) part.rig.linearVelocity = Vector3.zero;
+                if (part != null && part.Rig != null) part.Rig.linearVelocity = Vector3.zero;
         warping = false;
     }
 
@@ -409,7 +469,7 @@ public class Character : MonoBehaviourPun
         return AllCharacters.Count > 0;
     }
 
-    void CheckEndGame()
+    private void CheckEndGame()
     {
         if (!PhotonNetwork.IsMasterClient && !PhotonNetwork.OfflineMode) return;
         if (CheckAllDead() && localCharacter != null && localCharacter.photonView != null)
@@ -422,9 +482,10 @@ public class Character : MonoBehaviourPun
     [PunRPC]
     public void RPCEndGame_ForceWin() => EndGame(true);
 
-    void EndGame(bool win)
+    public void EndGame(bool win = false)
     {
         forceWin = win;
+        gameOver = true;
         if (GUIManager.instance != null && GUIManager.instance.endScreen != null) GUIManager.instance.endScreen.Open();
     }
 
