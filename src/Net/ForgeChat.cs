@@ -13,6 +13,8 @@ using UnityEngine.UI;
 
 namespace LorviNex.Net
 {
+    using Player = Photon.Realtime.Player;
+
     // Text-Chat im Forge-Raum ohne eigenen Server: ein Photon-Event (Code 174)
     // über den ohnehin verbundenen Raum. Ohne aktive ForgeSession wird weder
     // angezeigt noch empfangen.

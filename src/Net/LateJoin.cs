@@ -72,7 +72,7 @@ namespace LorviNex.Net
             {
                 var r = SessionState.Room;
                 // Run 0 or the lobby phase means no round, so roster checks all report false.
-                return r.IsPmf && r.Run > 0 && r.Phase != ForgePhase.Lobby;
+                return r.IsPmf && r.Run > 0 && r.Phase != SessionPhase.Lobby;
             }
         }
 

@@ -13,6 +13,8 @@ using Photon.Realtime;
 
 namespace LorviNex.Net
 {
+    using Player = Photon.Realtime.Player;
+
     // Gemeinsamer Start: Der Host hält nach dem Abflug den Start zurück, bis alle abgewarteten Mitspieler
     // die Insel gebaut haben (pmf.state Loading -> Running, pmf.t0 als gemeinsamer Start).
     // Abgewartet werden nur Mitspieler mit Mod; Schonfrist, Wartefrist und MaxHoldSeconds deckeln das Warten.

@@ -463,7 +463,7 @@ internal static class NetBoot
         {
             // Patch returns the methods actually patched. Null or empty counts as failure, so a
             // class that silently patched nothing appears in the report.
-            var methods = harmony.CreateClassProcessor(type, true).Patch();
+            var methods = harmony.CreateClassProcessor(type).Patch();
             var count = methods?.Count ?? 0;
             if (count == 0)
             {

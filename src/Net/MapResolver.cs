@@ -728,7 +728,7 @@ namespace LorviNex.Net
         {
             if (string.IsNullOrEmpty(cid)) return false;
             // Requires the same cid to be seen for at least 5 s of realtime. A peer whose pmf.have
-            // lags a fresh selection therefore counts as Waiting, not Missing. Joining a room that
+            // lags a fresh selection therefore counts as Checking, not Missing. Joining a room that
             // already carries the cid starts the clock at negative infinity, so it counts as known
             // at once.
             return NoteRawCid() == cid && Time.realtimeSinceStartup - _rawCidSince >= HaveGraceSeconds;
@@ -795,7 +795,7 @@ namespace LorviNex.Net
                 else if (snap == null || !snap.HasMod) info.State = PeerMap.NoMod;
                 else if (snap.Proto != 1) info.State = PeerMap.OtherVersion;
                 else if (string.IsNullOrEmpty(cid) || snap.Have == cid) info.State = PeerMap.Ready;
-                else info.State = roomKnowsCid ? PeerMap.Missing : PeerMap.Waiting;
+                else info.State = roomKnowsCid ? PeerMap.Missing : PeerMap.Checking;
                 list.Add(info);
             }
             return list;

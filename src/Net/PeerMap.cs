@@ -10,5 +10,11 @@ namespace LorviNex.Net
         Missing,
         NoMod,
         OtherVersion,
+
+        /// <summary>The player has left the room.</summary>
+        Left,
+
+        /// <summary>The player has the map: another name for <see cref="Ready"/>.</summary>
+        Has = Ready,
     }
 }

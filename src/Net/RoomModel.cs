@@ -6,6 +6,8 @@ using Photon.Realtime;
 
 namespace LorviNex.Net
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Shared truth inside the Photon room, read from the room properties.
     /// </summary>

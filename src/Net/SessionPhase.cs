@@ -9,5 +9,12 @@ namespace LorviNex.Net
         Loading = 1,
         Running = 2,
         Ended = 3,
+
+        // Other names for phase 0, the time at the airport before and between runs; pmf.state
+        // never holds more than these four values.
+        Lobby = Airport,
+        Hub = Airport,
+        Empty = Airport,
+        Idle = Airport,
     }
 }

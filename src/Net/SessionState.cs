@@ -11,6 +11,8 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace LorviNex.Net;
 
+using Player = Photon.Realtime.Player;
+
 // Horcht auf Photon und hält fest, was der angeschlossene Raum und seine Spieler über PMF aussagen.
 internal sealed class SessionState : MonoBehaviour, IInRoomCallbacks, IMatchmakingCallbacks
 {

@@ -9,6 +9,8 @@ using UnityEngine;
 
 namespace LorviNex.Net
 {
+    using Player = Photon.Realtime.Player;
+
     // Ein einziger Einstieg, der jeden Treffer zwischen Spielern gegen die Teamregeln prüft.
     internal static class TeamRules
     {

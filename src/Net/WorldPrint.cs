@@ -17,6 +17,8 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace LorviNex.Net
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
 	/// Ein Fingerabdruck der *fertigen Welt* eines Laufs – Ergebnis des Aufbaus
 	/// samt aller Zufallsentscheidungen, aus denen er hervorgeht.
