@@ -208,7 +208,7 @@ internal static class BiomeBridge
             ["ocean"] = map.Base.Ocean,
             ["voidY"] = map.Base.VoidY,
             ["clampHint"] = EditorSession.BiomeClampHint is { } ch
-                ? new JObject { ["role"] = ch.role, ["wanted"] = new JArray(ch.wanted.x, ch.wanted.y, ch.wanted.z), ["size"] = ch.size }
+                ? new JObject { ["role"] = ch.name, ["wanted"] = new JArray(ch.requested.x, ch.requested.y, ch.requested.z), ["size"] = ch.wouldFit }
                 : null,
             ["built"] = built,
             ["budget"] = Budget(map),

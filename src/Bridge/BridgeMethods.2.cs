@@ -15,7 +15,7 @@ namespace LorviNex.Bridge
         /// Lookup ignores case, so "Map.Get" and "map.get" reach the same handler. Adding a second
         /// key that differs only in case throws while the class initializes.
         /// </summary>
-        internal static readonly System.Collections.Generic.Dictionary<string, Handler> Handlers =
+        private static readonly System.Collections.Generic.Dictionary<string, Handler> Handlers =
             new System.Collections.Generic.Dictionary<string, Handler>(System.StringComparer.OrdinalIgnoreCase)
             {
             ["state"] = (p, j) => j.Complete(State()),
@@ -27,7 +27,7 @@ namespace LorviNex.Bridge
             ["map.remove"] = MapRemove,
             ["map.update"] = MapUpdate,
             ["map.save"] = (p, j) => { RequireMap(); j.Complete(new JObject { ["saved"] = Editor.EditorSession.Save(), ["dir"] = Editor.EditorSession.MapDir }); },
-            ["map.list"] = (p, j) => j.Complete(new JArray(Editor.EditorSession.ListMaps().Select(x => (JObject)new JObject { ["id"] = x.id, ["title"] = x.title }))),
+            ["map.list"] = (p, j) => j.Complete(new JArray(Editor.EditorSession.ListMaps().Select(x => (JObject)new JObject { ["id"] = x.Id, ["title"] = x.Title }))),
             ["map.load"] = (p, j) => { RequireLevel(); Editor.EditorSession.LoadMap(Req(p, "id")); j.Complete(State()); },
             ["map.new"] = (p, j) => { RequireLevel(); Editor.EditorSession.NewMap(); if (p["title"] != null) Editor.EditorSession.Map.Title = p.Value<string>("title"); j.Complete(State()); },
 
@@ -40,8 +40,8 @@ namespace LorviNex.Bridge
             // --- Kataloge: wählbare Bausteine ---
             ["catalog.prefabs"] = CatalogPrefabs,
             ["catalog.hazards"] = (p, j) => j.Complete(new JArray(LorviNex.Build.HazardCatalog.All.Select(h => new JObject { ["name"] = h.Name, ["kind"] = h.Kind, ["biome"] = h.Biome, ["defaultSize"] = Vec(h.DefaultSize) }))),
-            ["catalog.items"] = (p, j) => j.Complete(new JArray(LorviNex.Build.ItemCatalog.All.Where(i => Match(i.prefab, p) || Match(i.label, p)).Take(Limit(p))
-                .Select(i => (JObject)new JObject { ["prefab"] = i.prefab, ["label"] = i.label }))),
+            ["catalog.items"] = (p, j) => j.Complete(new JArray(LorviNex.Build.ItemCatalog.All.Where(i => Match(i.Prefab, p) || Match(i.Name, p)).Take(Limit(p))
+                .Select(i => (JObject)new JObject { ["prefab"] = i.Prefab, ["label"] = i.Name }))),
             ["catalog.materials"] = (p, j) => j.Complete(p.Value<bool?>("surface") == true
                 ? new JArray(LorviNex.Build.SurfaceMaterials.GameEntries().Concat(LorviNex.Build.SurfaceMaterials.CustomEntries(Editor.EditorSession.Map))
                     .Where(e => Match(e.Value, p) || Match(e.Label, p) || Match(e.Group, p)).Take(Limit(p))
@@ -50,7 +50,7 @@ namespace LorviNex.Bridge
             ["catalog.natives"] = CatalogNatives,
             ["catalog.textures"] = (p, j) => j.Complete(new JObject
             {
-                ["textures"] = new JArray(LorviNex.Build.LookApplier.ListTextures().Select(t => (JObject)new JObject { ["name"] = t.name, ["source"] = t.source })),
+                ["textures"] = new JArray(LorviNex.Build.LookApplier.ListTextures().Select(t => (JObject)new JObject { ["name"] = t.Name, ["source"] = t.Source })),
                 ["mapFolder"] = string.IsNullOrEmpty(Editor.EditorSession.MapDir) ? null : System.IO.Path.Combine(Editor.EditorSession.MapDir, "textures"),
                 ["libraryFolder"] = LorviNex.Build.LookApplier.LibraryTextures,
                 ["patterns"] = new JArray(LorviNex.Build.LookApplier.Patterns),
@@ -137,7 +137,7 @@ namespace LorviNex.Bridge
 
             ["catalog.palette"] = (p, j) => j.Complete(new JArray(LorviNex.Build.LookApplier.Palette.Select(c => (JObject)new JObject
             {
-                ["name"] = c.name, ["label"] = c.label, ["hex"] = LorviNex.Build.LookApplier.ToHex(c.color),
+                ["name"] = c.Key, ["label"] = c.Name, ["hex"] = LorviNex.Build.LookApplier.ToHex(c.Value),
             }))),
 
             // Bewegungsvorschau der Block-Achsen im Editor ein-/ausschalten und Zustand lesen.
@@ -320,7 +320,7 @@ namespace LorviNex.Bridge
                 // The items are read after the move, so their boxes in the reply show the new
                 // positions. The two-item check only runs after AlignApply has already been
                 // called.
-                var moved = tools.AlignApply(axis, to, key, out var unsnapped, silent: false);
+                var moved = tools.AlignApply(axis, to, key, out var unsnapped, say: true);
                 var items = tools.AlignItems();
                 if (items.Count < 2) throw new System.ArgumentException("Mindestens zwei ausrichtbare Einträge wählen (Objekte, Gelände, Gefahren, Felsmassen, Marker, Insel-Objekte – keine Flächen/Biome).");
                 // With a key, the reported edge value comes from the key item's box; without one

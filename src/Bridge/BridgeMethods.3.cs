@@ -23,8 +23,6 @@ internal static partial class BridgeMethods
 {
     private delegate void Handler(JObject payload, EditorBridge.Job job);
 
-    private static readonly Dictionary<string, Handler> Handlers = new Dictionary<string, Handler>(StringComparer.OrdinalIgnoreCase);
-    private static readonly object HandlersLock = new object();
 
     /// <summary>Die bekannten Methoden – Momentaufnahme unter dem Schloss.</summary>
     internal static IEnumerable<string> Names { get { lock (HandlersLock) return Handlers.Keys.ToArray(); } }
@@ -161,7 +159,7 @@ internal static partial class BridgeMethods
     private static JArray ZonesAt(Vector3 p)
     {
         var arr = new JArray();
-        foreach (var z in Build.ForgeEffectZone.Active)
+        foreach (var z in LorviNex.Build.ForgeEffectZone.Active)
         {
             if (z == null || !z.isActiveAndEnabled || !z.Inside(p)) continue;
             var o = new JObject
@@ -238,7 +236,7 @@ internal static partial class BridgeMethods
                 ["startSegment"] = m.Base.StartSegment, ["segments"] = m.Base.Segments != null ? JObject.FromObject(m.Base.Segments) : new JObject(),
                 ["stripNative"] = m.Base.StripNative, ["segmentMoves"] = m.Base.SegmentMoves != null ? JObject.FromObject(m.Base.SegmentMoves) : new JObject(),
                 ["segmentNames"] = m.Base.SegmentNames != null ? JObject.FromObject(m.Base.SegmentNames) : new JObject(),
-                ["endSegment"] = m.Base.EndSegment, ["endMode"] = Build.EndingPlacer.Mode(m),
+                ["endSegment"] = m.Base.EndSegment, ["endMode"] = LorviNex.Build.EndingPlacer.Mode(m),
             },
             ["airport"] = new JObject { ["inAirport"] = Airport.AirportLayout.InAirport, ["pieces"] = Airport.AirportLayout.Doc.Pieces.Count, ["hidden"] = Airport.AirportLayout.Doc.Hidden.Count, ["built"] = Airport.AirportLayout.Built },
             ["focusSegment"] = Editor.SegmentFocus.Focus, ["segmentCount"] = Editor.SegmentFocus.Count,
@@ -246,7 +244,7 @@ internal static partial class BridgeMethods
             ["camera"] = cam == null ? null : new JObject { ["pos"] = Vec(cam.transform.position), ["forward"] = Vec(cam.transform.forward) },
             ["selection"] = new JArray(EditorSession.Selection.Select(s => new JObject
                 { ["kind"] = s.Kind.ToString().ToLowerInvariant(), ["index"] = s.Index, ["label"] = EditorSession.DescribeDe(s) })),
-            ["catalog"] = new JObject { ["prefabs"] = Build.PrefabCatalog.Count, ["hazards"] = Build.HazardCatalog.Count, ["assets"] = Build.AssetLibrary.PrefabCount },
+            ["catalog"] = new JObject { ["prefabs"] = LorviNex.Build.PrefabCatalog.Count, ["hazards"] = LorviNex.Build.HazardCatalog.Count, ["assets"] = LorviNex.Build.AssetLibrary.PrefabCount },
         };
     }
 

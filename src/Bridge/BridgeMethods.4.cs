@@ -14,15 +14,6 @@ namespace LorviNex.Bridge
     internal static partial class BridgeMethods
     {
         /// <summary>
-        /// Arrays in a patch replace the stored array whole instead of being merged item by item,
-        /// so a shorter list in the patch really shortens it.
-        /// </summary>
-        private static readonly JsonMergeSettings PatchMerge = new JsonMergeSettings
-        {
-            MergeArrayHandling = MergeArrayHandling.Replace,
-        };
-
-        /// <summary>
         /// Appends every entry of each list key in the payload and merges or replaces the
         /// single-value sections; "added" counts appended entries plus each touched section or key,
         /// including removals. Commit runs before the full rebuild, so the scene is built from the

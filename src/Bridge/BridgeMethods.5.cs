@@ -113,8 +113,8 @@ namespace LorviNex.Bridge
                 ["prefabs"] = new JArray(list.Select(x => new JObject
                 {
                     ["name"] = x.Name, ["category"] = x.Cat,
-                    ["native"] = new JArray((object[])PrefabCatalog.NativeBiomes(x.Name)),
-                    ["fits"] = new JArray((object[])PrefabCatalog.FitBiomes(x.Name))
+                    ["native"] = new JArray(PrefabCatalog.NativeBiomes(x.Name)),
+                    ["fits"] = new JArray(PrefabCatalog.FitBiomes(x.Name))
                 }))
             });
         }

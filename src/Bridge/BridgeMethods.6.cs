@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using LorviNex.Build;
-using LorviNex.Build.Themes;
+using static LorviNex.Build.Themes;
 using LorviNex.Editor;
 using LorviNex.Format;
 using UnityEngine;

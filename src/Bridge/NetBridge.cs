@@ -6,7 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using EditorBridge;
+using static LorviNex.Bridge.EditorBridge;
 using ExitGames.Client.Photon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

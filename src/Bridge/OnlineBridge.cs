@@ -116,7 +116,7 @@ namespace LorviNex.Bridge
                 ? MapPublisher.Publish(dir, meta, true, optimize)
                 : ContentPublisher.Publish(kind, dir, meta,
                     downscale: p.Value<bool?>("downscale") ?? true,
-                    optimize: optimize);
+                    optimizeModels: optimize);
             job.Complete(new JObject
             {
                 ["started"] = true,
@@ -151,7 +151,7 @@ namespace LorviNex.Bridge
                     // item.json is always listed first. The remaining entries show the package
                     // path next to the source file name.
                     var files = new JArray { "item.json" };
-                    foreach ((string rel, FileInfo file) in ContentPublisher.PackageFiles(kind, dir, target ?? src.LocalId))
+                    foreach ((string rel, FileInfo file) in ContentPublisher.PackageFiles(kind, dir, target ?? src.LocalId, null))
                         files.Add(rel + " ← " + file.Name);
                     pkg = new JObject
                     {

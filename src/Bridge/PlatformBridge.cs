@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using LorviNex.Editor;
 using LorviNex.Expedition;

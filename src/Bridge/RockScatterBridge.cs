@@ -218,12 +218,12 @@ namespace LorviNex.Bridge
                 sp.Rock.Align = a;
             }
 
-            EditorSession.Select(ForgeTag.Kind.Scatter, i, focus: false);
+            EditorSession.Select(ForgeTag.Kind.Scatter, i);
             EditorSession.Commit();
             // Rebuilding runs unless rebuild is explicitly false; without it "placed" still counts
             // the old stones.
             if (p["rebuild"]?.Value<bool?>() != false)
-                EditorSession.RebuildOne(new Sel(ForgeTag.Kind.Scatter, i), savePose: false);
+                EditorSession.RebuildOne(new Sel(ForgeTag.Kind.Scatter, i));
             RockScatterPreview.Invalidate();
 
             var root = EditorSession.ObjectOf(new Sel(ForgeTag.Kind.Scatter, i));

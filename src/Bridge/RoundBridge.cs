@@ -106,7 +106,7 @@ namespace LorviNex.Bridge
                     LorviNex.Build.ForgeEmitter.Live(), (System.ValueTuple<UnityEngine.Vector3, float> r)
                     => (JToken)($"{r.Item1.x:0.0} {r.Item1.y:0.0} {r.Item1.z:0.0} v{r.Item2:0.0}"))),
                 // Abwurf (dropMode plane): null, solange kein Abwurf läuft
-                ["drop"] = LorviNex.Teams.RoyaleDrop.State == LorviNex.Teams.RoyaleDrop.Phase.Idle ? null
+                ["drop"] = LorviNex.Teams.RoyaleDrop.State == LorviNex.Teams.RoyaleDrop.Stage.None ? null
                            : new JObject
                            {
                                ["stage"] = LorviNex.Teams.RoyaleDrop.State.ToString(),
@@ -401,7 +401,7 @@ namespace LorviNex.Bridge
         {
             // A forced jump only makes sense while a plane drop is running; in the Idle phase no
             // plane exists.
-            if (LorviNex.Teams.RoyaleDrop.State == LorviNex.Teams.RoyaleDrop.Phase.Idle)
+            if (LorviNex.Teams.RoyaleDrop.State == LorviNex.Teams.RoyaleDrop.Stage.None)
             { job.Fail("Kein Flugzeug-Abwurf aktiv (Modus royale, dropMode plane, Runde läuft)."); return; }
             string before = LorviNex.Teams.RoyaleDrop.State.ToString();
             // This only sets a flag; the drop logic picks up the jump on its own update, so the

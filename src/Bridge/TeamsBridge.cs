@@ -133,7 +133,7 @@ namespace LorviNex.Bridge
                     map.Players = newPlayers;
                     // TeamIssues reads map.Players, so the new value has to be set before the
                     // check and restored if the check fails.
-                    var problems = EditorUi.TeamIssues(map, map.Teams, De).Where(i => i.Bad).Select(i => i.Text).ToList();
+                    var problems = EditorUi.TeamIssues(map, map.Teams, De).Where(i => i.Error).Select(i => i.Text).ToList();
                     if (problems.Count > 0)
                     {
                         map.Players = oldPlayers;
@@ -302,7 +302,7 @@ namespace LorviNex.Bridge
             // The check needs the new players value on the map. It is rolled back if the check
             // fails.
             map.Players = newPlayers;
-            var issues = EditorUi.TeamIssues(map, spec, De).Where(i => i.Bad).Select(i => i.Text).ToList();
+            var issues = EditorUi.TeamIssues(map, spec, De).Where(i => i.Error).Select(i => i.Text).ToList();
             if (issues.Count > 0)
             {
                 map.Players = oldPlayers;

@@ -14,6 +14,7 @@ using LorviNex.Patches;
 using LorviNex.Teams;
 using Photon.Pun;
 using UnityEngine;
+using p = LorviNex.Editor.EditorUi.Pal;
 
 namespace LorviNex.Launch
 {
@@ -479,7 +480,7 @@ namespace LorviNex.Launch
                 int have = 0;
                 // Only peers with the map count as ready; missing mod, other version and still
                 // checking all count as not ready.
-                foreach (MapResolver.PeerInfo p in _peers) if (p.State == PeerMap.Has) have++;
+                foreach (MapResolver.PeerInfo p in _peers) if (p.State == PeerMap.Ready) have++;
                 tail.Add(Loc.Tr($"{have}/{_peers.Count} bereit", $"{have}/{_peers.Count} ready"));
             }
             tail.Add(_teamMode == "teams"
@@ -517,7 +518,7 @@ namespace LorviNex.Launch
                 return;
             }
             int ready = 0;
-            foreach (MapResolver.PeerInfo p in _peers) if (p.State == PeerMap.Has) ready++;
+            foreach (MapResolver.PeerInfo p in _peers) if (p.State == PeerMap.Ready) ready++;
             GUILayout.Label(Loc.Tr("MITSPIELER", "PLAYERS") + "  " + (_roomHasMap
                 ? TerminalText.Mut(Loc.Tr($"{ready}/{_peers.Count} haben die Karte", $"{ready}/{_peers.Count} have the map"))
                 : TerminalText.Mut(Loc.Tr("Karte wird gemeldet …", "announcing the map …"))), _head);
@@ -525,7 +526,7 @@ namespace LorviNex.Launch
             {
                 // Players who have the map are left out; only problems are listed, and ones still
                 // checking are muted instead of red.
-                if (p.State == PeerMap.Has) continue;
+                if (p.State == PeerMap.Ready) continue;
                 string why = p.State == PeerMap.NoMod
                     ? Loc.Tr("ohne Peak Workshop – sieht die rohe Insel", "no Peak Workshop – sees the raw island")
                     : p.State == PeerMap.OtherVersion
@@ -742,7 +743,7 @@ namespace LorviNex.Launch
         {
             // Styles are built once; only the panel and its texture are checked.
             if (_panel != null && _panelTex != null) return;
-            var p = EditorUi.Pal;
+            // p: the editor palette (EditorUi.Pal, a static class), named by the alias at the top
             // HideAndDontSave keeps the 1×1 textures from being unloaded with scene changes.
             Texture2D Solid(Color c) { var t = new Texture2D(1, 1) { hideFlags = HideFlags.HideAndDontSave }; t.SetPixel(0, 0, c); t.Apply(); return t; }
             Color faint = p.Text, active = p.AccentInk;

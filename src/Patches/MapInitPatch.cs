@@ -75,7 +75,7 @@ namespace LorviNex.Patches
 
             // Build errors are logged rather than rethrown so InitializeMap still runs;
             // NetKeepAlive.End runs either way.
-            ForgeLoad.BeginSession(deferred: false);   // synchron
+            ForgeLoad.BeginSession(sliced: false);   // synchron
             try { RuntimeGenerator.Build(); }
             catch (Exception e) { _syncFailed = true; Plugin.Log.LogError("[Forge] Aufbau fehlgeschlagen: " + e); }
             finally { NetKeepAlive.End(); }
