@@ -52,6 +52,8 @@ namespace LorviNex
             Instance = this;
             Log = Logger;
             BindSettings(Config);
+            Loc.Bind(Config);
+            DataPaths.MigrateOnce();
             Log.LogInfo($"[Forge] {Name} {Version} startet (Awake).");
             _harmony = new Harmony(Guid);
             ApplyPlainPatches(_harmony);

@@ -247,7 +247,7 @@ namespace LorviNex.Bridge
                         warnings.Add((f.Level == BiomeCheck.Level.Error ? "Biom-FEHLER: " : "Biom-Warnung: ") + f.De);
                     var st = BiomeFinish.StatusOf(m, LorviNex.Editor.EditorSession.MapDir, out var rec);
                     if (st != BiomeFinish.State.Done)
-                        warnings.Add(st == BiomeFinish.State.NotRun
+                        warnings.Add(st == BiomeFinish.State.Never
                             ? "Biom-Hinweis: noch nicht fertig gerechnet (Karte › Biom › „Fertig rechnen“)."
                             : "Biom-Hinweis: Fertig gerechnet ist veraltet – Inhalt seitdem geändert (Karte › Biom › „Fertig rechnen“).");
 

@@ -151,6 +151,9 @@ namespace LorviNex.Patches
             try
             {
                 var mh = MapHandler.Instance;
+                // Trigger relays (geysers, jellyfish) bring their own PhotonView, so they are
+                // made before the views get their IDs.
+                if (mh != null) HazardPatches.EnsureRelays(mh.transform);
                 // Views are assigned before StageStreamer and before publishing, so the host
                 // publishes the IDs just assigned.
                 if (mh != null) NetViews.AssignAll(mh.transform);
