@@ -458,6 +458,31 @@ public class Character : MonoBehaviourPun
         warping = false;
     }
 
+    /// <summary>Dies at once, without the fall (sent to everyone).</summary>
+    public void DieInstantly()
+    {
+        if (photonView != null) photonView.RPC(nameof(RPCA_Die), RpcTarget.All);
+        else RPCA_Die();
+    }
+
+    /// <summary>A status that the character may not have here (logged, counted as injury).</summary>
+    public void AddIllegalStatus(string illegalStatus, float amount)
+    {
+        Debug.LogWarning("[Character] illegal status " + illegalStatus + " " + amount);
+        refs.afflictions?.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, amount);
+    }
+
+    /// <summary>Another player feeds this character the item with that view id.</summary>
+    [PunRPC]
+    public void GetFedItemRPC(int itemPhotonID)
+    {
+        var view = PhotonView.Find(itemPhotonID);
+        var item = view != null ? view.GetComponent<Item>() : null;
+        if (item == null) return;
+        foreach (var action in item.GetComponents<ItemAction>()) action.RunAction();
+        item.Consume(photonView != null ? photonView.ViewID : -1);
+    }
+
     // ---- end of the run ----
 
     public static bool CheckWinCondition(Character c) => c != null && !c.data.dead && MountainProgressHandler.Instance != null && MountainProgressHandler.Instance.IsAtPeak(c.Center);
@@ -477,14 +502,17 @@ public class Character : MonoBehaviourPun
     }
 
     [PunRPC]
-    public void RPCEndGame() => EndGame(false);
+    public void RPCEndGame() => EndGame();
 
     [PunRPC]
-    public void RPCEndGame_ForceWin() => EndGame(true);
-
-    public void EndGame(bool win = false)
+    public void RPCEndGame_ForceWin()
     {
-        forceWin = win;
+        forceWin = true;
+        EndGame();
+    }
+
+    public void EndGame()
+    {
         gameOver = true;
         if (GUIManager.instance != null && GUIManager.instance.endScreen != null) GUIManager.instance.endScreen.Open();
     }

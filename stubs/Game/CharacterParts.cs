@@ -573,7 +573,7 @@ public class CharacterCustomization : MonoBehaviourPun
     public Character character;
     public static readonly int SkinColor = Shader.PropertyToID("_SkinColor");
 
-    public CustomizationRefs refs = new CustomizationRefs();
+    public CustomizationRefs refs;
     public int skinIndex;
     public bool ignorePlayerCosmetics;
     public bool isHuman = true;
@@ -603,15 +603,16 @@ public class CharacterCustomization : MonoBehaviourPun
         }
     }
 
-    private void Awake() => character = GetComponent<Character>();
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+        if (refs == null) refs = GetComponent<CustomizationRefs>() ?? gameObject.AddComponent<CustomizationRefs>();
+    }
 }
 
-/// <summary>The renderers that customization colours.</summary>
-[Serializable]
-public class CustomizationRefs
+/// <summary>The renderers that customization colours (on a character or a cutscene scout).</summary>
+public class CustomizationRefs : MonoBehaviour
 {
-    public string name = "Scout";
-    public GameObject gameObject;
     public Renderer mainRenderer;
     public Renderer mouthRenderer;
     public Renderer[] PlayerRenderers = Array.Empty<Renderer>();

@@ -443,6 +443,17 @@ public class Action_ApplyMassAffliction : Action_ApplyAffliction
 {
     public float radius = 5f;
 
+    /// <summary>On each client: the local character gets the afflictions when in range.</summary>
+    [PunRPC]
+    private void TryAddAfflictionToLocalCharacter(bool ignoreRange)
+    {
+        var c = Character.localCharacter;
+        var center = character != null ? character.Center : transform.position;
+        if (c == null || c.refs.afflictions == null || (!ignoreRange && Vector3.Distance(c.Center, center) > radius)) return;
+        if (affliction != null) c.refs.afflictions.AddAffliction(affliction);
+        foreach (var extra in extraAfflictions) c.refs.afflictions.AddAffliction(extra);
+    }
+
     public override void RunAction()
     {
         var center = character != null ? character.Center : transform.position;
@@ -484,9 +495,14 @@ public class Action_Spawn : ItemAction
 
     public override void RunAction()
     {
-        if (objectToSpawn == null) return;
         var at = spawnPoint != null ? spawnPoint : transform;
-        Instantiate(objectToSpawn, at.position, at.rotation);
+        photonView.RPC(nameof(RPCSpawn), RpcTarget.All, at.position, at.rotation);
+    }
+
+    [PunRPC]
+    private void RPCSpawn(Vector3 position, Quaternion rotation)
+    {
+        if (objectToSpawn != null) Instantiate(objectToSpawn, position, rotation);
     }
 }
 
@@ -499,7 +515,18 @@ public class Action_RaycastDart : ItemAction
     {
         var from = character;
         if (from == null) return;
-        if (Physics.Raycast(from.Head, from.data.lookDirection, out RaycastHit hit, maxDistance)) { }
+        if (!Physics.Raycast(from.Head, from.data.lookDirection, out RaycastHit hit, maxDistance)) return;
+        var target = hit.collider != null ? hit.collider.GetComponentInParent<Character>() : null;
+        photonView.RPC(nameof(RPC_DartImpact), RpcTarget.All, target != null ? target.photonView.ViewID : -1, from.Head, hit.point);
+    }
+
+    [PunRPC]
+    private void RPC_DartImpact(int characterID, Vector3 origin, Vector3 endpoint)
+    {
+        var view = characterID >= 0 ? PhotonView.Find(characterID) : null;
+        var target = view != null ? view.GetComponent<Character>() : null;
+        if (target?.refs.afflictions == null) return;
+        foreach (var a in afflictionsOnHit) target.refs.afflictions.AddAffliction(a);
     }
 }
 

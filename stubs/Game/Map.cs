@@ -127,15 +127,15 @@ public class MapHandler : Singleton<MapHandler>
         if (PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode)
             foreach (var spawner in segments[0].segmentParent.GetComponentsInChildren<ISpawner>(true))
                 spawner.TrySpawnItems();
-        SpawnCampfireItems(0);
+        SpawnCampfireItems(segments[0].segmentCampfire, false);
     }
 
+    /// <summary>Fills the spawners around a campfire (the master does it for everyone).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SpawnCampfireItems(int segment)
+    private static void SpawnCampfireItems(GameObject campfire, bool onlyIfEmpty)
     {
-        var fire = segment < segments.Length ? segments[segment].segmentCampfire : null;
-        if (fire == null) return;
-        foreach (var spawner in fire.GetComponentsInChildren<ISpawner>(true)) spawner.TrySpawnItems();
+        if (campfire == null || !(PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode)) return;
+        foreach (var spawner in campfire.GetComponentsInChildren<ISpawner>(true)) spawner.TrySpawnItems();
     }
 
     /// <summary>Turns the summit segment on (for an ending reached another way).</summary>
@@ -239,7 +239,7 @@ public class MapHandler : Singleton<MapHandler>
             if (segments[i].segmentCampfire != null) segments[i].segmentCampfire.SetActive(i == index);
         }
         currentSegment = index;
-        SpawnCampfireItems(index);
+        SpawnCampfireItems(segments[index].segmentCampfire, false);
     }
 
     /// <summary>Jumps the given seats (all when null) to a segment.</summary>
@@ -372,6 +372,9 @@ public class RespawnChest : MonoBehaviourPun, IInteractibleConstant
 public class PeakHandler : Singleton<PeakHandler>
 {
     public bool summonedHelicopter;
+    public CustomizationRefs firstCutsceneScout;
+    public CustomizationRefs[] cutsceneScoutRefs = Array.Empty<CustomizationRefs>();
+    public CustomizationRefs[] finalCutsceneScoutRefs = Array.Empty<CustomizationRefs>();
     public bool isPlayingCinematic;
     public GameObject peakSequence;
     public bool endCutsceneStarted;
@@ -423,7 +426,7 @@ public class MountainProgressHandler : Singleton<MountainProgressHandler>
         if (character == null) return;
         foreach (var point in progressPoints)
             if (!point.Reached) CheckReached(point);
-        if (IsAtPeak(character.Center)) CheckAreaAchievement();
+        if (IsAtPeak(character.Center) && progressPoints.Length > 0) CheckAreaAchievement(progressPoints[progressPoints.Length - 1]);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -455,7 +458,7 @@ public class MountainProgressHandler : Singleton<MountainProgressHandler>
     public bool IsAtPeak() => Character.localCharacter != null && IsAtPeak(Character.localCharacter.Center);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void CheckAreaAchievement() { }
+    private void CheckAreaAchievement(ProgressPoint point) { }
 }
 
 /// <summary>Where a character spawns; the index picks the point for a seat.</summary>

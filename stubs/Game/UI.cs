@@ -386,7 +386,8 @@ public class UIPlayerNames : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool CanCannibalize(Character setCharacter) => false;
+    public bool CanCannibalize(Character otherCharacter) => otherCharacter != null && otherCharacter.data.dead
+        && Character.localCharacter != null && otherCharacter.refs.interactible != null && otherCharacter.refs.interactible.IsSecondaryInteractible(Character.localCharacter);
 }
 
 /// <summary>The screen after a run: how high everybody got over time.</summary>

@@ -173,11 +173,28 @@ public class CloudFungus : MonoBehaviourPun
 }
 
 /// <summary>A placeholder for an item in a prop (shows the item, is not one).</summary>
-public class FakeItem : MonoBehaviour
+public class FakeItem : MonoBehaviourPun, IInteractible
 {
     public int index;
     public Item realItemPrefab;
     public string itemName = "";
+    public bool pickedUp;
+
+    public bool IsInteractible(Character interactor) => !pickedUp && realItemPrefab != null;
+
+    /// <summary>Taking it gives the real item to the taker.</summary>
+    public void Interact(Character interactor)
+    {
+        if (!IsInteractible(interactor) || interactor == null || interactor.player == null) return;
+        if (interactor.player.AddItem(realItemPrefab.itemID, null, out _)) { pickedUp = true; gameObject.SetActive(false); }
+    }
+
+    public void HoverEnter() { }
+    public void HoverExit() { }
+    public Vector3 Center() => transform.position;
+    public Transform GetTransform() => transform;
+    public string GetInteractionText() => "TAKE";
+    public string GetName() => realItemPrefab != null ? realItemPrefab.GetItemName() : itemName;
 }
 
 /// <summary>Keeps the fake items (shrine offerings) of a level by index.</summary>
@@ -297,6 +314,7 @@ public class ClimbModifierSurface : MonoBehaviour
     public bool onlySlideDown;
     public bool staticClimbCost;
     public bool overrideClimbAngle;
+    public float alwaysClimbableRange;
     public float climbAngle = 60f;
 
     public float OverrideClimbAngle(Character character, float angle) => overrideClimbAngle ? climbAngle : angle;
