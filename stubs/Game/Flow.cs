@@ -39,6 +39,7 @@ public static class GameFlow
     {
         if (_registered) return;
         _registered = true;
+        if (!(PhotonNetwork.PrefabPool is GamePrefabPool)) PhotonNetwork.PrefabPool = new GamePrefabPool(PhotonNetwork.PrefabPool);
         EngineHost.RegisterScene(TitleScene, PopulateTitle);
         EngineHost.RegisterScene(AirportScene, PopulateAirport);
         EngineHost.RegisterScene(IslandScene, PopulateLevel);

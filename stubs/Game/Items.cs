@@ -173,7 +173,7 @@ public class ItemDatabase : SingletonAsset<ItemDatabase>
         if (item == null) return;
         Objects.Add(item);
         itemLookup[item.itemID] = item;
-        if (PhotonNetwork.PrefabPool is DefaultPool pool) pool.Register(item.gameObject.name, item.gameObject);
+        GamePrefabPool.RegisterPrefab(item.gameObject.name, item.gameObject);
     }
 
     public static bool TryGetItem(ushort itemID, out Item item) => Instance.itemLookup.TryGetValue(itemID, out item);

@@ -31,6 +31,13 @@ public class GamePrefabPool : IPunPrefabPool
 
     public void Destroy(GameObject gameObject) => UnityEngine.Object.Destroy(gameObject);
 
+    /// <summary>Makes a prefab available to PhotonNetwork.Instantiate under a name (items, props).</summary>
+    public static void RegisterPrefab(string prefabId, GameObject prefab)
+    {
+        var pool = PhotonNetwork.PrefabPool is GamePrefabPool game ? game._fallback : PhotonNetwork.PrefabPool;
+        if (pool is DefaultPool defaults) defaults.Register(prefabId, prefab);
+    }
+
     /// <summary>An inactive character: the parts on the root, a child with a rigidbody per body part.</summary>
     public static GameObject BuildCharacter(Vector3 position, Quaternion rotation)
     {
