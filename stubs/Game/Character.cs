@@ -59,6 +59,7 @@ public class Bodypart : MonoBehaviour
 /// <summary>What a character knows about itself each frame.</summary>
 public class CharacterData : MonoBehaviour
 {
+    public float lightLevel = 1f;
     public bool dead;
     public bool passedOut;
     public bool fullyPassedOut;
@@ -244,6 +245,8 @@ public class Character : MonoBehaviourPun
 
     private void OnDestroy()
     {
+        if (!IsLocal && !isBot && PhotonNetwork.IsMasterClient && photonView != null && photonView.Owner != null)
+            ReconnectData.Remember(photonView.Owner.UserId, ReconnectData.CreateFromCharacter(this));
         AllCharacters.Remove(this);
         AllBotCharacters.Remove(this);
         if (localCharacter == this) localCharacter = null;
@@ -281,8 +284,7 @@ public class Character : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateVariablesFixed()
     {
-        var rot = Quaternion.Euler(-data.lookValues.y, data.lookValues.x, 0f);
-        data.lookDirection = rot * Vector3.forward;
+        data.lookDirection = HelperFunctions.LookToDirection(data.lookValues, Vector3.forward);
         data.lookDirection_Flat = new Vector3(data.lookDirection.x, 0f, data.lookDirection.z).normalized;
         if (data.lookDirection_Flat == Vector3.zero) data.lookDirection_Flat = Vector3.forward;
         data.lookDirection_Right = Vector3.Cross(Vector3.up, data.lookDirection_Flat).normalized;

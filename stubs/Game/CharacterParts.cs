@@ -42,6 +42,14 @@ public class CharacterMovement : MonoBehaviourPun
         if (character == null || character.data.dead) return;
         if (character.input != null && character.input.jumpWasPressed && character.data.isGrounded) TryToJump();
         if (character.input != null && character.input.jumpIsPressed) TryJetpack();
+        var held = character.data.currentItem;
+        if (held != null && !character.data.isGrounded)
+        {
+            var glider = held.GetComponent<Glider>();
+            if (glider != null) ApplyGlider(glider.extraDrag, glider.extraXZDrag, glider.soarForwardForce);
+            var parasol = held.GetComponent<Parasol>();
+            if (parasol != null && parasol.isOpen && character.refs.items != null) character.refs.items.AddParasolDrag(parasol.drag, parasol.xzDrag, 1f);
+        }
     }
 
     public void TryToJump()
@@ -132,6 +140,22 @@ public class CharacterClimbing : MonoBehaviourPun
     {
         if (character == null || !character.IsLocal) return;
         if (character.input != null && character.input.interactWasPressed) TryClimb();
+    }
+
+    /// <summary>While climbing: follow the wall toward the requested position, using stamina by the angle.</summary>
+    private void FixedUpdate()
+    {
+        if (character == null || !character.data.isClimbing || !character.IsLocal) return;
+        var target = GetRequestedPostition();
+        var hit = SampleWall(target);
+        if (hit.collider != null)
+        {
+            character.data.climbPos = hit.point;
+            character.data.climbNormal = hit.normal;
+        }
+        character.UseStamina(0.05f * Time.fixedDeltaTime * (1f + GetAngleUsage()));
+        var hand = HandlePos();
+        if (character.OutOfStamina() || Vector3.Distance(hand, character.Center) > 3f) StopAnyClimbing();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -228,6 +252,7 @@ public class CharacterVineClimbing : MonoBehaviourPun
     {
         var vine = character.data.heldVine;
         if (vine == null) { character.data.isVineClimbing = false; return; }
+        vinePercent = Mathf.Clamp01(vinePercent + vine.GetVineVel(character.data.avarageVelocity, vinePercent) * Time.fixedDeltaTime * 0.05f);
         character.AddForce(Vector3.down * 2f);
     }
 
@@ -351,6 +376,7 @@ public class CharacterInput : MonoBehaviour
     public bool emoteIsPressed, pingWasPressed, pauseWasPressed;
     public bool spectateLeftWasPressed, spectateRightWasPressed;
     public float scrollInput;
+    public int hotbarKeyHeld;
     public bool scrollForwardWasPressed, scrollBackwardWasPressed;
 
     private void Awake() => character = GetComponent<Character>();
@@ -365,9 +391,13 @@ public class CharacterInput : MonoBehaviour
     public void Sample(bool playerMovementActive)
     {
         ResetInput();
+        hotbarKeyHeld = 0;
         for (int i = 1; i <= 9; i++)
+        {
+            if (HotbarKeyIsPressed(i)) hotbarKeyHeld = i;
             if (HotbarKeyWasPressed(i) && character != null && character.refs.items != null)
                 character.refs.items.EquipSlot(Optionable<byte>.Some((byte)(i - 1)));
+        }
     }
 
     public void ResetInput()
@@ -646,6 +676,17 @@ public class CharacterGrabbing : MonoBehaviourPun
 
     private void Awake() => character = GetComponent<Character>();
 
+    /// <summary>Reaching out pulls up a friend who hangs below and can be helped.</summary>
+    private void FixedUpdate()
+    {
+        if (character == null || !character.IsLocal || character.input == null || !character.input.interactIsPressed) { grabbedCharacter = null; return; }
+        var pullTarget = character.Center + character.data.lookDirection * 1.5f;
+        grabbedCharacter = null;
+        foreach (var other in Character.AllCharacters)
+            if (other != null && other != character && TargetCanBeHelped(other, pullTarget)) { grabbedCharacter = other; break; }
+        if (grabbedCharacter != null) grabbedCharacter.AddForce((pullTarget - grabbedCharacter.Center) * 5f);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TargetCanBeHelped(Character target, Vector3 pullTarget)
     {
@@ -739,6 +780,7 @@ public class CharacterStats : MonoBehaviour
     public Character character;
     public List<float> heightRecords = new List<float>();
     public bool won;
+    public float heightInMeters;
     public float recordEvery = 5f;
     float _sinceRecord;
 
@@ -746,6 +788,7 @@ public class CharacterStats : MonoBehaviour
 
     private void Update()
     {
+        if (character != null) heightInMeters = UnitsToMeters(character.Center.y);
         _sinceRecord += Time.deltaTime;
         if (_sinceRecord < recordEvery) return;
         _sinceRecord = 0f;

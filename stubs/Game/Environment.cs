@@ -317,6 +317,12 @@ public class LightVolume : MonoBehaviour
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    private void Update()
+    {
+        var c = Character.localCharacter;
+        if (c != null) c.data.lightLevel = SamplePosition(c.Center);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float SamplePosition(Vector3 worldPos)
     {

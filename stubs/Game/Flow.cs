@@ -76,6 +76,25 @@ public static class GameFlow
         return go;
     }
 
+    static int _sceneViewBase, _sceneViewNext;
+
+    /// <summary>
+    /// Gives an object a scene PhotonView: ids 1 + buildIndex * 90 + n, so that scenes loaded side by
+    /// side (a level next to the island) never share one and all stay room objects (below 1000).
+    /// </summary>
+    static PhotonView SceneView(GameObject go)
+    {
+        var view = go.AddComponent<PhotonView>();
+        view.sceneViewId = _sceneViewBase + _sceneViewNext++;
+        return view;
+    }
+
+    static void BeginScene(Scene scene)
+    {
+        _sceneViewBase = 1 + Math.Max(0, scene.buildIndex) * 90;
+        _sceneViewNext = 0;
+    }
+
     static void EnsurePersistent()
     {
         if (GameHandler.Instance != null) return;
@@ -100,6 +119,8 @@ public static class GameFlow
     static CharacterSpawner PopulateCommon(Transform root, Vector3 spawn)
     {
         EnsurePersistent();
+        var ground = Make("Ground", root, new Vector3(spawn.x, spawn.y - 1.5f, spawn.z));
+        ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
         Make("GUIManager", root).AddComponent<GUIManager>();
         Make("MainCamera", root).AddComponent<MainCameraMovement>();
         Make("Interaction", root).AddComponent<Interaction>();
@@ -111,16 +132,18 @@ public static class GameFlow
         var point = Make("SpawnPoint", root, spawn).AddComponent<SpawnPoint>();
         point.index = 0;
         var spawner = Make("CharacterSpawner", root).AddComponent<CharacterSpawner>();
-        spawner.gameObject.AddComponent<PhotonView>().ViewID = 2;
+        SceneView(spawner.gameObject);
         return spawner;
     }
 
     static void PopulateAirport(Scene scene)
     {
+        BeginScene(scene);
         var root = Make("Airport").transform;
         PopulateCommon(root, new Vector3(0f, 1f, 0f));
         var kiosk = Make("AirportCheckInKiosk", root, new Vector3(0f, 0f, 6f));
-        kiosk.AddComponent<PhotonView>().ViewID = 3;
+        kiosk.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 1f);
+        SceneView(kiosk);
         kiosk.AddComponent<AirportCheckInKiosk>();
         Make("AirportInviteFriendsKiosk", root, new Vector3(4f, 0f, 6f));
         Make("AirportPhotoboothKiosk", root, new Vector3(-4f, 0f, 6f));
@@ -134,16 +157,16 @@ public static class GameFlow
     /// </summary>
     static void PopulateLevel(Scene scene)
     {
+        BeginScene(scene);
         var root = Make("Map").transform;
         var mapGo = Make("MapHandler", root);
-        mapGo.AddComponent<PhotonView>().ViewID = 4;
+        SceneView(mapGo);
         var map = mapGo.AddComponent<MapHandler>();
         map.globalParent = Make("GlobalParent", root).transform;
 
         var kinds = (Segment[])Enum.GetValues(typeof(Segment));
         var segments = new List<MapHandler.MapSegment>();
         var biomes = new List<Biome.BiomeType>();
-        int viewId = 10;
         for (int i = 0; i < kinds.Length; i++)
         {
             var kind = kinds[i];
@@ -160,13 +183,14 @@ public static class GameFlow
             if (kind != Segment.Peak)
             {
                 var fire = Make("Campfire", parent.transform, new Vector3(0f, i * 100f + 90f, z + 120f));
-                fire.AddComponent<PhotonView>().ViewID = viewId++;
+                fire.AddComponent<BoxCollider>();
+                SceneView(fire);
                 var campfire = fire.AddComponent<Campfire>();
                 campfire.advanceToSegment = (Segment)(i + 1);
                 segment.segmentCampfire = fire;
             }
             var spawnerGo = Make("ItemSpawner", parent.transform, new Vector3(2f, i * 100f + 1f, z + 5f));
-            spawnerGo.AddComponent<PhotonView>().ViewID = viewId++;
+            SceneView(spawnerGo);
             spawnerGo.AddComponent<SingleItemSpawner>();
             var props = Make("PropSpawner", parent.transform, new Vector3(0f, i * 100f, z + 50f));
             props.AddComponent<PropSpawner>();
@@ -178,7 +202,8 @@ public static class GameFlow
 
         var beach = segments[0].segmentParent.transform;
         var statue = Make("ScoutStatue", beach, new Vector3(3f, 0f, 3f));
-        statue.AddComponent<PhotonView>().ViewID = viewId++;
+        statue.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
+        SceneView(statue);
         statue.AddComponent<RespawnChest>();
 
         var peak = Make("PeakHandler", root, new Vector3(0f, kinds.Length * 100f, kinds.Length * 200f));

@@ -88,7 +88,7 @@ public class MapHandler : Singleton<MapHandler>
 
     private void Start()
     {
-        if (!hasCalledInitialize) InitializeMap();
+        if (Instance == this && !hasCalledInitialize) InitializeMap();
     }
 
     /// <summary>
@@ -260,7 +260,7 @@ public class MapHandler : Singleton<MapHandler>
 
     /// <summary>Puts a spawning player's map on the segment of the room.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SetSegmentOnSpawn(Segment segment)
+    internal void SetSegmentOnSpawn(Segment segment)
     {
         if ((int)segment != currentSegment) GoToSegment(segment);
     }
@@ -313,6 +313,7 @@ public class Campfire : MonoBehaviourPun, IInteractibleConstant
     {
         state = FireState.Lit;
         if (updateSegment && MapHandler.Instance != null) MapHandler.Instance.GoToSegment(advanceToSegment);
+        if (PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode) Peak.Quicksave.SaveNow();
     }
 
     private void Update()
@@ -339,8 +340,15 @@ public class RespawnChest : MonoBehaviourPun, IInteractibleConstant
     }
 
     public bool holdOnFinish => false;
-    public bool IsInteractible(Character interactor) => true;
-    public bool IsConstantlyInteractable(Character interactor) => true;
+
+    /// <summary>The statue of the base camp revives once; the others when they are the current or the previous camp's.</summary>
+    public bool IsInteractible(Character interactor)
+    {
+        if (SegmentNumber == Segment.Beach) return !MapHandler.BaseCampHasRevived || !MapHandler.PreviousSegmentIsStillBaseCamp;
+        return MapHandler.CurrentScoutStatue == this || MapHandler.PreviousScoutStatue == this;
+    }
+
+    public bool IsConstantlyInteractable(Character interactor) => IsInteractible(interactor);
     public float GetInteractTime(Character interactor) => 1f;
     public void Interact(Character interactor) { }
     public void CancelCast(Character interactor) { }

@@ -79,6 +79,7 @@ namespace Peak.Network.NetCode
             {
                 _creating = false;
                 if (!PhotonNetwork.IsMasterClient) return;
+                GameHandler.GetService<SteamLobbyHandler>().SetLobbyData();
                 var handler = RetrievableResourceSingleton<LoadingScreenHandler>.Instance;
                 handler.Load(LoadingScreen.LoadingScreenType.Basic, () => NetworkingUtilities.EnteringRoom = false,
                     handler.LoadSceneProcess(GameFlow.AirportScene, true));

@@ -169,6 +169,16 @@ public class PlayerConnectionLog : MonoBehaviourPunCallbacks
 /// <summary>What is kept of a character that left, so it can come back where it was.</summary>
 public class ReconnectData
 {
+    static readonly Dictionary<string, ReconnectData> Kept = new Dictionary<string, ReconnectData>();
+
+    /// <summary>Keeps what a leaving player's character was (by user id).</summary>
+    public static void Remember(string userId, ReconnectData data)
+    {
+        if (!string.IsNullOrEmpty(userId) && data != null) Kept[userId] = data;
+    }
+
+    public static bool TryGet(string userId, out ReconnectData data) => Kept.TryGetValue(userId ?? "", out data);
+
     public bool isValid;
     public bool dead;
     public Vector3 position;

@@ -187,6 +187,8 @@ public class PropSpawner : LevelGenStep
         var spawned = HelperFunctions.SpawnPrefab(prefab, data.pos, Quaternion.LookRotation(Vector3.forward, data.normal), transform);
         foreach (var m in modifiers)
             if (m != null && !m.mute) m.ModifyObject(spawned, data);
+        foreach (var condition in spawned.GetComponents<CustomSpawnCondition>())
+            if (condition != null && !condition.CheckCondition(data)) { DestroyImmediate(spawned); return false; }
         foreach (var p in postConstraints)
             if (p != null && !p.mute && !p.CheckConstraint(spawned, data)) { DestroyImmediate(spawned); return false; }
         SpawnDataMap[spawned] = data;

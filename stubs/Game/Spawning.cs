@@ -129,6 +129,12 @@ public class CharacterSpawner : MonoBehaviourPun
             foreach (var player in PhotonNetwork.PlayerListOthers)
             {
                 if (PlayerHandler.GetPlayerCharacter(player) != null) { _asked.Remove(player.ActorNumber); continue; }
+                if (ReconnectData.TryGet(player.UserId, out var kept) && kept.isValid)
+                {
+                    photonView.RPC(nameof(RPC_ReconnectingPlayerSpawn), player, kept.position, kept.dead, (int)kept.mapSegment);
+                    _asked.Add(player.ActorNumber);
+                    continue;
+                }
                 if (GameHandler.PlayersHaveLeftShore)
                 {
                     int segment = MapHandler.BaseCampScoutStatue != null ? (int)MapHandler.BaseCampScoutStatue.SegmentNumber : 0;
@@ -174,8 +180,7 @@ public class CharacterSpawner : MonoBehaviourPun
     [PunRPC]
     private void RPC_NewPlayerSpawn(Vector3 spawnPosition, int segment)
     {
-        if (MapHandler.Instance != null && segment != MapHandler.Instance.currentSegment)
-            MapHandler.Instance.GoToSegment((Segment)segment);
+        MapHandler.Instance?.SetSegmentOnSpawn((Segment)segment);
         SpawnLocalCharacter(spawnPosition);
     }
 

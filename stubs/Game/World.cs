@@ -560,6 +560,8 @@ namespace Peak
     {
         public Texture2D lastLightMap;
 
+        private void OnDestroy() => DestroyLastLightMap();
+
         private void DestroyLastLightMap()
         {
             if (lastLightMap != null) Destroy(lastLightMap);
