@@ -50,6 +50,12 @@ namespace UnityEngine
         /// </summary>
         internal static Action<Action> GuiPass;
 
+        /// <summary>
+        /// Also filled by the IMGUI part: wraps the OnGUI call of one behaviour (given its instance id), so
+        /// that each behaviour gets its own GUI state and layout.
+        /// </summary>
+        internal static Action<int, Action> GuiCall;
+
         // ---- the frame ----
 
         static bool s_QuitDone;
@@ -60,6 +66,7 @@ namespace UnityEngine
         {
             if (s_QuitDone) return;
             if (Application.s_MainThreadId < 0) Application.s_MainThreadId = Thread.CurrentThread.ManagedThreadId;
+            if (Application.s_QuitRequested) { DoQuit(); return; }
 
             float dt = Step;
             Time.s_FrameCount++;
@@ -103,7 +110,18 @@ namespace UnityEngine
         static void RunOnGUI()
         {
             if (!s_Behaviours.Any(b => Messages.For(b.GetType()).OnGUI != null)) return;
-            Action run = () => Broadcast(m => m.OnGUI);
+            Action run = () =>
+            {
+                foreach (var b in SortedBehaviours())
+                {
+                    var m = Messages.For(b.GetType()).OnGUI;
+                    if (m == null || !b.m_Started || !b.m_OnEnableCalled || b.m_Destroyed || !b.m_GameObject.activeInHierarchy) continue;
+                    var call = GuiCall;
+                    if (call == null) { Invoke(b, m, null); continue; }
+                    try { call(b.m_InstanceID, () => Invoke(b, m, null)); }
+                    catch (Exception e) { Debug.LogException(e, b); }
+                }
+            };
             if (GuiPass != null)
             {
                 try { GuiPass(run); }
@@ -419,8 +437,9 @@ namespace UnityEngine
                         if (c is MonoBehaviour b) b.CancelDestroyToken();
                     }
                     g.m_Destroyed = true;
-                    s_GameObjects.Remove(g);
                 }
+                if (all.Count == 1) s_GameObjects.Remove(go);
+                else s_GameObjects.RemoveAll(g => g.m_Destroyed);
                 s_Sorted = null;
             }
             finally { s_Destroying.Remove(go); }
