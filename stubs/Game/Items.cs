@@ -360,6 +360,26 @@ public class Item : MonoBehaviourPun, IInteractible
     }
 }
 
+/// <summary>A part of an item that keeps state in the item's data.</summary>
+public class ItemComponent : MonoBehaviourPun
+{
+    public Item item;
+
+    public virtual void Awake() => item = GetComponent<Item>();
+
+    public bool HasData(DataEntryKey key) => item != null && item.HasData(key);
+
+    public T GetData<T>(DataEntryKey key) where T : DataEntryValue, new() => item.GetData<T>(key);
+}
+
+/// <summary>A flare: lit, it burns and can be seen (and calls the helicopter at the summit).</summary>
+public class Flare : ItemComponent
+{
+    public float burnTime = 60f;
+
+    public void LightFlare() => GetData<BoolItemData>(DataEntryKey.FlareActive).Value = true;
+}
+
 /// <summary>A component that gives an item behaviour (subscribes to its events).</summary>
 public class ItemActionBase : MonoBehaviourPun
 {
