@@ -112,8 +112,8 @@ namespace LorviNex.Editor
             Heading(Loc.Tr("Alle Felder", "All tiles"));
             var cur = first.Material ?? "";
             InCaption(Loc.Tr("Spiel-Material", "Game material"));
-            Grid(AvailableMaterials(cur), 3, ChoiceLabel, c => string.Equals(c.id, cur, StringComparison.OrdinalIgnoreCase),
-                c => Later(() => EditorSession.SetPropMaterialID(lead, c.id)));
+            Grid(AvailableMaterials(cur), 3, ChoiceLabel, c => string.Equals(c.val, cur, StringComparison.OrdinalIgnoreCase),
+                c => Later(() => EditorSession.SetPropMaterialID(lead, c.val)));
 
             // Zerbröseln aus/an auf alle ziehen – die Feinwerte steuert hier das führende Feld.
             var shaky = first.Shaky;

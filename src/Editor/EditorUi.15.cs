@@ -179,7 +179,7 @@ internal sealed partial class EditorUi : MonoBehaviour
 
     // ==== effect zone =========================================================
 
-    private static (string Name, float[] Tint, bool Reset)[] InDarkPresets() => new[]
+    private static (string Label, float[] Tint, bool Normal)[] InDarkPresets() => new[]
     {
         (Loc.Tr("Neutral", "Neutral"), new float[] { 1f, 1f, 1f }, true),
         (Loc.Tr("Mondlicht", "Moonlight"), new float[] { 0.55f, 0.65f, 1f }, false),

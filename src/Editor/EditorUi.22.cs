@@ -129,7 +129,7 @@ namespace LorviNex.Editor {
             // active.
             string pat = string.IsNullOrEmpty(ctx.Look?.Pattern) ? "solid" : ctx.Look.Pattern;
             ctx.Pattern = pat;
-            Grid(PatternLabels, 4, x => x.Label, ctx.PatternActive, ctx.PatternPick);
+            Grid(PatternLabels, 4, x => x.Item1, ctx.PatternActive, ctx.PatternPick);
             // The second color and size rows need an existing spec. With no look yet they are
             // hidden even for a non-solid pattern.
             if (pat != "solid" && hasLook) {

@@ -208,13 +208,13 @@ namespace LorviNex.Editor
             var presets = ForgeSky.Presets;
             if (id != "mp")   // only the map's sky can fall back to the game's own
                 presets = Array.FindAll(presets, p => p.Sky != null);
-            Grid(presets, 3, p => p.Term,
-                 p => (sky == null && p.Sky == null) || (sky != null && sky.Preset == p.Key),
+            Grid(presets, 3, p => p.Label,
+                 p => (sky == null && p.Sky == null) || (sky != null && sky.Preset == p.Name),
                  p => Later(() =>
                  {
                      // Choosing a preset replaces the whole SkySpec with a fresh copy, so earlier
                      // edits to this sky are dropped.
-                     replace(ForgeSky.PresetCopy(p.Key));
+                     replace(ForgeSky.PresetCopy(p.Name));
                      done();
                  }), true, null);
             if (sky == null)

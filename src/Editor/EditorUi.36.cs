@@ -259,8 +259,8 @@ namespace LorviNex.Editor
             if (Primitives.IsPrimitive(model))
             {
                 string cur = b.Material ?? "";
-                Grid(AvailableMaterials(cur), 3, ChoiceLabel, c => c.value == cur,
-                    c => GmEdit(s => { s.BallRules = s.BallR; s.BallRules.Material = string.IsNullOrEmpty(c.value) ? null : c.value; }), equal: true);
+                Grid(AvailableMaterials(cur), 3, ChoiceLabel, c => c.val == cur,
+                    c => GmEdit(s => { s.BallRules = s.BallR; s.BallRules.Material = string.IsNullOrEmpty(c.val) ? null : c.val; }), equal: true);
             }
             float sz = Slider(Loc.Tr("Größe", "Size"), b.Size, .4f, 4f, "m");
             if (Mathf.Abs(sz - b.Size) > .05f) { float v = Mathf.Round(sz * 10f) / 10f; GmEdit(s => { s.BallRules = s.BallR; s.BallRules.Size = v; }); }

@@ -79,7 +79,7 @@ namespace LorviNex.Editor
         /// Each entry is a value, a German label and an English label; the empty value is listed as
         /// plain white.
         /// </summary>
-        private static readonly System.ValueTuple<string, string, string>[] PrimMaterialChoices =
+        private static readonly (string val, string de, string en)[] PrimMaterialChoices =
         {
             ("", "Weiß / Aussehen", "White / look"), ("M_Basalt", "Basalt", "Basalt"),
             ("M_Basalt_Red", "Basalt rötlich", "Reddish basalt"), ("M_Basalt_Blue", "Basalt bläulich", "Bluish basalt"),
@@ -98,7 +98,7 @@ namespace LorviNex.Editor
         /// A null value means no warning. Other values are either comma-separated material names or
         /// colours in "#RRGGBB" form.
         /// </summary>
-        private static readonly System.ValueTuple<string, string, string>[] ShakyWarnChoices =
+        private static readonly (string val, string de, string en)[] ShakyWarnChoices =
         {
             (null, "Keine", "None"), ("M_Rock_Volcano_Hot,M_Lava", "Glut → Lava", "Embers → lava"),
             ("M_Lava", "Glühende Lava", "Glowing lava"), ("M_Rock_Volcano_Hot", "Glutfels", "Glowing rock"),
@@ -106,7 +106,7 @@ namespace LorviNex.Editor
             ("#F4F4F4", "Weiß", "White")
         };
 
-        private static readonly System.ValueTuple<string, string, string>[] ShakySoundChoices =
+        private static readonly (string val, string de, string en)[] ShakySoundChoices =
         {
             (null, "Still", "Silent"), ("game:SFXI Bridge Break 5", "Stein bricht", "Stone breaks"),
             ("game:SFXI Piton Break 1", "Stein bricht (leise)", "Stone breaks (quiet)"),
@@ -181,7 +181,7 @@ namespace LorviNex.Editor
         /// Groups list keys from EffectKinds; the last group passes null instead of a key list and
         /// covers the game-mode kinds held in GameModeEffectKinds.
         /// </summary>
-        private static readonly System.ValueTuple<string, string, string[]>[] EffectGroups =
+        private static readonly (string De, string En, string[] Kinds)[] EffectGroups =
         {
             ("Zustände", "Afflictions",
                 new[] { "hot", "cold", "poison", "drowsy", "curse", "injury", "hunger", "thorns", "spores", "healall" }),
@@ -411,7 +411,7 @@ namespace LorviNex.Editor
 
         private static readonly string[] NightSlotKeys = { "stars", "auroraLow", "auroraHigh", "meteors", "milkyWay", "nebula", "nebula2" };
 
-        private static readonly System.ValueTuple<string, string, string>[] BallModelChoices =
+        private static readonly (string value, string de, string en)[] BallModelChoices =
         {
             ("Basketball", "Basketball", "Basketball"), ("Item_Coconut", "Kokosnuss", "Coconut"),
             ("Snowball", "Schneeball", "Snowball"), ("Stone", "Stein", "Stone"),
@@ -450,13 +450,13 @@ namespace LorviNex.Editor
             ("game:SFXI Boarding Pass 1", "Gong", "Chime")
         };
 
-        private static readonly System.ValueTuple<string, string, string>[] GoalPostChoices =
+        private static readonly (string mat, string de, string en)[] GoalPostChoices =
         {
             ("M_Wood", "Holz", "Wood"), ("M_Driftwood", "Treibholz", "Driftwood"), ("M_Deadwood", "Totholz", "Deadwood"),
             ("RedWood", "Rotholz", "Redwood"), ("", "Weiß", "White")
         };
 
-        private static readonly System.ValueTuple<string, string, string>[] GoalNetChoices =
+        private static readonly (string mat, string de, string en)[] GoalNetChoices =
         {
             ("net:cord", "Schnurnetz", "Cord net"), ("M_BasketballNet", "Basketball-Netz", "Basketball net"),
             ("", "Ohne Netz", "No net")
@@ -465,7 +465,7 @@ namespace LorviNex.Editor
         /// <summary>
         /// Each entry holds two material names, then the German and English labels.
         /// </summary>
-        private static readonly System.ValueTuple<string, string, string, string>[] PitchGrassChoices =
+        private static readonly (string a, string b, string labelDe, string labelEn)[] PitchGrassChoices =
         {
             ("M_Rock", "M_HappyGrass", "Wiese", "Meadow"), ("M_Grass", "M_HappyGrass", "Dunkel", "Dark"),
             ("M_Rock", "M_Rock", "Ohne Streifen", "No stripes"),

@@ -7,9 +7,15 @@ internal sealed partial class EditorUi : MonoBehaviour
     /// <summary>
     /// Button looks used by the editor UI.
     /// </summary>
-    internal enum Btn { Normal, Active, Primary, Danger, Ghost }
+    internal enum Btn
+    {
+        Normal, Active, Primary, Danger, Ghost,
+        // Names some pieces use for the same looks.
+        Secondary = Normal, Accent = Primary, Warn = Danger
+    }
 
-    internal enum CalloutKind { Info, Warn, Error, Ok }
+    // Warning is Warn under its long name.
+    internal enum CalloutKind { Info, Warn, Error, Ok, Warning = Warn }
 
     internal enum DragKind { None, Prefab, Hazard, Entry }
 

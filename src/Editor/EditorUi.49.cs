@@ -24,7 +24,13 @@ namespace LorviNex.Editor
                 Plus, Minus, Eye, EyeOff, Grip, Search, Undo, Redo, Save, Play,
             Info, Globe, Dot, Warn, Folder, Target, Trash, Copy, Move, Rotate, Scale, Cursor,
                 Sculpt, Polygon, Floor, Wall, Ceiling, Room, Layers, Sun, Map, Box, Tree, Wind, Fire, Carry,
-                Grid, List, Tiles, Refresh, Camera, Person, Cloud, Sparkle, Island, Hierarchy, Help, Pencil, Route, Settings, Exit, Align
+                Grid, List, Tiles, Refresh, Camera, Person, Cloud, Sparkle, Island, Hierarchy, Help, Pencil, Route, Settings, Exit, Align,
+                // Names other pieces use, drawn with the nearest glyph above.
+                Add = Plus, Empty = None, Item = Box, Prefab = Box, Scatter = Tree, ScatterField = Tiles, PolyFlyer = Polygon,
+                Hazard = Warn, Warning = Warn, Error = Warn, Group = Hierarchy, Rename = Pencil, Brush = Pencil,
+                ArrowDown = ChevronDown, Down = ChevronDown, ArrowUp = ChevronUp, Right = ChevronRight,
+                Cog = Settings, Crosshair3D = Target, Drag = Grip, Droplet = Cloud, Flame = Fire, Wave = Wind,
+                Repeat = Refresh, Stop = Close, Music = Sparkle, Airplane = Route
             }
 
             private struct TopItem

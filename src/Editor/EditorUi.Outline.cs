@@ -239,7 +239,7 @@ namespace LorviNex.Editor
                 var mk = EditorSession.Markers[i];
                 if (mk == null) continue;
                 // Die Vorgabe der Karte: Start, Ziel und die Stätte des Nadir.
-                if (mk.Type == MarkerSpawn.SpawnPoint || mk.IsSummit || mk.IsNadirStatue)
+                if (mk.Type == ForgeTag.MarkerType.SpawnPoint || mk.IsSummit || mk.IsNadirStatue)
                     p.Add(new Posten
                     {
                         Kind = ForgeTag.Kind.Marker, Index = i, Gebiet = "", Ebene = 0,
@@ -276,7 +276,7 @@ namespace LorviNex.Editor
             var kind = e.Kind ?? "";
             var def  = EffectKinds.FirstOrDefault(k => string.Equals(k.Kind, kind, StringComparison.OrdinalIgnoreCase));
             // An unknown kind is shown by its raw name rather than left empty.
-            var bare = def.Kind != null ? Loc.Tr(def.De, def.En) : kind;
+            var bare = def.Kind != null ? Loc.Tr(def.NameG, def.NameE) : kind;
             // Amount is rounded and raised to at least 1, so 2.6 gives 3 and 0 gives 1. This is
             // the letter or number shown after the zone name.
             var count = Mathf.Max(1, Mathf.RoundToInt(e.Amount));
@@ -342,7 +342,7 @@ namespace LorviNex.Editor
             // Names are compared case-insensitively. This keeps a new group from differing from an
             // existing one only by case, including groups that are still empty.
             var vorhanden = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var k in _olLeer) vorhanden.Add(k.Bereich);
+            foreach (var k in _olLeer) vorhanden.Add(k.Gebiet);
             foreach (var s in map.Scatters) vorhanden.Add(s.Group ?? "");
             foreach (var po in map.Props)   vorhanden.Add(po.Group ?? "");
             foreach (var h in map.Hazards)  vorhanden.Add(h.Group ?? "");

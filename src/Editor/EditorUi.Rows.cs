@@ -342,7 +342,7 @@ namespace LorviNex.Editor
             InCaption(Loc.Tr($"Start – Spawnpunkte ({sp})", $"Start – spawn points ({sp})"));
             var markers = EditorSession.Markers;
             for (int i = 0; i < markers.Count; i++)
-                if (markers[i].Type == MarkerType.Spawn) WoMarkerRow(markers[i], i);
+                if (markers[i].Type == ForgeTag.MarkerType.Spawn) WoMarkerRow(markers[i], i);
 
             var hr = Line(28f);
             float hw = (hr.width - 8f) / 3f;

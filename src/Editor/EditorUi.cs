@@ -315,7 +315,7 @@ namespace LorviNex.Editor
         private GUIStyle _scSlotBase;
         private ScatterSpec _scRulesFor;
         private bool _scRulesOpen;
-        private (string, string)[] _scPlanetShapes;
+        private (string value, string label)[] _scPlanetShapes;
         private ScatterSpec _scPlanetFor;
         private float _scPlanetUntil;
         private float _scPlanetReach;
