@@ -52,9 +52,13 @@ namespace LorviNex
             Instance = this;
             Log = Logger;
             BindSettings(Config);
+            Loc.Bind(Config);
+            DataPaths.MigrateOnce();
             Log.LogInfo($"[Forge] {Name} {Version} startet (Awake).");
             _harmony = new Harmony(Guid);
             ApplyPlainPatches(_harmony);
+            Online.OnlineConfig.Bind(Config);
+            gameObject.AddComponent<Online.OnlineRunner>();
         }
 
         private static void BindSettings(ConfigFile cfg)

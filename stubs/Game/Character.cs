@@ -20,103 +20,115 @@ public enum BodypartType
 public class Bodypart : MonoBehaviour
 {
     public BodypartType partType;
-    public Rigidbody rig;
+    public Rigidbody Rig;
     public Character character;
+    Vector3 _restLocalPosition;
+    Quaternion _restLocalRotation;
 
     private void Awake()
     {
-        if (rig == null) rig = GetComponent<Rigidbody>();
+        if (Rig == null) Rig = GetComponent<Rigidbody>();
+        _restLocalPosition = transform.localPosition;
+        _restLocalRotation = transform.localRotation;
         if (character == null) character = GetComponentInParent<Character>();
     }
 
-    public void AddForce(Vector3 force, ForceMode mode) { if (rig != null) rig.AddForce(force, mode); }
+    public void AddForce(Vector3 force, ForceMode mode) { if (Rig != null) Rig.AddForce(force, mode); }
+
+    /// <summary>Back to the part's rest pose under the character.</summary>
+    public void ResetTransform()
+    {
+        transform.localPosition = _restLocalPosition;
+        transform.localRotation = _restLocalRotation;
+        if (Rig != null) Rig.linearVelocity = Vector3.zero;
+    }
 
     /// <summary>The parasol's drag on this part's velocity.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ParasolDrag(float drag, float xzDrag, bool ignoreRagdoll)
     {
-        if (rig == null) return;
-        var v = rig.linearVelocity;
+        if (Rig == null) return;
+        var v = Rig.linearVelocity;
         if (v.y < 0f) v.y *= 1f - drag * Time.fixedDeltaTime;
         v.x *= 1f - xzDrag * Time.fixedDeltaTime;
         v.z *= 1f - xzDrag * Time.fixedDeltaTime;
-        rig.linearVelocity = v;
+        Rig.linearVelocity = v;
     }
+}
+
+/// <summary>What a character knows about itself each frame.</summary>
+public class CharacterData : MonoBehaviour
+{
+    public float lightLevel = 1f;
+    public bool dead;
+    public bool passedOut;
+    public bool fullyPassedOut;
+    public bool fullyConscious = true;
+    public bool zombified;
+    public bool isGrounded = true;
+    public bool isJumping;
+    public bool isClimbing;
+    public bool isRopeClimbing;
+    public bool isVineClimbing;
+    public bool isKicking;
+    public bool isInvincible;
+    public bool isInFog;
+    public bool isScoutmaster;
+    public bool isSprinting;
+    public bool isCrouching;
+    public bool isReaching;
+    public float sinceGrounded;
+    public float sinceJump;
+    public float sinceUnstuck;
+    public float sincePressReach;
+    public float sinceDied;
+    public float fallSeconds;
+    public float passOutValue;
+    public float currentStamina = 1f;
+    public float extraStamina;
+    public float staminaDelta;
+    public float targetHipHeight = 1f;
+    public float currentRagdollControll = 1f;
+    public float lowGravAmount;
+    public int climbingSpikeCount;
+    public bool hasClimbedSinceGrounded;
+    public bool staticClimbCost;
+    public float outOfStaminaClimbingFor;
+    public float sinceClimbHandle;
+    public float sinceClimbJump;
+    public float sinceGrabFriend;
+    public float sinceStartClimb;
+    public float slippy;
+    public float staminaMod = 1f;
+    public ClimbModifierSurface climbMod;
+    public List<int> checkpointFlags = new List<int>();
+    public Vector3 lookDirection = Vector3.forward;
+    public Vector3 lookDirection_Flat = Vector3.forward;
+    public Vector3 lookDirection_Right = Vector3.right;
+    public Vector3 lookDirection_Up = Vector3.up;
+    public Vector2 lookValues;
+    public Vector3 avarageVelocity;
+    public Vector3 groundPos;
+    public Vector3 groundNormal = Vector3.up;
+    public Vector3 climbPos;
+    public Vector3 climbNormal;
+    public RaycastHit climbHit;
+    public Item currentItem;
+    public ClimbHandle currentClimbHandle;
+    public JungleVine heldVine;
+    public Rope heldRope;
+    public Character carriedPlayer;
+    public Character carrier;
+
+    public bool isClimbingAnything => isClimbing || isRopeClimbing || isVineClimbing;
+
+    /// <summary>Forgets the checkpoints (campfires) this character passed.</summary>
+    public void DestroyCheckpointFlags() => checkpointFlags.Clear();
 }
 
 /// <summary>The player figure.</summary>
 public class Character : MonoBehaviourPun
 {
-    /// <summary>What a character knows about itself each frame.</summary>
-    [Serializable]
-    public class CharacterData
-    {
-        public bool dead;
-        public bool passedOut;
-        public bool fullyPassedOut;
-        public bool fullyConscious = true;
-        public bool zombified;
-        public bool isGrounded = true;
-        public bool isJumping;
-        public bool isClimbing;
-        public bool isRopeClimbing;
-        public bool isVineClimbing;
-        public bool isKicking;
-        public bool isInvincible;
-        public bool isInFog;
-        public bool isScoutmaster;
-        public bool isSprinting;
-        public bool isCrouching;
-        public bool isReaching;
-        public float sinceGrounded;
-        public float sinceJump;
-        public float sinceUnstuck;
-        public float sincePressReach;
-        public float sinceDied;
-        public float fallSeconds;
-        public float passOutValue;
-        public float currentStamina = 1f;
-        public float extraStamina;
-        public float staminaDelta;
-        public float targetHipHeight = 1f;
-        public float currentRagdollControll = 1f;
-        public float lowGravAmount;
-        public int climbingSpikeCount;
-        public bool hasClimbedSinceGrounded;
-        public bool staticClimbCost;
-        public float outOfStaminaClimbingFor;
-        public float sinceClimbHandle;
-        public float sinceClimbJump;
-        public float sinceGrabFriend;
-        public float sinceStartClimb;
-        public float slippy;
-        public float staminaMod = 1f;
-        public ClimbModifierSurface climbMod;
-        public List<int> checkpointFlags = new List<int>();
-        public Vector3 lookDirection = Vector3.forward;
-        public Vector3 lookDirection_Flat = Vector3.forward;
-        public Vector3 lookDirection_Right = Vector3.right;
-        public Vector3 lookDirection_Up = Vector3.up;
-        public Vector2 lookValues;
-        public Vector3 avarageVelocity;
-        public Vector3 groundPos;
-        public Vector3 groundNormal = Vector3.up;
-        public Vector3 climbPos;
-        public Vector3 climbNormal;
-        public RaycastHit climbHit;
-        public Item currentItem;
-        public ClimbHandle currentClimbHandle;
-        public JungleVine heldVine;
-        public Rope heldRope;
-        public Character carriedPlayer;
-        public Character carrier;
-
-        public bool isClimbingAnything => isClimbing || isRopeClimbing || isVineClimbing;
-
-        /// <summary>Forgets the checkpoints (campfires) this character passed.</summary>
-        public void DestroyCheckpointFlags() => checkpointFlags.Clear();
-    }
-
     /// <summary>The parts of a character.</summary>
     [Serializable]
     public class CharacterRefs
@@ -150,7 +162,7 @@ public class Character : MonoBehaviourPun
     public static readonly List<Character> AllBotCharacters = new List<Character>();
     public static bool forceWin;
 
-    public CharacterData data = new CharacterData();
+    public CharacterData data;
     public PhotonView view;
     public bool gameOver;
     public bool infiniteStam;
@@ -203,6 +215,7 @@ public class Character : MonoBehaviourPun
 
     private void Awake()
     {
+        if (data == null) data = GetComponent<CharacterData>() ?? gameObject.AddComponent<CharacterData>();
         if (refs.view == null) refs.view = photonView;
         if (view == null) view = photonView;
         if (input == null) input = GetComponent<CharacterInput>();
@@ -232,6 +245,8 @@ public class Character : MonoBehaviourPun
 
     private void OnDestroy()
     {
+        if (!IsLocal && !isBot && PhotonNetwork.IsMasterClient && photonView != null && photonView.Owner != null)
+            ReconnectData.Remember(photonView.Owner.UserId, ReconnectData.CreateFromCharacter(this));
         AllCharacters.Remove(this);
         AllBotCharacters.Remove(this);
         if (localCharacter == this) localCharacter = null;
@@ -269,8 +284,7 @@ public class Character : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateVariablesFixed()
     {
-        var rot = Quaternion.Euler(-data.lookValues.y, data.lookValues.x, 0f);
-        data.lookDirection = rot * Vector3.forward;
+        data.lookDirection = HelperFunctions.LookToDirection(data.lookValues, Vector3.forward);
         data.lookDirection_Flat = new Vector3(data.lookDirection.x, 0f, data.lookDirection.z).normalized;
         if (data.lookDirection_Flat == Vector3.zero) data.lookDirection_Flat = Vector3.forward;
         data.lookDirection_Right = Vector3.Cross(Vector3.up, data.lookDirection_Flat).normalized;
@@ -289,7 +303,7 @@ public class Character : MonoBehaviourPun
         return null;
     }
 
-    public Rigidbody GetBodypartRig(BodypartType type) => GetBodypart(type)?.rig;
+    public Rigidbody GetBodypartRig(BodypartType type) => GetBodypart(type)?.Rig;
 
     // ---- stamina ----
 
@@ -325,15 +339,15 @@ public class Character : MonoBehaviourPun
         float k = UnityEngine.Random.Range(minRandomMultiplier, maxRandomMultiplier);
         if (refs.ragdoll != null)
             foreach (var part in refs.ragdoll.partList)
-                if (part != null && part.rig != null) part.rig.AddForce(force * k, ForceMode.Acceleration);
+                if (part != null && part.Rig != null) part.Rig.AddForce(force * k, ForceMode.Acceleration);
     }
 
     public void AddForceAtPosition(Vector3 force, Vector3 position, float radius)
     {
         if (refs.ragdoll == null) return;
         foreach (var part in refs.ragdoll.partList)
-            if (part != null && part.rig != null && Vector3.Distance(part.transform.position, position) <= radius)
-                part.rig.AddForce(force, ForceMode.Acceleration);
+            if (part != null && part.Rig != null && Vector3.Distance(part.transform.position, position) <= radius)
+                part.Rig.AddForce(force, ForceMode.Acceleration);
     }
 
     // ---- falling, passing out, death, revive ----
@@ -442,8 +456,33 @@ public class Character : MonoBehaviourPun
         transform.position += delta;
         if (refs.ragdoll != null)
             foreach (var part in refs.ragdoll.partList)
-                if (part != null && part.rig != null) part.rig.linearVelocity = Vector3.zero;
+                if (part != null && part.Rig != null) part.Rig.linearVelocity = Vector3.zero;
         warping = false;
+    }
+
+    /// <summary>Dies at once, without the fall (sent to everyone).</summary>
+    public void DieInstantly()
+    {
+        if (photonView != null) photonView.RPC(nameof(RPCA_Die), RpcTarget.All);
+        else RPCA_Die();
+    }
+
+    /// <summary>A status that the character may not have here (logged, counted as injury).</summary>
+    public void AddIllegalStatus(string illegalStatus, float amount)
+    {
+        Debug.LogWarning("[Character] illegal status " + illegalStatus + " " + amount);
+        refs.afflictions?.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, amount);
+    }
+
+    /// <summary>Another player feeds this character the item with that view id.</summary>
+    [PunRPC]
+    public void GetFedItemRPC(int itemPhotonID)
+    {
+        var view = PhotonView.Find(itemPhotonID);
+        var item = view != null ? view.GetComponent<Item>() : null;
+        if (item == null) return;
+        foreach (var action in item.GetComponents<ItemAction>()) action.RunAction();
+        item.Consume(photonView != null ? photonView.ViewID : -1);
     }
 
     // ---- end of the run ----
@@ -465,14 +504,17 @@ public class Character : MonoBehaviourPun
     }
 
     [PunRPC]
-    public void RPCEndGame() => EndGame(false);
+    public void RPCEndGame() => EndGame();
 
     [PunRPC]
-    public void RPCEndGame_ForceWin() => EndGame(true);
-
-    public void EndGame(bool win = false)
+    public void RPCEndGame_ForceWin()
     {
-        forceWin = win;
+        forceWin = true;
+        EndGame();
+    }
+
+    public void EndGame()
+    {
         gameOver = true;
         if (GUIManager.instance != null && GUIManager.instance.endScreen != null) GUIManager.instance.endScreen.Open();
     }

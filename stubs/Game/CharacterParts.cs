@@ -42,6 +42,14 @@ public class CharacterMovement : MonoBehaviourPun
         if (character == null || character.data.dead) return;
         if (character.input != null && character.input.jumpWasPressed && character.data.isGrounded) TryToJump();
         if (character.input != null && character.input.jumpIsPressed) TryJetpack();
+        var held = character.data.currentItem;
+        if (held != null && !character.data.isGrounded)
+        {
+            var glider = held.GetComponent<Glider>();
+            if (glider != null) ApplyGlider(glider.extraDrag, glider.extraXZDrag, glider.soarForwardForce);
+            var parasol = held.GetComponent<Parasol>();
+            if (parasol != null && parasol.isOpen && character.refs.items != null) character.refs.items.AddParasolDrag(parasol.drag, parasol.xzDrag, 1f);
+        }
     }
 
     public void TryToJump()
@@ -132,6 +140,22 @@ public class CharacterClimbing : MonoBehaviourPun
     {
         if (character == null || !character.IsLocal) return;
         if (character.input != null && character.input.interactWasPressed) TryClimb();
+    }
+
+    /// <summary>While climbing: follow the wall toward the requested position, using stamina by the angle.</summary>
+    private void FixedUpdate()
+    {
+        if (character == null || !character.data.isClimbing || !character.IsLocal) return;
+        var target = GetRequestedPostition();
+        var hit = SampleWall(target);
+        if (hit.collider != null)
+        {
+            character.data.climbPos = hit.point;
+            character.data.climbNormal = hit.normal;
+        }
+        character.UseStamina(0.05f * Time.fixedDeltaTime * (1f + GetAngleUsage()));
+        var hand = HandlePos();
+        if (character.OutOfStamina() || Vector3.Distance(hand, character.Center) > 3f) StopAnyClimbing();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -228,6 +252,7 @@ public class CharacterVineClimbing : MonoBehaviourPun
     {
         var vine = character.data.heldVine;
         if (vine == null) { character.data.isVineClimbing = false; return; }
+        vinePercent = Mathf.Clamp01(vinePercent + vine.GetVineVel(character.data.avarageVelocity, vinePercent) * Time.fixedDeltaTime * 0.05f);
         character.AddForce(Vector3.down * 2f);
     }
 
@@ -351,6 +376,7 @@ public class CharacterInput : MonoBehaviour
     public bool emoteIsPressed, pingWasPressed, pauseWasPressed;
     public bool spectateLeftWasPressed, spectateRightWasPressed;
     public float scrollInput;
+    public int hotbarKeyHeld;
     public bool scrollForwardWasPressed, scrollBackwardWasPressed;
 
     private void Awake() => character = GetComponent<Character>();
@@ -365,9 +391,13 @@ public class CharacterInput : MonoBehaviour
     public void Sample(bool playerMovementActive)
     {
         ResetInput();
+        hotbarKeyHeld = 0;
         for (int i = 1; i <= 9; i++)
+        {
+            if (HotbarKeyIsPressed(i)) hotbarKeyHeld = i;
             if (HotbarKeyWasPressed(i) && character != null && character.refs.items != null)
                 character.refs.items.EquipSlot(Optionable<byte>.Some((byte)(i - 1)));
+        }
     }
 
     public void ResetInput()
@@ -504,8 +534,8 @@ public class CharacterRagdoll : MonoBehaviour
     {
         if (character == null) return;
         foreach (var part in partList)
-            if (part != null && part.rig != null && !part.rig.isKinematic && character.data.currentRagdollControll > 0f)
-                part.rig.linearVelocity = Vector3.Lerp(part.rig.linearVelocity, character.data.avarageVelocity, 0.1f);
+            if (part != null && part.Rig != null && !part.Rig.isKinematic && character.data.currentRagdollControll > 0f)
+                part.Rig.linearVelocity = Vector3.Lerp(part.Rig.linearVelocity, character.data.avarageVelocity, 0.1f);
     }
 
     public void MoveAllRigsInDirection(Vector3 delta)
@@ -524,7 +554,7 @@ public class CharacterRagdoll : MonoBehaviour
     public void HaltBodyVelocity()
     {
         foreach (var part in partList)
-            if (part != null && part.rig != null) part.rig.linearVelocity = Vector3.zero;
+            if (part != null && part.Rig != null) part.Rig.linearVelocity = Vector3.zero;
     }
 }
 
@@ -573,7 +603,7 @@ public class CharacterCustomization : MonoBehaviourPun
     public Character character;
     public static readonly int SkinColor = Shader.PropertyToID("_SkinColor");
 
-    public CustomizationRefs refs = new CustomizationRefs();
+    public CustomizationRefs refs;
     public int skinIndex;
     public bool ignorePlayerCosmetics;
     public bool isHuman = true;
@@ -603,15 +633,16 @@ public class CharacterCustomization : MonoBehaviourPun
         }
     }
 
-    private void Awake() => character = GetComponent<Character>();
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+        if (refs == null) refs = GetComponent<CustomizationRefs>() ?? gameObject.AddComponent<CustomizationRefs>();
+    }
 }
 
-/// <summary>The renderers that customization colours.</summary>
-[Serializable]
-public class CustomizationRefs
+/// <summary>The renderers that customization colours (on a character or a cutscene scout).</summary>
+public class CustomizationRefs : MonoBehaviour
 {
-    public string name = "Scout";
-    public GameObject gameObject;
     public Renderer mainRenderer;
     public Renderer mouthRenderer;
     public Renderer[] PlayerRenderers = Array.Empty<Renderer>();
@@ -644,6 +675,17 @@ public class CharacterGrabbing : MonoBehaviourPun
     public ParticleSystem kickParticle;
 
     private void Awake() => character = GetComponent<Character>();
+
+    /// <summary>Reaching out pulls up a friend who hangs below and can be helped.</summary>
+    private void FixedUpdate()
+    {
+        if (character == null || !character.IsLocal || character.input == null || !character.input.interactIsPressed) { grabbedCharacter = null; return; }
+        var pullTarget = character.Center + character.data.lookDirection * 1.5f;
+        grabbedCharacter = null;
+        foreach (var other in Character.AllCharacters)
+            if (other != null && other != character && TargetCanBeHelped(other, pullTarget)) { grabbedCharacter = other; break; }
+        if (grabbedCharacter != null) grabbedCharacter.AddForce((pullTarget - grabbedCharacter.Center) * 5f);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TargetCanBeHelped(Character target, Vector3 pullTarget)
@@ -738,6 +780,7 @@ public class CharacterStats : MonoBehaviour
     public Character character;
     public List<float> heightRecords = new List<float>();
     public bool won;
+    public float heightInMeters;
     public float recordEvery = 5f;
     float _sinceRecord;
 
@@ -745,6 +788,7 @@ public class CharacterStats : MonoBehaviour
 
     private void Update()
     {
+        if (character != null) heightInMeters = UnitsToMeters(character.Center.y);
         _sinceRecord += Time.deltaTime;
         if (_sinceRecord < recordEvery) return;
         _sinceRecord = 0f;

@@ -137,13 +137,15 @@ public class DayNightManager : MonoBehaviourPun
     /// <summary>Moves the time on and blends towards a new profile.</summary>
     public void UpdateCycle()
     {
-        if (newProfile != null) BlendProfiles(1f);
+        if (newProfile != null) BlendProfiles(newProfile);
     }
 
-    public void BlendProfiles(float t)
+    /// <summary>Takes on a profile (the blend is immediate here).</summary>
+    public void BlendProfiles(DayNightProfile profile)
     {
-        if (newProfile == null) return;
-        if (t >= 1f) { currentProfile = newProfile; newProfile = null; }
+        if (profile == null) return;
+        currentProfile = profile;
+        newProfile = null;
     }
 
     public string TimeOfDayString() => $"{(int)timeOfDay:00}:{(int)((timeOfDay % 1f) * 60f):00}";
@@ -303,6 +305,9 @@ public class LightVolume : MonoBehaviour
         return volume != null;
     }
 
+    /// <summary>Fits the volume to the level's bounds.</summary>
+    public void SetSize() { }
+
     public float SamplePositionAlpha(Vector3 worldPos, bool clamp = true) => lightMapData == null ? 1f : lightMapData.Sample(worldPos);
     public Vector3Int gridRes = new Vector3Int(32, 32, 32);
 
@@ -311,6 +316,12 @@ public class LightVolume : MonoBehaviour
     private void Awake() => instance = this;
 
     private void OnDestroy() { if (instance == this) instance = null; }
+
+    private void Update()
+    {
+        var c = Character.localCharacter;
+        if (c != null) c.data.lightLevel = SamplePosition(c.Center);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float SamplePosition(Vector3 worldPos)
@@ -330,6 +341,7 @@ public class LightVolume : MonoBehaviour
         public Vector3 gridOffset { get; set; }
 
         public bool HasCompressedData => rgbMapSlices.Length > 0;
+        public Texture3D Uncompressed;
 
         public float Sample(Vector3 worldPos) => 1f;
     }

@@ -173,7 +173,7 @@ public class ItemDatabase : SingletonAsset<ItemDatabase>
         if (item == null) return;
         Objects.Add(item);
         itemLookup[item.itemID] = item;
-        if (PhotonNetwork.PrefabPool is DefaultPool pool) pool.Register(item.gameObject.name, item.gameObject);
+        GamePrefabPool.RegisterPrefab(item.gameObject.name, item.gameObject);
     }
 
     public static bool TryGetItem(ushort itemID, out Item item) => Instance.itemLookup.TryGetValue(itemID, out item);
@@ -228,6 +228,8 @@ public class Item : MonoBehaviourPun, IInteractible
     public bool isUsingPrimary;
     public bool isUsingSecondary;
     public int carryWeight = 1;
+
+    public int CarryWeight => carryWeight;
     public bool canUseOnFriend;
     public bool finishedCast;
     public bool gliderHold;
@@ -358,6 +360,26 @@ public class Item : MonoBehaviourPun, IInteractible
     }
 }
 
+/// <summary>A part of an item that keeps state in the item's data.</summary>
+public class ItemComponent : MonoBehaviourPun
+{
+    public Item item;
+
+    public virtual void Awake() => item = GetComponent<Item>();
+
+    public bool HasData(DataEntryKey key) => item != null && item.HasData(key);
+
+    public T GetData<T>(DataEntryKey key) where T : DataEntryValue, new() => item.GetData<T>(key);
+}
+
+/// <summary>A flare: lit, it burns and can be seen (and calls the helicopter at the summit).</summary>
+public class Flare : ItemComponent
+{
+    public float burnTime = 60f;
+
+    public void LightFlare() => GetData<BoolItemData>(DataEntryKey.FlareActive).Value = true;
+}
+
 /// <summary>A component that gives an item behaviour (subscribes to its events).</summary>
 public class ItemActionBase : MonoBehaviourPun
 {
@@ -441,6 +463,17 @@ public class Action_ApplyMassAffliction : Action_ApplyAffliction
 {
     public float radius = 5f;
 
+    /// <summary>On each client: the local character gets the afflictions when in range.</summary>
+    [PunRPC]
+    private void TryAddAfflictionToLocalCharacter(bool ignoreRange)
+    {
+        var c = Character.localCharacter;
+        var center = character != null ? character.Center : transform.position;
+        if (c == null || c.refs.afflictions == null || (!ignoreRange && Vector3.Distance(c.Center, center) > radius)) return;
+        if (affliction != null) c.refs.afflictions.AddAffliction(affliction);
+        foreach (var extra in extraAfflictions) c.refs.afflictions.AddAffliction(extra);
+    }
+
     public override void RunAction()
     {
         var center = character != null ? character.Center : transform.position;
@@ -482,9 +515,14 @@ public class Action_Spawn : ItemAction
 
     public override void RunAction()
     {
-        if (objectToSpawn == null) return;
         var at = spawnPoint != null ? spawnPoint : transform;
-        Instantiate(objectToSpawn, at.position, at.rotation);
+        photonView.RPC(nameof(RPCSpawn), RpcTarget.All, at.position, at.rotation);
+    }
+
+    [PunRPC]
+    private void RPCSpawn(Vector3 position, Quaternion rotation)
+    {
+        if (objectToSpawn != null) Instantiate(objectToSpawn, position, rotation);
     }
 }
 
@@ -497,8 +535,104 @@ public class Action_RaycastDart : ItemAction
     {
         var from = character;
         if (from == null) return;
-        if (Physics.Raycast(from.Head, from.data.lookDirection, out RaycastHit hit, maxDistance)) { }
+        if (!Physics.Raycast(from.Head, from.data.lookDirection, out RaycastHit hit, maxDistance)) return;
+        var target = hit.collider != null ? hit.collider.GetComponentInParent<Character>() : null;
+        photonView.RPC(nameof(RPC_DartImpact), RpcTarget.All, target != null ? target.photonView.ViewID : -1, from.Head, hit.point);
     }
+
+    [PunRPC]
+    private void RPC_DartImpact(int characterID, Vector3 origin, Vector3 endpoint)
+    {
+        var view = characterID >= 0 ? PhotonView.Find(characterID) : null;
+        var target = view != null ? view.GetComponent<Character>() : null;
+        if (target?.refs.afflictions == null) return;
+        foreach (var a in afflictionsOnHit) target.refs.afflictions.AddAffliction(a);
+    }
+}
+
+public class Action_SuperJumpAmulet : Action_ApplyAffliction
+{
+    public float petrifyPerUse = 0.1f;
+}
+
+public class Action_InflictPoison : ItemAction
+{
+    public float poisonPerSecond = 0.05f;
+    public float inflictionTime = 5f;
+
+    public override void RunAction()
+    {
+        var target = character;
+        if (target?.refs.afflictions == null) return;
+        target.refs.afflictions.AddAffliction(new Affliction_PoisonOverTime { totalTime = inflictionTime, statusPerSecond = poisonPerSecond });
+    }
+}
+
+public class Action_Die : ItemAction
+{
+    public override void RunAction()
+    {
+        var target = character;
+        if (target != null && target.photonView != null) target.photonView.RPC("RPCA_Die", RpcTarget.All);
+    }
+}
+
+public class Action_SacrificeFriend : ItemAction { }
+
+public class Action_Numb : ItemAction
+{
+    public float numbTime = 10f;
+}
+
+public class Action_CallScoutmaster : ItemAction { }
+
+public class Action_AddOrRemoveThorns : ItemAction
+{
+    public int thornCount = 1;
+
+    public override void RunAction() => character?.refs.afflictions?.AdjustStatus(CharacterAfflictions.STATUSTYPE.Thorns, thornCount * 0.05f);
+}
+
+public class Action_ClearAllStatus : ItemAction
+{
+    public bool excludeCurse = true;
+
+    public override void RunAction() => character?.refs.afflictions?.ClearAllStatus(excludeCurse);
+}
+
+public class Action_ApplyInfiniteStamina : ItemAction
+{
+    public float buffTime = 10f;
+
+    public override void RunAction() => character?.refs.afflictions?.AddAffliction(new Affliction_InfiniteStamina { totalTime = buffTime });
+}
+
+public class Action_HealingGem : ItemAction
+{
+    public float healAmount = 0.5f;
+
+    public override void RunAction() => character?.refs.afflictions?.SubtractStatus(CharacterAfflictions.STATUSTYPE.Injury, healAmount);
+}
+
+public class Action_MoraleBoost : ItemAction
+{
+    public float boostRadius = 10f;
+    public float staminaAdd = 0.25f;
+
+    public override void RunAction()
+    {
+        var from = character;
+        if (from == null) return;
+        foreach (var c in Character.AllCharacters)
+            if (c != null && Vector3.Distance(c.Center, from.Center) <= boostRadius) c.AddExtraStamina(staminaAdd);
+    }
+}
+
+public class Action_LaunchPlayer : ItemAction
+{
+    public float launchForce = 30f;
+
+    public override void RunAction() => character?.AddForce(Vector3.up * launchForce);
 }
 
 public class Action_RandomMushroomEffect : ItemAction

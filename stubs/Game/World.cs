@@ -47,6 +47,8 @@ public class SpawnConnectingBridge : CustomSpawnCondition
 /// <summary>Something a prop does after it was spawned.</summary>
 public abstract class PostSpawnBehavior : MonoBehaviour
 {
+    public bool mute;
+
     public abstract void RunBehavior(IEnumerable<GameObject> spawned);
 }
 
@@ -70,22 +72,15 @@ public class PropGrouper : MonoBehaviour
     public void ClearAll()
     {
         foreach (var step in GetComponentsInChildren<LevelGenStep>(true)) step.Clear();
-        foreach (var spawner in GetComponentsInChildren<PropSpawner>(true)) spawner.Clear();
     }
 
     public void RunAll()
     {
         foreach (var step in GetComponentsInChildren<LevelGenStep>(true)) step.Go();
-        foreach (var spawner in GetComponentsInChildren<PropSpawner>(true)) spawner.Go();
     }
 
-    /// <summary>Runs every generation step under a root at once.</summary>
-    public static void RunImmediatelySimple(GameObject root)
-    {
-        if (root == null) return;
-        foreach (var step in root.GetComponentsInChildren<LevelGenStep>(true)) step.Go();
-        foreach (var spawner in root.GetComponentsInChildren<PropSpawner>(true)) spawner.Go();
-    }
+    /// <summary>Runs every generation step under this root at once.</summary>
+    public void RunImmediatelySimple() => RunAll();
 }
 
 // ---- sounds ----
@@ -95,11 +90,13 @@ public class PropGrouper : MonoBehaviour
 public class SFX_Settings
 {
     public float volume = 1f;
+    public float volume_Variation;
     public float pitch = 1f;
     public float pitch_Variation;
+    public float dopplerLevel = 1f;
     public float range = 40f;
     public float cooldown;
-    public bool spatialBlend = true;
+    public float spatialBlend = 1f;
 }
 
 /// <summary>A sound effect asset: clips and settings.</summary>
@@ -121,6 +118,11 @@ public class Luggage : Spawner, IInteractibleConstant
 {
     public string displayName = "LUGGAGE";
     public bool opened;
+
+    public bool IsOpen => opened;
+
+    /// <summary>Opens without telling anyone (and without the sound).</summary>
+    public void OpenImmediatelyNoNotify() => OpenLuggageRPC(true);
 
     public bool holdOnFinish => false;
     public bool IsInteractible(Character interactor) => !opened;
@@ -160,6 +162,7 @@ public enum SpawnPool
 /// <summary>A shelf mushroom on a wall: something to stand on.</summary>
 public class ShelfShroom : MonoBehaviourPun
 {
+    public GameObject instantiateOnBreak;
     public float lifetime = 30f;
 }
 
@@ -170,10 +173,59 @@ public class CloudFungus : MonoBehaviourPun
 }
 
 /// <summary>A placeholder for an item in a prop (shows the item, is not one).</summary>
-public class FakeItem : MonoBehaviour
+public class FakeItem : MonoBehaviourPun, IInteractible
 {
-    public Item realItem;
+    public int index;
+    public Item realItemPrefab;
     public string itemName = "";
+    public bool pickedUp;
+
+    public bool IsInteractible(Character interactor) => !pickedUp && realItemPrefab != null;
+
+    /// <summary>Taking it gives the real item to the taker.</summary>
+    public void Interact(Character interactor)
+    {
+        if (!IsInteractible(interactor) || interactor == null || interactor.player == null) return;
+        if (interactor.player.AddItem(realItemPrefab.itemID, null, out _)) { pickedUp = true; gameObject.SetActive(false); }
+    }
+
+    public void HoverEnter() { }
+    public void HoverExit() { }
+    public Vector3 Center() => transform.position;
+    public Transform GetTransform() => transform;
+    public string GetInteractionText() => "TAKE";
+    public string GetName() => realItemPrefab != null ? realItemPrefab.GetItemName() : itemName;
+}
+
+/// <summary>Keeps the fake items (shrine offerings) of a level by index.</summary>
+public class FakeItemManager : MonoBehaviour
+{
+    public static FakeItemManager Instance;
+
+    public readonly Dictionary<int, FakeItem> fakeItems = new Dictionary<int, FakeItem>();
+
+    private void Awake()
+    {
+        Instance = this;
+        RefreshList();
+    }
+
+    private void OnDestroy() { if (Instance == this) Instance = null; }
+
+    public void RefreshList()
+    {
+        fakeItems.Clear();
+        foreach (var f in FindObjectsByType<FakeItem>(FindObjectsInactive.Include, FindObjectsSortMode.None)) fakeItems[f.index] = f;
+    }
+
+    public bool TryGetFakeItem(int index, out FakeItem item) => fakeItems.TryGetValue(index, out item);
+}
+
+/// <summary>Gives the rocks under some parents another material.</summary>
+public class RockMaterialSwapper : MonoBehaviour
+{
+    public Material mat;
+    public Transform[] parents = Array.Empty<Transform>();
 }
 
 /// <summary>How an item looks when used (the animation name).</summary>
@@ -196,6 +248,8 @@ public class Balloon : ItemActionBase
 public class Glider : ItemActionBase
 {
     public float extraDrag = 0.9f;
+    public float extraYDrag = 0.9f;
+    public GameObject sfxLoop;
     public float extraXZDrag = 0.98f;
     public float soarForwardForce = 5f;
 }
@@ -204,6 +258,8 @@ public class Glider : ItemActionBase
 public class Parasol : ItemActionBase
 {
     public bool isOpen;
+    public float extraYDrag = 0.9f;
+    public float extraXZDrag = 0.95f;
     public float drag = 2f;
     public float xzDrag = 0.5f;
 }
@@ -217,6 +273,7 @@ public class Parachute : MonoBehaviourPun
 /// <summary>A rope spool: an item that lays a rope where it is used.</summary>
 public class RopeSpool : ItemActionBase
 {
+    public bool isAntiRope;
     public float ropeLength = 20f;
     public int segments = 20;
 }
@@ -224,6 +281,7 @@ public class RopeSpool : ItemActionBase
 /// <summary>The hook that pulls a friend up to the user.</summary>
 public class RescueHook : ItemActionBase
 {
+    public float maxWallHookTime = 1.5f;
     public float range = 30f;
     public float pullForce = 20f;
 }
@@ -256,6 +314,7 @@ public class ClimbModifierSurface : MonoBehaviour
     public bool onlySlideDown;
     public bool staticClimbCost;
     public bool overrideClimbAngle;
+    public float alwaysClimbableRange;
     public float climbAngle = 60f;
 
     public float OverrideClimbAngle(Character character, float angle) => overrideClimbAngle ? climbAngle : angle;
@@ -270,6 +329,13 @@ public class ClimbModifierSurface : MonoBehaviour
 public class BreakableBridge : MonoBehaviourPun
 {
     public float breakTime = 3f;
+
+    /// <summary>Gives each plank a collision modifier (so stepping on it counts).</summary>
+    public void AddCollisionModifiers()
+    {
+        foreach (var c in GetComponentsInChildren<Collider>(true))
+            if (c.GetComponent<CollisionModifier>() == null) c.gameObject.AddComponent<CollisionModifier>();
+    }
 }
 
 // ---- zones and weather ----
@@ -283,6 +349,9 @@ public class WaterZone : MonoBehaviour
 /// <summary>A zone with a special day's look.</summary>
 public class SpecialDayZone : MonoBehaviour
 {
+    public Bounds bounds = new Bounds(Vector3.zero, Vector3.one * 100f);
+    public Bounds outerBounds = new Bounds(Vector3.zero, Vector3.one * 140f);
+    public float blendSize = 40f;
     public DayNightProfile profile;
     public float blend = 1f;
 }
@@ -314,7 +383,7 @@ public class StormVisual : MonoBehaviour
 /// <summary>The gloom's status field (drowsiness in the dark).</summary>
 public class StatusFieldGloom : MonoBehaviour
 {
-    public float radius = 20f;
+    public Vector3 size = new Vector3(200f, 80f, 200f);
     public float statusAmountPerSecond = 0.01f;
 }
 
@@ -336,24 +405,43 @@ public class EruptionSpawner : MonoBehaviourPun
 /// <summary>Lava that rises over time in the caldera.</summary>
 public class LavaRising : MonoBehaviourPun
 {
-    public float startHeight;
-    public float endHeight = 100f;
+    public enum RisingFieldType { Lava, Water, Fog }
+
+    public RisingFieldType risingFieldType;
+    public Segment requiredSegment = Segment.Caldera;
+    public bool waitForEvent;
+    public bool started;
+    public Transform heightMinimumTransform;
+    public Transform lava;
+    public Transform topTransform;
+    public float initialWaitTime = 60f;
     public float travelTime = 600f;
+    public float timeTraveled;
+
+    private void Update()
+    {
+        if (!started)
+        {
+            if (waitForEvent || MapHandler.Instance == null || MapHandler.Instance.currentSegment < (int)requiredSegment) return;
+            initialWaitTime -= Time.deltaTime;
+            if (initialWaitTime > 0f) return;
+            started = true;
+        }
+        if (lava == null || topTransform == null || timeTraveled >= travelTime) return;
+        timeTraveled += Time.deltaTime;
+        float from = heightMinimumTransform != null ? heightMinimumTransform.position.y : lava.position.y;
+        var p = lava.position;
+        p.y = Mathf.Lerp(from, topTransform.position.y, timeTraveled / travelTime);
+        lava.position = p;
+    }
 }
 
 /// <summary>Spawns mushroom zombies.</summary>
 public class MushroomZombieSpawner : MonoBehaviourPun
 {
+    public bool cullRandomly = true;
     public GameObject zombiePrefab;
     public float spawnRadius = 5f;
-}
-
-/// <summary>Takes screenshots of the game view.</summary>
-public class Screenshotter : MonoBehaviour
-{
-    public static Screenshotter Instance;
-
-    private void Awake() => Instance = this;
 }
 
 /// <summary>The game's version shown in a corner.</summary>
@@ -390,12 +478,14 @@ namespace Peak
     public class ScoutStatue : MonoBehaviourPun
     {
         public int[] hasAmulets = new int[3];
+        public Transform gemSpot;
+        [SerializeField] private GameObject spawnedGem_master;
     }
 
     /// <summary>The area where a status field applies (bounds).</summary>
     public class StatusFieldBounds : MonoBehaviour
     {
-        public Bounds bounds = new Bounds(Vector3.zero, Vector3.one * 20f);
+        public Vector3 size = Vector3.one * 20f;
     }
 
     /// <summary>The void below the island.</summary>
@@ -404,6 +494,9 @@ namespace Peak
         public static VoidBiome instance;
 
         public static bool VoidBiomeActive => instance != null && instance.gameObject.activeInHierarchy;
+
+        public MapHandler.MapSegment segment;
+        public Transform[] spawnPoints = Array.Empty<Transform>();
 
         private void Awake() => instance = this;
     }
@@ -419,9 +512,29 @@ namespace Peak
     }
 
     /// <summary>The portal through the summit's gate.</summary>
-    public class PeakGatePortal : MonoBehaviourPun
+    public class PeakGatePortal : MonoBehaviourPun, IInteractibleConstant
     {
         public Transform destination;
+
+        public bool holdOnFinish => false;
+        public bool IsInteractible(Character interactor) => true;
+        public bool IsConstantlyInteractable(Character interactor) => true;
+        public float GetInteractTime(Character interactor) => 1f;
+        public void Interact(Character interactor) { }
+        public void CancelCast(Character interactor) { }
+        public void ReleaseInteract(Character interactor) { }
+        public void HoverEnter() { }
+        public void HoverExit() { }
+        public UnityEngine.Vector3 Center() => transform.position;
+        public Transform GetTransform() => transform;
+        public string GetInteractionText() => "ENTER";
+        public string GetName() => "GATE";
+
+        /// <summary>Takes the character through to the destination.</summary>
+        public void Interact_CastFinished(Character interactor)
+        {
+            if (interactor != null && destination != null) interactor.WarpPlayer(destination.position, true);
+        }
     }
 
     /// <summary>The parachute item.</summary>
@@ -446,6 +559,8 @@ namespace Peak
     public class CompressableLightMap : MonoBehaviour
     {
         public Texture2D lastLightMap;
+
+        private void OnDestroy() => DestroyLastLightMap();
 
         private void DestroyLastLightMap()
         {
@@ -490,5 +605,7 @@ namespace Peak.Island
     public class RavenPerch : MonoBehaviour
     {
         [SerializeField] private bool isAmbiencePerch;
+
+        public GameObject PerchedRaven;
     }
 }
