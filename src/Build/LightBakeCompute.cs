@@ -401,6 +401,47 @@ namespace LorviNex.Build
             return c;
         }
 
+        // The backend the setting (or an explicit want) leads to on this device: hardware needs DXR,
+        // compute needs the bundled kernels; a dead backend stays off; auto prefers hardware.
+        private static Choice ChooseNow(string want)
+        {
+            string w = Normalize(want) ?? Setting;
+            var c = new Choice { Want = w, Kind = Kind.None };
+            if (w == Off)
+            {
+                c.WhyNot = Loc.Tr("Backen ist ausgeschaltet ([Light] Backend = off) – das Licht kommt aus der Offenheit.",
+                    "Baking is switched off ([Light] Backend = off) – lighting comes from openness.");
+                return c;
+            }
+            string hwWhy = null, csWhy = null;
+            bool hw = SystemInfo.supportsRayTracing && SystemInfo.supportsRayTracingShaders;
+            if (!hw) hwWhy = Loc.Tr("Die Grafikkarte kann kein Hardware-Raytracing (DXR).", "The graphics card has no hardware ray tracing (DXR).");
+            else if (DeadOf(Kind.Hardware)) { hw = false; hwWhy = DeadText("Hardware"); }
+            bool cs = SystemInfo.supportsComputeShaders;
+            if (!cs) csWhy = Loc.Tr("Die Grafikkarte kann keine Compute-Shader.", "The graphics card has no compute shaders.");
+            else if (!KernelsReady(out string why)) { cs = false; csWhy = why; }
+            else if (DeadOf(Kind.Compute)) { cs = false; csWhy = DeadText("Compute"); }
+
+            if (w == Hardware) { if (hw) c.Kind = Kind.Hardware; else c.WhyNot = hwWhy; }
+            else if (w == Compute) { if (cs) c.Kind = Kind.Compute; else c.WhyNot = csWhy; }
+            else if (hw) c.Kind = Kind.Hardware;
+            else if (cs) c.Kind = Kind.Compute;
+            else c.WhyNot = hwWhy + " " + csWhy;
+
+            if (c.Kind == Kind.Hardware)
+            {
+                // A card outside the tested kind bakes in small passes.
+                c.NoteDe = HardwareRiskDe();
+                c.Careful = c.NoteDe != null;
+            }
+            if (c.Kind != Kind.None)
+            {
+                c.Level = LevelOf(c.Kind);
+                if (CrashNoteDe != null) c.NoteDe = c.NoteDe == null ? CrashNoteDe : c.NoteDe + "; " + CrashNoteDe;
+            }
+            return c;
+        }
+
         private static string DeadText(String backend)
         {
             return Loc.Tr(

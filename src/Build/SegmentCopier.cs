@@ -46,8 +46,8 @@ namespace LorviNex.Build
                 // Native parts are fetched once before any clone exists, so later Find-based
                 // lookups cannot hit a copy.
                 var parts = SegmentOff.Parts(h, i);
-                origSeg[i] = parts.segment;
-                origFire[i] = parts.fire;
+                origSeg[i] = parts.parent;
+                origFire[i] = parts.campfire;
             }
 
             int n = 0;
