@@ -181,22 +181,24 @@ namespace LorviNex.Build
             return false;
         }
 
+        /// <summary>The scatter spawners go (the game's pass would fill them again); their objects stay on.</summary>
         private static void StripProps(Transform parent, ref Result result)
         {
-            foreach (PropSpawner p in parent.GetComponentsInChildren<PropSpawner>(true))
-                if (p != null && !Gone.Contains(p.transform)) SwitchOff(p.transform, ref result);
-            foreach (LevelGenStep p in parent.GetComponentsInChildren<LevelGenStep>(true))
-                if (p != null && !IsGone(p.transform)) SwitchOff(p.transform, ref result);
+            foreach (PropSpawner step in parent.GetComponentsInChildren<PropSpawner>(true))
+            {
+                if (step == null || IsGone(step.transform)) continue;
+                step.Clear();
+                UnityEngine.Object.DestroyImmediate(step);
+                result.Spawners++;
+            }
         }
 
         private static void SwitchOff(Transform t, ref Result result)
         {
             result.Renderers += t.GetComponentsInChildren<Renderer>(true).Length;
-            result.Spawners += t.GetComponentsInChildren<PropSpawner>(true).Length + t.GetComponentsInChildren<LevelGenStep>(true).Length
-                + t.GetComponentsInChildren<ISpawner>(true).Length;
+            result.Spawners += t.GetComponentsInChildren<LevelGenStep>(true).Length + t.GetComponentsInChildren<ISpawner>(true).Length;
             // A switched-off step must not generate either: the game's pass walks inactive children too.
             foreach (LevelGenStep step in t.GetComponentsInChildren<LevelGenStep>(true)) UnityEngine.Object.DestroyImmediate(step);
-            foreach (PropSpawner p in t.GetComponentsInChildren<PropSpawner>(true)) UnityEngine.Object.DestroyImmediate(p);
             t.gameObject.SetActive(false);
             Gone.Add(t);
         }
