@@ -53,6 +53,8 @@ namespace LorviNex
             Log = Logger;
             BindSettings(Config);
             Log.LogInfo($"[Forge] {Name} {Version} startet (Awake).");
+            // First, so that a click into the console window cannot freeze the rest of the start.
+            Net.ConsoleQuickEdit.Apply(Config);
             _harmony = new Harmony(Guid);
             ApplyPlainPatches(_harmony);
         }
