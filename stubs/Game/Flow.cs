@@ -40,6 +40,7 @@ public static class GameFlow
         if (_registered) return;
         _registered = true;
         if (!(PhotonNetwork.PrefabPool is GamePrefabPool)) PhotonNetwork.PrefabPool = new GamePrefabPool(PhotonNetwork.PrefabPool);
+        GameItems.RegisterDefaults();
         EngineHost.RegisterScene(TitleScene, PopulateTitle);
         EngineHost.RegisterScene(AirportScene, PopulateAirport);
         EngineHost.RegisterScene(IslandScene, PopulateLevel);
@@ -191,7 +192,16 @@ public static class GameFlow
             }
             var spawnerGo = Make("ItemSpawner", parent.transform, new Vector3(2f, i * 100f + 1f, z + 5f));
             SceneView(spawnerGo);
-            spawnerGo.AddComponent<SingleItemSpawner>();
+            spawnerGo.AddComponent<SingleItemSpawner>().prefab = ItemDatabase.GetItem(i == 0 ? "Backpack" : "RopeSpool")?.gameObject;
+            var bushGo = Make("BerryBush", parent.transform, new Vector3(-3f, i * 100f + 1f, z + 8f));
+            SceneView(bushGo);
+            var bush = bushGo.AddComponent<BerryBush>();
+            var berry = ItemDatabase.GetItem("Marshmallow");
+            if (berry != null) bush.possibleItems.Add(berry.gameObject);
+            var luggageGo = Make("Luggage", parent.transform, new Vector3(4f, i * 100f, z + 10f));
+            SceneView(luggageGo);
+            luggageGo.AddComponent<BoxCollider>();
+            luggageGo.AddComponent<Luggage>();
             var props = Make("PropSpawner", parent.transform, new Vector3(0f, i * 100f, z + 50f));
             props.AddComponent<PropSpawner>();
             segments.Add(segment);

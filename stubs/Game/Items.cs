@@ -753,3 +753,51 @@ public class BackpackOnBackVisuals : BackpackVisuals
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetName() => character != null ? character.characterName + "'s backpack" : "Backpack";
 }
+
+/// <summary>
+/// The items the stand-in game ships: a handful of plain prefabs (inactive objects kept across scenes)
+/// with the components that make them what they are, added to the ItemDatabase and the network pool.
+/// </summary>
+public static class GameItems
+{
+    static bool _made;
+
+    public static void RegisterDefaults()
+    {
+        if (_made) return;
+        _made = true;
+        var root = new GameObject("ItemPrefabs");
+        root.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(root);
+        ushort id = 0;
+        Item Make<T>(string name, int uses = -1) where T : Item
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(root.transform, false);
+            go.AddComponent<PhotonView>();
+            go.AddComponent<Rigidbody>();
+            var item = go.AddComponent<T>();
+            item.itemID = id++;
+            item.totalUses = uses;
+            item.UIData.itemName = name.ToUpperInvariant();
+            if (uses > 0) go.AddComponent<Action_ReduceUses>();
+            ItemDatabase.Instance.Add(item);
+            return item;
+        }
+        Make<Backpack>("Backpack");
+        Make<Item>("RopeSpool").gameObject.AddComponent<RopeSpool>();
+        Make<Item>("Flare", 1).gameObject.AddComponent<Flare>();
+        var bandages = Make<Item>("Bandages", 1).gameObject.AddComponent<Action_ModifyStatus>();
+        bandages.statusType = CharacterAfflictions.STATUSTYPE.Injury;
+        bandages.changeAmount = -0.3f;
+        Make<Item>("Marshmallow", 1).gameObject.AddComponent<Action_RestoreHunger>().restorationAmount = 0.3f;
+        Make<Item>("Energy Drink", 1).gameObject.AddComponent<Action_GiveExtraStamina>().amount = 0.25f;
+        Make<Item>("Dynamite").gameObject.AddComponent<Dynamite>();
+        Make<Item>("Balloon").gameObject.AddComponent<Balloon>();
+        Make<Item>("ClimbingSpike", 1).gameObject.AddComponent<ClimbingSpikeComponent>();
+        Make<Item>("Glider").gameObject.AddComponent<Glider>();
+        Make<Item>("Parasol").gameObject.AddComponent<Parasol>();
+        Make<Item>("Lantern");
+        Make<Item>("Compass");
+    }
+}

@@ -126,7 +126,7 @@ public class MapHandler : Singleton<MapHandler>
         if (segments.Length == 0 || segments[0].segmentParent == null) return;
         if (PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode)
             foreach (var spawner in segments[0].segmentParent.GetComponentsInChildren<ISpawner>(true))
-                spawner.TrySpawnItems();
+                if (!(spawner is Luggage)) spawner.TrySpawnItems();
         SpawnCampfireItems(segments[0].segmentCampfire, false);
     }
 
