@@ -461,6 +461,7 @@ public class Character : MonoBehaviourPun
     }
 
     /// <summary>Dies at once, without the fall (sent to everyone).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DieInstantly()
     {
         if (photonView != null) photonView.RPC(nameof(RPCA_Die), RpcTarget.All);
@@ -468,6 +469,7 @@ public class Character : MonoBehaviourPun
     }
 
     /// <summary>A status that the character may not have here (logged, counted as injury).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddIllegalStatus(string illegalStatus, float amount)
     {
         Debug.LogWarning("[Character] illegal status " + illegalStatus + " " + amount);
@@ -476,6 +478,7 @@ public class Character : MonoBehaviourPun
 
     /// <summary>Another player feeds this character the item with that view id.</summary>
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetFedItemRPC(int itemPhotonID)
     {
         var view = PhotonView.Find(itemPhotonID);
@@ -487,6 +490,7 @@ public class Character : MonoBehaviourPun
 
     // ---- end of the run ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CheckWinCondition(Character c) => c != null && !c.data.dead && MountainProgressHandler.Instance != null && MountainProgressHandler.Instance.IsAtPeak(c.Center);
 
     public static bool CheckAllDead()
@@ -496,6 +500,7 @@ public class Character : MonoBehaviourPun
         return AllCharacters.Count > 0;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckEndGame()
     {
         if (!PhotonNetwork.IsMasterClient && !PhotonNetwork.OfflineMode) return;
@@ -504,6 +509,7 @@ public class Character : MonoBehaviourPun
     }
 
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCEndGame() => EndGame();
 
     [PunRPC]
@@ -513,6 +519,7 @@ public class Character : MonoBehaviourPun
         EndGame();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void EndGame()
     {
         gameOver = true;

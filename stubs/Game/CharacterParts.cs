@@ -165,6 +165,7 @@ public class CharacterClimbing : MonoBehaviourPun
         TryToStartWallClimb(false, character.data.lookDirection, false, 1.5f);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void TryToStartWallClimb(bool forceAttempt, Vector3 overide, bool botGrab, float raycastDistance)
     {
         var dir = overide == Vector3.zero ? character.data.lookDirection : overide;
@@ -323,6 +324,7 @@ public class CharacterAfflictions : MonoBehaviourPun
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SubtractStatus(STATUSTYPE statusType, float amount, bool fromRPC = false, bool decreasedNaturally = false)
         => SetStatus(statusType, GetCurrentStatus(statusType) - Mathf.Abs(amount));
 
@@ -338,6 +340,7 @@ public class CharacterAfflictions : MonoBehaviourPun
             if (!excludeCurse || i != (int)STATUSTYPE.Curse) currentStatuses[i] = 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddAffliction(Affliction affliction, bool fromRPC = false)
     {
         if (affliction == null) return false;
@@ -435,6 +438,7 @@ public class CharacterItems : MonoBehaviourPun
     private void Update() => timeSinceLastDrop += Time.deltaTime;
 
     /// <summary>Holds the item of a slot (None puts the held item away).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void EquipSlot(Optionable<byte> slotID)
     {
         currentSelectedSlot = slotID;
@@ -453,6 +457,7 @@ public class CharacterItems : MonoBehaviourPun
         character.data.currentItem = item;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropAllItems(bool includeBackpack)
     {
         var player = character.player;
@@ -462,12 +467,14 @@ public class CharacterItems : MonoBehaviourPun
         if (includeBackpack && !player.backpackSlot.IsEmpty()) DoDropping(player.backpackSlot.itemSlotID);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoDropping(byte slot)
     {
         photonView.RPC(nameof(DropItemRpc), RpcTarget.All, 0f, slot, character.Center + Vector3.up, Vector3.zero, Quaternion.identity);
     }
 
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropItemRpc(float throwCharge, byte slotID, Vector3 spawnPos, Vector3 velocity, Quaternion rotation)
     {
         var player = character.player;
@@ -494,6 +501,7 @@ public class CharacterItems : MonoBehaviourPun
         character.data.currentItem = null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void InstantiateClimbingSpikePreview() { }
 
     /// <summary>Looks for a wall in front to hammer a climbing spike into.</summary>
@@ -502,6 +510,7 @@ public class CharacterItems : MonoBehaviourPun
         return Physics.Raycast(character.Head, character.data.lookDirection, out climbingSpikeHit, 2.5f);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void HammerClimbingSpike(RaycastHit hit) => character.data.climbingSpikeCount++;
 
     /// <summary>Drag of a held parasol on the whole body.</summary>
@@ -612,6 +621,7 @@ public class CharacterCustomization : MonoBehaviourPun
     public Character _character => character;
 
     /// <summary>Applies a player's chosen look.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPlayerDataChange(PersistentPlayerData playerData)
     {
         if (ignorePlayerCosmetics || playerData == null) return;
@@ -626,6 +636,7 @@ public class CharacterCustomization : MonoBehaviourPun
 
     public Color PlayerColor
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         get
         {
             var d = character != null && character.player != null ? character.player.customizationData : null;
@@ -847,8 +858,10 @@ public class CharacterInteractible : MonoBehaviour, IInteractibleConstant
 
     public bool IsInteractible(Character interactor) => character != null && character.data.fullyPassedOut && interactor != character;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsPrimaryInteractible(Character interactor) => IsInteractible(interactor) && CanBeCarried();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsSecondaryInteractible(Character interactor) => character != null && character.data.dead && IsCannibal(interactor);
 
     public bool CanBeCarried() => character != null && !character.data.dead && character.data.carrier == null;
@@ -861,6 +874,7 @@ public class CharacterInteractible : MonoBehaviour, IInteractibleConstant
         && interactor.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger) > 0.9f;
 
     /// <summary>Another character eats this one (the hunger of the eater goes).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetEaten(Character eater)
     {
         if (eater == null) return;
@@ -869,6 +883,7 @@ public class CharacterInteractible : MonoBehaviour, IInteractibleConstant
     }
     public bool IsConstantlyInteractable(Character interactor) => IsInteractible(interactor);
     public float GetInteractTime(Character interactor) => 1f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact(Character interactor) { }
     public void Interact_CastFinished(Character interactor) { }
     public void CancelCast(Character interactor) { }

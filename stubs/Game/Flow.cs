@@ -2,6 +2,7 @@
 // loading screen and its handler, GameHandler with its services and statuses. Scenes hold no art: each
 // is a handful of objects with the game's components, laid out plainly.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections;
 using System.Collections.Generic;
 using Photon.Pun;
@@ -279,6 +280,7 @@ public class LoadingScreenAnimation : MonoBehaviour
         barFill.transform.SetParent(transform, false);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         fillAmount = Mathf.MoveTowards(fillAmount, LoadingScreenHandler.loading ? 0.9f : 1f, speed * Time.unscaledDeltaTime);

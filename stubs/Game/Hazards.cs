@@ -61,6 +61,7 @@ public class JungleVine : CustomSpawnCondition
     }
 
     /// <summary>As a scatter condition: a vine fits from this point.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool CheckCondition(PropSpawner.SpawnData data) => CheckVinePath(data.pos, data.pos + Vector3.forward * 10f, hang, out _, radius);
 
     /// <summary>Builds the vine's segments along the curve.</summary>
@@ -97,8 +98,10 @@ public class JungleVine : CustomSpawnCondition
         return (Vector3.Angle(vel, pathUp) > 90f ? -1f : 1f) * Vector3.Project(vel, pathUp).magnitude * Mathf.InverseLerp(0f, -0.5f, Vector3.Dot(GetDir(vel, pathUp), Vector3.up));
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private Vector3 GetUp() => Vector3.up;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private float UpMult(Vector3 direction) => Vector3.Dot(direction.normalized, Vector3.up);
 }
 
@@ -107,6 +110,7 @@ public class RopeSegment : MonoBehaviour
 {
     public Rope rope;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private float GetAngle() => Vector3.Angle(transform.up, Vector3.up);
 }
 
@@ -138,8 +142,10 @@ public class RopeClimbingAPI : MonoBehaviour
 {
     public Rope rope;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private Vector3 GetUp() => Vector3.up;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private float UpMult(Vector3 direction) => Vector3.Dot(direction.normalized, Vector3.up);
 }
 
@@ -155,6 +161,7 @@ public class RopeShooter : ItemActionBase
 
     public override void Unsubscribe() { if (item != null) item.OnPrimaryFinishedCast -= OnPrimaryFinishedCast; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnPrimaryFinishedCast()
     {
         var c = character;
@@ -173,6 +180,7 @@ public class VineShooter : ItemActionBase
 
     public override void Unsubscribe() { if (item != null) item.OnPrimaryFinishedCast -= OnPrimaryFinishedCast; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnPrimaryFinishedCast()
     {
         var c = character;
@@ -181,6 +189,7 @@ public class VineShooter : ItemActionBase
         WillAttach(c.Head + Vector3.up * 2f, target);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool WillAttach(Vector3 from, Vector3 to)
     {
         return !Physics.Raycast(from, Vector3.down, out RaycastHit _, 0.5f) && JungleVine.CheckVinePath(from, to, 2f, out _, 0.3f);
@@ -237,6 +246,7 @@ public class TiedBalloon : MonoBehaviourPun
         transform.position = c.Head + Vector3.up * height;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         if (characterBalloons == null) return;
@@ -268,6 +278,7 @@ public class Breakable : MonoBehaviourPun
     }
 
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_BroadcastBreak()
     {
         isBroken = true;
@@ -312,6 +323,7 @@ public class Dynamite : ItemActionBase
     public void LightFlare() { lit = true; startingFuseTime = fuseTime; }
 
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Explode()
     {
         lit = false;
@@ -341,6 +353,7 @@ public class CactusBall : ItemActionBase
     public float thornsAmount = 0.05f;
     public bool stuck;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnCollide(Character character, CollisionModifier modifier, Collision collision, Bodypart bodypart)
     {
         if (character == null || stuck) return;
@@ -358,6 +371,7 @@ public class CollisionModifier : MonoBehaviour
     public bool applyEffects = true;
     public Action<Character, CollisionModifier, Collision, Bodypart> onCollide;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Collide(Character character, ContactPoint contactPoint, Collision collision, Bodypart bodypart)
     {
         if (character == null) return;
@@ -374,6 +388,7 @@ public class FrogTongue : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool WaterRaycast(Vector3 from, out RaycastHit hit) => Physics.Raycast(from, Vector3.down, out hit, 10f);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void HopAway()
     {
         transform.position += Vector3.up * 2f + transform.forward * 3f;
@@ -455,6 +470,7 @@ public class SlipperyJellyfish : MonoBehaviourPun
         if (relay == null) relay = GetComponentInParent<TriggerRelay>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Trigger(int targetID)
     {
         var view = PhotonView.Find(targetID);
@@ -539,8 +555,10 @@ public class AOE : MonoBehaviour
     public float statusAmount;
     public CharacterAfflictions.STATUSTYPE statusType;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnEnable() => Explode();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Explode()
     {
         foreach (var c in Character.AllCharacters)
@@ -558,6 +576,7 @@ public class AOE : MonoBehaviour
 public class BananaPeel : MonoBehaviourPun
 {
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCA_TriggerBanana(int viewID)
     {
         var view = PhotonView.Find(viewID);
@@ -572,6 +591,7 @@ public class Antigrav : MonoBehaviour
     public float force = 9.81f;
     public float radius = 10f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         foreach (var c in Character.AllCharacters)
@@ -586,6 +606,7 @@ public class Lava : MonoBehaviour
 
     private void Update() => DoEffects();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoEffects()
     {
         foreach (var c in Character.AllCharacters)
@@ -603,6 +624,7 @@ public class Tornado : MonoBehaviourPun
 
     private void FixedUpdate() => AttractCharacters();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void AttractCharacters()
     {
         foreach (var c in Character.AllCharacters)
@@ -615,6 +637,7 @@ public class Tornado : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CapturedCharacter(Character character)
     {
         caught.Add(character);

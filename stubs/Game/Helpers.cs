@@ -33,6 +33,7 @@ public static class HelperFunctions
     }
 
     /// <summary>Look angles (x yaw, y pitch, degrees) to a direction.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static Vector3 LookToDirection(Vector3 look, Vector3 forward) => Quaternion.Euler(-look.y, look.x, 0f) * forward;
 
     /// <summary>A direction to look angles (x yaw, y pitch, degrees).</summary>

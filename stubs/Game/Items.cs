@@ -340,6 +340,7 @@ public class Item : MonoBehaviourPun, IInteractible
     }
 
     /// <summary>The secondary use finished (feeding a friend, for instance).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void FinishCastSecondary()
     {
         isUsingSecondary = false;
@@ -465,6 +466,7 @@ public class Action_ApplyMassAffliction : Action_ApplyAffliction
 
     /// <summary>On each client: the local character gets the afflictions when in range.</summary>
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void TryAddAfflictionToLocalCharacter(bool ignoreRange)
     {
         var c = Character.localCharacter;
@@ -520,6 +522,7 @@ public class Action_Spawn : ItemAction
     }
 
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPCSpawn(Vector3 position, Quaternion rotation)
     {
         if (objectToSpawn != null) Instantiate(objectToSpawn, position, rotation);
@@ -541,6 +544,7 @@ public class Action_RaycastDart : ItemAction
     }
 
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_DartImpact(int characterID, Vector3 origin, Vector3 endpoint)
     {
         var view = characterID >= 0 ? PhotonView.Find(characterID) : null;
@@ -646,6 +650,7 @@ public class Action_RandomMushroomEffect : ItemAction
 
     public override void RunAction() => RunRandomEffect();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RunRandomEffect()
     {
         var target = character;
@@ -671,6 +676,7 @@ public class ItemCooking : MonoBehaviourPun
         if (explodeWhenCooked) CookingExplodeImpl();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CookingExplodeImpl()
     {
         if (item != null) Destroy(item.gameObject);
@@ -748,6 +754,7 @@ public class BackpackOnBackVisuals : BackpackVisuals
     public Character character;
     public BackpackSlot.BackpackType backpackType;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsInteractible(Character interactor) => interactor != null && interactor != character;
 
     [MethodImpl(MethodImplOptions.NoInlining)]

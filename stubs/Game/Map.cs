@@ -463,6 +463,7 @@ public class MountainProgressHandler : Singleton<MountainProgressHandler>
         return peak != null && position.y >= peak.transform.position.y;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsAtPeak() => Character.localCharacter != null && IsAtPeak(Character.localCharacter.Center);
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -139,6 +139,7 @@ public static class PlayerHandler
     }
 
     /// <summary>The master kicks a player: their Player object gets RPC_GetKicked.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Kick(int actorNumber)
     {
         if (!PhotonNetwork.IsMasterClient) return;
@@ -159,6 +160,7 @@ public class PlayerConnectionLog : MonoBehaviourPunCallbacks
 
     public override void OnPlayerLeftRoom(Photon.Realtime.Player otherPlayer) => AddMessage(otherPlayer.NickName + " left");
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void AddMessage(string message)
     {
         messages.Add(message);

@@ -55,6 +55,7 @@ public class Spawner : MonoBehaviourPun, ISpawner
         return views;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void InitializePhysics(GameObject spawned)
     {
         var rig = spawned.GetComponent<Rigidbody>();

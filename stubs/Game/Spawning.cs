@@ -178,6 +178,7 @@ public class CharacterSpawner : MonoBehaviourPun
 
     /// <summary>A guest is told by the master where to spawn.</summary>
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_NewPlayerSpawn(Vector3 spawnPosition, int segment)
     {
         MapHandler.Instance?.SetSegmentOnSpawn((Segment)segment);
@@ -186,6 +187,7 @@ public class CharacterSpawner : MonoBehaviourPun
 
     /// <summary>A player who was here before comes back where they were (or dead).</summary>
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_ReconnectingPlayerSpawn(Vector3 position, bool dead, int segment)
     {
         StartCoroutine(ReconnectRoutine(position, dead, segment));

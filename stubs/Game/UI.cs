@@ -28,6 +28,7 @@ public class MainMenu : MonoBehaviour
     }
 
     /// <summary>Plays alone: offline room, then the airport.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartSoloSession()
     {
         NetworkingUtilities.EnteringRoom = true;
@@ -410,6 +411,7 @@ public class EndScreen : MonoBehaviour
     }
 
     /// <summary>Plays everyone's height record; heights are shares of the top (1300 units).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator TimelineRoutine()
     {
         foreach (var c in Character.AllCharacters)

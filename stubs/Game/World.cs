@@ -365,6 +365,7 @@ public class SpecialDayManager : MonoBehaviour
 
     private void Awake() => instance = this;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         foreach (var zone in FindObjectsByType<SpecialDayZone>(FindObjectsSortMode.None))
@@ -460,6 +461,7 @@ public class NetworkConnector : MonoBehaviour
 
     public static void Disconnect() => PhotonNetwork.Disconnect();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private static void ShowCrossplayModal() { }
 }
 
@@ -562,6 +564,7 @@ namespace Peak
 
         private void OnDestroy() => DestroyLastLightMap();
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void DestroyLastLightMap()
         {
             if (lastLightMap != null) Destroy(lastLightMap);
@@ -575,6 +578,7 @@ namespace Peak
         public float radius = 5f;
         public float force = 10f;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void FixedUpdate()
         {
             foreach (var c in Character.AllCharacters)
@@ -590,6 +594,7 @@ namespace Peak
 
         private void FixedUpdate() => UpdateMovement();
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void UpdateMovement()
         {
             var c = Character.localCharacter;
