@@ -88,7 +88,7 @@ public class MapHandler : Singleton<MapHandler>
 
     private void Start()
     {
-        if (!hasCalledInitialize) InitializeMap();
+        if (Instance == this && !hasCalledInitialize) InitializeMap();
     }
 
     /// <summary>
@@ -126,16 +126,16 @@ public class MapHandler : Singleton<MapHandler>
         if (segments.Length == 0 || segments[0].segmentParent == null) return;
         if (PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode)
             foreach (var spawner in segments[0].segmentParent.GetComponentsInChildren<ISpawner>(true))
-                spawner.TrySpawnItems();
-        SpawnCampfireItems(0);
+                if (!(spawner is Luggage)) spawner.TrySpawnItems();
+        SpawnCampfireItems(segments[0].segmentCampfire, false);
     }
 
+    /// <summary>Fills the spawners around a campfire (the master does it for everyone).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SpawnCampfireItems(int segment)
+    private static void SpawnCampfireItems(GameObject campfire, bool onlyIfEmpty)
     {
-        var fire = segment < segments.Length ? segments[segment].segmentCampfire : null;
-        if (fire == null) return;
-        foreach (var spawner in fire.GetComponentsInChildren<ISpawner>(true)) spawner.TrySpawnItems();
+        if (campfire == null || !(PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode)) return;
+        foreach (var spawner in campfire.GetComponentsInChildren<ISpawner>(true)) spawner.TrySpawnItems();
     }
 
     /// <summary>Turns the summit segment on (for an ending reached another way).</summary>
@@ -239,7 +239,7 @@ public class MapHandler : Singleton<MapHandler>
             if (segments[i].segmentCampfire != null) segments[i].segmentCampfire.SetActive(i == index);
         }
         currentSegment = index;
-        SpawnCampfireItems(index);
+        SpawnCampfireItems(segments[index].segmentCampfire, false);
     }
 
     /// <summary>Jumps the given seats (all when null) to a segment.</summary>
@@ -260,7 +260,7 @@ public class MapHandler : Singleton<MapHandler>
 
     /// <summary>Puts a spawning player's map on the segment of the room.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SetSegmentOnSpawn(Segment segment)
+    internal void SetSegmentOnSpawn(Segment segment)
     {
         if ((int)segment != currentSegment) GoToSegment(segment);
     }
@@ -313,6 +313,7 @@ public class Campfire : MonoBehaviourPun, IInteractibleConstant
     {
         state = FireState.Lit;
         if (updateSegment && MapHandler.Instance != null) MapHandler.Instance.GoToSegment(advanceToSegment);
+        if (PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode) Peak.Quicksave.SaveNow();
     }
 
     private void Update()
@@ -339,8 +340,15 @@ public class RespawnChest : MonoBehaviourPun, IInteractibleConstant
     }
 
     public bool holdOnFinish => false;
-    public bool IsInteractible(Character interactor) => true;
-    public bool IsConstantlyInteractable(Character interactor) => true;
+
+    /// <summary>The statue of the base camp revives once; the others when they are the current or the previous camp's.</summary>
+    public bool IsInteractible(Character interactor)
+    {
+        if (SegmentNumber == Segment.Beach) return !MapHandler.BaseCampHasRevived || !MapHandler.PreviousSegmentIsStillBaseCamp;
+        return MapHandler.CurrentScoutStatue == this || MapHandler.PreviousScoutStatue == this;
+    }
+
+    public bool IsConstantlyInteractable(Character interactor) => IsInteractible(interactor);
     public float GetInteractTime(Character interactor) => 1f;
     public void Interact(Character interactor) { }
     public void CancelCast(Character interactor) { }
@@ -372,6 +380,9 @@ public class RespawnChest : MonoBehaviourPun, IInteractibleConstant
 public class PeakHandler : Singleton<PeakHandler>
 {
     public bool summonedHelicopter;
+    public CustomizationRefs firstCutsceneScout;
+    public CustomizationRefs[] cutsceneScoutRefs = Array.Empty<CustomizationRefs>();
+    public CustomizationRefs[] finalCutsceneScoutRefs = Array.Empty<CustomizationRefs>();
     public bool isPlayingCinematic;
     public GameObject peakSequence;
     public bool endCutsceneStarted;
@@ -423,7 +434,7 @@ public class MountainProgressHandler : Singleton<MountainProgressHandler>
         if (character == null) return;
         foreach (var point in progressPoints)
             if (!point.Reached) CheckReached(point);
-        if (IsAtPeak(character.Center)) CheckAreaAchievement();
+        if (IsAtPeak(character.Center) && progressPoints.Length > 0) CheckAreaAchievement(progressPoints[progressPoints.Length - 1]);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -452,10 +463,11 @@ public class MountainProgressHandler : Singleton<MountainProgressHandler>
         return peak != null && position.y >= peak.transform.position.y;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsAtPeak() => Character.localCharacter != null && IsAtPeak(Character.localCharacter.Center);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void CheckAreaAchievement() { }
+    private void CheckAreaAchievement(ProgressPoint point) { }
 }
 
 /// <summary>Where a character spawns; the index picks the point for a seat.</summary>

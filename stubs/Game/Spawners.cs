@@ -55,6 +55,7 @@ public class Spawner : MonoBehaviourPun, ISpawner
         return views;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void InitializePhysics(GameObject spawned)
     {
         var rig = spawned.GetComponent<Rigidbody>();
@@ -187,6 +188,8 @@ public class PropSpawner : LevelGenStep
         var spawned = HelperFunctions.SpawnPrefab(prefab, data.pos, Quaternion.LookRotation(Vector3.forward, data.normal), transform);
         foreach (var m in modifiers)
             if (m != null && !m.mute) m.ModifyObject(spawned, data);
+        foreach (var condition in spawned.GetComponents<CustomSpawnCondition>())
+            if (condition != null && !condition.CheckCondition(data)) { DestroyImmediate(spawned); return false; }
         foreach (var p in postConstraints)
             if (p != null && !p.mute && !p.CheckConstraint(spawned, data)) { DestroyImmediate(spawned); return false; }
         SpawnDataMap[spawned] = data;

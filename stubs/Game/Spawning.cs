@@ -31,6 +31,13 @@ public class GamePrefabPool : IPunPrefabPool
 
     public void Destroy(GameObject gameObject) => UnityEngine.Object.Destroy(gameObject);
 
+    /// <summary>Makes a prefab available to PhotonNetwork.Instantiate under a name (items, props).</summary>
+    public static void RegisterPrefab(string prefabId, GameObject prefab)
+    {
+        var pool = PhotonNetwork.PrefabPool is GamePrefabPool game ? game._fallback : PhotonNetwork.PrefabPool;
+        if (pool is DefaultPool defaults) defaults.Register(prefabId, prefab);
+    }
+
     /// <summary>An inactive character: the parts on the root, a child with a rigidbody per body part.</summary>
     public static GameObject BuildCharacter(Vector3 position, Quaternion rotation)
     {
@@ -122,6 +129,12 @@ public class CharacterSpawner : MonoBehaviourPun
             foreach (var player in PhotonNetwork.PlayerListOthers)
             {
                 if (PlayerHandler.GetPlayerCharacter(player) != null) { _asked.Remove(player.ActorNumber); continue; }
+                if (ReconnectData.TryGet(player.UserId, out var kept) && kept.isValid)
+                {
+                    photonView.RPC(nameof(RPC_ReconnectingPlayerSpawn), player, kept.position, kept.dead, (int)kept.mapSegment);
+                    _asked.Add(player.ActorNumber);
+                    continue;
+                }
                 if (GameHandler.PlayersHaveLeftShore)
                 {
                     int segment = MapHandler.BaseCampScoutStatue != null ? (int)MapHandler.BaseCampScoutStatue.SegmentNumber : 0;
@@ -165,15 +178,16 @@ public class CharacterSpawner : MonoBehaviourPun
 
     /// <summary>A guest is told by the master where to spawn.</summary>
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_NewPlayerSpawn(Vector3 spawnPosition, int segment)
     {
-        if (MapHandler.Instance != null && segment != MapHandler.Instance.currentSegment)
-            MapHandler.Instance.GoToSegment((Segment)segment);
+        MapHandler.Instance?.SetSegmentOnSpawn((Segment)segment);
         SpawnLocalCharacter(spawnPosition);
     }
 
     /// <summary>A player who was here before comes back where they were (or dead).</summary>
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_ReconnectingPlayerSpawn(Vector3 position, bool dead, int segment)
     {
         StartCoroutine(ReconnectRoutine(position, dead, segment));
