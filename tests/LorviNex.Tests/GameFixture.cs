@@ -16,10 +16,21 @@ namespace LorviNex.Tests
     {
         public string Root { get; }
 
+        /// <summary>The bridge's port: a free one, so parallel runs on one machine don't collide.</summary>
+        public int BridgePort { get; }
+
         public GameFixture()
         {
             Root = Path.Combine(Path.GetTempPath(), "lorvinex-tests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(Root);
+            // The bridge is off by default: its section goes into the config file before the start.
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            BridgePort = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(Root, "BepInEx", "config", Plugin.Guid + ".cfg"),
+                "[Bridge]\nEnabled = true\nPort = " + BridgePort + "\n");
             ExampleHost.Start(Root);
             Frames(5);
         }

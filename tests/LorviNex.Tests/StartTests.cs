@@ -16,7 +16,7 @@ namespace LorviNex.Tests
             Assert.Contains("[General]", cfg);
             Assert.Contains("Enabled = true", cfg);
             Assert.Contains("[Bridge]", cfg);
-            Assert.Contains("Port = 7377", cfg);
+            Assert.Contains("Port = " + _game.BridgePort, cfg);
             Assert.Contains("File = ", cfg);
             Assert.NotNull(Plugin.Instance);
         }
