@@ -111,7 +111,7 @@ namespace LorviNex.Tests
             Assert.Equal(HttpStatusCode.OK, state.Status);
             Assert.Equal(SceneManager.GetActiveScene().name, state.Body["result"]["scene"].Value<string>());
 
-            Plugin.Log.LogInfo("bridge test: log line");
+            Plugin.Log.LogInfo("[Forge] bridge test: log line");   // log.tail keeps the [Forge lines
             var log = Rpc("log.tail");
             Assert.Equal(HttpStatusCode.OK, log.Status);
             Assert.Contains("bridge test: log line", log.Body["result"].ToString());
