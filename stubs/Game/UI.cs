@@ -28,6 +28,7 @@ public class MainMenu : MonoBehaviour
     }
 
     /// <summary>Plays alone: offline room, then the airport.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartSoloSession()
     {
         NetworkingUtilities.EnteringRoom = true;
@@ -386,7 +387,8 @@ public class UIPlayerNames : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool CanCannibalize(Character setCharacter) => false;
+    public bool CanCannibalize(Character otherCharacter) => otherCharacter != null && otherCharacter.data.dead
+        && Character.localCharacter != null && otherCharacter.refs.interactible != null && otherCharacter.refs.interactible.IsSecondaryInteractible(Character.localCharacter);
 }
 
 /// <summary>The screen after a run: how high everybody got over time.</summary>
@@ -409,6 +411,7 @@ public class EndScreen : MonoBehaviour
     }
 
     /// <summary>Plays everyone's height record; heights are shares of the top (1300 units).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator TimelineRoutine()
     {
         foreach (var c in Character.AllCharacters)

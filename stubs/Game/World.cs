@@ -173,11 +173,28 @@ public class CloudFungus : MonoBehaviourPun
 }
 
 /// <summary>A placeholder for an item in a prop (shows the item, is not one).</summary>
-public class FakeItem : MonoBehaviour
+public class FakeItem : MonoBehaviourPun, IInteractible
 {
     public int index;
     public Item realItemPrefab;
     public string itemName = "";
+    public bool pickedUp;
+
+    public bool IsInteractible(Character interactor) => !pickedUp && realItemPrefab != null;
+
+    /// <summary>Taking it gives the real item to the taker.</summary>
+    public void Interact(Character interactor)
+    {
+        if (!IsInteractible(interactor) || interactor == null || interactor.player == null) return;
+        if (interactor.player.AddItem(realItemPrefab.itemID, null, out _)) { pickedUp = true; gameObject.SetActive(false); }
+    }
+
+    public void HoverEnter() { }
+    public void HoverExit() { }
+    public Vector3 Center() => transform.position;
+    public Transform GetTransform() => transform;
+    public string GetInteractionText() => "TAKE";
+    public string GetName() => realItemPrefab != null ? realItemPrefab.GetItemName() : itemName;
 }
 
 /// <summary>Keeps the fake items (shrine offerings) of a level by index.</summary>
@@ -297,6 +314,7 @@ public class ClimbModifierSurface : MonoBehaviour
     public bool onlySlideDown;
     public bool staticClimbCost;
     public bool overrideClimbAngle;
+    public float alwaysClimbableRange;
     public float climbAngle = 60f;
 
     public float OverrideClimbAngle(Character character, float angle) => overrideClimbAngle ? climbAngle : angle;
@@ -347,6 +365,7 @@ public class SpecialDayManager : MonoBehaviour
 
     private void Awake() => instance = this;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         foreach (var zone in FindObjectsByType<SpecialDayZone>(FindObjectsSortMode.None))
@@ -442,6 +461,7 @@ public class NetworkConnector : MonoBehaviour
 
     public static void Disconnect() => PhotonNetwork.Disconnect();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private static void ShowCrossplayModal() { }
 }
 
@@ -542,6 +562,9 @@ namespace Peak
     {
         public Texture2D lastLightMap;
 
+        private void OnDestroy() => DestroyLastLightMap();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void DestroyLastLightMap()
         {
             if (lastLightMap != null) Destroy(lastLightMap);
@@ -555,6 +578,7 @@ namespace Peak
         public float radius = 5f;
         public float force = 10f;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void FixedUpdate()
         {
             foreach (var c in Character.AllCharacters)
@@ -570,6 +594,7 @@ namespace Peak
 
         private void FixedUpdate() => UpdateMovement();
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void UpdateMovement()
         {
             var c = Character.localCharacter;
