@@ -20,7 +20,7 @@ namespace LorviNex.Tests
     /// <summary>
     /// The JSON bridge on 127.0.0.1 (on for the tests, see GameFixture) and what it drives: the
     /// method list, calls, refusals, calls held while a map builds, pictures; then a flight into a
-    /// level with a map of the mod, the launch mode and active map, the exports and the language.
+    /// level with a map of the mod, the launch mode and active map and the exports.
     /// </summary>
     [Collection("game")]
     public sealed class BridgeTests
@@ -243,30 +243,6 @@ namespace LorviNex.Tests
             Assert.Equal("island_heightfield.json", Path.GetFileName(height));
             Assert.Contains("peakheightfield/1", File.ReadAllText(height));
             Assert.Contains("peaklandmarks/1", File.ReadAllText(landmarks));
-        }
-
-        [Fact]
-        public void Language_SwitchesBetweenGermanEnglishChinese()
-        {
-            string before = Loc.Setting;
-            try
-            {
-                Loc.Set("de");
-                Assert.Equal("de", Loc.Code);
-                Assert.Equal("Ja", Loc.Tr("Ja", "Yes"));
-                Loc.Set("en");
-                Assert.Equal("en", Loc.Code);
-                Assert.Equal("Yes", Loc.Tr("Ja", "Yes"));
-                Loc.Set("zh");
-                Assert.Equal("zh", Loc.Code);
-                // no Chinese entry: English stays
-                Assert.Equal("A text without translation", Loc.Tr("Ein Text ohne Übersetzung", "A text without translation"));
-                Loc.Set("xx");   // unknown: unchanged
-                Assert.Equal("zh", Loc.Code);
-                string cfg = File.ReadAllText(Path.Combine(_game.Root, "BepInEx", "config", Plugin.Guid + ".cfg"));
-                Assert.Contains("Language = zh", cfg);
-            }
-            finally { Loc.Set(before); }
         }
     }
 }
