@@ -22,6 +22,11 @@ internal static class LaunchPlan {
 
     internal static ConfigEntry<string> ModeEntry;
 
+    /// <summary>Binds the stored choice, "[Launch] Mode" (play unless set).</summary>
+    internal static void Bind(ConfigFile config) =>
+        ModeEntry = config.Bind("Launch", "Mode", Play,
+            "Abflug-Modus: vanilla (Original-Insel), play (Karte spielen), edit (Karte bearbeiten, nur solo) / departure mode: vanilla (original island), play (play the map), edit (edit the map, solo only).");
+
     /// <summary>Set when the editor was explicitly asked for.</summary>
     internal static bool EditRequested;
 
