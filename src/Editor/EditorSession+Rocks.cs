@@ -257,7 +257,7 @@ namespace LorviNex.Editor
         /// Sets a rock's own segment, or only which others it also shows in. The scatters that
         /// stand on it are moved into the same sections. Returns how many scatters it moved.
         /// </summary>
-        internal static int SetRockSegment(RockSpec r, int segment, List<int> alsoIn, bool alsoOnly)
+        internal static int SetRockSegment(RockSpec r, int segment, List<int> alsoIn = null, bool alsoOnly = false)
         {
             if (r == null || !HasMap) return 0;
             if (!alsoOnly)

@@ -259,14 +259,17 @@ internal static partial class EditorSession
         LorviNex.Build.ForgeWarp.To(character, position, false, null, allowVoid);
     }
 
-    internal static void Say(string text, float seconds = 4f, bool log = true)
+    /// <summary>The toast; warn and error also write it to the log at that level.</summary>
+    internal static void Say(string text, float seconds = 4f, bool log = true, bool warn = false, bool error = false)
     {
         Status = text;
         StatusUntil = Time.unscaledTime + seconds;
         // The frame is stored along with the expiry, so code that reads CmSaidFrame can tell a
         // status set in the current frame.
         CmSaidFrame = Time.frameCount;
-        if (log)
+        if (error) Plugin.Log.LogError("[Forge/Editor] " + text);
+        else if (warn) Plugin.Log.LogWarning("[Forge/Editor] " + text);
+        else if (log)
         {
             Plugin.Log.LogInfo("[Forge/Editor] " + text);
         }

@@ -401,11 +401,11 @@ internal sealed partial class EditorUi : MonoBehaviour
         h.Effects ??= new List<EffectSpec>();
         if (BeginSection("hazard.effects", Loc.Tr("Effekte", "Effects"), InEffectsSummary(h.Effects), true, IconId.Sparkle))
         {
-            InEffects(h.Effects, owner: false);
+            InEffects(h.Effects, heading: false);
             EndSection();
         }
 
-        ZoneMusic("hazard.music", h.Music, m => { h.Music = m; Change(writesFile: true); }, owner: false);
+        ZoneMusic("hazard.music", h.Music, m => { h.Music = m; Change(writesFile: true); }, nested: false);
     }
 
     /// <summary>Switch a zone between its drawn outline and a ball around the position.

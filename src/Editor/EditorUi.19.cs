@@ -511,7 +511,7 @@ namespace LorviNex.Editor
         }
 
         /// <summary>A float array's value, or the fallback.</summary>
-        static float InAt(float[] values, int i, float fallback)
+        static float InAt(float[] values, int i, float fallback = 0f)
             => values != null && i < values.Length ? values[i] : fallback;
 
         /// <summary>A segment's short label; negative means everywhere.</summary>

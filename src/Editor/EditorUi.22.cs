@@ -270,7 +270,7 @@ namespace LorviNex.Editor {
         /// Keep a section expanded from the next frame on, without fighting a
         /// choice the user already made.
         /// </summary>
-        private void InKeepOpen(string sectionId, bool open) {
+        private void InKeepOpen(string sectionId, bool open = true) {
             // Only fills in a missing entry. A section the user already opened or closed keeps its
             // state.
             if (!_open.ContainsKey(sectionId)) {
@@ -341,7 +341,7 @@ namespace LorviNex.Editor {
         /// comes first when allowed (only clicking it clears); a palette color
         /// counts as active even while its hex letters differ in case.
         /// </summary>
-        private void ColorRow(string current, Action<string> apply, string id, bool allowNone) {
+        private void ColorRow(string current, Action<string> apply, string id, bool allowNone = false, bool edit = true) {
             // Null is turned into "" so the checks below never meet a null string.
             current = current ?? "";
             // Copied into a field, because the cached lambdas below read _crNow instead of
@@ -364,7 +364,7 @@ namespace LorviNex.Editor {
             if (pick >= 0 && !string.Equals(palette[pick].Value, current, StringComparison.OrdinalIgnoreCase)) {
                 apply(palette[pick].Value);
             }
-            InHexRow(current, Cat(id, "hex"), apply);
+            if (edit) InHexRow(current, Cat(id, "hex"), apply);
         }
 
         /// <summary>

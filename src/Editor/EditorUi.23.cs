@@ -402,7 +402,7 @@ internal sealed partial class EditorUi : MonoBehaviour
         if (nested) Heading(Loc.Tr("Musik", "Music"), sumZ);
         else if (!BeginSection(id, Loc.Tr("Musik", "Music"), sumZ, music != null, IconId.Sparkle)) return;
         Hint(Loc.Tr("Spielt, solange der Spieler in der Zone ist, und blendet beim Verlassen aus. Mehrere Zonen: die zuletzt betretene gilt.", "Plays while the player is inside and fades out on leaving. Several zones: the one entered last wins."));
-        MusicPicker(id, music, allowGame: false, set);
+        MusicPicker(id, music, map: false, set);
         if (!nested) EndSection();
     }
 }

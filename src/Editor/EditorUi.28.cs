@@ -157,11 +157,13 @@ namespace LorviNex.Editor
         int OvFontSize => Mathf.RoundToInt(
             13f * Mathf.Max(1f, _scale));
 
-        void OvLabel(Vector2 at, string text, Color color, bool centered, float dx = 0, float dy = 0, bool keepInView = false)
+        void OvLabel(Vector2 at, string text, Color color, bool centered = true, float dx = 0, float dy = 0, bool keepInView = false,
+            bool bg = false, float yOff = 0, bool outline = false)
         {
             if (string.IsNullOrEmpty(text)) return;
             int prev = _worldLabel.fontSize; _worldLabel.fontSize = OvFontSize;
             var size = SizeOf(_worldLabel, text);
+            dy += yOff;
             float x = centered ? at.x + dx - size.x * 0.5f : at.x + dx;
             float y = at.y + dy - size.y * 0.5f;
             if (keepInView)
@@ -174,6 +176,14 @@ namespace LorviNex.Editor
                 // view; the label then sticks to the left margin.
                 x = Mathf.Clamp(x, v.x + 6, Mathf.Max(v.x + 6, v.xMax - 6 - size.x));
                 y = Mathf.Clamp(y, v.y + 4, Mathf.Max(v.y + 4, v.yMax - 4 - size.y));
+            }
+            if ((bg || outline) && IsRepaint)
+            {
+                // A dark box behind the text keeps it readable over bright ground.
+                var was = GUI.color;
+                GUI.color = new Color(0f, 0f, 0f, 0.55f * color.a);
+                GUI.DrawTexture(new Rect(x - 4f, y - 1f, size.x + 10f, size.y + 2f), Texture2D.whiteTexture);
+                GUI.color = was;
             }
             WorldLabel(new Rect(x, y, size.x + 2, size.y), text, color, TextAnchor.MiddleLeft);
             // The font size is put back because _worldLabel is shared with other drawing code.
@@ -194,7 +204,7 @@ namespace LorviNex.Editor
         }
 
         static Color OvAxis(int i) => i == 0 ? Pal.AxisX : i == 1 ? Pal.AxisY : Pal.AxisZ;
-        static string OvSize(float w, float d, float? h) => h == null ? $"{UiNum(w)} × {UiNum(d)} m" : Loc.Tr($"{UiNum(w)} × {UiNum(d)} m · " + UiNum(h.Value) + " m hoch", $"{UiNum(w)} × {UiNum(d)} m · " + UiNum(h.Value) + " m high");
+        static string OvSize(float w, float d, float? h = null) => h == null ? $"{UiNum(w)} × {UiNum(d)} m" : Loc.Tr($"{UiNum(w)} × {UiNum(d)} m · " + UiNum(h.Value) + " m hoch", $"{UiNum(w)} × {UiNum(d)} m · " + UiNum(h.Value) + " m high");
         #endregion
 
         #region World objects' own editors
@@ -437,7 +447,7 @@ namespace LorviNex.Editor
                 OvLabel(at, Loc.Tr("Zentrum", "Center"), new Color(c.r, c.g, c.b, 1f), false, 12f, -18f);
         }
 
-        private void OvPlanetSphere(Vector3 center, float r, Vector3 camPos, Color c, float w, bool selected)
+        private void OvPlanetSphere(Vector3 center, float r, Vector3 camPos, Color c, float w, bool selected = false)
         {
             OvSphereWire(center, r, camPos, c, w);
             if (selected && OvToScreen(center + Vector3.up * (r + 2f), out var at))

@@ -363,7 +363,7 @@ namespace LorviNex.Editor
                         && (-(ScatterBuilder.RotationOf(s) * Vector3.forward)).y < 0.7f)
                         s.Constraints.RemoveAll(c => string.Equals(c.Value<string>("type"), "PSC_Normal", StringComparison.OrdinalIgnoreCase));
                     Change(false, false, true);
-                }), anyNow: false);
+                }), withEmpty: false);
                 EndSection();
             }
             if (BeginSection("scatter.picker", Loc.Tr("Aus dem Katalog anhaken", "Pick from the catalog"), null, n == 0, IconId.Box))

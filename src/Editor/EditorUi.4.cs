@@ -413,7 +413,7 @@ internal sealed partial class EditorUi : MonoBehaviour
                 // reverting the tool that just placed the piece.
                 if (Tools.DropAtHover()) _dragPlacing = false; // abgesetzt: das Werkzeug bleibt, wie es ist
                 else
-                    EditorSession.Say(Loc.Tr("Da ist nichts zum Absetzen – auf Boden, Wand oder eine Arbeitsebene (N) ziehen.", "Nothing to drop on there – drag onto ground, a wall or a work plane (N)."), 4f, showLog: true);
+                    EditorSession.Say(Loc.Tr("Da ist nichts zum Absetzen – auf Boden, Wand oder eine Arbeitsebene (N) ziehen.", "Nothing to drop on there – drag onto ground, a wall or a work plane (N)."), 4f, log: true);
             }
             // Runs for every left release during a drag, including outside the view, so the drag
             // state never outlives the mouse button.

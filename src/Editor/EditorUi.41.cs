@@ -219,7 +219,7 @@ namespace LorviNex.Editor
         /// </summary>
         private float LabelW => Mathf.Clamp(_w * 0.36f, 70f, 130f);
 
-        private Rect Line(float h) => GUILayoutUtility.GetRect(_w, h, LineOpts(_w, h));
+        private Rect Line(float h = 26f) => GUILayoutUtility.GetRect(_w, h, LineOpts(_w, h));
 
         private static bool Hover(Rect r) => GUI.enabled && !_hoverBlocked && r.Contains(Event.current.mousePosition);
 
@@ -350,19 +350,24 @@ namespace LorviNex.Editor
             _ => _button,
         };
 
-        private bool Button(string label, bool active = false, IconId icon = IconId.None, string tip = null, float h = 28f) =>
-            ButtonAt(Line(h), label, active ? _buttonActive : _button, icon, tip);
+        private bool Button(string label, bool active = false, IconId icon = IconId.None, string tooltip = null, float height = 28f) =>
+            ButtonAt(Line(height), label, active ? _buttonActive : _button, icon, tooltip);
 
-        private bool Button(string label, Btn kind, IconId icon = IconId.None, string tip = null, float h = 28f) =>
-            ButtonAt(Line(h), label, StyleOf(kind), icon, tip);
+        private bool Button(string label, Btn kind, IconId icon = IconId.None, string tooltip = null, float height = 28f) =>
+            ButtonAt(Line(height), label, StyleOf(kind), icon, tooltip);
+
+        private bool Button(string label, IconId icon, string tooltip) =>
+            Button(label, false, icon, tooltip);
 
         /// <summary>
         /// Button drawn at an explicit slot — for rows that share one line between several
         /// controls. Content is centered by default.
         /// </summary>
-        private bool ButtonAt(Rect r, string label, GUIStyle style, IconId icon = IconId.None, string tip = null, TextAnchor align = TextAnchor.MiddleCenter)
+        private bool ButtonAt(Rect r, string label, GUIStyle style = null, IconId icon = IconId.None, string tooltip = null, TextAnchor align = TextAnchor.MiddleCenter)
         {
-            Tip(r, tip);
+            // Without a style it is the plain button.
+            style ??= _button;
+            Tip(r, tooltip);
             // The button draws no content itself. Its own label and icon are painted on repaint so
             // the icon and text can be laid out together.
             bool clicked = GUI.Button(r, GUIContent.none, style);
@@ -495,9 +500,17 @@ namespace LorviNex.Editor
         }
 
         /// <summary>Uniform wrapped grid — columns shrink until the widest label fits.</summary>
+        /// <summary>
+        /// A grid of buttons, one active per item test. hover is another name for tip;
+        /// commitAfter commits the click as an edit. filled, equal, wrapLabels, live and
+        /// markMissing ask for what every grid does: equal cells filling the row, the click
+        /// applied at once.
+        /// </summary>
         private void Grid<T>(IList<T> items, int perRow, Func<T, string> label, Func<T, bool> active, Action<T> onClick,
-            bool small = false, Func<T, string> tip = null)
+            bool small = false, Func<T, string> tip = null, bool filled = false, bool live = false, bool markMissing = false,
+            bool equal = false, Func<T, string> hover = null, bool wrapLabels = false, bool commitAfter = false)
         {
+            tip ??= hover;
             if (items == null || items.Count == 0)
             {
                 return;
@@ -554,6 +567,7 @@ namespace LorviNex.Editor
                 // The click handler runs after the whole grid is laid out, so it cannot disturb
                 // the rows of this pass.
                 onClick(clicked);
+                if (commitAfter) Change();
             }
         }
 

@@ -144,9 +144,9 @@ internal sealed partial class EditorUi : MonoBehaviour
     /// One list row: an icon, text and a small detail. Selected rows are tinted and lifted,
     /// hovered ones light up – a row that reacts earns its click.
     private bool ListRow(Rect r, string label, string? detail, bool active,
-        IconId icon = IconId.None, Texture? image = null, string? tip = null, float indent = 0f)
+        IconId icon = IconId.None, Texture? image = null, string? tooltip = null, float indent = 0f)
     {
-        Tip(r, tip);
+        Tip(r, tooltip);
         bool clicked = GUI.Button(r, GUIContent.none, active ? _rowActive : _row);
         if (IsRepaint) DrawRowContent(r, label, detail, active, icon, image, indent);
         return clicked;
@@ -154,7 +154,7 @@ internal sealed partial class EditorUi : MonoBehaviour
 
     /// The content of a list row, shared by the click and the drag version so both look the same.
     private void DrawRowContent(Rect r, string label, string? detail, bool active,
-        IconId icon, Texture? image, float indent)
+        IconId icon, Texture? image = null, float indent = 0f)
     {
         float x = r.x + 6f + indent;
         if (image != null)

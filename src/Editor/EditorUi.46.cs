@@ -114,7 +114,7 @@ namespace LorviNex.Editor
             ("game:SFXI Break Coconut 2", "Kiste zerbricht", "Crate breaks")
         };
 
-        private static readonly System.ValueTuple<string, string, string>[] ShakyWarnSoundChoices =
+        private static readonly (string val, string de, string en)[] ShakyWarnSoundChoices =
         {
             (null, "Still", "Silent"), ("game:SFXI Equip Torch 3", "Glut knistert", "Embers crackle"),
             ("game:SFXI Piton Break 2", "Knacks", "Snap"), ("game:SFXI Dmg Fire 1", "Zischen", "Hiss"),

@@ -341,7 +341,7 @@ internal sealed partial class EditorUi : MonoBehaviour
             InCaption(GmFamilyName(f));
             Grid(modes, 2, GmTitle, _gmModeActive ??= m => m.Id == _gmModeG.Mode,
                 _gmModePick ??= m => { if (m.Id != _gmModeG.Mode) GmEdit(x => GmSetMode(x, m.Id)); },
-                enabled: false, descOf: m => Loc.Tr(m.PitchDe, m.PitchEn));
+                tip: m => Loc.Tr(m.PitchDe, m.PitchEn));
         }
         Spacer(2);
         Callout(Loc.Tr(info.PitchDe, info.PitchEn), CalloutKind.Info);
@@ -349,7 +349,7 @@ internal sealed partial class EditorUi : MonoBehaviour
             WoChoiceRow(Loc.Tr("Aufstellung", "Line-up"), info.Lineups, GmLineupName,
                 _gmLineupActive ??= l => l == _gmModeG.Lineup,
                 _gmLineupPick ??= l => { if (l != _gmModeG.Lineup) GmEdit(x => x.Lineup = l); },
-                hintOf: GmLineupHint,
+                tip: GmLineupHint,
                 Loc.Tr("Wer mit wem spielt – nur, was zu diesem Modus passt.", "Who plays with whom – only what fits this mode."));
         else
             KeyValue(Loc.Tr("Aufstellung", "Line-up"), GmLineupName(info.Lineups[0]));

@@ -334,7 +334,7 @@ internal sealed partial class EditorUi : MonoBehaviour
         return SliderIdText(prefix, label, seen);
     }
 
-    private float Slider(string label, float value, float min, float max, string? unit)
+    private float Slider(string label, float value, float min, float max, string? unit = null)
     {
         var id = SliderId("sl:", label);
         var r = Line(26f);

@@ -181,7 +181,7 @@ namespace LorviNex.Editor
         private static (string, string)[] _patternLabels;
         private (string, IconId, bool, string)[] _lookFolderButtons;
         private string _crNow;
-        private (string, string, Color)[] _crPalette;
+        private (string Value, string Label, Color Base)[] _crPalette;
         private Func<int, bool> _crNoneActive;
         private Func<int, bool> _crActive;
         private Func<int, string> _crLabel;
@@ -232,7 +232,7 @@ namespace LorviNex.Editor
         private Sel _olRevealTarget;
         private Rect _olView;
         private (string, bool)[] _olGliederChips;
-        private Action<(string, bool)> _olGliederKlick;
+        private Action<(string Label, bool ByBiome)> _olGliederKlick;
         private List<Posten> _olFound;
         private List<Posten> _olFoundSrc;
         private string _olFoundQuery;
