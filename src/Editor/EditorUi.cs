@@ -372,7 +372,7 @@ namespace LorviNex.Editor
         private const float FieldH = 26f;
         private const float ChipH = 24f;
         private const float SectionH = 30f;
-        private const float Gap = 4f;
+        internal const float Gap = 4f;
         private static bool _hoverBlocked;
         private GUIStyle _btnText;
         private List<string> _gridLabels;
