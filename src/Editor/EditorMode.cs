@@ -536,7 +536,7 @@ namespace LorviNex.Editor
             IEnumerator Warp()
             {
                 FreezeCharacter(false);
-                EditorSession.WarpNow(character, position, respawnLostPlayers: false);
+                EditorSession.WarpNow(character, position);
 
                 // Hold on until the warp is settled.
                 yield return null;

@@ -6,7 +6,6 @@ using UnityEngine;
 using LorviNex.Expedition;
 using LorviNex.Format;
 using LorviNex.Build;
-using Item = LorviNex.Build.ItemCatalog.Item;
 
 namespace LorviNex.Editor {
 

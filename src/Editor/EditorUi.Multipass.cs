@@ -29,7 +29,7 @@ internal sealed partial class EditorUi
         TerrainSpec goal = map.Terrain.OrderByDescending(t => t.Origin[1]).First();
         var res = ReachValidator.Run(map, (Vector3)character.Center,
             TerrainBuilder.Vec(goal.Origin) + Vector3.up * 0.5f,
-            goalTolerance: 3f, walkDist: 12f, maxClimb: 8f);
+            jump: 3f, climb: 12f, fall: 8f);
         Plugin.Log.LogInfo($"[Forge/Reach] Start {character.Center}, {res.GroundNodes} Bodenpunkte, {res.Milliseconds} ms.");
         foreach (var hint in res.HintsDe) Plugin.Log.LogInfo("[Forge/Reach] " + hint);
         string head = res.GoalReached

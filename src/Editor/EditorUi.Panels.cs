@@ -5,7 +5,6 @@ using UnityEngine;
 using LorviNex.Expedition;
 using LorviNex.Format;
 using LorviNex.Build;
-using Item = LorviNex.Build.ItemCatalog.Item;
 
 namespace LorviNex.Editor {
 internal sealed partial class EditorUi {
