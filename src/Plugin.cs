@@ -52,11 +52,15 @@ namespace LorviNex
             Instance = this;
             Log = Logger;
             BindSettings(Config);
+            Loc.Bind(Config);
+            DataPaths.MigrateOnce();
             Log.LogInfo($"[Forge] {Name} {Version} startet (Awake).");
             // First, so that a click into the console window cannot freeze the rest of the start.
             Net.ConsoleQuickEdit.Apply(Config);
             _harmony = new Harmony(Guid);
             ApplyPlainPatches(_harmony);
+            Online.OnlineConfig.Bind(Config);
+            gameObject.AddComponent<Online.OnlineRunner>();
         }
 
         private static void BindSettings(ConfigFile cfg)

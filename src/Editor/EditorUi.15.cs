@@ -179,7 +179,7 @@ internal sealed partial class EditorUi : MonoBehaviour
 
     // ==== effect zone =========================================================
 
-    private static (string Name, float[] Tint, bool Reset)[] InDarkPresets() => new[]
+    private static (string Label, float[] Tint, bool Normal)[] InDarkPresets() => new[]
     {
         (Loc.Tr("Neutral", "Neutral"), new float[] { 1f, 1f, 1f }, true),
         (Loc.Tr("Mondlicht", "Moonlight"), new float[] { 0.55f, 0.65f, 1f }, false),
@@ -401,11 +401,11 @@ internal sealed partial class EditorUi : MonoBehaviour
         h.Effects ??= new List<EffectSpec>();
         if (BeginSection("hazard.effects", Loc.Tr("Effekte", "Effects"), InEffectsSummary(h.Effects), true, IconId.Sparkle))
         {
-            InEffects(h.Effects, owner: false);
+            InEffects(h.Effects, heading: false);
             EndSection();
         }
 
-        ZoneMusic("hazard.music", h.Music, m => { h.Music = m; Change(writesFile: true); }, owner: false);
+        ZoneMusic("hazard.music", h.Music, m => { h.Music = m; Change(writesFile: true); }, nested: false);
     }
 
     /// <summary>Switch a zone between its drawn outline and a ball around the position.

@@ -56,79 +56,79 @@ public class Bodypart : MonoBehaviour
     }
 }
 
+/// <summary>What a character knows about itself each frame.</summary>
+public class CharacterData : MonoBehaviour
+{
+    public float lightLevel = 1f;
+    public bool dead;
+    public bool passedOut;
+    public bool fullyPassedOut;
+    public bool fullyConscious = true;
+    public bool zombified;
+    public bool isGrounded = true;
+    public bool isJumping;
+    public bool isClimbing;
+    public bool isRopeClimbing;
+    public bool isVineClimbing;
+    public bool isKicking;
+    public bool isInvincible;
+    public bool isInFog;
+    public bool isScoutmaster;
+    public bool isSprinting;
+    public bool isCrouching;
+    public bool isReaching;
+    public float sinceGrounded;
+    public float sinceJump;
+    public float sinceUnstuck;
+    public float sincePressReach;
+    public float sinceDied;
+    public float fallSeconds;
+    public float passOutValue;
+    public float currentStamina = 1f;
+    public float extraStamina;
+    public float staminaDelta;
+    public float targetHipHeight = 1f;
+    public float currentRagdollControll = 1f;
+    public float lowGravAmount;
+    public int climbingSpikeCount;
+    public bool hasClimbedSinceGrounded;
+    public bool staticClimbCost;
+    public float outOfStaminaClimbingFor;
+    public float sinceClimbHandle;
+    public float sinceClimbJump;
+    public float sinceGrabFriend;
+    public float sinceStartClimb;
+    public float slippy;
+    public float staminaMod = 1f;
+    public ClimbModifierSurface climbMod;
+    public List<int> checkpointFlags = new List<int>();
+    public Vector3 lookDirection = Vector3.forward;
+    public Vector3 lookDirection_Flat = Vector3.forward;
+    public Vector3 lookDirection_Right = Vector3.right;
+    public Vector3 lookDirection_Up = Vector3.up;
+    public Vector2 lookValues;
+    public Vector3 avarageVelocity;
+    public Vector3 groundPos;
+    public Vector3 groundNormal = Vector3.up;
+    public Vector3 climbPos;
+    public Vector3 climbNormal;
+    public RaycastHit climbHit;
+    public Item currentItem;
+    public ClimbHandle currentClimbHandle;
+    public JungleVine heldVine;
+    public Rope heldRope;
+    public Character carriedPlayer;
+    public Character carrier;
+
+    public bool isClimbingAnything => isClimbing || isRopeClimbing || isVineClimbing;
+
+    /// <summary>Forgets the checkpoints (campfires) this character passed.</summary>
+    public void DestroyCheckpointFlags() => checkpointFlags.Clear();
+}
+
 /// <summary>The player figure.</summary>
 public class Character : MonoBehaviourPun
 {
-    /// <summary>What a character knows about itself each frame.</summary>
-    [Serializable]
-    public class CharacterData
-    {
-        public bool dead;
-        public bool passedOut;
-        public bool fullyPassedOut;
-        public bool fullyConscious = true;
-        public bool zombified;
-        public bool isGrounded = true;
-        public bool isJumping;
-        public bool isClimbing;
-        public bool isRopeClimbing;
-        public bool isVineClimbing;
-        public bool isKicking;
-        public bool isInvincible;
-        public bool isInFog;
-        public bool isScoutmaster;
-        public bool isSprinting;
-        public bool isCrouching;
-        public bool isReaching;
-        public float sinceGrounded;
-        public float sinceJump;
-        public float sinceUnstuck;
-        public float sincePressReach;
-        public float sinceDied;
-        public float fallSeconds;
-        public float passOutValue;
-        public float currentStamina = 1f;
-        public float extraStamina;
-        public float staminaDelta;
-        public float targetHipHeight = 1f;
-        public float currentRagdollControll = 1f;
-        public float lowGravAmount;
-        public int climbingSpikeCount;
-        public bool hasClimbedSinceGrounded;
-        public bool staticClimbCost;
-        public float outOfStaminaClimbingFor;
-        public float sinceClimbHandle;
-        public float sinceClimbJump;
-        public float sinceGrabFriend;
-        public float sinceStartClimb;
-        public float slippy;
-        public float staminaMod = 1f;
-        public ClimbModifierSurface climbMod;
-        public List<int> checkpointFlags = new List<int>();
-        public Vector3 lookDirection = Vector3.forward;
-        public Vector3 lookDirection_Flat = Vector3.forward;
-        public Vector3 lookDirection_Right = Vector3.right;
-        public Vector3 lookDirection_Up = Vector3.up;
-        public Vector2 lookValues;
-        public Vector3 avarageVelocity;
-        public Vector3 groundPos;
-        public Vector3 groundNormal = Vector3.up;
-        public Vector3 climbPos;
-        public Vector3 climbNormal;
-        public RaycastHit climbHit;
-        public Item currentItem;
-        public ClimbHandle currentClimbHandle;
-        public JungleVine heldVine;
-        public Rope heldRope;
-        public Character carriedPlayer;
-        public Character carrier;
-
-        public bool isClimbingAnything => isClimbing || isRopeClimbing || isVineClimbing;
-
-        /// <summary>Forgets the checkpoints (campfires) this character passed.</summary>
-        public void DestroyCheckpointFlags() => checkpointFlags.Clear();
-    }
-
     /// <summary>The parts of a character.</summary>
     [Serializable]
     public class CharacterRefs
@@ -162,7 +162,7 @@ public class Character : MonoBehaviourPun
     public static readonly List<Character> AllBotCharacters = new List<Character>();
     public static bool forceWin;
 
-    public CharacterData data = new CharacterData();
+    public CharacterData data;
     public PhotonView view;
     public bool gameOver;
     public bool infiniteStam;
@@ -215,6 +215,7 @@ public class Character : MonoBehaviourPun
 
     private void Awake()
     {
+        if (data == null) data = GetComponent<CharacterData>() ?? gameObject.AddComponent<CharacterData>();
         if (refs.view == null) refs.view = photonView;
         if (view == null) view = photonView;
         if (input == null) input = GetComponent<CharacterInput>();
@@ -244,6 +245,8 @@ public class Character : MonoBehaviourPun
 
     private void OnDestroy()
     {
+        if (!IsLocal && !isBot && PhotonNetwork.IsMasterClient && photonView != null && photonView.Owner != null)
+            ReconnectData.Remember(photonView.Owner.UserId, ReconnectData.CreateFromCharacter(this));
         AllCharacters.Remove(this);
         AllBotCharacters.Remove(this);
         if (localCharacter == this) localCharacter = null;
@@ -281,8 +284,7 @@ public class Character : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateVariablesFixed()
     {
-        var rot = Quaternion.Euler(-data.lookValues.y, data.lookValues.x, 0f);
-        data.lookDirection = rot * Vector3.forward;
+        data.lookDirection = HelperFunctions.LookToDirection(data.lookValues, Vector3.forward);
         data.lookDirection_Flat = new Vector3(data.lookDirection.x, 0f, data.lookDirection.z).normalized;
         if (data.lookDirection_Flat == Vector3.zero) data.lookDirection_Flat = Vector3.forward;
         data.lookDirection_Right = Vector3.Cross(Vector3.up, data.lookDirection_Flat).normalized;
@@ -458,8 +460,37 @@ public class Character : MonoBehaviourPun
         warping = false;
     }
 
+    /// <summary>Dies at once, without the fall (sent to everyone).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DieInstantly()
+    {
+        if (photonView != null) photonView.RPC(nameof(RPCA_Die), RpcTarget.All);
+        else RPCA_Die();
+    }
+
+    /// <summary>A status that the character may not have here (logged, counted as injury).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddIllegalStatus(string illegalStatus, float amount)
+    {
+        Debug.LogWarning("[Character] illegal status " + illegalStatus + " " + amount);
+        refs.afflictions?.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, amount);
+    }
+
+    /// <summary>Another player feeds this character the item with that view id.</summary>
+    [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GetFedItemRPC(int itemPhotonID)
+    {
+        var view = PhotonView.Find(itemPhotonID);
+        var item = view != null ? view.GetComponent<Item>() : null;
+        if (item == null) return;
+        foreach (var action in item.GetComponents<ItemAction>()) action.RunAction();
+        item.Consume(photonView != null ? photonView.ViewID : -1);
+    }
+
     // ---- end of the run ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CheckWinCondition(Character c) => c != null && !c.data.dead && MountainProgressHandler.Instance != null && MountainProgressHandler.Instance.IsAtPeak(c.Center);
 
     public static bool CheckAllDead()
@@ -469,6 +500,7 @@ public class Character : MonoBehaviourPun
         return AllCharacters.Count > 0;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckEndGame()
     {
         if (!PhotonNetwork.IsMasterClient && !PhotonNetwork.OfflineMode) return;
@@ -477,14 +509,19 @@ public class Character : MonoBehaviourPun
     }
 
     [PunRPC]
-    public void RPCEndGame() => EndGame(false);
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCEndGame() => EndGame();
 
     [PunRPC]
-    public void RPCEndGame_ForceWin() => EndGame(true);
-
-    public void EndGame(bool win = false)
+    public void RPCEndGame_ForceWin()
     {
-        forceWin = win;
+        forceWin = true;
+        EndGame();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void EndGame()
+    {
         gameOver = true;
         if (GUIManager.instance != null && GUIManager.instance.endScreen != null) GUIManager.instance.endScreen.Open();
     }

@@ -55,6 +55,7 @@ public class Spawner : MonoBehaviourPun, ISpawner
         return views;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void InitializePhysics(GameObject spawned)
     {
         var rig = spawned.GetComponent<Rigidbody>();
@@ -103,7 +104,7 @@ public class SingleItemSpawner : MonoBehaviourPun, ISpawner
 }
 
 /// <summary>Scatters props over an area by rays; constraints accept or reject points, modifiers shape the copies.</summary>
-public class PropSpawner : MonoBehaviour
+public class PropSpawner : LevelGenStep
 {
     /// <summary>A candidate point of the scatter.</summary>
     public class SpawnData
@@ -135,11 +136,11 @@ public class PropSpawner : MonoBehaviour
     public List<PropSpawnerConstraint> constraints = new List<PropSpawnerConstraint>();
     public List<PropSpawnerMod> modifiers = new List<PropSpawnerMod>();
     public List<PropSpawnerConstraintPost> postConstraints = new List<PropSpawnerConstraintPost>();
-    public List<MonoBehaviour> postSpawnBehaviors = new List<MonoBehaviour>();
+    public List<PostSpawnBehavior> postSpawnBehaviors = new List<PostSpawnBehavior>();
     public Dictionary<GameObject, SpawnData> SpawnDataMap = new Dictionary<GameObject, SpawnData>();
 
     /// <summary>Removes every spawned copy.</summary>
-    public virtual void Clear()
+    public override void Clear()
     {
         for (int i = transform.childCount - 1; i >= 0; i--)
         {
@@ -152,7 +153,7 @@ public class PropSpawner : MonoBehaviour
 
     /// <summary>Fills the area up to nrOfSpawns (a bounded number of attempts) at once.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Go()
+    public override void Go()
     {
         var steps = SpawnNew(true);
         while (steps.MoveNext()) { }
@@ -187,6 +188,8 @@ public class PropSpawner : MonoBehaviour
         var spawned = HelperFunctions.SpawnPrefab(prefab, data.pos, Quaternion.LookRotation(Vector3.forward, data.normal), transform);
         foreach (var m in modifiers)
             if (m != null && !m.mute) m.ModifyObject(spawned, data);
+        foreach (var condition in spawned.GetComponents<CustomSpawnCondition>())
+            if (condition != null && !condition.CheckCondition(data)) { DestroyImmediate(spawned); return false; }
         foreach (var p in postConstraints)
             if (p != null && !p.mute && !p.CheckConstraint(spawned, data)) { DestroyImmediate(spawned); return false; }
         SpawnDataMap[spawned] = data;
