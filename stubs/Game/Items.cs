@@ -340,6 +340,7 @@ public class Item : MonoBehaviourPun, IInteractible
     }
 
     /// <summary>The secondary use finished (feeding a friend, for instance).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void FinishCastSecondary()
     {
         isUsingSecondary = false;
@@ -465,6 +466,7 @@ public class Action_ApplyMassAffliction : Action_ApplyAffliction
 
     /// <summary>On each client: the local character gets the afflictions when in range.</summary>
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void TryAddAfflictionToLocalCharacter(bool ignoreRange)
     {
         var c = Character.localCharacter;
@@ -520,6 +522,7 @@ public class Action_Spawn : ItemAction
     }
 
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPCSpawn(Vector3 position, Quaternion rotation)
     {
         if (objectToSpawn != null) Instantiate(objectToSpawn, position, rotation);
@@ -541,6 +544,7 @@ public class Action_RaycastDart : ItemAction
     }
 
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_DartImpact(int characterID, Vector3 origin, Vector3 endpoint)
     {
         var view = characterID >= 0 ? PhotonView.Find(characterID) : null;
@@ -646,6 +650,7 @@ public class Action_RandomMushroomEffect : ItemAction
 
     public override void RunAction() => RunRandomEffect();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RunRandomEffect()
     {
         var target = character;
@@ -671,6 +676,7 @@ public class ItemCooking : MonoBehaviourPun
         if (explodeWhenCooked) CookingExplodeImpl();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CookingExplodeImpl()
     {
         if (item != null) Destroy(item.gameObject);
@@ -748,8 +754,57 @@ public class BackpackOnBackVisuals : BackpackVisuals
     public Character character;
     public BackpackSlot.BackpackType backpackType;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsInteractible(Character interactor) => interactor != null && interactor != character;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetName() => character != null ? character.characterName + "'s backpack" : "Backpack";
+}
+
+/// <summary>
+/// The items the stand-in game ships: a handful of plain prefabs (inactive objects kept across scenes)
+/// with the components that make them what they are, added to the ItemDatabase and the network pool.
+/// </summary>
+public static class GameItems
+{
+    static bool _made;
+
+    public static void RegisterDefaults()
+    {
+        if (_made) return;
+        _made = true;
+        var root = new GameObject("ItemPrefabs");
+        root.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(root);
+        ushort id = 0;
+        Item Make<T>(string name, int uses = -1) where T : Item
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(root.transform, false);
+            go.AddComponent<PhotonView>();
+            go.AddComponent<Rigidbody>();
+            var item = go.AddComponent<T>();
+            item.itemID = id++;
+            item.totalUses = uses;
+            item.UIData.itemName = name.ToUpperInvariant();
+            if (uses > 0) go.AddComponent<Action_ReduceUses>();
+            ItemDatabase.Instance.Add(item);
+            return item;
+        }
+        Make<Backpack>("Backpack");
+        Make<Item>("RopeSpool").gameObject.AddComponent<RopeSpool>();
+        Make<Item>("Flare", 1).gameObject.AddComponent<Flare>();
+        var bandages = Make<Item>("Bandages", 1).gameObject.AddComponent<Action_ModifyStatus>();
+        bandages.statusType = CharacterAfflictions.STATUSTYPE.Injury;
+        bandages.changeAmount = -0.3f;
+        Make<Item>("Marshmallow", 1).gameObject.AddComponent<Action_RestoreHunger>().restorationAmount = 0.3f;
+        Make<Item>("Energy Drink", 1).gameObject.AddComponent<Action_GiveExtraStamina>().amount = 0.25f;
+        Make<Item>("Dynamite").gameObject.AddComponent<Dynamite>();
+        Make<Item>("Balloon").gameObject.AddComponent<Balloon>();
+        Make<Item>("ClimbingSpike", 1).gameObject.AddComponent<ClimbingSpikeComponent>();
+        Make<Item>("Glider").gameObject.AddComponent<Glider>();
+        Make<Item>("Parasol").gameObject.AddComponent<Parasol>();
+        Make<Item>("Lantern");
+        Make<Item>("Compass");
+    }
 }

@@ -126,7 +126,7 @@ public class MapHandler : Singleton<MapHandler>
         if (segments.Length == 0 || segments[0].segmentParent == null) return;
         if (PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode)
             foreach (var spawner in segments[0].segmentParent.GetComponentsInChildren<ISpawner>(true))
-                spawner.TrySpawnItems();
+                if (!(spawner is Luggage)) spawner.TrySpawnItems();
         SpawnCampfireItems(segments[0].segmentCampfire, false);
     }
 
@@ -463,6 +463,7 @@ public class MountainProgressHandler : Singleton<MountainProgressHandler>
         return peak != null && position.y >= peak.transform.position.y;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsAtPeak() => Character.localCharacter != null && IsAtPeak(Character.localCharacter.Center);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
