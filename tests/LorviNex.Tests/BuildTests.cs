@@ -152,10 +152,11 @@ namespace LorviNex.Tests
             LightVolumeExtender.Apply(map);
             Assert.NotNull(LightVolumeExtender.OwnArea);
             Assert.True(LightVolumeExtender.OwnGrid(map, out var res, out _, out _) && res.x > 0);
-            // Without ray tracing on this device the bake says why and stops.
-            bool started = LightBakeService.Start(map, RuntimeGenerator.ActiveMapDir, "test");
-            Assert.False(LightBakeService.Running && !started);
-            Assert.False(string.IsNullOrEmpty(LightBakeService.Status));
+            // The stand-in's device has neither ray tracing nor compute: the bake says why and stops.
+            Assert.False(LightBakeGpu.Supported(out string why));
+            Assert.False(LightBakeService.Start(map, RuntimeGenerator.ActiveMapDir, "test"));
+            Assert.False(LightBakeService.Running);
+            Assert.Equal(why, LightBakeService.Status);
         }
 
         [Fact]
