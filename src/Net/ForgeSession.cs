@@ -216,13 +216,18 @@ internal static class ForgeSession
         Reset();
     }
 
-    /// <summary>Der eigene Raum ist erstellt und trägt pmf.*: ein Direktstart lädt jetzt die Insel.</summary>
+    /// <summary>
+    /// Der eigene Raum ist erstellt und trägt pmf.*: ein Direktstart fliegt jetzt ab wie am Kiosk
+    /// (Flugmodus, Karte, Seed und Lauf im Raum) und lädt die Insel.
+    /// </summary>
     internal static void OnRoomCreatedDirect()
     {
         if (Kind != Direct || !Pending || _directLoading) return;
         _directLoading = true;
         try
         {
+            LaunchPlan.FlightMode = LaunchPlan.Mode;
+            MapResolver.PublishDeparture(MapResolver.PrepareDeparture());
             var handler = RetrievableResourceSingleton<LoadingScreenHandler>.Instance;
             handler.Load(LoadingScreen.LoadingScreenType.Plane, () => NetworkingUtilities.EnteringRoom = false,
                 handler.LoadSceneProcess(IslandScene, true));

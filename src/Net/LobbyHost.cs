@@ -403,11 +403,12 @@ internal static class LobbyHost
     internal static void Boot(BootContext ctx)
     {
         EnsureRunner();
-        // The own room is there: a host start opens its lobby with the kept settings, and a map
-        // chosen without a room becomes the lobby map.
-        SessionState.CreatedRoom += () =>
+        // The own room is there (joined, so the master status is settled): a host start opens its
+        // lobby with the kept settings, and a map chosen without a room becomes the lobby map.
+        SessionState.JoinedRoom += () =>
         {
-            if (!ForgeSession.Active || !PhotonNetwork.IsMasterClient) return;
+            Shut = false;
+            if (!ForgeSession.Active || !ForgeSession.Local || !PhotonNetwork.IsMasterClient) return;
             if (ForgeSession.Kind == ForgeSession.Host && Pending != null) OpenLobby(Pending);
             if (PendingMapDir != null && !ChooseMap(PendingMapDir, out string de, out _))
                 NetDiag.Warn("Vorgemerkte Lobbykarte: " + de);
@@ -433,7 +434,6 @@ internal static class LobbyHost
             _problemCid = "";
             Entered.Clear();
         };
-        SessionState.JoinedRoom += () => { Shut = false; };
     }
 
     /// <summary>Kicks guests without the mod after the lobby's KickNoModSeconds (0 = never).</summary>

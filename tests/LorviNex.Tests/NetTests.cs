@@ -301,4 +301,45 @@ namespace LorviNex.Tests
             Assert.False(SessionState.SetRoom(new Hashtable { { "pmf.name", "x" } }));
         }
     }
+
+    /// <summary>The hosted lobby against the catalogue server replacement: listed with a join code.</summary>
+    [Collection("game")]
+    public sealed class NetOnlineTests : IClassFixture<OnlineServerFixture>
+    {
+        private readonly GameFixture _game;
+
+        public NetOnlineTests(GameFixture game, OnlineServerFixture server)
+        {
+            _game = game;
+            OnlineConfig.Enabled.Value = true;
+            OnlineConfig.BaseUrl.Value = "http://127.0.0.1:" + server.Port + "/";
+            OnlineConfig.ClientKey.Value = OnlineServerFixture.ClientKey;
+        }
+
+        [Fact]
+        public void HostLobby_RegistryGivesAJoinCodeAndTheRoomItsLobbyId()
+        {
+            if (PhotonNetwork.InRoom) MapResolver.LeaveRoomNow("Test: zurück zum Titel.");
+            Assert.True(NetTestsUntil(() => !PhotonNetwork.InRoom && !ForgeSession.Pending
+                                            && UnityEngine.Object.FindAnyObjectByType<MainMenu>() != null), "title not reached");
+            Assert.True(ForgeSession.StartHost(new LobbySettings { Visibility = "priv", Name = "Net-Online" }, out string problem), problem);
+            Assert.True(NetTestsUntil(() => LobbyRegistry.JoinCode.Length > 0), "no join code: " + LobbyRegistry.StatusText());
+            Assert.True(NetTestsUntil(() => SessionState.Room.Lid == LobbyRegistry.LobbyId), "room without the lobby id");
+            LobbyHost.DissolveLobby();
+            Assert.True(NetTestsUntil(() => !PhotonNetwork.InRoom, 30), "host did not leave the dissolved lobby");
+            Assert.True(LobbyHost.Shut);
+        }
+
+        private static bool NetTestsUntil(Func<bool> done, double seconds = 60)
+        {
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < seconds)
+            {
+                if (done()) return true;
+                EngineHost.Frame();
+                Thread.Sleep(1);
+            }
+            return done();
+        }
+    }
 }
