@@ -42,7 +42,7 @@ namespace LorviNex.Patches
                     var lobby = new CSteamID(id);
 
                     // Protokoll? (Host ohne PMF hat dieses Datum überhaupt nicht)
-                    string proto = SteamMatchmaking.GetLobbyData(lobby, PMF.Proto) ?? "";
+                    string proto = SteamMatchmaking.GetLobbyData(lobby, PmfKeys.Proto) ?? "";
                     if (proto.Length == 0)
                     {
                         // Hosts ohne Peak Workshop bleiben direkt per Einladung erreichbar.
