@@ -59,6 +59,7 @@ public class Bodypart : MonoBehaviour
 /// <summary>What a character knows about itself each frame.</summary>
 public class CharacterData : MonoBehaviour
 {
+    public float lightLevel = 1f;
     public bool dead;
     public bool passedOut;
     public bool fullyPassedOut;
@@ -244,6 +245,8 @@ public class Character : MonoBehaviourPun
 
     private void OnDestroy()
     {
+        if (!IsLocal && !isBot && PhotonNetwork.IsMasterClient && photonView != null && photonView.Owner != null)
+            ReconnectData.Remember(photonView.Owner.UserId, ReconnectData.CreateFromCharacter(this));
         AllCharacters.Remove(this);
         AllBotCharacters.Remove(this);
         if (localCharacter == this) localCharacter = null;
@@ -281,8 +284,7 @@ public class Character : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateVariablesFixed()
     {
-        var rot = Quaternion.Euler(-data.lookValues.y, data.lookValues.x, 0f);
-        data.lookDirection = rot * Vector3.forward;
+        data.lookDirection = HelperFunctions.LookToDirection(data.lookValues, Vector3.forward);
         data.lookDirection_Flat = new Vector3(data.lookDirection.x, 0f, data.lookDirection.z).normalized;
         if (data.lookDirection_Flat == Vector3.zero) data.lookDirection_Flat = Vector3.forward;
         data.lookDirection_Right = Vector3.Cross(Vector3.up, data.lookDirection_Flat).normalized;
@@ -458,6 +460,31 @@ public class Character : MonoBehaviourPun
         warping = false;
     }
 
+    /// <summary>Dies at once, without the fall (sent to everyone).</summary>
+    public void DieInstantly()
+    {
+        if (photonView != null) photonView.RPC(nameof(RPCA_Die), RpcTarget.All);
+        else RPCA_Die();
+    }
+
+    /// <summary>A status that the character may not have here (logged, counted as injury).</summary>
+    public void AddIllegalStatus(string illegalStatus, float amount)
+    {
+        Debug.LogWarning("[Character] illegal status " + illegalStatus + " " + amount);
+        refs.afflictions?.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, amount);
+    }
+
+    /// <summary>Another player feeds this character the item with that view id.</summary>
+    [PunRPC]
+    public void GetFedItemRPC(int itemPhotonID)
+    {
+        var view = PhotonView.Find(itemPhotonID);
+        var item = view != null ? view.GetComponent<Item>() : null;
+        if (item == null) return;
+        foreach (var action in item.GetComponents<ItemAction>()) action.RunAction();
+        item.Consume(photonView != null ? photonView.ViewID : -1);
+    }
+
     // ---- end of the run ----
 
     public static bool CheckWinCondition(Character c) => c != null && !c.data.dead && MountainProgressHandler.Instance != null && MountainProgressHandler.Instance.IsAtPeak(c.Center);
@@ -477,14 +504,17 @@ public class Character : MonoBehaviourPun
     }
 
     [PunRPC]
-    public void RPCEndGame() => EndGame(false);
+    public void RPCEndGame() => EndGame();
 
     [PunRPC]
-    public void RPCEndGame_ForceWin() => EndGame(true);
-
-    public void EndGame(bool win = false)
+    public void RPCEndGame_ForceWin()
     {
-        forceWin = win;
+        forceWin = true;
+        EndGame();
+    }
+
+    public void EndGame()
+    {
         gameOver = true;
         if (GUIManager.instance != null && GUIManager.instance.endScreen != null) GUIManager.instance.endScreen.Open();
     }
