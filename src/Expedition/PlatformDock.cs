@@ -106,7 +106,7 @@ internal static class PlatformDock
         }
         Status = Loc.Tr($"Lade Level_{level} …", $"Loading Level_{level} …");
 
-        yield return LevelQuarantine.LoadFor(level);
+        yield return LevelQuarantine.LoadFor(level, ThreadPriority.Normal);
         if (!LevelQuarantine.IsLoaded)
         {
             Status = Loc.Tr($"Level_{level} lädt nicht.", $"Level_{level} doesn't load.");
@@ -140,7 +140,7 @@ internal static class PlatformDock
             var shift = _delta - Anchor;
 
             PlatformLook.ApplySceneSwaps(LevelQuarantine.LoadedScene, src);
-            LevelQuarantine.Take(p.Path, shift, false, false, false, null, Drop, rootName: RootName);
+            LevelQuarantine.Take(p.Path, shift, false, false, false, null, Drop, name: RootName);
             Root = SceneManager.GetActiveScene().GetRootGameObjects()
                 .FirstOrDefault(r => r.name == RootName);
             if (Root == null) throw new InvalidOperationException("eingesetzter Teilbaum nicht gefunden");
@@ -214,7 +214,7 @@ internal static class PlatformDock
         {
             var handler = Singleton<MapHandler>.Instance;
             var map = handler != null ? MapBuilder.FindRoot(handler) : null;
-            var walls = PlatformLook.PartsOf(map, EditorSession.Map);
+            var walls = PlatformLook.PartsOf(map, EditorSession.Map, null);
             var mat = PlatformLook.Of(Root.transform).Pick(walls, out var touch);
             // With no rock match, the walls keep their own material and Look stays empty.
             if (mat == null) return;

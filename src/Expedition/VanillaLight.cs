@@ -130,7 +130,7 @@ namespace LorviNex.Expedition
             // The usable grid is the smallest of what the grid, the slice count and the first
             // texture report, so later reads stay inside every texture.
             var nz = Mathf.Min(gridRes.z, Mathf.Min(rgb.Length, alpha.Length));
-            var nx = Mathf.Min(gridRes.x, rgb[0].width), ny = Mathf.Min(gridRes.y, rgb[0].height);
+            int nx = Mathf.Min(gridRes.x, rgb[0].width), ny = Mathf.Min(gridRes.y, rgb[0].height);
             // One voxel of margin on each side keeps trilinear reads at the box edge inside real
             // data.
             var lo = new int3(

@@ -206,7 +206,7 @@ internal sealed class ForgeInteractUi : MonoBehaviour
         if (spec == null || mgr == null) return;
         // The once-flag is set before the actions run, so a use triggered from within the actions
         // already sees it as consumed.
-        if (spec.Once == true) mgr.RunAction("flag:" + target.OnceFlag);   // consumed — not again
+        if (spec.Once == true) mgr.RunAction("flag:" + target.OnceFlag, null);   // consumed — not again
         if (!string.IsNullOrWhiteSpace(spec.Anim) && spec.Once != true) target.PlayUse();   // a real use gestures; a once-thing stays inert
         // actions run with the spot where the interaction took place
         NpcManager.InteractPos = target.transform.position + Vector3.up * 0.6f;

@@ -185,7 +185,7 @@ namespace LorviNex.Npc
             {
                 // A type that has dialog nodes takes precedence over pet handling.
                 if (_focus.Type.Dialog is { Nodes.Count: > 0 }) Open(_focus);
-                else if (_focus.IsPet) m.Interact(_focus, Verb.FollowHere);
+                else if (_focus.IsPet) m.Interact(_focus, NpcManager.PetToggle);
             }
         }
 
@@ -211,12 +211,12 @@ namespace LorviNex.Npc
             // interaction.
             if (_node == null) return;
             _open = npc;
-            NpcManager.Instance.Interact(npc, Verb.Talk);
+            NpcManager.Instance.Interact(npc, NpcManager.TalkOn);
         }
 
         private void Close()
         {
-            if (_open != null && NpcManager.Instance) NpcManager.Instance.Interact(_open, Verb.Still);
+            if (_open != null && NpcManager.Instance) NpcManager.Instance.Interact(_open, NpcManager.TalkOff);
             _open = null;
             _node = null;
         }

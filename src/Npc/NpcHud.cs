@@ -56,7 +56,7 @@ internal sealed class NpcHud : MonoBehaviour
             float barW = Mathf.Min(620f * s, Screen.width - 40f); // Rand von 20 px je Seite
             float barH = 16f * s;
             float barX = (Screen.width - barW) * 0.5f;
-            var bnStyle = TeamUi.Style(Mathf.RoundToInt(17f * s), TextAnchor.LowerCenter, bold: true, outline: true, wrap: false);
+            var bnStyle = TeamUi.Style(Mathf.RoundToInt(17f * s), TextAnchor.LowerCenter, bold: true, wrap: false);
             string name = label + (npc.Enraged ? Loc.Tr("  ·  WÜTEND", "  ·  ENRAGED") : "");
             TeamUi.Shadowed(new Rect(0, y, Screen.width, 24f * s), name, bnStyle, npc.Enraged ? new Color(1f, 0.55f, 0.35f) : Color.white, 2f);
             y += 26f * s;
@@ -78,7 +78,7 @@ internal sealed class NpcHud : MonoBehaviour
             // Fades in over 0.25 s, holds, then fades out from 2.8 s to 3.5 s; e.g. at 3.15 s
             // alpha is 0.5.
             float alpha = fade < 0.25f ? fade / 0.25f : fade > 2.8f ? 1f - (fade - 2.8f) / 0.7f : 1f;
-            var style = TeamUi.Style(Mathf.RoundToInt(60f * s), TextAnchor.MiddleCenter, bold: true, outline: true, wrap: false);
+            var style = TeamUi.Style(Mathf.RoundToInt(60f * s), TextAnchor.MiddleCenter, bold: true, wrap: false);
             TeamUi.Shadowed(new Rect(0, Screen.height * 0.36f, Screen.width, 100f * s),
                 Loc.Tr($"{_bossDown} BESIEGT!", $"{_bossDown} DEFEATED!").ToUpperInvariant(), style, new Color(1f, 0.85f, 0.35f, alpha), 4f);
         }
@@ -99,7 +99,7 @@ internal sealed class NpcHud : MonoBehaviour
             NpcManager.WavePhase.Won => Loc.Tr("Alle Wellen überstanden!", "All waves survived!"),
             _ => Loc.Tr($"WELLE {m.Wave}{total}  ·  {m.WaveLeft} übrig", $"WAVE {m.Wave}{total}  ·  {m.WaveLeft} left"),
         };
-        var style = TeamUi.Style(Mathf.RoundToInt(20f * s), TextAnchor.MiddleCenter, bold: true, outline: true, wrap: false);
+        var style = TeamUi.Style(Mathf.RoundToInt(20f * s), TextAnchor.MiddleCenter, bold: true, wrap: false);
         // The bar is at least 260 px scaled, otherwise text width plus 24 px padding on each side.
         float w = Mathf.Max(260f * s, GuiText.Size(style, line).x + 48f * s); // Leiste mittig oben: Breite nach der Schrift
         float h = 40f * s;
@@ -129,7 +129,7 @@ internal sealed class NpcHud : MonoBehaviour
         // Fades in over 0.25 s and out between 2.2 s and 2.8 s, using the same color as the phase
         // line.
         float alpha2 = fp < 0.25f ? fp / 0.25f : fp > 2.2f ? 1f - (fp - 2.2f) / 0.6f : 1f;
-        var bStyle = TeamUi.Style(Mathf.RoundToInt(72f * s), TextAnchor.MiddleCenter, bold: true, outline: true, wrap: false);
+        var bStyle = TeamUi.Style(Mathf.RoundToInt(72f * s), TextAnchor.MiddleCenter, bold: true, wrap: false);
         TeamUi.Shadowed(new Rect(0, Screen.height * 0.28f, Screen.width, 110f * s), banner, bStyle, new Color(color.r, color.g, color.b, alpha2), 4f);
     }
 
@@ -163,7 +163,7 @@ internal sealed class NpcHud : MonoBehaviour
             return;
         float s = TeamUi.UiScale;
         Vector3 eye = cam.transform.position;
-        var style = TeamUi.Style(Mathf.RoundToInt(12f * s), TextAnchor.LowerCenter, bold: false, outline: true, wrap: false);
+        var style = TeamUi.Style(Mathf.RoundToInt(12f * s), TextAnchor.LowerCenter, bold: false, wrap: false);
         foreach (ForgeNpc npc in m.AllRaw)
         {
             if (npc == null || npc.Type == null || !npc.Type.HealthBar || npc.St == ForgeNpc.State.Dead || npc.IsBoss)

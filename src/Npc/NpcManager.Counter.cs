@@ -222,7 +222,7 @@ namespace LorviNex.Npc
                     var p = arg.Split(',').Select(x => float.TryParse(x.Trim(), NumberStyles.Float,
                         CultureInfo.InvariantCulture, out var v) ? v : float.NaN).ToArray();
                     if (who != null && p.Length == 3 && !p.Any(float.IsNaN))
-                        ForgeWarp.To(who, new Vector3(p[0], p[1], p[2]));
+                        ForgeWarp.To(who, new Vector3(p[0], p[1], p[2]), true);
                     else Warn($"Dialog: teleport:{arg} – erwartet teleport:x,y,z.");
                     break;
                 }

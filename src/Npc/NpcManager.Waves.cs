@@ -273,7 +273,7 @@ namespace LorviNex.Npc
                         if (!_waves.Revive || safe == null) continue;   // nur neben einem Lebenden
                         var up = ForgeUp.At(safe.Center);
                         var pos = safe.Center + Vector3.ProjectOnPlane(UnityEngine.Random.insideUnitSphere * 1.5f, up) + up;   // neben dem Lebenden
-                        ForgeWarp.Revive(c, pos, standUp: false);
+                        ForgeWarp.Revive(c, pos, false);
                     }
                     else if (c.data.fullyPassedOut || c.data.passedOut)
                     {
@@ -301,7 +301,7 @@ namespace LorviNex.Npc
                 return;
             }
             bool won = false;
-            try { won = TeamMatch.DeclareWinner(teamWon: 0, reason: "waves"); } catch (Exception e) { Warn("Wellensieg melden: " + e.Message); }
+            try { won = TeamMatch.DeclareWinner(team: 0, why: "waves"); } catch (Exception e) { Warn("Wellensieg melden: " + e.Message); }
             if (won) return;
             // Sonst: Sieg für alle auslösen
             var me = Character.localCharacter;

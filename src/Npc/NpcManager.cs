@@ -672,7 +672,7 @@ namespace LorviNex.Npc
         /// <summary>NPC schießt (Host): Geschoss lokal, alle anderen erzeugen es ebenfalls.</summary>
         internal void Shoot(ForgeNpc npc, Vector3 origin, Vector3 velocity)
         {
-            NpcProjectile.Spawn(npc, origin, velocity, local: true);
+            NpcProjectile.Spawn(npc, origin, velocity, authority: true);
             Send(EvShot, new object[] { npc.Id, new float[] { origin.x, origin.y, origin.z, velocity.x, velocity.y, velocity.z } },
                  ReceiverGroup.Others, false);
         }
@@ -801,7 +801,7 @@ namespace LorviNex.Npc
                         {
                             var o = (float[])d[2];
                             NpcProjectile.Spawn(shooter, new Vector3(o[0], o[1], o[2]),
-                                                new Vector3(o[3], o[4], o[5]), local: false);
+                                                new Vector3(o[3], o[4], o[5]), authority: false);
                         }
                         break;
                     case EvWave:

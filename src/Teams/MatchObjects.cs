@@ -240,7 +240,7 @@ internal static class MatchObjects
                     // In free-for-all, Extra holds the victim's actor number, so only the victim
                     // can deny. In teams, anyone on the victim's team can deny.
                     bool owner = ffa ? actor == (int)o.Extra : side == o.Team;
-                    if (!owner) { MatchScore.Add(key, Math.Max(1, g.Combat.KillPoints)); Notice("confirm", side, c); }
+                    if (!owner) { MatchScore.Add(key, Math.Max(1, g.Combat.KillPoints), 0, 0); Notice("confirm", side, c); }
                     else Notice("deny", side, c);
                     o.State = StGone; Dirty();
                     return;
@@ -267,7 +267,7 @@ internal static class MatchObjects
                 break;
             case KindTreasure:
                 if (!InBase(car.Center, side, ffa)) return;
-                if (ffa) MatchScore.Add(TeamRules.KeyOf(car.photonView.Owner), 1);
+                if (ffa) MatchScore.Add(TeamRules.KeyOf(car.photonView.Owner), 1, 0, 0);
                 else MatchScore.AddSide(side, 1);
                 Notice("treasure", side, car);
                 o.State = StGone; o.Carrier = -1;

@@ -6,7 +6,6 @@ using System.Linq;
 using ExitGames.Client.Photon;
 using LorviNex.Build;
 using LorviNex.Build.Items;
-using LorviNex.Config;
 using LorviNex.Format;
 using LorviNex.Launch;
 using LorviNex.Net;
@@ -420,7 +419,7 @@ namespace LorviNex.Teams
                 if (d.magnitude > Rules.PrepRadius + 1f)
                 {
                     _nextConfine = Time.time + 1f;
-                    try { ForgeWarp.To(me, _anchor); } catch { }
+                    try { ForgeWarp.To(me, _anchor, false); } catch { }
                     LorviNex.Npc.ForgeInteractUi.Say("Vorbereitung – bleib im Spawnbereich.", "Preparation – stay in the spawn area.", true);
                 }
             }
@@ -445,7 +444,7 @@ namespace LorviNex.Teams
             try
             {
                 if (wasDead) ForgeWarp.Revive(me, spawn);
-                else ForgeWarp.To(me, spawn);
+                else ForgeWarp.To(me, spawn, true);
             }
             catch (Exception e) { TeamLog.Warn("Runde: zurücksetzen – " + e.Message); }
             // A player who was dead, or a game with Keep off or with Rotation, gets a cleared

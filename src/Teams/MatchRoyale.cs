@@ -142,7 +142,7 @@ internal static class MatchRoyale
     {
         // When the mode is off, the walls are hidden and a pending drop is reset, so nothing
         // carries over into the next round.
-        if (!Active) { ShowRings(false); if (RoyaleDrop.State != RoyaleDrop.DropState.Idle) RoyaleDrop.Reset(); return; }
+        if (!Active) { ShowRings(false); if (RoyaleDrop.State != RoyaleDrop.Stage.None) RoyaleDrop.Reset(); return; }
         Character? me = Character.localCharacter;
         if (me == null || me.data == null) return;
 
@@ -157,13 +157,13 @@ internal static class MatchRoyale
         if (_wall == null)
         {
             Color wallCol = new(0.52f, 0.20f, 0.95f);
-            _wall = new RoyaleWall("LorviNex_RoyaleWall", wallCol, 0.62f, 34f, shimmer: false);
+            _wall = new RoyaleWall("LorviNex_RoyaleWall", wallCol, 0.62f, 34f, additive: false);
         }
         if (_nextWall == null)
         {
             // Vorschau des nächsten Kreises
             Color nextCol = new(1f, 1f, 1f);
-            _nextWall = new RoyaleWall("LorviNex_RoyaleNext", nextCol, 0.22f, 60f, shimmer: true);
+            _nextWall = new RoyaleWall("LorviNex_RoyaleNext", nextCol, 0.22f, 60f, additive: true);
         }
 
         // The wall top follows the player when they climb above WallTop, so the wall stays visible

@@ -398,7 +398,7 @@ namespace LorviNex.Teams
             };
             if (line == null) return;
             float s = TeamUi.UiScale;
-            var st = TeamUi.Style(Mathf.RoundToInt(22 * s), TextAnchor.MiddleCenter, bold: true, outline: true);
+            var st = TeamUi.Style(Mathf.RoundToInt(22 * s), TextAnchor.MiddleCenter, bold: true);
             HintContent.text = line;
             var sz = st.CalcSize(HintContent);
             // The box is centered horizontally, padded by 20 scaled pixels on each side, with its

@@ -140,7 +140,7 @@ namespace LorviNex.Teams
             if (Plugin.Enabled != null && !Plugin.Enabled.Value) return;
             if (!PhotonNetwork.InRoom) return;
             RoomSnapshot room = SessionState.Room;
-            if (room.Phase == RoomPhase.None || AirportLayout.InAirport) return;
+            if (room.Phase == SessionPhase.Idle || AirportLayout.InAirport) return;
             Character me = Character.localCharacter;
             if (me == null) return;
 

@@ -462,7 +462,7 @@ namespace LorviNex.Teams
             if (_phase == SessionPhase.Lobby) return Loc.Tr("am Flughafen", "at the airport");
             // While loading, a player whose body is not known yet shows build progress instead of
             // "not here yet".
-            if (_phase == SessionPhase.Loading && m.Life == TeamUi.Life.Unknown)
+            if (_phase == SessionPhase.Loading && m.Life == TeamUi.Life.Missing)
             {
                 if (!m.Built)
                 {
