@@ -205,7 +205,7 @@ internal static class TextureResolver
         if (stem.Length < 3) return null; // too short to identify a file by
 
         TextureMatcher.Kind kind = TextureMatcher.KindOf(reference);
-        bool untyped = kind == TextureMatcher.Kind.None || kind == TextureMatcher.Kind.Other;
+        bool untyped = kind == TextureMatcher.Kind.Other;
 
         foreach (var (dir, depth) in SearchDirs(baseDir))
         {
@@ -217,7 +217,7 @@ internal static class TextureResolver
                 // A reference without a clear kind only matches files without a clear kind, so a
                 // plain colour reference never picks up, say, a normal map.
                 if (untyped
-                    ? kFile == TextureMatcher.Kind.None || kFile == TextureMatcher.Kind.Other
+                    ? kFile == TextureMatcher.Kind.Other
                     : kFile == kind)
                     return file;
             }

@@ -118,7 +118,7 @@ internal static class ModelOptimizer
 			TextureResolver.MaxSize = 0;  // full resolution; phase 2 picks the per-model limit
 			TextureResolver.Capture = capture;
 			var gltf = new List<string>();
-			var root = ModelImport.Load(modelFile, stage.transform, job.Warnings, sidecar, roots, gltf, resolveTextures: true);
+			var root = ModelImport.Load(modelFile, stage.transform, job.Warnings, sidecar, roots, gltf, animated: true);
 
 			var files = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { Path.GetFullPath(modelFile) };
 			var dir = Path.GetDirectoryName(modelFile) ?? ".";
