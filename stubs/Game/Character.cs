@@ -59,6 +59,7 @@ public class Bodypart : MonoBehaviour
 /// <summary>What a character knows about itself each frame.</summary>
 public class CharacterData : MonoBehaviour
 {
+    public float lightLevel = 1f;
     public bool dead;
     public bool passedOut;
     public bool fullyPassedOut;
@@ -244,6 +245,8 @@ public class Character : MonoBehaviourPun
 
     private void OnDestroy()
     {
+        if (!IsLocal && !isBot && PhotonNetwork.IsMasterClient && photonView != null && photonView.Owner != null)
+            ReconnectData.Remember(photonView.Owner.UserId, ReconnectData.CreateFromCharacter(this));
         AllCharacters.Remove(this);
         AllBotCharacters.Remove(this);
         if (localCharacter == this) localCharacter = null;
@@ -281,8 +284,7 @@ public class Character : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateVariablesFixed()
     {
-        var rot = Quaternion.Euler(-data.lookValues.y, data.lookValues.x, 0f);
-        data.lookDirection = rot * Vector3.forward;
+        data.lookDirection = HelperFunctions.LookToDirection(data.lookValues, Vector3.forward);
         data.lookDirection_Flat = new Vector3(data.lookDirection.x, 0f, data.lookDirection.z).normalized;
         if (data.lookDirection_Flat == Vector3.zero) data.lookDirection_Flat = Vector3.forward;
         data.lookDirection_Right = Vector3.Cross(Vector3.up, data.lookDirection_Flat).normalized;
@@ -459,6 +461,7 @@ public class Character : MonoBehaviourPun
     }
 
     /// <summary>Dies at once, without the fall (sent to everyone).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DieInstantly()
     {
         if (photonView != null) photonView.RPC(nameof(RPCA_Die), RpcTarget.All);
@@ -466,6 +469,7 @@ public class Character : MonoBehaviourPun
     }
 
     /// <summary>A status that the character may not have here (logged, counted as injury).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddIllegalStatus(string illegalStatus, float amount)
     {
         Debug.LogWarning("[Character] illegal status " + illegalStatus + " " + amount);
@@ -474,6 +478,7 @@ public class Character : MonoBehaviourPun
 
     /// <summary>Another player feeds this character the item with that view id.</summary>
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetFedItemRPC(int itemPhotonID)
     {
         var view = PhotonView.Find(itemPhotonID);
@@ -485,6 +490,7 @@ public class Character : MonoBehaviourPun
 
     // ---- end of the run ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CheckWinCondition(Character c) => c != null && !c.data.dead && MountainProgressHandler.Instance != null && MountainProgressHandler.Instance.IsAtPeak(c.Center);
 
     public static bool CheckAllDead()
@@ -494,6 +500,7 @@ public class Character : MonoBehaviourPun
         return AllCharacters.Count > 0;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckEndGame()
     {
         if (!PhotonNetwork.IsMasterClient && !PhotonNetwork.OfflineMode) return;
@@ -502,6 +509,7 @@ public class Character : MonoBehaviourPun
     }
 
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCEndGame() => EndGame();
 
     [PunRPC]
@@ -511,6 +519,7 @@ public class Character : MonoBehaviourPun
         EndGame();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void EndGame()
     {
         gameOver = true;

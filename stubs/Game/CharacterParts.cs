@@ -42,6 +42,14 @@ public class CharacterMovement : MonoBehaviourPun
         if (character == null || character.data.dead) return;
         if (character.input != null && character.input.jumpWasPressed && character.data.isGrounded) TryToJump();
         if (character.input != null && character.input.jumpIsPressed) TryJetpack();
+        var held = character.data.currentItem;
+        if (held != null && !character.data.isGrounded)
+        {
+            var glider = held.GetComponent<Glider>();
+            if (glider != null) ApplyGlider(glider.extraDrag, glider.extraXZDrag, glider.soarForwardForce);
+            var parasol = held.GetComponent<Parasol>();
+            if (parasol != null && parasol.isOpen && character.refs.items != null) character.refs.items.AddParasolDrag(parasol.drag, parasol.xzDrag, 1f);
+        }
     }
 
     public void TryToJump()
@@ -134,6 +142,22 @@ public class CharacterClimbing : MonoBehaviourPun
         if (character.input != null && character.input.interactWasPressed) TryClimb();
     }
 
+    /// <summary>While climbing: follow the wall toward the requested position, using stamina by the angle.</summary>
+    private void FixedUpdate()
+    {
+        if (character == null || !character.data.isClimbing || !character.IsLocal) return;
+        var target = GetRequestedPostition();
+        var hit = SampleWall(target);
+        if (hit.collider != null)
+        {
+            character.data.climbPos = hit.point;
+            character.data.climbNormal = hit.normal;
+        }
+        character.UseStamina(0.05f * Time.fixedDeltaTime * (1f + GetAngleUsage()));
+        var hand = HandlePos();
+        if (character.OutOfStamina() || Vector3.Distance(hand, character.Center) > 3f) StopAnyClimbing();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TryClimb()
     {
@@ -141,6 +165,7 @@ public class CharacterClimbing : MonoBehaviourPun
         TryToStartWallClimb(false, character.data.lookDirection, false, 1.5f);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void TryToStartWallClimb(bool forceAttempt, Vector3 overide, bool botGrab, float raycastDistance)
     {
         var dir = overide == Vector3.zero ? character.data.lookDirection : overide;
@@ -228,6 +253,7 @@ public class CharacterVineClimbing : MonoBehaviourPun
     {
         var vine = character.data.heldVine;
         if (vine == null) { character.data.isVineClimbing = false; return; }
+        vinePercent = Mathf.Clamp01(vinePercent + vine.GetVineVel(character.data.avarageVelocity, vinePercent) * Time.fixedDeltaTime * 0.05f);
         character.AddForce(Vector3.down * 2f);
     }
 
@@ -298,6 +324,7 @@ public class CharacterAfflictions : MonoBehaviourPun
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SubtractStatus(STATUSTYPE statusType, float amount, bool fromRPC = false, bool decreasedNaturally = false)
         => SetStatus(statusType, GetCurrentStatus(statusType) - Mathf.Abs(amount));
 
@@ -313,6 +340,7 @@ public class CharacterAfflictions : MonoBehaviourPun
             if (!excludeCurse || i != (int)STATUSTYPE.Curse) currentStatuses[i] = 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddAffliction(Affliction affliction, bool fromRPC = false)
     {
         if (affliction == null) return false;
@@ -351,6 +379,7 @@ public class CharacterInput : MonoBehaviour
     public bool emoteIsPressed, pingWasPressed, pauseWasPressed;
     public bool spectateLeftWasPressed, spectateRightWasPressed;
     public float scrollInput;
+    public int hotbarKeyHeld;
     public bool scrollForwardWasPressed, scrollBackwardWasPressed;
 
     private void Awake() => character = GetComponent<Character>();
@@ -365,9 +394,13 @@ public class CharacterInput : MonoBehaviour
     public void Sample(bool playerMovementActive)
     {
         ResetInput();
+        hotbarKeyHeld = 0;
         for (int i = 1; i <= 9; i++)
+        {
+            if (HotbarKeyIsPressed(i)) hotbarKeyHeld = i;
             if (HotbarKeyWasPressed(i) && character != null && character.refs.items != null)
                 character.refs.items.EquipSlot(Optionable<byte>.Some((byte)(i - 1)));
+        }
     }
 
     public void ResetInput()
@@ -405,6 +438,7 @@ public class CharacterItems : MonoBehaviourPun
     private void Update() => timeSinceLastDrop += Time.deltaTime;
 
     /// <summary>Holds the item of a slot (None puts the held item away).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void EquipSlot(Optionable<byte> slotID)
     {
         currentSelectedSlot = slotID;
@@ -423,6 +457,7 @@ public class CharacterItems : MonoBehaviourPun
         character.data.currentItem = item;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropAllItems(bool includeBackpack)
     {
         var player = character.player;
@@ -432,12 +467,14 @@ public class CharacterItems : MonoBehaviourPun
         if (includeBackpack && !player.backpackSlot.IsEmpty()) DoDropping(player.backpackSlot.itemSlotID);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoDropping(byte slot)
     {
         photonView.RPC(nameof(DropItemRpc), RpcTarget.All, 0f, slot, character.Center + Vector3.up, Vector3.zero, Quaternion.identity);
     }
 
     [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropItemRpc(float throwCharge, byte slotID, Vector3 spawnPos, Vector3 velocity, Quaternion rotation)
     {
         var player = character.player;
@@ -464,6 +501,7 @@ public class CharacterItems : MonoBehaviourPun
         character.data.currentItem = null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void InstantiateClimbingSpikePreview() { }
 
     /// <summary>Looks for a wall in front to hammer a climbing spike into.</summary>
@@ -472,6 +510,7 @@ public class CharacterItems : MonoBehaviourPun
         return Physics.Raycast(character.Head, character.data.lookDirection, out climbingSpikeHit, 2.5f);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void HammerClimbingSpike(RaycastHit hit) => character.data.climbingSpikeCount++;
 
     /// <summary>Drag of a held parasol on the whole body.</summary>
@@ -582,6 +621,7 @@ public class CharacterCustomization : MonoBehaviourPun
     public Character _character => character;
 
     /// <summary>Applies a player's chosen look.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPlayerDataChange(PersistentPlayerData playerData)
     {
         if (ignorePlayerCosmetics || playerData == null) return;
@@ -596,6 +636,7 @@ public class CharacterCustomization : MonoBehaviourPun
 
     public Color PlayerColor
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         get
         {
             var d = character != null && character.player != null ? character.player.customizationData : null;
@@ -645,6 +686,17 @@ public class CharacterGrabbing : MonoBehaviourPun
     public ParticleSystem kickParticle;
 
     private void Awake() => character = GetComponent<Character>();
+
+    /// <summary>Reaching out pulls up a friend who hangs below and can be helped.</summary>
+    private void FixedUpdate()
+    {
+        if (character == null || !character.IsLocal || character.input == null || !character.input.interactIsPressed) { grabbedCharacter = null; return; }
+        var pullTarget = character.Center + character.data.lookDirection * 1.5f;
+        grabbedCharacter = null;
+        foreach (var other in Character.AllCharacters)
+            if (other != null && other != character && TargetCanBeHelped(other, pullTarget)) { grabbedCharacter = other; break; }
+        if (grabbedCharacter != null) grabbedCharacter.AddForce((pullTarget - grabbedCharacter.Center) * 5f);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TargetCanBeHelped(Character target, Vector3 pullTarget)
@@ -739,6 +791,7 @@ public class CharacterStats : MonoBehaviour
     public Character character;
     public List<float> heightRecords = new List<float>();
     public bool won;
+    public float heightInMeters;
     public float recordEvery = 5f;
     float _sinceRecord;
 
@@ -746,6 +799,7 @@ public class CharacterStats : MonoBehaviour
 
     private void Update()
     {
+        if (character != null) heightInMeters = UnitsToMeters(character.Center.y);
         _sinceRecord += Time.deltaTime;
         if (_sinceRecord < recordEvery) return;
         _sinceRecord = 0f;
@@ -804,8 +858,10 @@ public class CharacterInteractible : MonoBehaviour, IInteractibleConstant
 
     public bool IsInteractible(Character interactor) => character != null && character.data.fullyPassedOut && interactor != character;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsPrimaryInteractible(Character interactor) => IsInteractible(interactor) && CanBeCarried();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsSecondaryInteractible(Character interactor) => character != null && character.data.dead && IsCannibal(interactor);
 
     public bool CanBeCarried() => character != null && !character.data.dead && character.data.carrier == null;
@@ -818,6 +874,7 @@ public class CharacterInteractible : MonoBehaviour, IInteractibleConstant
         && interactor.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger) > 0.9f;
 
     /// <summary>Another character eats this one (the hunger of the eater goes).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetEaten(Character eater)
     {
         if (eater == null) return;
@@ -826,6 +883,7 @@ public class CharacterInteractible : MonoBehaviour, IInteractibleConstant
     }
     public bool IsConstantlyInteractable(Character interactor) => IsInteractible(interactor);
     public float GetInteractTime(Character interactor) => 1f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact(Character interactor) { }
     public void Interact_CastFinished(Character interactor) { }
     public void CancelCast(Character interactor) { }

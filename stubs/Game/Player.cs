@@ -139,6 +139,7 @@ public static class PlayerHandler
     }
 
     /// <summary>The master kicks a player: their Player object gets RPC_GetKicked.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Kick(int actorNumber)
     {
         if (!PhotonNetwork.IsMasterClient) return;
@@ -159,6 +160,7 @@ public class PlayerConnectionLog : MonoBehaviourPunCallbacks
 
     public override void OnPlayerLeftRoom(Photon.Realtime.Player otherPlayer) => AddMessage(otherPlayer.NickName + " left");
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void AddMessage(string message)
     {
         messages.Add(message);
@@ -169,6 +171,16 @@ public class PlayerConnectionLog : MonoBehaviourPunCallbacks
 /// <summary>What is kept of a character that left, so it can come back where it was.</summary>
 public class ReconnectData
 {
+    static readonly Dictionary<string, ReconnectData> Kept = new Dictionary<string, ReconnectData>();
+
+    /// <summary>Keeps what a leaving player's character was (by user id).</summary>
+    public static void Remember(string userId, ReconnectData data)
+    {
+        if (!string.IsNullOrEmpty(userId) && data != null) Kept[userId] = data;
+    }
+
+    public static bool TryGet(string userId, out ReconnectData data) => Kept.TryGetValue(userId ?? "", out data);
+
     public bool isValid;
     public bool dead;
     public Vector3 position;
