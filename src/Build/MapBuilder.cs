@@ -184,15 +184,15 @@ internal static class MapBuilder
             total > 0 ? (float)finished / total : 1f);
 
     /// <summary>Ein Felsgebilde bauen, markieren und gestalten.</summary>
-    internal static GameObject BuildRock(PeakMap map, int i, Transform root, BuildReport report, bool keep = false)
+    internal static GameObject BuildRock(PeakMap map, int i, Transform root, BuildReport report, bool keepReport = false)
     {
         var spec = map.Rocks[i];
         if (spec == null) return null;
-        var go = RockBuilder.Build(spec, root, report, keep);
+        var go = RockBuilder.Build(spec, root, report, keepReport);
         if (go == null) return null;
         ForgeTag.Attach(go, ForgeTag.Kind.Rock, i, ForgeTag.MarkerType.SpawnPoint);
         if (!RuntimeGenerator.InBuild) TerrainCut.ApplyAll(map, root);
-        LookApplier.Apply(go, spec.Look, report, spec.Id, materialsExact: true);
+        LookApplier.Apply(go, spec.Look, report, spec.Id, worldUv: true);
         if (spec.Planet != null) ForgePlanet.Attach(go, spec.Planet, report, spec.Id);
         return go;
     }
@@ -213,7 +213,7 @@ internal static class MapBuilder
         RockMeshCleanup.ById[tag.Id] = tag;
 
         TerrainCut.Apply(go, map);
-        LookApplier.Apply(go, spec.Look, report, spec.Id, materialsExact: true);
+        LookApplier.Apply(go, spec.Look, report, spec.Id, worldUv: true);
 
         // Bewegt die Einheit das Stück, bekommt es keine eigene Bewegung dazu.
         if (!ForgeUnits.Moves(map, spec.Unit)) ForgeMotion.Attach(go, spec.Motion, report, spec.Id);
