@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using LorviNex.Build.Models;
-using LorviNex.Build.Persistence;
 using LorviNex.Editor;
 using LorviNex.Net;
 using UnityEngine;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using LorviNex.Build.Items;
-using LorviNex.Editor.PrefabPreview;
+using static LorviNex.Editor.PrefabPreview;
 
 namespace LorviNex.Airport
 {

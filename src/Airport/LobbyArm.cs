@@ -147,7 +147,7 @@ namespace LorviNex.Airport
             var room = SessionState.Room;
             // Any departure already under way or locked teams ends the pending start without a
             // note.
-            if (room.Phase != BootPhase.Staging || TeamState.Locked || LoadingScreenHandler.loading)
+            if (room.Phase != SessionPhase.Lobby || TeamState.Locked || LoadingScreenHandler.loading)
             {
                 Disarm("Abflug läuft bereits.");
                 return;

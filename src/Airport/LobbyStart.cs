@@ -70,7 +70,7 @@ namespace LorviNex.Airport
 
             if (!AirportLayout.InAirport)
             { s.De = "Starten geht nur am Flughafen."; s.En = "You can only start at the airport."; return s; }
-            if (room.Phase != RoomPhase.Lobby || Teams.TeamState.Locked)
+            if (room.Phase != SessionPhase.Lobby || Teams.TeamState.Locked)
             { s.De = "Die Runde läuft schon."; s.En = "The round is already running."; return s; }
             if (LoadingScreenHandler.loading)
             { s.De = "Es wird gerade geladen …"; s.En = "Loading in progress …"; return s; }

@@ -13,7 +13,6 @@ using LorviNex.Build.Models;
 using LorviNex.Build.Models.Optimize;
 using LorviNex.Editor;
 using LorviNex.Online;
-using LorviNex.UI;
 using UnityEngine;
 
 namespace LorviNex.Airport

@@ -4,10 +4,8 @@ using System.Linq;
 using LorviNex.Build;
 using LorviNex.Build.Items;
 using LorviNex.Editor;
-using LorviNex.Terminal;
 using Photon.Pun;
 using UnityEngine;
-using static LorviNex.Build.Items.ForgeItemIds;
 
 namespace LorviNex.Airport
 {

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using LorviNex.Expedition;
 using LorviNex.Format;
-using LorviNex.Maps;
 using LorviNex.Net;
-using LorviNex.Packaging;
 using LorviNex.Teams;
 using UnityEngine;
 
@@ -115,7 +113,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             else state = Loc.Tr("wird geprüft …", "being checked …");
             // The "starts as soon as everyone has it" wording applies only while a start is armed
             // and the round is still in the lobby phase.
-            if (room.Arm > 0 && room.Phase == RoundPhase.Lobby)
+            if (room.Arm > 0 && room.Phase == SessionPhase.Lobby)
                 text = Loc.Tr("Der Gastgeber (" + host + ") startet, sobald alle die Karte haben – du: " + state + ". Karte: „" + map + "“.", "The host (" + host + ") starts as soon as everyone has the map – you: " + state + ". Map: “" + map + "”.");
             else
                 text = Loc.Tr("Warte auf den Gastgeber (" + host + ") – er startet die Runde. Karte: „" + map + "“, " + state + ". Teams und Regeln stellt nur er ein.", "Waiting for the host (" + host + ") – they start the round. Map: “" + map + "”, " + state + ". Only the host sets up teams and rules.");
@@ -131,7 +129,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         // This is computed here but only passed on to LobbyMapUse.
         bool pub = LobbyIsPublic(create);
         // Bei einer LAUFENDEN Runde wechselt niemand mehr auf eine andere Karte.
-        bool canChange = create || ((_lobbyRoom.Phase == RoundPhase.Lobby) && !TeamState.Locked);
+        bool canChange = create || ((_lobbyRoom.Phase == SessionPhase.Lobby) && !TeamState.Locked);
         // Only the host may change an existing lobby's map, and only while changing is allowed at
         // all.
         bool mine = create || (_lobbyHost && canChange);
@@ -196,7 +194,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         bool fresh = map == null && _lbMapActive.Length == 0;
         // One button toggles the picker: it closes an open picker and otherwise opens it. It is
         // enabled only for those who may change the map.
-        if (Button(new Rect(bx, y, buttonWidth, 36f), _lbPick ? Loc.Tr("Auswahl schließen", "Close list") : fresh ? Loc.Tr("Karte wählen", "Choose map") : Loc.Tr("Karte ändern", "Change map"), _lbPick ? Btn.Ghost : Btn.Secondary, _lbPick ? Icon.Map : Icon.Refresh, mine))
+        if (Button(new Rect(bx, y, buttonWidth, 36f), _lbPick ? Loc.Tr("Auswahl schließen", "Close list") : fresh ? Loc.Tr("Karte wählen", "Choose map") : Loc.Tr("Karte ändern", "Change map"), _lbPick ? Btn.Ghost : Btn.Secondary, _lbPick ? Icon.Map : Icon.Rotate, mine))
             Later(() => { if (_lbPick) _lbPick = false; else OpenLobbyMapPicker(); });
         float by = y + 44f;
         if (publishable && map != null)

@@ -283,7 +283,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         if (teams || ffa)
         {
             // Weitere Regeln: der Knopf klappt sie auf und zu.
-            if (Button(new Rect(cx - 6, y - 4, cw + 12, 32), _lobbyMore ? Loc.Tr("Weniger Regeln", "Fewer rules") : Loc.Tr("Weitere Regeln", "More rules"), Btn.Ghost, _lobbyMore ? Icon.Close : Icon.Clip, true, 13)) Later(() => { _lobbyMore = !_lobbyMore; });
+            if (Button(new Rect(cx - 6, y - 4, cw + 12, 32), _lobbyMore ? Loc.Tr("Weniger Regeln", "Fewer rules") : Loc.Tr("Weitere Regeln", "More rules"), Btn.Ghost, _lobbyMore ? Icon.Cross : Icon.Clip, true, 13)) Later(() => { _lobbyMore = !_lobbyMore; });
             y += 38f;
             if (_lobbyMore)
             {

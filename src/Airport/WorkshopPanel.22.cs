@@ -432,7 +432,7 @@ namespace LorviNex.Airport
 
             float[] clock = TeamState.Koth;
             // The summit clock stays hidden during the briefing.
-            bool kothClock = TeamUi.UsesKoth(cfg.Win) && clock != null && clock.Length > 0 && _lobbyRoom.Phase != RoomPhase.Briefing;
+            bool kothClock = TeamUi.UsesKoth(cfg.Win) && clock != null && clock.Length > 0 && _lobbyRoom.Phase != SessionPhase.Lobby;
             float holdNeed = kothClock ? TeamUi.KothNeed(cfg) : 0f;
             float clockMax = 1f;
             // clockMax starts at 1 so the divide below never hits zero when every clock reads 0.
@@ -513,7 +513,7 @@ namespace LorviNex.Airport
                 y += 46f;
             }
 
-            if (_lobbyRoom.Phase == RoomPhase.Briefing)
+            if (_lobbyRoom.Phase == SessionPhase.Lobby)
             {
                 string note = cfg.Assign == "randomOnStart"
                     ? Loc.Tr("Beim Abflug wird ausgeglichen neu gewürfelt; danach sind die Teams bis zur Rückkehr gesperrt.",

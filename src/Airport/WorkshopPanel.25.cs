@@ -64,7 +64,6 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             // IMGUI pass is still drawing.
             Later(() =>
             {
-                _mode = Mode.Lobby;
                 ClosePicker();
             });
         }
@@ -224,7 +223,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
                 var cn = catName;
                 cy += FilterRow(colX, cy, inner, WorkshopLibrary.DisplayCategory(cn), n,
                     _lbbCats.Contains(cn), false,
-                    () => ToggleSetItem(_lbbCats, cn, _categoryCatalog.Select(c => c.Name).ToArray()),
+                    () => ToggleSetItem(_lbbCats, cn, catCounts.Select(c => c.c).ToArray()),
                     iconColor: CategoryColor(cn));
             }
 

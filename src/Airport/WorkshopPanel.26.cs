@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using LorviNex.ModdingAPI.Core;
 using LorviNex.Online;
 using UnityEngine;
 

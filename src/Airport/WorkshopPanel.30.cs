@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using LorviNex.Daily;
 using LorviNex.Generation;
-using LorviNex.Maps;
 using LorviNex.Online;
 using static LorviNex.Online.Moderation;
 using UnityEngine;
@@ -200,7 +198,7 @@ internal sealed partial class WorkshopPanel
 
     // ---- Reiter „Inhalte“ ------------------------------------------------
 
-    private float ModContentRow(Item it, float x, float y, float w)
+    private float ModContentRow(Moderation.Item it, float x, float y, float w)
     {
         var key = "modc:" + it.Kind + ":" + it.Id;
         var top = y;
@@ -401,7 +399,7 @@ internal sealed partial class WorkshopPanel
             // An empty detailId clears the detail view. A non-empty one opens it even before the
             // list has loaded, using a stub that only carries the id.
             _modDetailId = detailId.Length > 0 ? detailId : null;
-            _modDetail = found ?? (detailId.Length > 0 ? new Item { Id = detailId, Title = detailId } : null);
+            _modDetail = found ?? (detailId.Length > 0 ? new Moderation.Item { Id = detailId, Title = detailId } : null);
         }
         TouchContents(true);
     }

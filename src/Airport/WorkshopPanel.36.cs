@@ -6,7 +6,6 @@ using LorviNex.Build.Models;
 using LorviNex.Format;
 using static LorviNex.Plugin;
 using UnityEngine;
-using static LorviNex.Airport.Ui;
 using static LorviNex.Airport.WorkshopPanel;
 
 namespace LorviNex.Airport

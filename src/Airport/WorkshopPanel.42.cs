@@ -7,7 +7,6 @@ using UnityEngine.UI;
 using LorviNex.Launch;
 using LorviNex.Net;
 using LorviNex.Online;
-using LorviNex.Social;
 
 namespace LorviNex.Airport
 {

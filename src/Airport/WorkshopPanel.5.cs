@@ -280,7 +280,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             // Any other tab key keeps the current Mine tab.
             _mineTab = home == "trash" || sec == "trash" ? MineTab.Trash
                 : home == "assets" ? MineTab.Assets : home == "items" ? MineTab.Items
-                : home == "subs" ? MineTab.Subscribed : home == "maps" ? MineTab.Maps : _mineTab;
+                : home == "subs" ? MineTab.Subs : home == "maps" ? MineTab.Maps : _mineTab;
         }
         _item = null;
         _page = home == "browse" ? Page.Browse : home == "upload" ? Page.Upload

@@ -6,7 +6,6 @@ using LorviNex.Build;
 using LorviNex.Editor;
 using LorviNex.Format;
 using LorviNex.Launch;
-using LorviNex.UI;
 
 namespace LorviNex.Airport
 {

@@ -26,7 +26,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         bool open = _stageMore.Contains(st.Key);
         var head = new Rect(x, y, w, 28f);
         bool hot = Hot(head);
-        IconAt(new Rect(x, y + 6f, 16f, 16f), open ? Icon.ChevronDown : Icon.ChevronRight, hot ? Ws.Text : Ws.Muted);
+        IconAt(new Rect(x, y + 6f, 16f, 16f), open ? Icon.ChevDown : Icon.ChevR, hot ? Ws.Text : Ws.Muted);
         Label(new Rect(x + 22f, y, w - 22f, 28f), Loc.Tr("Weitere Optionen: Kapitel-Name, Nebel", "More options: chapter name, fog"),
             St(F.Body, 12, hot ? Ws.Text : Ws.Muted, TextAnchor.MiddleLeft, false, true));
         if (Click(head, 0))
@@ -226,7 +226,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             _map = WorkshopLibrary.Entries.FirstOrDefault(x => x.Id == id);
             _plan = null;
             _planEditing = false;
-            _page = _map != null ? Page.MapDetail : Page.Home;
+            _page = _map != null ? Page.Detail : Page.Home;
             // The page is set directly instead of calling Back, so the entry pushed when the
             // editor was opened is popped here.
             if (_history.Count > 0)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Bootstrap;
 using LorviNex.Build;
-using LorviNex.Core;
 using LorviNex.Editor;
 using TMPro;
 using UnityEngine;

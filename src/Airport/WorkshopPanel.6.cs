@@ -274,7 +274,7 @@ namespace LorviNex.Airport
                      : lobbyFlow ? TerminalGuard.OnlineRoom && !TerminalGuard.GuestLocked : CanDepart && Workshop);
             var label = _xpFlying ? Loc.Tr("BEREITE VOR …", "PREPARING …") : lobbyFlow ? Loc.Tr("FÜR DIE LOBBY WÄHLEN", "CHOOSE FOR LOBBY") : Loc.Tr("ABFLIEGEN", "TAKE OFF");
             // Flights and saves are deferred with Later so they run outside this GUI pass.
-            if (Button(new Rect(rx - 260, bar.y + 14, 260, 48), label, lobbyFlow ? Btn.Primary : Btn.Good, lobbyFlow ? Icon.Flag : Icon.Send, can, 16, true, false))
+            if (Button(new Rect(rx - 260, bar.y + 14, 260, 48), label, lobbyFlow ? Btn.Primary : Btn.Green, lobbyFlow ? Icon.Flag : Icon.Send, can, 16, true, false))
                 Later(() => FlyExpedition(0));
             rx -= 270f;
             var progress = !string.IsNullOrWhiteSpace(_xp.Id) ? ExpeditionComposer.ReadProgress(_xp.Id) : null;

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LorviNex.Bridge;
-using LorviNex.Composer;
 using LorviNex.Expedition;
-using LorviNex.Features;
 using LorviNex.Format;
-using LorviNex.Localization;
 using UnityEngine;
 
 namespace LorviNex.Airport

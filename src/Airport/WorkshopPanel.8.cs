@@ -48,7 +48,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         rx += 210f;
         if (Button(new Rect(rx, roll.y + 12f, 200f, 36f), Loc.Tr("Gemischt würfeln", "Roll mixed"), Btn.Blue, Icon.Layers, !_xpOnlineBusy && vanillaOk)) Later(() => RollDice(2));
         rx += 222f;
-        if (Button(new Rect(rx, roll.y + 12f, 230f, 36f), _xp.HideStages ? Loc.Tr("Biome verborgen", "Biomes hidden") : Loc.Tr("Biome verbergen", "Hide biomes"), _xp.HideStages ? Btn.Accent : Btn.Neutral, _xp.HideStages ? Icon.Eye : Icon.EyeOff)) _xp.HideStages = !_xp.HideStages;
+        if (Button(new Rect(rx, roll.y + 12f, 230f, 36f), _xp.HideStages ? Loc.Tr("Biome verborgen", "Biomes hidden") : Loc.Tr("Biome verbergen", "Hide biomes"), _xp.HideStages ? Btn.Primary : Btn.Neutral, _xp.HideStages ? Icon.Eye : Icon.EyeOff)) _xp.HideStages = !_xp.HideStages;
         rx += 244f;
         Label(new Rect(rx, roll.y, roll.xMax - rx - Gap, roll.height),
             _xp.HideStages ? Loc.Tr("Die Leiste zeigt nur „?“ – welche Biome kommen, siehst du erst unterwegs.", "The bar shows only “?” – you see which biomes come on the way.") : Loc.Tr("Vanilla = Tageskarten des Spiels, gemischt = beides.", "Vanilla = the game's daily maps, mixed = both."), St(F.Body, 12, Ws.Muted, TextAnchor.MiddleLeft, true));

@@ -338,7 +338,7 @@ namespace LorviNex.Airport
                 // idle state reads as a status.
                 bool hot = Hot(r);
                 if (Button(r, hot ? Loc.Tr("ABO BEENDEN", "UNSUBSCRIBE") : Loc.Tr("ABONNIERT", "SUBSCRIBED"),
-                        hot ? Btn.Red : Btn.Acid, hot ? Icon.X : Icon.Check, true, 17))
+                        hot ? Btn.Danger : Btn.Pressed, hot ? Icon.Cross : Icon.Check, true, 17))
                 {
                     Later(() =>
                     {

@@ -4,10 +4,8 @@ using System.Linq;
 using LorviNex.Bridge;
 using LorviNex.Build;
 using LorviNex.Build.Items;
-using LorviNex.Edit;
 using UnityEngine;
 using static LorviNex.Bridge.DebugFrames;
-using static LorviNex.Edit.UIKit;
 
 namespace LorviNex.Airport
 {

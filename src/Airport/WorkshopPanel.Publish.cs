@@ -324,7 +324,7 @@ internal sealed partial class WorkshopPanel
         _meta = null;
         // If the reloaded library no longer holds the id, the page falls back to My stuff instead
         // of an empty detail page.
-        _page = _map != null ? Page.MapDetail : Page.MyFiles;
+        _page = _map != null ? Page.Detail : Page.Home;
         if (_history.Count > 0)
         {
             // Drops the history entry pushed when the editor opened, so Back does not return to

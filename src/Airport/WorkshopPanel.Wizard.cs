@@ -232,7 +232,7 @@ private void CreateNewMap(bool fly)
         _section = Section.Maps; _map = WorkshopLibrary.Entries.FirstOrDefault(e => e.Id == id);
         // If the reload did not find the new id, the map list is shown instead of an empty map
         // page.
-        _page = _map != null ? Page.Map : Page.Maps; _scroll = Vector2.zero;
+        _page = _map != null ? Page.Detail : Page.Home; _scroll = Vector2.zero;
         Say(biome ? Loc.Tr("Biom „" + title + "“ angelegt.", "Biome “" + title + "” created.") : Loc.Tr("Karte „" + title + "“ angelegt.", "Map “" + title + "” created."));
     }
     catch (Exception e) { Say(Loc.Tr("Anlegen fehlgeschlagen: ", "Couldn’t create the map: ") + e.Message, true); Plugin.Log.LogError("[Forge] Neue Karte: " + e); }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Photon.Pun;
 using LorviNex.Bridge;
-using LorviNex.Ui;
 using UnityEngine;
 using UnityEngine.UI;
 using static LorviNex.Airport.WorkshopPanel;
