@@ -408,7 +408,7 @@ namespace LorviNex.Expedition
             // The object budget counts 60000 for every vanilla stage and otherwise uses the size
             // limit, or 45000 when the size has no limit. Going over only adds a warning and does
             // not block composing.
-            int budget = res.Stages.Sum(s => s.Vanilla ? 60000 : (BiomeBudget.LimitsFor(s.Size)?.GameObjects ?? 45000));
+            long budget = res.Stages.Sum(s => s.Vanilla ? 60000 : (BiomeBudget.LimitsFor(s.Size)?.GameObjects ?? 45000));
             if (budget > MaxObjectsAtOnce)
                 res.Warnings.Add(string.Format("Viele große Biome (Budget zusammen {0:N0} GameObjects, Ziel ≤ {1:N0}) – Laden dauert länger.",
                     budget, MaxObjectsAtOnce));
