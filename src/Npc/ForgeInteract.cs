@@ -7,12 +7,11 @@ namespace LorviNex.Npc;
 
 /// <summary>
 ///     The interaction of a built prop (props[].interact): the E prompt, the condition, the
-///     actions and the message. The game's Interaction finds it like any interactible; the
-///     patches in VanillaInteractPatch and ForgeInteractUi do the rest. On a prefab that is
-///     interactive in the game already, the game's own interactible stays the target and this
-///     one is found through its parents.
+///     actions and the message. A prefab that is interactive in the game already keeps its own
+///     interactible, which the patches in VanillaInteractPatch put the forge rules in front of;
+///     one without gets a <see cref="ForgeInteractible"/> so the game's crosshair finds it.
 /// </summary>
-internal sealed class ForgeInteract : MonoBehaviour, IInteractible
+internal sealed class ForgeInteract : MonoBehaviour
 {
     internal InteractSpec Spec;
 
@@ -26,6 +25,7 @@ internal sealed class ForgeInteract : MonoBehaviour, IInteractible
         if (go == null || spec == null) return null;
         var fi = go.GetComponent<ForgeInteract>() ?? go.AddComponent<ForgeInteract>();
         fi.Spec = spec;
+        if (go.GetComponentInChildren<IInteractible>(true) == null) go.AddComponent<ForgeInteractible>();
         return fi;
     }
 
@@ -110,12 +110,26 @@ internal sealed class ForgeInteract : MonoBehaviour, IInteractible
         if (on) { st.speed = 1f; st.time = 0f; anim.Play(clip); }
         else { anim.Stop(clip); st.time = 0f; anim.Sample(); }
     }
+}
 
-    // ---- IInteractible: the patches run the use; the game's own call does nothing more ----
+/// <summary>
+///     The interactible of a prop that brings none of its own: the crosshair finds it, the prompt
+///     is the forge wording, and using it runs <see cref="ForgeInteractUi.Use"/> (the patches leave
+///     it alone).
+/// </summary>
+internal sealed class ForgeInteractible : MonoBehaviour, IInteractible
+{
+    private ForgeInteract Target => GetComponent<ForgeInteract>();
 
-    public bool IsInteractible(Character interactor) => Spec != null && isActiveAndEnabled;
+    public bool IsInteractible(Character interactor) => Target?.Spec != null && isActiveAndEnabled;
 
-    public void Interact(Character interactor) { }
+    public void Interact(Character interactor)
+    {
+        var t = Target;
+        if (t == null || interactor == null || !interactor.IsLocal) return;
+        if (!ForgeInteractUi.Allowed(t, out _)) ForgeInteractUi.Deny(t);
+        else ForgeInteractUi.Use(t);
+    }
 
     public void HoverEnter() { }
 
@@ -129,7 +143,7 @@ internal sealed class ForgeInteract : MonoBehaviour, IInteractible
 
     public Transform GetTransform() => transform;
 
-    public string GetInteractionText() => ForgeInteractUi.PromptText(this) ?? "";
+    public string GetInteractionText() => ForgeInteractUi.PromptText(Target) ?? "";
 
-    public string GetName() => OwnName ?? "";
+    public string GetName() => Target?.OwnName ?? name;
 }

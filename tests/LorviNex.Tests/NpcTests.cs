@@ -46,8 +46,11 @@ namespace LorviNex.Tests
             Assert.Null(ForgeInteract.Attach(go, null));
             var fi = ForgeInteract.Attach(go, new InteractSpec { Name = "Theke", NameEn = "Counter", Text = "Kaufen" });
             Assert.Same(fi, go.GetComponent<ForgeInteract>());
-            Assert.Contains(fi.GetName(), new[] { "Theke", "Counter" });
-            Assert.True(fi.IsInteractible(null));
+            // Without an interactible of its own, the prop gets the forge one.
+            var target = go.GetComponent<ForgeInteractible>();
+            Assert.NotNull(target);
+            Assert.Contains(target.GetName(), new[] { "Theke", "Counter" });
+            Assert.True(target.IsInteractible(null));
             Assert.StartsWith("_once_", fi.OnceFlag);
             Object.Destroy(go);
         }
