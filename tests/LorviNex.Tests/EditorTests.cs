@@ -1,0 +1,198 @@
+using System.IO;
+using System.Linq;
+using LorviNex.Bridge;
+using LorviNex.Editor;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+using Zorro.Core;
+
+namespace LorviNex.Tests
+{
+    /// <summary>
+    /// The editor's jobs, each through the path a player or the bridge takes: editor.enter/leave,
+    /// map.new/load/list/save, map.set/merge/update/remove, editor.select/duplicate/align/
+    /// group/ungroup, undo and redo, play here.
+    /// </summary>
+    [Collection("game")]
+    public sealed class EditorTests
+    {
+        private readonly GameFixture _game;
+
+        public EditorTests(GameFixture game)
+        {
+            _game = game;
+            EnsureLevel();
+        }
+
+        /// <summary>The editor works in a level: solo start, then the flight from the airport.</summary>
+        private void EnsureLevel()
+        {
+            if (Singleton<MapHandler>.Instance != null) return;
+            GameFlow.StartSolo();
+            for (int i = 0; i < 600 && Object.FindAnyObjectByType<AirportCheckInKiosk>() == null; i++) _game.Frames(1);
+            Assert.True(GameFlow.FlyFromAirport());
+            for (int i = 0; i < 1200 && Singleton<MapHandler>.Instance == null; i++) _game.Frames(1);
+            Assert.NotNull(Singleton<MapHandler>.Instance);
+            _game.Frames(30);
+        }
+
+        /// <summary>Runs one bridge method on the game thread, as the bridge does, and returns its answer.</summary>
+        private JToken Call(string method, JObject p = null)
+        {
+            var job = new EditorBridge.Job { Method = method, Params = p ?? new JObject() };
+            BridgeMethods.Run(job);
+            _game.Frames(2);
+            Assert.True(job.Done, method + " did not finish");
+            Assert.True(job.Error == null, method + ": " + job.Error);
+            return job.Result;
+        }
+
+        /// <summary>A fresh map with two cubes on it.</summary>
+        private void NewMapWithTwoCubes()
+        {
+            Call("map.new", new JObject { ["title"] = "Test" });
+            Call("map.merge", new JObject
+            {
+                ["props"] = new JArray(
+                    new JObject { ["prefab"] = "prim:cube", ["pos"] = new JArray(0, 5, 0) },
+                    new JObject { ["prefab"] = "prim:cube", ["pos"] = new JArray(6, 7, 2) }),
+            });
+        }
+
+        [Fact]
+        public void EnterAndLeave_TogglesTheEditor()
+        {
+            Call("editor.enter");
+            Assert.True(EditorMode.Active);
+            Call("editor.leave");
+            Assert.False(EditorMode.Active);
+        }
+
+        [Fact]
+        public void MapNew_IsListedAfterSave()
+        {
+            Call("map.new", new JObject { ["title"] = "Liste" });
+            string id = Path.GetFileName(EditorSession.MapDir);
+            Call("map.save");
+            var list = (JArray)Call("map.list");
+            Assert.Contains(list, m => m.Value<string>("id") == id && m.Value<string>("title") == "Liste");
+        }
+
+        [Fact]
+        public void MapSave_WritesMapJson()
+        {
+            NewMapWithTwoCubes();
+            Call("map.save");
+            string json = File.ReadAllText(Path.Combine(EditorSession.MapDir, "map.json"));
+            Assert.Equal(2, JObject.Parse(json)["props"]!.Count());
+            Assert.False(EditorSession.Dirty);
+        }
+
+        [Fact]
+        public void MapLoad_BringsBackTheSavedMap()
+        {
+            NewMapWithTwoCubes();
+            Call("map.save");
+            string id = Path.GetFileName(EditorSession.MapDir);
+            Call("map.new");
+            Assert.Empty(EditorSession.Map.Props);
+            Call("map.load", new JObject { ["id"] = id });
+            Assert.Equal(id, Path.GetFileName(EditorSession.MapDir));
+            Assert.Equal(2, EditorSession.Map.Props.Count);
+        }
+
+        [Fact]
+        public void MapSet_ReplacesTheWholeMap()
+        {
+            Call("map.new");
+            var map = new JObject { ["title"] = "Gesetzt", ["props"] = new JArray(new JObject { ["prefab"] = "prim:cube" }) };
+            Call("map.set", new JObject { ["map"] = map });
+            Assert.Equal("Gesetzt", EditorSession.Map.Title);
+            Assert.Single(EditorSession.Map.Props);
+        }
+
+        [Fact]
+        public void MapMerge_AddsPropsToSpecAndScene()
+        {
+            NewMapWithTwoCubes();
+            Assert.Equal(2, EditorSession.Map.Props.Count);
+            Assert.NotNull(EditorSession.ObjectOf(new Sel(ForgeTag.Kind.Prop, 1)));
+        }
+
+        [Fact]
+        public void MapUpdate_PatchesOneEntry()
+        {
+            NewMapWithTwoCubes();
+            Call("map.update", new JObject { ["kind"] = "prop", ["index"] = 1, ["patch"] = new JObject { ["pos"] = new JArray(10, 2, -3) } });
+            Assert.Equal(new[] { 10f, 2f, -3f }, EditorSession.Map.Props[1].Pos);
+        }
+
+        [Fact]
+        public void MapRemove_DropsOneEntry()
+        {
+            NewMapWithTwoCubes();
+            Call("map.remove", new JObject { ["kind"] = "prop", ["index"] = 0 });
+            Assert.Single(EditorSession.Map.Props);
+            Assert.Equal(6f, EditorSession.Map.Props[0].Pos[0]);
+        }
+
+        [Fact]
+        public void Select_ChoosesTheEntry()
+        {
+            NewMapWithTwoCubes();
+            var r = Call("editor.select", new JObject { ["kind"] = "prop", ["index"] = 1 });
+            Assert.Equal(1, r.Value<int>("count"));
+            Assert.Equal(new Sel(ForgeTag.Kind.Prop, 1), EditorSession.Selection[0]);
+        }
+
+        [Fact]
+        public void Duplicate_AddsACopy()
+        {
+            NewMapWithTwoCubes();
+            Call("editor.duplicate", new JObject { ["kind"] = "prop", ["index"] = 0 });
+            Assert.Equal(3, EditorSession.Map.Props.Count);
+            Assert.Equal(EditorSession.Map.Props[0].Prefab, EditorSession.Map.Props[2].Prefab);
+        }
+
+        [Fact]
+        public void Align_LinesUpTheHeights()
+        {
+            NewMapWithTwoCubes();
+            Call("editor.enter");
+            Call("editor.align", new JObject { ["props"] = new JArray(0, 1), ["axis"] = "y", ["to"] = "min" });
+            Assert.Equal(EditorSession.Map.Props[0].Pos[1], EditorSession.Map.Props[1].Pos[1], 2);
+            Call("editor.leave");
+        }
+
+        [Fact]
+        public void GroupAndUngroup_MakeAndDissolveAUnit()
+        {
+            NewMapWithTwoCubes();
+            string unit = Call("editor.group", new JObject { ["props"] = new JArray(0, 1) }).Value<string>("unit");
+            Assert.All(EditorSession.Map.Props, p => Assert.Equal(unit, p.Unit));
+            Call("editor.ungroup", new JObject { ["name"] = unit });
+            Assert.All(EditorSession.Map.Props, p => Assert.Null(p.Unit));
+        }
+
+        [Fact]
+        public void UndoRedo_StepThroughTheHistory()
+        {
+            NewMapWithTwoCubes();
+            Assert.True(EditorSession.Undo());
+            Assert.Empty(EditorSession.Map.Props);
+            Assert.True(EditorSession.Redo());
+            Assert.Equal(2, EditorSession.Map.Props.Count);
+        }
+
+        [Fact]
+        public void PlayHere_LeavesTheEditorAtTheSpot()
+        {
+            NewMapWithTwoCubes();
+            Call("editor.enter");
+            EditorMode.Instance.PlayHere(Character.localCharacter.Center);
+            _game.Frames(5);
+            Assert.False(EditorMode.Active);
+        }
+    }
+}
