@@ -321,9 +321,10 @@ namespace LorviNex.Editor
         }
 
         /// <summary>
-        /// The selection follows the cursor on the ground, spacing kept. Alt moves only the height
-        /// (a plane facing the camera), Ctrl snaps to the 1 m grid (height half metres), Shift
-        /// moves a fifth as far.
+        /// The selection follows the cursor across the level plane through the grab point, spacing
+        /// kept (what keeps to the ground settles on it when built again). Alt moves only the
+        /// height (a plane facing the camera), Ctrl snaps to the 1 m grid (height half metres),
+        /// Shift moves a fifth as far.
         /// </summary>
         private void DragMove(Ray ray, Vector2 screen, bool alt, bool ctrl, bool shift)
         {
@@ -338,13 +339,8 @@ namespace LorviNex.Editor
                 if (!plane.Raycast(ray, out float d) || d > 5000f) return;
                 delta = new Vector3(0f, ray.GetPoint(d).y - _dragStartHover.y, 0f);
             }
-            else if (HoverPoint.HasValue)
-            {
-                delta = HoverPoint.Value - _dragStartHover;
-            }
             else
             {
-                // Nothing under the cursor: the level plane through the grab point.
                 var plane = new Plane(Vector3.up, _dragStartHover);
                 if (!plane.Raycast(ray, out float d) || d > 5000f) return;
                 delta = ray.GetPoint(d) - _dragStartHover;

@@ -173,7 +173,7 @@ namespace LorviNex.Editor
         // ---------- Ansichtswürfel ----------
 
         private readonly List<(Vector2[] q, float dist, EditorCamera.View v, bool isOver)> _cubeVisible = new();
-        private readonly Vector2[][] _cubeQuads = Enumerable.Range(0, 6).Select(_ => new Vector2[4]).ToArray();
+        private readonly Vector2[][] _cubeQuads = Enumerable.Range(0, OvCubeFaces.Length).Select(_ => new Vector2[4]).ToArray();
         private readonly List<Rect> _cubePills = new();
 
         // ---------- Szene-Zeichnung ----------
