@@ -75,7 +75,7 @@ namespace LorviNex.Patches
 
             // Build errors are logged rather than rethrown so InitializeMap still runs;
             // NetKeepAlive.End runs either way.
-            ForgeLoad.BeginSession(deferred: false);   // synchron
+            ForgeLoad.BeginSession(sliced: false);   // synchron
             try { RuntimeGenerator.Build(); }
             catch (Exception e) { _syncFailed = true; Plugin.Log.LogError("[Forge] Aufbau fehlgeschlagen: " + e); }
             finally { NetKeepAlive.End(); }
@@ -151,6 +151,9 @@ namespace LorviNex.Patches
             try
             {
                 var mh = MapHandler.Instance;
+                // Trigger relays (geysers, jellyfish) bring their own PhotonView, so they are
+                // made before the views get their IDs.
+                if (mh != null) HazardPatches.EnsureRelays(mh.transform);
                 // Views are assigned before StageStreamer and before publishing, so the host
                 // publishes the IDs just assigned.
                 if (mh != null) NetViews.AssignAll(mh.transform);
