@@ -366,7 +366,7 @@ internal static partial class EditorSession
                 MapBuilder.RerunScattersAbove(Map, root, Map.Scatters[sel.Index].Group ?? "", Map.Scatters[sel.Index].Layer);
             }
             else if (sel.Kind == ForgeTag.Kind.Hazard && sel.Index < Map.Hazards.Count) MapBuilder.BuildHazard(Map, sel.Index, root, rep);
-            else if (sel.Kind == ForgeTag.Kind.Rock && Map.Rocks != null && sel.Index < Map.Rocks.Count) { MapBuilder.BuildRock(Map, sel.Index, root, rep, keep: true); QueueRockScatters(Map.Rocks[sel.Index], false, full: true); }
+            else if (sel.Kind == ForgeTag.Kind.Rock && Map.Rocks != null && sel.Index < Map.Rocks.Count) { MapBuilder.BuildRock(Map, sel.Index, root, rep, keepReport: true); QueueRockScatters(Map.Rocks[sel.Index], false, full: true); }
             Physics.SyncTransforms();
             ForgeSpawnerFill.FillNew(root);
         }

@@ -129,6 +129,8 @@ internal sealed partial class EditorUi : MonoBehaviour
         _slSeen.Clear();
     }
 
+    internal static string UiNum(double value, string format = "0.##") => UiNum((float)value, format);
+
     internal static string UiNum(float value, string format = "0.##")
     {
         if (Loc.En)
