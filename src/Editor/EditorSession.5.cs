@@ -354,7 +354,7 @@ internal static partial class EditorSession {
     }
 
     /// <summary>Alle Karten unter dem Kartenordner, mit Kartentitel.</summary>
-    internal static List<(string id, string title)> ListMaps() {
+    internal static List<(string Id, string Title)> ListMaps() {
         var list = new List<(string Id, string Title)>();
         try {
             foreach (var d in Directory.GetDirectories(MapsRoot()).OrderBy(d => d)) {
