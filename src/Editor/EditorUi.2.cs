@@ -486,15 +486,16 @@ internal sealed partial class EditorUi : MonoBehaviour
     /// The flags only OR together until the commit, so one frame with mixed edits keeps the
     /// strongest request. Defaults to a rebuild, while the counter page passes false for all three
     /// to get a plain commit. The other names are how single pieces put the same requests:
-    /// refresh, refreshMap and refreshOnly ask for a live apply; objects, geometry or needsRebuild
-    /// set false, or refreshOnly, ask for no rebuild; the rest describe the edit and change nothing.
+    /// refresh, refreshMap and refreshOnly ask for a live apply; objects and geometry both false,
+    /// needsRebuild false or refreshOnly ask for no rebuild; the rest describe the edit and change
+    /// nothing.
     /// </summary>
     private void Change(bool live = false, bool full = false, bool rebuild = true, bool after = false, bool bounds = false,
         bool objects = true, bool geometry = true, bool refresh = false, bool resurface = false, bool refreshOnly = false,
         bool moved = false, bool markDirty = true, bool refreshMap = false, bool structStats = true, bool writesFile = true,
         bool graph = true, bool heavy = true, bool topology = true, bool land = false, bool zoneType = false,
         bool needsRebuild = true, bool later = true, bool resync = true)
-    { _pendingCommit = true; _pendingLive |= live || refresh || refreshMap || refreshOnly; _pendingFull |= full; _pendingRebuild |= rebuild && objects && geometry && needsRebuild && !refreshOnly; }
+    { _pendingCommit = true; _pendingLive |= live || refresh || refreshMap || refreshOnly; _pendingFull |= full; _pendingRebuild |= rebuild && (objects || geometry) && needsRebuild && !refreshOnly; }
 
     private void DrawPanel(Rect r, bool side)
     {
