@@ -83,7 +83,7 @@ namespace LorviNex.Patches
                         JoinFlow.Problem("nopkg",
                             $"Die Lobby spielt ‚{title}‘ – die Karte fehlt dir und der Host hat sie nicht bereitgestellt (oder Online ist aus). Der Host kann dir die .peakmap geben.",
                             $"The lobby plays '{title}' – you don't have the map and the host did not provide it (or online is off). The host can give you the .peakmap.",
-                            action: () => JoinFlowBypassSteam(id));
+                            onAnyway: () => JoinFlowBypassSteam(id));
                         Reset(__instance);
                         return false;
                     }
