@@ -560,10 +560,15 @@ public class CharacterRagdoll : MonoBehaviour
         return character != null;
     }
 
-    public void HaltBodyVelocity()
+    /// <summary>Stops every body part; with alsoSpin their turning too.</summary>
+    public void HaltBodyVelocity(bool alsoSpin = false)
     {
         foreach (var part in partList)
-            if (part != null && part.Rig != null) part.Rig.linearVelocity = Vector3.zero;
+        {
+            if (part == null || part.Rig == null) continue;
+            part.Rig.linearVelocity = Vector3.zero;
+            if (alsoSpin) part.Rig.angularVelocity = Vector3.zero;
+        }
     }
 }
 
