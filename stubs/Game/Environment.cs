@@ -309,7 +309,7 @@ public class LightVolume : MonoBehaviour
     public void SetSize() { }
 
     public float SamplePositionAlpha(Vector3 worldPos, bool clamp = true) => lightMapData == null ? 1f : lightMapData.Sample(worldPos);
-    public Vector3Int gridRes = new Vector3Int(32, 32, 32);
+    public Unity.Mathematics.int3 gridRes = new Unity.Mathematics.int3(32, 32, 32);
 
     public static LightVolume Instance() => instance;
 

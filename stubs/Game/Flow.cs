@@ -519,12 +519,50 @@ public class NextLevelService : GameService
     public int NextLevelIndexOrFallback => NextLevelIndex >= 0 ? NextLevelIndex : 0;
 }
 
-/// <summary>The level bundles: loading one is immediate here (the scenes are registered).</summary>
+/// <summary>
+/// The level bundles: one per level index (wrapping round the level list). Loading is immediate here
+/// (the scenes are registered); the service remembers which are loaded until they are unloaded.
+/// </summary>
 public class MapBundleService : GameService
 {
-    public object LoadBundlesNearestIndex(int index, bool unloadOthers) => null;
+    readonly Dictionary<int, LoadedMapBundle> _loaded = new Dictionary<int, LoadedMapBundle>();
+
+    /// <summary>Loads the bundle of a level (the nearest existing index); unloadOthers drops the rest.</summary>
+    public LoadedMapBundle LoadBundlesNearestIndex(int index, bool unloadOthers)
+    {
+        int n = GameFlow.LevelCount;
+        int nearest = ((index % n) + n) % n;
+        if (unloadOthers)
+            foreach (var other in new List<LoadedMapBundle>(_loaded.Values))
+                if (other.index != nearest) other.UnLoad();
+        if (!_loaded.TryGetValue(nearest, out var bundle)) _loaded[nearest] = bundle = new LoadedMapBundle(this, nearest);
+        return bundle;
+    }
 
     public bool IsLoading(int index) => false;
+
+    internal void Forget(LoadedMapBundle bundle)
+    {
+        if (_loaded.TryGetValue(bundle.index, out var b) && b == bundle) _loaded.Remove(bundle.index);
+    }
+}
+
+/// <summary>A loaded level bundle; UnLoad gives it up (done at once here).</summary>
+public class LoadedMapBundle
+{
+    readonly MapBundleService _service;
+
+    public readonly int index;
+    public bool isLoaded = true;
+
+    public LoadedMapBundle(MapBundleService service, int index) { _service = service; this.index = index; }
+
+    public System.Threading.Tasks.Task UnLoad()
+    {
+        isLoaded = false;
+        _service.Forget(this);
+        return System.Threading.Tasks.Task.CompletedTask;
+    }
 }
 
 public class PersistentPlayerDataService : GameService

@@ -402,7 +402,7 @@ public class Antlion : MonoBehaviourPun
     public ClimbModifierSurface climbModifierSurface;
     public Animator anim;
     public GameObject slideObj;
-    public Transform head;
+    public GameObject head;
     public Material slideMat;
     public PhotonView view;
     public float str = 1f;
@@ -412,7 +412,7 @@ public class Antlion : MonoBehaviourPun
     private void Update()
     {
         var c = Character.localCharacter;
-        if (c != null && head != null && Vector3.Distance(c.Center, head.position) < attackRange) StartCoroutine(IAttack(c));
+        if (c != null && head != null && Vector3.Distance(c.Center, head.transform.position) < attackRange) StartCoroutine(IAttack(c));
     }
 
     private IEnumerator IAttack(Character target)

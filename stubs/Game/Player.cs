@@ -122,7 +122,15 @@ public static class PlayerHandler
         return false;
     }
 
-    public static bool Exists(Photon.Realtime.Player player) => player != null && TryGetPlayer(player.ActorNumber, out _);
+    /// <summary>Whether the handler is up: the scene has at least one Player object.</summary>
+    public static bool Exists
+    {
+        get
+        {
+            foreach (var p in Players.Values) if (p != null) return true;
+            return UnityEngine.Object.FindAnyObjectByType<Player>() != null;
+        }
+    }
 
     public static Character GetPlayerCharacter(Photon.Realtime.Player player)
     {

@@ -12,7 +12,8 @@ using UnityEngine;
 /// <summary>Something that spawns items when its segment starts.</summary>
 public interface ISpawner
 {
-    void TrySpawnItems();
+    /// <summary>Spawns the items (the master only); the views of what it spawned, or null.</summary>
+    List<PhotonView> TrySpawnItems();
 }
 
 /// <summary>Spawns items from a pool at its spots (luggage, berry bushes …).</summary>
@@ -32,11 +33,11 @@ public class Spawner : MonoBehaviourPun, ISpawner
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void TrySpawnItems()
+    public List<PhotonView> TrySpawnItems()
     {
-        if (_hasTriedToSpawn || !(PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode)) return;
+        if (_hasTriedToSpawn || !(PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode)) return null;
         _hasTriedToSpawn = true;
-        SpawnItems(GetSpawnSpots());
+        return SpawnItems(GetSpawnSpots());
     }
 
     public virtual List<PhotonView> SpawnItems(List<Transform> spots)
@@ -96,10 +97,13 @@ public class SingleItemSpawner : MonoBehaviourPun, ISpawner
     public bool isKinematic;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void TrySpawnItems()
+    public List<PhotonView> TrySpawnItems()
     {
-        if (prefab == null || !(PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode)) return;
-        PhotonNetwork.InstantiateItemRoom(prefab.name, transform.position, transform.rotation);
+        if (prefab == null || !(PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode)) return null;
+        var go = PhotonNetwork.InstantiateItemRoom(prefab.name, transform.position, transform.rotation);
+        var views = new List<PhotonView>();
+        if (go != null && go.GetComponent<PhotonView>() is PhotonView view) views.Add(view);
+        return views;
     }
 }
 
@@ -120,7 +124,7 @@ public class PropSpawner : LevelGenStep
     }
 
     public GameObject[] props = Array.Empty<GameObject>();
-    public List<GameObject> overridePropsList = new List<GameObject>();
+    public GameObjectList overridePropsList;
     public bool overrideProps;
     public Vector2 area = new Vector2(50f, 50f);
     public float rayLength = 5000f;
@@ -137,7 +141,7 @@ public class PropSpawner : LevelGenStep
     public List<PropSpawnerMod> modifiers = new List<PropSpawnerMod>();
     public List<PropSpawnerConstraintPost> postConstraints = new List<PropSpawnerConstraintPost>();
     public List<PostSpawnBehavior> postSpawnBehaviors = new List<PostSpawnBehavior>();
-    public Dictionary<GameObject, SpawnData> SpawnDataMap = new Dictionary<GameObject, SpawnData>();
+    public Dictionary<GameObject, SpawnData> AllSpawnData = new Dictionary<GameObject, SpawnData>();
 
     /// <summary>Removes every spawned copy.</summary>
     public override void Clear()
@@ -147,7 +151,7 @@ public class PropSpawner : LevelGenStep
             var child = transform.GetChild(i).gameObject;
             if (Application.isPlaying) Destroy(child); else DestroyImmediate(child);
         }
-        SpawnDataMap.Clear();
+        AllSpawnData.Clear();
         currentSpawns = 0;
     }
 
@@ -177,7 +181,7 @@ public class PropSpawner : LevelGenStep
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TryToSpawn()
     {
-        var pool = overrideProps && overridePropsList.Count > 0 ? overridePropsList.ToArray() : props;
+        var pool = overrideProps && overridePropsList != null && overridePropsList.gameObjects.Count > 0 ? overridePropsList.gameObjects.ToArray() : props;
         if (pool.Length == 0) return false;
         var data = GetRandomPoint();
         if (data == null) return false;
@@ -192,7 +196,7 @@ public class PropSpawner : LevelGenStep
             if (condition != null && !condition.CheckCondition(data)) { DestroyImmediate(spawned); return false; }
         foreach (var p in postConstraints)
             if (p != null && !p.mute && !p.CheckConstraint(spawned, data)) { DestroyImmediate(spawned); return false; }
-        SpawnDataMap[spawned] = data;
+        AllSpawnData[spawned] = data;
         return true;
     }
 
@@ -210,6 +214,12 @@ public class PropSpawner : LevelGenStep
         data.normal = hit.normal;
         return data;
     }
+}
+
+/// <summary>A list of prefabs kept as an asset (a prop spawner's override list).</summary>
+public class GameObjectList : ScriptableObject
+{
+    public List<GameObject> gameObjects = new List<GameObject>();
 }
 
 [Serializable]
@@ -316,13 +326,15 @@ public class PSC_Height : PropSpawnerConstraint
 public class PSC_Perlin : PropSpawnerConstraint
 {
     public float perlinSize = 10f;
-    public Vector2 perlinOffset;
+    public float perlinOffset;
     public Vector2 minMax = new Vector2(0.5f, 1f);
 
+    /// <summary>Noise over the ground plane: perlinSize 10 is one cycle per metre.</summary>
     public override bool CheckConstraint(PropSpawner.SpawnData spawnData)
     {
-        float v = Mathf.PerlinNoise(spawnData.pos.x / perlinSize + perlinOffset.x, spawnData.pos.z / perlinSize + perlinOffset.y);
-        return v >= minMax.x && v <= minMax.y;
+        float scale = perlinSize * 0.1f;
+        float v = Mathf.PerlinNoise((spawnData.pos.x + 500f) * scale + perlinOffset, (spawnData.pos.z + 500f) * scale + perlinOffset);
+        return v > minMax.x && v < minMax.y;
     }
 }
 
@@ -424,10 +436,12 @@ public class PSM_RandomScale : PropSpawnerMod
 [Serializable]
 public class PSM_RandomRotation : PropSpawnerMod
 {
-    public Vector3 maxRotation = new Vector3(0f, 360f, 0f);
+    public float minRotation;
+    public float maxRotation = 1f;
 
+    /// <summary>Turns the copy part of the way (minRotation…maxRotation, 1 = all) towards a random orientation.</summary>
     public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData)
-        => spawned.transform.Rotate(new Vector3(UnityEngine.Random.Range(-maxRotation.x, maxRotation.x), UnityEngine.Random.Range(-maxRotation.y, maxRotation.y), UnityEngine.Random.Range(-maxRotation.z, maxRotation.z)), Space.Self);
+        => spawned.transform.rotation = Quaternion.Slerp(spawned.transform.rotation, UnityEngine.Random.rotation, UnityEngine.Random.Range(minRotation, maxRotation));
 }
 
 [Serializable]
