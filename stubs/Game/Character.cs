@@ -238,7 +238,7 @@ public class Character : MonoBehaviourPun
             if (part.partType == BodypartType.Hip) refs.hip = part;
             if (part.partType == BodypartType.Head) refs.head = part;
         }
-        if (!AllCharacters.Contains(this)) AllCharacters.Add(this);
+        if (!isZombie && !AllCharacters.Contains(this)) AllCharacters.Add(this);
         if (photonView != null && photonView.IsMine && !isBot) localCharacter = this;
         inAirport = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == GameFlow.AirportScene;
     }
@@ -516,6 +516,7 @@ public class Character : MonoBehaviourPun
     public void RPCEndGame_ForceWin()
     {
         forceWin = true;
+        GlobalEvents.TriggerSomeoneWonRun();
         EndGame();
     }
 
@@ -523,6 +524,7 @@ public class Character : MonoBehaviourPun
     public void EndGame()
     {
         gameOver = true;
+        if (RunManager.Instance != null) RunManager.Instance.EndGame();
         if (GUIManager.instance != null && GUIManager.instance.endScreen != null) GUIManager.instance.endScreen.Open();
     }
 

@@ -103,6 +103,7 @@ public static class GameFlow
         var go = new GameObject("GameHandler");
         UnityEngine.Object.DontDestroyOnLoad(go);
         go.AddComponent<GameHandler>();
+        go.AddComponent<GameUtils>();
     }
 
     static void PopulateTitle(Scene scene)
@@ -131,6 +132,8 @@ public static class GameFlow
         Make("StaminaBar", root).AddComponent<StaminaBar>();
         Make("AmbienceAudio", root).AddComponent<AmbienceAudio>();
         Make("DayNightManager", root).AddComponent<DayNightManager>();
+        Make("GamefeelHandler", root).AddComponent<GamefeelHandler>();
+        Make("SFX_Player", root).AddComponent<SFX_Player>();
         var point = Make("SpawnPoint", root, spawn).AddComponent<SpawnPoint>();
         point.index = 0;
         var spawner = Make("CharacterSpawner", root).AddComponent<CharacterSpawner>();
@@ -152,7 +155,8 @@ public static class GameFlow
     }
 
     /// <summary>
-    /// An island level: MapHandler with one segment per biome (each a parent object with a campfire
+    /// An island level: the map root with MapHandler and PropGrouper (which runs every generation step
+    /// under it), one segment per biome (each a parent object with a campfire
     /// and the wall to the next), the scout statue at base camp, spawners, the summit, fog, light.
     /// MapHandler's Start runs InitializeMap; CharacterSpawner then puts the local character at the
     /// spawn point.
@@ -160,10 +164,11 @@ public static class GameFlow
     static void PopulateLevel(Scene scene)
     {
         BeginScene(scene);
-        var root = Make("Map").transform;
-        var mapGo = Make("MapHandler", root);
+        var mapGo = Make("Map");
+        var root = mapGo.transform;
         SceneView(mapGo);
         var map = mapGo.AddComponent<MapHandler>();
+        mapGo.AddComponent<PropGrouper>();
         map.globalParent = Make("GlobalParent", root).transform;
 
         var kinds = (Segment[])Enum.GetValues(typeof(Segment));
@@ -227,6 +232,7 @@ public static class GameFlow
         Make("WindChillZone", root).AddComponent<WindChillZone>();
         Make("LevelGeneration", root).AddComponent<LevelGeneration>();
         Make("GameOverHandler", root).AddComponent<GameOverHandler>();
+        Make("RunManager", root).AddComponent<RunManager>();
         PopulateCommon(root, new Vector3(0f, 1f, -10f));
     }
 }

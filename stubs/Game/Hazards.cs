@@ -527,10 +527,31 @@ public class MushroomZombie : MonoBehaviourPun
     public float sinceSeenPlayer;
     public float disableAfter = 30f;
 
-    private void Awake() => character = GetComponent<Character>();
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+        ZombieManager.Instance.zombies.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        if (ZombieManager.Exists) ZombieManager.Instance.zombies.Remove(this);
+    }
+
+    private float _wakingFor;
+
+    /// <summary>Wakes a sleeping zombie: a second of waking up, then it chases.</summary>
+    public void WakeUpFromSleep()
+    {
+        if (currentState != State.Sleeping) return;
+        currentState = State.WakingUp;
+        _wakingFor = 0f;
+        sinceSeenPlayer = 0f;
+    }
 
     private void Update()
     {
+        if (currentState == State.WakingUp && (_wakingFor += Time.deltaTime) >= 1f) currentState = State.Chasing;
         sinceSeenPlayer += Time.deltaTime;
         lifetime -= Time.deltaTime;
         if (lifetime <= 0f && currentState != State.Dying) currentState = State.Dying;
@@ -544,6 +565,35 @@ public class MushroomZombie : MonoBehaviourPun
     {
         if (PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode) PhotonNetwork.Destroy(gameObject);
         else Destroy(gameObject);
+    }
+}
+
+/// <summary>Keeps the live mushroom zombies of the scene; made on first use.</summary>
+public class ZombieManager : MonoBehaviour
+{
+    private static ZombieManager _instance;
+
+    public List<MushroomZombie> zombies = new List<MushroomZombie>();
+
+    internal static bool Exists => _instance != null;
+
+    public static ZombieManager Instance
+    {
+        get
+        {
+            if (_instance == null) _instance = new GameObject(nameof(ZombieManager)).AddComponent<ZombieManager>();
+            return _instance;
+        }
+    }
+
+    private void Awake()
+    {
+        if (_instance == null) _instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (_instance == this) _instance = null;
     }
 }
 

@@ -14,6 +14,7 @@ public class GamePrefabPool : IPunPrefabPool
 {
     public const string CharacterPrefab = "Character";
     public const string PlayerPrefab = "Player";
+    public const string ZombiePrefab = "MushroomZombie";
 
     readonly IPunPrefabPool _fallback;
 
@@ -25,6 +26,7 @@ public class GamePrefabPool : IPunPrefabPool
         {
             case CharacterPrefab: return BuildCharacter(position, rotation);
             case PlayerPrefab: return BuildPlayer();
+            case ZombiePrefab: return BuildZombie(position, rotation);
             default: return _fallback.Instantiate(prefabId, position, rotation);
         }
     }
@@ -86,6 +88,19 @@ public class GamePrefabPool : IPunPrefabPool
             case BodypartType.Hand_R: return new Vector3(0.5f, 0.2f, 0f);
             default: return Vector3.zero;
         }
+    }
+
+    /// <summary>An inactive mushroom zombie: a character that no player steers.</summary>
+    public static GameObject BuildZombie(Vector3 position, Quaternion rotation)
+    {
+        var go = BuildCharacter(position, rotation);
+        go.name = ZombiePrefab;
+        var character = go.GetComponent<Character>();
+        character.isBot = true;
+        character.isZombie = true;
+        character.characterName = "Zombie";
+        go.AddComponent<MushroomZombie>();
+        return go;
     }
 
     /// <summary>An inactive player object (inventory).</summary>

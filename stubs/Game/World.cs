@@ -424,6 +424,7 @@ public class LavaRising : MonoBehaviourPun
         if (!started)
         {
             if (waitForEvent || MapHandler.Instance == null || MapHandler.Instance.currentSegment < (int)requiredSegment) return;
+            if (risingFieldType == RisingFieldType.Lava && RunSettings.GetValue(RunSettings.SETTINGTYPE.LavaRising) == 0) return;
             initialWaitTime -= Time.deltaTime;
             if (initialWaitTime > 0f) return;
             started = true;
