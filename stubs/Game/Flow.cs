@@ -82,7 +82,7 @@ public static class GameFlow
 
     /// <summary>
     /// Gives an object a scene PhotonView: ids 1 + buildIndex * 90 + n, so that scenes loaded side by
-    /// side (a level next to the island) never share one and all stay room objects (below 1000).
+    /// side (a level next to the island) never share one and all stay room objects (below MAX_VIEW_IDS).
     /// </summary>
     static PhotonView SceneView(GameObject go)
     {
@@ -426,11 +426,31 @@ public class GameHandler : MonoBehaviour
 
     public static void ClearStatus<T>() where T : GameStatus => Statuses.Remove(typeof(T));
 
-    /// <summary>Joins a room by its code in a region, as an invite does.</summary>
+    /// <summary>
+    /// Joins a room by its code in a region, as an invite does: drops offline play, a room or a
+    /// connection to another region, connects to the region and, once on its master server, joins.
+    /// A room that does not exist fails through OnJoinRoomFailed; a failed connection through
+    /// OnDisconnected.
+    /// </summary>
     public IEnumerator JoinRoomViaInvite(string region, string code)
     {
         GetService<ConnectionService>().StateMachine.SwitchState<JoinSpecificRoomState>(false).RoomName = code;
-        yield return null;
+        bool otherRegion = !string.IsNullOrEmpty(region) && PhotonNetwork.IsConnected && !PhotonNetwork.OfflineMode
+                           && !string.Equals((PhotonNetwork.CloudRegion ?? "").TrimEnd('/', '*'), region, StringComparison.OrdinalIgnoreCase);
+        if (PhotonNetwork.OfflineMode || PhotonNetwork.InRoom || otherRegion) PhotonNetwork.Disconnect();
+        while (PhotonNetwork.NetworkClientState == Photon.Realtime.ClientState.Disconnecting) yield return null;
+        if (!PhotonNetwork.IsConnected)
+        {
+            var settings = PhotonNetwork.PhotonServerSettings.AppSettings.CopyTo(new Photon.Realtime.AppSettings());
+            if (!string.IsNullOrEmpty(region)) settings.FixedRegion = region;
+            Peak.Network.NetworkingUtilities.ConnectToNetwork(settings);
+        }
+        while (PhotonNetwork.NetworkClientState != Photon.Realtime.ClientState.ConnectedToMasterServer
+               && PhotonNetwork.NetworkClientState != Photon.Realtime.ClientState.JoinedLobby)
+        {
+            if (!PhotonNetwork.IsConnected) yield break;
+            yield return null;
+        }
         PhotonNetwork.JoinRoom(code);
     }
 }

@@ -23,10 +23,15 @@ namespace Peak.Network
             return new RoomOptions { MaxPlayers = 4, IsVisible = false, IsOpen = true, PublishUserId = true };
         }
 
-        /// <summary>Connects to the name server (or the given app settings).</summary>
+        /// <summary>
+        /// Connects to the name server (or the given app settings) as the Steam user: Photon's user
+        /// id is the SteamID64.
+        /// </summary>
         public static void ConnectToNetwork(AppSettings appSettings)
         {
             PhotonNetwork.OfflineMode = false;
+            PhotonNetwork.AuthValues = new AuthenticationValues(SteamUser.GetSteamID().ToString());
+            PhotonNetwork.NickName = SteamFriends.GetPersonaName();
             PhotonNetwork.AutomaticallySyncScene = true;
             if (appSettings != null) PhotonNetwork.ConnectUsingSettings(appSettings);
             else PhotonNetwork.ConnectUsingSettings();

@@ -22,7 +22,7 @@ namespace Photon.Pun
     public static class PhotonNetwork
     {
         public const string PunVersion = "2.45";
-        public const int MAX_VIEW_IDS = 1000;
+        public const int MAX_VIEW_IDS = 10000;
         public const string CurrentSceneProperty = "curScn";
 
         // PUN's event codes for RPCs, instantiation, destruction and closing a connection.
