@@ -181,7 +181,7 @@ public class PropSpawner : LevelGenStep
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TryToSpawn()
     {
-        var pool = overrideProps && overridePropsList != null && overridePropsList.gameObjects.Count > 0 ? overridePropsList.gameObjects.ToArray() : props;
+        var pool = overrideProps && overridePropsList != null && overridePropsList.gameObjects.Length > 0 ? overridePropsList.gameObjects : props;
         if (pool.Length == 0) return false;
         var data = GetRandomPoint();
         if (data == null) return false;
@@ -219,7 +219,7 @@ public class PropSpawner : LevelGenStep
 /// <summary>A list of prefabs kept as an asset (a prop spawner's override list).</summary>
 public class GameObjectList : ScriptableObject
 {
-    public List<GameObject> gameObjects = new List<GameObject>();
+    public GameObject[] gameObjects = Array.Empty<GameObject>();
 }
 
 [Serializable]
