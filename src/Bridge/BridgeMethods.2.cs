@@ -101,8 +101,8 @@ namespace LorviNex.Bridge
                 ["sky"] = RequireMap().Base.Sky == null ? null : JObject.FromObject(RequireMap().Base.Sky),
                 ["presets"] = new JArray(LorviNex.Build.ForgeSky.Presets.Select(x => (JObject)new JObject
                 {
-                    ["name"] = x.name, ["label"] = x.label,
-                    ["sky"] = x.sky == null ? null : JObject.FromObject(x.sky),
+                    ["name"] = x.Name, ["label"] = x.Label,
+                    ["sky"] = x.Sky == null ? null : JObject.FromObject(x.Sky),
                 })),
                 ["timeOfDay"] = DayNightManager.instance != null ? (JToken)System.Math.Round(DayNightManager.instance.timeOfDay, 2) : null,
             }),

@@ -54,8 +54,8 @@ internal static partial class BridgeMethods
             ["fog"] = SegmentPlacer.FogState(slot) is var fs && fs != null ? new JObject
             {
                 ["enabled"] = fs.Value.on, ["size"] = System.Math.Round(fs.Value.size),
-                ["moveOnHeight"] = System.Math.Round(fs.Value.onH),
-                ["moveOnForward"] = System.Math.Round(fs.Value.onF),
+                ["moveOnHeight"] = System.Math.Round(fs.Value.height),
+                ["moveOnForward"] = System.Math.Round(fs.Value.forward),
                 ["origin"] = SegmentPlacer.FogOf(slot) is { } fr ? Vec(fr.Origin.transform.position) : null
             } : null
         };

@@ -228,7 +228,7 @@ namespace LorviNex.Bridge
                     warnings.Add($"{primitives} Grundformen ohne Boden darunter (Plattformen, Wabenböden …) – nicht einzeln aufgeführt; Absicht? Sonst „Auf den Boden setzen“.");
                 // Spawnpunkte, die fast im Boden stecken.
                 foreach (var mk in LorviNex.Editor.EditorSession.Markers)
-                    if (mk.Type == MapMarkerType.Spawn
+                    if (mk.Type == ForgeTag.MarkerType.Spawn
                         && Physics.Raycast(mk.Position + Vector3.up * 0.2f, Vector3.down, out var h, 30f,
                             GroundMask, QueryTriggerInteraction.Ignore)
                         && h.distance < 0.6f)

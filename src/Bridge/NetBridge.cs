@@ -193,7 +193,7 @@ namespace LorviNex.Bridge
                 ["participants"] = new JArray(cd.Participants),
                 ["participant"] = cd.Participant,
                 ["onMap"] = cd.OnMap,
-                ["present"] = cd.Present,
+                ["present"] = new JArray(cd.Present),
                 ["waitingFor"] = new JArray(cd.WaitingFor),
                 ["hostWaitLeft"] = cd.HostWaitLeft >= 0f ? (JToken)Math.Round(cd.HostWaitLeft, 1) : null,
                 ["inputLocked"] = cd.Locked,

@@ -26,7 +26,7 @@ internal static class PackBridge
         {
             case "add":
                 string prefab = p?["prefab"]?.Value<string>() ?? throw new ArgumentException("prefab fehlt.");
-                if (!ItemCatalog.TryGet(prefab, out var proto) || proto == null || proto.GetComponent<Item>() == null)
+                if (!LorviNex.Build.ItemCatalog.TryGet(prefab, out var proto) || proto == null || proto.GetComponent<Item>() == null)
                     throw new ArgumentException($"Gegenstand '{prefab}' unbekannt.");
                 // Without "slot", the first empty slot is used. FindIndex gives -1 when all are
                 // full, and the check below rejects that.

@@ -146,8 +146,8 @@ namespace LorviNex.Bridge
                     $"Felsmasse '{sp.Rock.Of}' gibt es auf der Karte nicht.");
 
             // "whole" is applied before "clear", so sending both leaves the paint cleared.
-            if (p["whole"]?.Value<bool?>() == true) EditorSession.ResetRockPaint(sp, on: true);
-            if (p["clear"]?.Value<bool?>() == true) EditorSession.ResetRockPaint(sp, on: false);
+            if (p["whole"]?.Value<bool?>() == true) EditorSession.ResetRockPaint(sp, whole: true);
+            if (p["clear"]?.Value<bool?>() == true) EditorSession.ResetRockPaint(sp, whole: false);
 
             // points: [x,y,z, …] – ein Strich – oder [[x,y,z], …] – mehrere.
             var radius  = p["radius"]?.Value<float?>() ?? 3f;

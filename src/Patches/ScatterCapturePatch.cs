@@ -145,17 +145,17 @@ namespace LorviNex.Patches
             /// The real setter runs first, then recording happens only while ScatterCache is
             /// recording.
             /// </summary>
-            internal static void SetRotation(Transform t, Quaternion value)                  { t.rotation = value;           if (ScatterCache.Recording) ScatterCache.OnRotationSet(t, ScatterOp.SetRotation, value); }
-            internal static void SetLocalRotation(Transform t, Quaternion value)            { t.localRotation = value;      if (ScatterCache.Recording) ScatterCache.OnRotationSet(t, ScatterOp.SetLocalRotation, value); }
+            internal static void SetRotation(Transform t, Quaternion value)                  { t.rotation = value;           if (ScatterCache.Recording) ScatterCache.OnRotationSet(t, ScatterCache.RotWorld, value); }
+            internal static void SetLocalRotation(Transform t, Quaternion value)            { t.localRotation = value;      if (ScatterCache.Recording) ScatterCache.OnRotationSet(t, ScatterCache.RotLocal, value); }
             /// <summary>
             /// Vector values are packed into a Quaternion with w = 0 just to share OnRotationSet;
-            /// the op tells which setter it was.
+            /// the kind tells which setter it was.
             /// </summary>
-            internal static void SetEulerAngles(Transform t, Vector3 value)                 { t.eulerAngles = value;        if (ScatterCache.Recording) ScatterCache.OnRotationSet(t, ScatterOp.SetEulerAngles, new Quaternion(value.x, value.y, value.z, 0f)); }
-            internal static void SetLocalEulerAngles(Transform t, Vector3 value)            { t.localEulerAngles = value;   if (ScatterCache.Recording) ScatterCache.OnRotationSet(t, ScatterOp.SetLocalEulerAngles, new Quaternion(value.x, value.y, value.z, 0f)); }
-            internal static void SetForward(Transform t, Vector3 value)                     { t.forward = value;            if (ScatterCache.Recording) ScatterCache.OnRotationSet(t, ScatterOp.SetForward, new Quaternion(value.x, value.y, value.z, 0f)); }
-            internal static void SetUp(Transform t, Vector3 value)                          { t.up = value;                 if (ScatterCache.Recording) ScatterCache.OnRotationSet(t, ScatterOp.SetUp, new Quaternion(value.x, value.y, value.z, 0f)); }
-            internal static void SetRight(Transform t, Vector3 value)                       { t.right = value;              if (ScatterCache.Recording) ScatterCache.OnRotationSet(t, ScatterOp.SetRight, new Quaternion(value.x, value.y, value.z, 0f)); }
+            internal static void SetEulerAngles(Transform t, Vector3 value)                 { t.eulerAngles = value;        if (ScatterCache.Recording) ScatterCache.OnRotationSet(t, ScatterCache.RotWorldEuler, new Quaternion(value.x, value.y, value.z, 0f)); }
+            internal static void SetLocalEulerAngles(Transform t, Vector3 value)            { t.localEulerAngles = value;   if (ScatterCache.Recording) ScatterCache.OnRotationSet(t, ScatterCache.RotLocalEuler, new Quaternion(value.x, value.y, value.z, 0f)); }
+            internal static void SetForward(Transform t, Vector3 value)                     { t.forward = value;            if (ScatterCache.Recording) ScatterCache.OnRotationSet(t, ScatterCache.RotForward, new Quaternion(value.x, value.y, value.z, 0f)); }
+            internal static void SetUp(Transform t, Vector3 value)                          { t.up = value;                 if (ScatterCache.Recording) ScatterCache.OnRotationSet(t, ScatterCache.RotUp, new Quaternion(value.x, value.y, value.z, 0f)); }
+            internal static void SetRight(Transform t, Vector3 value)                       { t.right = value;              if (ScatterCache.Recording) ScatterCache.OnRotationSet(t, ScatterCache.RotRight, new Quaternion(value.x, value.y, value.z, 0f)); }
         }
 
         /// <summary>Ruft die Methode einen der verfolgten Drehungs-Setzer von Transform auf?</summary>
