@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using LorviNex.Build.Items;
 using UnityEngine;
-using UnityEngine.SceneManagement;
+using Zorro.Core;
 using Xunit;
 
 namespace LorviNex.Tests
@@ -28,7 +28,7 @@ namespace LorviNex.Tests
         {
             if (Character.localCharacter == null)
             {
-                SceneManager.LoadScene("Airport");
+                GameFlow.StartSolo();
                 for (int i = 0; i < 600 && Character.localCharacter == null; i++) _game.Frames(1);
             }
             Assert.NotNull(Character.localCharacter);

@@ -23,7 +23,7 @@ namespace LorviNex.Tests
             return dir;
         }
 
-        /// <summary>Loads the map's models as the map build does and returns the prop's entry.</summary>
+        /// <summary>Loads the map's models as the map build does and returns the prop's entry (null for a failed one).</summary>
         private static ModelLibrary.Entry LoadProp(string mapDir, string name)
         {
             ModelLibrary.LoadAll(mapDir);
@@ -86,7 +86,8 @@ namespace LorviNex.Tests
         {
             string map = MapDir();
             File.WriteAllText(Path.Combine(map, "models", "broken.glb"), "this is not a model");
-            var e = LoadProp(map, "broken");
+            ModelLibrary.LoadAll(map);
+            var e = ModelLibrary.All.FirstOrDefault(x => x.Name == "broken");
             Assert.NotNull(e);
             Assert.NotNull(e.Error);
             Assert.Null(e.Template);

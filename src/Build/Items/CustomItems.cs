@@ -302,7 +302,7 @@ internal static class CustomItems
             var go = Object.Instantiate(template, Holder, false);
             go.name = e.Name;
             var item = go.GetComponent<Item>();
-            item.itemID = FreeId(def.Id);
+            item.itemID = e.Id = FreeId(def.Id);
             item.UIData.itemName = string.IsNullOrWhiteSpace(def.Title) ? def.Id : def.Title;
             item.carryWeight = def.Weight;
             StripBehaviour(go, def);
