@@ -4,42 +4,52 @@ using UnityEngine;
 namespace LorviNex.Build
 {
     /// <summary>
-    /// Other players' bodies follow where their owners report them. Where this client's gravity
-    /// differs (planets), a body can get caught under a surface or on the far side of a slope and
-    /// stay there while the follow keeps pulling: once it has stayed far from its reported place
-    /// for a while, it is put there at once.
+    /// Holt die Körper fremder Spieler nach, die in einem Schwerkraftfeld hängen bleiben: liegt
+    /// der Körper nach dem Nachführen des Spiels länger als eine Sekunde mehr als 3 m hinter der
+    /// gesendeten Position zurück (etwa in einem Planeten verkeilt), wird er in einem Schritt zur
+    /// gesendeten Position gesetzt. Sprünge über 10 m sind Teleports und bleiben dem Spiel.
     /// </summary>
     internal static class ForgeRemoteRescue
     {
-        /// <summary>Metres between body and reported place that count as stuck.</summary>
-        internal const float Far = 4f;
-        /// <summary>Seconds a body may stay that far before it is put in place.</summary>
-        internal const float Wait = 1.5f;
+        private const float Behind = 3f;
+        private const float Seconds = 1f;
 
-        private static readonly Dictionary<Character, float> FarSince = new();
+        /// <summary>Since when each remote body lags behind; absent while it follows.</summary>
+        private static readonly Dictionary<Character, float> LaggingSince = new();
+        /// <summary>The hip before the game's follow of this step.</summary>
+        private static readonly Dictionary<Character, Vector3> HipBefore = new();
 
-        /// <summary>Before the follow step: notes since when the body (hip at <paramref name="hip"/>) is far away.</summary>
+        internal static int Rescued { get; private set; }
+
         internal static void BeforeFollow(CharacterSyncer syncer, Character c, Vector3 hip)
         {
-            if (syncer == null || c == null || c.IsLocal || c.warping) { if (c != null) FarSince.Remove(c); return; }
-            if ((syncer.tPos - hip).sqrMagnitude > Far * Far)
-            {
-                if (!FarSince.ContainsKey(c)) FarSince[c] = Time.time;
-            }
-            else FarSince.Remove(c);
+            if (c == null || c.IsLocal) return;
+            if (HipBefore.Count > 64) HipBefore.Clear();
+            HipBefore[c] = hip;
         }
 
-        /// <summary>After the follow step: a body far away for longer than <see cref="Wait"/> is moved to its place.</summary>
         internal static void AfterFollow(CharacterSyncer syncer, Character c)
         {
-            if (c == null || !FarSince.TryGetValue(c, out var since) || Time.time - since < Wait) return;
-            FarSince.Remove(c);
-            var hip = c.refs?.hip != null ? c.refs.hip.Rig : null;
-            if (hip == null || c.refs.ragdoll == null) return;
-            c.refs.ragdoll.MoveAllRigsInDirection(syncer.tPos - hip.position);
-            foreach (var part in c.refs.ragdoll.partList)
-                if (part != null && part.Rig != null && !part.Rig.isKinematic) part.Rig.linearVelocity = Vector3.zero;
-            Plugin.Trace("[Forge] " + c.characterName + " hing fest und wurde an die gemeldete Stelle gesetzt.");
+            if (syncer == null || c == null || c.IsLocal || c.warping || c.refs?.hip == null) return;
+            // Only inside a gravity field: outside, the game's own follow is left alone.
+            if (!ForgeGravityFrame.Pulls(ForgeGravityFrame.Of(c))) { LaggingSince.Remove(c); return; }
+            Vector3 hip = c.refs.hip.Rig.position;
+            Vector3 gap = syncer.tPos - hip;
+            float d = gap.magnitude;
+            if (d <= Behind || d > 10f) { LaggingSince.Remove(c); return; }
+            // A body that moved toward its target this step is still coming.
+            if (HipBefore.TryGetValue(c, out Vector3 before) && (syncer.tPos - before).magnitude - d > 0.05f)
+            {
+                LaggingSince.Remove(c);
+                return;
+            }
+            float now = Time.time;
+            if (!LaggingSince.TryGetValue(c, out float since)) { LaggingSince[c] = now; return; }
+            if (now - since < Seconds) return;
+            c.refs.ragdoll.MoveAllRigsInDirection(gap);
+            LaggingSince.Remove(c);
+            Rescued++;
+            Plugin.Trace($"[Forge] Planet: Körper von {c.name} {d:0.#} m zur gesendeten Position nachgeholt.");
         }
     }
 }

@@ -6,122 +6,122 @@ using UnityEngine;
 namespace LorviNex.Npc;
 
 /// <summary>
-/// A map object that can be used ("interact" in the map file): its wording, condition, actions
-/// and use animation. A prefab without an interaction of its own gets a
-/// <see cref="ForgeInteractible"/> so the game's crosshair finds it; one with its own keeps it, and
-/// the patches in VanillaInteractPatch put the forge rules in front of it. An object usable once
-/// per round plays its clip to the end for everyone when its flag is set and closes again with the
-/// next round.
+///     The interaction of a built prop (props[].interact): the E prompt, the condition, the
+///     actions and the message. A prefab that is interactive in the game already keeps its own
+///     interactible, which the patches in VanillaInteractPatch put the forge rules in front of;
+///     one without gets a <see cref="ForgeInteractible"/> so the game's crosshair finds it.
 /// </summary>
 internal sealed class ForgeInteract : MonoBehaviour
 {
     internal InteractSpec Spec;
-    private Animation _anim;
-    private string _clip;
-    private bool _shownOpen;
 
-    /// <summary>The flag that marks a once-per-round object as used: one per map object.</summary>
+    private Animation _anim;
+    private int _flagVersion = -1;
+    private bool _onceShown;
+
+    /// <summary>Adds the interaction to a built object; without a spec nothing is added.</summary>
+    internal static ForgeInteract Attach(GameObject go, InteractSpec spec)
+    {
+        if (go == null || spec == null) return null;
+        var fi = go.GetComponent<ForgeInteract>() ?? go.AddComponent<ForgeInteract>();
+        fi.Spec = spec;
+        if (go.GetComponentInChildren<IInteractible>(true) == null) go.AddComponent<ForgeInteractible>();
+        return fi;
+    }
+
+    /// <summary>
+    ///     The clip state a stored "anim" names: the state of that name (also ignoring case),
+    ///     ":N" for the N-th clip; null when there is none.
+    /// </summary>
+    internal static string FindClip(Animation anim, string name)
+    {
+        if (anim == null || string.IsNullOrWhiteSpace(name)) return null;
+        name = name.Trim();
+        if (anim[name] != null) return name;
+        int i = 0;
+        int index = -1;
+        bool byIndex = name.StartsWith(":", StringComparison.Ordinal) && int.TryParse(name.Substring(1), out index);
+        foreach (AnimationState st in anim)
+        {
+            if (st?.clip == null) continue;
+            if (byIndex ? i == index : string.Equals(st.name, name, StringComparison.OrdinalIgnoreCase)) return st.name;
+            i++;
+        }
+        return null;
+    }
+
+    /// <summary>The shared flag that marks a once-per-round interaction as used.</summary>
     internal string OnceFlag
     {
         get
         {
             var tag = GetComponent<ForgeTag>();
-            if (tag != null) return "used:" + tag.kind + tag.index;
-            var p = transform.position;
-            return "used:" + name + "@" + Mathf.RoundToInt(p.x) + "," + Mathf.RoundToInt(p.y) + "," + Mathf.RoundToInt(p.z);
+            return tag != null && tag.kind == ForgeTag.Kind.Prop ? "_once_p" + tag.index : "_once_" + name;
         }
     }
 
-    /// <summary>The object's own name for the prompt, in the game language; null when it has none.</summary>
+    /// <summary>The object's own name from the spec in the UI language; null = the game's.</summary>
     internal string OwnName
     {
         get
         {
             if (Spec == null) return null;
-            var n = Loc.En && !string.IsNullOrWhiteSpace(Spec.NameEn) ? Spec.NameEn : Spec.Name;
-            return string.IsNullOrWhiteSpace(n) ? null : n;
+            string n = Loc.En && !string.IsNullOrWhiteSpace(Spec.NameEn) ? Spec.NameEn : Spec.Name;
+            return string.IsNullOrWhiteSpace(n) ? null : n.Trim();
         }
     }
 
-    /// <summary>Makes <paramref name="go"/> usable as <paramref name="spec"/> says; nothing without a spec.</summary>
-    internal static void Attach(GameObject go, InteractSpec spec)
-    {
-        if (go == null || spec == null) return;
-        var fi = go.GetComponent<ForgeInteract>() ?? go.AddComponent<ForgeInteract>();
-        fi.Spec = spec;
-        fi._anim = go.GetComponentInChildren<Animation>(true);
-        fi._clip = FindClip(fi._anim, spec.Anim);
-        // Without an interaction of the prefab's own (or when it is switched off) the object gets ours.
-        bool own = go.GetComponentInChildren<IInteractible>(true) is { } i && !(i is ForgeInteractible);
-        if (!own || spec.Vanilla == false)
-        {
-            if (go.GetComponent<ForgeInteractible>() == null) go.AddComponent<ForgeInteractible>();
-            if (go.GetComponentInChildren<Collider>(true) == null) go.AddComponent<BoxCollider>();
-        }
-    }
+    /// <summary>The name for the log: the own name, else the prompt text, else the object's name.</summary>
+    internal string DisplayName => OwnName ?? ForgeInteractUi.PromptText(Spec) ?? name;
 
-    /// <summary>
-    /// The clip of <paramref name="anim"/> that the use animation <paramref name="spec"/> names (any case),
-    /// null when there is none. The part after a ':' is the way it plays, not the clip; a spec that
-    /// names no clip (":…") means the object's first clip.
-    /// </summary>
-    internal static string FindClip(Animation anim, string spec)
-    {
-        if (anim == null || string.IsNullOrWhiteSpace(spec)) return null;
-        int colon = spec.IndexOf(':');
-        string want = (colon >= 0 ? spec.Substring(0, colon) : spec).Trim();
-        foreach (AnimationState st in anim)
-        {
-            if (st?.clip == null) continue;
-            if (want.Length == 0 || string.Equals(st.name, want, StringComparison.OrdinalIgnoreCase)) return st.name;
-        }
-        return null;
-    }
-
-    /// <summary>Plays the use animation from its start (only for the one who uses it).</summary>
+    /// <summary>Plays the use animation from its start, here only.</summary>
     internal void PlayUse()
     {
-        if (_anim == null || _clip == null) return;
-        _anim.Stop();
-        _anim.Play(_clip);
+        var anim = Anim();
+        string clip = FindClip(anim, Spec?.Anim);
+        if (clip == null) return;
+        anim[clip].speed = 1f;
+        anim[clip].time = 0f;
+        anim.Play(clip);
+    }
+
+    private Animation Anim()
+    {
+        if (_anim == null) _anim = GetComponentInChildren<Animation>(true);
+        return _anim;
     }
 
     private void Update()
     {
-        if (Spec?.Once != true || _anim == null || _clip == null) return;
-        bool open = NpcManager.FlagOn(OnceFlag);
-        if (open == _shownOpen) return;
-        _shownOpen = open;
-        var st = _anim[_clip];
-        if (st == null) return;
-        if (open)
-        {
-            // Plays to the end and holds the last frame.
-            st.wrapMode = WrapMode.ClampForever;
-            _anim.Play(_clip);
-        }
-        else
-        {
-            // A new round: back to the first frame, closed.
-            _anim.Stop();
-            st.time = 0f;
-            st.enabled = true;
-            st.weight = 1f;
-            _anim.Sample();
-            st.enabled = false;
-        }
+        // A once-thing with an animation plays it for everybody when its flag turns on and holds
+        // the last frame; a new round (flag off) closes it again.
+        if (Spec == null || Spec.Once != true || string.IsNullOrWhiteSpace(Spec.Anim)) return;
+        int version = NpcManager.FlagVersion;
+        if (version == _flagVersion) return;
+        _flagVersion = version;
+        bool on = NpcManager.FlagOn(OnceFlag);
+        if (on == _onceShown) return;
+        _onceShown = on;
+        var anim = Anim();
+        string clip = FindClip(anim, Spec.Anim);
+        if (clip == null) return;
+        var st = anim[clip];
+        st.wrapMode = WrapMode.ClampForever;
+        if (on) { st.speed = 1f; st.time = 0f; anim.Play(clip); }
+        else { anim.Stop(clip); st.time = 0f; anim.Sample(); }
     }
 }
 
 /// <summary>
-/// The interaction of a map object that brings none of its own: the crosshair finds it, the prompt
-/// is its wording, and using it runs <see cref="ForgeInteractUi.Use"/>.
+///     The interactible of a prop that brings none of its own: the crosshair finds it, the prompt
+///     is the forge wording, and using it runs <see cref="ForgeInteractUi.Use"/> (the patches leave
+///     it alone).
 /// </summary>
 internal sealed class ForgeInteractible : MonoBehaviour, IInteractible
 {
     private ForgeInteract Target => GetComponent<ForgeInteract>();
 
-    public bool IsInteractible(Character interactor) => Target?.Spec != null && ForgeInteractUi.Allowed(Target, out bool deny) | deny;
+    public bool IsInteractible(Character interactor) => Target?.Spec != null && isActiveAndEnabled;
 
     public void Interact(Character interactor)
     {
@@ -132,9 +132,18 @@ internal sealed class ForgeInteractible : MonoBehaviour, IInteractible
     }
 
     public void HoverEnter() { }
+
     public void HoverExit() { }
-    public Vector3 Center() => transform.position;
+
+    public Vector3 Center()
+    {
+        var r = GetComponentInChildren<Renderer>();
+        return r != null ? r.bounds.center : transform.position;
+    }
+
     public Transform GetTransform() => transform;
-    public string GetInteractionText() => ForgeInteractUi.PromptText(Target) ?? Loc.Tr("Benutzen", "Use");
+
+    public string GetInteractionText() => ForgeInteractUi.PromptText(Target) ?? "";
+
     public string GetName() => Target?.OwnName ?? name;
 }
