@@ -7,8 +7,8 @@ namespace LorviNex.Build.Items;
 
 /// <summary>
 /// Fall protection after a launch, a pull or a jump off a platform: for the given seconds the
-/// character's landings cost no health. The game counts a landing's damage in
-/// <see cref="CharacterClimbing.CheckFallDamage"/>, which a patch skips while protection lasts.
+/// character's falls cost no health: the fall damage the game counts through
+/// <see cref="CharacterClimbing.CheckFallDamage"/> is skipped by a patch while protection lasts.
 /// </summary>
 internal static class FallGuard
 {
