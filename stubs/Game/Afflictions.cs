@@ -123,6 +123,20 @@ namespace Peak.Afflictions
         }
     }
 
+    /// <summary>The character's status bars are hidden from it (nothing is drawn here, so only its timer runs).</summary>
+    [Serializable]
+    public class Affliction_Numb : Affliction
+    {
+        public override AfflictionType GetAfflictionType() => AfflictionType.Numb;
+    }
+
+    /// <summary>The character's view goes dark (nothing is drawn here, so only its timer runs).</summary>
+    [Serializable]
+    public class Affliction_Blind : Affliction
+    {
+        public override AfflictionType GetAfflictionType() => AfflictionType.Blind;
+    }
+
     [Serializable]
     public class Affliction_AdjustColdOverTime : Affliction
     {

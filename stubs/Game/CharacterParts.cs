@@ -274,6 +274,8 @@ public class CharacterAfflictions : MonoBehaviourPun
     public float[] currentStatuses = new float[Enum.GetValues(typeof(STATUSTYPE)).Length];
     public List<Affliction> afflictionList = new List<Affliction>();
     public bool isStruggling;
+    private bool _pushPending;
+    private float _sincePush;
 
     public float statusSum
     {
@@ -290,6 +292,8 @@ public class CharacterAfflictions : MonoBehaviourPun
     private void Update()
     {
         UpdateWeight();
+        _sincePush += Time.deltaTime;
+        if (_pushPending && _sincePush >= 0.5f) PushStatuses();
         for (int i = afflictionList.Count - 1; i >= 0; i--)
         {
             var a = afflictionList[i];
@@ -313,7 +317,27 @@ public class CharacterAfflictions : MonoBehaviourPun
 
     public float GetCurrentStatus(STATUSTYPE statusType) => currentStatuses[(int)statusType];
 
-    public void SetStatus(STATUSTYPE statusType, float amount) => currentStatuses[(int)statusType] = Mathf.Clamp01(amount);
+    /// <summary>Sets a status bar (0…1); with pushStatuses the owner sends its bars to the others soon.</summary>
+    public void SetStatus(STATUSTYPE statusType, float amount, bool pushStatuses = false)
+    {
+        currentStatuses[(int)statusType] = Mathf.Clamp01(amount);
+        if (pushStatuses) _pushPending = true;
+    }
+
+    /// <summary>The owner sends all status bars to the other players (at most twice a second through SetStatus).</summary>
+    public void PushStatuses()
+    {
+        _pushPending = false;
+        _sincePush = 0f;
+        if (photonView == null || !photonView.IsMine || PhotonNetwork.OfflineMode || !PhotonNetwork.InRoom) return;
+        photonView.RPC(nameof(SyncStatusesRPC), RpcTarget.Others, (object)currentStatuses.Clone());
+    }
+
+    [PunRPC]
+    public void SyncStatusesRPC(float[] statuses)
+    {
+        for (int i = 0; i < statuses.Length && i < currentStatuses.Length; i++) currentStatuses[i] = statuses[i];
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddStatus(STATUSTYPE statusType, float amount, bool fromRPC = false, bool playEffects = true, bool notify = true, bool ignoreImmunity = false, bool fromLocal = false)
