@@ -543,7 +543,7 @@ namespace LorviNex.Build
                 lv.lightMapData.gridRes = res;
                 lv.lightMapData.gridOffset = offset;
             }
-            lv.gridRes = new Vector3Int(res.x, res.y, res.z);
+            lv.gridRes = res;
             Shader.SetGlobalTexture("_LightMap", tex);
             Shader.SetGlobalVector("_GridOffset", offset);
             Shader.SetGlobalFloat("_RaySpacing", spacing);
