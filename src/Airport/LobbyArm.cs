@@ -87,7 +87,7 @@ namespace LorviNex.Airport
             // niemand, auf den sich das Warten lohnt: nur ein Zwangsstart hilft weiter
             if (!peers.Any(p => p.Waited))
             {
-                var wait = string.Join(", ", st.NotReady.Select(n => n.name + " (" + n.why + ")"));
+                var wait = string.Join(", ", st.NotReady.Select(n => n.Name + " (" + n.Why + ")"));
                 de = "Noch nicht alle haben die Karte: " + wait + ". „Trotzdem starten“ entfernt sie beim Abflug.";
                 en = "Not everyone has the map yet: " + wait + ". “Start anyway” removes them at departure.";
                 return Result.NeedsForce;

@@ -251,7 +251,7 @@ namespace LorviNex.Airport
                 PanelBottom = y + panelTop;
 
                 Teams.TeamUi.Text(new Rect(x + 12f, y + 8f, 356f, 18f), Loc.Tr("RUNDE VORBEI · PEAK WORKSHOP", "ROUND OVER · PEAK WORKSHOP"),
-                                  Teams.TeamUi.Style(11, bold: true), Editor.EditorUi.Pal.Muted);
+                                  Teams.TeamUi.Style(11, TextAnchor.MiddleLeft, bold: true), Editor.EditorUi.Pal.Muted);
 
                 y += 32f;
                 // The key box is at least 44 units wide and grows with the key name plus 12 units
@@ -263,7 +263,7 @@ namespace LorviNex.Airport
                                   _meReady ? Editor.EditorUi.Pal.Green : Editor.EditorUi.Pal.Text);
                 y += 28f;
                 if (status != null)
-                    Teams.TeamUi.Text(new Rect(x + 12f, y - 2f, 356f, 20f), status, Teams.TeamUi.Style(12),
+                    Teams.TeamUi.Text(new Rect(x + 12f, y - 2f, 356f, 20f), status, Teams.TeamUi.Style(12, TextAnchor.MiddleLeft),
                                       _allReadySince >= 0f ? Editor.EditorUi.Pal.Accent : Editor.EditorUi.Pal.Muted);
             }
             finally { GUI.matrix = before; }

@@ -77,7 +77,7 @@ namespace LorviNex.Airport
                 if (_head == null || index != _headIndex || titles.Length != _headCount || _headLang != Loc.Version)
                 { _head = Loc.Tr($"SHOW · KARTE {index + 1}/{titles.Length}", $"SHOW · MAP {index + 1}/{titles.Length}"); _headIndex = index; _headCount = titles.Length; _headLang = Loc.Version; }
                 Teams.TeamUi.Text(new Rect(x + 18f, y + 12f, w - 36f, 18f), _head,
-                                  Teams.TeamUi.Style(12, bold: true), Editor.EditorUi.Pal.Accent);
+                                  Teams.TeamUi.Style(12, TextAnchor.MiddleLeft, bold: true), Editor.EditorUi.Pal.Accent);
                 Teams.TeamUi.Text(new Rect(x + 18f, y + 34f, w - 36f, 34f), titles[index] ?? "",
                                   Teams.TeamUi.Style(24, TextAnchor.MiddleLeft, true), Editor.EditorUi.Pal.Text);
 
@@ -102,7 +102,7 @@ namespace LorviNex.Airport
                 else left = Loc.Tr("Gleich geht’s los – warte, bis alle die Karte haben …", "Starting soon – waiting until everyone has the map …");
 
                 Teams.TeamUi.Text(new Rect(x + 18f, y + 74f, w - 36f, 28f), left,
-                                  Teams.TeamUi.Style(18, bold: true), col);
+                                  Teams.TeamUi.Style(18, TextAnchor.MiddleLeft, bold: true), col);
             }
             finally { GUI.matrix = before; }
         }
@@ -136,7 +136,7 @@ namespace LorviNex.Airport
                 float y = 18f;
                 Teams.TeamUi.Fill(new Rect(x, y, w, h), Teams.TeamUi.PanelColor, 12f);
                 Teams.TeamUi.Text(new Rect(x + 18f, y + 12f, w - 36f, 18f), Loc.Tr("SHOW VORBEI", "SHOW OVER"),
-                                  Teams.TeamUi.Style(12, bold: true), Editor.EditorUi.Pal.Accent);
+                                  Teams.TeamUi.Style(12, TextAnchor.MiddleLeft, bold: true), Editor.EditorUi.Pal.Accent);
                 Teams.TeamUi.Text(new Rect(x + 18f, y + 30f, w - 36f, 28f), countWins ? Loc.Tr("Endstand", "Final standings") : Loc.Tr("Danke fürs Mitspielen!", "Thanks for playing!"),
                                   Teams.TeamUi.Style(20, TextAnchor.MiddleLeft, true), Editor.EditorUi.Pal.Text);
 
@@ -152,7 +152,7 @@ namespace LorviNex.Airport
                     Teams.TeamUi.Text(new Rect(x + 18f, y + 3f, 28f, 28f), GuiText.Int(place),
                                       Teams.TeamUi.Style(15, TextAnchor.MiddleCenter, bold: true), new Color(0.12f, 0.10f, 0.08f));
                     Teams.TeamUi.Text(new Rect(x + 58f, y, w - 200f, 34f), t.Name ?? "?",
-                                      Teams.TeamUi.Style(18, bold: true), Editor.EditorUi.Pal.Text);
+                                      Teams.TeamUi.Style(18, TextAnchor.MiddleLeft, bold: true), Editor.EditorUi.Pal.Text);
                     Teams.TeamUi.Text(new Rect(x + w - 150f, y, 132f, 34f), t.Wins == 1 ? Loc.Tr("1 Sieg", "1 win") : Loc.Tr($"{t.Wins} Siege", $"{t.Wins} wins"),
                                       Teams.TeamUi.Style(16, TextAnchor.MiddleRight, bold: true), col);
                     y += 34f;

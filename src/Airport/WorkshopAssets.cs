@@ -100,6 +100,7 @@ namespace LorviNex.Airport
             internal string Dir, File;                    // Dir = null → nur im Netzkatalog
             internal ItemFile Data = new ItemFile();
             internal OnlineCatalog.Remote Remote;         // nur online: Server-Eintrag
+            internal string OnlineId => Remote?.Id ?? "";  // Id im Online-Katalog, "" ohne Server-Eintrag
 
             internal string Id => Data.Id;
             internal string Title => !string.IsNullOrWhiteSpace(Data.Title) ? Data.Title : Data.Id;

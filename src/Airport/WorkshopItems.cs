@@ -30,6 +30,8 @@ namespace LorviNex.Airport
 			internal bool Subscribed;
 			internal string LoadError;
 			internal OnlineCatalog.Remote Remote;
+			// Id im Online-Katalog, "" ohne Server-Eintrag
+			internal string OnlineId => Remote?.Id ?? "";
 			internal string FromMap;
 			internal string FromMapId;
 			internal bool Downloaded;

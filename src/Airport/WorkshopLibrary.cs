@@ -687,6 +687,9 @@ internal static class WorkshopLibrary
         /// <summary>Server's catalog metadata for this entry, if any.</summary>
         internal OnlineCatalog.Remote Remote;
 
+        /// <summary>Id in the online catalog: the server's entry, else the own publication's stamp; "" if none.</summary>
+        internal string OnlineId => Remote?.Id ?? Online?.Id ?? "";
+
         /// <summary>Known from the server, but the map isn't on disk.</summary>
         internal bool OnlineOnly { get => Dir == null && Remote != null; }
 

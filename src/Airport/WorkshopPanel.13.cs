@@ -214,7 +214,7 @@ namespace LorviNex.Airport
 
                 string cta = _ieEntry != null ? Loc.Tr("SPEICHERN", "SAVE") : Loc.Tr("IM WORKSHOP VERÖFFENTLICHEN", "PUBLISH TO THE WORKSHOP");
                 if (Button(new Rect(bx, by, bw, 54), cta, Btn.Primary,
-                    _ieEntry != null ? Icon.Pencil : Icon.Important, enabled: ready, size: 18, full: true))
+                    _ieEntry != null ? Icon.Pencil : Icon.Important, enabled: ready, size: 18))
                     Later(() => SaveItemEditor(false));
                 by += 52f + 10f;
 
@@ -298,7 +298,7 @@ namespace LorviNex.Airport
                 Say(Loc.Tr($"„{e.Title}“ gespeichert.", $"“{e.Title}” saved."));
             }
 
-            RenderItemImages(e, force: false);
+            RenderItemImages(e, say: false);
 
             // Leaving the editor drops its history entry so Back goes to the page before the
             // editor, not back into it.

@@ -157,14 +157,14 @@ namespace LorviNex.Airport
             Label(new Rect(x, y, w - 330f, 32f), Loc.Tr("Mündung: ", "Muzzle: ") + mz,
                 St(F.Body, 13, Ws.Text, TextAnchor.MiddleLeft));
             if (Button(new Rect(x + w - 320f, y, 170f, 32f), Loc.Tr("Mündung hier", "Muzzle here"),
-                    _gripTool == GripTool.Muzzle ? Btn.Primary : Btn.Secondary, Icon.Target, EditorModelFile != null, fontSize: 12))
+                    _gripTool == GripTool.Muzzle ? Btn.Primary : Btn.Secondary, Icon.Target, EditorModelFile != null, size: 12))
             {
                 // The same button toggles the muzzle tool on and off.
                 _gripTool = _gripTool == GripTool.Muzzle ? GripTool.None : GripTool.Muzzle;
             }
 
             if (Button(new Rect(x + w - 142f, y, 142f, 32f), Loc.Tr("Automatisch", "Automatic"),
-                Btn.Ghost, Icon.Home, rd.MuzzlePos != null, fontSize: 12))
+                Btn.Ghost, Icon.Home, rd.MuzzlePos != null, size: 12))
             {
                 // Clearing MuzzlePos brings back the automatic front-most point; the button is
                 // enabled only while a custom point is set.
@@ -190,7 +190,7 @@ namespace LorviNex.Airport
             // Test fire – shoots in the 3D preview through the exact same pose fits use.
             if (Button(new Rect(x, y, Mathf.Min(w, 320f), 40f),
                 Loc.Tr("Probeschuss in der Vorschau", "Test shot in the preview"),
-                Btn.Primary, Icon.Play, EditorModelFile != null, fontSize: 14))
+                Btn.Primary, Icon.Play, EditorModelFile != null, size: 14))
             {
                 // A click fires right away; there is no deferral through Later.
                 PreviewShotNow(d);
@@ -216,7 +216,7 @@ namespace LorviNex.Airport
                 ModelRowInfo(x, y, w, chosen.Label, GameModels.Key(chosen.Prefab), chosen.Icon,
                     Loc.Tr("Aussehen aus dem Spiel – gehalten wie im Spiel", "Look from the game – held like in the game"));
                 if (Button(new Rect(x + w - 170f, y + 14f, 170f, 34f), Loc.Tr("Anderes Spiel-Item", "Other game item"),
-                    Btn.Secondary, Icon.Cube, fontSize: 13))
+                    Btn.Secondary, Icon.Cube, size: 13))
                 {
                     // Deferred through Later so state changes outside the current IMGUI pass;
                     // Layout and Repaint must see the same controls.
@@ -310,7 +310,7 @@ namespace LorviNex.Airport
             // A null muzzle also covers the case where the fit finds no front point.
             if (rd == null || !muzzle.HasValue)
             {
-                Say(Loc.Tr("Erst ein Modell wählen.", "Pick a model first."), toast: true);
+                Say(Loc.Tr("Erst ein Modell wählen.", "Pick a model first."));
                 return;
             }
 
@@ -325,7 +325,7 @@ namespace LorviNex.Airport
             if (_scroll.y > _ieViewBottom - 40f)
             {
                 Say(Loc.Tr("Probeschuss läuft in der 3D-Vorschau oben links – hochscrollen zum Ansehen.",
-                        "Test shot plays in the 3D preview top left – scroll up to watch."), toast: false);
+                        "Test shot plays in the 3D preview top left – scroll up to watch."));
             }
 
             // The stored item's projectile template, when there is one; an item not yet saved
@@ -424,7 +424,7 @@ namespace LorviNex.Airport
                 return;
             }
 
-            var model = Viewer.Show(file, null, 0, null, matColor: false);
+            var model = Viewer.Show(file, null, 0, null, animated: false);
             if (model == null || model.Error != null)
             {
                 Label(new Rect(view.x + 40f, view.center.y - 10f, view.width - 80f, 60f),
@@ -470,12 +470,12 @@ namespace LorviNex.Airport
             Label(new Rect(gp.x + 12f, gp.y, gp.width - 16f, gp.height), grip, gs);
             // Skip ends the tip step and keeps the current orientation.
             if (_gripTipFollows && Button(new Rect(gp.x, gp.yMax + 6f, 150f, 28f), Loc.Tr("Überspringen", "Skip"),
-                    Btn.Secondary, Icon.Cross, fontSize: 12))
+                    Btn.Secondary, Icon.Cross, size: 12))
             {
                 _gripTool = GripTool.None;
                 _gripTipFollows = false;
                 Say(Loc.Tr("Spitze übersprungen – die Ausrichtung bleibt, wie sie ist.",
-                        "Tip skipped – the orientation stays as it is."), toast: false);
+                        "Tip skipped – the orientation stays as it is."));
             }
 
             // How it's held.
@@ -492,7 +492,7 @@ namespace LorviNex.Airport
             {
                 var selected = Viewer.View == kind;
                 if (Button(new Rect(tx, view.y + 14f, 82f, 28f), label,
-                    selected ? Btn.Primary : Btn.Ghost, ghost: false, fontSize: 12))
+                    selected ? Btn.Primary : Btn.Ghost, size: 12))
                 {
                     var kindCopy = kind;
                     Viewer.SetView(kindCopy);
@@ -513,7 +513,7 @@ namespace LorviNex.Airport
             foreach (var (drag, icon, label) in gripTools)
             {
                 bool sel = _gripDrag == drag && _gripTool == GripTool.None;
-                if (Button(new Rect(gx, gy, 120f, 32f), label, sel ? Btn.Primary : Btn.Ghost, icon, ghost: false, fontSize: 12))
+                if (Button(new Rect(gx, gy, 120f, 32f), label, sel ? Btn.Primary : Btn.Ghost, icon, size: 12))
                 {
                     var dragCopy = drag;
                     _gripDrag = dragCopy;
@@ -555,7 +555,7 @@ namespace LorviNex.Airport
                 }
                 else
                 {
-                    Say(Loc.Tr("Kein Treffer – genau auf das Modell klicken.", "Missed – click right on the model."), toast: false);
+                    Say(Loc.Tr("Kein Treffer – genau auf das Modell klicken.", "Missed – click right on the model."));
                 }
 
                 e.Use();

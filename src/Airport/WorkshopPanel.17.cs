@@ -250,7 +250,7 @@ namespace LorviNex.Airport
                 ay += 16f;
                 // Herkunft: reine Anzeige – hier nichts setzen
                 ay += OriginBox("itemorigin", ax, ay, thumb, def.Origin ?? new AssetOrigin(),
-                    it.OriginOk, AssetOrigin.NormKind(def.Origin?.Kind), it.Title, false) + 16f;
+                    it.OriginOk, AssetOrigin.NormKind(def.Origin?.Kind), it.Title, false, null) + 16f;
                 ay += InfoBox("iteminfo", ax, ay, thumb, Loc.Tr("Angaben", "Details"), new List<(string, string)>
                 {
                     (it.FromKind == "npc" ? "NPC" : Loc.Tr("Karte", "Map"), TerminalText.Esc(it.FromMap)),
@@ -371,7 +371,7 @@ namespace LorviNex.Airport
                 // Read-only entries get no folder.
                 ay = DownloadedBox("itemown", ax, ay, thumb, it.ReadOnly ? null : it.Dir,
                     it.Downloaded ? () => AskDeleteItem(it) : (System.Action)null,
-                    () => StartItemEditor(it, null, downloaded: true));
+                    () => StartItemEditor(it, null, viewOnly: true));
             }
             else
             {
@@ -383,7 +383,7 @@ namespace LorviNex.Airport
                 if (Button(new Rect(ax + 20f, ay, aw, 38f), Loc.Tr("Bearbeiten (Wirkung, Haltung, Angaben)", "Edit (effect, grip, details)"), Btn.Secondary, Icon.Pencil))
                 {
                     WorkshopItems.Entry ed = it;
-                    Later(() => StartItemEditor(ed, null, downloaded: false));
+                    Later(() => StartItemEditor(ed, null, viewOnly: false));
                 }
                 ay += 46f;
                 if (Button(new Rect(ax + 20f, ay, aw, 38f), Loc.Tr("Bild & Symbol neu rendern", "Re-render image & icon"), Btn.Secondary, Icon.Camera, it.ModelFile != null))

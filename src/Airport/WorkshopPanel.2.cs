@@ -134,7 +134,7 @@ namespace LorviNex.Airport
                 // Map ids that are no longer in the library are dropped, so the chip list and hot
                 // index line up with maps.
                 var maps = a.UsedIn.Select(id => WorkshopLibrary.Entries.FirstOrDefault(e => e.Id == id)).Where(e => e != null).ToList();
-                int ch = ChipFlow(new Rect(x, y, viewW, 200f), maps.Select(e => TerminalText.Esc(e.Title)).ToList(), null, out var hot, 28f, null, Icon.Map);
+                float ch = ChipFlow(new Rect(x, y, viewW, 200f), maps.Select(e => TerminalText.Esc(e.Title)).ToList(), null, out var hot, 28f, null, Icon.Map);
                 y += ch;
                 // Opening a map is suppressed when the page was reached from the editor, so the
                 // editor session is not left.
@@ -195,7 +195,7 @@ namespace LorviNex.Airport
             }
             // Update controls only apply to downloaded copies that came from a network package.
             if (a.Downloaded && a.NetPkg.Length > 0)
-                y = DrawNetUpdate("asset", a.Remote, outdated: a.Outdated, rev: a.NetRev, dir: a.Dir, relDir: "", x: sideX + 20f, y: y, w: sideW);
+                y = DrawNetUpdate("asset", a.Remote, outdated: a.Outdated, haveRev: a.NetRev, dir: a.Dir, cid: "", x: sideX + 20f, y: y, w: sideW);
             Label(new Rect(sideX + 20f, y, sideW, 36f),
                 Loc.Tr("Abonniert findest du es im Editor unter Bausteine › Modelle.", "Once subscribed, find it in the editor under Blocks › Models."), St(F.Body, 12, Ws.Muted, TextAnchor.UpperLeft, true));
             y += 38f;

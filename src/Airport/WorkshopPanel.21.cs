@@ -117,7 +117,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
     private float DrawLobbyCreate(float x, float y, float w)
     {
         // While the map picker is open it replaces the whole create form.
-        if (_lbPick) return y + DrawLobbyMapBrowser(x, y, w, fill: true);
+        if (_lbPick) return y + DrawLobbyMapBrowser(x, y, w, create: true);
         // Inhalt höchstens 760 px breit, mittig.
         var cw = Mathf.Min(760f, w);
         // Centers the content column. For example, w = 1000 gives cw = 760 and left = x + 120.
@@ -138,7 +138,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         // edits in _lbCreate instead of resetting them from LobbyHost.Pending.
         _lbCreate ??= CopySettings(LobbyHost.Pending);
         y += LobbySettingsEditor(iw, y, xx, _lbCreate, "create");
-        y += DrawLobbyMapBody(iw, y, xx, fill: true) + 14f;
+        y += DrawLobbyMapBody(iw, y, xx, create: true) + 14f;
         var entering = MainMenuLobby.Entering;
         // The button stays disabled while a room is being entered, which blocks a second create.
         if (Button(new Rect(iw, y, xx, 50f), entering ? Loc.Tr("Raum wird betreten …", "Entering room …") : Loc.Tr("LOBBY ERSTELLEN", "CREATE LOBBY"), Btn.Primary, Icon.Play, !entering, 16, true))
@@ -186,6 +186,11 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
     private float DrawLobbyRules(float x, float y, float w, TeamConfig cfg, bool edit)
     {
         var r = TeamState.MapRules;
+        // A rule is the host's to set unless the map fixes it: a map without game rules leaves
+        // every rule open, otherwise only the keys its hostMay lists.
+        bool MapRule(string key) => r.Config?.Game == null || r.Config.Game.HostMayChange(key);
+        // Each choice below edits cfg and sends it; HostSetConfig refuses when the host may not.
+        void Changed() { if (!TeamState.HostSetConfig(cfg)) Say(LobbyNotApplied, true); }
         if (!edit)
         {
             // Ohne Bearbeitung: dieselben Zeilen als Übersicht.

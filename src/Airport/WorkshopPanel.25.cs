@@ -25,11 +25,11 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         var top = y;
 
         // Every map gets its usability verdict once per frame here; the filters, counts and cards
-        // below all reuse these tuples instead of calling LbbCanUse again.
+        // below all reuse these tuples instead of calling LbbUse again.
         var mapsForUi = MapsAll
             .Select(m =>
             {
-                var use = LbbCanUse(m, create, now, pub, out var color, out var tag, out var act);
+                var (use, color, tag, act) = LbbUse(m, pub);
                 return (m, u: (use, color, tag, act));
             })
             .ToList();
@@ -58,7 +58,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             inReal ? Loc.Tr("KARTEN FÜR DIE SHOW", "MAPS FOR THE SHOW") : Loc.Tr("KARTE FÜR DIE LOBBY WÄHLEN", "CHOOSE A MAP FOR THE LOBBY"),
             St(F.Title, 26, Ws.Text));
         if (Button(new Rect(x + w - 180f, y + 4f, 180f, 34f), Loc.Tr("Zurück zur Lobby", "Back to the lobby"),
-                Btn.Secondary, Icon.ChevL, t: 13))
+                Btn.Secondary, Icon.ChevL, size: 13))
         {
             // The mode switch is deferred with Later so the layout does not change while this
             // IMGUI pass is still drawing.
@@ -142,7 +142,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             // Line-up, source and player counts come from mapsForUi, i.e. all maps before the
             // usability cut, while mode and category counts come from the filtered list, so the
             // two groups of numbers can differ.
-            var cnt = mapsForUi.Count(t => LbbLineup(t.m) == l);
+            var cnt = mapsForUi.Count(t => string.Equals(t.m.Lineup ?? "", l, StringComparison.OrdinalIgnoreCase));
             cy += FilterRow(colX, cy, inner, LbbLineupName(l), cnt, _lbbLineups.Contains(l), false,
                 () => ToggleSetItem(_lbbLineups, l, Enum.GetNames(typeof(Lineup))));
         }
@@ -175,7 +175,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
                     : $"{v}")
             .ToList();
         cy += ChipFlow(new Rect(colX, cy, inner, 200f), playerButtons,
-            i => _lbbPlayerMin == playerSteps[i], out var hitPlayers) + 6;
+            i => _lbbPlayers == playerSteps[i], out var hitPlayers) + 6;
         if (hitPlayers >= 0)
         {
             var pv = playerSteps[hitPlayers];
@@ -183,7 +183,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             // one, because the number of results changes.
             Later(() =>
             {
-                _lbbPlayerMin = _lbbPlayerMin == pv ? 0 : pv;
+                _lbbPlayers = _lbbPlayers == pv ? 0 : pv;
                 _lbbPage = 0;
             });
         }
@@ -203,7 +203,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             var count = mapsForUi.Count(t => LbbOrigin(t.m) == k);
             cy += FilterRow(colX, cy, inner, title, count, _lbbOrigins.Contains(k), false,
                 () => ToggleSetItem(_lbbOrigins, k, OriginMine, "download", "online"),
-                iconColor: color);
+                dot: color);
         }
 
         cy += 14f;
@@ -224,7 +224,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
                 cy += FilterRow(colX, cy, inner, WorkshopLibrary.DisplayCategory(cn), n,
                     _lbbCats.Contains(cn), false,
                     () => ToggleSetItem(_lbbCats, cn, catCounts.Select(c => c.c).ToArray()),
-                    iconColor: CategoryColor(cn));
+                    dot: CategoryColor(cn));
             }
 
             cy += 14f;
@@ -245,7 +245,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         if (LbbFiltered)
         {
             if (Button(new Rect(colX, cy, inner, 32f), Loc.Tr("Filter zurücksetzen", "Reset filters"),
-                    Btn.Ghost, Icon.Cross, t: 14))
+                    Btn.Ghost, Icon.Cross, size: 14))
             {
                 Later(LbbReset);
             }

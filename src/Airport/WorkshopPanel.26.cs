@@ -181,7 +181,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                     LorviNex.Online.DownloadJob downloadJob = ((e.Remote == null) ? null : LorviNex.Online.MapDownloader.Jobs.LastOrDefault((LorviNex.Online.DownloadJob j) => j.Ref != null && !j.Finished && string.Equals(j.Ref.Id, e.Remote.Id, StringComparison.OrdinalIgnoreCase)));
                     if (downloadJob != null)
                     {
-                        Button(rect2, Loc.Tr(string.Format("Lädt … {0} %", Mathf.RoundToInt(downloadJob.Fraction01 * 100f)), string.Format("Downloading … {0} %", Mathf.RoundToInt(downloadJob.Fraction01 * 100f))), Btn.Blue, Icon.Download, interactable: false, 13);
+                        Button(rect2, Loc.Tr(string.Format("Lädt … {0} %", Mathf.RoundToInt(downloadJob.Fraction01 * 100f)), string.Format("Downloading … {0} %", Mathf.RoundToInt(downloadJob.Fraction01 * 100f))), Btn.Blue, Icon.Download, enabled: false, 13);
                     }
                     else if (showMode)
                     {
@@ -193,7 +193,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                                 // This marks the download as one meant for the show rather than
                                 // for picking the map.
                                 _pendingShowId = rem.Id;
-                                StartRemoteDownload(rem, choose: false);
+                                StartRemoteDownload(rem, forLobby: false);
                             });
                         }
                     }
@@ -204,7 +204,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                         {
                             LorviNex.Online.OnlineCatalog.Remote rem = e.Remote;
                             Later(delegate {
-                                StartRemoteDownload(rem, choose: true);
+                                StartRemoteDownload(rem, forLobby: true);
                             });
                         }
 
@@ -213,7 +213,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                             LorviNex.Online.OnlineCatalog.Remote rem = e.Remote;
                             Later(delegate {
                                 _pendingShowId = rem.Id;
-                                StartRemoteDownload(rem, choose: false);
+                                StartRemoteDownload(rem, forLobby: false);
                             });
                         }
                     }

@@ -163,7 +163,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             if (others.Count > 0 && hits.Count < 3)
             {
                 y += 30f;
-                y += Strip(x, y, w, Loc.Tr("Andere Karten", "Other maps"), null, SortMaps(others, Sort.Updated).ToList(), MapCard, () => BrowseMaps());
+                y += Strip(x, y, w, Loc.Tr("Andere Karten", "Other maps"), null, SortMaps(others, Sort.Updated).ToList(), MapCard, () => BrowseMaps(null));
             }
             return y;
         }
@@ -177,7 +177,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             var page = MinePage(hits.Count);
             SectionTitle(x, y, w, Loc.Tr("Meine Items", "My items"), Loc.Tr("von dir gebaut", "built by you"));
             y += 50f;
-            y += Grid(x, y, w, PageOf(hits, page), ItemCard, Cols(w), page == 0 ? r => AddTile(r, Loc.Tr("Item erstellen", "Create item"), Loc.Tr("Aus einem 3D-Asset: Wirkung, Haltung, fertig.", "From a 3D asset: effect, grip, done."), Icon.Plus, () => StartItemEditor()) : null);
+            y += Grid(x, y, w, PageOf(hits, page), ItemCard, Cols(w), page == 0 ? r => AddTile(r, Loc.Tr("Item erstellen", "Create item"), Loc.Tr("Aus einem 3D-Asset: Wirkung, Haltung, fertig.", "From a 3D asset: effect, grip, done."), Icon.Plus, () => StartItemEditor(null, null)) : null);
             y += MinePager(x, y, w, hits.Count);
             return y;
         }
@@ -195,7 +195,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             var hits = view.Hits;
             var page = MinePage(hits.Count);
             SectionTitle(x, y, w - 230f, Loc.Tr("Meine Assets", "My assets"), Loc.Tr("von dir hochgeladen", "uploaded by you"));
-            if (Button(new Rect(x + w - 220f, y, 220f, 34f), Loc.Tr("Credits-Liste öffnen", "Open credits list"), Btn.Ghost, icon: Icon.Doc, fs: 13))
+            if (Button(new Rect(x + w - 220f, y, 220f, 34f), Loc.Tr("Credits-Liste öffnen", "Open credits list"), Btn.Ghost, icon: Icon.Doc, size: 13))
                 Later(() =>
                 {
                     WorkshopAssets.WriteCredits();
@@ -215,7 +215,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
                 var msg = noOrigin.Count == 1 ? Loc.Tr($"„{TerminalText.Esc(noOrigin[0].Title)}“ hat noch keine Herkunft – wer hat es gebaut, welche Lizenz?", $"“{TerminalText.Esc(noOrigin[0].Title)}” has no origin yet – who made it, which license?")
                                               : Loc.Tr($"{noOrigin.Count} deiner Assets haben noch keine Herkunft – wer hat sie gebaut, welche Lizenz?", $"{noOrigin.Count} of your assets have no origin yet – who made them, which license?");
                 Label(new Rect(bar.x + 50f, bar.y, bar.width - 280f, bar.height), msg, St(F.Body, 14, Ws.Text, TextAnchor.MiddleLeft, wrap: true));
-                if (Button(new Rect(bar.xMax - 214f, bar.y + 11f, 200f, 36f), Loc.Tr("Jetzt nachtragen", "Add it now"), Btn.Primary, icon: Icon.Pencil, fs: 13))
+                if (Button(new Rect(bar.xMax - 214f, bar.y + 11f, 200f, 36f), Loc.Tr("Jetzt nachtragen", "Add it now"), Btn.Primary, icon: Icon.Pencil, size: 13))
                 {
                     // The first asset is captured before deferring so that the lambda opens
                     // exactly the asset that was shown in the warning.

@@ -153,7 +153,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         if (Button(new Rect(xc + qw + 12, yc + 1, sortW, 32),
             Moderation.ContentsBusy ? Loc.Tr("Lädt …", "Loading …") : Loc.Tr("Aktualisieren", "Refresh"),
             Btn.Secondary, Icon.Rotate, !Moderation.ContentsBusy, 13))
-            Later(() => Moderation.TouchContents(refresh: true));
+            Later(() => Moderation.TouchContents(force: true));
         float viewX = xc + wc - viewGroup;
         if (IconButton(new Rect(viewX, yc, viewBtnW, 34), Icon.Tiles, Btn.Ghost, !_modListView))
             Later(() => _modListView = false);

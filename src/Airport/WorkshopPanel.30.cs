@@ -55,9 +55,8 @@ internal sealed partial class WorkshopPanel
         if (c.OpenReports > 0)
         {
             iy += ModNotice(x, iy, shot, Ws.Accent, Loc.Tr($"{c.OpenReports} offene Meldung(en)", $"{c.OpenReports} open report(s)"), Loc.Tr("Gründe, Texte und Melder stehen im Reiter „Meldungen“.", "Reasons, texts and reporters are in the “Reports” tab.")) + 8f;
-            // Clearing the pending reason before switching tabs keeps a half-typed reason from
-            // carrying over into the reports view.
-            if (Button(new Rect(x, iy, 220, 34), Loc.Tr("Meldungen ansehen", "View reports"), Btn.Secondary, Icon.Flag)) { Later(() => { _modTab = ModTab.Reports; SetPendingReason("", ""); TouchReports(true); }); }
+            // The reports tab opens on the open reports only, freshly loaded.
+            if (Button(new Rect(x, iy, 220, 34), Loc.Tr("Meldungen ansehen", "View reports"), Btn.Secondary, Icon.Flag)) { Later(() => { _modTab = ModTab.Reports; SetShowAll(false); TouchList(true); }); }
             iy += 46f;
         }
 
@@ -87,20 +86,19 @@ internal sealed partial class WorkshopPanel
         Row(Loc.Tr("Id", "Id"), TerminalText.Esc(c.Id));
         Label(new Rect(k, ry, kw, 24), Loc.Tr("Ersteller", "Creator"), St(F.Body, 13, Ws.Muted));
         var owner = TerminalText.Esc(ModOwnerName(c));
-        var os = St(F.Body, 13, Ws.Text, hover: true);
+        var os = St(F.Body, 13, Ws.Text);
         // The clickable creator area is only as wide as the name (plus 4, capped at vw), so clicks
         // beside the name don't trigger the author filter.
         var orb = new Rect(v, ry, Mathf.Min(Measure(os, owner) + 4, vw), 24);
         var ohot = Hot(orb);
-        Label(orb, owner, St(F.Body, 13, ohot ? Ws.Accent : Ws.Text, hover: true));
+        Label(orb, owner, St(F.Body, 13, ohot ? Ws.Accent : Ws.Text));
         if (ohot) Fill(new Rect(orb.x, orb.yMax - 3, orb.width - 4, 1), Ws.Accent);
         if (Click(orb)) Later(() =>
         {
             _modDetailId = null;
-            // The author filter prefers the SteamID. When it is empty, it falls back to "@" plus
-            // the display name.
-            _tab = Tab.Mods; _modQuery = ""; _modAuthor = c.Owner.Length > 0 ? c.Owner : "@" + c.OwnerName;
-            _page = 0; TouchMods(true);
+            // The author filter takes the SteamID; without a valid one the filter is cleared.
+            _modTab = ModTab.Contents; _modQuery = ""; SetContentsOwner(c.Owner, c.OwnerName);
+            _page = 0; TouchContents(true);
         });
         ry += 26;
         Row(Loc.Tr("SteamID", "SteamID"), TerminalText.Esc(c.Owner));
@@ -152,21 +150,21 @@ internal sealed partial class WorkshopPanel
             if (Button(new Rect(rx, ry, actW, 36), Loc.Tr("Im Editor öffnen", "Open in editor"), Btn.Secondary, Icon.Wrench, !busy && !gone && CanInspect)) Later(() => StartModInspect(c.Id));
             rx += actW + actGap;
         }
-        if (Button(new Rect(rx, ry, actW, 36), Loc.Tr("Öffentliche Seite", "Public page"), Btn.Secondary, Icon.Link, !gone)) Later(() => OpenUrl($"{OnlineConfig.HomeUrl}/app/{c.Kind}/{c.Id}"));
+        if (Button(new Rect(rx, ry, actW, 36), Loc.Tr("Öffentliche Seite", "Public page"), Btn.Secondary, Icon.Link, !gone)) Later(() => Application.OpenURL($"{OnlineConfig.HomeUrl}/app/{c.Kind}/{c.Id}"));
         ry += 46;
 
         rx = ax;
         // pending_review can be both hidden and restored. Removed items can only be restored.
         var canHide = c.Status == "active" || c.Status == "pending_review";
         var canRestore = c.Status == "hidden" || c.Status == "removed" || c.Status == "pending_review";
-        if (Button(new Rect(rx, ry, actW, 36), Loc.Tr("Ausblenden", "Hide"), Btn.Danger, Icon.Eye, !busy && canHide)) Later(() => AskModReason("hide"));
+        if (Button(new Rect(rx, ry, actW, 36), Loc.Tr("Ausblenden", "Hide"), Btn.Danger, Icon.Eye, !busy && canHide)) Later(() => AskModAction(c, "hide"));
         rx += actW + actGap;
-        if (Button(new Rect(rx, ry, actW, 36), Loc.Tr("Wiederherstellen", "Restore"), Btn.Green, Icon.Rotate, !busy && canRestore)) Later(() => AskModReason("restore"));
+        if (Button(new Rect(rx, ry, actW, 36), Loc.Tr("Wiederherstellen", "Restore"), Btn.Green, Icon.Rotate, !busy && canRestore)) Later(() => AskModAction(c, c.Status == "pending_review" ? "approve" : "restore"));
         rx += actW + actGap;
-        if (Button(new Rect(rx, ry, actW, 36), Loc.Tr("Entfernen", "Remove"), Btn.Danger, Icon.Trash, !busy && !gone)) Later(() => AskModReason("delete"));
+        if (Button(new Rect(rx, ry, actW, 36), Loc.Tr("Entfernen", "Remove"), Btn.Danger, Icon.Trash, !busy && !gone)) Later(() => AskModAction(c, "remove"));
         ry += 46;
         if (Button(new Rect(ax, ry, Mathf.Min(aw, 320), 34), Loc.Tr("Alle Inhalte dieses Erstellers", "All content by this creator"), Btn.Ghost, Icon.User))
-            Later(() => { _modDetailId = null; SetPendingReason("", ""); _modAuthor = Sid64(c.Owner); _modQuery = ""; TouchContents(true); });
+            Later(() => { _modDetailId = null; SetContentsOwner(c.Owner, c.OwnerName); _modQuery = ""; TouchContents(true); });
         ry += 34 + 8;
 
         // The editor progress only shows on the detail page of the item being loaded. Ids are

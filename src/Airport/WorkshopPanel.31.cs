@@ -120,7 +120,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         var cw = width - 48;
         y += 22;
         IconAt(new Rect(cx, y, 22, 22), Icon.User, Ws.Accent);
-        Label(new Rect(cx + 32, y - 4, cw - 32, 30), Loc.Tr("MODERATION ENTSPERREN", "UNLOCK MODERATION"), St(F.Title, 22));
+        Label(new Rect(cx + 32, y - 4, cw - 32, 30), Loc.Tr("MODERATION ENTSPERREN", "UNLOCK MODERATION"), St(F.Title, 22, Ws.Text));
         y += 36;
         var who = TerminalText.Esc(PmfSession.PersonaName.Length > 0 ? PmfSession.PersonaName : PmfSession.SteamId);
         var info = Loc.Tr("Zwei Faktoren: dein Steam-Konto <b>" + who + "</b> (von Steam bestätigt) und das Moderatoren-Passwort. Das Passwort wird nirgends gespeichert; die Freischaltung gilt höchstens 8 Stunden und nur für diese Sitzung.",
@@ -284,7 +284,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         var cw = w - 44;
         y += 16;
         var title = TerminalText.Esc(g.Title.Length > 0 ? g.Title : g.Id);
-        var titleStyle = St(F.Title, 22);
+        var titleStyle = St(F.Title, 22, Ws.Text);
         // The title takes at most 55% of the card, leaving room for the badges to its right.
         var tw = Mathf.Min(Measure(titleStyle, title) + 4, cw * 0.55f);
         var titleRect = new Rect(cx, y, tw, 30);
@@ -294,7 +294,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         if (Click(titleRect))
         {
             var gg = g;
-            Later(() => { ModInspect.Run(gg.Kind, gg.Id); });
+            Later(() => { OpenModContent(gg); });
         }
 
         var tagX = cx + tw + 12;
@@ -333,7 +333,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             {
                 var gg = g;
                 var rid = r.Id;
-                Later(() => { Moderation.Resolve(gg, rid, ok => Say(Loc.Tr(ok ? "Meldung erledigt" : "Meldung nicht als erledigt markiert – Verbindung prüfen", ok ? "Report marked as handled" : "Report not marked handled – check the connection"), !ok)); });
+                Later(() => { Moderation.ResolveReport(rid, (ok, _, _) => Say(Loc.Tr(ok ? "Meldung erledigt" : "Meldung nicht als erledigt markiert – Verbindung prüfen", ok ? "Report marked as handled" : "Report not marked handled – check the connection"), !ok)); });
             }
 
             y += 26;
@@ -377,14 +377,14 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         if (Button(new Rect(bx, y, aw, 36), Loc.Tr("Ausblenden", "Hide"), Btn.Danger, Icon.Eye, !busy && canHide))
         {
             var gg = g;
-            Later(() => { Moderation.Act("Hide", gg.Kind, gg.Id, ok => Say(Loc.Tr(ok ? gg.Title + " ausgeblendet" : "Ausblenden fehlgeschlagen – vielleicht ist „" + gg.Title + "“ schon schon weg", ok ? gg.Title + " hidden" : "Hide failed – maybe “" + gg.Title + "” is already gone"), !ok)); });
+            Later(() => AskModAction(gg, "hide"));
         }
 
         bx += aw + actionGap;
         if (Button(new Rect(bx, y, aw, 36), Loc.Tr("Wiederherstellen", "Restore"), Btn.Green, Icon.Rotate, !busy && canShow))
         {
             var gg = g;
-            Later(() => { Moderation.Act("Unhide", gg.Kind, gg.Id, ok => Say(Loc.Tr(ok ? gg.Title + " wieder freigegeben" : "Freigeben fehlgeschlagen – bitte erneut versuchen", ok ? gg.Title + " is live again" : "Release failed – please try again"), !ok)); });
+            Later(() => AskModAction(gg, gg.Status == "pending_review" ? "approve" : "restore"));
         }
 
         bx += aw + actionGap;
@@ -393,27 +393,19 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             var gg = g;
             Later(() =>
             {
-                // Remove never runs directly. It first passes the yes/no modal with ConfirmKey,
+                // Remove never runs directly. It first passes the confirmation dialog (ConfirmKey),
                 // and only its confirm callback calls Act.
-                YoesNoModal.Activate(Loc.Tr("Online-Beitrag entfernen – Bestätigung nötig",
-                    "Remove online content – confirmation needed"),
-                    Loc.Tr("„" + gg.Title + "“ (" + gg.Id + ") wird entfernt – die Datei liegt für Admins weiter im Backup.\n\nNach der Bestätigung Verwaltungsschlüsselcode eingeben, wie im Peak-Konsolentor:",
-                        "“" + gg.Title + "” (" + gg.Id + ") gets removed – the file still stays in the backup for admins.\n\nAfter confirming, enter the Admin console key like the Peak booth:"),
-                    ConfirmKey,
-                    productName,
-                    null,
-                    true,
-                    () => { Moderation.Act("Remove", gg.Kind, gg.Id, ok => Say(Loc.Tr(ok ? gg.Title + " entfernt" : "Entfernen fehlgeschlagen", ok ? gg.Title + " removed" : "Remove failed"), !ok)); });
+                AskModAction(gg, "remove");
             });
         }
 
         bx += aw + actionGap;
-        // "Done" resolves every report of the group, since a null report id is passed. It is
-        // enabled only while open reports remain.
+        // "Done" resolves every report of the group (the "dismiss" action). It is enabled only
+        // while open reports remain.
         if (Button(new Rect(bx, y, aw, 36), Loc.Tr("Erledigt", "Done"), Btn.Secondary, Icon.Check, !busy && g.Open > 0))
         {
             var gg = g;
-            Later(() => { Moderation.Resolve(gg, null, ok => Say(Loc.Tr(ok ? gg.Title + ": alle Meldungen erledigt" : "Nicht als erledigt markiert – Verbindung prüfen", ok ? gg.Title + ": all reports handled" : "Not marked handled – check the connection"), !ok)); });
+            Later(() => AskModAction(gg, "dismiss"));
         }
 
         y += 44;
@@ -428,10 +420,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             if (Button(new Rect(ax, y, aw, 36), Loc.Tr("Wieder öffentlich", "Make public again"), Btn.Green, Icon.Eye, !busy && !inspectBusy && !alreadyRemoved))
             {
                 var gg = g;
-                // A failure with reason "alreadyremoved" gets its own message, separate from a
-                // generic retry hint.
-                Later(() => Moderation.ModPrivate(gg, false, ok => Say(Loc.Tr(ok ? gg.Title + " ist wieder öffentlich" : (ModResult.Reason == "alreadyremoved" ? gg.Title + " ist bereits von jemandem entfernt" : "Wieder-Öffentlich fehlgeschlagen – bitte erneut versuchen"),
-                        ok ? gg.Title + " is public again" : (ModResult.Reason == "alreadyremoved" ? gg.Title + " was already removed by someone" : "Failed to make public again – please try again")), !ok)));
+                Later(() => AskModAction(gg, "public"));
             }
         }
         else
@@ -439,7 +428,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             if (Button(new Rect(ax, y, aw, 36), Loc.Tr("Privat stellen", "Make private"), Btn.Danger, Icon.User, !busy && !inspectBusy && !alreadyRemoved))
             {
                 var gg = g;
-                Later(() => AskModPrivate(gg));
+                Later(() => AskModAction(gg, "private"));
             }
         }
 
@@ -450,7 +439,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             if (Button(new Rect(ax, y, aw, 36), Loc.Tr("Im Editor öffnen", "Open in editor"), Btn.Secondary, Icon.Wrench, !busy && !inspectBusy && !alreadyRemoved && CanInspect))
             {
                 var mid = g.Id;
-                Later(() => ModInspect.RunMapId(mid));
+                Later(() => StartModInspect(mid));
             }
         }
 
@@ -467,7 +456,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         }
 
         // The inspector card applies only to the group it was opened for.
-        if (ModInspect.State != ModInspect.Stage.Idle && string.Equals(ModInspect.Id, g.Id, StringComparison.OrdinalIgnoreCase))
+        if (ModInspect.State != ModInspect.Phase.Idle && string.Equals(ModInspect.Id, g.Id, StringComparison.OrdinalIgnoreCase))
             y = ModInspectStatus(cx, y, cw);
         if (mine)
         {

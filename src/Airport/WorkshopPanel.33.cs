@@ -17,7 +17,7 @@ namespace LorviNex.Airport
             // panel's own status line.
             if (!FeaturedMod.Loaded && !FeaturedMod.Busy)
                 FeaturedMod.Refresh((ok, de, en) => { if (!ok) MfSay(false, de, en); });
-            OnlineCatalog.Touch(_mfKind, refresh: false);       // Kopien fuer den Vorschlagsbereich
+            OnlineCatalog.Touch(_mfKind, force: false);       // Kopien fuer den Vorschlagsbereich
             float iw = Mathf.Min(1100f, w);
             { float cx = x;
                 foreach (var kind in FeaturedMod.Kinds)
@@ -207,7 +207,7 @@ namespace LorviNex.Airport
             // here decides the tab order on screen.
             if (Chip(new Rect(x, y, twMeldungen, 34f), labelMeldungen, _modTab == ModTab.Reports)) Later(() => _modTab = ModTab.Reports);
             if (Chip(new Rect(x + twMeldungen + 8f, y, twInhalte, 34f), labelInhalte, _modTab == ModTab.Contents))
-                Later(() => { _modTab = ModTab.Contents; _modDetailId = null; Moderation.TouchContents(refresh: true); });
+                Later(() => { _modTab = ModTab.Contents; _modDetailId = null; Moderation.TouchContents(force: true); });
             if (Chip(new Rect(x + twMeldungen + twInhalte + 16f, y, twNachrichten, 34f), labelNachrichten, _modTab == ModTab.News))
                 Later(() => { _modTab = ModTab.News; News.ModRefresh(); });
             if (Chip(new Rect(x + twMeldungen + twInhalte + twNachrichten + 24f, y, twEmpfohlen, 34f), labelEmpfohlen, _modTab == ModTab.Featured))
@@ -255,14 +255,14 @@ namespace LorviNex.Airport
             y += 36f;
             // A draft is created lazily; setting it to null after saving or cancelling gives an
             // empty form next frame.
-            _newsDraft ??= new NewsItem { Kind = "blank" };
+            _newsDraft ??= new NewsItem { Kind = "motd" };
             var d = _newsDraft;
             string lbMessage = Loc.Tr("Nachricht (bleibt stehen)", "Message (stays)");
             string lbUpdate = Loc.Tr("Update-Hinweis", "Update notice");
             float twMessage = ChipWidth(lbMessage) + 14f;
             float twUpdate = ChipWidth(lbUpdate) + 14f;
-            if (Chip(new Rect(px, y, twMessage, 30f), lbMessage, d.Kind != "update")) Later(() => _newsDraft.Kind = NewsItem.KindBlank);
-            if (Chip(new Rect(px + twMessage + 8f, y, twUpdate, 30f), lbUpdate, d.Kind == "update")) Later(() => _newsDraft.Kind = NewsItem.KindUpdate);
+            if (Chip(new Rect(px, y, twMessage, 30f), lbMessage, d.Kind != "update")) Later(() => _newsDraft.Kind = "motd");
+            if (Chip(new Rect(px + twMessage + 8f, y, twUpdate, 30f), lbUpdate, d.Kind == "update")) Later(() => _newsDraft.Kind = "update");
             y += 40f;
 
             string hint = d.Kind == "update"
@@ -309,7 +309,7 @@ namespace LorviNex.Airport
                 // The draft is copied so typing during the request cannot change what is sent; the
                 // id comes from _newsEditId, zero for a new message.
                 var send = Copy(_newsDraft); send.Id = _newsEditId;
-                Later(() => News.ModSave(send, (ok, de, en) =>
+                Later(() => (send.Id > 0 ? (Action<NewsItem, Action<bool, string, string>>)News.ModUpdate : News.ModCreate)(send, (ok, de, en) =>
                 {
                     Say(ok ? (editing ? Loc.Tr("Nachricht gespeichert.", "Message saved.") : Loc.Tr("Nachricht veröffentlicht – sie erscheint sofort auf dem Schild.", "Message published – it appears on the sign right away."))
                            : Loc.Tr(de, en), !ok);

@@ -149,8 +149,8 @@ namespace LorviNex.Airport
                 Label(new Rect(r.x + 36 + hw * 0.42f, r.y, hw * 0.2f, 34), row[1], St(F.Body, 12, Ws.Muted));
                 // The two count columns are anchored to the right edge, so they stay in place
                 // whatever the panel width.
-                Label(new Rect(r.xMax - 230, r.y, 110, 34), row[2], St(F.Body, 12, Ws.Text, anchor: TextAnchor.MiddleRight));
-                Label(new Rect(r.xMax - 116, r.y, 106, 34), row[3], St(F.Body, 12, Ws.Muted, anchor: TextAnchor.MiddleRight));
+                Label(new Rect(r.xMax - 230, r.y, 110, 34), row[2], St(F.Body, 12, Ws.Text, TextAnchor.MiddleRight));
+                Label(new Rect(r.xMax - 116, r.y, 106, 34), row[3], St(F.Body, 12, Ws.Muted, TextAnchor.MiddleRight));
                 yl += 36;
             }
             if (_msExVanilla.Count == 0) yr += StatusRow(x + hw + 16, yr, hw, Ws.Muted, Loc.Tr("Noch keine.", "None yet."));
@@ -161,7 +161,7 @@ namespace LorviNex.Airport
                 if (i % 2 == 0) Fill(r, new Color(1, 1, 1, 0.03f), 6);
                 Label(new Rect(r.x + 10, r.y, 24, 34), GuiText.Int(i + 1), St(F.Body, 13, Ws.Muted));
                 Label(new Rect(r.x + 36, r.y, hw * 0.5f, 34), row[0], St(F.Body, 14, Ws.Text));
-                Label(new Rect(r.xMax - 150, r.y, 140, 34), row[1], St(F.Body, 12, Ws.Muted, anchor: TextAnchor.MiddleRight));
+                Label(new Rect(r.xMax - 150, r.y, 140, 34), row[1], St(F.Body, 12, Ws.Muted, TextAnchor.MiddleRight));
                 yr += 36;
             }
             // Returns the height used, not the end y, so the caller can add it to its own y.
@@ -218,8 +218,8 @@ namespace LorviNex.Airport
                 Label(new Rect(r.x + 12, r.y, 30, 34), GuiText.Int(i), St(F.Body, 13, Ws.Muted));
                 Label(new Rect(r.x + 44, r.y, fw * 0.5f, 34), TerminalText.Esc(t.Title) + (t.Private ? Loc.Tr("  · privat", "  · private") : ""), St(F.Body, 14, Ws.Text));
                 Label(new Rect(r.x + 44 + fw * 0.5f, r.y, fw * 0.22f, 34), TerminalText.Esc(t.Owner), St(F.Body, 12, Ws.Muted));
-                Label(new Rect(r.xMax - 260, r.y, 120, 34), "▶ " + GuiText.Int(t.Plays), St(F.Body, 13, Ws.Text, anchor: TextAnchor.MiddleRight));
-                Label(new Rect(r.xMax - 132, r.y, 120, 34), Loc.Tr(GuiText.Int(t.Downloads) + " Downloads", GuiText.Int(t.Downloads) + " downloads"), St(F.Body, 12, Ws.Muted, anchor: TextAnchor.MiddleRight));
+                Label(new Rect(r.xMax - 260, r.y, 120, 34), "▶ " + GuiText.Int(t.Plays), St(F.Body, 13, Ws.Text, TextAnchor.MiddleRight));
+                Label(new Rect(r.xMax - 132, r.y, 120, 34), Loc.Tr(GuiText.Int(t.Downloads) + " Downloads", GuiText.Int(t.Downloads) + " downloads"), St(F.Body, 12, Ws.Muted, TextAnchor.MiddleRight));
                 y += 36;
             }
             return y;
@@ -244,13 +244,13 @@ namespace LorviNex.Airport
             Label(new Rect(cx, r.y + 38, w * 0.55f, Gap), Loc.Tr("Karte: ", "Map: ") + map + "   ·   Host: " + TerminalText.Esc(l.Host),
                 St(F.Body, 12, Ws.Muted));
             Label(new Rect(cx, r.y + 54, w * 0.7f, 16), TerminalText.Esc(string.Join(", ", l.Names)), St(F.Body, 11, Ws.Faint));
-            Label(new Rect(r.xMax - 220, r.y + 8, 204, 30), $"{l.Players} / {l.MaxPlayers}", St(F.Title, 22, Ws.Text, anchor: TextAnchor.MiddleRight));
+            Label(new Rect(r.xMax - 220, r.y + 8, 204, 30), $"{l.Players} / {l.MaxPlayers}", St(F.Title, 22, Ws.Text, TextAnchor.MiddleRight));
             // Whole minutes, rounded down; past an hour the age shows as hours plus the minutes
             // left over, e.g. 125 min reads "2 h 5 min".
             long min = l.AgeSec / 60;
             string age = min >= 60 ? $"{min / 60} h {min % 60} min" : $"{min} min";
-            Label(new Rect(r.xMax - 320, r.y + 38, 304, Gap), (l.Region.Length > 0 ? l.Region.ToUpperInvariant() + " · " : "") + Loc.Tr("seit ", "for ") + age, St(F.Body, 12, Ws.Muted, anchor: TextAnchor.MiddleRight));
-            Label(new Rect(r.xMax - 320, r.y + 54, 304, 16), "Mod " + TerminalText.Esc(l.Forge) + (l.Game.Length > 0 ? " · " + Loc.Tr("Spiel ", "game ") + TerminalText.Esc(l.Game) : ""), St(F.Body, 11, Ws.Faint, anchor: TextAnchor.MiddleRight));
+            Label(new Rect(r.xMax - 320, r.y + 38, 304, Gap), (l.Region.Length > 0 ? l.Region.ToUpperInvariant() + " · " : "") + Loc.Tr("seit ", "for ") + age, St(F.Body, 12, Ws.Muted, TextAnchor.MiddleRight));
+            Label(new Rect(r.xMax - 320, r.y + 54, 304, 16), "Mod " + TerminalText.Esc(l.Forge) + (l.Game.Length > 0 ? " · " + Loc.Tr("Spiel ", "game ") + TerminalText.Esc(l.Game) : ""), St(F.Body, 11, Ws.Faint, TextAnchor.MiddleRight));
             // A fixed height of 74; the caller adds the 8 px gap between rows.
             return 74;
         }

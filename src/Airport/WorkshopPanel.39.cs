@@ -52,10 +52,10 @@ namespace LorviNex.Airport
 
             if (Button(new Rect(x + 34f, y + h - 64f, 230f, 44f),
                     Loc.Tr("NPC erstellen", "Create NPC"), Btn.Primary, Icon.Plus, true, 15))
-                Later(() => StartNpcEditor());
+                Later(() => StartNpcEditor(null, null));
             if (Button(new Rect(x + 276f, y + h - 64f, 230f, 44f),
                     Loc.Tr("Alle durchsuchen", "Browse all"), Btn.Secondary, Icon.Grid, true, 14))
-                BrowseNpcs();
+                BrowseNpcs(null);
             return h;
         }
 
@@ -360,7 +360,7 @@ namespace LorviNex.Airport
                         Loc.Tr("Noch keine NPCs", "No NPCs yet"),
                         Loc.Tr("Bau deinen ersten: Figur wählen, Art festlegen (Kämpfer, Boss, Händler, Haustier …), Werte, Beute, Gespräch – fertig. Oder im Editor einen NPC-Typ „Im Workshop teilen“.",
                                "Build your first one: pick a figure, choose its kind (fighter, boss, trader, pet …), values, loot, talk – done. Or “Share in workshop” an NPC type from the editor."),
-                        Loc.Tr("NPC erstellen", "Create NPC"), () => StartNpcEditor());
+                        Loc.Tr("NPC erstellen", "Create NPC"), () => StartNpcEditor(null, null));
                 else
                     cy += Empty(cx, cy, cw, Icon.Search,
                         Loc.Tr("Nichts gefunden", "Nothing found"),

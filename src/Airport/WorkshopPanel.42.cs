@@ -28,7 +28,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             var c = own.Item1 != null ? own : r.Credits[0];
             var t = r.Title.Length > 0 ? r.Title : r.Id;
             return OriginBox("remorigin", rx, ry, rightW, c.Item1, c.Item1.Complete,
-                             AssetOrigin.NormKind(c.Item1.Kind), t) + 16;
+                             AssetOrigin.NormKind(c.Item1.Kind), t, false, null) + 16;
         }
 
         var a = ry;
@@ -234,7 +234,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
                             // Title and author are copied into locals so the deferred suggestion
                             // uses the values from this frame.
                             var author = r.Author; var what = r.Title.Length > 0 ? r.Title : r.Id;
-                            Later(() => WorkshopPeerUi.SuggestPrompt(what, "", author));
+                            Later(() => SuggestToHost(what, author));
                         }
                     }
                     else if (Button(new Rect(rx + 20, ry, rightW, 42), Loc.Tr("Laden & für die Lobby wählen", "Download & choose for lobby"),
@@ -296,7 +296,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
                         // The entry and the current text are captured now; the report is sent
                         // later, after this draw, with these values.
                         var r0 = r; var txt = _reportText;
-                        Later(() => { _reportOpen = false; OnlineCatalog.SendReport(r0.Kind, r0.Id, rs, txt); });
+                        Later(() => { _reportOpen = false; OnlineCatalog.Report(r0, rs, (ok, de, en) => Say(Loc.Tr(de, en), !ok), txt); });
                     }
                     ry += 34;
                 }

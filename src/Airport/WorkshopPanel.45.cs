@@ -61,7 +61,7 @@ namespace LorviNex.Airport
 
         // Zeichnet die Filter-Zeile und prüft Klicks. Rückgabe: 0 = nichts, 1 =
         // Hauptaktion (Zeile), 2 = der Aus-Schalter.
-        private int FilterHit(float x, float y, float w, string label, int count, bool on, bool off, bool canHide, Color? dot = null)
+        private int FilterHit(float x, float y, float w, string label, int count, bool on, bool off = false, bool canHide = false, Color? dot = null)
         {
             // Memory and call counters wrap the drawing; finally records them even when drawing
             // throws.
@@ -673,7 +673,7 @@ namespace LorviNex.Airport
                 e.Tags,
                 e.OriginOk,
                 e.LoadError,
-                () => StartItemEditor(it),
+                () => StartItemEditor(it, null),
                 () => RenderItemImages(it, true),
                 rx,
                 ry,

@@ -253,7 +253,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         Fill(r, fill, 7);
         if (kind == Btn.Secondary) Stroke(r, h ? Ws.Line : Ws.LineSoft, 1, 7);
 
-        var style = St(title ? F.Title : F.Body, size, text, TextAnchor.MiddleLeft, trueCase: !title && kind != Btn.Ghost);
+        var style = St(title ? F.Title : F.Body, size, text, TextAnchor.MiddleLeft, bold: !title && kind != Btn.Ghost);
         var isz = Mathf.Round(size * 1.15f);
         var textW = string.IsNullOrEmpty(label) ? 0 : Measure(style, label);
         var w = textW + (icon != Icon.None ? isz + (textW > 0 ? 7 : 0) : 0);
@@ -296,7 +296,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             ? new Color(tint.Value.r, tint.Value.g, tint.Value.b, h ? 0.34f : 0.22f)
             : (h ? Ws.ButtonHover : Ws.Button);
         Fill(r, fill, r.height * 0.5f);
-        var style = St(F.Body, 12, on ? Ws.Ink : Ws.Text, TextAnchor.MiddleCenter, trueCase: on);
+        var style = St(F.Body, 12, on ? Ws.Ink : Ws.Text, TextAnchor.MiddleCenter, bold: on);
         if (icon != Icon.None)
         {
             IconAt(new Rect(r.x + 8, r.y + (r.height - 12) * 0.5f, 12, 12), icon, on ? Ws.Ink : Ws.Muted);
@@ -307,7 +307,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
     }
 
     private float ChipWidth(string label, bool icon = false) =>
-        Mathf.Ceil(Measure(St(F.Body, 12, Ws.Text, TextAnchor.MiddleCenter, trueCase: true), label)) + 22 + (icon ? 16 : 0);
+        Mathf.Ceil(Measure(St(F.Body, 12, Ws.Text, TextAnchor.MiddleCenter, bold: true), label)) + 22 + (icon ? 16 : 0);
 
     /// <summary>Filterknöpfe fließen in Zeilen; gibt die belegte Höhe
     /// zurück.</summary>
@@ -335,7 +335,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
     /// <summary>Pille mit Text in Statusfarbe; gibt die Breite zurück.</summary>
     private float Badge(float x, float y, string text, Color color, bool solid = false, int size = 11)
     {
-        var s = St(F.Body, size, solid ? new Color(0.08f, 0.06f, 0.05f) : Color.Lerp(color, Color.white, 0.35f), TextAnchor.MiddleCenter, trueCase: true);
+        var s = St(F.Body, size, solid ? new Color(0.08f, 0.06f, 0.05f) : Color.Lerp(color, Color.white, 0.35f), TextAnchor.MiddleCenter, bold: true);
         var w = Mathf.Ceil(Measure(s, text)) + 14;
         var h = size + 9;
         Fill(new Rect(x, y, w, h), solid ? color : new Color(color.r, color.g, color.b, 0.22f), h * 0.5f);
@@ -471,7 +471,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
 
     /// <summary>Kleine Überschrift in Großbuchstaben</summary>
     private void Caps(Rect r, string text, Color? color = null)
-        => Label(r, Upper(text), St(F.Body, 11, color ?? Ws.Muted, TextAnchor.MiddleLeft, trueCase: true));
+        => Label(r, Upper(text), St(F.Body, 11, color ?? Ws.Muted, TextAnchor.MiddleLeft, bold: true));
 
     /// <summary>Abschnittstitel, optional gefolgt von einem handschriftlichen
     /// Zusatz</summary>

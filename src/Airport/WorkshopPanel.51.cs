@@ -272,8 +272,9 @@ namespace LorviNex.Airport
             {
                 // Welcher Weg gültig wurde: die HÖHE in m oder der FREIE Faktor — und beide nur,
                 // wenn sie auch gerade verändert worden sind.
-                bool fromH = _upScaleH != _upScaleHShown && TryUiFloat(_upScaleH, out float hM) && hM > 0.001f && modelH > 1e-5f;
-                bool viaFree = _upScaleFree != _upScaleFreeShown && TryUiFloat(_upScaleFree, out float free) && free > 0f;
+                float hM = 0f, free = 0f;
+                bool fromH = _upScaleH != _upScaleHShown && TryUiFloat(_upScaleH, out hM) && hM > 0.001f && modelH > 1e-5f;
+                bool viaFree = _upScaleFree != _upScaleFreeShown && TryUiFloat(_upScaleFree, out free) && free > 0f;
                 // Height wins over the free factor when both were edited. The new factor scales
                 // the current one by target/actual height; e.g. current 2, model 1.5 m tall,
                 // target 3 m gives 2·3/1.5 = 4.

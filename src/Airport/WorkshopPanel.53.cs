@@ -26,7 +26,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             var warns = new List<string>();
             // The probe object exists only so materials can be matched. It is destroyed in
             // finally, so a throwing AutoMatch leaves nothing in the scene.
-            GameObject probe = null; try { probe = WorkshopAssets.Probe(model, null, set.SearchRoots, warns); WorkshopAssets.AutoMatch(probe, model, set.Textures, side); }
+            GameObject probe = null; try { probe = WorkshopAssets.Probe(model, null, set.SearchRoots, warns, null); WorkshopAssets.AutoMatch(probe, model, set.Textures, side); }
             catch (Exception e) { _upQueueErrors.Add(Path.GetFileName(model) + ": " + e.Message); return; }
             finally { if (probe != null) UnityEngine.Object.Destroy(probe); }
         }
@@ -215,7 +215,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             // and thumbnail could come from the model as it was before the save.
             Viewer.Forget(src);
             var probe = new List<string>();
-            var go = WorkshopAssets.Probe(a.File, null, null, probe);
+            var go = WorkshopAssets.Probe(a.File, null, null, probe, null);
             // any starts true so the first corner seeds the Bounds. Encapsulating into
             // default(Bounds) would always pull the origin in.
             var bounds = default(Bounds); bool any = true; int verts = 0, tris = 0;
@@ -244,7 +244,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             WorkshopAssets.SaveMeta(a);
             if (a.Subscribed) WorkshopAssets.LibraryDirty = true;
             Viewer.Forget(a.File);
-            RenderThumb(a);
+            RenderThumb(a, false);
             _assetEdit = null; _page = Page.Detail; if (_history.Count > 0) _history.Pop(); _scroll = Vector2.zero;
             Say(Loc.Tr("Texturen und Maßstab gespeichert.", "Textures and scale saved."), false);
         }
@@ -431,7 +431,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         float right = foot.xMax - 26f;
         if (_wzStep < 3)
         {
-            if (Button(new Rect(right - 190f, foot.y + 16f, 190f, 44f), Loc.Tr("Weiter", "Next"), Btn.Primary, Icon.ChevR, WizardStepValid(_wzStep), 16, mono: true))
+            if (Button(new Rect(right - 190f, foot.y + 16f, 190f, 44f), Loc.Tr("Weiter", "Next"), Btn.Primary, Icon.ChevR, WizardStepValid(_wzStep), 16))
             {
                 _wzKindChosen = true; WizardGo(_wzStep + 1);
             }

@@ -128,7 +128,7 @@ namespace LorviNex.Airport
             Fill(new Rect(x, y, w, 138), Ws.Panel, 14);
             Label(new Rect(x + 22, y + 12, 300, 22), Loc.Tr("So sieht deine Route aus", "This is your route"),
                 St(F.Hand, 18, Ws.Accent, TextAnchor.MiddleLeft, false, false));
-            DrawRoute(new Rect(x + 30, y + 34, w - 60, 100), b);
+            DrawRoute(new Rect(x + 30, y + 34, w - 60, 100), b, false);
             y += 168;
 
             if (_planKind == MapKind.Shore)

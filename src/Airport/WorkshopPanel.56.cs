@@ -333,7 +333,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
     private string _lobbyHostName = "";
     private string _lobbyActiveId = "";
     private string _lobbyActiveTitle = "";
-    private readonly Dictionary<string, (int, int)> _showPlaces = new();
+    private readonly Dictionary<string, (int Place, int Wins)> _showPlaces = new();
     private string _lbPickDe = "";
     private string _lbPickEn = "";
     private string _lbMapActive = "";
@@ -428,7 +428,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
     private readonly Queue<string> _texThumbPending = new();
     private readonly AssetOrigin _noOrigin = new();
     private readonly Dictionary<string, Texture2D> _modelThumbs = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<(string, ImportSet)> _modelThumbWanted = new();
+    private readonly List<(string file, ImportSet set)> _modelThumbWanted = new();
     private readonly HashSet<string> _modelThumbDiskTried = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _modelThumbFailed = new(StringComparer.OrdinalIgnoreCase);
     private string _upScaleFree = "";

@@ -39,7 +39,7 @@ namespace LorviNex.Airport
                 List<float?> profile = ChainProfile(xpInfos);
                 // The chart is drawn only when there are at least two profile points, because one
                 // point cannot make a line.
-                if (profile.Count > 1) y += BiomeProfileChart(new Rect(x, y, w, 120f), profile) + 10f;
+                if (profile.Count > 1) y += BiomeProfileChart(new Rect(x, y, w, 120f), profile, null) + 10f;
 
                 // Kenndaten des Aufstiegs.
                 float totalLen = xpInfos.Sum(i => i?.Length ?? 0f);
@@ -127,7 +127,7 @@ namespace LorviNex.Airport
                 if (pick != null)
                 {
                     List<string> wvars = VanillaCatalog.Variants(pick);
-                    int count = VanillaCatalog.Levels(pick).Count;
+                    int count = VanillaCatalog.Levels(pick, null).Count;
                     Label(new Rect(x, y, w, 22f),
                         Loc.Tr($"{pick.De}: {count} Tageskarten · Variante wählen (angehängt wird hinten):",
                                $"{pick.En}: {count} daily maps · choose a variant (added at the end):"),

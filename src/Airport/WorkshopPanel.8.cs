@@ -106,7 +106,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             }
             // Only pieces with at least one readable level can be offered; an empty list aborts
             // the roll before any network call.
-            var toss = VanillaCatalog.Selectable.Where(p => VanillaCatalog.Levels(p).Count > 0).ToList();
+            var toss = VanillaCatalog.Selectable.Where(p => VanillaCatalog.Levels(p, null).Count > 0).ToList();
             if (toss.Count == 0) {_xpStatus = Loc.Tr("Die Tageskarten des Spiels sind gerade nicht lesbar.", "The game's daily maps can't be read right now."); _xpStatusBad = true; return;}
             var pool = new System.Collections.Generic.List<VanillaCatalog.Piece>();
             foreach (var _ in vanillaSlots)
@@ -155,7 +155,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
                 // The offline fallback applies only to vanilla mode with every slot filled, so a
                 // failed server never yields a partial list.
                 if (mode == 1 && vanilla.Count == rollN) {TakeRolled(new ExpeditionApi.Rolled { Seed = _xp.Seed, Stages = vanilla.Select(v => new ExpeditionApi.Stage { Kind = "vanilla", Piece = v.Piece, Variant = v.Variant, Size = "L" }).ToList() }, what); _xpStatus += Loc.Tr(" · ohne Code (Server nicht erreichbar)", " · without code (server unreachable)");}
-                else {_xpStatus = ExpeditionApi.Text(e); _xpStatusBad = true;}
+                else {_xpStatus = ExpeditionApi.Text(e, false); _xpStatusBad = true;}
             })));
     }
 

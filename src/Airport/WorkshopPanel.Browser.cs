@@ -190,7 +190,7 @@ namespace LorviNex.Airport
 
             BoxBg("assetmeta", x, y, stageW);
             float by = y + 24f;
-            by += MetaForm(x + 24f, by, stageW - 48f, _meta, showWorkshopExtras: false, idSalt: "am");
+            by += MetaForm(x + 24f, by, stageW - 48f, _meta, map: false, id: "am");
             by += 14f;
             Fill(new Rect(x + 24f, by, stageW - 48f, 1f), Ws.LineSoft);
             by += 20f;

@@ -138,7 +138,7 @@ namespace LorviNex.Airport
                 h += 42f;
                 Rect route = new Rect(x, h, content, 150f);
                 Fill(route, Ws.Panel, 12f);
-                DrawRoute(new Rect(route.x + 24f, route.y + 20f, route.width - 48f, 110f), m.Base);
+                DrawRoute(new Rect(route.x + 24f, route.y + 20f, route.width - 48f, 110f), m.Base, false);
                 h = route.yMax + 12f;
             }
             Label(new Rect(x, h, content, 20f),

@@ -297,7 +297,7 @@ internal sealed partial class WorkshopPanel
     private LobbyInfo _lbDetail;
     private int _lbbSort;
     private int _lbbPage;
-    private int _lbbPlayerMin;
+    private int _lbbPlayers;
     private bool _lbbShowMode;
 
     // --- moderation ---

@@ -101,7 +101,7 @@ namespace LorviNex.Airport
                 bool hot = Hot(r);
                 Fill(r, hot ? Ws.CardHover : Ws.Card, 12f);
                 Fill(new Rect(r.x, r.y, r.width, 4f), ItemCatColor(v.Category), 2f);
-                if (v.Icon != null) Image(new Rect(r.center.x - 30f, r.y + 14f, 60f, 60f), v.Icon, scale: ScaleMode.ScaleAndCrop);
+                if (v.Icon != null) Image(new Rect(r.center.x - 30f, r.y + 14f, 60f, 60f), v.Icon, mode: ScaleMode.ScaleAndCrop);
                 else IconAt(new Rect(r.center.x - 20f, r.y + 24f, 40f, 40f), ItemCatIcon(v.Category), Ws.Muted);
                 Label(new Rect(r.x + 6f, r.y + 80f, r.width - 12f, 30f), TerminalText.Esc(Clip(v.Label, 22)),
                     St(F.Body, 12, Ws.Text, TextAnchor.MiddleCenter, true, true));
@@ -140,7 +140,7 @@ namespace LorviNex.Airport
                 // corners to match the card.
                 if (Repaint) GUI.DrawTexture(thumb, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, Ws.Studio, Vector4.zero, new Vector4(12f, 12f, 0, 0));
                 // Mit eigenem Symbol als Mittelpunkt, ohne Bild als leises Wirkungssymbol.
-                if (icon != null) Image(new Rect(thumb.center.x - thumb.height * 0.35f, thumb.center.y - thumb.height * 0.35f, thumb.height * 0.7f, thumb.height * 0.7f), icon, scale: ScaleMode.ScaleAndCrop);
+                if (icon != null) Image(new Rect(thumb.center.x - thumb.height * 0.35f, thumb.center.y - thumb.height * 0.35f, thumb.height * 0.7f, thumb.height * 0.7f), icon, mode: ScaleMode.ScaleAndCrop);
                 else IconAt(new Rect(thumb.center.x - 26f, thumb.center.y - 26f, 52f, 52f), UseIcon(e.Def.UseKind), new Color(1, 1, 1, .25f));
             }
             // Wirkung immer sichtbar, ob per Symbol oder Porträtfoto.
@@ -150,7 +150,7 @@ namespace LorviNex.Airport
             if (e.OnlineOnly)
             {
                 string txt = OnlineLabel;
-                Badge(thumb.xMax - BadgeWidth(txt, 11) - 10f, thumb.y + 10f, txt, Ws.Blue, clip: true, size: 11);
+                Badge(thumb.xMax - BadgeWidth(txt, 11) - 10f, thumb.y + 10f, txt, Ws.Blue, solid: true, size: 11);
             }
             else if (e.Downloaded)
             {
@@ -163,12 +163,12 @@ namespace LorviNex.Airport
             else if (e.Subscribed)
             {
                 string txt = Loc.Tr("ABONNIERT", "SUBSCRIBED");
-                Badge(thumb.xMax - BadgeWidth(txt, 11) - 10f, thumb.y + 10f, txt, Ws.Green, clip: true, size: 11);
+                Badge(thumb.xMax - BadgeWidth(txt, 11) - 10f, thumb.y + 10f, txt, Ws.Green, solid: true, size: 11);
             }
             else if (e.Mine)
             {
                 string txt = Loc.Tr("DEINS", "YOURS");
-                Badge(thumb.xMax - BadgeWidth(txt, 11) - 10f, thumb.y + 10f, txt, Ws.Accent, clip: true, size: 11);
+                Badge(thumb.xMax - BadgeWidth(txt, 11) - 10f, thumb.y + 10f, txt, Ws.Accent, solid: true, size: 11);
             }
             // The icon mark only appears when a photo takes the picture area; without a photo the
             // icon is already drawn in the centre.
@@ -177,7 +177,7 @@ namespace LorviNex.Airport
                 // Gegenstands-Symbol als kleine Marke im rechten unteren Eck des Fotos.
                 var mark = new Rect(thumb.xMax - 50f, thumb.yMax - 50f, 40f, 40f);
                 Fill(mark, new Color(0, 0, 0, 0.45f), 8f);
-                Image(new Rect(mark.x + 4f, mark.y + 4f, 32f, 32f), icon, scale: ScaleMode.ScaleAndCrop);
+                Image(new Rect(mark.x + 4f, mark.y + 4f, 32f, 32f), icon, mode: ScaleMode.ScaleAndCrop);
             }
             var text = ItemText(e);
             // Herkunft des Items als Marke unten links im Foto.
@@ -229,7 +229,7 @@ namespace LorviNex.Airport
         {
             var c = UseColor(use);
             string text = Upper(ItemDef.UseText(use));
-            var sty = St(F.Body, 11, Color.Lerp(c, Color.white, 0.5f), TextAnchor.MiddleLeft, clip: true);
+            var sty = St(F.Body, 11, Color.Lerp(c, Color.white, 0.5f), TextAnchor.MiddleLeft);
             // The plaque fits its text: measured width plus 34 px for the icon and padding.
             var r = new Rect(x, y, Mathf.Ceil(Measure(sty, text)) + 34f, 22f);
             Fill(r, new Color(0, 0, 0, 0.6f), 11f);
@@ -284,7 +284,7 @@ namespace LorviNex.Airport
             for (int i = 0; i < m.Cats.Count; i++)
             {
                 var k = m.Cats[i];
-                if (FilterHit(sx, sy, sw, m.CatLabels[i], v.Count(k), f.Cat.Contains(k), colour: m.CatColors[i]) == 1)
+                if (FilterHit(sx, sy, sw, m.CatLabels[i], v.Count(k), f.Cat.Contains(k), dot: m.CatColors[i]) == 1)
                     ToggleIn(f, f.Cat, k);
                 sy += 28f;
             }
@@ -293,7 +293,7 @@ namespace LorviNex.Airport
             for (int i = 0; i < m.Keys2.Count; i++)
             {
                 var k = m.Keys2[i];
-                if (FilterHit(sx, sy, sw, m.Labels2[i], v.Count2(k), f.Uses.Contains(k), colour: m.Colors2[i]) == 1)
+                if (FilterHit(sx, sy, sw, m.Labels2[i], v.Count2(k), f.Uses.Contains(k), dot: m.Colors2[i]) == 1)
                     ToggleIn(f, f.Uses, k);
                 sy += 28f;
             }
@@ -342,7 +342,7 @@ namespace LorviNex.Airport
                     subscribedOnly ? Loc.Tr("Noch nichts abonniert", "Nothing subscribed yet") : Loc.Tr("Noch keine eigenen Items", "No custom items yet"),
                     Loc.Tr("Aus deinen 3D-Assets werden Items – mit Wirkung, Haltung und Kategorie.",
                         "Your 3D assets become items – with effect, grip and category."), Loc.Tr("Item erstellen", "Create item"),
-                    () => StartItemEditor(), Loc.Tr("Spiel-Items", "Game items"), () => _page = Page.GameItems);
+                    () => StartItemEditor(null, null), Loc.Tr("Spiel-Items", "Game items"), () => _page = Page.GameItems);
                 else ry += Empty(rx, ry, rw, Icon.Search, Loc.Tr("Nichts gefunden", "Nothing found"), Loc.Tr("Kein Item passt zu Suche und Filtern.", "No item matches the search and filters."),
                     Loc.Tr("Filter zurücksetzen", "Reset filters"), () => { _itemFilter.Clear(); _search = ""; });
             }

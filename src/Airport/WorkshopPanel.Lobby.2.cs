@@ -118,14 +118,14 @@ namespace LorviNex.Airport
 
         /// <summary>Filter des Browsers: dieselben Bausteine wie im Verzeichnis, nur mehrfach wählbar.</summary>
         private bool LbbFiltered => _lbbModes.Count + _lbbLineups.Count + _lbbOrigins.Count
-                                  + _lbbCats.Count > 0 || _lbbPlayerMin > 0 || _lbbSearch.Trim().Length > 0;
+                                  + _lbbCats.Count > 0 || _lbbPlayers > 0 || _lbbSearch.Trim().Length > 0;
 
         private void LbbReset()
         {
             _lbbModes.Clear(); _lbbLineups.Clear(); _lbbOrigins.Clear(); _lbbCats.Clear();
             // The page is reset too, since a narrower filter can leave the old page beyond the
             // last result.
-            _lbbPlayerMin = 0; _lbbSearch = ""; _lbbPage = 0;
+            _lbbPlayers = 0; _lbbSearch = ""; _lbbPage = 0;
         }
 
         /// <summary>Herkunft einer Karte, als stabiler Schlüssel: „mine“, „download“ oder „online“.</summary>

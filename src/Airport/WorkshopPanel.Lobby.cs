@@ -183,7 +183,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         float lineH = Mathf.Max(34, Height(st, b, contentW) + 8);
         IconAt(new Rect(x, y + (lineH - Gap) * 0.5f, Gap, Gap), Icon.Map, col);
         Label(new Rect(x + Gap + 10, y, contentW, lineH), b, st);
-        if (changing && Button(new Rect(x + w - 146, y + (lineH - 32) * 0.5f, 146, 32), Loc.Tr("Karte ändern", "Change map"), Btn.Secondary, Icon.ChevR, tiny: true))
+        if (changing && Button(new Rect(x + w - 146, y + (lineH - 32) * 0.5f, 146, 32), Loc.Tr("Karte ändern", "Change map"), Btn.Secondary, Icon.ChevR))
             Later(OpenLobbyMapPicker);
         return lineH;
     }

@@ -34,7 +34,7 @@ internal sealed partial class WorkshopPanel
                     $"Online as “{TerminalText.Esc(link.Id)}” (rev {link.Rev}), changed locally since.")
                 : Loc.Tr($"Online als „{TerminalText.Esc(link.Id)}“ · Rev {link.Rev} · {(link.Private ? "privat" : "öffentlich")}",
                     $"Online as “{TerminalText.Esc(link.Id)}” · rev {link.Rev} · {(link.Private ? "private" : "public")}");
-        var st = St(F.Body, 13, e.OnlineChanged ? Ws.Red : Ws.Muted, anchor: TextAnchor.UpperLeft, wrap: true);
+        var st = St(F.Body, 13, e.OnlineChanged ? Ws.Red : Ws.Muted, TextAnchor.UpperLeft, wrap: true);
         var hh = Height(st, info, w);
         Label(new Rect(x, y, w, hh), info, st);
         y += hh + 10f;
@@ -48,7 +48,7 @@ internal sealed partial class WorkshopPanel
             // Fortschritt des laufenden Uploads dieser Karte
             var p = running.Progress;
             Label(new Rect(x, y, w, 20), TerminalText.Esc(p.StepText()),
-                St(F.Body, 14, Ws.Text, anchor: TextAnchor.MiddleLeft));
+                St(F.Body, 14, Ws.Text, TextAnchor.MiddleLeft));
             y += 24f;
             var bar = new Rect(x, y, w, 10);
             Fill(bar, Ws.Inset, 5f);
@@ -63,7 +63,7 @@ internal sealed partial class WorkshopPanel
             var extra = TerminalText.Esc(p.DetailText() ?? "");
             if (extra.Length > 0)
             {
-                var sx = St(F.Body, 12, Ws.Muted, anchor: TextAnchor.UpperLeft, wrap: true);
+                var sx = St(F.Body, 12, Ws.Muted, TextAnchor.UpperLeft, wrap: true);
                 var hs = Height(sx, extra, w);
                 Label(new Rect(x, y, w, hs), extra, sx);
                 y += hs + 6f;
@@ -71,7 +71,7 @@ internal sealed partial class WorkshopPanel
             // After Cancel is pressed the button stays disabled with a different label until the
             // job leaves the running state.
             if (Button(new Rect(x, y, w, 34), running.CancelRequested ? Loc.Tr("Wird abgebrochen …", "Canceling …") : Loc.Tr("Abbrechen", "Cancel"),
-                    Btn.Ghost, Icon.Cross, enabled: !running.CancelRequested, font: 14))
+                    Btn.Ghost, Icon.Cross, enabled: !running.CancelRequested, size: 14))
             {
                 MapPublisher.Cancel(running);
             }
@@ -102,13 +102,13 @@ internal sealed partial class WorkshopPanel
             }
             else if (done.Stage == PublishStage.Failed)
             {
-                Say(PublishError(done), warn: true);
+                Say(PublishError(done), error: true);
             }
         }
         if (busy && running.Stage == PublishStage.Failed)
         {
             var eh = TerminalText.Esc(PublishError(running));
-            var st2 = St(F.Body, 13, Ws.Red, anchor: TextAnchor.UpperLeft, wrap: true);
+            var st2 = St(F.Body, 13, Ws.Red, TextAnchor.UpperLeft, wrap: true);
             var he = Height(st2, eh, w);
             Label(new Rect(x, y, w, he), eh, st2);
             y += he + 8f;
@@ -117,7 +117,7 @@ internal sealed partial class WorkshopPanel
         {
             // Only the first three warnings are shown, joined into one line.
             var wmsg = TerminalText.Esc(Loc.Tr("Hinweise: ", "Notes: ") + string.Join(" · ", running.Warnings.Take(3)));
-            var sw = St(F.Body, 12, Ws.Muted, anchor: TextAnchor.UpperLeft, wrap: true);
+            var sw = St(F.Body, 12, Ws.Muted, TextAnchor.UpperLeft, wrap: true);
             var hw = Height(sw, wmsg, w);
             Label(new Rect(x, y, w, hw), wmsg, sw);
             y += hw + 8f;
@@ -139,14 +139,14 @@ internal sealed partial class WorkshopPanel
                 "Private: not in lists or search, only under “My stuff”. Players joining your lobby can still download it.")
             : Loc.Tr("Öffentlich: jeder findet und lädt die Karte im Workshop.",
                 "Public: everyone can find and download the map in the workshop.");
-        var sv = St(F.Body, 12, Ws.Muted, anchor: TextAnchor.UpperLeft, wrap: true);
+        var sv = St(F.Body, 12, Ws.Muted, TextAnchor.UpperLeft, wrap: true);
         var hv = Height(sv, vhint, w);
         Label(new Rect(x, y, w, hv), vhint, sv);
         y += hv + 8f;
 
         var note = Loc.Tr("3D-Modelle werden vorher optimiert (GLB, Texturen verkleinert) – die Dateien im Kartenordner werden dabei ersetzt.",
             "3D models are optimized first (GLB, textures downscaled) – this replaces the files in the map folder.");
-        var sn = St(F.Body, 12, Ws.Muted, anchor: TextAnchor.UpperLeft, wrap: true);
+        var sn = St(F.Body, 12, Ws.Muted, TextAnchor.UpperLeft, wrap: true);
         var hn = Height(sn, note, w);
         Label(new Rect(x, y, w, hn), note, sn);
         y += hn + 8f;
@@ -157,7 +157,7 @@ internal sealed partial class WorkshopPanel
         var chainStatus = ChainStatus(e.Dir);
         if (chainStatus != null)
         {
-            var cs = St(F.Body, 13, Ws.Blue, anchor: TextAnchor.UpperLeft, wrap: true);
+            var cs = St(F.Body, 13, Ws.Blue, TextAnchor.UpperLeft, wrap: true);
             var ch = Height(cs, chainStatus, w);
             Label(new Rect(x, y, w, ch), chainStatus, cs);
             y += ch + 6f;
@@ -171,7 +171,7 @@ internal sealed partial class WorkshopPanel
         // The button is also disabled when the map has a load error, so a map that cannot be read
         // is never sent.
         if (Button(new Rect(x, y, w, 44), primary, link == null || e.OnlineChanged ? Btn.Primary : Btn.Ghost,
-                Icon.Upload, enabled: !depsBusy && e.LoadError == null, font: 15, trigger: true))
+                Icon.Upload, enabled: !depsBusy && e.LoadError == null, size: 15))
         {
             var map = e;
             var meta = new PublishMeta
@@ -185,7 +185,7 @@ internal sealed partial class WorkshopPanel
                 Plugin.Log.LogInfo($"[Forge] Workshop: Veröffentlichen von '{map.Id}' ({meta.Visibility}, Verkleinern={true}) angestoßen.");
                 // Runs only after dependencies are bundled, from the callback; optimize rewrites
                 // model files in the map folder, as the note above says.
-                MapPublisher.Publish(map.Dir, meta, optimize: true, clean: true);
+                MapPublisher.Publish(map.Dir, meta, downscaleTextures: true, optimizeModels: true);
             }));
         }
         y += 52f;
@@ -193,7 +193,7 @@ internal sealed partial class WorkshopPanel
         if (depsBusy && !busy)
         {
             Label(new Rect(x, y, w, Gap), Loc.Tr("Eine andere Karte wird gerade veröffentlicht.", "Another map is being published."),
-                St(F.Body, 12, Ws.Muted, anchor: TextAnchor.MiddleLeft));
+                St(F.Body, 12, Ws.Muted, TextAnchor.MiddleLeft));
             y += 22f;
         }
 
@@ -251,7 +251,7 @@ internal sealed partial class WorkshopPanel
             OpenMapMeta(_map);
         }
         var col = Mathf.Min(760f, w * 0.6f);
-        Label(new Rect(x, y, col, 44), Loc.Tr("ANGABEN BEARBEITEN", "EDIT DETAILS"), St(F.Title, 32, Ws.Text, anchor: TextAnchor.MiddleLeft));
+        Label(new Rect(x, y, col, 44), Loc.Tr("ANGABEN BEARBEITEN", "EDIT DETAILS"), St(F.Title, 32, Ws.Text, TextAnchor.MiddleLeft));
         y += 56f;
         BoxBg("mapmeta", x, y, col, null, 12f);
         var cy = y + 24f;
@@ -259,11 +259,11 @@ internal sealed partial class WorkshopPanel
         cy += 16f;
         // Saving needs a title that is not only whitespace.
         var has = _meta.Title.Trim().Length > 0;
-        if (Button(new Rect(x + 24f, cy, 200f, 44f), Loc.Tr("Speichern", "Save"), Btn.Primary, Icon.Check, enabled: has, font: 15))
+        if (Button(new Rect(x + 24f, cy, 200f, 44f), Loc.Tr("Speichern", "Save"), Btn.Primary, Icon.Check, enabled: has, size: 15))
         {
             Later(() => SaveMapMeta(_map, _meta));
         }
-        if (Button(new Rect(x + 24f + 200f + 12f, cy, 140f, 44f), Loc.Tr("Abbrechen", "Cancel"), Btn.Ghost, font: 14))
+        if (Button(new Rect(x + 24f + 200f + 12f, cy, 140f, 44f), Loc.Tr("Abbrechen", "Cancel"), Btn.Ghost, size: 14))
         {
             _meta = null;
             Back();
@@ -279,7 +279,7 @@ internal sealed partial class WorkshopPanel
         if (pw > 220f)
         {
             Label(new Rect(px, y, pw, 26), Loc.Tr("So erscheint sie im Workshop", "How it shows in the workshop"),
-                St(F.Hand, 18, Ws.Accent, anchor: TextAnchor.MiddleLeft));
+                St(F.Hand, 18, Ws.Accent, TextAnchor.MiddleLeft));
             var preview = new WorkshopLibrary.Entry
             {
                 Id = _map.Id, Title = _meta.Title.Trim().Length > 0 ? _meta.Title.Trim() : _map.Title,
@@ -308,7 +308,7 @@ internal sealed partial class WorkshopPanel
         // content on disk stays as it was.
         if (!MapLoader.TryLoad(e.Dir, out var map, out var errs))
         {
-            Say(errs.Count > 0 ? errs[0] : Loc.Tr("Karte nicht lesbar.", "Can’t read the map."), warn: true);
+            Say(errs.Count > 0 ? errs[0] : Loc.Tr("Karte nicht lesbar.", "Can’t read the map."), error: true);
             return;
         }
         map.Title = d.Title.Trim();

@@ -47,7 +47,7 @@ namespace LorviNex.Airport
             sy += 14f;
             sy += SideHeading(sx, sy, sw, Loc.Tr("Art", "Kind"));
             if (FilterHit(sx, sy, sw, Loc.Tr("Figuren mit Animationen", "Animated characters"), view.N[1], f.Anim == 1, false,
-                color: CategoryColor("Figuren & Tiere")) == 1) ToggleAnim(f, 1);
+                dot: CategoryColor("Figuren & Tiere")) == 1) ToggleAnim(f, 1);
             sy += 28f;
             if (FilterHit(sx, sy, sw, Loc.Tr("Feste Modelle", "Static models"), view.N[2], f.Anim == 2) == 1) ToggleAnim(f, 2);
             sy += 28f;
@@ -65,7 +65,7 @@ namespace LorviNex.Airport
             {
                 var key = side.Keys2[i];
                 if (FilterHit(sx, sy, sw, side.Labels2[i], view.Count2(key), f.Origins.Contains(key), false,
-                    color: side.Colors2[i]) == 1)
+                    dot: side.Colors2[i]) == 1)
                     ToggleIn(f, f.Origins, key);
                 sy += 28f;
             }

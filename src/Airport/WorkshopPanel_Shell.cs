@@ -193,7 +193,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         eventW -= 46f;
         // Compact language toggle next to the close button.
         var localeBtnR = new Rect(eventW - 46f, 19f, 46f, 30f);
-        if (Button(localeBtnR, Loc.Code.ToUpperInvariant(), Btn.Secondary, Icon.None, complex: true, text: 13, truncate: false, sound: false))
+        if (Button(localeBtnR, Loc.Code.ToUpperInvariant(), Btn.Secondary, Icon.None, size: 13))
         {
             Later(() => { Loc.Toggle(); _status = ""; _styles.Clear(); });
         }
