@@ -31,18 +31,21 @@ internal sealed class MenuSignRig : MonoBehaviour
     internal void Init(Camera cam)
     {
         _cam = cam;
-        var canvas = gameObject.AddComponent<Canvas>();
+        // The canvas sits on a child made with a RectTransform from the start.
+        var root = new GameObject("Canvas", typeof(RectTransform));
+        root.transform.SetParent(transform, false);
+        var canvas = root.AddComponent<Canvas>();
         canvas.renderMode = RenderMode.ScreenSpaceCamera;
         canvas.worldCamera = cam;
         // Just in front of the near plane, so the menu's own 3D scene stays behind the sign.
         canvas.planeDistance = cam.nearClipPlane + 0.05f;
         canvas.sortingOrder = 50;
-        var scaler = gameObject.AddComponent<CanvasScaler>();
+        var scaler = root.AddComponent<CanvasScaler>();
         scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
         scaler.referenceResolution = new Vector2(1920f, 1080f);
         scaler.matchWidthOrHeight = 0.5f;
-        gameObject.AddComponent<GraphicRaycaster>();
-        _canvas = (RectTransform)transform;
+        root.AddComponent<GraphicRaycaster>();
+        _canvas = (RectTransform)root.transform;
 
         // The swing pivots at the chains' hooks on the top edge.
         _swing = Rect("Swing", _canvas, new Vector2(0.5f, 1f), Vector2.zero);
