@@ -132,7 +132,7 @@ namespace LorviNex.Tests
         [Fact]
         public void Items_CreatedAndListed()
         {
-            var def = new ItemDef { Title = "Airport Test Rope", Model = "game:Rope" };
+            var def = new ItemDef { Title = "Airport Test Rope", Model = "game:RopeSpool" };
             var e = WorkshopItems.Create(def, null, null, out string error);
             Assert.True(e != null, error);
             WorkshopItems.Reload();
