@@ -334,7 +334,7 @@ namespace LorviNex.Airport
             }
             if (mine.Count > 5)
             {
-                if (Button(new Rect(ax + 20f, ay, aw, 28f), _mapsExpanded ? Loc.Tr("weniger", "fewer") : Loc.Tr("alle " + mine.Count + " Karten", "all " + mine.Count + " maps"), Btn.Ghost, _mapsExpanded ? Icon.ArrowUp : Icon.ArrowDown, true, 12))
+                if (Button(new Rect(ax + 20f, ay, aw, 28f), _mapsExpanded ? Loc.Tr("weniger", "fewer") : Loc.Tr("alle " + mine.Count + " Karten", "all " + mine.Count + " maps"), Btn.Ghost, _mapsExpanded ? Icon.ChevUp : Icon.ChevDown, true, 12))
                     Later(() => _mapsExpanded = !_mapsExpanded);
             }
             // Leaves 34px for the expand button when it is drawn, otherwise only a small gap.

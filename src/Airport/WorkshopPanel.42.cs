@@ -133,8 +133,8 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         {
             Fill(thumbRect, Ws.Studio, 14);
             IconAt(new Rect(thumbRect.center.x - 40, thumbRect.center.y - 40, 80, 80),
-                   r.Kind == "item" ? Icon.Item : r.Kind == "asset" ? Icon.Assets
-                   : r.Kind == "npc" ? Icon.Worker : r.Kind == "biome" ? Icon.Tile : Icon.Map,
+                   r.Kind == "item" ? Icon.Sword : r.Kind == "asset" ? Icon.Cube
+                   : r.Kind == "npc" ? Icon.Person : r.Kind == "biome" ? Icon.Mountain : Icon.Map,
                    new Color(1, 1, 1, 0.22f));
             // The "no preview" label only shows when the entry has no thumbnail at all, not while
             // one is still missing locally.

@@ -49,7 +49,6 @@ internal sealed partial class WorkshopPanel
         Trash, Folder, User, Person, Map, Mountain, Snowcap, Flag, Rotate, Grid, Camera, Flame, Tag, Heart,
         Layers, Wrench, Eye, Home, List, Tiles, Spark, Download, Link, Doc, Sword, Target, Throw,
         Warn, Info, Important, Users, Lock, Send, Copy, Clip, Select, Dot, Drop, Ban, Book, Globe, EyeOff,
-        ArrowUp, ArrowDown, Item, Assets, Worker, Tile,
     }
 
     /// <summary>The three text faces (St packs the value into two bits of its style key).</summary>
