@@ -141,7 +141,7 @@ namespace LorviNex.Bridge
             // the order is: the request's origin, then the def's, then a clone of the asset's own,
             // so later edits do not change the asset.
             var origin = gameId != null
-                ? WorkshopAssets.ForGame(gameId)   // das Spiel selbst
+                ? AssetOrigin.ForGame()   // das Spiel selbst
                 : AssetOrigin.FromJson(p["origin"]) ?? def.Origin ?? asset.Origin?.Clone();
             def.Origin = origin;
             // Creation is refused when the origin check fails, and that includes a null origin if
