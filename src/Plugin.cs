@@ -57,10 +57,35 @@ namespace LorviNex
             Log.LogInfo($"[Forge] {Name} {Version} startet (Awake).");
             // First, so that a click into the console window cannot freeze the rest of the start.
             Net.ConsoleQuickEdit.Apply(Config);
+            // The log file and watchdog come before anything logs through NetDiag.
+            Net.NetDiag.Install(Config, gameObject);
             _harmony = new Harmony(Guid);
             ApplyPlainPatches(_harmony);
             Online.OnlineConfig.Bind(Config);
             gameObject.AddComponent<Online.OnlineRunner>();
+            Launch.LaunchPlan.Bind(Config);
+            Editor.UiPrefs.Bind(Config);
+            Airport.MenuSignPrefs.Bind(Config);
+            Expedition.StageStreamer.Bind(Config);
+            // Boot methods first, then the [PmfPatch] areas.
+            Net.NetBoot.Install(_harmony, gameObject, Config);
+            Net.RoomGuard.Install(Config);
+            Npc.NpcManager.Ensure();
+            Airport.AssetPreload.Install();
+            gameObject.AddComponent<Bridge.EditorBridge>();
+            gameObject.AddComponent<Bridge.Screenshotter>();
+            gameObject.AddComponent<Bridge.DebugMouse>();
+            gameObject.AddComponent<Editor.EditorMode>();
+            gameObject.AddComponent<Airport.WorkshopPanel>();
+            gameObject.AddComponent<Airport.AirportLayout>();
+            gameObject.AddComponent<Launch.LaunchPanel>();
+            gameObject.AddComponent<Export.ExportHotkeys>();
+            gameObject.AddComponent<Build.WorldUi>();
+            gameObject.AddComponent<Generation.EndingWatcher>();
+            gameObject.AddComponent<Generation.SegmentChainWatcher>();
+            gameObject.AddComponent<Generation.SpawnPlacer>();
+            gameObject.AddComponent<Generation.StartSegmentJumper>();
+            gameObject.AddComponent<Generation.StartTitle>();
         }
 
         private static void BindSettings(ConfigFile cfg)
