@@ -320,14 +320,14 @@ public class LightVolume : MonoBehaviour
     private void Update()
     {
         var c = Character.localCharacter;
-        if (c != null) c.data.lightLevel = SamplePosition(c.Center);
+        if (c != null) c.data.lightLevel = SamplePosition(c.Center).a;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public float SamplePosition(Vector3 worldPos)
+    public Color SamplePosition(Vector3 worldPos)
     {
-        if (lightMapData == null) return 1f;
-        return lightMapData.Sample(worldPos);
+        // The light level is the alpha; the colour stays white.
+        return new Color(1f, 1f, 1f, lightMapData == null ? 1f : lightMapData.Sample(worldPos));
     }
 
     /// <summary>The baked grid: textures of slices and where the grid sits.</summary>

@@ -433,18 +433,18 @@ public class MountainProgressHandler : Singleton<MountainProgressHandler>
         var character = Character.localCharacter;
         if (character == null) return;
         foreach (var point in progressPoints)
-            if (!point.Reached) CheckReached(point);
+            if (!point.Reached && CheckReached(point))
+                TriggerReached(point, Array.IndexOf(progressPoints, point) > maxProgressPointReached);
         if (IsAtPeak(character.Center) && progressPoints.Length > 0) CheckAreaAchievement(progressPoints[progressPoints.Length - 1]);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CheckReached(ProgressPoint point)
+    public bool CheckReached(ProgressPoint point)
     {
         var character = Character.localCharacter;
-        if (character == null || point.Reached) return;
+        if (character == null) return false;
         float y = point.transform != null ? point.transform.position.y : point.height;
-        if (character.Center.y >= y && (MapHandler.Instance == null || MapHandler.Instance.currentSegment >= (int)point.segment))
-            TriggerReached(point, Array.IndexOf(progressPoints, point) > maxProgressPointReached);
+        return character.Center.y >= y && (MapHandler.Instance == null || MapHandler.Instance.currentSegment >= (int)point.segment);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
