@@ -17,14 +17,20 @@ namespace LorviNex.Tests
         private readonly GameFixture _game;
         public TeamsTests(GameFixture game) { _game = game; }
 
-        /// <summary>An offline room of this add-on in the given phase and run.</summary>
+        /// <summary>
+        /// An offline room of this add-on in the given phase and run: the room properties are written
+        /// only in a session of this add-on, so a solo start from the title makes the room.
+        /// </summary>
         private void Room(SessionPhase phase, int run, double t0 = 0d)
         {
-            if (!PhotonNetwork.InRoom)
+            if (!ForgeSession.Active || !PhotonNetwork.InRoom)
             {
-                PhotonNetwork.OfflineMode = true;
-                PhotonNetwork.CreateRoom("teams-test");
-                _game.Frames(3);
+                if (PhotonNetwork.InRoom) MapResolver.LeaveRoomNow("Test: zurück zum Titel.");
+                for (int i = 0; i < 600 && (PhotonNetwork.InRoom || ForgeSession.Pending
+                         || UnityEngine.Object.FindAnyObjectByType<MainMenu>() == null); i++) _game.Frames(1);
+                Assert.True(ForgeSession.StartSolo(out string error), error);
+                for (int i = 0; i < 600 && (ForgeSession.Pending || !PhotonNetwork.InRoom); i++) _game.Frames(1);
+                Assert.True(ForgeSession.Active && PhotonNetwork.InRoom, "no solo session");
             }
             var props = new Hashtable { { "pmf.v", 1 }, { "pmf.state", (byte)phase }, { "pmf.run", run } };
             props["pmf.t0"] = t0 > 0d ? t0 : null;
@@ -58,6 +64,10 @@ namespace LorviNex.Tests
         [Fact]
         public void StartCountdown_MatchStartsCountdownAfterRelease()
         {
+            // The second release lies Seconds + 1 s back, and a start time must be above zero; offline,
+            // Photon's clock counts from the start of the process, so it has to be past that first.
+            double wait = StartCountdown.Seconds + 1.5d - PhotonNetwork.Time;
+            if (wait > 0d) System.Threading.Thread.Sleep(System.TimeSpan.FromSeconds(wait));
             double now = PhotonNetwork.Time;
             Room(SessionPhase.Running, 7, now);
             Assert.Equal(now + StartCountdown.Seconds, StartCountdown.MatchT0(SessionState.Room), 3);
