@@ -44,12 +44,16 @@ public class AirportCheckInKiosk : MonoBehaviourPun, IInteractibleConstant
         if (PhotonNetwork.IsMasterClient || PhotonNetwork.OfflineMode) LoadIslandMaster(ascent);
     }
 
-    /// <summary>The master picks the next level and tells everyone to fly there.</summary>
+    /// <summary>
+    /// The master picks the next level and tells everyone to fly there: the day's level when the
+    /// service knows one (or a debug offset names one), else the island scene.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LoadIslandMaster(int ascent)
     {
         var levels = GameHandler.GetService<NextLevelService>();
-        string sceneName = SingletonAsset<MapBaker>.Instance.GetLevel(levels.NextLevelIndexOrFallback + NextLevelService.debugLevelIndexOffset);
+        string sceneName = levels.NextLevelIndex < 0 && NextLevelService.debugLevelIndexOffset == 0 ? GameFlow.IslandScene
+            : SingletonAsset<MapBaker>.Instance.GetLevel(levels.NextLevelIndexOrFallback + NextLevelService.debugLevelIndexOffset);
         photonView.RPC(nameof(BeginIslandLoadRPC), RpcTarget.All, sceneName, ascent);
     }
 
