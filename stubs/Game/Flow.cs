@@ -489,11 +489,13 @@ public abstract class ConnectionState
 
 public class DefaultConnectionState : ConnectionState { }
 
+/// <summary>Leaving the game: disconnects and goes back to the title scene.</summary>
 public class DisconnectingState : ConnectionState
 {
     public override void Enter()
     {
         if (PhotonNetwork.IsConnected || PhotonNetwork.OfflineMode) PhotonNetwork.Disconnect();
+        SceneManager.LoadScene(GameFlow.TitleScene);
     }
 }
 
