@@ -66,8 +66,11 @@ namespace LorviNex.Tests
         {
             // The second release lies Seconds + 1 s back, and a start time must be above zero; offline,
             // Photon's clock counts from the start of the process, so it has to be past that first.
-            double wait = StartCountdown.Seconds + 1.5d - PhotonNetwork.Time;
-            if (wait > 0d) System.Threading.Thread.Sleep(System.TimeSpan.FromSeconds(wait));
+            while (PhotonNetwork.Time < StartCountdown.Seconds + 1.5d)
+            {
+                _game.Frames(1);
+                System.Threading.Thread.Sleep(10);
+            }
             double now = PhotonNetwork.Time;
             Room(SessionPhase.Running, 7, now);
             Assert.Equal(now + StartCountdown.Seconds, StartCountdown.MatchT0(SessionState.Room), 3);
