@@ -611,7 +611,7 @@ public class PersistentPlayerData
     public CharacterCustomizationData customizationData = new CharacterCustomizationData();
 }
 
-/// <summary>The list of level scenes a flight can go to.</summary>
+/// <summary>The levels: one scene and one day's biomes each, and the scene a flight goes to.</summary>
 public class MapBaker : SingletonAsset<MapBaker>
 {
     /// <summary>The biomes chosen for one day's level.</summary>
@@ -638,13 +638,11 @@ public class MapBaker : SingletonAsset<MapBaker>
         }
     }
 
-    /// <summary>The scene name of level index (wrapping around the list).</summary>
-    public string GetLevel(int index)
-    {
-        if (ScenePaths.Length == 0) return GameFlow.IslandScene;
-        int i = ((index % ScenePaths.Length) + ScenePaths.Length) % ScenePaths.Length;
-        return System.IO.Path.GetFileNameWithoutExtension(ScenePaths[i]);
-    }
+    /// <summary>
+    /// The scene a flight to level index goes to: the island, which every level is played in (the
+    /// level's own Level_N scene comes with its bundle, see MapBundleService).
+    /// </summary>
+    public string GetLevel(int index) => GameFlow.IslandScene;
 }
 
 /// <summary>The ascent (difficulty) chosen at the kiosk and its rules.</summary>
