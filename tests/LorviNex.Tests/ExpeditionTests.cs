@@ -20,7 +20,7 @@ namespace LorviNex.Tests
             string dir = Path.Combine(EditorSession.MapsRoot(), id);
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "map.json"),
-                "{ \"format\": \"peakmap/1\", \"id\": \"" + id + "\", \"title\": \"" + id + "\", \"props\": [ { \"prefab\": \"prim:cube\", \"pos\": [ 0, 5, 0 ] } ] }");
+                "{ \"format\": \"peakmap/1\", \"id\": \"" + id + "\", \"title\": \"" + id + "\", \"kind\": \"biome\", \"biome\": { \"size\": \"M\" }, \"props\": [ { \"prefab\": \"prim:cube\", \"pos\": [ 0, 5, 0 ] } ] }");
         }
 
         [Fact]
