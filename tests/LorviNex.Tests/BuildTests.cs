@@ -109,7 +109,11 @@ namespace LorviNex.Tests
         {
             var output = Themes.CityBlock(new Vector3(0, 0, 0), 0, 2, 2, 20, 6, 7, true, 0.5f);
             Assert.NotEmpty(output.Terrain);
-            Assert.True(output.Bounds.size.x > 20f);
+            // The test game has no city kit: its buildings are named as missing, not placed, and
+            // the bounds hold only what was placed (the floor's centre).
+            Assert.Empty(output.Props);
+            Assert.Contains(output.Missing, m => m.StartsWith("asset:city/"));
+            Assert.Equal(0f, output.Bounds.size.x);
         }
 
         [Fact]
