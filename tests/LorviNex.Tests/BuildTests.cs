@@ -55,19 +55,27 @@ namespace LorviNex.Tests
                     ["effects"] = new JArray(new JObject { ["kind"] = "cold", ["amount"] = 0.01 }) }),
         };
 
-        /// <summary>Writes the map, flies to the island and waits until the build is through.</summary>
+        /// <summary>
+        /// Writes the map into the maps folder, flies to the island with it as the configured map
+        /// and waits until the build is through; the setting is put back for the tests after.
+        /// </summary>
         private Transform Island(JObject map)
         {
-            string dir = Path.Combine(_game.Root, "maps-" + map.Value<string>("id"));
+            string dir = Path.Combine(DataPaths.Maps, map.Value<string>("id"));
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "map.json"), map.ToString());
+            string before = Plugin.MapFile.Value;
             Plugin.MapFile.Value = dir;
-            GameFlow.StartSolo();
-            _game.Frames(30);
-            Assert.True(GameFlow.FlyFromAirport(), "no check-in kiosk at the airport");
-            for (int i = 0; i < 600 && (SceneManager.GetActiveScene().name != GameFlow.IslandScene
-                     || RuntimeGenerator.ActiveMap?.Id != map.Value<string>("id") || ForgeLoad.Busy); i++)
-                _game.Frames(1);
+            try
+            {
+                GameFlow.StartSolo();
+                _game.Frames(30);
+                Assert.True(GameFlow.FlyFromAirport(), "no check-in kiosk at the airport");
+                for (int i = 0; i < 600 && (SceneManager.GetActiveScene().name != GameFlow.IslandScene
+                         || RuntimeGenerator.ActiveMap?.Id != map.Value<string>("id") || ForgeLoad.Busy); i++)
+                    _game.Frames(1);
+            }
+            finally { Plugin.MapFile.Value = before; }
             Assert.Equal(map.Value<string>("id"), RuntimeGenerator.ActiveMap?.Id);
             Transform root = MapBuilder.FindRoot(Singleton<MapHandler>.Instance);
             Assert.NotNull(root);
