@@ -186,12 +186,17 @@ namespace LorviNex.Tests
         }
 
         [Fact]
-        public void PlayHere_LeavesTheEditorAtTheSpot()
+        public void PlayHere_WithoutGroundStaysInTheEditorAndSaysWhy()
         {
             NewMapWithTwoCubes();
             Call("editor.enter");
+            // The stand-in's physics queries find nothing, so no spot has ground to stand on.
+            EditorSession.Status = "";
             EditorMode.Instance.PlayHere(Character.localCharacter.Center);
             _game.Frames(5);
+            Assert.True(EditorMode.Active);
+            Assert.NotEmpty(EditorSession.Status);
+            Call("editor.leave");
             Assert.False(EditorMode.Active);
         }
     }
