@@ -195,7 +195,7 @@ namespace Photon.Pun
                 Debug.LogWarning("ConnectUsingSettings() disabled the offline mode. No longer offline.");
             }
             ConnectMethod = ConnectMethod.ConnectToBest;
-            if (!string.IsNullOrEmpty(appSettings.AppVersion)) NetworkingClient.AppVersion = appSettings.AppVersion;
+            if (!string.IsNullOrEmpty(appSettings.AppVersion)) GameVersion = appSettings.AppVersion;
             else if (string.IsNullOrEmpty(NetworkingClient.AppVersion)) GameVersion = "1";
             var copy = appSettings.CopyTo(new AppSettings());
             copy.AppVersion = NetworkingClient.AppVersion;
