@@ -684,6 +684,8 @@ namespace Photon.Realtime
                     }
                     CurrentLobby = null;
                     State = ClientState.Disconnected;
+                    // A disconnect from a room leaves it: the room's callbacks hear of it first.
+                    if (wasInRoom) MatchMakingCallbackTargets.OnLeftRoom();
                     ConnectionCallbackTargets.OnDisconnected(DisconnectedCause);
                     break;
             }
