@@ -291,7 +291,7 @@ public class LightVolume : MonoBehaviour
 {
     public static LightVolume instance;
 
-    public LightMapData lightMapData;
+    public LightMapData lightMapData = new LightMapData();
     public float raySpacing = 4f;
     public float brightness = 1f;
     public float ambienceStrength = 1f;
