@@ -50,17 +50,7 @@ internal sealed partial class WorkshopPanel
             string s = Loc.Tr("DEINS", "YOURS");
             Badge(thumb.xMax - BadgeWidth(s, 11) - 10f, thumb.y + 10f, s, Ws.Accent, true, 11);
         }
-        float cy = thumb.yMax + 10f;
-        Label(new Rect(r.x + 14f, cy, r.width - 28f, 22f), text.Title, St(F.Body, 15, Ws.Text, TextAnchor.MiddleLeft));
-        cy += 23f;
-        Label(new Rect(r.x + 14f, cy, r.width - 28f, Gap), text.Byline, St(F.Body, 12, CardMeta, TextAnchor.MiddleLeft));
-        cy += 24f;
-        float px = r.x + 14f;
-        float barEnd = px + Stars(px, cy + 1f, e.Average, 13f, e.VoteCount > 0);
-        barEnd += DownloadStat(barEnd + 6f, cy, e.Remote);
-        Label(new Rect(barEnd, cy - 2f, r.width - 28f - (barEnd - px), Gap), text.Summary,
-            St(F.Body, 11, CardMeta, TextAnchor.MiddleRight));
-        if (hot) Stroke(r, new Color(Ws.Accent.r, Ws.Accent.g, Ws.Accent.b, 0.65f), 1.5f, 12f);
+        CardFooter(r, thumb, hot, text.Title, text.Byline, text.Summary, e.Average, e.VoteCount, e.Remote);
         if (clickable && Click(hit))
         {
             if (click != null) Later(click);
@@ -129,17 +119,7 @@ internal sealed partial class WorkshopPanel
             Badge(thumb.xMax - BadgeWidth(s, 11) - 10f, thumb.y + 10f, s, Ws.Accent, true, 11);
         }
         OriginPlaque(thumb.x + 10f, thumb.yMax - 30f, a.OriginOk, text.OriginKind);
-        float cy = thumb.yMax + 10f;
-        Label(new Rect(r.x + 14f, cy, r.width - 28f, 22f), text.Title, St(F.Body, 15, Ws.Text, TextAnchor.MiddleLeft));
-        cy += 23f;
-        Label(new Rect(r.x + 14f, cy, r.width - 28f, Gap), text.Byline, St(F.Body, 12, CardMeta, TextAnchor.MiddleLeft));
-        cy += 24f;
-        float px = r.x + 14f;
-        float barEnd = px + Stars(px, cy + 1f, a.Average, 13f, a.VoteCount > 0);
-        barEnd += DownloadStat(barEnd + 6f, cy, a.Remote);
-        Label(new Rect(barEnd, cy - 2f, r.width - 28f - (barEnd - px), Gap), text.Summary,
-            St(F.Body, 11, CardMeta, TextAnchor.MiddleRight));
-        if (hot) Stroke(r, new Color(Ws.Accent.r, Ws.Accent.g, Ws.Accent.b, 0.65f), 1.5f, 12f);
+        CardFooter(r, thumb, hot, text.Title, text.Byline, text.Summary, a.Average, a.VoteCount, a.Remote);
         if (Click(hit)) OpenAsset(a);
     }
 
@@ -214,6 +194,24 @@ internal sealed partial class WorkshopPanel
     }
 
     /// <summary>Download-Zahl eines Online-Eintrags (Symbol und kurze Zahl). Gibt die Breite samt Abstand zurück, 0 ohne Downloads.</summary>
+    /// <summary>The lower part of a catalogue card: title, byline, stars, downloads and summary, and
+    /// the hover outline.</summary>
+    private void CardFooter(Rect r, Rect thumb, bool hot, string title, string byline, string summary,
+                            float average, int votes, OnlineCatalog.Remote remote)
+    {
+        float cy = thumb.yMax + 10f;
+        Label(new Rect(r.x + 14f, cy, r.width - 28f, 22f), title, St(F.Body, 15, Ws.Text, TextAnchor.MiddleLeft));
+        cy += 23f;
+        Label(new Rect(r.x + 14f, cy, r.width - 28f, Gap), byline, St(F.Body, 12, CardMeta, TextAnchor.MiddleLeft));
+        cy += 24f;
+        float px = r.x + 14f;
+        float barEnd = px + Stars(px, cy + 1f, average, 13f, votes > 0);
+        barEnd += DownloadStat(barEnd + 6f, cy, remote);
+        Label(new Rect(barEnd, cy - 2f, r.width - 28f - (barEnd - px), Gap), summary,
+            St(F.Body, 11, CardMeta, TextAnchor.MiddleRight));
+        if (hot) Stroke(r, new Color(Ws.Accent.r, Ws.Accent.g, Ws.Accent.b, 0.65f), 1.5f, 12f);
+    }
+
     private float DownloadStat(float x, float y, OnlineCatalog.Remote r)
     {
         if (r == null || r.Downloads <= 0) return 0f;
