@@ -68,6 +68,26 @@ public static class GameFlow
         return true;
     }
 
+    static GameObject[] _campPrefabs;
+
+    /// <summary>The campfire and the scout statue of a camp, as inactive prefabs kept across scenes.</summary>
+    static GameObject[] CampPrefabs()
+    {
+        if (_campPrefabs != null) return _campPrefabs;
+        var root = new GameObject("CampPrefabs");
+        root.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(root);
+        var fire = Make("Campfire", root.transform);
+        fire.AddComponent<BoxCollider>();
+        fire.AddComponent<PhotonView>();
+        fire.AddComponent<Campfire>();
+        var statue = Make("RespawnChest", root.transform);
+        statue.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
+        statue.AddComponent<PhotonView>();
+        statue.AddComponent<RespawnChest>();
+        return _campPrefabs = new[] { fire, statue };
+    }
+
     // ---- scenes ----
 
     static GameObject Make(string name, Transform parent = null, Vector3 position = default)
@@ -174,11 +194,14 @@ public static class GameFlow
         var kinds = (Segment[])Enum.GetValues(typeof(Segment));
         var segments = new List<MapHandler.MapSegment>();
         var biomes = new List<Biome.BiomeType>();
+        // The segments sit in the level's four biome groups Map/Biome_1 … Biome_4 (the last holds the rest).
+        var groups = new Transform[4];
+        for (int b = 0; b < groups.Length; b++) groups[b] = Make("Biome_" + (b + 1), root).transform;
         for (int i = 0; i < kinds.Length; i++)
         {
             var kind = kinds[i];
             float z = i * 200f;
-            var parent = Make(kind.ToString(), root, new Vector3(0f, i * 100f, z));
+            var parent = Make(kind.ToString(), groups[Math.Min(i, groups.Length - 1)], new Vector3(0f, i * 100f, z));
             var segment = new MapHandler.MapSegment
             {
                 _segmentParent = parent,
@@ -215,6 +238,10 @@ public static class GameFlow
         }
         map.segments = segments.ToArray();
         map.biomes = biomes;
+        // The camp pieces as prefabs, carried by a step on the beach that places none of them itself.
+        var kit = Make("CampKit", segments[0].segmentParent.transform).AddComponent<PropSpawner>();
+        kit.nrOfSpawns = 0;
+        kit.props = CampPrefabs();
 
         var beach = segments[0].segmentParent.transform;
         var statue = Make("ScoutStatue", beach, new Vector3(3f, 0f, 3f));
