@@ -206,10 +206,14 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
         currentWaitTime = 0f;
     }
 
-    /// <summary>Waits until the fog has reached its current size.</summary>
+    /// <summary>The fog catches up: the sphere closes in on the fog's current size, then this returns.</summary>
     public IEnumerator WaitForFogCatchUp()
     {
-        while (sphere != null && Mathf.Abs(sphere.currentSize - currentSize) > 0.01f) yield return null;
+        while (sphere != null && Mathf.Abs(sphere.currentSize - currentSize) > 0.01f)
+        {
+            sphere.currentSize = Mathf.MoveTowards(sphere.currentSize, currentSize, 200f * Time.deltaTime);
+            yield return null;
+        }
     }
 
     /// <summary>Waits until the next segment is revealed (the fog moved on).</summary>

@@ -82,6 +82,8 @@ namespace Peak.Network.NetCode
 
             public override void OnJoinedRoom()
             {
+                // Only the room this host made goes on to the airport; later rooms are others' starts.
+                if (!_creating) return;
                 _creating = false;
                 if (!PhotonNetwork.IsMasterClient) return;
                 GameHandler.GetService<SteamLobbyHandler>().SetLobbyData();
