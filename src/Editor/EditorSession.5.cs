@@ -344,9 +344,9 @@ internal static partial class EditorSession {
         if (!string.IsNullOrWhiteSpace(hint) && Directory.Exists(hint) && !File.Exists(Path.Combine(hint, "map.json"))) return hint;
         if (!string.IsNullOrWhiteSpace(MapDir)) {
             string? parent = Path.GetDirectoryName(MapDir.TrimEnd('\\', '/'));
-            // When the current map sits inside a "_net" folder or a mod root, the folder one level
-            // above that is used as the maps root.
-            if (parent is not null && (string.Equals(Path.GetFileName(parent), "_net", StringComparison.OrdinalIgnoreCase) || Online.ModInspect.IsModRoot(parent)))
+            // When the current map sits inside a "_net" or "_exp" folder or a mod root, the folder
+            // one level above that is used as the maps root.
+            if (parent is not null && (string.Equals(Path.GetFileName(parent), "_net", StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetFileName(parent), Expedition.ExpeditionComposer.ComposedRoot, StringComparison.OrdinalIgnoreCase) || Online.ModInspect.IsModRoot(parent)))
                 return Path.GetDirectoryName(parent) ?? parent;
             return parent!;
         }
