@@ -124,6 +124,7 @@ public static class GameFlow
         EnsurePersistent();
         var ground = Make("Ground", root, new Vector3(spawn.x, spawn.y - 1.5f, spawn.z));
         ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
+        ground.layer = LayerMask.NameToLayer("Terrain");
         Make("GUIManager", root).AddComponent<GUIManager>();
         Make("MainCamera", root).AddComponent<MainCameraMovement>();
         Make("Interaction", root).AddComponent<Interaction>();

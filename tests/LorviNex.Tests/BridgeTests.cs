@@ -229,7 +229,7 @@ namespace LorviNex.Tests
             }
         }
 
-        [Fact(Skip = "Open (issue 14): the heightfield export needs raycast hits, and the engine stand-in's physics finds none.")]
+        [Fact]
         public void Exports_WriteTheirFiles()
         {
             EnsureLevel();
@@ -237,11 +237,13 @@ namespace LorviNex.Tests
             string full = MapExporter.Export(ExportLevel.Full);
             string height = TerrainProbe.ExportSurface();
             string landmarks = LandmarkExporter.Export();
-            Pump(() => File.Exists(gameplay) && File.Exists(full), 30);
+            Pump(() => new[] { gameplay, full, height, landmarks }.All(File.Exists), 30);
             Assert.Contains("\"spawners\"", File.ReadAllText(gameplay));
             Assert.Contains("\"objects\"", File.ReadAllText(full));
             Assert.Equal("island_heightfield.json", Path.GetFileName(height));
-            Assert.Contains("peakheightfield/1", File.ReadAllText(height));
+            var field = JObject.Parse(File.ReadAllText(height));
+            Assert.Equal("peakheightfield/1", (string)field["format"]);
+            Assert.InRange((int)field["holes"], 0, (int)field["size"][0] * (int)field["size"][1] - 1);
             Assert.Contains("peaklandmarks/1", File.ReadAllText(landmarks));
         }
     }

@@ -186,18 +186,18 @@ namespace LorviNex.Tests
         }
 
         [Fact]
-        public void PlayHere_WithoutGroundStaysInTheEditorAndSaysWhy()
+        public void PlayHere_LeavesTheEditorAndDropsThePlayerOnTheGroundBelowTheSpot()
         {
             NewMapWithTwoCubes();
             Call("editor.enter");
-            // The stand-in's physics queries find nothing, so no spot has ground to stand on.
-            EditorSession.Status = "";
-            EditorMode.Instance.PlayHere(Character.localCharacter.Center);
+            Vector3 spot = Character.localCharacter.Center + new Vector3(3f, 5f, 2f);
+            var result = Call("editor.playHere", new JObject { ["pos"] = new JArray(spot.x, spot.y, spot.z) });
+            Assert.False((bool)result["editor"]);
             _game.Frames(5);
-            Assert.True(EditorMode.Active);
-            Assert.NotEmpty(EditorSession.Status);
-            Call("editor.leave");
-            Assert.False(EditorMode.Active);
+            Assert.True(Physics.Raycast(spot, Vector3.down, out RaycastHit ground, 300f, EditorTools.GroundMask));
+            Assert.Equal(ground.point.y + 0.1f, PlaytestGuard.LastPlayTarget.Value.y, 2);
+            Assert.Equal(spot.x, Character.localCharacter.Center.x, 1);
+            Assert.Equal(spot.z, Character.localCharacter.Center.z, 1);
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the engine's colliders, rigidbodies, joints, collisions and physics materials: every
-// value is held; collider bounds and closest points come from the shapes and their transforms.
+// value is held; collider bounds, closest points and ray entries come from the shapes and their transforms.
 // There is no simulation (see Physics), so no collision is ever reported.
 using System;
 using System.Collections.Generic;
@@ -89,11 +89,57 @@ namespace UnityEngine
             return localToWorld.MultiplyPoint3x4(q);
         }
 
-        /// <summary>The physics world holds no shapes, so a ray never hits a collider.</summary>
+        /// <summary>A ray against this collider alone.</summary>
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            return false;
+            return enabled && gameObject.activeInHierarchy && ray.direction.sqrMagnitude > 0f
+                && Intersect(ray.origin, ray.direction.normalized, maxDistance, out hitInfo);
+        }
+
+        /// <summary>
+        /// Where a ray (unit direction) first enters the shape within maxDistance. A ray that starts
+        /// inside a solid shape does not hit it. Here the shape is its box, in its own space.
+        /// </summary>
+        internal virtual bool Intersect(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            Bounds? local = LocalShape();
+            if (local == null) return false;
+            Matrix4x4 toLocal = transform.localToWorldMatrix.inverse;
+            if (!Slabs(toLocal.MultiplyPoint3x4(origin), toLocal.MultiplyVector(dir), local.Value, out float enter, out _, out Vector3 face)
+                || enter < 0f || enter > maxDistance) return false;
+            hit = Hit(origin + dir * enter, toLocal.transpose.MultiplyVector(face).normalized, enter);
+            return true;
+        }
+
+        internal RaycastHit Hit(Vector3 point, Vector3 normal, float distance) =>
+            new RaycastHit { m_Point = point, m_Normal = normal, m_Distance = distance, m_Collider = this };
+
+        /// <summary>
+        /// The span of the line o + t·d inside the box (t may be negative), and the face it enters by.
+        /// The ray parameter stays the world distance, because the space change is linear.
+        /// </summary>
+        internal static bool Slabs(Vector3 o, Vector3 d, Bounds box, out float enter, out float exit, out Vector3 face)
+        {
+            enter = float.NegativeInfinity;
+            exit = float.PositiveInfinity;
+            face = Vector3.zero;
+            Vector3 min = box.min, max = box.max;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(d[i]) < 1e-9f)
+                {
+                    if (o[i] < min[i] || o[i] > max[i]) return false;
+                    continue;
+                }
+                float near = (min[i] - o[i]) / d[i], far = (max[i] - o[i]) / d[i];
+                float side = -1f;
+                if (near > far) { (near, far) = (far, near); side = 1f; }
+                if (near > enter) { enter = near; face = Vector3.zero; face[i] = side; }
+                exit = Math.Min(exit, far);
+            }
+            return enter <= exit && exit >= 0f;
         }
     }
 
@@ -117,6 +163,22 @@ namespace UnityEngine
             float r = radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
             Vector3 d = point - c;
             return d.magnitude <= r ? point : c + d.normalized * r;
+        }
+
+        internal override bool Intersect(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            Matrix4x4 toWorld = transform.localToWorldMatrix;
+            Vector3 c = toWorld.MultiplyPoint3x4(center), s = toWorld.lossyScale;
+            float r = radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
+            Vector3 oc = origin - c;
+            float b = Vector3.Dot(oc, dir), q = oc.sqrMagnitude - r * r;
+            if (q < 0f || b > 0f || b * b - q < 0f) return false;
+            float t = -b - (float)Math.Sqrt(b * b - q);
+            if (t > maxDistance) return false;
+            Vector3 p = origin + dir * t;
+            hit = Hit(p, (p - c).normalized, t);
+            return true;
         }
     }
 
@@ -158,10 +220,68 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
+        private Mesh m_Mesh;
+        private Vector3[] m_Cooked = Array.Empty<Vector3>();
+        private int[] m_CookedTriangles = Array.Empty<int>();
+
+        /// <summary>The mesh; its triangles are taken (cooked) when it is set, as later edits are not seen.</summary>
+        public Mesh sharedMesh
+        {
+            get => m_Mesh;
+            set
+            {
+                m_Mesh = value;
+                m_Cooked = value != null ? value.vertices : Array.Empty<Vector3>();
+                m_CookedTriangles = value != null ? value.triangles : Array.Empty<int>();
+            }
+        }
         public bool convex { get; set; }
         public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.EnableMeshCleaning | MeshColliderCookingOptions.WeldColocatedVertices | MeshColliderCookingOptions.UseFastMidphase;
         internal override Bounds? LocalShape() => sharedMesh != null ? sharedMesh.bounds : (Bounds?)null;
+
+        /// <summary>A convex mesh is hit as its box; otherwise the nearest front face (back faces when asked).</summary>
+        internal override bool Intersect(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            if (convex) return base.Intersect(origin, dir, maxDistance, out hit);
+            Bounds? local = LocalShape();
+            if (local == null) return false;
+            Matrix4x4 toLocal = transform.localToWorldMatrix.inverse;
+            Vector3 o = toLocal.MultiplyPoint3x4(origin), d = toLocal.MultiplyVector(dir);
+            Bounds box = local.Value;
+            box.Expand(1e-3f);
+            if (!Slabs(o, d, box, out float enter, out _, out _) || enter > maxDistance) return false;
+            float best = maxDistance;
+            Vector3 bestNormal = Vector3.zero;
+            bool found = false;
+            Vector3[] v = m_Cooked;
+            int[] tri = m_CookedTriangles;
+            for (int i = 0; i + 2 < tri.Length; i += 3)
+            {
+                Vector3 a = v[tri[i]], e1 = v[tri[i + 1]] - a, e2 = v[tri[i + 2]] - a;
+                Vector3 n = Vector3.Cross(e1, e2);
+                float facing = Vector3.Dot(n, d);
+                if (facing >= 0f && !Physics.queriesHitBackfaces) continue;
+                // Möller–Trumbore: t along the ray, (u, w) inside the triangle.
+                Vector3 p = Vector3.Cross(d, e2);
+                float det = Vector3.Dot(e1, p);
+                if (Math.Abs(det) < 1e-12f) continue;
+                Vector3 s = o - a;
+                float u = Vector3.Dot(s, p) / det;
+                if (u < 0f || u > 1f) continue;
+                Vector3 qv = Vector3.Cross(s, e1);
+                float w = Vector3.Dot(d, qv) / det;
+                if (w < 0f || u + w > 1f) continue;
+                float t = Vector3.Dot(e2, qv) / det;
+                if (t < 0f || t > best) continue;
+                best = t;
+                bestNormal = n;
+                found = true;
+            }
+            if (!found) return false;
+            hit = Hit(origin + dir * best, toLocal.transpose.MultiplyVector(bestNormal).normalized, best);
+            return true;
+        }
     }
 
     public sealed class ArticulationBody : Behaviour { }
