@@ -114,7 +114,7 @@ namespace UnityEngine
         }
 
         internal RaycastHit Hit(Vector3 point, Vector3 normal, float distance) =>
-            new RaycastHit { m_Point = point, m_Normal = normal, m_Distance = distance, m_Collider = this };
+            new RaycastHit { m_Point = point, m_Normal = normal, m_Distance = distance, m_ColliderID = GetInstanceID() };
 
         /// <summary>
         /// The span of the line o + t·d inside the box (t may be negative), and the face it enters by.

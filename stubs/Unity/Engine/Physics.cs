@@ -1,7 +1,7 @@
 // Stand-in for the engine's physics queries: rays, line casts and sphere overlaps are tested against
 // the live colliders' own shapes (boxes, spheres, mesh triangles; a capsule or convex mesh as its box),
-// with layer masks and triggers; swept shapes, other overlaps and batches find nothing and nothing is
-// simulated; settings are held. Closest points are computed from the collider shapes themselves.
+// with layer masks and triggers, batched rays too; swept shapes, other overlaps and other batches find
+// nothing, and nothing is simulated; settings are held. Closest points are computed from the collider shapes themselves.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,7 +19,7 @@ namespace UnityEngine
         internal Vector3 m_Point;
         internal Vector3 m_Normal;
         internal float m_Distance;
-        internal Collider m_Collider;
+        internal int m_ColliderID;   // an id, not a reference: the hit stays plain data (batches read it by pointer)
 
         public Vector3 point { get => m_Point; set => m_Point = value; }
         public Vector3 normal { get => m_Normal; set => m_Normal = value; }
@@ -29,10 +29,10 @@ namespace UnityEngine
         public Vector2 textureCoord => Vector2.zero;
         public Vector2 textureCoord2 => Vector2.zero;
         public Vector2 lightmapCoord => Vector2.zero;
-        public Collider collider => m_Collider;
-        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public Transform transform => m_Collider != null ? (m_Collider.attachedRigidbody != null ? m_Collider.attachedRigidbody.transform : m_Collider.transform) : null;
+        public Collider collider => m_ColliderID != 0 ? Object.FromInstanceID(m_ColliderID) as Collider : null;
+        public int colliderInstanceID => m_ColliderID;
+        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
+        public Transform transform => collider != null ? (collider.attachedRigidbody != null ? collider.attachedRigidbody.transform : collider.transform) : null;
     }
 
     public static class Physics
@@ -326,7 +326,7 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
     }
 
-    // Batched queries: run at once when scheduled; every result slot reads as "no hit".
+    // Batched queries: rays run at once when scheduled; the other batches leave every slot as "no hit".
     internal static class Batch
     {
         internal static JobHandle Clear<T>(NativeArray<T> results) where T : struct
@@ -360,8 +360,19 @@ namespace UnityEngine
         public QueryParameters queryParameters;
         public PhysicsScene physicsScene { get; set; }
 
-        public static JobHandle ScheduleBatch(NativeArray<RaycastCommand> commands, NativeArray<RaycastHit> results, int minCommandsPerJob, int maxHits, JobHandle dependsOn = default) => Batch.Clear(results);
-        public static JobHandle ScheduleBatch(NativeArray<RaycastCommand> commands, NativeArray<RaycastHit> results, int minCommandsPerJob, JobHandle dependsOn = default) => Batch.Clear(results);
+        /// <summary>Runs every ray at once; command i owns maxHits slots from i·maxHits, unused ones left empty.</summary>
+        public static JobHandle ScheduleBatch(NativeArray<RaycastCommand> commands, NativeArray<RaycastHit> results, int minCommandsPerJob, int maxHits, JobHandle dependsOn = default)
+        {
+            var buffer = new RaycastHit[Math.Max(1, maxHits)];
+            for (int i = 0; i < commands.Length; i++)
+            {
+                RaycastCommand c = commands[i];
+                int n = Physics.RaycastNonAlloc(c.from, c.direction, buffer, c.distance, c.queryParameters.layerMask, c.queryParameters.hitTriggers);
+                for (int k = 0; k < maxHits; k++) results[i * maxHits + k] = k < n ? buffer[k] : default;
+            }
+            return default;
+        }
+        public static JobHandle ScheduleBatch(NativeArray<RaycastCommand> commands, NativeArray<RaycastHit> results, int minCommandsPerJob, JobHandle dependsOn = default) => ScheduleBatch(commands, results, minCommandsPerJob, 1, dependsOn);
     }
 
     public struct SpherecastCommand
