@@ -102,6 +102,7 @@ namespace LorviNex.Patches
                 return false;
             }
             _preConfirmed = null;
+            Teams.TeamState.HostFreezeForDeparture();
             MapResolver.PublishDeparture(d);
             LastDeparted = true;
             return true;

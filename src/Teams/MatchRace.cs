@@ -370,7 +370,7 @@ namespace LorviNex.Teams
         /// <summary>People ordered: finishers by place, then the rest by how
         /// far along they are, then whoever is out.</summary>
         internal static List<(string Key, Entry Value)> Ranking()
-            => Table.Where(kv => !kv.Key.StartsWith('#'))
+            => Table.Where(kv => kv.Key != "#q")
                     .Select(kv => (kv.Key, kv.Value))
                     .OrderBy(kv => kv.Value.Out ? 2 : (kv.Value.FinishMs < 0 ? 1 : 0))
                     .ThenBy(kv => kv.Value.FinishMs >= 0 ? kv.Value.Place : 0)
