@@ -80,8 +80,13 @@ namespace Peak.Network.NetCode
                 Debug.LogWarning("[Matchmaking] room not created: " + message);
             }
 
+            public override void OnDisconnected(DisconnectCause cause) { _creating = false; }
+
             public override void OnJoinedRoom()
             {
+                // Only the room this host was creating is entered into the airport; a room reached any
+                // other way (a solo or direct start, a join) is none of its business.
+                if (!_creating) return;
                 _creating = false;
                 if (!PhotonNetwork.IsMasterClient) return;
                 GameHandler.GetService<SteamLobbyHandler>().SetLobbyData();

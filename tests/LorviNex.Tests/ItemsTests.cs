@@ -59,7 +59,7 @@ namespace LorviNex.Tests
             Assert.Equal(0.3f, weapon.Damage, 3);
         }
 
-        [Fact(Skip = "Open (issue 12): after NetOnlineTests dissolves its hosted lobby, the airport character left behind is no longer held locally, so the ability finds no holder.")]
+        [Fact]
         public void Ability_LaunchesTheHolderWhenUsed()
         {
             string dir = ItemDir("springboot", "{\"id\":\"springboot\",\"title\":\"Spring\",\"abilities\":[{\"on\":\"press\",\"do\":\"launch\",\"dir\":\"up\",\"force\":20}]}");
