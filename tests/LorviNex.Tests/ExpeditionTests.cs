@@ -10,6 +10,7 @@ using LorviNex.Editor;
 using LorviNex.Expedition;
 using LorviNex.Format;
 using LorviNex.Generation;
+using LorviNex.Launch;
 using LorviNex.Net;
 using Newtonsoft.Json.Linq;
 using Photon.Pun;
@@ -31,12 +32,12 @@ namespace LorviNex.Tests
         private readonly GameFixture _game;
         public ExpeditionTests(GameFixture game) { _game = game; }
 
-        private static void Biome(string id)
+        private static void Biome(string id, string size = "M")
         {
             string dir = Path.Combine(EditorSession.MapsRoot(), id);
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "map.json"),
-                "{ \"format\": \"peakmap/1\", \"id\": \"" + id + "\", \"title\": \"" + id + "\", \"kind\": \"biome\", \"biome\": { \"size\": \"M\" }, \"props\": [ { \"prefab\": \"prim:cube\", \"pos\": [ 0, 5, 0 ] } ] }");
+                "{ \"format\": \"peakmap/1\", \"id\": \"" + id + "\", \"title\": \"" + id + "\", \"kind\": \"biome\", \"biome\": { \"size\": \"" + size + "\" }, \"props\": [ { \"prefab\": \"prim:cube\", \"pos\": [ 0, 5, 0 ] } ] }");
         }
 
         [Fact]
@@ -123,10 +124,11 @@ namespace LorviNex.Tests
             // Stages load on the way from three on (the setting, lowered from its default of seven).
             Assert.True(Plugin.Instance.Config.TryGetEntry<int>("Expedition", "LazyFromStages", out var from));
             int before = from.Value;
+            string active = LaunchPlan.ActiveMapId;
             from.Value = 3;
             try
             {
-                for (int k = 0; k < 3; k++) Biome("xs_" + k);
+                for (int k = 0; k < 3; k++) Biome("xs_" + k, "S");
                 var composed = Call("expedition.compose", new JObject { ["id"] = "xstream", ["stages"] = new JArray("xs_0", "xs_1", "xs_2") });
                 Assert.True(composed.Value<bool>("ok"), composed.ToString());
                 if (PhotonNetwork.InRoom || Scene != GameFlow.TitleScene) Call("app.mainMenu");
@@ -160,6 +162,7 @@ namespace LorviNex.Tests
             finally
             {
                 from.Value = before;
+                LaunchPlan.ActiveMapId = active;   // the direct start made the expedition the active map
                 Call("app.mainMenu");
                 Until(() => Scene == GameFlow.TitleScene && !PhotonNetwork.InRoom);
             }

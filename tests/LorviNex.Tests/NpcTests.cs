@@ -7,6 +7,7 @@ using LorviNex.Bridge;
 using LorviNex.Build;
 using LorviNex.Format;
 using LorviNex.Generation;
+using LorviNex.Launch;
 using LorviNex.Net;
 using LorviNex.Npc;
 using Newtonsoft.Json.Linq;
@@ -134,9 +135,11 @@ namespace LorviNex.Tests
             if (PhotonNetwork.InRoom || Scene != GameFlow.TitleScene) Call("app.mainMenu");
             Assert.True(Until(() => Scene == GameFlow.TitleScene && !PhotonNetwork.InRoom && !ForgeSession.Pending
                                     && Object.FindAnyObjectByType<MainMenu>() != null), "title not reached");
+            string active = LaunchPlan.ActiveMapId;
             Call("menu.direct", new JObject { ["map"] = MapId });
-            Assert.True(Until(() => Scene == GameFlow.IslandScene && !ForgeLoad.Busy && mgr.Running && mgr.Count >= 2, 120),
-                $"NPCs not up: scene {Scene}, map {RuntimeGenerator.ActiveMap?.Id}, running {mgr.Running}, {mgr.Count} NPCs, {string.Join("; ", mgr.Warnings)}");
+            bool up = Until(() => Scene == GameFlow.IslandScene && !ForgeLoad.Busy && mgr.Running && mgr.Count >= 2, 120);
+            LaunchPlan.ActiveMapId = active;   // the direct start made this map the active one
+            Assert.True(up, $"NPCs not up: scene {Scene}, map {RuntimeGenerator.ActiveMap?.Id}, running {mgr.Running}, {mgr.Count} NPCs, {string.Join("; ", mgr.Warnings)}");
             return mgr;
         }
 
