@@ -126,7 +126,7 @@ namespace LorviNex.Tests
             LaunchPlan.ActiveMapId = id;
             LaunchPlan.Mode = LaunchPlan.Play;
             Assert.True(ForgeSession.StartSolo(out string error), error);
-            Assert.True(Until(() => UnityEngine.Object.FindAnyObjectByType<AirportCheckInKiosk>() != null && Character.localCharacter != null, 30), "no airport");
+            Assert.True(Until(() => !ForgeSession.Pending && UnityEngine.Object.FindAnyObjectByType<AirportCheckInKiosk>() != null && Character.localCharacter != null, 30), "no airport");
             string mode = map["game"].Value<string>("mode");
             Assert.True(Until(() => TeamState.Config.Game?.Mode == mode, 5), "the map's game block was not taken over");
             airport?.Invoke();
