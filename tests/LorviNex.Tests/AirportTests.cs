@@ -10,6 +10,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static LorviNex.Tests.GameFixture;
 
 namespace LorviNex.Tests
 {
@@ -28,18 +29,6 @@ namespace LorviNex.Tests
         {
             _game = game;
             _server = server;
-        }
-
-        private static bool Until(Func<bool> done, double seconds = 30)
-        {
-            var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds)
-            {
-                if (done()) return true;
-                EngineHost.Frame();
-                Thread.Sleep(1);
-            }
-            return done();
         }
 
         private static WorkshopPanel Panel => WorkshopPanel.Instance ?? throw new InvalidOperationException("no Workshop panel");

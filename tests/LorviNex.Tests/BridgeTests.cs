@@ -14,6 +14,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static LorviNex.Tests.GameFixture;
 
 namespace LorviNex.Tests
 {
@@ -38,7 +39,7 @@ namespace LorviNex.Tests
         private (HttpStatusCode Status, JObject Body, HttpResponseMessage Response) Send(HttpRequestMessage request)
         {
             var task = Task.Run(() => Http.SendAsync(request));
-            Pump(() => task.IsCompleted, 60);
+            Until(() => task.IsCompleted, 60);
             var response = task.GetAwaiter().GetResult();
             string text = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             return (response.StatusCode, JObject.Parse(text), response);
@@ -55,16 +56,6 @@ namespace LorviNex.Tests
             return (status, body);
         }
 
-        private void Pump(Func<bool> done, double seconds)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.Elapsed.TotalSeconds < seconds)
-            {
-                _game.Frames(1);
-                Thread.Sleep(1);
-            }
-        }
-
         /// <summary>Solo start, airport, flight with the test map active; once per run.</summary>
         private void EnsureLevel()
         {
@@ -76,10 +67,10 @@ namespace LorviNex.Tests
             LaunchPlan.ActiveMapId = MapId;
             LaunchPlan.Mode = LaunchPlan.Play;
             GameFlow.StartSolo();
-            Pump(() => SceneManager.GetActiveScene().name == "Airport" && Character.localCharacter != null, 60);
+            Until(() => SceneManager.GetActiveScene().name == "Airport" && Character.localCharacter != null, 60);
             Assert.True(GameFlow.FlyFromAirport());
             bool spawnedWhileBuilding = false;
-            Pump(() =>
+            Until(() =>
             {
                 if (ForgeLoad.Busy && Character.localCharacter != null && SceneManager.GetActiveScene().name == GameFlow.IslandScene)
                     spawnedWhileBuilding = true;
@@ -157,14 +148,14 @@ namespace LorviNex.Tests
             try
             {
                 held = Task.Run(() => Http.SendAsync(Post(Url(), "map.list")));
-                Pump(() => held.IsCompleted, 1.5);
+                Until(() => held.IsCompleted, 1.5);
                 Assert.False(held.IsCompleted, "map.list ran while the map was being built");
                 // reads go on meanwhile
                 Assert.Equal(HttpStatusCode.OK, Rpc("state").Status);
                 Assert.False(held.IsCompleted);
             }
             finally { ForgeLoad.Busy = wasBusy; }
-            Pump(() => held.IsCompleted, 30);
+            Until(() => held.IsCompleted, 30);
             Assert.True(held.IsCompleted, "the held call did not run after the build");
             Assert.Equal(HttpStatusCode.OK, held.Result.StatusCode);
         }
@@ -237,7 +228,7 @@ namespace LorviNex.Tests
             string full = MapExporter.Export(ExportLevel.Full);
             string height = TerrainProbe.ExportSurface();
             string landmarks = LandmarkExporter.Export();
-            Pump(() => new[] { gameplay, full, height, landmarks }.All(File.Exists), 30);
+            Until(() => new[] { gameplay, full, height, landmarks }.All(File.Exists), 30);
             Assert.Contains("\"spawners\"", File.ReadAllText(gameplay));
             Assert.Contains("\"objects\"", File.ReadAllText(full));
             Assert.Equal("island_heightfield.json", Path.GetFileName(height));

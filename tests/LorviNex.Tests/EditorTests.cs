@@ -5,6 +5,7 @@ using LorviNex.Editor;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static LorviNex.Tests.GameFixture;
 using Zorro.Core;
 
 namespace LorviNex.Tests
@@ -35,17 +36,6 @@ namespace LorviNex.Tests
             for (int i = 0; i < 1200 && Singleton<MapHandler>.Instance == null; i++) _game.Frames(1);
             Assert.NotNull(Singleton<MapHandler>.Instance);
             _game.Frames(30);
-        }
-
-        /// <summary>Runs one bridge method on the game thread, as the bridge does, and returns its answer.</summary>
-        private JToken Call(string method, JObject p = null)
-        {
-            var job = new EditorBridge.Job { Method = method, Params = p ?? new JObject() };
-            BridgeMethods.Run(job);
-            _game.Frames(2);
-            Assert.True(job.Done, method + " did not finish");
-            Assert.True(job.Error == null, method + ": " + job.Error);
-            return job.Result;
         }
 
         /// <summary>A fresh map with two cubes on it.</summary>

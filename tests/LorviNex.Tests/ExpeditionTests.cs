@@ -19,6 +19,7 @@ using UnityEngine.SceneManagement;
 using Zorro.Core;
 using Object = UnityEngine.Object;
 using Xunit;
+using static LorviNex.Tests.GameFixture;
 
 namespace LorviNex.Tests
 {
@@ -99,17 +100,6 @@ namespace LorviNex.Tests
             Assert.True(job.Done, method + " did not finish");
             Assert.True(job.Error == null, method + ": " + job.Error);
             return job.Result as JObject;
-        }
-
-        private bool Until(Func<bool> done, double seconds = 60)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.Elapsed.TotalSeconds < seconds)
-            {
-                _game.Frames(1);
-                Thread.Sleep(1);
-            }
-            return done();
         }
 
         private static int Tops(int stage)

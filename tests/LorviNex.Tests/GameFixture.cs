@@ -1,7 +1,14 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using LorviNex.Bridge;
 using LorviNex.Example;
+using LorviNex.Net;
+using Newtonsoft.Json.Linq;
+using Photon.Pun;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -38,6 +45,41 @@ namespace LorviNex.Tests
         public void Frames(int n)
         {
             for (int i = 0; i < n; i++) EngineHost.Frame();
+        }
+
+        /// <summary>Runs frames until done holds or the time is up; says whether it holds.</summary>
+        public static bool Until(Func<bool> done, double seconds = 60)
+        {
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < seconds)
+            {
+                if (done()) return true;
+                EngineHost.Frame();
+                Thread.Sleep(1);
+            }
+            return done();
+        }
+
+        /// <summary>Runs one bridge method on the game thread, as the bridge does, and returns its answer.</summary>
+        public static JToken Call(string method, JObject p = null)
+        {
+            var job = new EditorBridge.Job { Method = method, Params = p ?? new JObject() };
+            BridgeMethods.Run(job);
+            EngineHost.Frame();
+            EngineHost.Frame();
+            Assert.True(job.Done, method + " did not finish");
+            Assert.True(job.Error == null, method + ": " + job.Error);
+            return job.Result;
+        }
+
+        /// <summary>Leaves any room and waits for the title with its main menu.</summary>
+        public static void ToTitle()
+        {
+            if (PhotonNetwork.InRoom || SceneManager.GetActiveScene().name != GameFlow.TitleScene)
+                MapResolver.LeaveRoomNow("Test: zurück zum Titel.");
+            Assert.True(Until(() => SceneManager.GetActiveScene().name == GameFlow.TitleScene && !PhotonNetwork.InRoom
+                                    && UnityEngine.Object.FindAnyObjectByType<MainMenu>() != null && !ForgeSession.Pending),
+                "title not reached");
         }
     }
 

@@ -13,6 +13,7 @@ using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static LorviNex.Tests.GameFixture;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace LorviNex.Tests
@@ -31,30 +32,7 @@ namespace LorviNex.Tests
 
         // ------------------------------------------------------------------ helpers
 
-        /// <summary>Runs frames until <paramref name="done"/> holds or the time is up.</summary>
-        private static bool Until(Func<bool> done, double seconds = 60)
-        {
-            var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds)
-            {
-                if (done()) return true;
-                EngineHost.Frame();
-                Thread.Sleep(1);
-            }
-            return done();
-        }
-
         private static string Scene => SceneManager.GetActiveScene().name;
-
-        /// <summary>Back at the title with the main menu and no session, the way every job starts.</summary>
-        private static void ToTitle()
-        {
-            if (PhotonNetwork.InRoom || Scene != GameFlow.TitleScene)
-                MapResolver.LeaveRoomNow("Test: zurück zum Titel.");
-            Assert.True(Until(() => Scene == GameFlow.TitleScene && !PhotonNetwork.InRoom
-                                    && UnityEngine.Object.FindAnyObjectByType<MainMenu>() != null && !ForgeSession.Pending),
-                "title not reached");
-        }
 
         private static void StartSoloAtAirport()
         {
@@ -320,26 +298,14 @@ namespace LorviNex.Tests
         public void HostLobby_RegistryGivesAJoinCodeAndTheRoomItsLobbyId()
         {
             if (PhotonNetwork.InRoom) MapResolver.LeaveRoomNow("Test: zurück zum Titel.");
-            Assert.True(NetTestsUntil(() => !PhotonNetwork.InRoom && !ForgeSession.Pending
+            Assert.True(Until(() => !PhotonNetwork.InRoom && !ForgeSession.Pending
                                             && UnityEngine.Object.FindAnyObjectByType<MainMenu>() != null), "title not reached");
             Assert.True(ForgeSession.StartHost(new LobbySettings { Visibility = "priv", Name = "Net-Online" }, out string problem), problem);
-            Assert.True(NetTestsUntil(() => LobbyRegistry.JoinCode.Length > 0), "no join code: " + LobbyRegistry.StatusText());
-            Assert.True(NetTestsUntil(() => SessionState.Room.Lid == LobbyRegistry.LobbyId), "room without the lobby id");
+            Assert.True(Until(() => LobbyRegistry.JoinCode.Length > 0), "no join code: " + LobbyRegistry.StatusText());
+            Assert.True(Until(() => SessionState.Room.Lid == LobbyRegistry.LobbyId), "room without the lobby id");
             LobbyHost.DissolveLobby();
-            Assert.True(NetTestsUntil(() => !PhotonNetwork.InRoom, 30), "host did not leave the dissolved lobby");
+            Assert.True(Until(() => !PhotonNetwork.InRoom, 30), "host did not leave the dissolved lobby");
             Assert.True(LobbyHost.Shut);
-        }
-
-        private static bool NetTestsUntil(Func<bool> done, double seconds = 60)
-        {
-            var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds)
-            {
-                if (done()) return true;
-                EngineHost.Frame();
-                Thread.Sleep(1);
-            }
-            return done();
         }
     }
 }

@@ -16,6 +16,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 using Xunit;
+using static LorviNex.Tests.GameFixture;
 
 namespace LorviNex.Tests
 {
@@ -75,28 +76,6 @@ namespace LorviNex.Tests
 
         private const string MapId = "npctest";
         private static string Scene => SceneManager.GetActiveScene().name;
-
-        /// <summary>Runs one bridge method on the game thread, as the bridge does, and returns its answer.</summary>
-        private JToken Call(string method, JObject p = null)
-        {
-            var job = new EditorBridge.Job { Method = method, Params = p ?? new JObject() };
-            BridgeMethods.Run(job);
-            _game.Frames(2);
-            Assert.True(job.Done, method + " did not finish");
-            Assert.True(job.Error == null, method + ": " + job.Error);
-            return job.Result;
-        }
-
-        private bool Until(Func<bool> done, double seconds = 60)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.Elapsed.TotalSeconds < seconds)
-            {
-                _game.Frames(1);
-                Thread.Sleep(1);
-            }
-            return done();
-        }
 
         /// <summary>Puts the map's NPCs back as the map spawns them (dead or extra ones go).</summary>
         private void Respawn(NpcManager mgr)

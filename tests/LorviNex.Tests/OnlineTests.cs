@@ -12,6 +12,7 @@ using LorviNex.Online;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static LorviNex.Tests.GameFixture;
 
 namespace LorviNex.Tests
 {
@@ -124,19 +125,6 @@ namespace LorviNex.Tests
         }
 
         // ------------------------------------------------------------------ helpers
-
-        /// <summary>Runs frames until <paramref name="done"/> holds or the time is up.</summary>
-        private static bool Until(Func<bool> done, double seconds = 60)
-        {
-            var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds)
-            {
-                if (done()) return true;
-                EngineHost.Frame();
-                Thread.Sleep(1);
-            }
-            return done();
-        }
 
         /// <summary>Runs a coroutine on the OnlineRunner to its end.</summary>
         private static void Run(IEnumerator routine, double seconds = 60)

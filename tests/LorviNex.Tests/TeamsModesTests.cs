@@ -12,6 +12,7 @@ using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static LorviNex.Tests.GameFixture;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace LorviNex.Tests
@@ -29,28 +30,7 @@ namespace LorviNex.Tests
 
         // ------------------------------------------------------------------ helpers
 
-        private static bool Until(Func<bool> done, double seconds = 30)
-        {
-            var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds)
-            {
-                if (done()) return true;
-                EngineHost.Frame();
-                Thread.Sleep(1);
-            }
-            return done();
-        }
-
         private static string Scene => SceneManager.GetActiveScene().name;
-
-        private static void ToTitle()
-        {
-            if (PhotonNetwork.InRoom || Scene != GameFlow.TitleScene)
-                MapResolver.LeaveRoomNow("Test: zurück zum Titel.");
-            Assert.True(Until(() => Scene == GameFlow.TitleScene && !PhotonNetwork.InRoom
-                                    && UnityEngine.Object.FindAnyObjectByType<MainMenu>() != null && !ForgeSession.Pending, 60),
-                "title not reached");
-        }
 
         /// <summary>An effect zone (a box of the given edge) with one effect.</summary>
         private static JObject Zone(float x, float z, float edge, string kind, float amount = 0f, int? team = null)
@@ -100,17 +80,6 @@ namespace LorviNex.Tests
                 LaunchPlan.Mode = modeBefore;
                 Directory.Delete(dir, true);
             }
-        }
-
-        /// <summary>Runs a bridge method on the game thread, as the bridge does, and returns its answer.</summary>
-        private JToken Call(string method, JObject p = null)
-        {
-            var job = new EditorBridge.Job { Method = method, Params = p ?? new JObject() };
-            BridgeMethods.Run(job);
-            _game.Frames(2);
-            Assert.True(job.Done, method + " did not finish");
-            Assert.True(job.Error == null, method + ": " + job.Error);
-            return job.Result;
         }
 
         private JToken ScoreOf(string key)

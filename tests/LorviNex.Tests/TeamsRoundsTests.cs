@@ -18,6 +18,7 @@ using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static LorviNex.Tests.GameFixture;
 
 namespace LorviNex.Tests
 {
@@ -50,18 +51,6 @@ namespace LorviNex.Tests
             props["pmf.t0"] = t0 > 0d ? t0 : null;
             SessionState.SetRoom(props);
             _game.Frames(3);
-        }
-
-        /// <summary>Runs frames in real time until done or the seconds are over.</summary>
-        private bool Until(Func<bool> done, double seconds)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.Elapsed.TotalSeconds < seconds)
-            {
-                _game.Frames(1);
-                Thread.Sleep(5);
-            }
-            return done();
         }
 
         /// <summary>A bridge call, answered from Update while this thread runs frames.</summary>
