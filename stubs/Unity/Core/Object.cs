@@ -58,9 +58,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The id of the newest object: it changes whenever an object is made.</summary>
-        internal static int LastInstanceID => Volatile.Read(ref s_NextInstanceID);
-
         internal static Object FromInstanceID(int instanceID)
         {
             lock (s_RegistryLock)

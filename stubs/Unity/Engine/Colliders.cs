@@ -22,7 +22,22 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        private static readonly List<Collider> s_Live = new List<Collider>();
         private PhysicsMaterial m_Material;
+
+        public Collider() { Track(this); }
+        internal override void ResetForCopy() { base.ResetForCopy(); Track(this); }
+        private static void Track(Collider c) { lock (s_Live) s_Live.Add(c); }
+
+        /// <summary>The colliders alive now, the shapes the physics queries test (destroyed ones are dropped).</summary>
+        internal static List<Collider> Alive()
+        {
+            lock (s_Live)
+            {
+                s_Live.RemoveAll(c => c.m_Destroyed);
+                return new List<Collider>(s_Live);
+            }
+        }
 
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }

@@ -4,7 +4,6 @@
 // nothing, and nothing is simulated; settings are held. Closest points are computed from the collider shapes themselves.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Unity.Collections;
 using Unity.Jobs;
 
@@ -178,25 +177,6 @@ namespace UnityEngine
 
         // ----- the shapes in the world ------------------------------------------------------
 
-        private static readonly object s_WorldLock = new object();
-        private static List<Collider> s_World = new List<Collider>();
-        private static int s_WorldStamp = -1;
-
-        /// <summary>Every collider alive; gathered again only after new objects were made.</summary>
-        private static List<Collider> World()
-        {
-            lock (s_WorldLock)
-            {
-                int stamp = Object.LastInstanceID;
-                if (stamp != s_WorldStamp)
-                {
-                    s_World = Object.AllLive(typeof(Collider)).Cast<Collider>().ToList();
-                    s_WorldStamp = stamp;
-                }
-                return s_World;
-            }
-        }
-
         private static bool Takes(Collider c, int layerMask, QueryTriggerInteraction triggers)
         {
             if (c == null || !c.enabled || !c.gameObject.activeInHierarchy) return false;
@@ -212,7 +192,7 @@ namespace UnityEngine
             float length = direction.magnitude;
             if (length < 1e-6f || float.IsNaN(length)) return hits;
             Vector3 dir = direction / length;
-            foreach (var c in World())
+            foreach (var c in Collider.Alive())
                 if (Takes(c, layerMask, triggers) && c.Intersect(origin, dir, maxDistance, out var hit)) hits.Add(hit);
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
@@ -221,7 +201,7 @@ namespace UnityEngine
         private static List<Collider> Touching(Vector3 position, float radius, int layerMask, QueryTriggerInteraction triggers)
         {
             var found = new List<Collider>();
-            foreach (var c in World())
+            foreach (var c in Collider.Alive())
                 if (Takes(c, layerMask, triggers) && (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius) found.Add(c);
             return found;
         }
