@@ -72,6 +72,28 @@ namespace LorviNex.Tests
             return job.Result;
         }
 
+        /// <summary>
+        /// An offline room of this add-on in the given phase and run: the room properties are written
+        /// only in a session of this add-on, so a solo start from the title makes the room. A new run
+        /// starts without a winner, as the departure publishes it.
+        /// </summary>
+        internal static void Room(SessionPhase phase, int run, double t0 = 0d)
+        {
+            if (!ForgeSession.Active || !PhotonNetwork.InRoom)
+            {
+                if (PhotonNetwork.InRoom) MapResolver.LeaveRoomNow("Test: zurück zum Titel.");
+                for (int i = 0; i < 600 && (PhotonNetwork.InRoom || ForgeSession.Pending
+                         || UnityEngine.Object.FindAnyObjectByType<MainMenu>() == null); i++) EngineHost.Frame();
+                Assert.True(ForgeSession.StartSolo(out string error), error);
+                for (int i = 0; i < 600 && (ForgeSession.Pending || !PhotonNetwork.InRoom); i++) EngineHost.Frame();
+                Assert.True(ForgeSession.Active && PhotonNetwork.InRoom, "no solo session");
+            }
+            var props = new ExitGames.Client.Photon.Hashtable { { "pmf.v", 1 }, { "pmf.state", (byte)phase }, { "pmf.run", run }, { "pmf.win", -1 } };
+            props["pmf.t0"] = t0 > 0d ? t0 : null;
+            SessionState.SetRoom(props);
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+        }
+
         /// <summary>Leaves any room and waits for the title with its main menu.</summary>
         public static void ToTitle()
         {

@@ -34,25 +34,6 @@ namespace LorviNex.Tests
         private readonly GameFixture _game;
         public TeamsRoundsTests(GameFixture game) { _game = game; }
 
-        /// <summary>An offline room of this add-on in the given phase and run, as in TeamsTests.</summary>
-        private void Room(SessionPhase phase, int run, double t0 = 0d)
-        {
-            if (!ForgeSession.Active || !PhotonNetwork.InRoom)
-            {
-                if (PhotonNetwork.InRoom) MapResolver.LeaveRoomNow("Test: zurück zum Titel.");
-                for (int i = 0; i < 600 && (PhotonNetwork.InRoom || ForgeSession.Pending
-                         || UnityEngine.Object.FindAnyObjectByType<MainMenu>() == null); i++) _game.Frames(1);
-                Assert.True(ForgeSession.StartSolo(out string error), error);
-                for (int i = 0; i < 600 && (ForgeSession.Pending || !PhotonNetwork.InRoom); i++) _game.Frames(1);
-                Assert.True(ForgeSession.Active && PhotonNetwork.InRoom, "no solo session");
-            }
-            // A new run starts without a winner, as the departure publishes it.
-            var props = new Hashtable { { "pmf.v", 1 }, { "pmf.state", (byte)phase }, { "pmf.run", run }, { "pmf.win", -1 } };
-            props["pmf.t0"] = t0 > 0d ? t0 : null;
-            SessionState.SetRoom(props);
-            _game.Frames(3);
-        }
-
         /// <summary>A bridge call, answered from Update while this thread runs frames.</summary>
         private JObject Rpc(string method, JObject args = null)
         {

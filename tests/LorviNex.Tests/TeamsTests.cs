@@ -4,6 +4,7 @@ using LorviNex.Net;
 using LorviNex.Teams;
 using Photon.Pun;
 using Xunit;
+using static LorviNex.Tests.GameFixture;
 
 namespace LorviNex.Tests
 {
@@ -16,27 +17,6 @@ namespace LorviNex.Tests
     {
         private readonly GameFixture _game;
         public TeamsTests(GameFixture game) { _game = game; }
-
-        /// <summary>
-        /// An offline room of this add-on in the given phase and run: the room properties are written
-        /// only in a session of this add-on, so a solo start from the title makes the room.
-        /// </summary>
-        private void Room(SessionPhase phase, int run, double t0 = 0d)
-        {
-            if (!ForgeSession.Active || !PhotonNetwork.InRoom)
-            {
-                if (PhotonNetwork.InRoom) MapResolver.LeaveRoomNow("Test: zurück zum Titel.");
-                for (int i = 0; i < 600 && (PhotonNetwork.InRoom || ForgeSession.Pending
-                         || UnityEngine.Object.FindAnyObjectByType<MainMenu>() == null); i++) _game.Frames(1);
-                Assert.True(ForgeSession.StartSolo(out string error), error);
-                for (int i = 0; i < 600 && (ForgeSession.Pending || !PhotonNetwork.InRoom); i++) _game.Frames(1);
-                Assert.True(ForgeSession.Active && PhotonNetwork.InRoom, "no solo session");
-            }
-            var props = new Hashtable { { "pmf.v", 1 }, { "pmf.state", (byte)phase }, { "pmf.run", run } };
-            props["pmf.t0"] = t0 > 0d ? t0 : null;
-            SessionState.SetRoom(props);
-            _game.Frames(3);
-        }
 
         [Fact]
         public void TeamMatch_FromGameBlock_AssignBalanceAndMasterDeclaresWinner()
