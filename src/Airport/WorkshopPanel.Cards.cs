@@ -205,8 +205,12 @@ internal sealed partial class WorkshopPanel
         Label(new Rect(r.x + 14f, cy, r.width - 28f, Gap), byline, St(F.Body, 12, CardMeta, TextAnchor.MiddleLeft));
         cy += 24f;
         float px = r.x + 14f;
+        // Stars returns its width, so the download figure and the summary are placed right
+        // after it; stars are only drawn filled when there are votes.
         float barEnd = px + Stars(px, cy + 1f, average, 13f, votes > 0);
         barEnd += DownloadStat(barEnd + 6f, cy, remote);
+        // The summary takes the width left after stars and download count and is right-aligned
+        // against the card edge.
         Label(new Rect(barEnd, cy - 2f, r.width - 28f - (barEnd - px), Gap), summary,
             St(F.Body, 11, CardMeta, TextAnchor.MiddleRight));
         if (hot) Stroke(r, new Color(Ws.Accent.r, Ws.Accent.g, Ws.Accent.b, 0.65f), 1.5f, 12f);

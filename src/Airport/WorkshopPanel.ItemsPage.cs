@@ -182,21 +182,7 @@ namespace LorviNex.Airport
             var text = ItemText(e);
             // Herkunft des Items als Marke unten links im Foto.
             OriginPlaque(thumb.x + 10f, thumb.yMax - 30f, e.OriginOk, text.OriginKind);
-            float cy = thumb.yMax + 10f;
-            Label(new Rect(r.x + 14f, cy, r.width - 28f, 22f), text.Title, St(F.Body, 15, Ws.Text, TextAnchor.MiddleLeft));
-            cy += 23f;
-            Label(new Rect(r.x + 14f, cy, r.width - 28f, Gap), text.Byline, St(F.Body, 12, CardMeta, TextAnchor.MiddleLeft));
-            cy += 24f;
-            float px = r.x + 14f;
-            // Stars returns its width, so the download figure and the summary are placed right
-            // after it; stars are only drawn filled when there are votes.
-            float barEnd = px + Stars(px, cy + 1f, e.Average, 13f, e.VoteCount > 0);
-            barEnd += DownloadStat(barEnd + 6f, cy, e.Remote);
-            // The summary takes the width left after stars and download count and is right-aligned
-            // against the card edge.
-            Label(new Rect(barEnd, cy - 2f, r.width - 28f - (barEnd - px), Gap), text.Summary,
-                St(F.Body, 11, CardMeta, TextAnchor.MiddleRight));
-            if (hot) Stroke(r, new Color(Ws.Accent.r, Ws.Accent.g, Ws.Accent.b, 0.65f), 1.5f, 12f);
+            CardFooter(r, thumb, hot, text.Title, text.Byline, text.Summary, e.Average, e.VoteCount, e.Remote);
             // The click uses the unlifted hit rect, the same as the hover test.
             if (Click(hit)) OpenItem(e);
         }
