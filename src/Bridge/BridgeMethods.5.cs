@@ -186,7 +186,7 @@ namespace LorviNex.Bridge
                 ["rot"] = Vec(t.rotation.eulerAngles),
                 ["scale"] = Vec(t.localScale),
                 ["worldScale"] = Vec(t.lossyScale),
-                ["components"] = new JArray((object[])Airport.ScenePath.ComponentNames(t.gameObject)),
+                ["components"] = new JArray((object[])Airport.ScenePath.ComponentNames(t.gameObject).ToArray()),
                 ["children"] = t.childCount
             };
             var b = Airport.ScenePath.BoundsOf(t);

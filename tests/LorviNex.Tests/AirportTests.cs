@@ -106,6 +106,8 @@ namespace LorviNex.Tests
             Assert.Equal(2, AirportLayout.Apply());
             Assert.NotNull(AirportLayout.Find("desk").GetComponent<ForgeKiosk>());
             Assert.False(ScenePath.Resolve("Airport/AirportPhotoboothKiosk").gameObject.activeSelf);
+            var added = Call("airport.add", new JObject { ["id"] = "desk2", ["source"] = "prim:cube", ["pos"] = new JArray(3, 0, 2), ["role"] = "forge" });
+            Assert.Contains("ForgeKiosk", added["object"]["components"].Values<string>());
         }
 
         [Fact]

@@ -101,6 +101,9 @@ namespace LorviNex.Tests
             var state = Rpc("state");
             Assert.Equal(HttpStatusCode.OK, state.Status);
             Assert.Equal(SceneManager.GetActiveScene().name, state.Body["result"]["scene"].Value<string>());
+            var roots = Rpc("scene.roots");
+            Assert.Equal(HttpStatusCode.OK, roots.Status);
+            Assert.All(roots.Body["result"], n => Assert.IsType<JArray>(n["components"]));
 
             Plugin.Log.LogInfo("[Forge] bridge test: log line");   // log.tail keeps the [Forge lines
             var log = Rpc("log.tail");
