@@ -131,7 +131,7 @@ namespace LorviNex.Bridge
             var def = ((JToken)p["def"] as JObject)?.ToObject<ItemDef>(Json) ?? new ItemDef();
             if (gameId != null)
             {
-                def.Model = "game:" + GameModels.Key(gameId);
+                def.Model = GameModels.Key(gameId);
                 // Das Spielmesh ist schon am Angelpunkt gemittelt.
                 if (p["def"]?["look"]?["autoCenter"] == null) def.Look.AutoCenter = false;
             }

@@ -130,6 +130,8 @@ namespace LorviNex.Tests
             Assert.NotNull(WorkshopItems.Find(e.Id));
             Panel.Show("", null, itemId: e.Id);
             Assert.Equal(e.Id, Panel.State().Value<string>("item"));
+            var made = Call("items.create", new JObject { ["game"] = "RopeSpool", ["title"] = "Airport Bridge Rope" });
+            Assert.Equal("game:RopeSpool", made.Value<string>("model"));
         }
 
         [Fact]
