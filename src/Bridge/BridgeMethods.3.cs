@@ -258,7 +258,7 @@ internal static partial class BridgeMethods
         // RequireLevel runs first, so a missing level is reported before the payload is parsed.
         var map = (p["map"] ?? throw new ArgumentException("Parameter 'map' (peakmap/1-JSON) fehlt.")).ToObject<PeakMap>() ?? throw new ArgumentException("Karte nicht lesbar.");
         if (EditorSession.HasMap)
-            map.Id = string.IsNullOrEmpty(map.Id) ? EditorSession.Map!.Id : map.Id;
+            map.Id = string.IsNullOrEmpty(map.Id) || map.Id == "unnamed" ? EditorSession.Map!.Id : map.Id;
         Generation.RuntimeGenerator.ActiveMap = map;
         // An existing map folder is kept; a folder is only chosen when none is set yet.
         if (string.IsNullOrEmpty(Generation.RuntimeGenerator.ActiveMapDir))

@@ -96,10 +96,12 @@ namespace LorviNex.Tests
         public void MapSet_ReplacesTheWholeMap()
         {
             Call("map.new");
+            string id = EditorSession.Map.Id;
             var map = new JObject { ["title"] = "Gesetzt", ["props"] = new JArray(new JObject { ["prefab"] = "prim:cube" }) };
             Call("map.set", new JObject { ["map"] = map });
             Assert.Equal("Gesetzt", EditorSession.Map.Title);
             Assert.Single(EditorSession.Map.Props);
+            Assert.Equal(id, EditorSession.Map.Id);   // without an id of its own it keeps the loaded map's
         }
 
         [Fact]
