@@ -963,6 +963,7 @@ namespace LorviNex.Bridge
                 // change.
                 var relay = LorviNex.Build.SegmentChain.HasCopies && !LorviNex.Build.SegmentChain.ShouldAdvance(fire);
                 var handler = Zorro.Core.Singleton<MapHandler>.Instance;
+                var before = handler is null ? (int?)null : handler.currentSegment;
                 // Only an active fire can be lit; the segment's fire is inactive when it is not
                 // the current segment.
                 if (!fire.gameObject.activeInHierarchy) throw new System.InvalidOperationException("Lagerfeuer ist nicht aktiv (Segment nicht das aktuelle?).");
@@ -974,7 +975,7 @@ namespace LorviNex.Bridge
                     ["relay"] = relay,
                     ["isEnd"] = LorviNex.Build.EndingPlacer.IsEndCampfire(RequireMap(), fire),
                     ["isNadir"] = LorviNex.Build.EndingPlacer.IsNadirFire(RequireMap(), fire),
-                    ["currentSegmentBefore"] = handler is null ? (int?)null : handler.currentSegment,
+                    ["currentSegmentBefore"] = before,
                     ["hint"] = "Wie ein Spieler, der das Lagerfeuer anzündet: Rastplatz brennt nur, letzte Station schaltet weiter, End-Lagerfeuer beendet. Danach peak_state (segment) und peak_log.",
                 });
             },

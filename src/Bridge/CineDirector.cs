@@ -315,7 +315,7 @@ internal sealed class CineDirector : MonoBehaviour
         _rot = Look(lkSeg - _pose);
         // A key without its own field of view takes the previous value, and the first key falls
         // back to the field of view from before the flight.
-        float f0 = _keys[seg].Fov ?? _fovBefore, f1 = _keys[seg + 1].Fov ?? f0;
+        float f0 = _keys.Take(seg + 1).LastOrDefault(k => k.Fov.HasValue).Fov ?? _fovBefore, f1 = _keys[seg + 1].Fov ?? f0;
         float fe = u * u * (3f - 2f * u);   // das Sichtfeld hinkt nicht hinterher
         _fov = Mathf.Lerp(f0, f1, fe);
     }

@@ -21,7 +21,8 @@ namespace LorviNex.Tests
     /// <summary>
     /// The JSON bridge on 127.0.0.1 (on for the tests, see GameFixture) and what it drives: the
     /// method list, calls, refusals, calls held while a map builds, pictures; then a flight into a
-    /// level with a map of the mod, the launch mode and active map and the exports.
+    /// level with a map of the mod, a campfire lit, a camera path, the launch mode and active map
+    /// and the exports.
     /// </summary>
     [Collection("game")]
     public sealed class BridgeTests
@@ -196,6 +197,27 @@ namespace LorviNex.Tests
             var map = Rpc("map.get");
             Assert.Equal(HttpStatusCode.OK, map.Status);
             Assert.Equal(MapId, map.Body["result"]["id"].Value<string>());
+        }
+
+        [Fact]
+        public void SegmentLight_AnswersTheSegmentBeforeTheFire()
+        {
+            EnsureLevel();
+            int before = MapHandler.Instance.currentSegment;
+            var lit = Call("segment.light", new JObject { ["segment"] = before });
+            Assert.Equal(before, lit.Value<int>("currentSegmentBefore"));
+            Assert.Equal(before + 1, MapHandler.Instance.currentSegment);
+        }
+
+        [Fact]
+        public void CinePath_KeyWithoutFovKeepsTheOneBefore()
+        {
+            EnsureLevel();
+            var keys = new JArray(new JObject { ["pos"] = new JArray(0, 10, -20), ["lookAt"] = new JArray(0, 0, 0), ["fov"] = 40 },
+                                  new JObject { ["pos"] = new JArray(10, 10, -20) }, new JObject { ["pos"] = new JArray(20, 10, -20) });
+            Call("cine.play", new JObject { ["keys"] = keys, ["duration"] = 0.3 });
+            Assert.True(Until(() => !Call("cine.state").Value<bool>("playing"), 30));
+            Assert.Equal(40f, Call("cine.state").Value<float>("fov"));
         }
 
         [Fact]
