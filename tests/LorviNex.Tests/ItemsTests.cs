@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using LorviNex.Build;
 using LorviNex.Build.Items;
 using UnityEngine;
 using Zorro.Core;
@@ -46,6 +47,10 @@ namespace LorviNex.Tests
             var e = CustomItems.LoadOne(dir, "Workshop");
             Assert.Null(e.Error);
             Assert.Equal("item:torchsword", e.Prefab.gameObject.name);
+            // A second item on the same template keeps its name to itself.
+            CustomItems.LoadOne(ItemDir("clubsword", "{\"id\":\"clubsword\",\"title\":\"Club Sword\",\"use\":\"melee\"}"), "Workshop");
+            Assert.True(ItemCatalog.TryGet(CustomItems.TemplateFor(e.Def), out var template));
+            Assert.NotEqual("Club Sword", template.GetComponent<Item>().GetItemName());
             var me = Me();
 
             Assert.True(CustomItems.GiveToLocal(e.Name, out string err), err);

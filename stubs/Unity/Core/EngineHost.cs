@@ -481,19 +481,63 @@ namespace UnityEngine
             finally { s_Destroying.Remove(c); }
         }
 
-        // ---- Instantiate: references inside the copied hierarchy point to the copies ----
+        // ---- Instantiate: references inside the copied hierarchy point to the copies, serialized values are copied ----
 
         internal static void RemapReferences(Dictionary<Object, Object> map)
         {
             foreach (var copy in map.Values.OfType<Component>().Where(c => !(c is Transform)).ToList())
-                for (Type t = copy.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
-                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        if (f.FieldType.IsValueType || f.FieldType.IsPointer) continue;
-                        object value = f.GetValue(copy);
-                        object mapped = Remap(value, map);
-                        if (!ReferenceEquals(mapped, value)) f.SetValue(copy, mapped);
-                    }
+                CopyFields(copy, map);
+        }
+
+        /// <summary>
+        /// As the engine serializes: a field that is public, [SerializeField] or [SerializeReference] and not [NonSerialized]
+        /// gets its own copy of its value (see CopyValue); in the other fields only the references are remapped.
+        /// </summary>
+        internal static void CopyFields(object copy, Dictionary<Object, Object> map)
+        {
+            for (Type t = copy.GetType(); t != typeof(object) && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    bool serialized = (f.IsPublic || f.IsDefined(typeof(SerializeField), false) || f.IsDefined(typeof(SerializeReference), false))
+                                      && !f.IsDefined(typeof(NonSerializedAttribute), false);
+                    if (f.FieldType.IsPrimitive || f.FieldType.IsPointer || f.FieldType.IsValueType && !serialized) continue;
+                    object value = f.GetValue(copy);
+                    object mapped = serialized ? CopyValue(value, map) : Remap(value, map);
+                    if (!ReferenceEquals(mapped, value)) f.SetValue(copy, mapped);
+                }
+        }
+
+        static readonly MethodInfo s_MemberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        // The copy of a serialized value: engine objects are remapped (kept outside the copied hierarchy); arrays, lists and
+        // [Serializable] classes and structs are copied with their serialized fields; anything else is kept.
+        static object CopyValue(object value, Dictionary<Object, Object> map)
+        {
+            switch (value)
+            {
+                case null:
+                    return null;
+                case Object o:
+                    return map.TryGetValue(o, out var copy) ? copy : value;
+                case Array array when array.Rank == 1:
+                {
+                    var result = (Array)array.Clone();
+                    if (!array.GetType().GetElementType().IsPrimitive)
+                        for (int i = 0; i < array.Length; i++) result.SetValue(CopyValue(array.GetValue(i), map), i);
+                    return result;
+                }
+                case IList list when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>):
+                {
+                    var result = (IList)Activator.CreateInstance(value.GetType(), list.Count);
+                    foreach (var item in list) result.Add(CopyValue(item, map));
+                    return result;
+                }
+                default:
+                    if (value.GetType().Assembly == typeof(object).Assembly || !value.GetType().IsDefined(typeof(SerializableAttribute), false)) return value;
+                    object clone = s_MemberwiseClone.Invoke(value, null);
+                    CopyFields(clone, map);
+                    return clone;
+            }
         }
 
         static object Remap(object value, Dictionary<Object, Object> map)

@@ -238,7 +238,7 @@ namespace UnityEngine
             return original is Component ? map[original] : clone;
         }
 
-        /// <summary>The copy made by Instantiate of an object outside the scene graph: a shallow copy with a new id.</summary>
+        /// <summary>The copy made by Instantiate of an object outside the scene graph: a copy with a new id and its own serialized values.</summary>
         internal virtual Object CloneAsset()
         {
             var copy = (Object)MemberwiseClone();
@@ -246,6 +246,7 @@ namespace UnityEngine
             copy.m_Destroyed = false;
             copy.m_MarkedForDestroy = false;
             Register(copy);
+            EngineHost.CopyFields(copy, new Dictionary<Object, Object>());
             return copy;
         }
 
