@@ -225,7 +225,7 @@ namespace OnlineServer
                 ["host"] = new JObject { ["steamId"] = l.Host, ["name"] = l.HostName },
                 ["players"] = l.Players, ["maxPlayers"] = l.MaxPlayers, ["playerNames"] = new JArray(l.PlayerNames.ToArray()),
                 ["region"] = l.Region, ["hostPingMs"] = l.HostPingMs, ["friendlyFire"] = l.FriendlyFire, ["lateJoin"] = l.LateJoin,
-                ["state"] = l.State, ["teamMode"] = l.TeamMode, ["visibility"] = l.Visibility, ["hasCode"] = l.Code.Length > 0,
+                ["state"] = l.State, ["teamMode"] = l.TeamMode, ["visibility"] = l.Visibility, ["hasCode"] = l.Visibility == "private",
                 ["compatible"] = compatible,
                 ["downloadable"] = !string.IsNullOrEmpty(mapId) && Grantable(mapId, l.Host) != null,
                 ["forgeVersion"] = l.ForgeVersion, ["gameVersion"] = l.GameVersion,

@@ -303,6 +303,18 @@ namespace LorviNex.Tests
             Assert.True(ForgeSession.StartHost(new LobbySettings { Visibility = "priv", Name = "Net-Online" }, out string problem), problem);
             Assert.True(Until(() => LobbyRegistry.JoinCode.Length > 0), "no join code: " + LobbyRegistry.StatusText());
             Assert.True(Until(() => SessionState.Room.Lid == LobbyRegistry.LobbyId), "room without the lobby id");
+            // The private lobby says that it needs a code; a public one previews without.
+            JToken Run(string method, JObject p)
+            {
+                var job = new LorviNex.Bridge.EditorBridge.Job { Method = method, Params = p };
+                LorviNex.Bridge.BridgeMethods.Run(job);
+                Assert.True(Until(() => job.Done), method + " did not finish");
+                return job.Result;
+            }
+            Assert.True(Run("lobby.byCode", new JObject { ["code"] = LobbyRegistry.JoinCode })["lobby"].Value<bool>("hasCode"));
+            LobbyHost.Apply(new LobbySettings { Visibility = "pub", Name = "Net-Online" });
+            Assert.True(Until(() => Run("lobby.join", new JObject { ["lobbyId"] = LobbyRegistry.LobbyId, ["dryRun"] = true })
+                                        .Value<bool?>("needsCode") == false, 20), "the public lobby asks for a code");
             LobbyHost.DissolveLobby();
             Assert.True(Until(() => !PhotonNetwork.InRoom, 30), "host did not leave the dissolved lobby");
             Assert.True(LobbyHost.Shut);
