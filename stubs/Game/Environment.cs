@@ -131,13 +131,17 @@ public class DayNightManager : MonoBehaviourPun
     {
         timeOfDay += Time.deltaTime * 24f / (dayLengthInMinutes * 60f);
         if (timeOfDay >= 24f) timeOfDay -= 24f;
-        if (newProfile != null) { currentProfile = newProfile; newProfile = null; }
+        UpdateCycle();
     }
 
-    /// <summary>Moves the time on and blends towards a new profile.</summary>
+    /// <summary>Blends towards a new profile and sets the light anew each frame: the sun by day, the moon by night.</summary>
     public void UpdateCycle()
     {
         if (newProfile != null) BlendProfiles(newProfile);
+        if (sun == null || moon == null) return;
+        sun.enabled = isDay;
+        moon.enabled = !isDay;
+        (isDay ? sun : moon).intensity = currentProfile.sunIntensity;
     }
 
     /// <summary>Takes on a profile (the blend is immediate here).</summary>

@@ -136,6 +136,10 @@ public static class GameFlow
         menu.mainPage = main;
         menu.joinRoomPage = join;
         join.gameObject.SetActive(false);
+        // The title's own camera, the scene's main one (Camera.main).
+        var cam = Make("Main Camera");
+        cam.tag = "MainCamera";
+        cam.AddComponent<Camera>();
     }
 
     /// <summary>The objects every played scene has: GUI, camera, interaction, spawner.</summary>
@@ -152,7 +156,10 @@ public static class GameFlow
         Make("UIPlayerNames", root).AddComponent<UIPlayerNames>();
         Make("StaminaBar", root).AddComponent<StaminaBar>();
         Make("AmbienceAudio", root).AddComponent<AmbienceAudio>();
-        Make("DayNightManager", root).AddComponent<DayNightManager>();
+        var dayNight = Make("DayNightManager", root).AddComponent<DayNightManager>();
+        dayNight.sun = Make("Sun", dayNight.transform).AddComponent<Light>();
+        dayNight.moon = Make("Moon", dayNight.transform).AddComponent<Light>();
+        dayNight.sun.type = dayNight.moon.type = LightType.Directional;
         Make("GamefeelHandler", root).AddComponent<GamefeelHandler>();
         Make("SFX_Player", root).AddComponent<SFX_Player>();
         var point = Make("SpawnPoint", root, spawn).AddComponent<SpawnPoint>();

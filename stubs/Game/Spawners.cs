@@ -200,15 +200,18 @@ public class PropSpawner : LevelGenStep
         return true;
     }
 
-    /// <summary>A random point of the area cast down onto the ground (null when nothing is hit).</summary>
+    /// <summary>
+    /// A random point of the area (on the spawner's right/up) cast along its forward onto the ground
+    /// (null when nothing is hit); rayNearCutoff tilts the ray with the forward part, it does not move its start.
+    /// </summary>
     public virtual SpawnData GetRandomPoint()
     {
-        var local = new Vector3(UnityEngine.Random.Range(-area.x, area.x) * 0.5f, 0f, UnityEngine.Random.Range(-area.y, area.y) * 0.5f);
-        var from = transform.TransformPoint(local);
-        var dir = (transform.rotation * Quaternion.Euler(rayDirectionOffset)) * Vector3.down;
-        var data = new SpawnData { pos = from, rayDir = dir, spawnerTransform = transform };
+        var placement = new Vector2(UnityEngine.Random.value, UnityEngine.Random.value);
+        var from = transform.position + transform.right * Mathf.Lerp(-area.x * 0.5f, area.x * 0.5f, placement.x) + transform.up * Mathf.Lerp(-area.y * 0.5f, area.y * 0.5f, placement.y);
+        var dir = (transform.forward + transform.forward * rayNearCutoff + rayDirectionOffset).normalized;
+        var data = new SpawnData { pos = from, rayDir = dir, spawnerTransform = transform, placement = placement };
         if (!raycastPosition) return data;
-        if (!Physics.Raycast(from + dir * rayNearCutoff, dir, out RaycastHit hit, rayLength)) return null;
+        if (!Physics.Raycast(from, dir, out RaycastHit hit, rayLength - rayNearCutoff)) return null;
         data.hit = hit;
         data.pos = hit.point;
         data.normal = hit.normal;

@@ -85,15 +85,25 @@ namespace LorviNex.Tests
         [Fact]
         public void Island_HoldsWhatTheMapNames()
         {
-            Transform root = Island(Map("b-island"));
+            JObject map = Map("b-island");
+            map["base"] = new JObject { ["sky"] = new JObject { ["time"] = 23.5, ["timeSpeed"] = 0, ["top"] = "#03050F" } };
+            Transform root = Island(map);
             var tags = root.GetComponentsInChildren<ForgeTag>(true);
             Assert.Contains(tags, t => t.kind == ForgeTag.Kind.Terrain && t.GetComponent<MeshFilter>()?.sharedMesh != null);
             Assert.Contains(tags, t => t.kind == ForgeTag.Kind.Rock && t.GetComponentsInChildren<MeshCollider>().Length > 0);
             Assert.NotNull(tags.First(t => t.kind == ForgeTag.Kind.Prop && t.index == 0).GetComponent<ForgeMotion>());
             Assert.Contains(tags, t => t.kind == ForgeTag.Kind.Prop && t.index == 1);
-            Assert.Contains(tags, t => t.kind == ForgeTag.Kind.Scatter);
+            // The scatter's 5 spheres lie on the ground under its area (y 0 to 2), not up in the air.
+            Transform scatter = tags.First(t => t.kind == ForgeTag.Kind.Scatter).transform;
+            Assert.Equal(5, scatter.childCount);
+            foreach (Transform stone in scatter) Assert.InRange(stone.position.y, 0f, 3f);
             Assert.NotEmpty(root.GetComponentsInChildren<ForgeLiquid>(true));
             Assert.NotEmpty(root.GetComponentsInChildren<ForgeEffectZone>(true));
+            // The map's fixed night sky is in effect in the flight.
+            JToken sky = GameFixture.Call("sky.state");
+            Assert.Equal("map", sky.Value<string>("source"));
+            Assert.Equal(23.5, sky.Value<double>("timeOfDay"));
+            Assert.Equal("#03050F", sky.Value<string>("topColor"));
         }
 
         [Fact]

@@ -350,6 +350,11 @@ namespace LorviNex.Tests
 
             News.Touch(true);
             Assert.True(Until(() => News.Items.Any(n => n.TitleEn == "Test news")), "news not read");
+            // The title's menu sign (under the main camera) shows it on its news tag.
+            ToTitle();
+            string title = News.Items.First(n => n.TitleEn == "Test news").Title;
+            Assert.True(Until(() => UnityEngine.Object.FindAnyObjectByType<LorviNex.Airport.MenuSignRig>()?
+                .GetComponentsInChildren<TMPro.TextMeshProUGUI>().Any(t => t.text.EndsWith(title)) == true), "menu sign without the news");
             OnlineCatalog.InvalidateFeatured();
             Assert.True(Until(() => { OnlineCatalog.Touch("map"); return OnlineCatalog.FeaturedOf("map").Ids.Contains(map.Id); }), "featured not read");
         }
