@@ -1,7 +1,7 @@
 // Stand-in for the game's spawners: item spawners (Spawner: luggage and other spots that get items
 // from a pool; SingleItemSpawner), the prop scatterers (PropSpawner with its constraints, modifiers
 // and post-constraints, PSC_*/PSM_* kinds) and DecorSpawner. They place objects by rays against the
-// scene (which here hit nothing unless the mod adds colliders).
+// scene's colliders.
 using System;
 using System.Collections;
 using System.Collections.Generic;
