@@ -227,6 +227,7 @@ internal static class ForgeSession
         try
         {
             LaunchPlan.FlightMode = LaunchPlan.Mode;
+            LaunchPlan.EditRequested = LaunchPlan.FlightMode == LaunchPlan.Edit;
             MapResolver.PublishDeparture(MapResolver.PrepareDeparture());
             var handler = RetrievableResourceSingleton<LoadingScreenHandler>.Instance;
             handler.Load(LoadingScreen.LoadingScreenType.Plane, () => NetworkingUtilities.EnteringRoom = false,

@@ -79,6 +79,7 @@ namespace LorviNex.Patches
             // Only the one who starts the flight decides it; a guest's call changes nothing.
             if (!PhotonNetwork.OfflineMode && !PhotonNetwork.IsMasterClient) return true;
             LaunchPlan.FlightMode = LaunchPlan.Mode;
+            LaunchPlan.EditRequested = LaunchPlan.FlightMode == LaunchPlan.Edit;
             Pending = null;
             if (LaunchPlan.FlightMode == LaunchPlan.Vanilla)
             {

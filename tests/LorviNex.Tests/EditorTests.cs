@@ -1,7 +1,10 @@
 using System.IO;
 using System.Linq;
+using LorviNex.Airport;
 using LorviNex.Bridge;
 using LorviNex.Editor;
+using LorviNex.Launch;
+using LorviNex.Net;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -11,9 +14,9 @@ using Zorro.Core;
 namespace LorviNex.Tests
 {
     /// <summary>
-    /// The editor's jobs, each through the path a player or the bridge takes: editor.enter/leave,
-    /// map.new/load/list/save, map.set/merge/update/remove, editor.select/duplicate/align/
-    /// group/ungroup, undo and redo, play here.
+    /// The editor's jobs, each through the path a player or the bridge takes: editor.enter/leave
+    /// and the edit departure, map.new/load/list/save, map.set/merge/update/remove,
+    /// editor.select/duplicate/align/group/ungroup, undo and redo, play here.
     /// </summary>
     [Collection("game")]
     public sealed class EditorTests
@@ -57,6 +60,26 @@ namespace LorviNex.Tests
             Assert.True(EditorMode.Active);
             Call("editor.leave");
             Assert.False(EditorMode.Active);
+
+            // An edit departure opens the editor by itself: from the kiosk without a map on a new
+            // one, from the title (direct start) on the map it flies.
+            try
+            {
+                ToTitle();
+                Assert.True(ForgeSession.StartSolo(out string error), error);
+                Assert.True(Until(() => !ForgeSession.Pending && Object.FindAnyObjectByType<AirportCheckInKiosk>() != null && Character.localCharacter != null));
+                Assert.True(WorkshopPanel.StartFlight("", LaunchPlan.Edit, out error), error);
+                Assert.True(Until(() => EditorMode.Active, 120), "the kiosk's edit departure did not open the editor");
+                Call("map.save");
+                string id = Path.GetFileName(EditorSession.MapDir);
+                ToTitle();
+                Assert.True(WorkshopPanel.StartFlight(id, LaunchPlan.Edit, out error), error);
+                Assert.Equal(ForgeSession.Direct, ForgeSession.Kind);
+                Assert.True(Until(() => EditorMode.Active, 120), "the direct edit start did not open the editor");
+                Assert.Equal(id, Path.GetFileName(EditorSession.MapDir));
+                Call("editor.leave");
+            }
+            finally { LaunchPlan.Mode = LaunchPlan.Play; }
         }
 
         [Fact]
