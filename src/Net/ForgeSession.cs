@@ -228,7 +228,9 @@ internal static class ForgeSession
         {
             LaunchPlan.FlightMode = LaunchPlan.Mode;
             LaunchPlan.EditRequested = LaunchPlan.FlightMode == LaunchPlan.Edit;
-            MapResolver.PublishDeparture(MapResolver.PrepareDeparture());
+            var departure = MapResolver.PrepareDeparture();
+            Teams.TeamState.HostFreezeForDeparture(departure.Map);
+            MapResolver.PublishDeparture(departure);
             var handler = RetrievableResourceSingleton<LoadingScreenHandler>.Instance;
             handler.Load(LoadingScreen.LoadingScreenType.Plane, () => NetworkingUtilities.EnteringRoom = false,
                 handler.LoadSceneProcess(IslandScene, true));

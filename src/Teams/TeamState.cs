@@ -409,7 +409,7 @@ namespace LorviNex.Teams
             SyncMapRules(true);
         }
 
-        private static void SyncMapRules(bool departure)
+        private static void SyncMapRules(bool departure, PeakMap flying = null)
         {
             // Throttled to every 0.5 s unless forced (departure / live sync).
             float now = Time.realtimeSinceStartup;
@@ -424,7 +424,7 @@ namespace LorviNex.Teams
                 if (_restorePending && !departure) return; // letzte Einstellung erst zurückholen
                 if (!PhotonNetwork.InRoom || !PhotonNetwork.IsMasterClient || (Locked && !departure)) return;
                 if (departure) _rulesAt = -10f; // force a fresh resolve
-                MapRuleSource src = MapRules;
+                MapRuleSource src = flying != null ? FromSpec(flying, "level", "level:" + flying.Id) : MapRules;
                 if (src.Where == "error") return; // unreadable right there: keep as it is
                 Snapshot cur = Current;
                 // The map counts as changed when the room has no setup yet, or when the applied
@@ -553,18 +553,19 @@ namespace LorviNex.Teams
         /// <summary>
         /// Host only, called right before the host departs: applies the current map's rules
         /// (forced) and writes a complete team assignment for all active players into the
-        /// room, so the room keeps a settled state after the host change.
+        /// room, so the room keeps a settled state after the host change. A departure from
+        /// outside the airport (the direct start) hands in the map it is about to fly.
         ///
         /// Pure best-effort: any failure is logged and swallowed.
         /// </summary>
-        internal static void HostFreezeForDeparture()
+        internal static void HostFreezeForDeparture(PeakMap flying = null)
         {
             try
             {
                 if (!PhotonNetwork.InRoom || !PhotonNetwork.IsMasterClient) return;
                 // Forced map rules come first, so the assignment below settles against the final
                 // setup. Current is re-read after it.
-                SyncMapRules(true);
+                SyncMapRules(true, flying);
                 Snapshot cur = Current;
                 TeamConfig c = cur.Config;
                 if (!c.IsTeamPlay) { TeamLog.Trace("Abflug: " + c.Summary() + " – keine Teams einzufrieren."); return; }

@@ -141,6 +141,12 @@ namespace LorviNex.Tests
                 Assert.Equal("race", state.Value<string>("why"));
                 Assert.Equal(TeamRules.TeamOf(PhotonNetwork.LocalPlayer), state.Value<int>("winner"));
                 Assert.Equal(1, state["race"].Single().Value<int>("place"));
+
+                // The same map started from the title (direct start) runs as race too.
+                ToTitle();
+                Assert.True(ForgeSession.StartDirect("modes-race", LaunchPlan.Play, out string error), error);
+                Assert.True(Until(() => Scene == GameFlow.IslandScene && SessionState.Room.Phase == SessionPhase.Running, 120), "the island did not start");
+                Assert.Equal("race", TeamState.Config.Game?.Mode);
             }, Zone(20f, 0f, 4f, "finish"));
         }
 
