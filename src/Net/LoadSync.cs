@@ -139,6 +139,8 @@ namespace LorviNex.Net
                 var set = new ExitGames.Client.Photon.Hashtable();
                 if (PmfProps.Int(props, "pmf.state", 0) != 0)
                     set["pmf.state"] = (byte)0;
+                // A room closed to newcomers at departure (late mode "closed") opens again here.
+                if (SessionState.Room.LateMode == LateJoin.Closed) room.IsOpen = true;
                 // pmf.win is set to -1 when missing or holding another value.
                 if (!PmfProps.Has(props, "pmf.win") || PmfProps.Int(props, "pmf.win", -1) != -1)
                     set["pmf.win"] = -1;

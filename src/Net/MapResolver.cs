@@ -715,6 +715,9 @@ namespace LorviNex.Net
             bool ok = PublishRoom(props, $"Abflug, Lauf {d.Run}");
             if (ok)
             {
+                // Late mode "closed": from departure on nobody comes in; LoadSync.OnAirport opens the
+                // room again.
+                if (room.LateMode == LateJoin.Closed) PhotonNetwork.CurrentRoom.IsOpen = false;
                 string reroll = d.Reroll != 0 ? $"Streu-Würfel {d.Reroll} ({RerollCount(d.Map)} Würfel-Fläche(n)), " : "";
                 NetDiag.Info($"Abflug veröffentlicht: Karte '{d.Map?.Id ?? "(keine)"}' cid {Short(d.Cid)}, Seed {d.Seed} ({d.SeedFrom}), "
                            + reroll + $"Lauf {d.Run}.");

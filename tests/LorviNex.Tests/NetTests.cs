@@ -82,7 +82,7 @@ namespace LorviNex.Tests
         public void StartHost_LobbyRoomWithPmfKeys()
         {
             ToTitle();
-            var settings = new LobbySettings { Visibility = "pub", Name = "Net-Test", MaxPlayers = 4, LateMode = "play" };
+            var settings = new LobbySettings { Visibility = "pub", Name = "Net-Test", MaxPlayers = 4, LateMode = "closed" };
             Assert.True(ForgeSession.StartHost(settings, out string problem), problem);
             Assert.True(Until(() => !ForgeSession.Pending && PhotonNetwork.InRoom && LobbyHost.Open), "hosted lobby not open");
             Assert.Equal(ForgeSession.Host, ForgeSession.Kind);
@@ -92,8 +92,18 @@ namespace LorviNex.Tests
             Assert.True(room.IsPmf);
             Assert.Equal("pub", room.Vis);
             Assert.Equal("Net-Test", room.Name);
-            Assert.Equal("play", room.LateMode);
+            Assert.Equal("closed", room.LateMode);
             Assert.Equal(4, (int)PhotonNetwork.CurrentRoom.MaxPlayers);
+
+            // Late mode "closed": the room closes to newcomers at departure and opens again back at
+            // the airport.
+            Assert.True(LobbyHost.ChooseMap(NewMap("net-closed", "Net Closed"), out string de, out _), de);
+            Assert.True(WorkshopPanel.StartFlight("net-closed", "play", out string error), error);
+            Assert.False(PhotonNetwork.CurrentRoom.IsOpen);
+            Assert.True(Until(() => Scene == "WilIsland" && !LoadingScreenHandler.loading, 120), "island not built");
+            Call("round.airport");
+            Assert.True(Until(() => Scene == GameFlow.AirportScene && !LoadingScreenHandler.loading, 120), "not back at the airport");
+            Assert.True(PhotonNetwork.CurrentRoom.IsOpen);
             ToTitle();
             Assert.False(ForgeSession.Active);
             Assert.False(LobbyHost.Open);
