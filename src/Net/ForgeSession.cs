@@ -39,6 +39,7 @@ internal static class ForgeSession
 
     private static float _pendingSince = -1f;
     private static bool _directLoading;
+    private static bool _roomReached;
     private static string _flyMap;
     private static string _flyMode = LaunchPlan.Play;
     private static Runner _runner;
@@ -199,6 +200,7 @@ internal static class ForgeSession
     {
         if (Local)
         {
+            _roomReached = true;
             if (created)
                 NetDiag.Info($"Forge-Sitzung ({Kind}): Raum {PhotonNetwork.CurrentRoom?.Name} erstellt{(PhotonNetwork.OfflineMode ? " (offline)" : "")}.");
             return;
@@ -242,17 +244,17 @@ internal static class ForgeSession
         }
     }
 
-    /// <summary>Raum verlassen: die Sitzung endet, außer ein neuer eigener Start läuft gerade an.</summary>
+    /// <summary>Raum verlassen: die Sitzung endet, außer ein neuer eigener Start hat seinen Raum noch nicht erreicht.</summary>
     internal static void OnLeftRoom()
     {
-        if (Pending) return;
+        if (Pending && !_roomReached) return;
         if (Kind.Length > 0) End("Raum verlassen");
     }
 
-    /// <summary>Hauptmenü erreicht: eine laufende Sitzung ist vorbei, ein anlaufender Start bleibt.</summary>
+    /// <summary>Hauptmenü erreicht: eine laufende Sitzung ist vorbei, ein anlaufender Start ohne Raum bleibt.</summary>
     internal static void OnMainMenu()
     {
-        if (Pending) return;
+        if (Pending && !_roomReached) return;
         if (Kind.Length > 0) End("Hauptmenü");
     }
 
@@ -284,6 +286,7 @@ internal static class ForgeSession
         Active = true;
         _pendingSince = Time.realtimeSinceStartup;
         _directLoading = false;
+        _roomReached = false;
         _flyMap = null;
         EnsureRunner();
         Plugin.Log.LogInfo($"[Forge/Net] Forge-Sitzung startet: {what}.");
@@ -301,6 +304,7 @@ internal static class ForgeSession
         Active = false;
         _pendingSince = -1f;
         _directLoading = false;
+        _roomReached = false;
         _flyMap = null;
     }
 
@@ -313,8 +317,9 @@ internal static class ForgeSession
     }
 
     /// <summary>
-    /// Ends the start once its first scene stands (airport, or the island for a direct start) and
-    /// then lets a queued flight go; gives up a start that never arrives.
+    /// Ends the start once its first scene stands (airport, or the island for a direct start or a
+    /// start flown on before the airport settled) and then lets a queued flight go; gives up a
+    /// start that never arrives.
     /// </summary>
     private static void Tick()
     {
@@ -333,7 +338,7 @@ internal static class ForgeSession
             }
             if (LoadingScreenHandler.loading) return;
             string scene = SceneManager.GetActiveScene().name;
-            bool arrived = Kind == Direct ? scene == IslandScene : scene == AirportLayout.SceneName;
+            bool arrived = scene == IslandScene || (Kind != Direct && scene == AirportLayout.SceneName);
             if (!arrived) return;
             _pendingSince = -1f;
             NetDiag.Info($"Forge-Sitzung ({Kind}) steht: {scene}{(PhotonNetwork.OfflineMode ? " (offline)" : "")}.");

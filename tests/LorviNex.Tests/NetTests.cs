@@ -76,6 +76,19 @@ namespace LorviNex.Tests
             Assert.Equal(PmfKeys.Protocol, SessionState.Room.Proto);
             Assert.Equal(SessionPhase.Airport, SessionState.Room.Phase);
             Assert.Equal(1, SessionState.Me.Proto);
+
+            // A start that reached its room and is then flown on in the frame the airport stands,
+            // or left, is no longer starting (ToTitle waits for that).
+            ToTitle();
+            Assert.True(ForgeSession.StartSolo(out string error), error);
+            Assert.True(Until(() => Scene == GameFlow.AirportScene && Character.localCharacter != null), "airport not reached");
+            Assert.True(WorkshopPanel.StartFlight("", "play", out error), error);
+            Assert.True(Until(() => Scene == "WilIsland" && !ForgeSession.Pending, 120), "the start flown on stayed pending");
+            ToTitle();
+            Assert.True(ForgeSession.StartSolo(out error), error);
+            Assert.True(Until(() => SessionState.Room.IsPmf), "no room");
+            ToTitle();
+            Assert.False(ForgeSession.Active);
         }
 
         [Fact]
