@@ -76,13 +76,26 @@ namespace LorviNex.Tests
             Assert.Equal(PmfKeys.Protocol, SessionState.Room.Proto);
             Assert.Equal(SessionPhase.Airport, SessionState.Room.Phase);
             Assert.Equal(1, SessionState.Me.Proto);
+
+            // A start that reached its room and is then flown on in the frame the airport stands,
+            // or left, is no longer starting (ToTitle waits for that).
+            ToTitle();
+            Assert.True(ForgeSession.StartSolo(out string error), error);
+            Assert.True(Until(() => Scene == GameFlow.AirportScene && Character.localCharacter != null), "airport not reached");
+            Assert.True(WorkshopPanel.StartFlight("", "play", out error), error);
+            Assert.True(Until(() => Scene == "WilIsland" && !ForgeSession.Pending, 120), "the start flown on stayed pending");
+            ToTitle();
+            Assert.True(ForgeSession.StartSolo(out error), error);
+            Assert.True(Until(() => SessionState.Room.IsPmf), "no room");
+            ToTitle();
+            Assert.False(ForgeSession.Active);
         }
 
         [Fact]
         public void StartHost_LobbyRoomWithPmfKeys()
         {
             ToTitle();
-            var settings = new LobbySettings { Visibility = "pub", Name = "Net-Test", MaxPlayers = 4, LateMode = "play" };
+            var settings = new LobbySettings { Visibility = "pub", Name = "Net-Test", MaxPlayers = 4, LateMode = "closed" };
             Assert.True(ForgeSession.StartHost(settings, out string problem), problem);
             Assert.True(Until(() => !ForgeSession.Pending && PhotonNetwork.InRoom && LobbyHost.Open), "hosted lobby not open");
             Assert.Equal(ForgeSession.Host, ForgeSession.Kind);
@@ -92,8 +105,18 @@ namespace LorviNex.Tests
             Assert.True(room.IsPmf);
             Assert.Equal("pub", room.Vis);
             Assert.Equal("Net-Test", room.Name);
-            Assert.Equal("play", room.LateMode);
+            Assert.Equal("closed", room.LateMode);
             Assert.Equal(4, (int)PhotonNetwork.CurrentRoom.MaxPlayers);
+
+            // Late mode "closed": the room closes to newcomers at departure and opens again back at
+            // the airport.
+            Assert.True(LobbyHost.ChooseMap(NewMap("net-closed", "Net Closed"), out string de, out _), de);
+            Assert.True(WorkshopPanel.StartFlight("net-closed", "play", out string error), error);
+            Assert.False(PhotonNetwork.CurrentRoom.IsOpen);
+            Assert.True(Until(() => Scene == "WilIsland" && !LoadingScreenHandler.loading, 120), "island not built");
+            Call("round.airport");
+            Assert.True(Until(() => Scene == GameFlow.AirportScene && !LoadingScreenHandler.loading, 120), "not back at the airport");
+            Assert.True(PhotonNetwork.CurrentRoom.IsOpen);
             ToTitle();
             Assert.False(ForgeSession.Active);
             Assert.False(LobbyHost.Open);
