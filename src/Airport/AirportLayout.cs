@@ -371,17 +371,19 @@ internal sealed class AirportLayout : MonoBehaviour
             return names.Contains(wanted) ? wanted : null;
 
         string fallback = null;
+        string emptyMain = null;
         foreach (var n in names)
         {
-            // Only slots that already hold a texture are considered; a shader with all slots empty
-            // gives null and the material is skipped.
-            if (m.GetTexture(n) == null) continue;
+            // Slots that already hold a texture are preferred; an empty slot with a main-texture
+            // name is used only when no slot holds a texture.
             var low = n.ToLowerInvariant();
-            if (low.Contains("main") || low.Contains("base") || low.Contains("albedo") || low.Contains("color") || low.Contains("diffuse"))
+            var isMain = low.Contains("main") || low.Contains("base") || low.Contains("albedo") || low.Contains("color") || low.Contains("diffuse");
+            if (m.GetTexture(n) == null) { if (isMain) emptyMain ??= n; continue; }
+            if (isMain)
                 return n;
             fallback = fallback ?? n;
         }
-        return fallback;
+        return fallback ?? emptyMain;
     }
 
     /// <summary>Kopierter Kiosk bleibt stumm und ohne Interaktion – nur die Optik zählt.</summary>

@@ -289,7 +289,7 @@ namespace LorviNex.Bridge
             // texture property. The error message carries the full inventory so the caller can
             // retry with a valid name.
             var mat = mats.FirstOrDefault(m => (string.IsNullOrEmpty(want) || m.name.IndexOf(want, StringComparison.OrdinalIgnoreCase) >= 0)
-                && Airport.AirportLayout.MainTextureProperty(m, wantProp) != null)
+                && Airport.AirportLayout.MainTextureProperty(m, wantProp) is string tp && m.GetTexture(tp) != null)
                 ?? throw new ArgumentException("Kein Material mit Textur" + (want != null ? $" zu '{want}'" : "") + ". Vorhanden: "
                     + infos.ToString(Formatting.None));
             string prop = Airport.AirportLayout.MainTextureProperty(mat, wantProp);

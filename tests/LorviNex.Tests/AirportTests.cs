@@ -96,7 +96,9 @@ namespace LorviNex.Tests
             AirportLayout.Load();
             Assert.Equal("desk", Assert.Single(AirportLayout.Doc.Pieces).Id);
 
-            AirportLayout.Doc.Pieces.Add(new AirportPiece { Id = "sign", Source = "prim:quad", Pos = new[] { 0f, 2f, 4f } });
+            // The sign's texture goes onto the primitive's material, whose texture slots are all empty.
+            File.WriteAllBytes(Path.Combine(AirportLayout.Dir, "sign.png"), new Texture2D(2, 2).EncodeToPNG());
+            AirportLayout.Doc.Pieces.Add(new AirportPiece { Id = "sign", Source = "prim:quad", Pos = new[] { 0f, 2f, 4f }, Texture = "sign.png" });
             AirportLayout.Save();
             var saved = JObject.Parse(File.ReadAllText(AirportLayout.FilePath));
             Assert.Equal(new[] { "desk", "sign" }, saved["pieces"].Select(p => p.Value<string>("id")));
@@ -105,6 +107,7 @@ namespace LorviNex.Tests
             ToAirport();
             Assert.Equal(2, AirportLayout.Apply());
             Assert.NotNull(AirportLayout.Find("desk").GetComponent<ForgeKiosk>());
+            Assert.NotNull(AirportLayout.Find("sign").GetComponent<Renderer>().sharedMaterial.GetTexture("_BaseMap"));
             Assert.False(ScenePath.Resolve("Airport/AirportPhotoboothKiosk").gameObject.activeSelf);
             var added = Call("airport.add", new JObject { ["id"] = "desk2", ["source"] = "prim:cube", ["pos"] = new JArray(3, 0, 2), ["role"] = "forge" });
             Assert.Contains("ForgeKiosk", added["object"]["components"].Values<string>());
