@@ -108,8 +108,8 @@ namespace LorviNex.Airport
             try { done = _proc.HasExited; } catch { done = true; }
             if (!done) { return false; }
             // HasExited can turn true before the last asynchronous output lines arrive; the short
-            // wait lets the reader flush them.
-            try { _proc.WaitForExit(300); } catch { }
+            // wait confirms the exit, then the untimed wait lets the reader flush them.
+            try { if (_proc.WaitForExit(300)) { _proc.WaitForExit(); } } catch { }
             string raw;
             lock (Output) { raw = Output.ToString(); }
             // Both CR and LF split, and blank or whitespace-only lines drop out, so stray line
