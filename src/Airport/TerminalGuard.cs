@@ -251,10 +251,13 @@ internal static class TerminalGuard
         // Raum verlassen ⇒ Abflug-Fenster und Ausblend-Zustand zurücksetzen.
         SessionState.LeftRoom += () =>
         {
-            // Leaving the room resets the state without restoring the components; the next airport
+            // Leaving the room restores the hidden components and resets the state; the next airport
             // tick hides or leaves them as the new room state requires.
             _hostStartedAt = -1f;
+            foreach (var (r, was) in HiddenRenderers) if (r != null) r.enabled = was;
+            foreach (var (c, was) in HiddenColliders) if (c != null) c.enabled = was;
             _hidden = false;
+            _hiddenKiosk = null;
             HiddenRenderers.Clear();
             HiddenColliders.Clear();
         };
