@@ -248,9 +248,8 @@ namespace LorviNex.Airport
                     // The score goal row appears only in these four modes.
                     if (g.Mode == "ctf" || g.Mode == "treasure" || g.Mode == "confirmed" || g.Mode == "soccer")
                     {
-                        // The last two steps come from the PerPage and TrashPerPage members, so
-                        // whatever values those hold also become score goals here.
-                        var steps = new[] { 3, 5, 10, PerPage, TrashPerPage };
+                        // Fixed score goals; the modes' defaults (3, 5, 10, 20) are among them.
+                        var steps = new[] { 3, 5, 10, 20, 30 };
                         if (!free("combat.scoreLimit")) y += LobbyBound(x, y, w, Loc.Tr("Punkteziel", "Score goal"), co.ScoreLimit > 0 ? co.ScoreLimit.ToString() : Loc.Tr("nur Zeitlimit", "time limit only"));
                         else y += LobbyChoice(x, y, w, Loc.Tr("Punkteziel", "Score goal"), steps.Select(v => v.ToString()).ToList(),
                             Array.IndexOf(steps, co.ScoreLimit), i => LobbyGame("Punkteziel", x2 => { x2.CombatRules = x2.Combat; x2.CombatRules.ScoreLimit = steps[i]; }));
