@@ -927,7 +927,7 @@ namespace LorviNex.Airport
             /// </summary>
             internal void Approve()
             {
-                actions.panel.AskModAction(gg, (actions.g.Status == "pending_review") ? "approve" : "restore");
+                actions.panel.AskModAction(gg, (gg.Status == "pending_review") ? "approve" : "restore");
             }
         }
 
