@@ -229,7 +229,7 @@ namespace LorviNex.Airport
             }
             if (Button(new Rect(x + 236f, by, 140f, 44f), Loc.Tr($"Abbrechen", $"Cancel"), Btn.Ghost, Icon.None, true, 14))
             {
-                _meta = null; _metaOrigin = null; Back();
+                Later(() => { _meta = null; _metaOrigin = null; }); Back();
             }
             if (!ok)
             {

@@ -265,7 +265,7 @@ internal sealed partial class WorkshopPanel
         }
         if (Button(new Rect(x + 24f + 200f + 12f, cy, 140f, 44f), Loc.Tr("Abbrechen", "Cancel"), Btn.Ghost, size: 14))
         {
-            _meta = null;
+            Later(() => { _meta = null; });
             Back();
         }
         cy += 68f;
