@@ -41,6 +41,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
                 }
                 else if (_page != Page.Home)
                 {
+                    if (_page == Page.Expedition) _xpForLobby = false;
                     Back();
                 }
                 else
@@ -219,7 +220,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         // Search field. Editing pages have no library to search; the Lobby, Mine and Mod sections
         // have no own browser.
         eventW = userR.x - 12f;
-        if (_section != Section.Mine && _section != Section.Lobby && _section != Section.Mod && !(_page is Page.Wizard or Page.Upload or Page.RouteEdit or Page.EditMeta or Page.EditTextures or Page.ItemEdit))
+        if (_section != Section.Mine && _section != Section.Lobby && _section != Section.Mod && !(_page is Page.Wizard or Page.Upload or Page.RouteEdit or Page.EditMeta or Page.EditTextures or Page.ItemEdit or Page.NpcEdit or Page.Expedition))
         {
             // The search box takes the space between the last tab and the user chip, held between
             // 150 and 320 wide.
@@ -251,10 +252,10 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         Fill(r, Ws.SubHeader, 0f);
         Fill(new Rect(r.x, r.yMax - 1f, r.width, 1f), Ws.LineSoft, 0f);
         var x = 22f;
-        var detail = _page == Page.Detail || _page == Page.Wizard || _page == Page.Upload || _page == Page.RouteEdit || _page == Page.EditMeta || _page == Page.EditTextures || _page == Page.ItemEdit;
+        var detail = _page == Page.Detail || _page == Page.Wizard || _page == Page.Upload || _page == Page.RouteEdit || _page == Page.EditMeta || _page == Page.EditTextures || _page == Page.ItemEdit || _page == Page.NpcEdit || _page == Page.Expedition;
         if (detail)
         {
-            if (Button(new Rect(x, r.y + 9f, 104f, 32f), Loc.Tr("Zurück", "Back"), Btn.Ghost, Icon.ChevL)) { Back(); }
+            if (Button(new Rect(x, r.y + 9f, 104f, 32f), Loc.Tr("Zurück", "Back"), Btn.Ghost, Icon.ChevL)) { if (_page == Page.Expedition) _xpForLobby = false; Back(); }
             x += 116f;
             Label(new Rect(x, r.y, r.width - x - 300f, r.height), Breadcrumb(), St(F.Body, 13, Ws.Muted, TextAnchor.MiddleLeft));
         }
