@@ -262,7 +262,7 @@ internal static partial class BridgeMethods
         Generation.RuntimeGenerator.ActiveMap = map;
         // An existing map folder is kept; a folder is only chosen when none is set yet.
         if (string.IsNullOrEmpty(Generation.RuntimeGenerator.ActiveMapDir))
-            Generation.RuntimeGenerator.ActiveMapDir = Path.Combine(EditorSession.MapsRoot(), string.IsNullOrEmpty(map.Id) ? "bridge_" + DateTime.Now.ToString("yyyyMMdd_HHmm") : map.Id.Replace('/', '_'));
+            Generation.RuntimeGenerator.ActiveMapDir = Path.Combine(EditorSession.MapsRoot(), string.IsNullOrEmpty(map.Id) ? "bridge_" + DateTime.Now.ToString("yyyyMMdd_HHmm") : map.Id.Replace('/', '_').Replace('\\', '_').Replace(':', '_').Replace("..", "_"));
         // The selection is cleared before the rebuild because its indices refer to the previous
         // map's lists.
         EditorSession.ClearSelection();
