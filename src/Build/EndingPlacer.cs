@@ -33,7 +33,9 @@ internal static class EndingPlacer
         _fire = null;
         _fireSegment = -1;
         // _sequenceOriginal is left as is, but SequenceOriginal reports null until Apply finds the
-        // sequence again.
+        // sequence again. A sequence that still exists goes back to its original place first.
+        if (_sequence != null)
+            _sequence.position = _sequenceOriginal;
         _sequence = null;
     }
 
