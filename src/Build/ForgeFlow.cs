@@ -577,7 +577,7 @@ internal sealed class ForgeFlow : MonoBehaviour
             foreach (ForgeLiquid lake in ForgeLiquid.All)
             {
                 // Reaching a lake ends the stream on the lake surface so the band meets the water.
-                if (lake != null && lake.Contains(next, float.PositiveInfinity, 0.3f))
+                if (lake != null && lake.gameObject != _pool && lake.Contains(next, float.PositiveInfinity, 0.3f))
                 {
                     Path[Path.Count - 1] = lake.SurfacePoint(next);
                     EndReason = lake.Lava ? "Lavasee" : "See";
@@ -812,6 +812,16 @@ internal sealed class ForgeFlow : MonoBehaviour
         EndReason = rec.End ?? "";
         ComputeSteep();
         Recount();
+        _bounds = new Bounds(Path[0], Vector3.one);
+        foreach (Vector3 point in Path)
+        {
+            _bounds.Encapsulate(point);
+        }
+        _bounds.Expand(new Vector3(_width + 4f, 6f, _width + 4f));
+        if (ForgeUp.InField(Path[0]) || ForgeUp.InField(Path[Path.Count - 1]))
+        {
+            _bounds.Expand(6f);
+        }
         return true;
     }
 
