@@ -176,7 +176,7 @@ internal static class ForgeGravityBodies
         if (!body.Tracked) return;
         body.Tracked = false;
         // Destroyed objects answer `== null` and are skipped.
-        if (rb != null && !rb.isKinematic)
+        if (rb != null)
         {
             // Held or carried items keep gravity off; their own code owns that flag.
             if (body.Item == null || body.Item.itemState == ItemState.Ground)
