@@ -380,7 +380,7 @@ namespace LorviNex.Build
                 _held[0] = Held;
                 // On reaching the goal the publish is forced so clients see the full number at
                 // once.
-                if (ForgeSessionOn && room.Phase == SessionPhase.Running) Publish(1, force: Held >= Need);
+                if (ForgeSessionOn && room.Phase == SessionPhase.Running) { if (Held >= Need) _nextPublish = 0f; Publish(1, force: Held >= Need); }
                 if (Held < Need) return;
             }
 
