@@ -151,7 +151,7 @@ namespace LorviNex.Build
                 if (_chute == null || !r.transform.IsChildOf(_chute.transform)) r.enabled = on;
             GetComponentsInChildren(true, _colliderBuf);
             foreach (var c in _colliderBuf)
-                if (!c.isTrigger) c.enabled = on;
+                if (!c.isTrigger && (_chute == null || !c.transform.IsChildOf(_chute.transform))) c.enabled = on;
         }
     }
 
@@ -197,6 +197,7 @@ namespace LorviNex.Build
             var template = Template();
             if (template == null) return null;
             // Created inactive so that no parachute scripts run before they are stripped.
+            var b = Measure(box.gameObject);
             var chute = NetViews.InstantiateInactive(template, box);
             chute.name = "Forge_Fallschirm";
             NetViews.StripNetworking(chute);
@@ -206,7 +207,6 @@ namespace LorviNex.Build
             // Parachute colliders would otherwise push against or carry the crate they are
             // attached to.
             foreach (var col in chute.GetComponentsInChildren<Collider>(true)) col.enabled = false;
-            var b = Measure(box.gameObject);
             float size = Mathf.Max(1f, Mathf.Max(b.size.x, b.size.z));
             // Über der Kiste, nach ihrer Breite skaliert.
             chute.transform.localPosition = Vector3.up * (b.size.y * 0.5f + size * 0.9f);
