@@ -95,6 +95,7 @@ namespace LorviNex.Build
             {
                 var sp = Ours[Ours.Count - 1];
                 Ours.RemoveAt(Ours.Count - 1);
+                SpawnPoint.allSpawnPoints.Remove(sp);
                 if (sp != null) UnityEngine.Object.Destroy(sp.gameObject);
             }
             for (int i = 0; i < want; i++)
@@ -138,7 +139,10 @@ namespace LorviNex.Build
         internal static void Clear()
         {
             foreach (var sp in Ours)
+            {
+                SpawnPoint.allSpawnPoints.Remove(sp);
                 if (sp != null) UnityEngine.Object.Destroy(sp.gameObject);
+            }
             Ours.Clear();
             foreach (var sp in Removed)
                 if (sp != null && !SpawnPoint.allSpawnPoints.Contains(sp))
