@@ -62,7 +62,7 @@ public sealed class ForgeAbilities : ItemActionBase
     internal static bool ForceJumpPress;
 
     ForgeItemCore _core;
-    bool _ready, _chargeFired, _broken;
+    bool _ready, _chargeFired, _broken, _holdPrev, _wantPrev;
     /// <summary>Der letzte Schub, in m/s.</summary>
     internal static Vector3 LastLaunch;
     bool _thrownDone;
@@ -343,7 +343,7 @@ public sealed class ForgeAbilities : ItemActionBase
             switch (d.On)
             {
                 case "hold":
-                    if (hold != st.On) SetOn(i, hold, hold);
+                    if (hold != st.On) SetOn(i, hold, hold && !_holdPrev);
                     break;
                 case "jump" when d.OneShot:
                     if (jumpTake && airborne) { TryFire(i, 1f); ForceJumpPress = false; }
@@ -351,7 +351,7 @@ public sealed class ForgeAbilities : ItemActionBase
                 case "jump":
                 {
                     bool want = jumpNow && airborne;
-                    if (want != st.On) SetOn(i, want, want);
+                    if (want != st.On) SetOn(i, want, want && !_wantPrev);
                     break;
                 }
             }
@@ -368,6 +368,8 @@ public sealed class ForgeAbilities : ItemActionBase
             if (!d.OneShot && d.Stamina > 0f && st.Applying)
                 ch.UseStamina(d.Stamina * Time.deltaTime, true, false);
         }
+        _holdPrev = hold;
+        _wantPrev = jumpNow && airborne;
     }
 
     void SetOn(int i, bool on, bool sound)
