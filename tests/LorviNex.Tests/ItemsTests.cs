@@ -80,6 +80,23 @@ namespace LorviNex.Tests
             Assert.True(me.refs.hip.Rig.linearVelocity.y > 10f);
         }
 
+        [Fact]
+        public void Pack_WheelOpensWithTheItemsOwnSlots()
+        {
+            var e = CustomItems.LoadOne(ItemDir("pouch", "{\"id\":\"pouch\",\"title\":\"Pouch\",\"wear\":\"backpack\",\"pack\":{\"slots\":2}}"), "Workshop");
+            Assert.Null(e.Error);
+            Me();
+            // A pack lying in the world, as its wheel is opened from the ground.
+            var bag = UnityEngine.Object.Instantiate(e.Prefab.gameObject).GetComponent<Item>();
+
+            GUIManager.instance.OpenBackpackWheel(BackpackReference.GetFromBackpackItem(bag), 4);
+
+            // The wear slice and the pack's own two pockets.
+            Assert.Equal(3, GUIManager.instance.backpackWheel.slices.Length);
+            GUIManager.instance.CloseBackpackWheel();
+            UnityEngine.Object.Destroy(bag.gameObject);
+        }
+
         // ---- rules the jobs rest on -------------------------------------------------------------
 
         [Fact]

@@ -622,11 +622,11 @@ internal static class ForgePackWheelPatch
                     item = slot.prefab;
                 }
             }
-            if (item == null || !CustomItems.IsCustom(item.gameObject.name))
+            if (item == null || !CustomItems.IsCustom(item.gameObject.name.Replace("(Clone)", "")))
             {
                 return;
             }
-            var def = CustomItems.Find(item.gameObject.name)?.Def;
+            var def = CustomItems.Find(item.gameObject.name.Replace("(Clone)", ""))?.Def;
             if (def?.Pack != null)
             {
                 slotCount = def.Pack.Slots;
