@@ -175,7 +175,7 @@ internal static class ForgeTie
         // Mirrors the game: under low gravity two ordinary balloons are not counted.
         if (lg > 0.01f) others = Mathf.Max(0, others - 2);
 
-        float fb = 1f - (cb.balloonFloatAmount * others - cb.lowGravFloatAmount * lg) - gravAdd;
+        float fb = 1f - (cb.balloonFloatAmount * others + cb.lowGravFloatAmount * lg) - gravAdd;
         // Once the float factor turns upward, the game's extra upward boost is applied as well.
         if (fb < 0f) fb -= cb.extraFloatUpwardMultiplier;
         move.balloonFloatMultiplier = fb;
