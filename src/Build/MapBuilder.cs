@@ -441,8 +441,8 @@ internal static class MapBuilder
                 // seeded run, so the area is not split by anything else; it is lowered again right
                 // after.
                 if (frozen) ForgeLoad.Atomic++;
-                yield return ScatterBuilder.RunSeededSteps(entry.Spawner, entry.Spec, cache, entry.Index);
-                if (frozen) ForgeLoad.Atomic--;
+                try { yield return ScatterBuilder.RunSeededSteps(entry.Spawner, entry.Spec, cache, entry.Index); }
+                finally { if (frozen) ForgeLoad.Atomic--; }
                 ScatterBuilder.ProgressWindow(null, 0f, 0f);
                 measuredMs += ScatterBuilder.LastAreaMs;
                 ran++;
