@@ -75,9 +75,8 @@ namespace LorviNex.Build
                 ? Directory.GetDirectories(Path.Combine(mapDir, "items")).OrderBy(d => d, StringComparer.Ordinal).ToList()
                 : new List<string>();
             var itemIds = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);   // Ordner → Item-Id
-            // An unreadable item.json leaves the Id null, so only the folder name can mark that
-            // item used.
-            foreach (var d in itemDirs) { string id = null; try { id = LorviNex.Build.Items.CustomItems.Read(d)?.Id; } catch { } itemIds[d] = id; }
+            // An unreadable item.json leaves the Id null, and that item is then kept as used.
+            foreach (var d in itemDirs) { string id = null; try { id = LorviNex.Build.Items.CustomItems.Read(d)?.Id; } catch { } if (id == null && File.Exists(Path.Combine(d, "item.json"))) u.Items.Add(Path.GetFileName(d)); itemIds[d] = id; }
             var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Repeats until a full pass adds no item or model, so chains of any depth are
             // followed; each folder is read at most once, so the loop ends.
@@ -89,7 +88,7 @@ namespace LorviNex.Build
                     if (used.Contains(d) || !u.ItemUsed(d, itemIds[d])) continue;
                     used.Add(d);
                     int before = u.Items.Count + u.Models.Count;
-                    try { var ij = Path.Combine(d, "item.json"); if (File.Exists(ij)) u.TakeRefs(File.ReadAllText(ij)); } catch { }
+                    try { var ij = Path.Combine(d, "item.json"); if (File.Exists(ij)) u.TakeRefs(File.ReadAllText(ij)); } catch (Exception e) { throw new IOException($"item.json in {d}: {e.Message}", e); }
                     if (u.Items.Count + u.Models.Count != before) grew = true;   // die Kette wächst weiter
                 }
             }

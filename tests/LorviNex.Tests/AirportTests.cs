@@ -153,6 +153,20 @@ namespace LorviNex.Tests
         }
 
         [Fact]
+        public void Trash_CleanupKeepsAnItemWhoseFileDoesNotRead()
+        {
+            string dir = NewMap("ap-clean", "Airport Cleanup Test");
+            var map = JObject.Parse(File.ReadAllText(Path.Combine(dir, "map.json")));
+            map["props"] = new JArray(new JObject { ["prefab"] = "item:ap-crate", ["pos"] = new JArray(0, 0, 0) });
+            File.WriteAllText(Path.Combine(dir, "map.json"), map.ToString());
+            string item = Path.Combine(dir, "items", "crate", "item.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(item));
+            File.WriteAllText(item, "{ \"id\": \"ap-crate\", ");   // the map's item, its file cut short
+            LorviNex.Build.MapUsage.MoveUnusedToTrash(dir, out _, out _);
+            Assert.True(File.Exists(item));
+        }
+
+        [Fact]
         public void Online_PanelShowsTheCatalogueEntry()
         {
             OnlineConfig.Enabled.Value = true;
