@@ -115,9 +115,9 @@ namespace LorviNex.Build
                 if (Physics.Raycast(sp.transform.position + Vector3.up * 3f, Vector3.down, 400f, ground, QueryTriggerInteraction.Ignore))
                     floored++;
             }
-            // This passes as soon as one spawn point has ground below it. The message counts the
+            // This passes only when every spawn point has ground below it. The message counts the
             // points that do not.
-            Check(result, "Boden unter den Spawnpunkten", floored > 0,
+            Check(result, "Boden unter den Spawnpunkten", floored > 0 && floored == spawns.Length,
                 $"{spawns.Length - floored} von {spawns.Length} Spawnpunkten hängen über dem Nichts");
 
             var fogs = Object.FindObjectsByType<FogSphereOrigin>(FindObjectsInactive.Include, FindObjectsSortMode.None);

@@ -190,6 +190,13 @@ namespace LorviNex.Tests
             MapValidator.Result result = MapValidator.Validate();
             Assert.NotEmpty(result.Passed);
             Assert.Contains(result.Failed, f => f.StartsWith("Gipfel fehlt"));
+            // One spawn point of several over the void fails the ground check.
+            Assert.Contains("Boden unter den Spawnpunkten", result.Passed);
+            var loose = new GameObject("SpawnPoint");
+            loose.transform.position = new Vector3(0f, 0f, -5000f);
+            loose.AddComponent<SpawnPoint>();
+            Assert.Contains(MapValidator.Validate().Failed, f => f.StartsWith("Boden unter den Spawnpunkten"));
+            UnityEngine.Object.DestroyImmediate(loose);
             var reach = ReachValidator.Run(RuntimeGenerator.ActiveMap, new Vector3(0, 4, 40), new Vector3(30, 20, 40));
             Assert.True(reach.GoalReached || reach.HintsDe.Count > 0);
         }
