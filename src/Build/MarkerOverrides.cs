@@ -343,11 +343,12 @@ namespace LorviNex.Build
                     moved++;
                 }
                 report.MarkersMoved++;
-                // The target is formatted from m.Pos directly, with no check that a position was
-                // given.
+                // The target is formatted from m.Pos when a position was given, otherwise the
+                // group stayed where it was.
                 report.Info(string.Format(CultureInfo.InvariantCulture,
                     "SpawnPoint[{0}] (Nummer {1}, {2} Stück) von {3} nach {4} verschoben.",
-                    m.Index, n, moved, TerrainBuilder.Fmt(before), TerrainBuilder.Fmt(TerrainBuilder.Vec(m.Pos))));
+                    m.Index, n, moved, TerrainBuilder.Fmt(before),
+                    m.Pos != null && m.Pos.Length >= 3 ? TerrainBuilder.Fmt(TerrainBuilder.Vec(m.Pos)) : TerrainBuilder.Fmt(before)));
             }
         }
 
