@@ -50,9 +50,9 @@ internal static class MeshGen
             int start = V.Count;
             foreach (Vector3 p in pts)
             {
-                // Planar UVs in world units (u = x + z, v = y), so texture scale follows object
-                // size rather than face size.
-                Add(p, normal, new Vector2(p.x + p.z, p.y));
+                // Planar UVs in world units (u = x + z, v = y; mostly horizontal faces use x and z),
+                // so texture scale follows object size rather than face size.
+                Add(p, normal, Mathf.Abs(normal.y) > 0.5f ? new Vector2(p.x, p.z) : new Vector2(p.x + p.z, p.y));
             }
             // Fans from pts[0], which is only correct for convex polygons. With fewer than three
             // points no triangle is made.
