@@ -64,6 +64,8 @@ namespace LorviNex.Build
 
             internal bool FromGame => Seen > 0;
 
+            internal Profile Clone() => (Profile)MemberwiseClone();
+
             internal string Describe()
             {
                 bool en = Loc.En;
@@ -175,9 +177,9 @@ namespace LorviNex.Build
                     .ThenBy(kv => kv.Key, StringComparer.Ordinal)
                     .First().Value.Recipe;
 
-                // Shape returns the cached object, so game values are written into the shared
-                // shape profile.
-                Profile profile = Shape(name);
+                // Shape returns the cached object, so game values are written into a copy of the
+                // shared shape profile.
+                Profile profile = Shape(name).Clone();
                 profile.UpMin = best.UpMin;
                 profile.UpMax = best.UpMax;
                 profile.Tumble = best.Tumble;
