@@ -72,7 +72,8 @@ namespace LorviNex.Build
                     var root = r.Root;
                     // The local set skips roots listed for more than one slot, so each root is
                     // handled once per call.
-                    if (root == null || !done.Add(root)) continue;
+                    if (root == null) continue;
+                    if (!done.Add(root)) { OffSegmentParts(h, slot, quiet: true); continue; }
                     if (SharedWithLoaded(map, h, root, slot))
                     {
                         // Wurzel mit einem geladenen Segment geteilt: Wurzel lassen und nur die eigenen Teile aus
