@@ -317,7 +317,7 @@ namespace LorviNex.Build
 
         private static void Tint(Material m, Color tint)
         {
-            foreach (var p in new[] { "_BaseColor", "_Color1", "_Color21", "_Color3", "_Color4", "_Color" })
+            foreach (var p in new[] { "_BaseColor", "_Color1", "_Color2", "_Color3", "_Color4", "_Color" })
             {
                 if (!m.HasProperty(p)) continue;
                 var c = m.GetColor(p);
