@@ -494,7 +494,10 @@ namespace LorviNex.Editor
                     (i & 4) == 0 ? lo.z : hi.z);
         }
 
-        /// <summary>The eight corners of the scatter's current ray box, in world space.</summary>
+        /// <summary>
+        /// The eight corners of the scatter's current ray box, in world space, without the side
+        /// padding and ray margin that <see cref="FitRayBox"/> adds.
+        /// </summary>
         static IEnumerable<Vector3> RayBoxCorners(ScatterSpec s)
         {
             Quaternion rot = LorviNex.Build.ScatterBuilder.Rotation(s, null);
@@ -502,12 +505,12 @@ namespace LorviNex.Editor
             Vector3 up = rot * Vector3.up;
             Vector3 fwd = rot * Vector3.forward;
             Vector3 centre = TerrainBuilder.Vec(s.Center);
-            float hx = s.Size[0] * 0.5f;
-            float hy = s.Size[1] * 0.5f;
-            // Near and far are measured along the box's forward axis. They mirror how FitRayBox
-            // sets the height and length, so a refit keeps the current box.
-            float near = -s.HeightAboveCenter;
-            float far = s.RayLength - s.HeightAboveCenter;
+            float hx = s.Size[0] * 0.5f - 1f;
+            float hy = s.Size[1] * 0.5f - 1f;
+            // Near and far are measured along the box's forward axis. They undo the padding and
+            // the margin of 5 that FitRayBox adds, so a refit keeps the current box.
+            float near = 5f - s.HeightAboveCenter;
+            float far = s.RayLength - s.HeightAboveCenter - 5f;
             for (int i = 0; i < 8; i++)
                 yield return centre + right * ((i & 1) == 0 ? -hx : hx) + up * ((i & 2) == 0 ? -hy : hy)
                     + fwd * ((i & 4) == 0 ? near : far);

@@ -3,6 +3,7 @@ using System.Linq;
 using LorviNex.Airport;
 using LorviNex.Bridge;
 using LorviNex.Editor;
+using LorviNex.Format;
 using LorviNex.Launch;
 using LorviNex.Net;
 using Newtonsoft.Json.Linq;
@@ -198,6 +199,42 @@ namespace LorviNex.Tests
             Assert.Empty(EditorSession.Map.Props);
             Assert.True(EditorSession.Redo());
             Assert.Equal(2, EditorSession.Map.Props.Count);
+        }
+
+        /// <summary>Ground with a rock on it and a stack of two scatters in group "g".</summary>
+        private static void SetStackMap()
+        {
+            Call("map.set", new JObject { ["map"] = new JObject
+            {
+                ["title"] = "Stapel",
+                ["terrain"] = new JArray(new JObject { ["id"] = "ground", ["origin"] = new JArray(0, 2, 40), ["size"] = new JArray(17, 17), ["cellSize"] = 2, ["thickness"] = 1 }),
+                ["rocks"] = new JArray(new JObject
+                {
+                    ["id"] = "block", ["pos"] = new JArray(8, 2, 48), ["size"] = new JArray(20, 16, 20), ["cell"] = 1, ["rough"] = 0,
+                    ["ops"] = new JArray(new JObject { ["op"] = "add", ["shape"] = "box", ["pos"] = new JArray(0, 0, 0), ["size"] = new JArray(12, 10, 12) }),
+                }),
+                ["scatters"] = new JArray(
+                    new JObject { ["name"] = "stones", ["group"] = "g", ["prefabs"] = new JArray("prim:sphere"), ["count"] = 5, ["center"] = new JArray(0, 20, 40), ["size"] = new JArray(20, 20) },
+                    new JObject { ["name"] = "top", ["group"] = "g", ["layer"] = 1, ["paintObjects"] = true, ["prefabs"] = new JArray("prim:cube"), ["count"] = 5, ["center"] = new JArray(0, 20, 40), ["size"] = new JArray(20, 20) }),
+            } });
+        }
+
+        [Fact]
+        public void StackPaint_ALaterStrokeKeepsTheBox()
+        {
+            SetStackMap();
+            ScatterSpec s = EditorSession.Map.Scatters[1];
+            EditorSession.FitObjectPaintBox(s, true, 0);
+            // The top is dragged up 6 m; a later stroke over the same objects keeps that box.
+            s.HeightAboveCenter += 6f;
+            s.RayLength += 6f;
+            Bounds box = EditorTools.BoxOf(s);
+            float[] size = s.Size;
+            int painted = EditorSession.StackPainted(s, out int _);
+            for (int stroke = 0; stroke < 3; stroke++) EditorSession.FitObjectPaintBox(s, false, painted);
+            Assert.Equal(size, s.Size);
+            Assert.Equal(box.max.y, EditorTools.BoxOf(s).max.y, 0);
+            Assert.Equal(box.min.y, EditorTools.BoxOf(s).min.y, 0);
         }
 
         [Fact]
