@@ -375,6 +375,7 @@ internal static partial class EditorSession
                 {
                     Map.Rocks.RemoveAt(index);
                     removed = true;
+                    TerrainCut.ApplyAll(Map, MapBuilder.FindRoot(Zorro.Core.Singleton<MapHandler>.Instance));
                 }
                 break;
             case ForgeTag.Kind.Native:

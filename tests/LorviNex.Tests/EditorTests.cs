@@ -151,6 +151,13 @@ namespace LorviNex.Tests
             Call("map.remove", new JObject { ["kind"] = "prop", ["index"] = 0 });
             Assert.Single(EditorSession.Map.Props);
             Assert.Equal(6f, EditorSession.Map.Props[0].Pos[0]);
+
+            // A removed rock gives back the ground it had cut out.
+            SetStackMap();
+            var ground = EditorSession.ObjectOf(new Sel(ForgeTag.Kind.Terrain, 0)).GetComponent<LorviNex.Build.TerrainCut>();
+            Assert.True(ground.Removed > 0);
+            Call("map.remove", new JObject { ["kind"] = "rock", ["index"] = 0 });
+            Assert.Equal(0, ground.Removed);
         }
 
         [Fact]
