@@ -504,7 +504,7 @@ namespace LorviNex.Editor
                 int tj = LorviNex.Build.MapBuilder.OrderOf(sj);
                 // Only scatters built later (higher tier, or same tier with a higher index) are
                 // disabled; earlier ones stay solid as ground.
-                if (tj < myTier || (tj == myTier && j >= index)) continue;
+                if (tj < myTier || (tj == myTier && j < index)) continue;
                 if (!BoxOf(sj, 60f).Intersects(mine)) continue;
                 var go = ObjectOf(new Sel(ForgeTag.Kind.Scatter, j));
                 if (go == null) continue;

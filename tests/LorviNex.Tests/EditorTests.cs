@@ -245,6 +245,29 @@ namespace LorviNex.Tests
         }
 
         [Fact]
+        public void Rescatter_TakesOnlyLaterScattersOutOfTheWay()
+        {
+            Call("map.set", new JObject { ["map"] = new JObject
+            {
+                ["title"] = "Zwei Flächen",
+                ["terrain"] = new JArray(new JObject { ["id"] = "ground", ["origin"] = new JArray(0, 2, 40), ["size"] = new JArray(17, 17), ["cellSize"] = 2, ["thickness"] = 1 }),
+                ["scatters"] = new JArray(
+                    new JObject { ["name"] = "stones", ["prefabs"] = new JArray("prim:sphere"), ["count"] = 5, ["center"] = new JArray(0, 20, 40), ["size"] = new JArray(20, 20) },
+                    new JObject { ["name"] = "blocks", ["prefabs"] = new JArray("prim:cube"), ["count"] = 5, ["center"] = new JArray(0, 20, 40), ["size"] = new JArray(20, 20) }),
+            } });
+            Collider[] first = EditorSession.ObjectOf(new Sel(ForgeTag.Kind.Scatter, 0)).GetComponentsInChildren<Collider>();
+            Collider[] later = EditorSession.ObjectOf(new Sel(ForgeTag.Kind.Scatter, 1)).GetComponentsInChildren<Collider>();
+            Assert.NotEmpty(later);
+            // Rescattering the first, the later one on the same layer is off; the first stays as ground for the later one.
+            var hidden = EditorSession.HideLaterScatters(0);
+            try { Assert.All(later, c => Assert.Contains(c, hidden)); }
+            finally { EditorSession.ShowAgain(hidden); }
+            hidden = EditorSession.HideLaterScatters(1);
+            try { Assert.All(first, c => Assert.DoesNotContain(c, hidden)); }
+            finally { EditorSession.ShowAgain(hidden); }
+        }
+
+        [Fact]
         public void PlayHere_LeavesTheEditorAndDropsThePlayerOnTheGroundBelowTheSpot()
         {
             NewMapWithTwoCubes();
