@@ -192,15 +192,16 @@ internal sealed partial class EditorTools : MonoBehaviour
             return false;
         }
         // Ops are stored relative to the box centre, so moving the centre by delta means shifting
-        // every op and tube point by delta to keep them fixed in the world.
+        // every op and tube point by -delta to keep them fixed in the world.
         var delta = center - oldC;
+        var back = -delta;
         r.Pos = new[] { center.x, center.y, center.z };
         r.Size = new[] { size.x, size.y, size.z };
         foreach (var op in r.Ops ?? new List<RockOp>())
         {
             if (op == null) continue;
-            op.Pos = Add(op.Pos, ref delta);
-            if (op.Points != null) for (int i = 0; i < op.Points.Count; i++) op.Points[i] = Add(op.Points[i], ref delta);
+            op.Pos = Add(op.Pos, ref back);
+            if (op.Points != null) for (int i = 0; i < op.Points.Count; i++) op.Points[i] = Add(op.Points[i], ref back);
         }
         foreach (int si in EditorSession.RockScattersOf(r.Id))
         {

@@ -245,6 +245,18 @@ namespace LorviNex.Tests
         }
 
         [Fact]
+        public void RockBox_GrowsAndItsStepsStayInPlace()
+        {
+            SetStackMap();
+            RockSpec r = EditorSession.Map.Rocks[0];
+            Assert.True(EditorTools.GrowRockBox(0, new Vector3(24, 2, 48), 5f));
+            // The block step stays at the rock's old centre (8, 2, 48) while the centre moves.
+            Assert.NotEqual(8f, r.Pos[0]);
+            Assert.Equal(8f, r.Pos[0] + r.Ops[0].Pos[0], 1);
+            Assert.Equal(2f, r.Pos[1] + r.Ops[0].Pos[1], 1);
+        }
+
+        [Fact]
         public void Rescatter_TakesOnlyLaterScattersOutOfTheWay()
         {
             Call("map.set", new JObject { ["map"] = new JObject
