@@ -111,7 +111,7 @@ namespace LorviNex.Editor
             float from = NumberField(Loc.Tr("Strahl ab (m zur Mitte)", "Rays from (m to center)"), p.RayFrom ?? _scPlanetReach, "sprfrom");
             // RayFrom is at least 1 m so that RayTo, which is held below it, still has a range
             // from zero.
-            if (!Mathf.Approximately(from, p.RayFrom ?? _scPlanetReach)) { p.RayFrom = Mathf.Max(1f, Mathf.Round(from)); Change(false, false, after: true); }
+            if (!Mathf.Approximately(from, p.RayFrom ?? _scPlanetReach)) { p.RayFrom = Mathf.Max(1f, Mathf.Round(from)); if (p.RayTo > p.RayFrom.Value - 1f) p.RayTo = p.RayFrom.Value - 1f; Change(false, false, after: true); }
             float to = NumberField(Loc.Tr("Strahl bis (m zur Mitte)", "Rays to (m to center)"), p.RayTo, "sprto");
             // RayTo stays at least 1 m below RayFrom or below the field edge, so the ray span
             // never collapses to zero or turns around; e.g. RayFrom 50 lets RayTo go up to 49.
