@@ -266,7 +266,7 @@ internal sealed partial class EditorUi : MonoBehaviour
             return (r >= 0 ? $"R {r} m" : Loc.Tr("Kasten", "Box")) + " · " + ((k & 1) != 0 ? Loc.Tr("darauf laufen", "walk on it") : Loc.Tr("nur anziehen", "pull only"));
         }), true, IconId.Sparkle);
         if (!open) return;
-        Grid(new[] { (Loc.Tr("Kugel", "Sphere"), true), (Loc.Tr("Kasten", "Box"), false) }, 2, x => x.Item1, x => x.Item2 == sphere, x =>
+        Grid(new[] { (Loc.Tr("Kugel", "Sphere"), true), (Loc.Tr("Kasten", "Box"), false) }, 2, x => x.Item1, x => x.Item2 == sphere, x => Later(() =>
         {
             // Clicking the chip that is already active does nothing, so the size is not recomputed
             // from itself.
@@ -290,7 +290,7 @@ internal sealed partial class EditorUi : MonoBehaviour
                 p.Radius = null;
             }
             Change(writesFile: false);
-        }, true);
+        }), true);
         if (sphere)
         {
             var radius = Slider(Loc.Tr("Feldradius", "Field radius"), p.Radius.Value, 2, 400, "m");
