@@ -82,7 +82,7 @@ namespace LorviNex.Editor
                     if (Button(Loc.Tr("Eigenen Himmel für diese Etappe", "Own sky for this stage"), Btn.Normal, IconId.Plus,
                                Loc.Tr("Startet als Kopie des Kartenhimmels. Beim Anzünden des Lagerfeuers davor blendet das Spiel hinüber.",
                                       "Starts as a copy of the map's sky. Lighting the campfire before it fades over."), 28f))
-                        Later(()=>Dirty(()=>map, () => map.Base.Skies[key] = map.Base.Sky == null
+                        Later(()=>Dirty(()=>map, () => (map.Base.Skies ??= new Dictionary<string, SkySpec>())[key] = map.Base.Sky == null
                             ? new SkySpec() : ForgeSky.Clone(map.Base.Sky)));
                 }
                 else
@@ -166,7 +166,7 @@ namespace LorviNex.Editor
                                Loc.Tr("Diesen Etappen-Himmel bearbeiten", "Edit this stage sky"), 28f))
                         Later(() => _skyScope = slot);
                 }
-            for (int i = 0; i < map.Hazards.Count; i++)
+            for (int i = 0; i < (map.Hazards?.Count ?? 0); i++)
                 if (IsSkyZone(map.Hazards[i]))
                 {
                     int index = i;                          // a lambda keeps the loop variable
