@@ -63,7 +63,7 @@ namespace LorviNex.Editor
                 }
                 int members = EditorSession.SegmentMembers(slot).Count, native = EditorSession.SegmentNativeCount(slot);
                 KeyValue(Loc.Tr("Zieht mit", "Moves along"), Loc.Tr($"{members} {(members == 1 ? "Baustein" : "Bausteine")} · {native} {(native == 1 ? "Insel-Änderung" : "Insel-Änderungen")}", $"{members} {(members == 1 ? "block" : "blocks")} · {native} {(native == 1 ? "island edit" : "island edits")}"));
-                if (moved && EditorSession.Selection.Count > 1 && Button(Loc.Tr("Zurück auf Original", "Reset to original"), false, IconId.Undo, height: 28f)) { SegmentPlacer.Set(map, slot, Vector3.zero, 0f); Change(resurface: false, refreshOnly: true, moved: true); }
+                if (moved && EditorSession.Selection.Count > 1 && Button(Loc.Tr("Zurück auf Original", "Reset to original"), false, IconId.Undo, height: 28f)) { SegmentPlacer.Set(map, slot, Vector3.zero, 0f); Change(resurface: true, refreshOnly: true, moved: true); }
                 Hint(Loc.Tr("Verschiebt Geometrie, Lagerfeuer, Spawnpunkte, Nebelursprung und Spawner. Die Segmentfolge bleibt; den Weg dazwischen baust du. Kapitel-Titel richten sich weiter nach Z.", "Moves the island geometry, campfire, spawn points, fog origin and spawners. The segment order stays; you build the path in between. Chapter titles still follow the Z direction."));
                 EndSection();
             }
