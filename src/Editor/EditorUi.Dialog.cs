@@ -534,9 +534,9 @@ namespace LorviNex.Editor
                          Loc.Tr("Neuen Zähler mit diesem Namen anlegen, z. B. „glocken“.",
                                 "Create a new counter with this name, e.g. “bells”.")))
             {
-                // The "&" is removed because the condition string uses it as the "and" joiner. An
+                // The "&" and "|" are removed because the condition string uses them as joiners. An
                 // empty name after trimming creates nothing.
-                string nm = _dlgNewFlag.Trim().Replace("#", "").Replace("&", "");
+                string nm = _dlgNewFlag.Trim().Replace("#", "").Replace("&", "").Replace("|", "");
                 if (nm.Length > 0)
                 {
                     Later(() =>
@@ -800,7 +800,7 @@ namespace LorviNex.Editor
                          Loc.Tr("Neuen Merker mit diesem Namen anlegen, z. B. „Tausch erledigt“.",
                                 "Create a new flag with this name, e.g. “trade done”.")))
             {
-                string nm = _dlgNewFlag.Trim();
+                string nm = _dlgNewFlag.Trim().Replace("&", "").Replace("|", "");
                 if (nm.Length > 0)
                 {
                     Later(() =>
