@@ -311,8 +311,8 @@ internal sealed partial class EditorUi
             {
                 var o = r.Ops[i];
                 // Painted strokes can be many, so they are counted on one summary card instead of
-                // each getting a card; null steps are not treated as strokes.
-                if (o?.Brush == true) continue; // painted strokes get their own summary line below
+                // each getting a card; null steps are not treated as strokes and get no card.
+                if (o == null || o.Brush == true) continue; // painted strokes get their own summary line below
                 DrawRockOp(r, i);
             }
             int strokes = r.Ops.Count(o => o?.Brush == true);

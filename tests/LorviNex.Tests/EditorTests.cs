@@ -257,6 +257,24 @@ namespace LorviNex.Tests
         }
 
         [Fact]
+        public void Select_ShowsARockWithAnEmptyStepInTheInspector()
+        {
+            SetStackMap();
+            EditorSession.Map.Rocks[0].Ops.Insert(0, null);
+            int thrown = 0;
+            Application.LogCallback count = (message, stack, type) => { if (type == LogType.Exception) thrown++; };
+            Call("editor.enter");
+            Application.logMessageReceived += count;
+            try
+            {
+                Call("editor.select", new JObject { ["kind"] = "rock", ["index"] = 0 });
+                _game.Frames(3);
+            }
+            finally { Application.logMessageReceived -= count; Call("editor.leave"); }
+            Assert.Equal(0, thrown);
+        }
+
+        [Fact]
         public void Rescatter_TakesOnlyLaterScattersOutOfTheWay()
         {
             Call("map.set", new JObject { ["map"] = new JObject
