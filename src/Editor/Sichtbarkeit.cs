@@ -301,7 +301,7 @@ internal static class Sichtbarkeit
     // Schaltet alles Ausgeblendete wieder ein, ohne die Ausblendung zu vergessen.
     internal static void KurzZeigen()
     {
-        if (!Etwas) return; // ohne Verbergen ist nichts ausgeblendet
+        if (!Etwas && SegmentFocus.Focus < 0) return; // ohne Verbergen und Fokus ist nichts ausgeblendet
         Transform root = MapBuilder.FindRoot(Singleton<MapHandler>.Instance);
         if (root == null) return;
         foreach (var tag in root.GetComponentsInChildren<ForgeTag>(true))
