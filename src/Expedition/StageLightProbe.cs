@@ -96,6 +96,7 @@ namespace LorviNex.Expedition
                 Spacing = lv.raySpacing, Brightness = lv.brightness,
                 Ambience = lv.ambienceStrength, AmbienceMin = lv.ambienceMin };
             _shift = shift;
+            if (_levelActive) Apply(_level, _shift);
             return new JObject
             {
                 ["res"] = $"{gridRes.x}×{gridRes.y}×{gridRes.z}", ["voxels"] = (long)gridRes.x * gridRes.y * gridRes.z,
