@@ -199,6 +199,11 @@ internal static class StageStreamer
             StageOffsets.ApplyLate(map, k, tops, report);
             contentMs = watch.ElapsedMilliseconds;
         }
+        catch (Exception ex)
+        {
+            Plugin.Log.LogWarning($"[Forge/Expedition] Etappe {k + 1}: Aufbau abgebrochen – {ex.Message}");
+            yield break;
+        }
         finally
         {
             UnityEngine.Random.state = state;
