@@ -269,6 +269,7 @@ namespace LorviNex.Generation
             {
                 ActiveMap = null;
                 Plugin.Log.LogWarning("[Forge] Aufbau übersprungen – die Karte des Hosts liegt hier nicht vor (siehe [Forge/Net]).");
+                if (atomic) { ForgeLoad.Atomic--; atomic = false; }
                 yield break;
             }
             ActiveMap = map;
