@@ -273,6 +273,8 @@ namespace LorviNex.Net
                 // The busy mark is released before any callback runs. That way a callback that
                 // calls GuestEnsure again starts a fresh compose instead of queueing onto the
                 // finished one.
+                // A compose that a later cid has taken over leaves that cid's mark and waiters alone.
+                if (_busyCid != cid) return;
                 _busyCid = null;
                 // The callbacks run on a snapshot of the list, and the list is cleared first, so a
                 // callback that adds a waiter does not change the loop it runs in.
