@@ -395,7 +395,8 @@ namespace LorviNex.Net
             // Breaking a literal closing noparse tag keeps text from ending the noparse wrapper in
             // Add and injecting rich-text markup. Trimming happens after the cap, so the result
             // can be shorter than max.
-            return sb.ToString().Replace("</noparse>", "</ noparse>").Trim();
+            return System.Text.RegularExpressions.Regex.Replace(sb.ToString(), "</noparse>", "</ noparse>",
+                System.Text.RegularExpressions.RegexOptions.IgnoreCase).Trim();
         }
 
         private void Local(string text) => Add("<color=#B8C2D1><noparse>" + Clean(text, 300) + "</noparse></color>");
@@ -664,7 +665,8 @@ namespace LorviNex.Net
         }
 
         // Zeile zitieren, damit eine Klammer der Eingabe keine Auszeichnung wird.
-        private static string Quote(string s) => "<noparse>" + s.Replace("</noparse>", "</ noparse>") + "</noparse>";
+        private static string Quote(string s) => "<noparse>" + System.Text.RegularExpressions.Regex.Replace(s, "</noparse>", "</ noparse>",
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase) + "</noparse>";
 
         public ForgeChat() { }
         private sealed class Entry
