@@ -213,7 +213,7 @@ namespace LorviNex.Net
                     else if (cid.Length == 64 && IsSha(meta.Cid)
                         && !string.Equals(meta.Cid, cid, StringComparison.OrdinalIgnoreCase))
                         meta = null; // Aufzeichnung zu einer anderen Karte: weiter warten
-                    else if (room.Reroll != 0 && meta.Seed != room.Reroll)
+                    else if ((room.Reroll != 0 || meta.Seed.HasValue) && meta.Seed != (room.Reroll != 0 ? room.Reroll : room.Seed))
                         meta = null; // Aufzeichnung zu einem anderen Seed: weiter warten
                 }
                 else if (status == 404 && (body ?? "").Contains("lobby_expired"))
