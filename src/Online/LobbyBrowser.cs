@@ -189,7 +189,7 @@ namespace LorviNex.Online
             if (lobby.MaxPlayers > 0 && lobby.Players >= lobby.MaxPlayers) { whyDe = "Die Lobby ist voll."; whyEn = "The lobby is full."; return false; }
             // Expedition maps and lobbies without a map cid skip the map check; a missing map only
             // blocks joining when the lobby also can't offer it for download.
-            if (lobby.Map is { IsExpedition: false } m && m.Cid.Length > 0 && !HasMap(lobby) && !lobby.Downloadable) { whyDe = "Die Karte der Lobby lässt sich nicht herunterladen (nicht mehr im Online-Workshop)."; whyEn = "The lobby’s map can’t be downloaded (no longer in the online workshop)."; return false; }
+            if (lobby.Map is { IsExpedition: false } m && !string.IsNullOrEmpty(m.Cid) && !HasMap(lobby) && !lobby.Downloadable) { whyDe = "Die Karte der Lobby lässt sich nicht herunterladen (nicht mehr im Online-Workshop)."; whyEn = "The lobby’s map can’t be downloaded (no longer in the online workshop)."; return false; }
             return true;
         }
 
