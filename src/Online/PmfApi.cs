@@ -234,6 +234,12 @@ namespace LorviNex.Online
                     // Bytes the failed request appended may be partial or wrong, so the part is
                     // cut back to the head that existed before this attempt, and progress is
                     // pulled back by the same amount.
+                    // The error body went into the part file, so its code is read from there.
+                    if (raw.Status == 401 && raw.Error.Code == "http_401")
+                    {
+                        string bodyCode = ReadErrorCode(part, startAt);
+                        if (!string.IsNullOrEmpty(bodyCode)) raw.Error.Code = bodyCode;
+                    }
                     TruncateTo(part, startAt);     // keep the valid head
                     progress?.Add(startAt - counted); counted = startAt;
                     // A 416, or a 200 to a Range request, means the part cannot be resumed. It
@@ -891,6 +897,21 @@ namespace LorviNex.Online
             // unverified tail remains.
             try { if (!File.Exists(file)) return; using (var fs = new FileStream(file, FileMode.Open, FileAccess.Write, FileShare.None)) if (fs.Length > length) fs.SetLength(length); }
             catch { TryDelete(file); }
+        }
+
+        private static string ReadErrorCode(string file, long offset)
+        {
+            try
+            {
+                using (var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    if (fs.Length <= offset) return null;
+                    fs.Seek(offset, SeekOrigin.Begin);
+                    using (var sr = new StreamReader(fs, Encoding.UTF8))
+                        return JsonConvert.DeserializeObject<ErrorBody>(sr.ReadToEnd(), ReadSettings)?.Code;
+                }
+            }
+            catch { return null; }
         }
 
         private static void TryDelete(string file)
