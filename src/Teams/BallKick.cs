@@ -118,7 +118,8 @@ namespace LorviNex.Teams
                     var ev = new object[] { EvKickHit, SessionState.Room.Run, (float)dir.x, (float)dir.y, (float)dir.z, power };
                     // A hit on the local player's own figure is applied directly, because a raised
                     // event would not reach its own sender here.
-                    if (who.IsLocal) OnHit(ev, PhotonNetwork.LocalPlayer.ActorNumber);
+                    if (who.IsLocal) OnHit(ev, c.photonView != null && c.photonView.Owner != null
+                        ? c.photonView.Owner.ActorNumber : PhotonNetwork.LocalPlayer.ActorNumber);
                     else PhotonNetwork.RaiseEvent(176, ev,
                         new RaiseEventOptions { TargetActors = new[] { who.ActorNumber } }, SendOptions.SendReliable);
                 }
