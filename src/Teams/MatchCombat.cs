@@ -348,9 +348,9 @@ namespace LorviNex.Teams
             MatchRounds.MasterOut(victimActor);
             MatchObjects.OnMasterOut(victim, at);
             TeamLog.Info("Abschuss: " + Nick(killer) + " → " + Nick(victim) + (friendly ? " (Teamkamerad)" : "") + (path.Length > 0 ? " [" + path + "]" : "") + ".");
-            // The killer is sent as -1 whenever it was cleared above, so the feed and ladder match
-            // the scoring.
-            object[] args = new object[] { EvFeed, run, victimActor, killer != null ? killerActor : -1, path ?? "" };
+            // The killer is sent as -1 whenever it was cleared above or the kill was friendly, so
+            // the feed and ladder match the scoring.
+            object[] args = new object[] { EvFeed, run, victimActor, killer != null && !friendly ? killerActor : -1, path ?? "" };
             PhotonNetwork.RaiseEvent(EventCode, args,
                 new RaiseEventOptions { Receivers = ReceiverGroup.All }, SendOptions.SendReliable);
         }
