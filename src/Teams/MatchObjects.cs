@@ -717,10 +717,21 @@ internal static class MatchObjects
                             // Ein neuer Wirt übernimmt den zuletzt veröffentlichten Stand.
                             ReadRoom();
                             // A new host takes over the last published list so the match goes on.
-                            // Time fields that are not published (DropAt, RespawnAt, Home) restart
-                            // from their default values.
+                            // Fields that are not published restart locally: DropAt and RespawnAt
+                            // from now, Home from the base, the treasure zone (treasures are
+                            // published in zone order) or the current position.
                             if (_read.Count > 0 && Mine.Count == 0)
                             {
+                                var treasureHomes = ZonesOf("treasure").Take(16).Select(t => Center(t.zone)).ToList();
+                                int ti = 0;
+                                foreach (var o in _read)
+                                {
+                                    if (o.Kind == KindPotato) o.Extra = _readAt + o.Extra;
+                                    var b = o.Kind == KindFlag ? BaseOf(o.Team) : null;
+                                    o.Home = b != null ? Center(b) : o.Kind == KindTreasure && ti < treasureHomes.Count ? treasureHomes[ti++] : o.Pos;
+                                    if (o.State == StDropped && o.Kind != KindToken) o.DropAt = Time.time;
+                                    if (o.State == StGone && o.Kind == KindTreasure) o.RespawnAt = Time.time + Mathf.Max(0f, Game?.ObjectR.Respawn ?? 0f);
+                                }
                                 Mine.AddRange(_read);
                                 // Setting the run here stops MasterTick from calling InitRun again
                                 // and wiping the adopted objects.

@@ -172,7 +172,28 @@ namespace LorviNex.Tests
                 WarpTo(-10f, 0f);
                 Assert.True(Until(() => ScoreOf(Me)?.Value<int>("points") == 1), "delivery did not score");
                 Assert.Equal("gone", Call("round.state")["objects"][0].Value<string>("state"));
+
+                // A host that takes over the published list (as at a master change) brings the
+                // delivered treasure back at its zone after the respawn time.
+                MatchObjects.Reset();
+                Assert.True(Until(() => MatchObjects.Objects.FirstOrDefault()?.State == MatchObjects.StHome, 30), "the treasure did not come back");
+                Assert.Equal(10f, MatchObjects.Objects[0].Pos.x, 1);
             }, Zone(10f, 0f, 2f, "treasure"), Zone(-10f, 0f, 4f, "base"));
+        }
+
+        [Fact]
+        public void Objects_AHostTakingOverKeepsThePotatosFuse()
+        {
+            Play("modes-potato", new JObject
+            {
+                ["mode"] = "hotpotato", ["lineup"] = "ffa", ["objects"] = new JObject { ["fuseMin"] = 60f, ["fuseMax"] = 60f },
+            }, () =>
+            {
+                Assert.True(Until(() => MatchObjects.Objects.Any(o => o.Kind == MatchObjects.KindPotato)), "no potato");
+                MatchObjects.Reset();
+                Assert.True(Until(() => MatchObjects.Objects.Any(o => o.Kind == MatchObjects.KindPotato)), "the potato was not taken over");
+                Assert.InRange(MatchObjects.PotatoLeft(MatchObjects.Objects.First(o => o.Kind == MatchObjects.KindPotato)), 50f, 61f);
+            });
         }
 
         [Fact]
