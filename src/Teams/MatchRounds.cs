@@ -289,7 +289,7 @@ namespace LorviNex.Teams
             _m.LastWinner = -1;
             OutThisRound.Clear();
             // Items that were not on the ground at match start are destroyed before the next
-            // round; the ids are recorded in StartMatch.
+            // round; the ids are recorded in StartMatch and by a new master at a handover.
             CleanupWorld();
             LateJoin.HostReleaseAll();
             MatchTactic.MasterInitRound(_m.Run, _m.Round);
@@ -573,7 +573,7 @@ namespace LorviNex.Teams
                             // published state instead of restarting the match; _liveSince is reset
                             // so the 1.5 s elimination grace in EvaluateRound applies again after
                             // the handover.
-                            if (_r.Run == SessionState.Room.Run) { _m = _r; _liveSince = Time.time; }
+                            if (_r.Run == SessionState.Room.Run) { _m = _r; _liveSince = Time.time; RecordMapItems(); }
                         }
                         // The master logic runs on unscaled time ten times a second.
                         if (Time.unscaledTime >= _nextTick) { _nextTick = Time.unscaledTime + 0.1f; MasterTick(); }
