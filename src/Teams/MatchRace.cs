@@ -41,6 +41,7 @@ namespace LorviNex.Teams
         private static Dictionary<string, Entry> _read =
             new Dictionary<string, Entry>(StringComparer.Ordinal);
         private static object _readRef;
+        private static int _readRun = int.MinValue;
         private static int _qualify;
         private static int _readQualify;
         private static int _localRun = int.MinValue;
@@ -444,12 +445,13 @@ namespace LorviNex.Teams
         private static void ReadRoom()
         {
             object v = SessionState.RoomValue("pmf.race");
-            // The room value is only re-parsed when a new object arrives; an unchanged reference
-            // keeps the cached table.
-            if (ReferenceEquals(v, _readRef)) return;
-            _readRef = v;
-            var next = new Dictionary<string, Entry>(StringComparer.Ordinal);
             int run = SessionState.Room.Run;
+            // The room value is only re-parsed when a new object or a new run arrives; an
+            // unchanged reference in the same run keeps the cached table.
+            if (ReferenceEquals(v, _readRef) && run == _readRun) return;
+            _readRef = v;
+            _readRun = run;
+            var next = new Dictionary<string, Entry>(StringComparer.Ordinal);
             _readQualify = 0;
             if (v is Hashtable t)
                 foreach (DictionaryEntry de in t)

@@ -33,6 +33,7 @@ internal static class MatchScore
     static int _mineRun = int.MinValue;
     static Dictionary<string, Line>? _read = new(System.StringComparer.Ordinal);
     static int _readFrame = -1;
+    static int _readRun = int.MinValue;
 
     internal sealed class Line
     {
@@ -143,16 +144,17 @@ internal static class MatchScore
     private static void ReadRoom()
     {
         int f = Time.frameCount;
-        // The room table is parsed at most once per frame.
-        if (f == _readFrame) return;
+        int run = SessionState.Room.Run;
+        // The room table is parsed at most once per frame and run.
+        if (f == _readFrame && run == _readRun) return;
         _readFrame = f;
         object o = SessionState.RoomValue(Key);
-        // The same object reference means the property has not changed, so the parsed table is
-        // kept.
-        if (ReferenceEquals(o, _readRef)) return; // Normalfall je Frame: gleiche Tabelle
+        // The same object reference within the same run means nothing has changed, so the parsed
+        // table is kept.
+        if (ReferenceEquals(o, _readRef) && run == _readRun) return; // Normalfall je Frame: gleiche Tabelle
         _readRef = o;
+        _readRun = run;
         var t = new Dictionary<string, Line>(System.StringComparer.Ordinal);
-        int run = SessionState.Room.Run;
         if (o is Hashtable tab) foreach (System.Collections.DictionaryEntry e in tab)
             if (e.Key is string k && e.Value is int[] v && v.Length >= 3 && (v.Length < 4 || v[3] == run))
                 t[k] = new Line { Points = v[0], Kills = v[1], Deaths = v[2] }; // ohne Lauf-Angabe: sichtbar
