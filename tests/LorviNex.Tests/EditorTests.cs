@@ -3,6 +3,7 @@ using System.Linq;
 using LorviNex.Airport;
 using LorviNex.Bridge;
 using LorviNex.Editor;
+using LorviNex.Format;
 using LorviNex.Launch;
 using LorviNex.Net;
 using Newtonsoft.Json.Linq;
@@ -150,6 +151,13 @@ namespace LorviNex.Tests
             Call("map.remove", new JObject { ["kind"] = "prop", ["index"] = 0 });
             Assert.Single(EditorSession.Map.Props);
             Assert.Equal(6f, EditorSession.Map.Props[0].Pos[0]);
+
+            // A removed rock gives back the ground it had cut out.
+            SetStackMap();
+            var ground = EditorSession.ObjectOf(new Sel(ForgeTag.Kind.Terrain, 0)).GetComponent<LorviNex.Build.TerrainCut>();
+            Assert.True(ground.Removed > 0);
+            Call("map.remove", new JObject { ["kind"] = "rock", ["index"] = 0 });
+            Assert.Equal(0, ground.Removed);
         }
 
         [Fact]
@@ -198,6 +206,95 @@ namespace LorviNex.Tests
             Assert.Empty(EditorSession.Map.Props);
             Assert.True(EditorSession.Redo());
             Assert.Equal(2, EditorSession.Map.Props.Count);
+        }
+
+        /// <summary>Ground with a rock on it and a stack of two scatters in group "g".</summary>
+        private static void SetStackMap()
+        {
+            Call("map.set", new JObject { ["map"] = new JObject
+            {
+                ["title"] = "Stapel",
+                ["terrain"] = new JArray(new JObject { ["id"] = "ground", ["origin"] = new JArray(0, 2, 40), ["size"] = new JArray(17, 17), ["cellSize"] = 2, ["thickness"] = 1 }),
+                ["rocks"] = new JArray(new JObject
+                {
+                    ["id"] = "block", ["pos"] = new JArray(8, 2, 48), ["size"] = new JArray(20, 16, 20), ["cell"] = 1, ["rough"] = 0,
+                    ["ops"] = new JArray(new JObject { ["op"] = "add", ["shape"] = "box", ["pos"] = new JArray(0, 0, 0), ["size"] = new JArray(12, 10, 12) }),
+                }),
+                ["scatters"] = new JArray(
+                    new JObject { ["name"] = "stones", ["group"] = "g", ["prefabs"] = new JArray("prim:sphere"), ["count"] = 5, ["center"] = new JArray(0, 20, 40), ["size"] = new JArray(20, 20) },
+                    new JObject { ["name"] = "top", ["group"] = "g", ["layer"] = 1, ["paintObjects"] = true, ["prefabs"] = new JArray("prim:cube"), ["count"] = 5, ["center"] = new JArray(0, 20, 40), ["size"] = new JArray(20, 20) }),
+            } });
+        }
+
+        [Fact]
+        public void StackPaint_ALaterStrokeKeepsTheBox()
+        {
+            SetStackMap();
+            ScatterSpec s = EditorSession.Map.Scatters[1];
+            EditorSession.FitObjectPaintBox(s, true, 0);
+            // The top is dragged up 6 m; a later stroke over the same objects keeps that box.
+            s.HeightAboveCenter += 6f;
+            s.RayLength += 6f;
+            Bounds box = EditorTools.BoxOf(s);
+            float[] size = s.Size;
+            int painted = EditorSession.StackPainted(s, out int _);
+            for (int stroke = 0; stroke < 3; stroke++) EditorSession.FitObjectPaintBox(s, false, painted);
+            Assert.Equal(size, s.Size);
+            Assert.Equal(box.max.y, EditorTools.BoxOf(s).max.y, 0);
+            Assert.Equal(box.min.y, EditorTools.BoxOf(s).min.y, 0);
+        }
+
+        [Fact]
+        public void RockBox_GrowsAndItsStepsStayInPlace()
+        {
+            SetStackMap();
+            RockSpec r = EditorSession.Map.Rocks[0];
+            Assert.True(EditorTools.GrowRockBox(0, new Vector3(24, 2, 48), 5f));
+            // The block step stays at the rock's old centre (8, 2, 48) while the centre moves.
+            Assert.NotEqual(8f, r.Pos[0]);
+            Assert.Equal(8f, r.Pos[0] + r.Ops[0].Pos[0], 1);
+            Assert.Equal(2f, r.Pos[1] + r.Ops[0].Pos[1], 1);
+        }
+
+        [Fact]
+        public void Select_ShowsARockWithAnEmptyStepInTheInspector()
+        {
+            SetStackMap();
+            EditorSession.Map.Rocks[0].Ops.Insert(0, null);
+            int thrown = 0;
+            Application.LogCallback count = (message, stack, type) => { if (type == LogType.Exception) thrown++; };
+            Call("editor.enter");
+            Application.logMessageReceived += count;
+            try
+            {
+                Call("editor.select", new JObject { ["kind"] = "rock", ["index"] = 0 });
+                _game.Frames(3);
+            }
+            finally { Application.logMessageReceived -= count; Call("editor.leave"); }
+            Assert.Equal(0, thrown);
+        }
+
+        [Fact]
+        public void Rescatter_TakesOnlyLaterScattersOutOfTheWay()
+        {
+            Call("map.set", new JObject { ["map"] = new JObject
+            {
+                ["title"] = "Zwei Flächen",
+                ["terrain"] = new JArray(new JObject { ["id"] = "ground", ["origin"] = new JArray(0, 2, 40), ["size"] = new JArray(17, 17), ["cellSize"] = 2, ["thickness"] = 1 }),
+                ["scatters"] = new JArray(
+                    new JObject { ["name"] = "stones", ["prefabs"] = new JArray("prim:sphere"), ["count"] = 5, ["center"] = new JArray(0, 20, 40), ["size"] = new JArray(20, 20) },
+                    new JObject { ["name"] = "blocks", ["prefabs"] = new JArray("prim:cube"), ["count"] = 5, ["center"] = new JArray(0, 20, 40), ["size"] = new JArray(20, 20) }),
+            } });
+            Collider[] first = EditorSession.ObjectOf(new Sel(ForgeTag.Kind.Scatter, 0)).GetComponentsInChildren<Collider>();
+            Collider[] later = EditorSession.ObjectOf(new Sel(ForgeTag.Kind.Scatter, 1)).GetComponentsInChildren<Collider>();
+            Assert.NotEmpty(later);
+            // Rescattering the first, the later one on the same layer is off; the first stays as ground for the later one.
+            var hidden = EditorSession.HideLaterScatters(0);
+            try { Assert.All(later, c => Assert.Contains(c, hidden)); }
+            finally { EditorSession.ShowAgain(hidden); }
+            hidden = EditorSession.HideLaterScatters(1);
+            try { Assert.All(first, c => Assert.DoesNotContain(c, hidden)); }
+            finally { EditorSession.ShowAgain(hidden); }
         }
 
         [Fact]
