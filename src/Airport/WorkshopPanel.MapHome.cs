@@ -11,99 +11,99 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
 {
     private void LbbCard(UnityEngine.Rect r, WorkshopLibrary.Entry e, ValueTuple<WorkshopPanel.LbMapUse, UnityEngine.Color, string, WorkshopPanel.LbbAction> u, bool showMode, bool create, string lobbyRoot)
     {
-        bool flag = e == _lbMapEntry;
+        bool selected = e == _lbMapEntry;
         bool hot = Hot(r);
-        Fill(r, flag ? new UnityEngine.Color(Ws.Accent.r, Ws.Accent.g, Ws.Accent.b, 0.12f) : (hot ? Ws.CardHover : Ws.Card), 12f);
-        if (flag)
+        Fill(r, selected ? new UnityEngine.Color(Ws.Accent.r, Ws.Accent.g, Ws.Accent.b, 0.12f) : (hot ? Ws.CardHover : Ws.Card), 12f);
+        if (selected)
         {
             Stroke(r, new UnityEngine.Color(Ws.Accent.r, Ws.Accent.g, Ws.Accent.b, 0.7f), 1.5f, 12f);
         }
 
         // The preview keeps a 16:9 shape inside 8 px padding and is capped at 150 px. A 300 px
         // card gives round(284 × 9 / 16) = 160, which the cap cuts to 150.
-        UnityEngine.Rect rect = new UnityEngine.Rect(r.x + 8f, r.y + 8f, r.width - 16f, UnityEngine.Mathf.Round((r.width - 16f) * 9f / 16f));
-        if (rect.height > 150f)
+        UnityEngine.Rect preview = new UnityEngine.Rect(r.x + 8f, r.y + 8f, r.width - 16f, UnityEngine.Mathf.Round((r.width - 16f) * 9f / 16f));
+        if (preview.height > 150f)
         {
-            rect.height = 150f;
+            preview.height = 150f;
         }
 
         // Maps that cannot be used are drawn at 45 % opacity. Their title is drawn muted further
         // down.
-        Image(rect, MapImage(e), 9f, ScaleMode.ScaleAndCrop, u.Item1 == WorkshopPanel.LbMapUse.No ? 0.45f : 1f);
-        float num = rect.x + 8f;
-        string text = LbbOrigin(e);
-        if (text == "online")
+        Image(preview, MapImage(e), 9f, ScaleMode.ScaleAndCrop, u.Item1 == WorkshopPanel.LbMapUse.No ? 0.45f : 1f);
+        float badgeX = preview.x + 8f;
+        string origin = LbbOrigin(e);
+        if (origin == "online")
         {
-            num += Badge(num, rect.y + 8f, OnlineLabel, Ws.Blue, true, 11) + 6f;
+            badgeX += Badge(badgeX, preview.y + 8f, OnlineLabel, Ws.Blue, true, 11) + 6f;
         }
-        else if (text == "download")
+        else if (origin == "download")
         {
-            num += IconBadge(num, rect.y + 8f, DownloadedLabel, Ws.Green, Icon.Check) + 6f;
+            badgeX += IconBadge(badgeX, preview.y + 8f, DownloadedLabel, Ws.Green, Icon.Check) + 6f;
         }
 
-        if (flag)
+        if (selected)
         {
-            num += Badge(num, rect.y + 8f, Loc.Tr("GEWÄHLT", "SELECTED"), Ws.Accent, true, 11) + 6f;
+            badgeX += Badge(badgeX, preview.y + 8f, Loc.Tr("GEWÄHLT", "SELECTED"), Ws.Accent, true, 11) + 6f;
         }
 
         // -1 means "not in the show". While creating, or when the playlist is empty, the lookup is
-        // skipped. Every later use of num2 tests for >= 0, so -1 turns off all show badges and
+        // skipped. Every later use of showIndex tests for >= 0, so -1 turns off all show badges and
         // buttons.
-        int num2 = (create || LobbyPlaylist.List.Count == 0) ? -1 : LobbyPlaylist.IndexOf(LobbyRel(e, lobbyRoot));
-        if (num2 >= 0)
+        int showIndex = (create || LobbyPlaylist.List.Count == 0) ? -1 : LobbyPlaylist.IndexOf(LobbyRel(e, lobbyRoot));
+        if (showIndex >= 0)
         {
-            string text2 = string.Format("SHOW #{0}", num2 + 1);
-            float num3 = rect.y + 8f;
+            string showBadge = string.Format("SHOW #{0}", showIndex + 1);
+            float badgeY = preview.y + 8f;
             // If the SHOW badge would run past the right edge of the preview after the origin and
             // selected badges, it moves to a second row 24 px lower, starting again at the left
             // padding.
-            if (num + BadgeWidth(text2, 11) > rect.xMax - 8f)
+            if (badgeX + BadgeWidth(showBadge, 11) > preview.xMax - 8f)
             {
-                num = rect.x + 8f;
-                num3 += 24f;
+                badgeX = preview.x + 8f;
+                badgeY += 24f;
             }
 
-            Badge(num, num3, text2, Ws.Green, true, 11);
+            Badge(badgeX, badgeY, showBadge, Ws.Green, true, 11);
         }
 
-        float num4 = r.x + 14f;
-        float num5 = r.width - 28f;
-        float num6 = rect.yMax + 10f;
-        Label(new UnityEngine.Rect(num4, num6, num5, 22f), TerminalText.Esc(Clip(e.Title ?? e.Id, 40)), St(F.Body, 15, u.Item1 == WorkshopPanel.LbMapUse.No ? Ws.Muted : Ws.Text, TextAnchor.MiddleLeft, bold: true));
-        num6 += 24f;
-        string text3 = LbbModeName(e.Mode) + " · " + LbbLineupName(e.Lineup);
-        string text4 = LbbPlayers(e);
-        if (text4 != null)
+        float textX = r.x + 14f;
+        float textW = r.width - 28f;
+        float textY = preview.yMax + 10f;
+        Label(new UnityEngine.Rect(textX, textY, textW, 22f), TerminalText.Esc(Clip(e.Title ?? e.Id, 40)), St(F.Body, 15, u.Item1 == WorkshopPanel.LbMapUse.No ? Ws.Muted : Ws.Text, TextAnchor.MiddleLeft, bold: true));
+        textY += 24f;
+        string modeLine = LbbModeName(e.Mode) + " · " + LbbLineupName(e.Lineup);
+        string players = LbbPlayers(e);
+        if (players != null)
         {
-            text3 = text3 + " · " + text4;
+            modeLine = modeLine + " · " + players;
         }
 
-        Label(new UnityEngine.Rect(num4, num6, num5, 18f), TerminalText.Esc(text3), St(F.Body, 12, Ws.Accent, TextAnchor.MiddleLeft));
-        num6 += 20f;
+        Label(new UnityEngine.Rect(textX, textY, textW, 18f), TerminalText.Esc(modeLine), St(F.Body, 12, Ws.Accent, TextAnchor.MiddleLeft));
+        textY += 20f;
         if (!string.IsNullOrEmpty(e.Author))
         {
-            Label(new UnityEngine.Rect(num4, num6, num5, 16f), Loc.Tr("von " + TerminalText.Esc(e.Author), "by " + TerminalText.Esc(e.Author)), St(F.Body, 11, Ws.Muted, TextAnchor.MiddleLeft));
-            num6 += 18f;
+            Label(new UnityEngine.Rect(textX, textY, textW, 16f), Loc.Tr("von " + TerminalText.Esc(e.Author), "by " + TerminalText.Esc(e.Author)), St(F.Body, 11, Ws.Muted, TextAnchor.MiddleLeft));
+            textY += 18f;
         }
 
         // The bottom 44 px are kept for the action button. The status text fills what is left
         // above it, but is never shorter than 14 px, even on a crowded card.
-        float num7 = r.yMax - 44f;
+        float buttonY = r.yMax - 44f;
         UnityEngine.GUIStyle st = St(F.Body, 11, u.Item2, TextAnchor.UpperLeft, wrap: true);
-        Label(new UnityEngine.Rect(num4, num6, num5, UnityEngine.Mathf.Max(14f, num7 - num6 - 4f)), u.Item3, st);
-        UnityEngine.Rect rect2 = new UnityEngine.Rect(r.x + 10f, num7, r.width - 20f, 34f);
+        Label(new UnityEngine.Rect(textX, textY, textW, UnityEngine.Mathf.Max(14f, buttonY - textY - 4f)), u.Item3, st);
+        UnityEngine.Rect buttonRect = new UnityEngine.Rect(r.x + 10f, buttonY, r.width - 20f, 34f);
         bool running = LobbyPlaylist.Running;
         // The small extra "Show" button appears only for the lobby host outside create mode, and
         // only on cards that can be chosen or downloaded.
-        bool flag2 = !create && _lobbyHost && (u.Item4 == WorkshopPanel.LbbAction.Choose || u.Item4 == WorkshopPanel.LbbAction.Download);
+        bool sideButton = !create && _lobbyHost && (u.Item4 == WorkshopPanel.LbbAction.Choose || u.Item4 == WorkshopPanel.LbbAction.Download);
         // In show mode a map that is already queued shows only its show slot and returns early, so
         // no choose, download or other action is drawn for it. Removing is disabled while the
         // playlist is running.
-        if (showMode && num2 >= 0 && u.Item4 != WorkshopPanel.LbbAction.Publish)
+        if (showMode && showIndex >= 0 && u.Item4 != WorkshopPanel.LbbAction.Publish)
         {
             // The index is copied into a local so the deferred removal acts on this card's slot.
-            int idx = num2;
-            if (Button(rect2, running ? Loc.Tr(string.Format("In der Show (#{0})", idx + 1), string.Format("In the show (#{0})", idx + 1)) : Loc.Tr(string.Format("In der Show (#{0}) – entfernen", idx + 1), string.Format("In the show (#{0}) – remove", idx + 1)), Btn.Secondary, Icon.Check, !running, 12))
+            int idx = showIndex;
+            if (Button(buttonRect, running ? Loc.Tr(string.Format("In der Show (#{0})", idx + 1), string.Format("In the show (#{0})", idx + 1)) : Loc.Tr(string.Format("In der Show (#{0}) – entfernen", idx + 1), string.Format("In the show (#{0}) – remove", idx + 1)), Btn.Secondary, Icon.Check, !running, 12))
             {
                 Later(delegate {
                     LobbyPlaylist.RemoveAt(idx);
@@ -117,7 +117,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
             case WorkshopPanel.LbbAction.Choose:
                 if (showMode)
                 {
-                    if (Button(rect2, Loc.Tr("Zur Show hinzufügen", "Add to the show"), Btn.Primary, Icon.Plus, LobbyPlaylist.CanAdd, 13))
+                    if (Button(buttonRect, Loc.Tr("Zur Show hinzufügen", "Add to the show"), Btn.Primary, Icon.Plus, LobbyPlaylist.CanAdd, 13))
                     {
                         WorkshopLibrary.Entry entry = e;
                         Later(delegate {
@@ -135,21 +135,21 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                 {
                     // When the extra button is shown, the main button gives up 92 px: 86 for the
                     // side button plus a 6 px gap.
-                    UnityEngine.Rect r2 = (flag2 ? new UnityEngine.Rect(rect2.x, rect2.y, rect2.width - 92f, rect2.height) : rect2);
-                    if (Button(r2, flag ? Loc.Tr("Gewählt", "Selected") : Loc.Tr("Wählen", "Choose"), Btn.Primary, flag ? Icon.Check : Icon.Select, !flag, 13))
+                    UnityEngine.Rect mainRect = (sideButton ? new UnityEngine.Rect(buttonRect.x, buttonRect.y, buttonRect.width - 92f, buttonRect.height) : buttonRect);
+                    if (Button(mainRect, selected ? Loc.Tr("Gewählt", "Selected") : Loc.Tr("Wählen", "Choose"), Btn.Primary, selected ? Icon.Check : Icon.Select, !selected, 13))
                     {
                         WorkshopLibrary.Entry pick = e;
                         Later(() => PickLobbyMap(pick));
                     }
 
-                    if (flag2)
+                    if (sideButton)
                     {
-                        UnityEngine.Rect r3 = new UnityEngine.Rect(rect2.xMax - 86f, rect2.y, 86f, rect2.height);
-                        if (num2 >= 0)
+                        UnityEngine.Rect sideRect = new UnityEngine.Rect(buttonRect.xMax - 86f, buttonRect.y, 86f, buttonRect.height);
+                        if (showIndex >= 0)
                         {
-                            Label(r3, Loc.Tr(string.Format("Show #{0}", num2 + 1), string.Format("Show #{0}", num2 + 1)), St(F.Body, 12, Ws.Green, TextAnchor.MiddleCenter, wrap: false, bold: true));
+                            Label(sideRect, Loc.Tr(string.Format("Show #{0}", showIndex + 1), string.Format("Show #{0}", showIndex + 1)), St(F.Body, 12, Ws.Green, TextAnchor.MiddleCenter, wrap: false, bold: true));
                         }
-                        else if (Button(r3, Loc.Tr("Show", "Show"), Btn.Secondary, Icon.Plus, LobbyPlaylist.CanAdd, 12))
+                        else if (Button(sideRect, Loc.Tr("Show", "Show"), Btn.Secondary, Icon.Plus, LobbyPlaylist.CanAdd, 12))
                         {
                             WorkshopLibrary.Entry entry = e;
                             Later(delegate {
@@ -165,7 +165,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                     break;
                 }
             case WorkshopPanel.LbbAction.Publish:
-                if (Button(rect2, Loc.Tr("Veröffentlichen", "Publish"), Btn.Secondary, Icon.Upload, !_lobbyOnly, 12))
+                if (Button(buttonRect, Loc.Tr("Veröffentlichen", "Publish"), Btn.Secondary, Icon.Upload, !_lobbyOnly, 12))
                 {
                     WorkshopLibrary.Entry go = e;
                     Later(delegate {
@@ -181,11 +181,11 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                     LorviNex.Online.DownloadJob downloadJob = ((e.Remote == null) ? null : LorviNex.Online.MapDownloader.Jobs.LastOrDefault((LorviNex.Online.DownloadJob j) => j.Ref != null && !j.Finished && string.Equals(j.Ref.Id, e.Remote.Id, StringComparison.OrdinalIgnoreCase)));
                     if (downloadJob != null)
                     {
-                        Button(rect2, Loc.Tr(string.Format("Lädt … {0} %", Mathf.RoundToInt(downloadJob.Fraction01 * 100f)), string.Format("Downloading … {0} %", Mathf.RoundToInt(downloadJob.Fraction01 * 100f))), Btn.Blue, Icon.Download, enabled: false, 13);
+                        Button(buttonRect, Loc.Tr(string.Format("Lädt … {0} %", Mathf.RoundToInt(downloadJob.Fraction01 * 100f)), string.Format("Downloading … {0} %", Mathf.RoundToInt(downloadJob.Fraction01 * 100f))), Btn.Blue, Icon.Download, enabled: false, 13);
                     }
                     else if (showMode)
                     {
-                        if (Button(rect2, Loc.Tr("Laden & zur Show", "Download & add to show"), Btn.Blue, Icon.Download, e.Remote != null && LobbyPlaylist.CanAdd, 13))
+                        if (Button(buttonRect, Loc.Tr("Laden & zur Show", "Download & add to show"), Btn.Blue, Icon.Download, e.Remote != null && LobbyPlaylist.CanAdd, 13))
                         {
                             LorviNex.Online.OnlineCatalog.Remote rem = e.Remote;
                             Later(delegate {
@@ -199,8 +199,8 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                     }
                     else
                     {
-                        UnityEngine.Rect r4 = (flag2 ? new UnityEngine.Rect(rect2.x, rect2.y, rect2.width - 92f, rect2.height) : rect2);
-                        if (Button(r4, Loc.Tr("Laden & wählen", "Download & choose"), Btn.Blue, Icon.Download, e.Remote != null, 13))
+                        UnityEngine.Rect mainRect = (sideButton ? new UnityEngine.Rect(buttonRect.x, buttonRect.y, buttonRect.width - 92f, buttonRect.height) : buttonRect);
+                        if (Button(mainRect, Loc.Tr("Laden & wählen", "Download & choose"), Btn.Blue, Icon.Download, e.Remote != null, 13))
                         {
                             LorviNex.Online.OnlineCatalog.Remote rem = e.Remote;
                             Later(delegate {
@@ -208,7 +208,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                             });
                         }
 
-                        if (flag2 && Button(new UnityEngine.Rect(rect2.xMax - 86f, rect2.y, 86f, rect2.height), Loc.Tr("Show", "Show"), Btn.Secondary, Icon.Plus, e.Remote != null && LobbyPlaylist.CanAdd, 12))
+                        if (sideButton && Button(new UnityEngine.Rect(buttonRect.xMax - 86f, buttonRect.y, 86f, buttonRect.height), Loc.Tr("Show", "Show"), Btn.Secondary, Icon.Plus, e.Remote != null && LobbyPlaylist.CanAdd, 12))
                         {
                             LorviNex.Online.OnlineCatalog.Remote rem = e.Remote;
                             Later(delegate {
@@ -220,7 +220,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                     break;
                 }
             default:
-                Label(rect2, Loc.Tr("nicht wählbar", "not available"), St(F.Body, 12, Ws.Muted, TextAnchor.MiddleCenter));
+                Label(buttonRect, Loc.Tr("nicht wählbar", "not available"), St(F.Body, 12, Ws.Muted, TextAnchor.MiddleCenter));
                 break;
         }
     }
@@ -273,23 +273,23 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
     /// </summary>
     static int MapShowcase(WorkshopLibrary.Entry e)
     {
-        int num = 0;
+        int score = 0;
         if (e.OnlineOnly || e.Downloaded || e.Online != null || e.Remote != null)
         {
-            num += 2;
+            score += 2;
         }
 
         if (MapHasThumb(e) && (e.Description ?? "").Trim().Length >= 20)
         {
-            num++;
+            score++;
         }
 
         if (MapLooksTest(e))
         {
-            num -= 2;
+            score -= 2;
         }
 
-        return num;
+        return score;
     }
 
     private static bool MapOwnOnline(WorkshopLibrary.Entry e)
@@ -341,10 +341,10 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
 
         if (mapFilter.Origins.Count > 0)
         {
-            string item = (e.OnlineOnly ? "online" : (e.Downloaded ? "download" : MapLocal));
+            string origin = (e.OnlineOnly ? "online" : (e.Downloaded ? "download" : MapLocal));
             // The player's own published maps pass the "online" origin filter even though their
             // origin counts as local.
-            if (!mapFilter.Origins.Contains(item) && !(mapFilter.Origins.Contains("online") && MapOwnOnline(e)))
+            if (!mapFilter.Origins.Contains(origin) && !(mapFilter.Origins.Contains("online") && MapOwnOnline(e)))
             {
                 return false;
             }
@@ -352,8 +352,8 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
 
         // An empty or all-space search matches every map. Otherwise any one field containing the
         // text, ignoring case, is enough.
-        string text = _search.Trim();
-        if (text.Length > 0 && !Has(e.Title, text) && !Has(e.Author, text) && !Has(e.Description, text) && !Has(e.Category, text) && !Has(WorkshopLibrary.DisplayCategory(e.Category), text) && !Has(e.Id, text) && !e.Tags.Any((string t) => Has(t, text)))
+        string query = _search.Trim();
+        if (query.Length > 0 && !Has(e.Title, query) && !Has(e.Author, query) && !Has(e.Description, query) && !Has(e.Category, query) && !Has(WorkshopLibrary.DisplayCategory(e.Category), query) && !Has(e.Id, query) && !e.Tags.Any((string t) => Has(t, query)))
         {
             return false;
         }
@@ -409,32 +409,32 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
             // Featured maps need a picture, a description of at least 20 characters and a title
             // that doesn't look like a test. If no map qualifies, the six most popular are used
             // instead, so the hero section always has content.
-            List<WorkshopLibrary.Entry> list = SortMaps(mapsAll.Where((WorkshopLibrary.Entry e) => MapHasThumb(e) && (e.Description ?? "").Trim().Length >= 20 && !MapLooksTest(e)), WorkshopPanel.Sort.Popular)
+            List<WorkshopLibrary.Entry> featured = SortMaps(mapsAll.Where((WorkshopLibrary.Entry e) => MapHasThumb(e) && (e.Description ?? "").Trim().Length >= 20 && !MapLooksTest(e)), WorkshopPanel.Sort.Popular)
                                                 .OrderByDescending(MapShowcase).Take(6).ToList();
-            if (list.Count == 0)
+            if (featured.Count == 0)
             {
-                list = SortMaps(mapsAll, WorkshopPanel.Sort.Popular).Take(6).ToList();
+                featured = SortMaps(mapsAll, WorkshopPanel.Sort.Popular).Take(6).ToList();
             }
 
-            mapHomeView.Lists["featured"] = Featured("map", mapsAll, list, (WorkshopLibrary.Entry e) => e.Remote, 6);
+            mapHomeView.Lists["featured"] = Featured("map", mapsAll, featured, (WorkshopLibrary.Entry e) => e.Remote, 6);
             mapHomeView.Lists["popular"] = SortMaps(mapsAll, WorkshopPanel.Sort.Popular).Take(6).ToList();
             mapHomeView.Lists["newest"] = SortMaps(mapsAll, WorkshopPanel.Sort.Newest).Take(6).ToList();
             mapHomeView.Lists["updated"] = SortMaps(mapsAll, WorkshopPanel.Sort.Updated).Take(6).ToList();
             // Categories are grouped without regard to case, and maps with no category are left
             // out. The largest groups come first.
-            List<ValueTuple<string, string, int>> list2 = (from g in mapsAll.Where((WorkshopLibrary.Entry e) => e.Category.Length > 0).GroupBy((WorkshopLibrary.Entry e) => e.Category, StringComparer.OrdinalIgnoreCase)
+            List<ValueTuple<string, string, int>> categories = (from g in mapsAll.Where((WorkshopLibrary.Entry e) => e.Category.Length > 0).GroupBy((WorkshopLibrary.Entry e) => e.Category, StringComparer.OrdinalIgnoreCase)
                                                            orderby g.Count() descending
                                                            select new ValueTuple<string, string, int>(g.Key, WorkshopLibrary.DisplayCategory(g.Key), g.Count())).ToList();
-            int num = mapsAll.Count((WorkshopLibrary.Entry e) => e.IsBiome);
-            if (num > 0)
+            int biomeCount = mapsAll.Count((WorkshopLibrary.Entry e) => e.IsBiome);
+            if (biomeCount > 0)
             {
                 // Any real category with the biome name is replaced by one tile that counts every
                 // biome map. This tile goes at the end, outside the size order.
-                list2.RemoveAll((ValueTuple<string, string, int> c) => string.Equals(c.Item1, BiomeCat, StringComparison.OrdinalIgnoreCase));
-                list2.Add(new ValueTuple<string, string, int>(BiomeCat, BiomeCat, num));
+                categories.RemoveAll((ValueTuple<string, string, int> c) => string.Equals(c.Item1, BiomeCat, StringComparison.OrdinalIgnoreCase));
+                categories.Add(new ValueTuple<string, string, int>(BiomeCat, BiomeCat, biomeCount));
             }
 
-            mapHomeView.Extra = list2;
+            mapHomeView.Extra = categories;
         }
 
         y += MapHero(x, y, w, mapHomeView.List("featured")) + 36f;
@@ -461,11 +461,11 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
         });
         // Extra always holds this list once the cache has been built above. An empty map set
         // returns earlier, before this point.
-        List<ValueTuple<string, string, int>> list3 = (List<ValueTuple<string, string, int>>)mapHomeView.Extra;
-        if (list3.Count > 0)
+        List<ValueTuple<string, string, int>> tiles = (List<ValueTuple<string, string, int>>)mapHomeView.Extra;
+        if (tiles.Count > 0)
         {
             y += SectionTitle(x, y, w, Loc.Tr("Kategorien", "Categories"), Loc.Tr("stöbern nach Art", "browse by type")) + 12f;
-            y += CategoryTiles(x, y, w, list3, delegate (string key)
+            y += CategoryTiles(x, y, w, tiles, delegate (string key)
             {
                 BrowseMaps(delegate (FilterState f)
                 {
