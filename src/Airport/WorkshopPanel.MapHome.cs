@@ -7,21 +7,21 @@ using UnityEngine;
 
 namespace LorviNex.Airport
 {
-internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
+internal sealed partial class WorkshopPanel : MonoBehaviour
 {
-    private void LbbCard(UnityEngine.Rect r, WorkshopLibrary.Entry e, ValueTuple<WorkshopPanel.LbMapUse, UnityEngine.Color, string, WorkshopPanel.LbbAction> u, bool showMode, bool create, string lobbyRoot)
+    private void LbbCard(Rect r, WorkshopLibrary.Entry e, (LbMapUse, Color, string, LbbAction) u, bool showMode, bool create, string lobbyRoot)
     {
         bool selected = e == _lbMapEntry;
         bool hot = Hot(r);
-        Fill(r, selected ? new UnityEngine.Color(Ws.Accent.r, Ws.Accent.g, Ws.Accent.b, 0.12f) : (hot ? Ws.CardHover : Ws.Card), 12f);
+        Fill(r, selected ? new Color(Ws.Accent.r, Ws.Accent.g, Ws.Accent.b, 0.12f) : (hot ? Ws.CardHover : Ws.Card), 12f);
         if (selected)
         {
-            Stroke(r, new UnityEngine.Color(Ws.Accent.r, Ws.Accent.g, Ws.Accent.b, 0.7f), 1.5f, 12f);
+            Stroke(r, new Color(Ws.Accent.r, Ws.Accent.g, Ws.Accent.b, 0.7f), 1.5f, 12f);
         }
 
         // The preview keeps a 16:9 shape inside 8 px padding and is capped at 150 px. A 300 px
         // card gives round(284 × 9 / 16) = 160, which the cap cuts to 150.
-        UnityEngine.Rect preview = new UnityEngine.Rect(r.x + 8f, r.y + 8f, r.width - 16f, UnityEngine.Mathf.Round((r.width - 16f) * 9f / 16f));
+        Rect preview = new Rect(r.x + 8f, r.y + 8f, r.width - 16f, Mathf.Round((r.width - 16f) * 9f / 16f));
         if (preview.height > 150f)
         {
             preview.height = 150f;
@@ -29,7 +29,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
 
         // Maps that cannot be used are drawn at 45 % opacity. Their title is drawn muted further
         // down.
-        Image(preview, MapImage(e), 9f, ScaleMode.ScaleAndCrop, u.Item1 == WorkshopPanel.LbMapUse.No ? 0.45f : 1f);
+        Image(preview, MapImage(e), 9f, ScaleMode.ScaleAndCrop, u.Item1 == LbMapUse.No ? 0.45f : 1f);
         float badgeX = preview.x + 8f;
         string origin = LbbOrigin(e);
         if (origin == "online")
@@ -69,7 +69,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
         float textX = r.x + 14f;
         float textW = r.width - 28f;
         float textY = preview.yMax + 10f;
-        Label(new UnityEngine.Rect(textX, textY, textW, 22f), TerminalText.Esc(Clip(e.Title ?? e.Id, 40)), St(F.Body, 15, u.Item1 == WorkshopPanel.LbMapUse.No ? Ws.Muted : Ws.Text, TextAnchor.MiddleLeft, bold: true));
+        Label(new Rect(textX, textY, textW, 22f), TerminalText.Esc(Clip(e.Title ?? e.Id, 40)), St(F.Body, 15, u.Item1 == LbMapUse.No ? Ws.Muted : Ws.Text, TextAnchor.MiddleLeft, bold: true));
         textY += 24f;
         string modeLine = LbbModeName(e.Mode) + " · " + LbbLineupName(e.Lineup);
         string players = LbbPlayers(e);
@@ -78,28 +78,28 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
             modeLine = modeLine + " · " + players;
         }
 
-        Label(new UnityEngine.Rect(textX, textY, textW, 18f), TerminalText.Esc(modeLine), St(F.Body, 12, Ws.Accent, TextAnchor.MiddleLeft));
+        Label(new Rect(textX, textY, textW, 18f), TerminalText.Esc(modeLine), St(F.Body, 12, Ws.Accent, TextAnchor.MiddleLeft));
         textY += 20f;
         if (!string.IsNullOrEmpty(e.Author))
         {
-            Label(new UnityEngine.Rect(textX, textY, textW, 16f), Loc.Tr("von " + TerminalText.Esc(e.Author), "by " + TerminalText.Esc(e.Author)), St(F.Body, 11, Ws.Muted, TextAnchor.MiddleLeft));
+            Label(new Rect(textX, textY, textW, 16f), Loc.Tr("von " + TerminalText.Esc(e.Author), "by " + TerminalText.Esc(e.Author)), St(F.Body, 11, Ws.Muted, TextAnchor.MiddleLeft));
             textY += 18f;
         }
 
         // The bottom 44 px are kept for the action button. The status text fills what is left
         // above it, but is never shorter than 14 px, even on a crowded card.
         float buttonY = r.yMax - 44f;
-        UnityEngine.GUIStyle st = St(F.Body, 11, u.Item2, TextAnchor.UpperLeft, wrap: true);
-        Label(new UnityEngine.Rect(textX, textY, textW, UnityEngine.Mathf.Max(14f, buttonY - textY - 4f)), u.Item3, st);
-        UnityEngine.Rect buttonRect = new UnityEngine.Rect(r.x + 10f, buttonY, r.width - 20f, 34f);
+        GUIStyle st = St(F.Body, 11, u.Item2, TextAnchor.UpperLeft, wrap: true);
+        Label(new Rect(textX, textY, textW, Mathf.Max(14f, buttonY - textY - 4f)), u.Item3, st);
+        Rect buttonRect = new Rect(r.x + 10f, buttonY, r.width - 20f, 34f);
         bool running = LobbyPlaylist.Running;
         // The small extra "Show" button appears only for the lobby host outside create mode, and
         // only on cards that can be chosen or downloaded.
-        bool sideButton = !create && _lobbyHost && (u.Item4 == WorkshopPanel.LbbAction.Choose || u.Item4 == WorkshopPanel.LbbAction.Download);
+        bool sideButton = !create && _lobbyHost && (u.Item4 == LbbAction.Choose || u.Item4 == LbbAction.Download);
         // In show mode a map that is already queued shows only its show slot and returns early, so
         // no choose, download or other action is drawn for it. Removing is disabled while the
         // playlist is running.
-        if (showMode && showIndex >= 0 && u.Item4 != WorkshopPanel.LbbAction.Publish)
+        if (showMode && showIndex >= 0 && u.Item4 != LbbAction.Publish)
         {
             // The index is copied into a local so the deferred removal acts on this card's slot.
             int idx = showIndex;
@@ -114,7 +114,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
 
         switch (u.Item4)
         {
-            case WorkshopPanel.LbbAction.Choose:
+            case LbbAction.Choose:
                 if (showMode)
                 {
                     if (Button(buttonRect, Loc.Tr("Zur Show hinzufügen", "Add to the show"), Btn.Primary, Icon.Plus, LobbyPlaylist.CanAdd, 13))
@@ -135,7 +135,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                 {
                     // When the extra button is shown, the main button gives up 92 px: 86 for the
                     // side button plus a 6 px gap.
-                    UnityEngine.Rect mainRect = (sideButton ? new UnityEngine.Rect(buttonRect.x, buttonRect.y, buttonRect.width - 92f, buttonRect.height) : buttonRect);
+                    Rect mainRect = (sideButton ? new Rect(buttonRect.x, buttonRect.y, buttonRect.width - 92f, buttonRect.height) : buttonRect);
                     if (Button(mainRect, selected ? Loc.Tr("Gewählt", "Selected") : Loc.Tr("Wählen", "Choose"), Btn.Primary, selected ? Icon.Check : Icon.Select, !selected, 13))
                     {
                         WorkshopLibrary.Entry pick = e;
@@ -144,7 +144,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
 
                     if (sideButton)
                     {
-                        UnityEngine.Rect sideRect = new UnityEngine.Rect(buttonRect.xMax - 86f, buttonRect.y, 86f, buttonRect.height);
+                        Rect sideRect = new Rect(buttonRect.xMax - 86f, buttonRect.y, 86f, buttonRect.height);
                         if (showIndex >= 0)
                         {
                             Label(sideRect, Loc.Tr(string.Format("Show #{0}", showIndex + 1), string.Format("Show #{0}", showIndex + 1)), St(F.Body, 12, Ws.Green, TextAnchor.MiddleCenter, wrap: false, bold: true));
@@ -164,7 +164,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                     }
                     break;
                 }
-            case WorkshopPanel.LbbAction.Publish:
+            case LbbAction.Publish:
                 if (Button(buttonRect, Loc.Tr("Veröffentlichen", "Publish"), Btn.Secondary, Icon.Upload, !_lobbyOnly, 12))
                 {
                     WorkshopLibrary.Entry go = e;
@@ -173,12 +173,12 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                     });
                 }
                 break;
-            case WorkshopPanel.LbbAction.Download:
+            case LbbAction.Download:
                 {
                     // Takes the most recent unfinished download whose id matches this map,
                     // ignoring case. A map without a remote record never has a job, so it falls
                     // through to the download buttons, which are then disabled.
-                    LorviNex.Online.DownloadJob downloadJob = ((e.Remote == null) ? null : LorviNex.Online.MapDownloader.Jobs.LastOrDefault((LorviNex.Online.DownloadJob j) => j.Ref != null && !j.Finished && string.Equals(j.Ref.Id, e.Remote.Id, StringComparison.OrdinalIgnoreCase)));
+                    DownloadJob downloadJob = ((e.Remote == null) ? null : MapDownloader.Jobs.LastOrDefault((DownloadJob j) => j.Ref != null && !j.Finished && string.Equals(j.Ref.Id, e.Remote.Id, StringComparison.OrdinalIgnoreCase)));
                     if (downloadJob != null)
                     {
                         Button(buttonRect, Loc.Tr(string.Format("Lädt … {0} %", Mathf.RoundToInt(downloadJob.Fraction01 * 100f)), string.Format("Downloading … {0} %", Mathf.RoundToInt(downloadJob.Fraction01 * 100f))), Btn.Blue, Icon.Download, enabled: false, 13);
@@ -187,7 +187,7 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                     {
                         if (Button(buttonRect, Loc.Tr("Laden & zur Show", "Download & add to show"), Btn.Blue, Icon.Download, e.Remote != null && LobbyPlaylist.CanAdd, 13))
                         {
-                            LorviNex.Online.OnlineCatalog.Remote rem = e.Remote;
+                            OnlineCatalog.Remote rem = e.Remote;
                             Later(delegate {
                                 // The id is stored before the download starts with choose: false.
                                 // This marks the download as one meant for the show rather than
@@ -199,18 +199,18 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
                     }
                     else
                     {
-                        UnityEngine.Rect mainRect = (sideButton ? new UnityEngine.Rect(buttonRect.x, buttonRect.y, buttonRect.width - 92f, buttonRect.height) : buttonRect);
+                        Rect mainRect = (sideButton ? new Rect(buttonRect.x, buttonRect.y, buttonRect.width - 92f, buttonRect.height) : buttonRect);
                         if (Button(mainRect, Loc.Tr("Laden & wählen", "Download & choose"), Btn.Blue, Icon.Download, e.Remote != null, 13))
                         {
-                            LorviNex.Online.OnlineCatalog.Remote rem = e.Remote;
+                            OnlineCatalog.Remote rem = e.Remote;
                             Later(delegate {
                                 StartRemoteDownload(rem, forLobby: true);
                             });
                         }
 
-                        if (sideButton && Button(new UnityEngine.Rect(buttonRect.xMax - 86f, buttonRect.y, 86f, buttonRect.height), Loc.Tr("Show", "Show"), Btn.Secondary, Icon.Plus, e.Remote != null && LobbyPlaylist.CanAdd, 12))
+                        if (sideButton && Button(new Rect(buttonRect.xMax - 86f, buttonRect.y, 86f, buttonRect.height), Loc.Tr("Show", "Show"), Btn.Secondary, Icon.Plus, e.Remote != null && LobbyPlaylist.CanAdd, 12))
                         {
-                            LorviNex.Online.OnlineCatalog.Remote rem = e.Remote;
+                            OnlineCatalog.Remote rem = e.Remote;
                             Later(delegate {
                                 _pendingShowId = rem.Id;
                                 StartRemoteDownload(rem, forLobby: false);
@@ -225,20 +225,20 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
         }
     }
 
-    IEnumerable<WorkshopLibrary.Entry> SortMaps(IEnumerable<WorkshopLibrary.Entry> src, WorkshopPanel.Sort sort)
+    IEnumerable<WorkshopLibrary.Entry> SortMaps(IEnumerable<WorkshopLibrary.Entry> src, Sort sort)
     {
         // Every order except Name breaks ties on later keys. The default (Popular) ranks by vote
         // score, then by showcase value, then by the newest change. Name compares titles without
         // regard to case.
         return sort switch
         {
-            WorkshopPanel.Sort.MostPlayed => src.OrderByDescending((WorkshopLibrary.Entry e) => e.Remote?.Plays ?? 0).ThenByDescending((WorkshopLibrary.Entry e) => Score(e.Average, e.VoteCount)).ThenByDescending((WorkshopLibrary.Entry e) => e.Modified), 
-            WorkshopPanel.Sort.MostVotes => from e in src
+            Sort.MostPlayed => src.OrderByDescending((WorkshopLibrary.Entry e) => e.Remote?.Plays ?? 0).ThenByDescending((WorkshopLibrary.Entry e) => Score(e.Average, e.VoteCount)).ThenByDescending((WorkshopLibrary.Entry e) => e.Modified), 
+            Sort.MostVotes => from e in src
                                              orderby e.VoteCount descending, Score(e.Average, e.VoteCount) descending
                                              select e, 
-            WorkshopPanel.Sort.Newest => src.OrderByDescending((WorkshopLibrary.Entry e) => e.Created), 
-            WorkshopPanel.Sort.Updated => src.OrderByDescending((WorkshopLibrary.Entry e) => e.Modified), 
-            WorkshopPanel.Sort.Name => src.OrderBy((WorkshopLibrary.Entry e) => e.Title, System.StringComparer.OrdinalIgnoreCase), 
+            Sort.Newest => src.OrderByDescending((WorkshopLibrary.Entry e) => e.Created), 
+            Sort.Updated => src.OrderByDescending((WorkshopLibrary.Entry e) => e.Modified), 
+            Sort.Name => src.OrderBy((WorkshopLibrary.Entry e) => e.Title, StringComparer.OrdinalIgnoreCase), 
             _ => src.OrderByDescending((WorkshopLibrary.Entry e) => Score(e.Average, e.VoteCount)).ThenByDescending(MapShowcase).ThenByDescending((WorkshopLibrary.Entry e) => e.Modified), 
         };
     }
@@ -384,11 +384,11 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
             // The current view is pushed to history before the section and page change, so going
             // back returns to the home page.
             PushHistory();
-            _section = WorkshopPanel.Section.Maps;
-            _page = WorkshopPanel.Page.Browse;
+            _section = Section.Maps;
+            _page = Page.Browse;
             _map = null;
             _asset = null;
-            _scroll = UnityEngine.Vector2.zero;
+            _scroll = Vector2.zero;
         });
     }
 
@@ -402,36 +402,36 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
             return y;
         }
 
-        WorkshopPanel.ViewCache<WorkshopLibrary.Entry> mapHomeView = _mapHomeView;
+        ViewCache<WorkshopLibrary.Entry> mapHomeView = _mapHomeView;
         // The lists are rebuilt only when the cache key changes, not on every frame.
         if (mapHomeView.Stale(ViewKey(null, 201)))
         {
             // Featured maps need a picture, a description of at least 20 characters and a title
             // that doesn't look like a test. If no map qualifies, the six most popular are used
             // instead, so the hero section always has content.
-            List<WorkshopLibrary.Entry> featured = SortMaps(mapsAll.Where((WorkshopLibrary.Entry e) => MapHasThumb(e) && (e.Description ?? "").Trim().Length >= 20 && !MapLooksTest(e)), WorkshopPanel.Sort.Popular)
+            List<WorkshopLibrary.Entry> featured = SortMaps(mapsAll.Where((WorkshopLibrary.Entry e) => MapHasThumb(e) && (e.Description ?? "").Trim().Length >= 20 && !MapLooksTest(e)), Sort.Popular)
                                                 .OrderByDescending(MapShowcase).Take(6).ToList();
             if (featured.Count == 0)
             {
-                featured = SortMaps(mapsAll, WorkshopPanel.Sort.Popular).Take(6).ToList();
+                featured = SortMaps(mapsAll, Sort.Popular).Take(6).ToList();
             }
 
             mapHomeView.Lists["featured"] = Featured("map", mapsAll, featured, (WorkshopLibrary.Entry e) => e.Remote, 6);
-            mapHomeView.Lists["popular"] = SortMaps(mapsAll, WorkshopPanel.Sort.Popular).Take(6).ToList();
-            mapHomeView.Lists["newest"] = SortMaps(mapsAll, WorkshopPanel.Sort.Newest).Take(6).ToList();
-            mapHomeView.Lists["updated"] = SortMaps(mapsAll, WorkshopPanel.Sort.Updated).Take(6).ToList();
+            mapHomeView.Lists["popular"] = SortMaps(mapsAll, Sort.Popular).Take(6).ToList();
+            mapHomeView.Lists["newest"] = SortMaps(mapsAll, Sort.Newest).Take(6).ToList();
+            mapHomeView.Lists["updated"] = SortMaps(mapsAll, Sort.Updated).Take(6).ToList();
             // Categories are grouped without regard to case, and maps with no category are left
             // out. The largest groups come first.
-            List<ValueTuple<string, string, int>> categories = (from g in mapsAll.Where((WorkshopLibrary.Entry e) => e.Category.Length > 0).GroupBy((WorkshopLibrary.Entry e) => e.Category, StringComparer.OrdinalIgnoreCase)
+            List<(string, string, int)> categories = (from g in mapsAll.Where((WorkshopLibrary.Entry e) => e.Category.Length > 0).GroupBy((WorkshopLibrary.Entry e) => e.Category, StringComparer.OrdinalIgnoreCase)
                                                            orderby g.Count() descending
-                                                           select new ValueTuple<string, string, int>(g.Key, WorkshopLibrary.DisplayCategory(g.Key), g.Count())).ToList();
+                                                           select (g.Key, WorkshopLibrary.DisplayCategory(g.Key), g.Count())).ToList();
             int biomeCount = mapsAll.Count((WorkshopLibrary.Entry e) => e.IsBiome);
             if (biomeCount > 0)
             {
                 // Any real category with the biome name is replaced by one tile that counts every
                 // biome map. This tile goes at the end, outside the size order.
-                categories.RemoveAll((ValueTuple<string, string, int> c) => string.Equals(c.Item1, BiomeCat, StringComparison.OrdinalIgnoreCase));
-                categories.Add(new ValueTuple<string, string, int>(BiomeCat, BiomeCat, biomeCount));
+                categories.RemoveAll(((string, string, int) c) => string.Equals(c.Item1, BiomeCat, StringComparison.OrdinalIgnoreCase));
+                categories.Add((BiomeCat, BiomeCat, biomeCount));
             }
 
             mapHomeView.Extra = categories;
@@ -442,26 +442,26 @@ internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
         {
             BrowseMaps(delegate (FilterState f)
             {
-                f.Sort = WorkshopPanel.Sort.Popular;
+                f.Sort = Sort.Popular;
             });
         });
         y += Strip(x, y, w, Loc.Tr("Neu", "New"), Loc.Tr("frisch angelegt", "freshly created"), mapHomeView.List("newest"), MapCard, delegate
         {
             BrowseMaps(delegate (FilterState f)
             {
-                f.Sort = WorkshopPanel.Sort.Newest;
+                f.Sort = Sort.Newest;
             });
         });
         y += Strip(x, y, w, Loc.Tr("Zuletzt aktualisiert", "Recently updated"), Loc.Tr("gerade noch im Editor", "just out of the editor"), mapHomeView.List("updated"), MapCard, delegate
         {
             BrowseMaps(delegate (FilterState f)
             {
-                f.Sort = WorkshopPanel.Sort.Updated;
+                f.Sort = Sort.Updated;
             });
         });
         // Extra always holds this list once the cache has been built above. An empty map set
         // returns earlier, before this point.
-        List<ValueTuple<string, string, int>> tiles = (List<ValueTuple<string, string, int>>)mapHomeView.Extra;
+        List<(string, string, int)> tiles = (List<(string, string, int)>)mapHomeView.Extra;
         if (tiles.Count > 0)
         {
             y += SectionTitle(x, y, w, Loc.Tr("Kategorien", "Categories"), Loc.Tr("stöbern nach Art", "browse by type")) + 12f;
