@@ -9,7 +9,7 @@ using Steamworks;
 
 namespace LorviNex.Airport
 {
-    /// <summary>Items – Editor. Sitzt in <c>WorkshopPanel.cs</c>.</summary>
+    /// <summary>Items – Editor.</summary>
     internal sealed partial class WorkshopPanel : MonoBehaviour
     {
         #region Anlegen – Item
