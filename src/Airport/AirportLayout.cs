@@ -360,8 +360,9 @@ internal sealed class AirportLayout : MonoBehaviour
             LastProblems.Add(piece.Id + ": kein Material passt zu '" + piece.TextureMaterial + "'.");
     }
 
-    /// <summary>Der Hauptschirm eines Shaders: zuerst die übliche Namenskonvention,
-    /// sonst das erste Textur-Slot, das überhaupt belegt ist.</summary>
+    /// <summary>Die Haupttextur eines Shaders. Mit Wunschnamen: dieser, wenn der Shader ihn hat, sonst null.
+    /// Ohne: zuerst ein belegter Slot mit üblichem Hauptnamen (main, base, albedo, color, diffuse),
+    /// dann der erste überhaupt belegte Slot, zuletzt ein leerer Slot mit Hauptnamen, sonst null.</summary>
     internal static string MainTextureProperty(Material m, string wanted = null)
     {
         var names = m.GetTexturePropertyNames();
