@@ -51,7 +51,7 @@ internal sealed class AirportLayout : MonoBehaviour
     internal static System.Collections.Generic.List<string> LastProblems { get; } = new();
     private static readonly System.Collections.Generic.List<GameObject> HiddenOriginals = new();
     private static readonly System.Collections.Generic.Dictionary<string, Texture2D> TextureCache = new();
-    private static readonly System.Collections.Generic.Dictionary<string, System.DateTime> TextureStamp = new();
+    private static readonly System.Collections.Generic.Dictionary<string, DateTime> TextureStamp = new();
 
     private void Awake()
     {

@@ -94,7 +94,7 @@ namespace LorviNex.Airport
             /// <summary>The file the clips were borrowed from, if any.</summary>
             internal string BorrowedFrom;
             internal readonly System.Collections.Generic.List<(SkinnedMeshRenderer Source, Mesh Baked, int Part)> Skins = new System.Collections.Generic.List<(SkinnedMeshRenderer, Mesh, int)>();
-            internal readonly System.Collections.Generic.List<(UnityEngine.Transform Bone, Vector3 Position, Quaternion Rotation, Vector3 Scale)> Rest = new System.Collections.Generic.List<(UnityEngine.Transform, Vector3, Quaternion, Vector3)>();
+            internal readonly System.Collections.Generic.List<(Transform Bone, Vector3 Position, Quaternion Rotation, Vector3 Scale)> Rest = new System.Collections.Generic.List<(Transform, Vector3, Quaternion, Vector3)>();
         }
 
         /// <summary>How an item is held: hands, body, facing arrow and markers drawn around the model.</summary>
@@ -106,11 +106,11 @@ namespace LorviNex.Airport
             /// <summary>Markers, each with its own colour.</summary>
             internal readonly System.Collections.Generic.List<(Vector3 Position, Color Colour)> Marks = new System.Collections.Generic.List<(Vector3, Color)>();
             /// <summary>Where the item sits relative to the holder.</summary>
-            internal UnityEngine.Matrix4x4 Pose = UnityEngine.Matrix4x4.identity;
+            internal Matrix4x4 Pose = Matrix4x4.identity;
             /// <summary>Hold-check result per hand (same index as Hands) – green/red spheres.</summary>
             internal bool[] HandOk;
             /// <summary>Per-hand orientations, passed on to the scout figure's holding pose.</summary>
-            internal UnityEngine.Quaternion[] HandRots;
+            internal Quaternion[] HandRots;
             /// <summary>Whether the item intrudes into the holder's body – the body is then drawn red.</summary>
             internal bool BodyHit;
             /// <summary>The holder's body; drives the first-person camera and the body markers.</summary>

@@ -376,7 +376,7 @@ namespace LorviNex.Airport
             if (ctx?.Host != null && ctx.Host.GetComponent<Ticker>() == null) ctx.Host.AddComponent<Ticker>();
         }
 
-        private sealed class Ticker : UnityEngine.MonoBehaviour
+        private sealed class Ticker : MonoBehaviour
         {
             private float _next;
             private void Update()

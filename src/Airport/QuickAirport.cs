@@ -42,7 +42,7 @@ namespace LorviNex.Airport
 
         internal static bool Showing { get; private set; }
         internal static float PanelBottom { get; private set; }
-        private UnityEngine.Rect _panel;
+        private Rect _panel;
 
         /// <summary>
         /// The _st* fields are the inputs of the cached status line; it is rebuilt only when one of

@@ -122,7 +122,7 @@ namespace LorviNex.Airport
                 _page = Page.Browse;
                 _map = null;
                 _asset = null;
-                _scroll = UnityEngine.Vector2.zero;
+                _scroll = Vector2.zero;
             });
         }
 
@@ -191,20 +191,20 @@ namespace LorviNex.Airport
 
             // The hero height is 30% of the width, kept between 300 and 430. A width of 1200 gives
             // 360, 800 gives 300 and 1600 gives 430.
-            float heroH = UnityEngine.Mathf.Clamp(w * 0.3f, 300f, 430f);
+            float heroH = Mathf.Clamp(w * 0.3f, 300f, 430f);
             // The featured list is rebuilt whenever the cache goes stale and can shrink, so the
             // stored index is clamped before it is used. An index of 4 against a list of 2 becomes
             // 1.
-            _assetHeroIndex = UnityEngine.Mathf.Clamp(_assetHeroIndex, 0, items.Count - 1);
+            _assetHeroIndex = Mathf.Clamp(_assetHeroIndex, 0, items.Count - 1);
             WorkshopAssets.Item a = items[_assetHeroIndex];
 
             // The viewer takes 63% of the width. The info panel gets the rest minus an 18px gap;
             // with w = 1000 that is 630 and 352.
-            float vw = UnityEngine.Mathf.Round(w * 0.63f);
-            UnityEngine.Rect view = new UnityEngine.Rect(x, y, vw, heroH);
+            float vw = Mathf.Round(w * 0.63f);
+            Rect view = new Rect(x, y, vw, heroH);
             Shadow(view, 14f, 1.6f, 6f);
             Fill(view, Ws.Studio, 14f);
-            UnityEngine.Texture thumb = a.File == null ? (a.Thumb ?? a.Remote?.Thumb) : null;
+            Texture thumb = a.File == null ? (a.Thumb ?? a.Remote?.Thumb) : null;
             // The live model is shown only once a local file exists. Until then the hero falls
             // back to the item's thumbnail or the remote thumbnail, and `hm` stays null.
             AssetViewer.Model hm = a.File != null ? Viewer.Show(a.File, null, 0, null, true) : null;
@@ -223,36 +223,36 @@ namespace LorviNex.Airport
             }
             else
             {
-                Label(view, a.File == null ? Loc.Tr("Vorschau lädt …", "Loading preview …") : Loc.Tr("Modell nicht ladbar", "Model couldn’t be loaded"), St(F.Body, 14, Ws.Muted, UnityEngine.TextAnchor.MiddleCenter));
+                Label(view, a.File == null ? Loc.Tr("Vorschau lädt …", "Loading preview …") : Loc.Tr("Modell nicht ladbar", "Model couldn’t be loaded"), St(F.Body, 14, Ws.Muted, TextAnchor.MiddleCenter));
             }
 
-            Label(new UnityEngine.Rect(view.x + 24f, view.y + 18f, 300f, 26f),
+            Label(new Rect(view.x + 24f, view.y + 18f, 300f, 26f),
                 Loc.Tr("Empfohlen", "Featured"), St(F.Hand, 22, Ws.Accent));
 
             if (items.Count > 1)
             {
-                if (IconButton(new UnityEngine.Rect(view.x + 14f, view.center.y - 22f, 44f, 44f), Icon.ChevL, Btn.Dark, false))
+                if (IconButton(new Rect(view.x + 14f, view.center.y - 22f, 44f, 44f), Icon.ChevL, Btn.Dark, false))
                 {
                     // Adding Count before the modulo keeps the result non-negative. With index 0
                     // and 5 items, (0 - 1 + 5) % 5 = 4, which wraps to the last item.
                     _assetHeroIndex = (_assetHeroIndex - 1 + items.Count) % items.Count;
                 }
 
-                if (IconButton(new UnityEngine.Rect(view.xMax - 58f, view.center.y - 22f, 44f, 44f), Icon.ChevR, Btn.Dark, false))
+                if (IconButton(new Rect(view.xMax - 58f, view.center.y - 22f, 44f, 44f), Icon.ChevR, Btn.Dark, false))
                 {
                     _assetHeroIndex = (_assetHeroIndex + 1) % items.Count;
                 }
             }
 
-            Label(new UnityEngine.Rect(view.x + 24f, view.yMax - 34f, vw - 48f, 20f),
+            Label(new Rect(view.x + 24f, view.yMax - 34f, vw - 48f, 20f),
                 Loc.Tr("Ziehen zum Drehen · Mausrad zum Zoomen", "Drag to rotate · scroll to zoom"),
-                St(F.Body, 12, new UnityEngine.Color(1f, 1f, 1f, 0.55f)));
+                St(F.Body, 12, new Color(1f, 1f, 1f, 0.55f)));
 
             // Input is handled after the chevrons are drawn, and only while the pointer is over
             // the view.
             Viewer.HandleInput(view, Hot(view), true);
 
-            UnityEngine.Rect panel = new UnityEngine.Rect(view.xMax + 18f, y, w - vw - 18f, heroH);
+            Rect panel = new Rect(view.xMax + 18f, y, w - vw - 18f, heroH);
             Fill(panel, Ws.Panel, 14f);
 
             float px = panel.x + 24f;
@@ -270,10 +270,10 @@ namespace LorviNex.Airport
             }
 
             py += 30f;
-            Label(new UnityEngine.Rect(px, py, pw, 40f), TerminalText.Esc(a.Title),
+            Label(new Rect(px, py, pw, 40f), TerminalText.Esc(a.Title),
                 St(F.Title, 30, Ws.Text));
             py += 42f;
-            Label(new UnityEngine.Rect(px, py, pw, 20f),
+            Label(new Rect(px, py, pw, 20f),
                 Loc.Tr("von " + TerminalText.Esc(a.Creator), "by " + TerminalText.Esc(a.Creator)),
                 St(F.Body, 13, Ws.Muted));
             py += 28f;
@@ -282,32 +282,32 @@ namespace LorviNex.Airport
                 ? TmCount(a.VoteCount, "Stimme", "Stimmen", "vote", "votes")
                 : Loc.Tr("noch unbewertet", "not rated yet");
             GUIStyle vs = St(F.Body, 12, Ws.Muted);
-            Label(new UnityEngine.Rect(px + stW + 8f, py - 2f, pw - stW - 8f, 20f), votes, vs);
+            Label(new Rect(px + stW + 8f, py - 2f, pw - stW - 8f, 20f), votes, vs);
             DownloadStat(px + stW + 8f + Measure(vs, votes) + 12f, py, a.Remote);
             py += 30f;
 
             // Description height leaves 150px for the fixed bottom block, with a floor of 20. A
             // tall description is clipped by the group rather than overlapping the buttons.
-            float descH = UnityEngine.Mathf.Max(20f, panel.yMax - py - 150f);
+            float descH = Mathf.Max(20f, panel.yMax - py - 150f);
             string desc = a.Description.Length > 0
                 ? TerminalText.Esc(a.Description)
                 : Loc.Tr("<i>Keine Beschreibung.</i>", "<i>No description.</i>");
-            UnityEngine.GUI.BeginGroup(new UnityEngine.Rect(px, py, pw, descH));
-            Label(new UnityEngine.Rect(0f, 0f, pw, Height(SBody, desc, pw)), desc,
-                St(F.Body, 14, Ws.Text, UnityEngine.TextAnchor.UpperLeft, true));
-            UnityEngine.GUI.EndGroup();
+            GUI.BeginGroup(new Rect(px, py, pw, descH));
+            Label(new Rect(0f, 0f, pw, Height(SBody, desc, pw)), desc,
+                St(F.Body, 14, Ws.Text, TextAnchor.UpperLeft, true));
+            GUI.EndGroup();
 
             // The bottom block is anchored 124px above the panel's bottom edge. It holds the stats
             // line (28), the subscribe button (46 plus a 6 gap) and the details button (36).
             float by = panel.yMax - 124f;
-            Label(new UnityEngine.Rect(px, by, pw, 20f),
+            Label(new Rect(px, by, pw, 20f),
                 SizeText(a.Size) + "  ·  " + VertText(a.Data.Vertices),
                 St(F.Body, 12, Ws.Faint));
             by += 28f;
 
-            SubscribeButton(new UnityEngine.Rect(px, by, pw, 46f), a);
+            SubscribeButton(new Rect(px, by, pw, 46f), a);
             by += 52f;
-            if (Button(new UnityEngine.Rect(px, by, pw, 36f), Loc.Tr("Details ansehen", "View details"), Btn.Ghost, Icon.Eye))
+            if (Button(new Rect(px, by, pw, 36f), Loc.Tr("Details ansehen", "View details"), Btn.Ghost, Icon.Eye))
             {
                 OpenAsset(a);
             }
@@ -315,7 +315,7 @@ namespace LorviNex.Airport
             return heroH;
         }
 
-        private void SubscribeButton(UnityEngine.Rect r, WorkshopAssets.Item a)
+        private void SubscribeButton(Rect r, WorkshopAssets.Item a)
         {
             if (!a.Subscribed)
             {

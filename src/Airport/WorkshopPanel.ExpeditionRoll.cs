@@ -92,7 +92,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         {
             var vanillaSlots = new System.Collections.Generic.List<int>();
             // Vanilla mode fills every slot, so the server only has to echo vanilla stages back.
-            if (mode == 1) vanillaSlots.AddRange(System.Linq.Enumerable.Range(0, rollN));
+            if (mode == 1) vanillaSlots.AddRange(Enumerable.Range(0, rollN));
             else
             {
                 // Mixed mode gives each slot a coin flip for vanilla.

@@ -138,7 +138,7 @@ namespace LorviNex.Airport
                     {
                         // A size the rules don't know still gets a fallback box, so start and end
                         // defaults can always be derived.
-                        var box = BiomeRules.Box(map.Biome.Size) ?? new UnityEngine.Vector3(350f, 450f, 600f);
+                        var box = BiomeRules.Box(map.Biome.Size) ?? new Vector3(350f, 450f, 600f);
                         var s = BiomeRules.Vec(map.Biome.Start?.Pos, BiomeRules.DefaultStart(box));
                         var e = BiomeRules.Vec(map.Biome.End?.Pos, BiomeRules.DefaultEnd(box));
                         info = new XpInfo { Title = map.Title, Size = map.Biome.Size, Character = map.Biome.Character ?? "", Start = s, End = e, Geometry = true, Length = e.z - s.z, Gain = e.y - s.y, Profile = LocalBiomeProfile(dir), Local = true, Minutes = MinutesOf(map.Biome.Size, map.Biome.EstMinutes, dir) };

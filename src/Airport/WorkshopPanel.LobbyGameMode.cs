@@ -15,7 +15,7 @@ namespace LorviNex.Airport
         /// lehnt unerlaubte Situationen ab (Rangliste an, Map lädt), Terminal und
         /// Panel sehen also dasselbe „nicht übernommen".
         /// </summary>
-        private bool LobbyChange(string what, System.Action<TeamConfig> change)
+        private bool LobbyChange(string what, Action<TeamConfig> change)
         {
             // Edits go to a clone, so a refused change leaves the live config untouched. With no
             // config yet, the edit starts from defaults.
@@ -30,7 +30,7 @@ namespace LorviNex.Airport
         }
 
         /// <summary>Eine Spielregel ändern (GameSpec) – gleicher Übertrag wie im Terminal.</summary>
-        private bool LobbyGame(string what, System.Action<GameSpec> edit)
+        private bool LobbyGame(string what, Action<GameSpec> edit)
         {
             return LobbyChange(what, c =>
             {

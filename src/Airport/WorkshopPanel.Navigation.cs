@@ -112,7 +112,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
     /// Defers page changes to RunLater so state does not change while the GUI is still drawing.
     /// Null actions are ignored.
     /// </summary>
-    private void Later(System.Action a)
+    private void Later(Action a)
     {
         if (a != null)
         {
@@ -128,9 +128,9 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         }
         // A copy is taken and the queue is cleared before running, so jobs that call Later again
         // are queued for the next run and not for this loop.
-        System.Action[] jobs = _later.ToArray();
+        Action[] jobs = _later.ToArray();
         _later.Clear();
-        foreach (System.Action j in jobs)
+        foreach (Action j in jobs)
         {
             // A failing job is logged and shown as an error status; the remaining jobs still run.
             try

@@ -249,7 +249,7 @@ namespace LorviNex.Airport
                             // the stashed one. The stash is cleared once it has been restored.
                             if (_ne.Dialog == null || pick == "talker") { _ne.Dialog = _neDlgStash; _neDlgStash = null; }
                         }
-                        var changed = new System.Collections.Generic.List<string>();
+                        var changed = new List<string>();
                         // Approximately keeps float noise from the archetype defaults from being
                         // reported as a change. Only values that really moved are listed.
                         if (!Mathf.Approximately(oldHp, _ne.Hp)) changed.Add(Loc.Tr($"Leben {oldHp:0} → {_ne.Hp:0}", $"health {oldHp:0} → {_ne.Hp:0}"));

@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace LorviNex.Airport
 {
-    internal sealed partial class WorkshopPanel : UnityEngine.MonoBehaviour
+    internal sealed partial class WorkshopPanel : MonoBehaviour
     {
         // ── Figur ('Neue Figur' hat eine richtige Seite: Stufen, Kampf, Beute, Helfer, Boss, Sprache) ──
 

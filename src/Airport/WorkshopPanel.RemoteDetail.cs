@@ -314,7 +314,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
 
         ry += RemoteOriginBox(rx, ry, colW, r);
 
-        ry += InfoBox("reminfo", rx, ry, colW, Loc.Tr("Angaben", "Details"), new List<ValueTuple<string, string>>
+        ry += InfoBox("reminfo", rx, ry, colW, Loc.Tr("Angaben", "Details"), new List<(string, string)>
         {
             (Loc.Tr("Autor", "Author"), TerminalText.Esc(r.Author.Length > 0 ? r.Author : "–")),
             (Loc.Tr("Art", "Kind"), KindWord(r.Kind)),
@@ -389,9 +389,9 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         // Cache hit only while the same kind and folder are asked within one second of unscaled
         // time; switching entries recomputes at once. The cid is not part of the key, so a change
         // in it alone waits for the second to pass.
-        if (key == _updBlockKey && UnityEngine.Time.unscaledTime < _updBlockNext) return _updBlock;
+        if (key == _updBlockKey && Time.unscaledTime < _updBlockNext) return _updBlock;
         _updBlockKey = key;
-        _updBlockNext = UnityEngine.Time.unscaledTime + 1f;
+        _updBlockNext = Time.unscaledTime + 1f;
         return _updBlock = ComputeUpdateBlock(kind, dir, cid);
     }
 

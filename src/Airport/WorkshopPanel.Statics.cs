@@ -48,7 +48,7 @@ namespace LorviNex.Airport
                 // always hash alike; a clash on the other fields only costs an extra Equals call.
                 // Style and Font are matched by reference, so a copied GUIStyle counts as a new
                 // key.
-                return unchecked(((System.Runtime.CompilerServices.RuntimeHelpers
+                return unchecked(((RuntimeHelpers
                     .GetHashCode(Style) * 31 + (Text?.GetHashCode() ?? 0)) * 31 + Size) * 31
                     + (int)Face) * 31 + Width.GetHashCode();
             }
