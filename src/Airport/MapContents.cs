@@ -239,8 +239,8 @@ namespace LorviNex.Airport
 
         static List<Use> Build(WorkshopLibrary.Entry map)
         {
+            var assets = new List<Use>();
             var items = new List<Use>();
-            var items3 = new List<Use>();
             string dir = map.Dir;
             var credits = Credits.Load(dir);
 
@@ -257,10 +257,10 @@ namespace LorviNex.Airport
             // ── 3D-Assets der Bibliothek, die die Karte verwendet ──
             foreach (var a in WorkshopAssets.Items.Where(a => a.UsedIn.Contains(map.Id)
                 && (usage == null || usage.Models.Contains(a.Id ?? "") || (a.File != null && usage.ModelUsed(a.File)))))
-                items.Add(new Use { A = a, InMap = a.File != null && File.Exists(Path.Combine(dir, "models", Path.GetFileName(a.File))) });
+                assets.Add(new Use { A = a, InMap = a.File != null && File.Exists(Path.Combine(dir, "models", Path.GetFileName(a.File))) });
 
             foreach (var e in WorkshopItems.Items.Where(e => e.UsedIn.Contains(map.Id) && (usage == null || usage.Items.Contains(e.Id ?? ""))))
-                items3.Add(new Use { I = e, InMap = Directory.Exists(Path.Combine(dir, "items", e.Id)) });
+                items.Add(new Use { I = e, InMap = Directory.Exists(Path.Combine(dir, "items", e.Id)) });
 
             // ── was die Karte an Modellen mitbringt, soweit es die Bibliothek nicht selbst hat ──
             string media = Path.Combine(dir, "models");
@@ -273,12 +273,12 @@ namespace LorviNex.Airport
                     var lib = LibraryAssetFor(file);
                     if (lib != null)
                     {
-                        var ex = items.FirstOrDefault(u => u.A == lib);
+                        var ex = assets.FirstOrDefault(u => u.A == lib);
                         if (ex != null) ex.InMap = true;
-                        else items.Add(new Use { A = lib, InMap = true });
+                        else assets.Add(new Use { A = lib, InMap = true });
                         continue;
                     }
-                    items.Add(new Use { A = EmbeddedAsset(map, file, credits), InMap = true });
+                    assets.Add(new Use { A = EmbeddedAsset(map, file, credits), InMap = true });
                 }
 
             // ── eingebettete Items, das sind die der Karte ──
@@ -294,12 +294,12 @@ namespace LorviNex.Airport
                     var lib = WorkshopItems.Find(def.Id);
                     if (lib != null)
                     {
-                        var ex = items3.FirstOrDefault(u => u.I == lib);
+                        var ex = items.FirstOrDefault(u => u.I == lib);
                         if (ex != null) ex.InMap = true;
-                        else items3.Add(new Use { I = lib, InMap = true });
+                        else items.Add(new Use { I = lib, InMap = true });
                         continue;
                     }
-                    items3.Add(new Use { I = EmbeddedItem(map, sub, def, credits), InMap = true });
+                    items.Add(new Use { I = EmbeddedItem(map, sub, def, credits), InMap = true });
                 }
 
             // Die NPC-Typen der Karte, je Typ das passende Pack, sonst der Typ selbst.
@@ -314,7 +314,7 @@ namespace LorviNex.Airport
                     // The body model is looked up only among the 3D assets already collected for
                     // this map, by id or file name without extension; a model the map does not
                     // list leaves Body null.
-                    body = items.Select(u => u.A).FirstOrDefault(a => a != null && (string.Equals(a.Id, rel, StringComparison.OrdinalIgnoreCase)
+                    body = assets.Select(u => u.A).FirstOrDefault(a => a != null && (string.Equals(a.Id, rel, StringComparison.OrdinalIgnoreCase)
                         || (a.File != null && string.Equals(Path.GetFileNameWithoutExtension(a.File), rel, StringComparison.OrdinalIgnoreCase))));
                 }
                 // Pack choice: a pack built from exactly this map and type sorts first, then the
@@ -338,11 +338,11 @@ namespace LorviNex.Airport
 
             // Output order is fixed: 3D assets, then items, then NPCs, each group sorted by title
             // ignoring case.
-            var list = items.OrderBy(u => u.Title, StringComparer.OrdinalIgnoreCase).ToList();
-            list.AddRange(items3.OrderBy(u => u.Title, StringComparer.OrdinalIgnoreCase));
+            var list = assets.OrderBy(u => u.Title, StringComparer.OrdinalIgnoreCase).ToList();
+            list.AddRange(items.OrderBy(u => u.Title, StringComparer.OrdinalIgnoreCase));
             list.AddRange(npcs.OrderBy(u => u.Title, StringComparer.OrdinalIgnoreCase));
 
-            Plugin.Log.LogInfo(string.Format("[Forge] Karteninhalt {0}: {1} 3D-Assets, {2} Items, {3} NPCs ({4} nur aus der Karte)", map.Id, items.Count, items3.Count, npcs.Count, list.Count(u => u.ReadOnly))
+            Plugin.Log.LogInfo(string.Format("[Forge] Karteninhalt {0}: {1} 3D-Assets, {2} Items, {3} NPCs ({4} nur aus der Karte)", map.Id, assets.Count, items.Count, npcs.Count, list.Count(u => u.ReadOnly))
                 + (UnusedFiles > 0 ? string.Format(", {0} ungenutzte Datei(en) im Kartenordner ({1})", UnusedFiles, string.Join(", ", UnusedNames)) : "") + ".");
             return list;
         }
