@@ -81,7 +81,7 @@ namespace LorviNex.Airport
             internal string Error;
             /// <summary>Cache key: the file plus the sidecar version and whether it was loaded animated.</summary>
             internal string Key;
-            internal readonly System.Collections.Generic.List<LorviNex.Editor.PrefabPreview.Part> Parts = new System.Collections.Generic.List<LorviNex.Editor.PrefabPreview.Part>();
+            internal readonly System.Collections.Generic.List<PrefabPreview.Part> Parts = new System.Collections.Generic.List<PrefabPreview.Part>();
             internal readonly System.Collections.Generic.List<string> Warnings = new System.Collections.Generic.List<string>();
             /// <summary>Frame in which the file was last checked; within that frame the cache answers without touching the disk.</summary>
             internal int CheckedFrame = -1;

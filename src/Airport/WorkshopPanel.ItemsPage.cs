@@ -187,7 +187,7 @@ namespace LorviNex.Airport
             if (Click(hit)) OpenItem(e);
         }
 
-        private WorkshopPanel.CardText ItemText(WorkshopItems.Entry e)
+        private CardText ItemText(WorkshopItems.Entry e)
         {
             // Der Anzeigetext wird je Eintrag zwischengespeichert und nur neu
             // gebaut, wenn sich der Stempel ändert.

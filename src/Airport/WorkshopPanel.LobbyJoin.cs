@@ -563,25 +563,25 @@ namespace LorviNex.Airport
         /// <summary>
         /// Einschluss einer Kategorie setzen oder aufheben; eine Kategorie zählt nur in einem Lager.
         /// </summary>
-        void ToggleIncl(WorkshopPanel.FilterState f, string k) => Later(() => { if (!f.Cat.Remove(k)) { f.Cat.Add(k); f.CatOut.Remove(k); } f.page = 0; });
+        void ToggleIncl(FilterState f, string k) => Later(() => { if (!f.Cat.Remove(k)) { f.Cat.Add(k); f.CatOut.Remove(k); } f.page = 0; });
 
-        void ToggleExcl(WorkshopPanel.FilterState f, string k) => Later(() => { if (!f.CatOut.Remove(k)) { f.CatOut.Add(k); f.Cat.Remove(k); } f.page = 0; });
+        void ToggleExcl(FilterState f, string k) => Later(() => { if (!f.CatOut.Remove(k)) { f.CatOut.Add(k); f.Cat.Remove(k); } f.page = 0; });
 
-        void ToggleIn(WorkshopPanel.FilterState f, HashSet<string> set, string k) => Later(() => { if (!set.Remove(k)) set.Add(k); f.page = 0; });
+        void ToggleIn(FilterState f, HashSet<string> set, string k) => Later(() => { if (!set.Remove(k)) set.Add(k); f.page = 0; });
 
         /// <summary>
         /// Picking the current value again sets it back to 0, which turns it off.
         /// </summary>
-        void ToggleAnim(WorkshopPanel.FilterState f, int anim) => Later(() => { f.Anim = f.Anim == anim ? 0 : anim; f.page = 0; });
+        void ToggleAnim(FilterState f, int anim) => Later(() => { f.Anim = f.Anim == anim ? 0 : anim; f.page = 0; });
 
         /// <summary>
         /// Clearing the filter also empties the search text. The page is not reset here.
         /// </summary>
-        void ResetFilter(WorkshopPanel.FilterState f) => Later(() => { f.Clear(); _search = ""; });
+        void ResetFilter(FilterState f) => Later(() => { f.Clear(); _search = ""; });
 
-        void RemoveChip(WorkshopPanel.FilterState f, Action remove) => Later(() => { remove(); f.page = 0; });
+        void RemoveChip(FilterState f, Action remove) => Later(() => { remove(); f.page = 0; });
 
-        void SetSort(WorkshopPanel.FilterState f, WorkshopPanel.Sort s) => Later(() => { f.Sort = s; f.page = 0; });
+        void SetSort(FilterState f, Sort s) => Later(() => { f.Sort = s; f.page = 0; });
 
         /// <summary>Je Kategorie ein Farbton, einmal berechnet.</summary>
         static Color CategoryColor(string c)

@@ -188,17 +188,17 @@ namespace LorviNex.Airport
             return h;
         }
 
-        private static WorkshopPanel.Icon NpcCatIcon(string cat)
+        private static Icon NpcCatIcon(string cat)
         {
             switch (cat)
             {
-                case "Bosse": return WorkshopPanel.Icon.Flame;
-                case "Fernkampf": return WorkshopPanel.Icon.Target;
-                case "Zombies": return WorkshopPanel.Icon.Spark;
-                case "Tiere": return WorkshopPanel.Icon.Heart;
-                case "Haustiere": return WorkshopPanel.Icon.Heart;
-                case "Figuren & NPCs": return WorkshopPanel.Icon.User;
-                default: return WorkshopPanel.Icon.Sword;
+                case "Bosse": return Icon.Flame;
+                case "Fernkampf": return Icon.Target;
+                case "Zombies": return Icon.Spark;
+                case "Tiere": return Icon.Heart;
+                case "Haustiere": return Icon.Heart;
+                case "Figuren & NPCs": return Icon.User;
+                default: return Icon.Sword;
             }
         }
 

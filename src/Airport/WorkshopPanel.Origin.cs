@@ -119,7 +119,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         // Leaves 170 on the right for the "Show all" button.
         SectionTitle(x, y, w - 170f, title, hand);
         if (showAll != null && Button(new Rect(x + w - 160f, y + 1f, 160f, 32f),
-                Loc.Tr("Alle anzeigen", "Show all"), WorkshopPanel.Btn.Ghost, Icon.ChevR, true, 13, false, true))
+                Loc.Tr("Alle anzeigen", "Show all"), Btn.Ghost, Icon.ChevR, true, 13, false, true))
         {
             // Deferred with Later, so the view does not change while this IMGUI pass is still
             // drawing.
@@ -429,7 +429,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
             {
                 if (Button(new Rect(x + 20f, y, w - 40f, 38f),
                         Loc.Tr("Herkunft jetzt angeben", "Add the origin now"),
-                        WorkshopPanel.Btn.Primary, Icon.Pencil, true, 14))
+                        Btn.Primary, Icon.Pencil, true, 14))
                 {
                     // Deferred with Later, so the edit view opens outside this draw pass.
                     Later(edit);
@@ -513,7 +513,7 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
         }
 
         if (Button(new Rect(x + 20f, y, w - 40f, 34f),
-                Loc.Tr("Namensnennung kopieren", "Copy credit"), WorkshopPanel.Btn.Ghost, Icon.Doc, true, 13))
+                Loc.Tr("Namensnennung kopieren", "Copy credit"), Btn.Ghost, Icon.Doc, true, 13))
         {
             // The line is built now but copied later, outside the GUI event.
             string credit = o.CreditLine(title);

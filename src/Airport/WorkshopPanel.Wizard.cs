@@ -317,7 +317,7 @@ private static int PlanStart(BaseSpec b) => Mathf.Clamp(b.StartSegment, 0, 4);
 /// </summary>
 private static int PlanEnd(BaseSpec b) => b.EndSegment < 0 || b.EndSegment > 3 ? 4 : Mathf.Max(b.EndSegment, PlanStart(b));
 private static string BiomeAt(BaseSpec b, int slot) => BiomePlan.BiomeOfRow(b, slot, DefaultBiomes[Mathf.Clamp(slot, 0, 4)]);
-private static List<WorkshopPanel.Stage> Stages(BaseSpec b)
+private static List<Stage> Stages(BaseSpec b)
 {
     b = b ?? new BaseSpec();
     var l = new List<Stage>();
