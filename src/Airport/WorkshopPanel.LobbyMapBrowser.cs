@@ -293,15 +293,15 @@ internal sealed partial class WorkshopPanel : MonoBehaviour
                 var r = i / cols;
                 var c = i % cols;
                 // Positions are rounded to whole pixels so card edges stay sharp. Rows are
-                // LbbCardH plus 18 px apart.
-                var cell = new Rect(Mathf.Round(gridX + c * (cardW + Gap)), Mathf.Round(gridY + r * (LbbCardH + 18)),
+                // LbbCardH plus Gap apart.
+                var cell = new Rect(Mathf.Round(gridX + c * (cardW + Gap)), Mathf.Round(gridY + r * (LbbCardH + Gap)),
                     Mathf.Round(cardW), LbbCardH);
                 LbbCard(cell, pageMaps[i].m, pageMaps[i].u, inReal, create, root);
             }
 
             // The grid height uses the ceiling of the row count on this page, so a partly filled
             // last row still counts as a full row.
-            gridY += ((pageMaps.Count + cols - 1) / cols) * (LbbCardH + 18) + 6;
+            gridY += ((pageMaps.Count + cols - 1) / cols) * (LbbCardH + Gap) + 6;
             if (pages > 1)
             {
                 gridY += Pager(gridX, gridY, gridW, _lbbPage, pages, p => _lbbPage = p);
