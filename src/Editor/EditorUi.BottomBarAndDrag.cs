@@ -26,7 +26,7 @@ internal sealed partial class EditorUi : MonoBehaviour
         var open = 0f;
         // Openness is sampled 2 m above the hovered point; open stays 0 when there is no hover
         // point or the call returns false.
-        var in22 = ground.HasValue && LightVolumeExtender.Openness(ground.Value + Vector3.up * 2f, out open);
+        var hasOpen = ground.HasValue && LightVolumeExtender.Openness(ground.Value + Vector3.up * 2f, out open);
         // das Objekt unter dem Zeiger – nicht, solange gezogen wird
         var ht = t.HoverTag;
         // While dragging, the hovered object is not described, so the drag does not change the
@@ -35,7 +35,7 @@ internal sealed partial class EditorUi : MonoBehaviour
         var bs = new BottomState
         {
             Loc = Loc.Version, Speed = Camera.speed, HasHover = ground.HasValue, Hover = ground ?? default, OnGround = t.HoverOnGround,
-            HasOpen = in22, Open = open, Dock = t.DockedTo, HasTag = stickTag, TagKind = stickTag ? (int)ht.kind : 0, TagIndex = stickTag ? ht.index : 0
+            HasOpen = hasOpen, Open = open, Dock = t.DockedTo, HasTag = stickTag, TagKind = stickTag ? (int)ht.kind : 0, TagIndex = stickTag ? ht.index : 0
         };
         // Rebuilds the text when state changes, or every half second while an object is hovered,
         // because the description can change without any of the compared fields moving.
@@ -44,7 +44,7 @@ internal sealed partial class EditorUi : MonoBehaviour
             var parts = new List<string> { Loc.Tr($"Tempo {Camera.speed:0} m/s", $"Speed {Camera.speed:0} m/s") };
             if (ground.HasValue)
             {
-                var zeile = in22 ? Loc.Tr("   Offenheit " + UiNum(open, "0.00"), "   Openness " + UiNum(open, "0.00")) : "";
+                var zeile = hasOpen ? Loc.Tr("   Offenheit " + UiNum(open, "0.00"), "   Openness " + UiNum(open, "0.00")) : "";
                 parts.Insert(0, $"X {ground.Value.x:0}  Y {ground.Value.y:0}  Z {ground.Value.z:0}{(t.HoverOnGround ? "" : Loc.Tr("  (Luft)", "  (air)"))}{zeile}");
             }
             if (t.DockedTo is { } dock) parts.Insert(0, Acc(Loc.Tr("dockt an " + dock, "docks to " + dock)));
