@@ -373,9 +373,9 @@ namespace LorviNex.Editor
             stacked.Constraints = (orig.Constraints ?? new List<JObject>())
                 .Where(IsShapeMask).Select(j => (JObject)j.DeepClone()).ToList();
             // Twice what the original placed last, or twice its count when nothing was placed.
-            int true0 = LorviNex.Build.ScatterBuilder.LastPlaced(orig.Name);
+            int lastPlaced = LorviNex.Build.ScatterBuilder.LastPlaced(orig.Name);
             // For example, 300 objects placed last gives 600. The result is clamped to 20..4000.
-            stacked.Count = Mathf.Clamp((true0 > 0 ? true0 : orig.Count) * 2, 20, 4000);
+            stacked.Count = Mathf.Clamp((lastPlaced > 0 ? lastPlaced : orig.Count) * 2, 20, 4000);
             if (orig.Rock != null && RockOfScatter(orig, out RockSpec rock, out RockMeshCleanup _))
             {
                 stacked.Rock = null;
