@@ -396,13 +396,13 @@ namespace LorviNex.Editor
                 stacked.Mode = "top-down";
             }
             Map.Scatters.Add(stacked);
-            int index2 = Map.Scatters.Count - 1;
-            Select(ForgeTag.Kind.Scatter, index2, false);
+            int stackedIndex = Map.Scatters.Count - 1;
+            Select(ForgeTag.Kind.Scatter, stackedIndex, false);
             Commit();
             // The original's index still holds, because the new scatter was appended at the end.
             if (pin) RebuildOne(new Sel(ForgeTag.Kind.Scatter, index), false);
-            RebuildOne(new Sel(ForgeTag.Kind.Scatter, index2), false);
-            return index2;
+            RebuildOne(new Sel(ForgeTag.Kind.Scatter, stackedIndex), false);
+            return stackedIndex;
         }
 
         /// <summary>
