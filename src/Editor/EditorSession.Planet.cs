@@ -453,10 +453,10 @@ namespace LorviNex.Editor
                 }
                 else
                 {
-                    System.Nullable<UnityEngine.Bounds> box2 = null;
+                    System.Nullable<UnityEngine.Bounds> changed = null;
                     // The old children's bounds are captured before destruction so the changed
                     // area covers both old and new placement.
-                    if (old != null) box2 = Encapsulate(box2, old.transform);
+                    if (old != null) changed = Encapsulate(changed, old.transform);
                     if (old != null) LorviNex.Build.MapBuilder.DestroyPlaced(old);
                     var go = LorviNex.Build.MapBuilder.BuildScatter(Map, index, parent, new BuildReport());
                     Physics.SyncTransforms();
@@ -465,10 +465,10 @@ namespace LorviNex.Editor
                     if (go != null)
                     {
                         ScatterBuilder.RunSeeded(go.GetComponent<PropSpawner>(), spec, null, -1);
-                        box2 = Encapsulate(box2, go.transform);
+                        changed = Encapsulate(changed, go.transform);
                         r.Objects = go.transform.childCount;
                     }
-                    r.Changed = box2;
+                    r.Changed = changed;
                 }
                 // Den Eintrag als von Hand gestreut vermerken.
                 LorviNex.Build.ScatterCache.NoteManualScatter(Map, index);
