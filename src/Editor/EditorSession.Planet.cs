@@ -508,8 +508,8 @@ namespace LorviNex.Editor
                 if (!BoxOf(sj, 60f).Intersects(mine)) continue;
                 var go = ObjectOf(new Sel(ForgeTag.Kind.Scatter, j));
                 if (go == null) continue;
-                foreach (var colcol in go.GetComponentsInChildren<UnityEngine.Collider>())
-                    if (colcol.enabled) { colcol.enabled = false; hidden.Add(colcol); }
+                foreach (var col in go.GetComponentsInChildren<UnityEngine.Collider>())
+                    if (col.enabled) { col.enabled = false; hidden.Add(col); }
             }
             // Gegenstaende des Spiels sind keine Scatter-Objekte; auch ihre Kollisoren abschalten.
             foreach (var it in UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None))
@@ -519,8 +519,8 @@ namespace LorviNex.Editor
                 // Items are tested only on x and z, since the box is effectively unbounded in
                 // height.
                 if (ip.x < mine.min.x || ip.x > mine.max.x || ip.z < mine.min.z || ip.z > mine.max.z) continue;
-                foreach (var colcol in it.GetComponentsInChildren<UnityEngine.Collider>())
-                    if (colcol.enabled) { colcol.enabled = false; hidden.Add(colcol); }
+                foreach (var col in it.GetComponentsInChildren<UnityEngine.Collider>())
+                    if (col.enabled) { col.enabled = false; hidden.Add(col); }
             }
             return hidden;
         }
