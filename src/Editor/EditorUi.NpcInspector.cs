@@ -269,9 +269,9 @@ namespace LorviNex.Editor
             InCaption(Loc.Tr("Element (Zauber oder Leuchtspur)", "Element (spell or glowing trail)"));
             // The empty entry comes first and stands for "no element"; the rest come from
             // ForgeVfx.Elements.
-            var elelist = new List<string> { "" };
-            elelist.AddRange(System.Linq.Enumerable.Select(ForgeVfx.Elements, e => e.Id));
-            Grid(elelist, 3, e => e == "" ? Loc.Tr("keins", "none") : ForgeVfx.Find(e)?.Name ?? e, e => (r.Element ?? "") == e,
+            var elementIds = new List<string> { "" };
+            elementIds.AddRange(System.Linq.Enumerable.Select(ForgeVfx.Elements, e => e.Id));
+            Grid(elementIds, 3, e => e == "" ? Loc.Tr("keins", "none") : ForgeVfx.Find(e)?.Name ?? e, e => (r.Element ?? "") == e,
                 e => { r.Element = e; Change(false, false, false); }, true, e => ForgeVfx.Find(e)?.Desc);
             // Changing the range keeps the same rule as switching to "ranged": sight range stays
             // at least range + 4 m, e.g. a 30 m range lifts sight to 34 m unless it is already
