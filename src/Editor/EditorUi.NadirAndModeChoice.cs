@@ -449,16 +449,16 @@ internal sealed partial class EditorUi : MonoBehaviour
             // The team list is set up when switching to teams or when no team data exists yet.
             if (g.Lineup == "teams" && (map.Teams == null || oldLineup != "teams"))
             {
-                var created2 = map.Teams == null;
+                var teamsCreated = map.Teams == null;
                 map.Teams ??= new LorviNex.Format.TeamsSpec();
                 // When no team count is set, it is the size of the existing list, but at least 2.
                 map.Teams.Count ??= Math.Max(2, map.Teams.List?.Count ?? 0);
                 // Friendly fire is turned off only for a newly created team spec, so existing
                 // settings stay.
-                if (created2) map.Teams.FriendlyFire = false;
+                if (teamsCreated) map.Teams.FriendlyFire = false;
                 TeamsFitList(map.Teams);
                 _woTeamSel = 0;
-                if (created2) EditorSession.SyncSpawns();
+                if (teamsCreated) EditorSession.SyncSpawns();
             }
             Change(false, false, false);
             if (created) EditorSession.Say(Loc.Tr(
