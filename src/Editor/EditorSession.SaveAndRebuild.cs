@@ -344,14 +344,14 @@ internal static partial class EditorSession
         BuildReport.Quiet = true;
         try
         {
-            GameObject? live2 = ObjectOf(sel);
+            GameObject? existing = ObjectOf(sel);
             // Felsen: Form/Größe gehen an das vorhandene Objekt
             if (sel.Kind == ForgeTag.Kind.Rock && Map.Rocks != null && sel.Index < Map.Rocks.Count
-                && live2 != null && RockBuilder.TryUpdate(Map.Rocks[sel.Index], live2, Map, new BuildReport(), live))
+                && existing != null && RockBuilder.TryUpdate(Map.Rocks[sel.Index], existing, Map, new BuildReport(), live))
             { QueueRockScatters(Map.Rocks[sel.Index], live); return; }
             // The old object is removed before building, so the new one does not collide with it
             // during ground snapping or scatter runs.
-            if (live2 != null) MapBuilder.DestroyPlaced(live2);
+            if (existing != null) MapBuilder.DestroyPlaced(existing);
             var rep = new BuildReport();
             if (sel.Kind == ForgeTag.Kind.Prop && sel.Index < Map.Props.Count) { MapBuilder.BuildProp(Map, sel.Index, root, rep); NoteSnapBuilt(sel.Index); }
             else if (sel.Kind == ForgeTag.Kind.Scatter && sel.Index < Map.Scatters.Count)
