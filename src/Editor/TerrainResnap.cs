@@ -49,9 +49,9 @@ internal static class TerrainResnap
             if (sp.StableSeed) continue;
             // The live spawner is read before the flag is set; a non-null answer from Capable
             // rolls the area back to its old seed mode.
-            var sp2 = EditorSession.ObjectOf(new Sel(ForgeTag.Kind.Scatter, i))?.GetComponent<ForgeSpawner>();
+            var spawner = EditorSession.ObjectOf(new Sel(ForgeTag.Kind.Scatter, i))?.GetComponent<ForgeSpawner>();
             sp.StableSeed = true;
-            if (ScatterReplay.Capable(sp2, sp) != null) sp.StableSeed = false;
+            if (ScatterReplay.Capable(spawner, sp) != null) sp.StableSeed = false;
             else n++;
         }
         // Commits only if some area was actually switched.
@@ -167,9 +167,9 @@ internal static class TerrainResnap
         {
             var sp = map.Scatters[i];
             if (sp.StableSeed || !Overlaps(sp, region)) continue;
-            var sp2 = EditorSession.ObjectOf(new Sel(ForgeTag.Kind.Scatter, i))?.GetComponent<ForgeSpawner>();
+            var spawner = EditorSession.ObjectOf(new Sel(ForgeTag.Kind.Scatter, i))?.GetComponent<ForgeSpawner>();
             sp.StableSeed = true;
-            if (ScatterReplay.Capable(sp2, sp) != null) sp.StableSeed = false;
+            if (ScatterReplay.Capable(spawner, sp) != null) sp.StableSeed = false;
             else n++;
         }
         if (n > 0)
