@@ -71,12 +71,12 @@ namespace LorviNex.Editor
 
             // Zufall je Durchgang: der Host würfelt vor jedem Abflug neu.
             // Hier und im Bearbeitungsflug zeigt die Vorschau – oben – immer dieselben Stücke
-            bool rr2 = Toggle(Loc.Tr("Bei jedem Laden neu würfeln", "Reroll on every load"), s.Rerolls, Loc.Tr(
+            bool reroll = Toggle(Loc.Tr("Bei jedem Laden neu würfeln", "Reroll on every load"), s.Rerolls, Loc.Tr(
                 "Beim Spielen würfelt der Host je Abflug neu – alle Spieler bekommen dieselbe Verteilung. Hier und im Edit-Flug gilt die Saat oben als Vorschau.",
                 "When playing, the host rerolls on every departure – all players get the same layout. Here and in edit flights the seed above is the preview."));
             // Switching off stores null rather than false. Only the on state is written as a
             // value.
-            if (rr2 != s.Rerolls) { s.Reroll = rr2 ? true : (bool?)null; Change(); }
+            if (reroll != s.Rerolls) { s.Reroll = reroll ? true : (bool?)null; Change(); }
             Hint(s.Rerolls
                 ? Loc.Tr("Streut nach allen festen Flächen und kommt nie aus dem Platzierungs-Cache – jeder Abflug sucht sie neu (dauert länger).",
                     "Scatters after all fixed areas and never comes from the placement cache – every departure searches it again (takes longer).")
