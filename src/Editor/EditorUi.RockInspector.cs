@@ -412,9 +412,9 @@ internal sealed partial class EditorUi
             }
         }
         // Soft transition, for filling and carving alike.
-        float bl2 = Slider(Loc.Tr("Weicher Übergang", "Soft blend"), o.Blend, 0f, 10f, "m");
+        float blend = Slider(Loc.Tr("Weicher Übergang", "Soft blend"), o.Blend, 0f, 10f, "m");
         // Blend snaps to 0.5 m steps in the 0–10 m range.
-        if (!Mathf.Approximately(bl2, o.Blend)) { o.Blend = Mathf.Round(bl2 * 2f) / 2f; Change(bounds: true); }
+        if (!Mathf.Approximately(blend, o.Blend)) { o.Blend = Mathf.Round(blend * 2f) / 2f; Change(bounds: true); }
         EndCard();
     }
 
