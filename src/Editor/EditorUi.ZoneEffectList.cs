@@ -746,8 +746,8 @@ internal sealed partial class EditorUi : MonoBehaviour
                 if (heldH.Kind is ForgeTag.Kind.Hazard && goalMap?.Hazards != null && heldH.Index < goalMap.Hazards.Count &&
                     ReferenceEquals(goalMap.Hazards[heldH.Index].Effects, effects))
                 {
-                    var hi0 = heldH.Index;
-                    var framed = !EditorSession.GoalZonesWithoutFrame().Contains(hi0);
+                    var hazardIndex = heldH.Index;
+                    var framed = !EditorSession.GoalZonesWithoutFrame().Contains(hazardIndex);
                     if (Button(framed ? Loc.Tr("Torgestell neu bauen", "Rebuild goal frame")
                         : Loc.Tr("Torgestell bauen", "Build goal frame"), EditorUi.Btn.Normal,
                         EditorUi.IconId.Box,
@@ -755,7 +755,7 @@ internal sealed partial class EditorUi : MonoBehaviour
                             "Posts, crossbar and net fitted around this zone. Wood and net as set under Map › Game mode › Build a pitch.")))
                         Later(() =>
                         {
-                            var frame = EditorSession.BuildGoalFrame(hi0, _pitch);
+                            var frame = EditorSession.BuildGoalFrame(hazardIndex, _pitch);
                             if (frame != null)
                                 EditorSession.Say(Loc.Tr($"Torgestell „{frame}“ gebaut.", $"Goal frame “{frame}” built."));
                         });
