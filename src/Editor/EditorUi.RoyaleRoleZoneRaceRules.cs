@@ -136,7 +136,7 @@ namespace LorviNex.Editor
                     : Loc.Tr("Sucher: 1 je", "Seekers: 1 per");
                 { float v0 = Slider(ong, r.Ratio, 2f, 16f, "");
                   // The ratio is whole players from 2 to 16, e.g. 6 gives one role player per six.
-                  Tip(GUILayoutUtility.GetLastRect(), Loc.Tr("Jeder so-vielte Spieler startet als " + role + " (mindestens einer, zufällig beim Abflug).", "Every n-th player starts as " + role + " (at least one, random at departure).")); int nr0 = Mathf.RoundToInt(v0); if (nr0 != r.Ratio) GmEdit(s => { s.RoleRules = s.RoleR; s.RoleRules.Ratio = nr0; }); }
+                  Tip(GUILayoutUtility.GetLastRect(), Loc.Tr("Jeder so-vielte Spieler startet als " + role + " (mindestens einer, zufällig beim Abflug).", "Every n-th player starts as " + role + " (at least one, random at departure).")); int ratio = Mathf.RoundToInt(v0); if (ratio != r.Ratio) GmEdit(s => { s.RoleRules = s.RoleR; s.RoleRules.Ratio = ratio; }); }
             }
             else
             {
