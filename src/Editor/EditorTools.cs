@@ -570,14 +570,14 @@ namespace LorviNex.Editor
                 if (say) EditorSession.Say(Loc.Tr("Ausrichten: mindestens zwei Objekte wählen (Umschalt+Klick).", "Align: select at least two objects (Shift+click)."), 3f);
                 return 0;
             }
-            var key2 = _alignKeyItem;
-            float target = AlignEdge(key2?.Box ?? _alignFrameBox, axis, which);
+            var keyItem = _alignKeyItem;
+            float target = AlignEdge(keyItem?.Box ?? _alignFrameBox, axis, which);
             var map = EditorSession.Map;
             int moved = 0;
             foreach (var it in items)
             {
                 // The pinned group never moves; the others are shifted onto it.
-                if (it == key2) continue;
+                if (it == keyItem) continue;
                 float by = target - AlignEdge(it.Box, axis, which);
                 // Differences under 1 mm count as already aligned and do not add to the moved
                 // count.
@@ -628,7 +628,7 @@ namespace LorviNex.Editor
             _alignFrame = -1;
             if (say)
             {
-                string mode = key2 != null ? Loc.Tr(" an „" + AlignItemName(key2) + "“", " to “" + AlignItemName(key2) + "”") : "";
+                string mode = keyItem != null ? Loc.Tr(" an „" + AlignItemName(keyItem) + "“", " to “" + AlignItemName(keyItem) + "”") : "";
                 string warn = unsnapped > 0 ? Loc.Tr(" „Auf den Boden setzen“ bei " + unsnapped + " Objekt(en) aus – sonst fielen sie zurück.", " “Snap to ground” turned off for " + unsnapped + " object(s) – otherwise they would drop back.") : "";
                 EditorSession.Say(Loc.Tr(AlignName(axis, which) + mode + ": " + moved + " verschoben." + warn + " Strg+Z nimmt es zurück.", AlignName(axis, which) + mode + ": " + moved + " moved." + warn + " Ctrl+Z undoes it."), 4f);
             }
