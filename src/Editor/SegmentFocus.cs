@@ -189,10 +189,10 @@ namespace LorviNex.Editor
                 map.Base.SegmentNames.TryGetValue(segment, out var own) &&
                 !string.IsNullOrWhiteSpace(own))
                 return number + " " + own;
-            string label2 = german ? biome : ScatterPresets.BiomeLabel(biome);
+            string biomeLabel = german ? biome : ScatterPresets.BiomeLabel(biome);
             // The fixed segment name is added in parentheses only when it differs from the biome
             // label, to avoid "Beach (Beach)".
-            return number + " " + label2 + (segment != biome ? $" ({segment})" : "");
+            return number + " " + biomeLabel + (segment != biome ? $" ({segment})" : "");
         }
 
         /// <summary>
