@@ -168,9 +168,9 @@ namespace LorviNex.Editor
                 // the number followed by "Kopie"/"Copy" and the key.
                 string bk = SegmentPlacer.Name(index);
                 if (map?.Base?.SegmentNames != null
-                    && map.Base.SegmentNames.TryGetValue(bk, out var crg)
-                    && !string.IsNullOrWhiteSpace(crg))
-                    return number + " " + crg;                     // eigener Name der Kopie
+                    && map.Base.SegmentNames.TryGetValue(bk, out var copyName)
+                    && !string.IsNullOrWhiteSpace(copyName))
+                    return number + " " + copyName;                // eigener Name der Kopie
                 return german
                     ? number + " Kopie " + bk                      // ohne eigenen Namen: die Kennung
                     : Loc.Tr(number + " Kopie " + bk, number + " Copy " + bk);
