@@ -176,11 +176,11 @@ namespace LorviNex.Editor
                         {
                             other.Else = newId;
                         }
-                        foreach (var other2 in other.Options)
+                        foreach (var option in other.Options)
                         {
-                            if (other2.Next == oldId)
+                            if (option.Next == oldId)
                             {
-                                other2.Next = newId;
+                                option.Next = newId;
                             }
                         }
                     }
