@@ -100,16 +100,16 @@ namespace LorviNex.Editor
             if (beside)
             {
                 Rect line = Line(24f);
-                Rect caption1 = new Rect(line.x, line.y, LabelW - 6f, line.height);
-                Tip(caption1, tip);
-                Lbl(caption1, caption, _status);
+                Rect captionRect = new Rect(line.x, line.y, LabelW - 6f, line.height);
+                Tip(captionRect, tip);
+                Lbl(captionRect, caption, _status);
                 chips = new Rect(line.x + LabelW, line.y, line.width - LabelW, 24f);
             }
             else
             {
-                Rect caption1 = Line(HpCapH);
-                Tip(caption1, tip);
-                Lbl(caption1, caption, _status);
+                Rect captionRect = Line(HpCapH);
+                Tip(captionRect, tip);
+                Lbl(captionRect, caption, _status);
                 chips = Line(24f);
             }
             float each = (chips.width - 4f * (n - 1)) / n;
