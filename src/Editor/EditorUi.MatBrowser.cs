@@ -61,7 +61,7 @@ internal sealed partial class EditorUi
         Rect bGrid = new Rect(bList.x - 3f - 28f, l2.y + 1f, 28f, 24f);
         // The count shown is the filtered group's entry count, or all entries when no group is
         // picked. A group missing from the map counts as 0.
-        int n = _matGroup.Length == 0 ? entries.Count : _matByGroup.TryGetValue(_matGroup, out List<SurfaceMaterials.Entry> gl0) ? gl0.Count : 0;
+        int n = _matGroup.Length == 0 ? entries.Count : _matByGroup.TryGetValue(_matGroup, out List<SurfaceMaterials.Entry> groupEntries) ? groupEntries.Count : 0;
         Lbl(new Rect(l2.x, l2.y, bGrid.x - l2.x - 6f, l2.height), Txt("mat.count", (long)n, k => Loc.Tr($"{k} Materialien", $"{k} materials")), _status);
         if (ButtonAt(bGrid, "", grid ? _chipActive : _chip, IconId.Tiles, Loc.Tr("Kacheln mit Vorschau", "Tiles with previews")) && !grid) Later(() => UiPrefs.PaletteGrid = true);
         if (ButtonAt(bList, "", grid ? _chip : _chipActive, IconId.List, Loc.Tr("Kompakte Liste", "Compact list")) && grid) Later(() => UiPrefs.PaletteGrid = false);
