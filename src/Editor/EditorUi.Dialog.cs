@@ -469,11 +469,11 @@ namespace LorviNex.Editor
                 }, ck);
                 // The slider never goes below 1. A stored minimum of 0 is shown as 1 and is
                 // rewritten as 1 on the next frame, since the rounded slider value differs.
-                float min2 = Slider(Loc.Tr("      mindestens", "      at least"),
+                float sliderMin = Slider(Loc.Tr("      mindestens", "      at least"),
                                     Mathf.Max(1, min), 1, HpCapH, "");
-                if (Mathf.RoundToInt(min2) != min)
+                if (Mathf.RoundToInt(sliderMin) != min)
                 {
-                    set(k + ":" + (flag ?? "zaehler") + ">=" + Mathf.RoundToInt(min2));
+                    set(k + ":" + (flag ?? "zaehler") + ">=" + Mathf.RoundToInt(sliderMin));
                     Change();
                 }
             }
