@@ -65,7 +65,7 @@ partial class EditorUi
         // 2000 m perimeter gives 5 m steps, while anything under 800 m stays at 2 m and over 4800
         // m caps at 12 m.
         var seg = Mathf.Clamp(perim / 400f, 2f, 12f);
-        var pts3 = new List<Vector3>();
+        var outline = new List<Vector3>();
         var centroid = Vector3.zero;
         for (var i = 0; i < baseCorners.Count; i++)
         {
@@ -75,14 +75,14 @@ partial class EditorUi
             // At least one step per edge, so a zero-length edge still contributes its start
             // corner.
             var steps = Mathf.Max(1, Mathf.CeilToInt(Vector3.Distance(a, b) / seg));
-            for (var k = 0; k < steps; k++) pts3.Add(OvGround(Vector3.Lerp(a, b, k / (float)steps), 0.6f));
+            for (var k = 0; k < steps; k++) outline.Add(OvGround(Vector3.Lerp(a, b, k / (float)steps), 0.6f));
         }
         // Repeats the first point to close the loop for polyline drawing.
-        pts3.Add(pts3[0]);
+        outline.Add(outline[0]);
         // Centroid is the plain corner average, not the area centroid, so unevenly spaced corners
         // pull the label toward the denser side.
         labelAt = OvGround(centroid / baseCorners.Count, 4f);
-        return pts3.ToArray();
+        return outline.ToArray();
     }
 
     // jedes Objekt des Bereichs als Marker — gedeckelt per Distanz
