@@ -99,7 +99,7 @@ namespace LorviNex.Editor
             if (IsRepaint)
             {
                 // The average is computed only on repaint, because the summary is only drawn then.
-                var avgScale = tiles.Average(i => (float)(props[i].Scale != null && props[i].Scale.Length > 0 ? props[i].Scale[0] : 1f));
+                var avgScale = tiles.Average(i => props[i].Scale != null && props[i].Scale.Length > 0 ? props[i].Scale[0] : 1f);
                 summary = Loc.Tr(tiles.Count + " Felder · " + UiNum(avgScale, "0.#") + " m",
                     tiles.Count + " tiles · " + UiNum(avgScale, "0.#") + " m");
             }

@@ -196,7 +196,7 @@ namespace LorviNex.Editor
                 // This number changes whenever the rounded radius or the whole-surface state
                 // changes. For example, circleMax 50 gives 200, and 201 once it covers the whole
                 // surface. The 0.5 slack matches the rounding in whole.
-                Muted(Txt("tornado.planet", (int)Mathf.RoundToInt(circleMax) * 4 + (circleMax >= whole - 0.5f ? 1 : 0),
+                Muted(Txt("tornado.planet", Mathf.RoundToInt(circleMax) * 4 + (circleMax >= whole - 0.5f ? 1 : 0),
                     k => circleMax >= whole - 0.5f ? Loc.Tr("Fährt über die ganze Oberfläche.", "Travels over the whole surface.")
                         : Loc.Tr($"Fährt bis {UiNum(circleMax, "0")} m um diese Stelle (oranger Kreis).", $"Travels up to {UiNum(circleMax, "0")} m around this spot (orange circle).")));
             }
@@ -217,7 +217,7 @@ namespace LorviNex.Editor
                 }
                 // Width and length are packed into one number. For a 120 × 80 box this gives
                 // 1200080. It stays distinct only while the length is below 10000 m.
-                Muted(Txt("tornado.box", (int)Mathf.RoundToInt(bw) * 10000 + (int)Mathf.RoundToInt(bd),
+                Muted(Txt("tornado.box", Mathf.RoundToInt(bw) * 10000 + Mathf.RoundToInt(bd),
                     k => Loc.Tr($"Kasten {UiNum(bw, "0")} × {UiNum(bd, "0")} m auf der Oberfläche – die Drehung unter „Lage“ dreht ihn. Lang und schmal = Tornado-Allee.",
                         $"Box {UiNum(bw, "0")} × {UiNum(bd, "0")} m on the surface – the rotation under “Placement” turns it. Long and narrow = tornado alley.")));
             }

@@ -313,7 +313,7 @@ internal sealed partial class EditorUi : MonoBehaviour
         var twid = true;
         foreach (var t in labels)
             if (SizeOf(_tab, t.Text).x + 24f > tabW - 3) twid = false;
-        var twidth = !twid && labels.Where((_, i) => i < 4).Any(t => (float)SizeOf(_tab, t.Text).x + 2 > tabW - 3);
+        var twidth = !twid && labels.Where((_, i) => i < 4).Any(t => SizeOf(_tab, t.Text).x + 2 > tabW - 3);
         for (var i = 0; i < labels.Length; i++)
         {
             var t = labels[i];

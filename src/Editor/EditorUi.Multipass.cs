@@ -27,7 +27,7 @@ internal sealed partial class EditorUi
         }
         // Prueft das hoechste Stueck an seiner eigenen Oberkante.
         TerrainSpec goal = map.Terrain.OrderByDescending(t => t.Origin[1]).First();
-        var res = ReachValidator.Run(map, (Vector3)character.Center,
+        var res = ReachValidator.Run(map, character.Center,
             TerrainBuilder.Vec(goal.Origin) + Vector3.up * 0.5f,
             jump: 3f, climb: 12f, fall: 8f);
         Plugin.Log.LogInfo($"[Forge/Reach] Start {character.Center}, {res.GroundNodes} Bodenpunkte, {res.Milliseconds} ms.");

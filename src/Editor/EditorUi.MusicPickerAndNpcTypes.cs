@@ -34,7 +34,7 @@ namespace LorviNex.Editor
                     });
                 }
                 bool previewing = ForgeMusic.Previewing(spec);
-                if (Button(previewing ? Loc.Tr("Probehören beenden", "Stop preview") : Loc.Tr("Probehören", "Preview"), previewing, previewing ? IconId.Stop : IconId.Play, (string)null, 28f))
+                if (Button(previewing ? Loc.Tr("Probehören beenden", "Stop preview") : Loc.Tr("Probehören", "Preview"), previewing, previewing ? IconId.Stop : IconId.Play, null, 28f))
                 {
                     Later(() =>
                     {

@@ -95,14 +95,14 @@ internal sealed partial class EditorUi : MonoBehaviour
         if ((typed ?? "").Trim() != (variant ?? ""))
         {
             string v = (typed ?? "").Trim();
-            Ink(s => s.Variant = v.Length > 0 ? v : (string)null);
+            Ink(s => s.Variant = v.Length > 0 ? v : null);
         }
         // The unit's own variant is left out, so the grid only offers groups it could move to.
         var names = groups.Keys.Where(k => k != variant);
         var list = names.ToList();
         if (list.Count > 0)
             Grid(list, 3, k => k, _ => false, k => Ink(s => s.Variant = k), true,
-                k => UiNum((float)groups[k].Count, "0") + " ×");
+                k => UiNum(groups[k].Count, "0") + " ×");
 
         if (rolled)
         {
