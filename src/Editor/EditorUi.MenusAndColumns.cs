@@ -310,10 +310,10 @@ internal sealed partial class EditorUi : MonoBehaviour
         // every caption must fit next to its icon, or the tabs drop the icon; if one
         // does not fit even alone, all tabs show only their icons and the caption
         // moves into the tooltip
-        var twid = true;
+        var fitWithIcon = true;
         foreach (var t in labels)
-            if (SizeOf(_tab, t.Text).x + 24f > tabW - 3) twid = false;
-        var twidth = !twid && labels.Where((_, i) => i < 4).Any(t => SizeOf(_tab, t.Text).x + 2 > tabW - 3);
+            if (SizeOf(_tab, t.Text).x + 24f > tabW - 3) fitWithIcon = false;
+        var iconsOnly = !fitWithIcon && labels.Where((_, i) => i < 4).Any(t => SizeOf(_tab, t.Text).x + 2 > tabW - 3);
         for (var i = 0; i < labels.Length; i++)
         {
             var t = labels[i];
@@ -321,8 +321,8 @@ internal sealed partial class EditorUi : MonoBehaviour
             var tr = new Rect(area.x + i * tabW, area.y, tabW - (i < labels.Length - 1 ? 3 : 0), PaListH);
             var act = _leftTab == t.Tab;
             if (IsRepaint && Hover(tr))
-                Tip(tr, twidth ? t.Text + " – " + t.Hint : t.Hint);
-            if (ButtonAt(tr, twidth ? "" : t.Text, act ? _tabActive : _tab, twid || twidth ? t.Icon : IconId.None))
+                Tip(tr, iconsOnly ? t.Text + " – " + t.Hint : t.Hint);
+            if (ButtonAt(tr, iconsOnly ? "" : t.Text, act ? _tabActive : _tab, fitWithIcon || iconsOnly ? t.Icon : IconId.None))
                 if (!act || _matTarget != null) { var tab = t.Tab; Later(() => SetTab(tab)); }
             if (act && IsRepaint)
             {
