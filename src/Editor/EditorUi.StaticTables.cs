@@ -37,7 +37,7 @@ namespace LorviNex.Editor
         /// Key: value, format, suffix and a flag. Each distinct combination is formatted once and
         /// cached for the lifetime of the process.
         /// </summary>
-        private static readonly Dictionary<System.ValueTuple<float, string, string, bool>, string> _numFmt = new();
+        private static readonly Dictionary<(float, string, string, bool), string> _numFmt = new();
 
         /// <summary>
         /// Fixed-size point buffers with 2, 3 and 5 entries for line drawing; reusing them avoids
@@ -377,7 +377,7 @@ namespace LorviNex.Editor
         /// face the first axis crossed with the second gives the normal (right × forward = up), so
         /// the axes keep a consistent winding per face.
         /// </summary>
-        private static readonly System.ValueTuple<Vector3, Vector3, Vector3, EditorCamera.View>[] OvCubeFaces =
+        private static readonly (Vector3, Vector3, Vector3, EditorCamera.View)[] OvCubeFaces =
         {
             (Vector3.up, Vector3.right, Vector3.forward, EditorCamera.View.Oben),
             (Vector3.down, Vector3.right, Vector3.back, EditorCamera.View.Unten),
@@ -397,7 +397,7 @@ namespace LorviNex.Editor
         /// The first entry has a null value and is labelled as the air horn, so null stands for
         /// that default rather than for silence.
         /// </summary>
-        private static readonly System.ValueTuple<string, string, string>[] TauntSoundChoices =
+        private static readonly (string, string, string)[] TauntSoundChoices =
         {
             (null, "Hupe", "Air horn"), ("game:SFXI Jingle", "Glöckchen", "Bells"),
             ("game:SFXI Bonk 2", "Bonk", "Bonk"), ("game:SFXI Boarding Pass 1", "Gong", "Chime")
@@ -423,7 +423,7 @@ namespace LorviNex.Editor
         /// Null and the empty string are distinct choices here: null takes the ball's own sound,
         /// while "" means silence.
         /// </summary>
-        private static readonly System.ValueTuple<string, string, string>[] BallSoundChoices =
+        private static readonly (string, string, string)[] BallSoundChoices =
         {
             (null, "Passend zum Ball", "Matches the ball"), ("", "Still", "Silent"),
             ("game:SFXI Impact Basketball", "Basketball", "Basketball"), ("game:SFXI Impact Coconut 1", "Kokosnuss", "Coconut"),
@@ -434,7 +434,7 @@ namespace LorviNex.Editor
         /// <summary>
         /// As in BallSoundChoices, null selects the default score sound and "" selects silence.
         /// </summary>
-        private static readonly System.ValueTuple<string, string, string>[] BallGoalSoundChoices =
+        private static readonly (string, string, string)[] BallGoalSoundChoices =
         {
             (null, "Basketball-Treffer", "Basketball score"), ("", "Still", "Silent"),
             ("game:SFXI Airhorn", "Hupe", "Air horn"), ("game:SFXI Jingle", "Glöckchen", "Bells"),
@@ -444,7 +444,7 @@ namespace LorviNex.Editor
         /// <summary>
         /// Null selects the default air horn and "" selects silence.
         /// </summary>
-        private static readonly System.ValueTuple<string, string, string>[] BallKickoffSoundChoices =
+        private static readonly (string, string, string)[] BallKickoffSoundChoices =
         {
             (null, "Hupe", "Air horn"), ("", "Still", "Silent"), ("game:SFXI Jingle", "Glöckchen", "Bells"),
             ("game:SFXI Boarding Pass 1", "Gong", "Chime")
