@@ -182,7 +182,7 @@ namespace LorviNex.Editor
             {
                 Name = UniqueId("planet_flaeche_1"), Prefabs = new string[0],
                 Planet = new ScatterPlanetSpec { Of = who == "?" ? null : who, Center = Round3(c) },
-                Mode = "top-down", Chance = 1f, Seed = UnityEngine.Random.Range(1, int.MaxValue),
+                Mode = "top-down", Chance = 1f, Seed = Random.Range(1, int.MaxValue),
                 Segment = SegmentFocus.Focus, Group = ActiveGroup, Layer = ActiveEbene
             };
             PlanetBox(sc, c, rr);
@@ -313,7 +313,7 @@ namespace LorviNex.Editor
         {
             // Only a real ground hit adds a corner; the camera position is never used here.
             if (s?.Planet == null || !ViewPoint(out var from, out bool hit) || !hit) return false;
-            var pts = s.Planet.Points != null ? s.Planet.Points.ToList() : new System.Collections.Generic.List<float>();
+            var pts = s.Planet.Points != null ? s.Planet.Points.ToList() : new List<float>();
             pts.Add(Mathf.Round(from.x * 10f) / 10f);
             pts.Add(Mathf.Round(from.y * 10f) / 10f);
             pts.Add(Mathf.Round(from.z * 10f) / 10f);
@@ -453,7 +453,7 @@ namespace LorviNex.Editor
                 }
                 else
                 {
-                    System.Nullable<UnityEngine.Bounds> changed = null;
+                    Bounds? changed = null;
                     // The old children's bounds are captured before destruction so the changed
                     // area covers both old and new placement.
                     if (old != null) changed = Encapsulate(changed, old.transform);
@@ -491,9 +491,9 @@ namespace LorviNex.Editor
         // Schaltet die Kollision spaeter gestreuter Flaechen, deren Kasten den
         // eigenen schneidet, und der Gegenstaende darin ab, damit der neue Wurf
         // nicht auf ihnen landet. ShowAgain schaltet sie wieder ein.
-        internal static System.Collections.Generic.List<UnityEngine.Collider> HideLaterScatters(int index)
+        internal static List<Collider> HideLaterScatters(int index)
         {
-            var hidden = new System.Collections.Generic.List<UnityEngine.Collider>();
+            var hidden = new List<Collider>();
             if (!HasMap || index < 0 || index >= Map.Scatters.Count) return hidden;
             var myTier = LorviNex.Build.MapBuilder.OrderOf(Map.Scatters[index]);
             var mine = BoxOf(Map.Scatters[index], 60f);
@@ -508,52 +508,52 @@ namespace LorviNex.Editor
                 if (!BoxOf(sj, 60f).Intersects(mine)) continue;
                 var go = ObjectOf(new Sel(ForgeTag.Kind.Scatter, j));
                 if (go == null) continue;
-                foreach (var col in go.GetComponentsInChildren<UnityEngine.Collider>())
+                foreach (var col in go.GetComponentsInChildren<Collider>())
                     if (col.enabled) { col.enabled = false; hidden.Add(col); }
             }
             // Gegenstaende des Spiels sind keine Scatter-Objekte; auch ihre Kollisoren abschalten.
-            foreach (var it in UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None))
+            foreach (var it in Object.FindObjectsByType<Item>(FindObjectsSortMode.None))
             {
                 if (it == null) continue;
                 var ip = it.transform.position;
                 // Items are tested only on x and z, since the box is effectively unbounded in
                 // height.
                 if (ip.x < mine.min.x || ip.x > mine.max.x || ip.z < mine.min.z || ip.z > mine.max.z) continue;
-                foreach (var col in it.GetComponentsInChildren<UnityEngine.Collider>())
+                foreach (var col in it.GetComponentsInChildren<Collider>())
                     if (col.enabled) { col.enabled = false; hidden.Add(col); }
             }
             return hidden;
         }
 
-        internal static void ShowAgain(System.Collections.Generic.List<UnityEngine.Collider> hidden)
+        internal static void ShowAgain(List<Collider> hidden)
         {
             if (hidden == null) return;
             foreach (var c in hidden) if (c != null) c.enabled = true;
             hidden.Clear();
         }
 
-        static UnityEngine.Bounds BoxOf(ScatterSpec s, float margin)
+        static Bounds BoxOf(ScatterSpec s, float margin)
         {
-            var c = s.Center != null && s.Center.Length >= 3 ? new UnityEngine.Vector3(s.Center[0], s.Center[1], s.Center[2]) : UnityEngine.Vector3.zero;
-            float w = s.Size != null && s.Size.Length >= 2 ? UnityEngine.Mathf.Max(s.Size[0], s.Size[1]) : 50f;
+            var c = s.Center != null && s.Center.Length >= 3 ? new Vector3(s.Center[0], s.Center[1], s.Center[2]) : Vector3.zero;
+            float w = s.Size != null && s.Size.Length >= 2 ? Mathf.Max(s.Size[0], s.Size[1]) : 50f;
             // Ohne Drehung oder um 90 Grad gekippt deckt der Kasten die Flaeche
             // selbst; sonst die groesste Breite samt Strahllaenge rundum.
             bool overHead = (s.Rotation == null || s.Rotation.Length < 3
-                || (UnityEngine.Mathf.Abs(s.Rotation[0] - 90f) < 0.5f && UnityEngine.Mathf.Abs(s.Rotation[2]) < 0.5f))
+                || (Mathf.Abs(s.Rotation[0] - 90f) < 0.5f && Mathf.Abs(s.Rotation[2]) < 0.5f))
                 && s.Size != null && s.Size.Length >= 2;
             var ext = overHead
-                ? new UnityEngine.Vector3(s.Size[0], 100000f, s.Size[1])
-                : new UnityEngine.Vector3(w + s.RayLength, 100000f, w + s.RayLength);
-            var b = new UnityEngine.Bounds(c, ext);
+                ? new Vector3(s.Size[0], 100000f, s.Size[1])
+                : new Vector3(w + s.RayLength, 100000f, w + s.RayLength);
+            var b = new Bounds(c, ext);
             // Expand adds the margin to both sides, so the size grows by 2·margin.
-            b.Expand(new UnityEngine.Vector3(margin * 2f, 0f, margin * 2f));
+            b.Expand(new Vector3(margin * 2f, 0f, margin * 2f));
             return b;
         }
 
         internal static void ApplyVisibility() { if (!_stepBuilding) Sichtbarkeit.Anwenden(); }
 
         // Die Weltkaesten aller Kinder eines Streuers in den Kasten aufnehmen.
-        static System.Nullable<UnityEngine.Bounds> Encapsulate(System.Nullable<UnityEngine.Bounds> into, UnityEngine.Transform spawner)
+        static Bounds? Encapsulate(Bounds? into, Transform spawner)
         {
             // Each child's world bounds are merged; with no children, the input is returned
             // unchanged.
