@@ -348,7 +348,7 @@ namespace LorviNex.Editor
                     || info?.Instance == null) return;
                 string toggle = null;
                 bool requireModifier = false;
-                foreach (System.Collections.Generic.KeyValuePair<ConfigDefinition, ConfigEntryBase> kv in info.Instance.Config)
+                foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> kv in info.Instance.Config)
                 {
                     if (kv.Key.Key == "FlyToggleKey") toggle = kv.Value.BoxedValue?.ToString();
                     if (kv.Key.Key == "RequireModifierKey" && kv.Value.BoxedValue is bool req) requireModifier = req;

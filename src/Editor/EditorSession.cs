@@ -12,7 +12,7 @@ namespace LorviNex.Editor;
 internal static partial class EditorSession
 {
     // --- biome platforms / size: clamp hint ---
-    internal static (string name, UnityEngine.Vector3 requested, string wouldFit)? BiomeClampHint;
+    internal static (string name, Vector3 requested, string wouldFit)? BiomeClampHint;
 
     internal static string BootStripMode;
     internal static float StatusUntil;
@@ -23,9 +23,9 @@ internal static partial class EditorSession
 
     internal static int ActiveEbene;
     private static int _snapBatch;
-    private static (UnityEngine.Vector3 pos, float rot)[] _committedMoves;
+    private static (Vector3 pos, float rot)[] _committedMoves;
 
-    private static System.Collections.Generic.Dictionary<int, List<Sel>> _segmentMembers;
+    private static Dictionary<int, List<Sel>> _segmentMembers;
 
     internal const string HexPrefab = "prim:hex";
     internal const float PitchStripeTop = 0.020f, PitchLineTop = 0.032f, PitchLineWidth = 0.14f, PitchSlab = 0.100f;
