@@ -456,9 +456,9 @@ namespace LorviNex.Editor
         private readonly List<string> _alignUnitDrop = new List<string>();
         private int _alignFrame = -1;
 
-        private readonly UnityEngine.Vector3[] _alignHandles = new UnityEngine.Vector3[9];
-        private readonly UnityEngine.Vector3[] _alignLineA = new UnityEngine.Vector3[3];
-        private readonly UnityEngine.Vector3[] _alignLineB = new UnityEngine.Vector3[3];
+        private readonly Vector3[] _alignHandles = new Vector3[9];
+        private readonly Vector3[] _alignLineA = new Vector3[3];
+        private readonly Vector3[] _alignLineB = new Vector3[3];
         private static readonly List<Renderer> AlignRenderers = new List<Renderer>();
 
         private readonly bool[] _alignAxisShown = new bool[3];
