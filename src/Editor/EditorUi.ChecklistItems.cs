@@ -110,7 +110,7 @@ internal sealed partial class EditorUi : MonoBehaviour
                         list.Add(new GmCheck {
                             Ok = schreine >= 4, Text = Loc.Tr($"Amulett-Schreine {schreine}/4 gesetzt", $"Amulet shrines {schreine}/4 placed"),
                             Button = naechster != null ? Loc.Tr("Schrein setzen", "Place shrine") : null,
-                            Act = naechster != null ? () => GmPlaceAmulet(naechster) : (System.Action)null,
+                            Act = naechster != null ? () => GmPlaceAmulet(naechster) : (Action)null,
                             Tip = Loc.Tr("Fehlende Schreine bringen nur Etappen mit, die nicht „nackt“ sind. Alle vier Amulette in die Statue → Scout's Honor → Nadir.",
                                          "Missing shrines only come with stages that are not “bare”. All four amulets into the statue → Scout's Honor → Nadir.")
                         });
@@ -397,7 +397,7 @@ internal sealed partial class EditorUi : MonoBehaviour
                     Button = !escHostile ? Loc.Tr("Pilz-Zombie anlegen", "Add mushroom zombie")
                            : Loc.Tr("Wellen an", "Waves on"),
                     Act = !escHostile ? () => NpcCreateType("zombie", null)
-                        : (System.Action)(() => { var m = EditorSession.Map; if (m == null) return; m.Npcs ??= new NpcsSpec();
+                        : (Action)(() => { var m = EditorSession.Map; if (m == null) return; m.Npcs ??= new NpcsSpec();
                               // Unlike the plain waves case, AutoStart is turned on here as well.
                               m.Npcs.Waves ??= new WavesSpec(); m.Npcs.Waves.Enabled = true; m.Npcs.Waves.AutoStart = true;
                               Change(false, false, false); }),

@@ -199,15 +199,15 @@ internal sealed partial class EditorUi
     }
 
     /// <summary>Die Prüfungsfunde des Bioms, höchstens einmal je Sekunde neu berechnet.</summary>
-    private System.Collections.Generic.List<BiomeCheck.Finding> BiomeFindingsCached(PeakMap map)
+    private List<BiomeCheck.Finding> BiomeFindingsCached(PeakMap map)
     {
         // The check reruns at most once a second, using unscaled real time. Between runs, edits
         // can show findings up to one second old.
         if (_bioFindings == null
-            || UnityEngine.Time.realtimeSinceStartup - _bioFindingsAt > 1f)
+            || Time.realtimeSinceStartup - _bioFindingsAt > 1f)
         {
             _bioFindings = BiomeCheck.Findings(map);
-            _bioFindingsAt = UnityEngine.Time.realtimeSinceStartup;
+            _bioFindingsAt = Time.realtimeSinceStartup;
         }
         return _bioFindings;
     }
@@ -299,10 +299,10 @@ internal sealed partial class EditorUi
     private void DrawBiomeFinish(PeakMap map)
     {
         // Der Stand wird höchstens alle 5 Sekunden neu gelesen.
-        if (UnityEngine.Time.realtimeSinceStartup - _bioFinishAt > 5f)
+        if (Time.realtimeSinceStartup - _bioFinishAt > 5f)
         {
             _bioFinish = BiomeFinish.StatusOf(map, EditorSession.MapDir, out _bioFinishRec);
-            _bioFinishAt = UnityEngine.Time.realtimeSinceStartup;
+            _bioFinishAt = Time.realtimeSinceStartup;
         }
         Heading(Loc.Tr("Fertig rechnen", "Finish"), null);
         string at = "";
@@ -357,10 +357,10 @@ internal sealed partial class EditorUi
         // Changing the box size re-measures at once. This prevents budget figures being shown
         // against the limits of the old size.
         if (_bioBudget == null || _bioBudget.Size != map.Biome?.Size
-            || UnityEngine.Time.realtimeSinceStartup - _bioBudgetAt > 5f)
+            || Time.realtimeSinceStartup - _bioBudgetAt > 5f)
         {
             _bioBudget = BiomeBudget.Measure(map, EditorSession.MapDir);
-            _bioBudgetAt = UnityEngine.Time.realtimeSinceStartup;
+            _bioBudgetAt = Time.realtimeSinceStartup;
         }
         return _bioBudget;
     }

@@ -15,7 +15,7 @@ internal sealed partial class EditorUi {
     void DlgTeleport(string arg, Action<string> set) {
         // Each part that does not parse as an invariant-culture float becomes 0, so "1,x,3" gives
         // 1,0,3 rather than failing.
-        float[] c = arg.Split(',').Select(x => float.TryParse(x.Trim(), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : 0f).ToArray();
+        float[] c = arg.Split(',').Select(x => float.TryParse(x.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : 0f).ToArray();
         // Anything other than exactly three parts, including an empty string, resets the target to
         // 0,0,0.
         if (c.Length != 3) c = new float[3];
@@ -81,7 +81,7 @@ internal sealed partial class EditorUi {
         // Only all-caps labels are changed; mixed case such as "Rope Spool" is returned as it
         // stands.
         if (string.IsNullOrEmpty(label) || label != label.ToUpperInvariant()) return label;
-        return System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(label.ToLowerInvariant());
+        return CultureInfo.InvariantCulture.TextInfo.ToTitleCase(label.ToLowerInvariant());
     }
 
     // Vorlage einsetzen: Tausch / Geschenk / Wellen / einfaches Gespräch.

@@ -311,7 +311,7 @@ namespace LorviNex.Editor
             DrawBiomeSection(map);
             DrawPlatformRolesSection(map);
             DrawDockSection(map);
-            string savedAge = EditorSession.LastSave > System.DateTime.MinValue ? Loc.Tr($"gespeichert {EditorSession.LastSave:HH:mm}", $"saved {EditorSession.LastSave:HH:mm}") : null;
+            string savedAge = EditorSession.LastSave > DateTime.MinValue ? Loc.Tr($"gespeichert {EditorSession.LastSave:HH:mm}", $"saved {EditorSession.LastSave:HH:mm}") : null;
             if (BeginSection("mp.tools", Loc.Tr("Vorschaubild & Prüfung", "Thumbnail & checks"), savedAge, true, IconId.Check))
             {
                 MpTools(map);
@@ -389,14 +389,14 @@ namespace LorviNex.Editor
             choices.AddRange(Airport.WorkshopLibrary.AllCategories);
             MpChips(choices,
                 c => c.Length == 0 ? "–" : Airport.WorkshopLibrary.DisplayCategory(c),
-                c => string.Equals(c, current, System.StringComparison.OrdinalIgnoreCase),
+                c => string.Equals(c, current, StringComparison.OrdinalIgnoreCase),
                 c => c.Length == 0 ? Loc.Tr("Keine Kategorie", "No category") : null,
-                c => { if (!string.Equals(c, current, System.StringComparison.OrdinalIgnoreCase)) { map.Category = c; Change(); } },
+                c => { if (!string.Equals(c, current, StringComparison.OrdinalIgnoreCase)) { map.Category = c; Change(); } },
                 Loc.Tr("Kategorie", "Category"));
             // The name reads inverted: it is true for a non-empty category that the workshop list
             // does NOT contain, meaning a custom category that must stay visible in the custom
             // field.
-            bool known = !string.IsNullOrEmpty(current) && !Airport.WorkshopLibrary.AllCategories.Contains(current, System.StringComparer.OrdinalIgnoreCase);
+            bool known = !string.IsNullOrEmpty(current) && !Airport.WorkshopLibrary.AllCategories.Contains(current, StringComparer.OrdinalIgnoreCase);
             // The draft is compared trimmed, so trailing spaces typed into the field don't hide
             // the stored category.
             bool buffered = _mpCategoryEdit != null && !string.IsNullOrEmpty(current) && _mpCategoryEdit.Trim() == current; // an unfinished own category survives a re-draw
@@ -426,12 +426,12 @@ namespace LorviNex.Editor
             choices.AddRange(Airport.WorkshopLibrary.AllDifficulties);
             // A stored difficulty the list doesn't know is added as an extra chip, so it stays
             // selected instead of silently showing nothing.
-            if (!string.IsNullOrEmpty(diff) && !choices.Contains(diff, System.StringComparer.OrdinalIgnoreCase)) choices.Add(diff);
+            if (!string.IsNullOrEmpty(diff) && !choices.Contains(diff, StringComparer.OrdinalIgnoreCase)) choices.Add(diff);
             MpChips(choices,
                 d => d.Length == 0 ? "–" : Airport.WorkshopLibrary.DisplayDifficulty(d),
-                d => string.Equals(d, diff, System.StringComparison.OrdinalIgnoreCase),
+                d => string.Equals(d, diff, StringComparison.OrdinalIgnoreCase),
                 d => d.Length == 0 ? Loc.Tr("Keine Angabe", "Not specified") : null,
-                d => { if (!string.Equals(d, diff, System.StringComparison.OrdinalIgnoreCase)) { map.Difficulty = d; Change(); } },
+                d => { if (!string.Equals(d, diff, StringComparison.OrdinalIgnoreCase)) { map.Difficulty = d; Change(); } },
                 Loc.Tr("Schwierigkeit", "Difficulty"));
 
             // Tags are buffered while typing and stored once parsed.
@@ -453,7 +453,7 @@ namespace LorviNex.Editor
         /// drops it when the stored value changes under it; <paramref name="edited"/> tells whether
         /// the text changed this frame. The tip covers the row's label.
         /// </summary>
-        private string MpBufferedRow(string label, string stored, string id, ref string buffer, System.Func<string, string> clean, out bool edited, string tip = null)
+        private string MpBufferedRow(string label, string stored, string id, ref string buffer, Func<string, string> clean, out bool edited, string tip = null)
         {
             stored = stored ?? "";
             bool focus = GuiFocus.Name() == ControlName(id);

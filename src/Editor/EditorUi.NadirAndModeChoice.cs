@@ -318,7 +318,7 @@ internal sealed partial class EditorUi : MonoBehaviour
             string.Format("Placed {0} spawn points in a ring (spawn {1}–{2}).", count, first + 1, first + count)), 4f, true);
     }
 
-    private static System.Collections.Generic.List<LorviNex.Format.GameModes.Info> GmModesOf(string family)
+    private static List<LorviNex.Format.GameModes.Info> GmModesOf(string family)
         => (_gmModesByFamily ??= LorviNex.Format.GameModes.Families.ToDictionary(
             f => f, f => LorviNex.Format.GameModes.All.Where(m => m.Family == f).ToList(), StringComparer.Ordinal))
             .TryGetValue(family, out var l) ? l : new();

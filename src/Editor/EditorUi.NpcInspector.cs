@@ -50,7 +50,7 @@ namespace LorviNex.Editor
             var npc = p.Npc ?? new NpcPropSpec();
             // Counts every prop sharing this prefab, the selected one included, so uses is at
             // least 1 here; zero can only be reached from other callers of NpcTypeSections.
-            int uses = System.Linq.Enumerable.Count(map.Props,
+            int uses = Enumerable.Count(map.Props,
                 x => string.Equals(x.Prefab, p.Prefab, StringComparison.OrdinalIgnoreCase));
 
             // The summary string is built only on repaint, when it is shown; on other events it
@@ -134,7 +134,7 @@ namespace LorviNex.Editor
 
                 // Looks for this map's own, not downloaded, workshop entry made from this type id,
                 // so sharing again updates that package instead of creating a second one.
-                var mine = System.Linq.Enumerable.FirstOrDefault(LorviNex.Airport.WorkshopNpcs.Items,
+                var mine = Enumerable.FirstOrDefault(LorviNex.Airport.WorkshopNpcs.Items,
                     x => x.Mine && !x.Downloaded && x.Data.SourceMap == map.Id
                         && string.Equals(x.Data.SourceType, type.Id, StringComparison.OrdinalIgnoreCase));
                 if (Button(mine == null ? Loc.Tr("Im Workshop teilen …", "Share in workshop …") : Loc.Tr("Im Workshop aktualisieren …", "Update in workshop …"), false, IconId.Cloud,
@@ -270,7 +270,7 @@ namespace LorviNex.Editor
             // The empty entry comes first and stands for "no element"; the rest come from
             // ForgeVfx.Elements.
             var elementIds = new List<string> { "" };
-            elementIds.AddRange(System.Linq.Enumerable.Select(ForgeVfx.Elements, e => e.Id));
+            elementIds.AddRange(Enumerable.Select(ForgeVfx.Elements, e => e.Id));
             Grid(elementIds, 3, e => e == "" ? Loc.Tr("keins", "none") : ForgeVfx.Find(e)?.Name ?? e, e => (r.Element ?? "") == e,
                 e => { r.Element = e; Change(false, false, false); }, true, e => ForgeVfx.Find(e)?.Desc);
             // Changing the range keeps the same rule as switching to "ranged": sight range stays
@@ -313,8 +313,8 @@ namespace LorviNex.Editor
             // Helpers are other hostile types of the same map, never the boss itself; the empty
             // entry means no helpers.
             var list = new List<string> { "" };
-            list.AddRange(System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Where(map.Npcs?.Types ?? new List<NpcTypeSpec>(), t => t != type && t.Faction == "hostile"), t => t.Id));
+            list.AddRange(Enumerable.Select(
+                Enumerable.Where(map.Npcs?.Types ?? new List<NpcTypeSpec>(), t => t != type && t.Faction == "hostile"), t => t.Id));
             Grid(list, 3, id => id == "" ? Loc.Tr("keine", "none") : NpcCatalog.Label("npc:" + id), id => (boss.Adds ?? "") == id,
                 id => { boss.Adds = id; Change(false, false, false); }, true, null);
             // Die Menge und die Augenblicke, in denen Helfer kommen, gibt es erst, wenn gewählt ist,
@@ -331,7 +331,7 @@ namespace LorviNex.Editor
                     // Spreads the call thresholds evenly over the health bar: for n calls the i-th
                     // sits at 1 - i/(n+1), rounded to whole percent. With 3 calls: 75 %, 50 %, 25
                     // %; with 1 call: 50 %; with 4 calls: 80 %, 60 %, 40 %, 20 %.
-                    boss.AddsAt = System.Linq.Enumerable.Range(1, newCalls)
+                    boss.AddsAt = Enumerable.Range(1, newCalls)
                         .Select(i => Mathf.Round(100 * (1f - (float)i / (newCalls + 1))) / 100f).ToList();
                     Change(false, false, false);
                 }

@@ -540,7 +540,7 @@ namespace LorviNex.Editor
                     if (OvAnyOverlap(placed, pill) && OvAnyOverlap(placed, pill = OvCubePill(fc, text = Initial(text))))
                         continue;
                     placed.Add(pill);
-                    Color col = isOver ? UnityEngine.Color.white
+                    Color col = isOver ? Color.white
                         : new Color(Pal.Text.r, Pal.Text.g, Pal.Text.b, Mathf.Lerp(0.55f, 0.95f, (dist - 0.35f) / 0.65f));
                     WorldLabel(new Rect(fc.x - 40f, fc.y - 9f, 80f, 18f), text, col, TextAnchor.MiddleCenter);
                 }
@@ -600,7 +600,7 @@ namespace LorviNex.Editor
             (on ? _chipActive : _skin.textField).Draw(inner, GUIContent.none, false, false, false, false);
             _switchKnob.Draw(new Rect(on ? inner.xMax - knobR : inner.x, inner.y, knobR, knobR),
                 GUIContent.none, false, false, false, false);
-            Color tc = over ? UnityEngine.Color.white : new Color(Pal.Text.r, Pal.Text.g, Pal.Text.b, 0.9f);
+            Color tc = over ? Color.white : new Color(Pal.Text.r, Pal.Text.g, Pal.Text.b, 0.9f);
             GUI.color = new Color(Mathf.Lerp(tc.r, 1f, 0.3f), Mathf.Lerp(tc.g, 1f, 0.3f), Mathf.Lerp(tc.b, 1f, 0.3f), tc.a);
             _worldLabel.fontSize = HintSize;
             _worldLabel.alignment = TextAnchor.MiddleLeft;

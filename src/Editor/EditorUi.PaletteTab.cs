@@ -68,13 +68,13 @@ namespace LorviNex.Editor
             {
                 _grouped = PrefabCategories.Grouped(_search, _biomeFilter);
                 // _paTotal counts prefab names only; hazards are counted separately below.
-                _paTotal = System.Linq.Enumerable.Sum(_grouped.Values, l => l.Count);
+                _paTotal = Enumerable.Sum(_grouped.Values, l => l.Count);
                 // fit-only empty state: a typed search with no matches against the current filter justifies reaching back
                 // past the biome filter (others might match)
                 if (searching && _paTotal == 0 && _biomeFilter.Length > 0 && !string.IsNullOrEmpty(_search))
                 {
                     var broad = PrefabCategories.Grouped(_search, "");
-                    int broadCount = System.Linq.Enumerable.Sum(broad.Values, l => l.Count);
+                    int broadCount = Enumerable.Sum(broad.Values, l => l.Count);
                     if (broadCount > 0) { _biomeFilter = ""; _grouped = broad; _paTotal = broadCount; }
                 }
                 // Dropping _paHazards makes PaHazards rebuild with the new search and filter,
