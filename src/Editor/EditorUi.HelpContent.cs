@@ -23,7 +23,7 @@ namespace LorviNex.Editor
             if (spec[0] == '#')
             {
                 string t = spec.Substring(1);
-                // long notes fold instead of overflowing off the window (//96)
+                // long notes fold instead of overflowing off the window
                 float h = Mathf.Max(HpCapH, HeightOf(_hpKeyLabel, t, r.width));
                 if (draw) Lbl(new Rect(r.x, r.y, r.width, h), t, _hpKeyLabel);
                 return h;
@@ -134,7 +134,7 @@ namespace LorviNex.Editor
             string wheel = Loc.Tr("Rad", "Wheel");
             string click = Loc.Tr("Klick", "Click");
             string drag = Loc.Tr("Ziehen", "Drag");
-            string del = Loc.Tr("Entf", "Del");                  // Delete is too wide (//96 #3)
+            string del = Loc.Tr("Entf", "Del");                  // Delete is too wide
             string pgUp = Loc.Tr("Bild↑", "PgUp");
             string pgDn = Loc.Tr("Bild↓", "PgDn");
             string home = Loc.Tr("Pos1", "Home");
