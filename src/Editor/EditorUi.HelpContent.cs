@@ -36,24 +36,24 @@ namespace LorviNex.Editor
                 // Repeated spaces would otherwise yield empty tokens, which would draw as blank
                 // caps.
                 string[] keys = cmds[c].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                float w = -3f;                                 // no gap after the last key
+                float w = -HpCapGap;                           // no gap after the last key
                 // Every key adds its width plus a 3 px gap, and the start value of -3 removes the
                 // last gap. For example, keys 20 and 30 wide give -3 + 23 + 33 = 53, which is 20 +
                 // 3 + 30.
-                foreach (string k in keys) w += HpTokenW(k) + 3f;
+                foreach (string k in keys) w += HpTokenW(k) + HpCapGap;
                 // A command that would overrun the right edge moves to a new row as a whole, so
                 // its keys stay together. The x > r.x test keeps a command that is wider than the
                 // rect from leaving an empty row before it; such a command then breaks key by key
                 // below.
-                if (x > r.x && x + w > r.xMax) { x = r.x; y += HpCapH + 3f; }
+                if (x > r.x && x + w > r.xMax) { x = r.x; y += HpCapH + HpCapGap; }
                 foreach (string k in keys)
                 {
                     float kw = HpTokenW(k);
                     // Tokens accepted by HpIsJoin never start a new row, so a joiner stays beside
                     // the key before it and may overhang the right edge a little.
-                    if (!HpIsJoin(k) && x > r.x && x + kw > r.xMax) { x = r.x; y += HpCapH + 3f; }
+                    if (!HpIsJoin(k) && x > r.x && x + kw > r.xMax) { x = r.x; y += HpCapH + HpCapGap; }
                     if (draw) HpToken(new Rect(x, y, kw, HpCapH), k);
-                    x += kw + 3f;
+                    x += kw + HpCapGap;
                 }
                 // A "/" token goes between commands but not after the last one. It is placed at
                 // the current x with no wrap check, so it can overhang; the next command's check
@@ -62,7 +62,7 @@ namespace LorviNex.Editor
                 {
                     float sw = HpTokenW("/");
                     if (draw) HpToken(new Rect(x, y, sw, HpCapH), "/");
-                    x += sw + 3f;
+                    x += sw + HpCapGap;
                 }
             }
             // Height is the offset of the last row plus one cap. One row returns HpCapH; two rows
