@@ -435,11 +435,11 @@ namespace LorviNex.Editor
             }
             else if (_w >= 664f)
             {
-                float colW = Mathf.Floor((_w - 24f) * 0.5f);
+                float colW = Mathf.Floor((_w - HpColGap) * 0.5f);
                 int split = HpSplit(groups, colW);
                 GUILayout.BeginHorizontal(GUILayout.Width(_w));
                 HpColumn(groups, 0, split, colW);
-                LayoutSpace(24f);
+                LayoutSpace(HpColGap);
                 HpColumn(groups, split, groups.Count, colW);
                 GUILayout.EndHorizontal();
             }
@@ -541,8 +541,8 @@ namespace LorviNex.Editor
         // Abschnittstitel mit Symbol und Notiz, darunter eine Zeile pro Eintrag.
         private void HpGroupRows(HpGroup g, bool gapAbove)
         {
-            if (gapAbove) LayoutSpace(12f);
-            Rect line = Line(24f);
+            if (gapAbove) LayoutSpace(HpGroupGap);
+            Rect line = Line(HpHeadH);
             if (IsRepaint)
             {
                 Icon(new Rect(line.x, line.y + 4f, 15f, 15f), g.Icon, Pal.Accent);
@@ -571,7 +571,7 @@ namespace LorviNex.Editor
 
         private float HpRowHeight(HpEntry en, float keyW, float width)
         {
-            float text = HeightOf(_label, en.Text ?? "", width - keyW - 12f);
+            float text = HeightOf(_label, en.Text ?? "", width - keyW - HpKeyTextGap);
             // Called in measure-only mode (false) with zero height, just to get the height the key
             // caps need at this width.
             float keys = HpKeysLayout(en.Keys, new Rect(0, 0, keyW - 4f, 0), false);
@@ -592,7 +592,7 @@ namespace LorviNex.Editor
                 GUI.color = prev;
             }
             HpKeysLayout(en.Keys, new Rect(line.x + 4f, line.y + 3f, keyW - 4f, h - 6f), true);
-            Lbl(new Rect(line.x + keyW + 12f, line.y + 3f, line.width - keyW - 12f, h - 6f), en.Text ?? "", _label);
+            Lbl(new Rect(line.x + keyW + HpKeyTextGap, line.y + 3f, line.width - keyW - HpKeyTextGap, h - 6f), en.Text ?? "", _label);
         }
 
         /// <summary>
