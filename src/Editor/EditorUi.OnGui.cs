@@ -304,10 +304,10 @@ internal sealed partial class EditorUi : MonoBehaviour
             _leftW *= k; _rightW *= k;
         }
         _topRect = new Rect(0, 0, _vw, TopH);
-        _leftRect = new Rect(0, TopH, _leftW, _vh - TopH - 28);
-        _rightRect = new Rect(_vw - _rightW, TopH, _rightW, _vh - TopH - 28);
-        _bottomRect = new Rect(0, _vh - 28, _vw, 28);
-        _viewRect = new Rect(_leftW, TopH, _vw - _leftW - _rightW, _vh - TopH - 28);
+        _leftRect = new Rect(0, TopH, _leftW, _vh - TopH - BotH);
+        _rightRect = new Rect(_vw - _rightW, TopH, _rightW, _vh - TopH - BotH);
+        _bottomRect = new Rect(0, _vh - BotH, _vw, BotH);
+        _viewRect = new Rect(_leftW, TopH, _vw - _leftW - _rightW, _vh - TopH - BotH);
 
         var focused = GuiFocus.Name() ?? "";
         // Only controls named with the forge_ prefix count as editor text fields; other focused
