@@ -208,7 +208,7 @@ internal sealed partial class EditorUi : MonoBehaviour
             w = Mathf.Max(w, SizeOf(_menuItem, it.Label).x + 70f);
         // 28 per row plus 6 padding above and below, the same layout PopupInput uses to hit-test
         // rows.
-        var h = _popupItems!.Count * 28f + 12f;
+        var h = _popupItems!.Count * MenuItemH + 12f;
         // Clamped so the menu stays 6 px inside the view horizontally; its width grows to the
         // widest label plus 70 for icon and key, never below 220.
         return new(Mathf.Clamp(_popupAnchor.x, 6f, _vw - w - 6f), _popupAnchor.yMax + 4f, w, h);
@@ -237,7 +237,7 @@ internal sealed partial class EditorUi : MonoBehaviour
             // Row index from the click height: rows start 6 below the popup's top and are 28 tall,
             // matching DrawPopup. With the popup at y=100, a click at y=150 gives floor(44/28) =
             // row 1.
-            var row = Mathf.FloorToInt((ev.mousePosition.y - _popupRect.y - 6f) / 28f);
+            var row = Mathf.FloorToInt((ev.mousePosition.y - _popupRect.y - 6f) / MenuItemH);
             if (row >= 0 && row < _popupItems.Count)
             {
                 var it = _popupItems[row];
@@ -289,7 +289,7 @@ internal sealed partial class EditorUi : MonoBehaviour
         for (var i = 0; i < _popupItems.Count; i++)
         {
             var it = _popupItems[i];
-            var r = new Rect(_popupRect.x + 6, _popupRect.y + 6 + i * 28f, _popupRect.width - 12f, 28f);
+            var r = new Rect(_popupRect.x + 6, _popupRect.y + 6 + i * MenuItemH, _popupRect.width - 12f, MenuItemH);
             var hv = r.Contains(mp);
             _menuItem.Draw(r, GUIContent.none, hv, false, false, false);
             Icon(new Rect(r.x + 8, r.y + 7, 14, 14), it.Icon, it.Color ?? (it.Active ? Pal.Accent : Pal.Muted));
