@@ -369,6 +369,6 @@ namespace LorviNex.Editor
             return y + h < _leftScroll.y - m || y > _leftScroll.y + _olView.height + m;
         }
 
-        private static Rect OlBodyRect(Rect r) { return new Rect(r.x + 22f, r.y, r.width - 22f, r.height); }
+        private static Rect OlBodyRect(Rect r) { return new Rect(r.x + OlEyeW, r.y, r.width - OlEyeW, r.height); }
     }
 }

@@ -116,7 +116,7 @@ internal sealed partial class EditorUi
             if (IsRepaint)
             {
                 var prev = GUI.color; GUI.color = abt.Color;
-                GUI.DrawTexture(new Rect(row.x + 22f + 1f, row.y + 4f, 3f, row.height - 8f), Texture2D.whiteTexture);
+                GUI.DrawTexture(new Rect(row.x + OlEyeW + 1f, row.y + 4f, 3f, row.height - 8f), Texture2D.whiteTexture);
                 GUI.color = prev;
             }
             var eye = new Rect(row.x + 1f, row.y + (row.height - HpCapH) * 0.5f, HpCapH, HpCapH);
@@ -210,7 +210,7 @@ internal sealed partial class EditorUi
     /// </summary>
     private bool OlHeader(Rect r, int depth, bool open, IconId icon, string label, string detail, string tip, bool gebiet)
     {
-        var btn = new Rect(r.x + 22f, r.y, r.width - 22f, r.height);
+        var btn = new Rect(r.x + OlEyeW, r.y, r.width - OlEyeW, r.height);
         bool hover = Hover(btn) && !_dragActive;
         // nur sichtbare Zeilen zeichnen
         bool vor = IsRepaint && OlRowVisible(r);
@@ -275,7 +275,7 @@ internal sealed partial class EditorUi
             _leftScroll.y = Mathf.Max(0, r.y - 60);
             _olReveal = false;
         }
-        var row = new Rect(r.x + 22f, r.y, r.width - 22f, r.height);
+        var row = new Rect(r.x + OlEyeW, r.y, r.width - OlEyeW, r.height);
 
         // Nicht sichtbar: außer beim Layout die Schaltflächen dennoch anlegen
         if (!OlRowVisible(r))
@@ -342,7 +342,7 @@ internal sealed partial class EditorUi
 
     private bool OlPlusRow(Rect r, int depth, string labelMut, string labelAcc, string tip)
     {
-        var row = new Rect(r.x + 22f, r.y, r.width - 22f, r.height);
+        var row = new Rect(r.x + OlEyeW, r.y, r.width - OlEyeW, r.height);
         bool drag = Dragging(DragKind.Entry);
         bool hover = !drag && !_dragActive && Hover(row);
         if (!drag) Tip(row, tip);
@@ -385,7 +385,7 @@ internal sealed partial class EditorUi
 
     private void OlLeerRow(string gebiet, int ebene)
     {
-        var r = Line(24f); var row = new Rect(r.x + 22f, r.y, r.width - 22f, r.height);
+        var r = Line(24f); var row = new Rect(r.x + OlEyeW, r.y, r.width - OlEyeW, r.height);
         var x = new Rect(row.xMax - 24f, r.y + (r.height - HpCapH) * 0.5f, HpCapH, HpCapH);
         if (IsRepaint && OlRowVisible(r))
             Lbl(new Rect(row.x + 4f + 28f, r.y, Mathf.Max(0, x.x - row.x - 28f - 8f), r.height),
