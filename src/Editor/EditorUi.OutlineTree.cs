@@ -73,7 +73,7 @@ namespace LorviNex.Editor
                 posten = _olRest;
                 alle = _olAlleRest;
                 var gezeigt = suche || !_zu.Contains("spielmodus");
-                var row = Line(24);
+                var row = Line(OlRowH);
                 if (OlHeader(row, 0, gezeigt, IconId.Target, Loc.Tr(OlKatSpielmodus, "Game mode"), _olSpielAnzahl,
                              Loc.Tr("Alles für den Spielablauf: Spawnpunkte, Ziel (Gipfel), Zonen des Spielmodus und Kauftheken. Einstellen unter Karte › Spielmodus.",
                                     "Everything for the game flow: spawn points, goal (summit), game-mode zones and buy counters. Set up under Map › Game mode."), true))
@@ -96,7 +96,7 @@ namespace LorviNex.Editor
             _olPre = ""; _olTiefe = 0;
             if (_olPlusVisible)
             {
-                var plusRow = Line(24);
+                var plusRow = Line(OlRowH);
                 if (OlPlusRow(plusRow, 0,
                         Txt("ol.neuesGebiet.mut", 0, _ => Mut(Loc.Tr("Neues Gebiet", "New area group"))),
                         Txt("ol.neuesGebiet.acc", 0, _ => Acc(Loc.Tr("Neues Gebiet", "New area group"))),
@@ -129,13 +129,13 @@ namespace LorviNex.Editor
         private void OlEntries(List<Posten> items, int auswahl)
         {
             if (items.Count == 0) return;
-            var r = Line(items.Count * 24);
+            var r = Line(items.Count * OlRowH);
             // The block reserves the height of all rows in one Line call during Layout, so the
             // layout entry count does not depend on the number of entries. The rows themselves are
             // drawn only on later events.
             if (Event.current.type == EventType.Layout) return;
             for (var i = 0; i < items.Count; i++)
-                OlEntry(items[i], auswahl, new Rect(r.x, r.y + i * 24, r.width, 24));
+                OlEntry(items[i], auswahl, new Rect(r.x, r.y + i * OlRowH, r.width, OlRowH));
         }
 
         // The children of an area group — sorted, the "no area group" group pinned last, and the
@@ -261,7 +261,7 @@ namespace LorviNex.Editor
                     // group.
                     var istAktiv2 = string.Equals(EditorSession.ActiveGroup ?? "", g.Key, StringComparison.Ordinal) && EditorSession.ActiveEbene == e.Key;
                     var eAus = Sichtbarkeit.EbeneAus(g.Key, e.Key);
-                    var erow = Line(24);
+                    var erow = Line(OlRowH);
                     var etip = !IsRepaint || !Hover(erow) ? null
                         : (frei ? Loc.Tr($"Ebene {e.Key} ohne Gebiet: Flächen darauf streuen frei auf alles; die Ebene gibt nur die Reihenfolge vor.",
                                           $"Layer {e.Key} without an area group: areas on it scatter onto anything; the layer only sets the order.")
@@ -286,7 +286,7 @@ namespace LorviNex.Editor
                         // Categories use the open set (_auf) and start folded, while groups and
                         // layers use the closed set (_zu) and start open.
                         var kgezeigt = suche || _auf.Contains(kkey);
-                        var krow = Line(24);
+                        var krow = Line(OlRowH);
                         if (OlHeader(krow, 2 + _olTiefe, kgezeigt, OlIcon(k.Key), k.Anzeige, k.Anzahl, null, false))
                             if (!suche) { var kn = kkey; var kz = kgezeigt; Later(() => { if (kz) _auf.Remove(kn); else _auf.Add(kn); }); }
                         OlDrop(krow, g.Key, e.Key, false);
@@ -298,7 +298,7 @@ namespace LorviNex.Editor
                     // The next layer number is one above the highest layer in the group, counting
                     // empty layers. A group with no recorded layer is offered layer 1.
                     var n = (hoechste.TryGetValue(g.Key, out var h) ? h : 0) + 1;
-                    var plusRow = Line(24);
+                    var plusRow = Line(OlRowH);
                     // The titles are rebuilt only when the offered layer number changes, not on
                     // every event.
                     if (g.PlusN != n)
@@ -336,18 +336,18 @@ namespace LorviNex.Editor
             {
                 foreach (var e in g.Ebenen)
                 {
-                    h += 24f;
+                    h += OlRowH;
                     if (suche || !_zu.Contains(e.EKey))
                     {
-                        if (e.Liste.Count == 0) h += 24f;
+                        if (e.Liste.Count == 0) h += OlRowH;
                         else foreach (var k in e.Kats)
                             {
-                                h += 24f;
-                                if (suche || _auf.Contains(k.KKey)) h += k.Items.Count * 24f;
+                                h += OlRowH;
+                                if (suche || _auf.Contains(k.KKey)) h += k.Items.Count * OlRowH;
                             }
                     }
                 }
-                if (_olPlusVisible) h += 24f;
+                if (_olPlusVisible) h += OlRowH;
             }
             // This must add up exactly as OlGebiete lays a group out, or skipped groups would
             // shift everything below them. The parts are a 26 header, 24 per layer, 24 for an

@@ -385,7 +385,7 @@ internal sealed partial class EditorUi
 
     private void OlLeerRow(string gebiet, int ebene)
     {
-        var r = Line(24f); var row = new Rect(r.x + OlEyeW, r.y, r.width - OlEyeW, r.height);
+        var r = Line(OlRowH); var row = new Rect(r.x + OlEyeW, r.y, r.width - OlEyeW, r.height);
         var x = new Rect(row.xMax - 24f, r.y + (r.height - HpCapH) * 0.5f, HpCapH, HpCapH);
         if (IsRepaint && OlRowVisible(r))
             Lbl(new Rect(row.x + 4f + 28f, r.y, Mathf.Max(0, x.x - row.x - 28f - 8f), r.height),
