@@ -145,7 +145,7 @@ namespace LorviNex.Build
         }
 
         // The same layout, written with the given culture's numbers.
-        internal static string Format(float seconds, System.IFormatProvider numbers)
+        internal static string Format(float seconds, IFormatProvider numbers)
         {
             return string.Format(numbers, "{0}:{1:00.00}", (int)(seconds / 60f), seconds % 60f);
         }

@@ -172,7 +172,7 @@ namespace LorviNex.Build
         }
 
         /// <summary>Waits until the character's warp is over (at most three seconds), then runs <paramref name="then"/>.</summary>
-        static IEnumerator AfterWarp(Character c, System.Action then)
+        static IEnumerator AfterWarp(Character c, Action then)
         {
             // The wait is capped at three seconds; after it the deferred call runs even when the
             // warp flag is still set.

@@ -255,7 +255,7 @@ namespace LorviNex.Build
                 File.WriteAllText(AttemptPath,
                     "backend=" + Name(p.Kind) + ";level=" + p.Level + ";sections=" + p.Sections +
                     ";rays=" + p.Rays + ";at=" + at + ";" +
-                    "map=" + map + ";time=" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+                    "map=" + map + ";time=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             }
             catch (Exception ex) { Plugin.Log.LogWarning("[Forge] Licht backen: Absturz-Merker nicht geschrieben: " + ex.Message); }
         }
@@ -528,7 +528,7 @@ namespace LorviNex.Build
             {
                 Kind = Name(p.Kind),
                 PlanDe = DescribeDe(p),
-                When = System.DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture),
+                When = DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture),
                 Sections = p.Sections,
                 Level = p.Level,
                 Rays = p.Rays,

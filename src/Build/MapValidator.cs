@@ -154,7 +154,7 @@ namespace LorviNex.Build
             // --- Pflicht-Spawner (volle Chance) müssen etwas erzeugt haben; auf einer
             // nackten Karte zählen die unter „Global“ nicht ---
             var stripped = string.Equals(
-                LorviNex.Generation.RuntimeGenerator.ActiveMap?.Base?.StripNative, "naked", System.StringComparison.OrdinalIgnoreCase);
+                LorviNex.Generation.RuntimeGenerator.ActiveMap?.Base?.StripNative, "naked", StringComparison.OrdinalIgnoreCase);
             // A spawner is required when it is active in the scene, spawns at least one item and
             // has a chance of at least 99.9 %. It fails when it has spawned nothing.
             var required = Object.FindObjectsByType<PropSpawner>(FindObjectsInactive.Include, FindObjectsSortMode.None)
@@ -588,7 +588,7 @@ namespace LorviNex.Build
 
                 // A missing count defaults to 8, and any value is clamped to 2–8. Example: count
                 // 12 becomes 8, count 1 becomes 2.
-                int count = System.Math.Clamp(spec.Count ?? 8, 2, 8);
+                int count = Math.Clamp(spec.Count ?? 8, 2, 8);
                 // ffa kommt mit beliebig vielen Gruppen aus.
                 if (!open && spec.Count != null && spec.Count != count)
                     problems.Add($"teams.count {spec.Count} liegt außerhalb {2}–{8} – übernommen wird {count}.");
@@ -729,7 +729,7 @@ namespace LorviNex.Build
                 // The team count is clamped to 2–8 before the comparison, so the check sees the
                 // count that is actually used. Example: players.max 3 with teams.count 4 is
                 // reported.
-                if (mode == "teams" && players.Max > 0 && spec != null && spec.Count is { } tc && players.Max < System.Math.Clamp(tc, 2, 8))
+                if (mode == "teams" && players.Max > 0 && spec != null && spec.Count is { } tc && players.Max < Math.Clamp(tc, 2, 8))
                     problems.Add($"players.max {players.Max} ist kleiner als teams.count {spec.Count} – mindestens ein Team bleibt leer.");
             }
 
@@ -748,7 +748,7 @@ namespace LorviNex.Build
             {
                 // Without teams.count the length of the list is used as the team count. Either way
                 // the value is clamped to 2–8, the same range CheckTeams uses.
-                int teams = System.Math.Clamp(spec.Count ?? spec.List.Count, 2, 8);
+                int teams = Math.Clamp(spec.Count ?? spec.List.Count, 2, 8);
                 // This is rounded-up division, so the largest team gets its full share. Example:
                 // players.max 10 over 3 teams gives (10+2)/3 = 4 players per team.
                 int per = (need + teams - 1) / teams;
@@ -1165,8 +1165,8 @@ namespace LorviNex.Build
             if (!string.IsNullOrEmpty(g?.BombRules?.Kit)) src.Add(g.BombRules.Kit);
             // Only entries with the "item:" prefix are kept. The prefix is removed, the rest
             // trimmed, empty ids dropped and duplicates removed without regard to case.
-            return src.Where(i => i != null && i.StartsWith("item:", System.StringComparison.OrdinalIgnoreCase))
-                      .Select(i => i.Substring("item:".Length).Trim()).Where(i => i.Length > 0).Distinct(System.StringComparer.OrdinalIgnoreCase);
+            return src.Where(i => i != null && i.StartsWith("item:", StringComparison.OrdinalIgnoreCase))
+                      .Select(i => i.Substring("item:".Length).Trim()).Where(i => i.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase);
         }
     }
 }

@@ -86,7 +86,7 @@ namespace LorviNex.Build
         f = ScatterCache.Read(path, out var problem);
         if (f == null && problem != null)
           Plugin.Log.LogWarning($"[Forge] Platzierungs-Cache: Aufzeichnung von Etappe {src.Stage + 1} unbrauchbar ({problem}).");
-        if (f != null && !System.String.Equals(f.Code, ScatterCache.CodeId, System.StringComparison.Ordinal))
+        if (f != null && !string.Equals(f.Code, ScatterCache.CodeId, StringComparison.Ordinal))
           Plugin.Log.LogInfo($"[Forge] Platzierungs-Cache: Aufzeichnung von Etappe {src.Stage + 1} stammt von einem älteren Mod-Stand – sie wird trotzdem abgespielt (Prüfwert sichert ab).");
         // A missing or unreadable file is cached as null too, so each stage file is read at most
         // once per session.
@@ -95,7 +95,7 @@ namespace LorviNex.Build
       if (f == null) return null;
       foreach (var r in f.Areas)
         if (r.SpecIndex == src.Index && r.Seed == seed && r.Status == 0
-            && string.Equals(r.SpecHash.ToString("x16"), src.Hash, System.StringComparison.OrdinalIgnoreCase))
+            && string.Equals(r.SpecHash.ToString("x16"), src.Hash, StringComparison.OrdinalIgnoreCase))
           return r;
       return null;
     }
@@ -161,7 +161,7 @@ namespace LorviNex.Build
       // In multiplayer the shipped file is replayed even from another release, so all players
       // build the same world.
       if (ReferenceEquals(file, _shipped) && _multiplayer) return true;
-      return string.Equals(file.Code, ScatterCache.CodeId, System.StringComparison.Ordinal);
+      return string.Equals(file.Code, ScatterCache.CodeId, StringComparison.Ordinal);
     }
 
     /// <summary>The host's recording was used (multiplayer client).</summary>
@@ -183,7 +183,7 @@ namespace LorviNex.Build
         MapId = _map.Id ?? "", Revision = _map.Revision.ToString(CultureInfo.InvariantCulture),
         GameBuild = ScatterCache.GameBuild(), ModVersion = "0.5.1",
         Code = ScatterCache.CodeId,
-        Created = System.DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
+        Created = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
         Flags = 0u,
         Areas = new List<ScatterCache.AreaRec>(_run),
         SkippedItems = EnvSkippedItems, SkippedNetworked = EnvSkippedNetworked,
@@ -195,7 +195,7 @@ namespace LorviNex.Build
         if (f == null) return problem == null ? null : label + " unbrauchbar (" + problem + ")";
         return label + " " + f.Areas.Count + " Flächen" + (f.E == E && f.KS == KS ? "" : " (andere Umgebung)")
           + (!Fresh(f) ? " (älterer Mod-Stand – wird nur mit der Suche verglichen)"
-            : _multiplayer && ReferenceEquals(f, _shipped) && !string.Equals(f.Code, ScatterCache.CodeId, System.StringComparison.Ordinal)
+            : _multiplayer && ReferenceEquals(f, _shipped) && !string.Equals(f.Code, ScatterCache.CodeId, StringComparison.Ordinal)
               ? " (älterer Mod-Stand – im Mehrspieler trotzdem abgespielt, damit alle dieselbe Welt haben)" : "");
       }
       var roots = new List<string> {
@@ -323,7 +323,7 @@ namespace LorviNex.Build
         return false;
       }
       if (rec.Status != 0) {
-        if (rec.Reason != null && rec.Reason.StartsWith("Wiedergabe wich von der Suche ab", System.StringComparison.Ordinal))
+        if (rec.Reason != null && rec.Reason.StartsWith("Wiedergabe wich von der Suche ab", StringComparison.Ordinal))
           p.KeepReason = rec.Reason;
         p.Why = "nicht cachebar: " + rec.Reason;
         return false;
@@ -611,7 +611,7 @@ namespace LorviNex.Build
       }
       // Routine reasons are left out of the detail lines; only unusual ones are listed.
       if (p.Why != null && p.Why != "neu" && p.Why != "Prüfmodus" && p.Why != "älterer Mod-Stand"
-          && !p.Why.StartsWith("nicht cachebar", System.StringComparison.Ordinal))
+          && !p.Why.StartsWith("nicht cachebar", StringComparison.Ordinal))
         _lines.Add("„" + spec.Name + "“ gesucht (" + p.Why + ")");
     }
 
@@ -836,7 +836,7 @@ namespace LorviNex.Build
         MapId = _map.Id ?? "", Revision = _map.Revision.ToString(CultureInfo.InvariantCulture),
         GameBuild = ScatterCache.GameBuild(), ModVersion = "0.5.1",
         Code = ScatterCache.CodeId,
-        Created = System.DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
+        Created = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
         Flags = path == shippedPath ? 1u : 0u,
         Areas = new List<ScatterCache.AreaRec>(_run),
         SkippedItems = EnvSkippedItems, SkippedNetworked = EnvSkippedNetworked,
@@ -900,7 +900,7 @@ namespace LorviNex.Build
       internal string KeepReason;
     }
 
-    private sealed class RotPlanner : System.IDisposable {
+    private sealed class RotPlanner : IDisposable {
       private GameObject _go;
       private Transform _probe;
       /// <summary>Rotations without a fixpoint, and how each was made replayable.</summary>

@@ -256,7 +256,7 @@ internal static class VolumeKernels
                     }
 
                     if (lead > 0) Fill(cell, lead, sky);
-                    System.Buffer.MemoryCopy(src + ((long)sz * ox * oy + (long)sy * ox), cell + lead, rowBytes, rowBytes);
+                    Buffer.MemoryCopy(src + ((long)sz * ox * oy + (long)sy * ox), cell + lead, rowBytes, rowBytes);
                     if (tail > 0) Fill(cell + lead + ox, tail, sky);
                 }
             }
@@ -360,7 +360,7 @@ internal static class VolumeKernels
                     int sy = iy - shift.y - d.y;
                     if (sy < 0 || sy >= orig.y) continue;
 
-                    System.Buffer.MemoryCopy(
+                    Buffer.MemoryCopy(
                         src + ((long)sz * orig.x * orig.y + (long)sy * orig.x) + (x0 - sxFirst),
                         dst + ((long)iz * res.x * res.y + (long)iy * res.x) + x0,
                         bytes, bytes);
@@ -431,7 +431,7 @@ internal static class VolumeKernels
                     int oy = y + d.y;
                     if (oy < 0 || oy >= ores.y) continue;
 
-                    System.Buffer.MemoryCopy(
+                    Buffer.MemoryCopy(
                         old + ((long)oz * ores.y + oy) * ores.x + x0 + d.x,
                         field + ((long)z * res.y + y) * res.x + x0,
                         bytes, bytes);

@@ -37,7 +37,7 @@ internal static class ModelRefs
                 if (System.IO.Path.IsPathRooted(rel) || rel.Split('/').Contains("..")) continue;
                 string full = System.IO.Path.Combine(dir, rel.Replace('/', System.IO.Path.DirectorySeparatorChar));
                 // Each missing path is reported once per model, ignoring case.
-                if (!System.IO.File.Exists(full) && !missing.Contains(rel, System.StringComparer.OrdinalIgnoreCase))
+                if (!System.IO.File.Exists(full) && !missing.Contains(rel, StringComparer.OrdinalIgnoreCase))
                     missing.Add(rel);
             }
         }
@@ -184,7 +184,7 @@ internal static class ModelRefs
     /// <summary>Alle Hash-benannten Bilder in tex/-Ordnern unter mapsRoot, nach Dateiname.</summary>
     private static Dictionary<string, List<string>> Index(string mapsRoot)
     {
-        var index = new Dictionary<string, List<string>>(System.StringComparer.OrdinalIgnoreCase);
+        var index = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         void walk(string d, int left)
         {
             string[] subs;
@@ -193,8 +193,8 @@ internal static class ModelRefs
             {
                 string nm = System.IO.Path.GetFileName(sub);
                 // "_upload" folders are not used as sources.
-                if (nm.StartsWith(".") || nm.Equals("_upload", System.StringComparison.OrdinalIgnoreCase)) continue;
-                if (nm.Equals("tex", System.StringComparison.OrdinalIgnoreCase))
+                if (nm.StartsWith(".") || nm.Equals("_upload", StringComparison.OrdinalIgnoreCase)) continue;
+                if (nm.Equals("tex", StringComparison.OrdinalIgnoreCase))
                 {
                     try
                     {
@@ -239,7 +239,7 @@ internal static class ModelRefs
             // A trailing separator is added to both paths so a sibling such as "_network" does not
             // count as inside "_net".
             string net = System.IO.Path.GetFullPath(System.IO.Path.Combine(mapsRoot, "_net")).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
-            return (System.IO.Path.GetFullPath(dir).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar).StartsWith(net, System.StringComparison.OrdinalIgnoreCase);
+            return (System.IO.Path.GetFullPath(dir).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar).StartsWith(net, StringComparison.OrdinalIgnoreCase);
         }
         catch { return true; }
     }
