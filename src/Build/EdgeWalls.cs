@@ -44,7 +44,7 @@ namespace LorviNex.Build
             if (_root != null) return _root;
             var go = GameObject.Find("Misc/EdgeWalls");
             if (go == null)
-                foreach (var t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+                foreach (var t in Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                     if (t.name == "EdgeWalls" && t.parent != null && t.parent.name == "Misc") { go = t.gameObject; break; }
             _root = go != null ? go.transform : null;
             return _root;

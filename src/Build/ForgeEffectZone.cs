@@ -609,7 +609,7 @@ namespace LorviNex.Build
             // MoveTowards over unscaled time. With the default fade of 0.4 s, the weight goes from
             // 0 to 1 in 0.4 s, even while the game is paused.
             _fogWeight = fade <= 0.01f ? target
-                : Mathf.MoveTowards(_fogWeight, target, UnityEngine.Time.unscaledDeltaTime / fade);
+                : Mathf.MoveTowards(_fogWeight, target, Time.unscaledDeltaTime / fade);
             // The saved values are restored only once the weight has faded out and the camera is
             // outside. Without an effect they are restored at once.
             if (e == null || (_fogWeight <= 0f && target <= 0f))   // abgeblendet UND Blick draußen -> zurück

@@ -183,7 +183,7 @@ namespace LorviNex.Build
             try
             {
                 var l = c.data.lookValues;
-                c.data.lookValues = new UnityEngine.Vector2(yaw, l.y);
+                c.data.lookValues = new Vector2(yaw, l.y);
             }
             catch { }
         }

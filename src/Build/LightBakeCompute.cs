@@ -594,7 +594,7 @@ namespace LorviNex.Build
             internal Mesh Mesh;
             internal int Sub;
             internal Matrix4x4 Matrix;
-            internal UnityEngine.Vector3 Min, Max;
+            internal Vector3 Min, Max;
             internal long Key;
             internal int Tris, Verts;
         }
@@ -628,7 +628,7 @@ namespace LorviNex.Build
         const long HardwareDispatchVoxels = 1 << 20, CarefulDispatchVoxels = 64 * 64 * 64;
         const float ComputeSeconds = 0.12f;
 
-        internal static void SectionBounds(Plan p, int i, UnityEngine.Vector3 origin, float spacing, out float lo, out float hi)
+        internal static void SectionBounds(Plan p, int i, Vector3 origin, float spacing, out float lo, out float hi)
         {
             float o = p.Axis == 0 ? origin.x : origin.z;
             lo = o + p.Edges[i] * spacing - p.Border;
@@ -646,7 +646,7 @@ namespace LorviNex.Build
             return mx >= lo && mn <= hi;
         }
 
-        internal static Plan MakePlan(Choice choice, List<Cand> cands, int3 res, UnityEngine.Vector3 origin, float spacing, int rays,
+        internal static Plan MakePlan(Choice choice, List<Cand> cands, int3 res, Vector3 origin, float spacing, int rays,
                                       float minBorder = 0f)
         {
             var p = new Plan { Kind = choice.Kind, Careful = choice.Careful, Level = Mathf.Clamp(choice.Level, 0, MaxLevel) };
@@ -725,7 +725,7 @@ namespace LorviNex.Build
         // Cuts at equal work, not at equal length: every mesh spreads its triangle count over the bins it
         // covers, each bin also gets a floor of the average, and the cuts fall where the running sum
         // reaches each section's share.
-        private static int[] Split(List<Cand> cands, int sections, int axis, int length, UnityEngine.Vector3 origin, float spacing)
+        private static int[] Split(List<Cand> cands, int sections, int axis, int length, Vector3 origin, float spacing)
         {
             var cuts = new int[sections + 1];
             cuts[sections] = length;

@@ -500,7 +500,7 @@ namespace LorviNex.Build
 
             // Das Feuer muss auf Boden stehen.
             var floating = new List<string>();
-            int worldMask = UnityEngine.LayerMask.GetMask("Terrain", "Map");
+            int worldMask = LayerMask.GetMask("Terrain", "Map");
             // 16 hits are enough for a short ray. Any hits beyond that are lost, and a fire could
             // then be reported as floating.
             var hits = new RaycastHit[16];

@@ -836,9 +836,9 @@ namespace LorviNex.Build
             // The global Unity random state is saved before InitState and restored in
             // FinishSeeded. This keeps the scatter reproducible without disturbing other code that
             // draws random numbers.
-            var rng = UnityEngine.Random.state;
+            var rng = Random.state;
             int seed = SeedOf(spec);
-            UnityEngine.Random.InitState(seed);
+            Random.InitState(seed);
             var clock = Stopwatch.StartNew();
             bool completed = false;
             Exception error = null;
@@ -930,13 +930,13 @@ namespace LorviNex.Build
         }
 
         private static void FinishSeeded(PropSpawner spawner, ScatterSpec spec, ScatterCacheSession cache,
-                                         int specIndex, ForgeSelfCheck self, UnityEngine.Random.State state,
+                                         int specIndex, ForgeSelfCheck self, Random.State state,
                                          long ms, bool completed)
         {
             cache?.EndCapture();
             // This restores the random state saved before seeding. It must run on every finish
             // path, including after an error.
-            UnityEngine.Random.state = state;
+            Random.state = state;
             if (completed && spawner is ForgeSpawner ready)
                 ready.RunComplete = true;
 

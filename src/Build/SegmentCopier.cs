@@ -75,7 +75,7 @@ namespace LorviNex.Build
                 // Deactivating the source before instancing makes the clone start inactive too, so
                 // nothing in it wakes until cleanup is done.
                 srcGo.SetActive(false);
-                GameObject clone = UnityEngine.Object.Instantiate(srcGo, srcGo.transform.parent);
+                GameObject clone = Object.Instantiate(srcGo, srcGo.transform.parent);
                 // Restores the source exactly as it was, including when it was already inactive.
                 srcGo.SetActive(wasActive);
                 clone.name = spec.Key + " (Forge-Kopie)";
@@ -84,7 +84,7 @@ namespace LorviNex.Build
                 // The copy carries no Biome of its own.
                 foreach (Biome leftover in clone.GetComponentsInChildren<Biome>(true))
                 {
-                    UnityEngine.Object.DestroyImmediate(leftover);
+                    Object.DestroyImmediate(leftover);
                 }
 
                 var copy = new Copy { BaseSlot = baseSlot, Key = spec.Key, Root = clone.transform,
@@ -109,11 +109,11 @@ namespace LorviNex.Build
                         if (segRefs[i] != null
                             && !IsAncestorOf(segRefs[i], copy.Segment != null ? copy.Segment.transform : null))
                         {
-                            UnityEngine.Object.DestroyImmediate(segRefs[i].gameObject);
+                            Object.DestroyImmediate(segRefs[i].gameObject);
                         }
                         if (fireRefs[i] != null)
                         {
-                            UnityEngine.Object.DestroyImmediate(fireRefs[i].gameObject);
+                            Object.DestroyImmediate(fireRefs[i].gameObject);
                         }
                     }
                 }
@@ -122,7 +122,7 @@ namespace LorviNex.Build
                 {
                     if (peak != null)
                     {
-                        UnityEngine.Object.DestroyImmediate(peak.gameObject);
+                        Object.DestroyImmediate(peak.gameObject);
                     }
                 }
 

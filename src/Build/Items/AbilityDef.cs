@@ -537,7 +537,7 @@ namespace LorviNex.Build.Items
             Charge = ItemLook.Clamp(Charge, 0.2f, 5f);
             Fx = Fxs.FirstOrDefault((string f) => string.Equals(f, Fx, StringComparison.OrdinalIgnoreCase)) ?? FxAuto;
             Loop = Loops.FirstOrDefault((string l) => string.Equals(l, Loop, StringComparison.OrdinalIgnoreCase)) ?? LoopAuto;
-            UnityEngine.Color color;
+            Color color;
             // A colour that will not parse as an HTML colour string is dropped, so the field is
             // either null or a parseable value; the stored text itself is not trimmed.
             if (string.IsNullOrWhiteSpace(Color) || !ColorUtility.TryParseHtmlString(Color.Trim(), out color))

@@ -391,7 +391,7 @@ internal sealed class ForgeItemNet : MonoBehaviour
 
     private void OnGUI()
     {
-        if (UnityEngine.Event.current.type != EventType.Repaint || LorviNex.Editor.EditorMode.Active || !WorldUi.InIsland)
+        if (Event.current.type != EventType.Repaint || LorviNex.Editor.EditorMode.Active || !WorldUi.InIsland)
         {
             return;
         }

@@ -495,7 +495,7 @@ internal static class GltfLoader
         }
         //a mesh shared by several skins gets its own copy for every skin after the first
         if (ctx.MeshSkin.TryGetValue(meshIndex, out int boundTo) && boundTo != skinIndex)
-            mesh = UnityEngine.Object.Instantiate(mesh);
+            mesh = Object.Instantiate(mesh);
         else
             ctx.MeshSkin[meshIndex] = skinIndex;
         if (mesh.boneWeights.Length != mesh.vertexCount)
