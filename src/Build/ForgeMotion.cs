@@ -513,7 +513,7 @@ namespace LorviNex.Build
         /// offset and an optional roll come on top, and the whole turns about the
         /// pivot.
         /// </summary>
-        internal System.ValueTuple<Vector3, Quaternion> Evaluate(float t)
+        internal (Vector3, Quaternion) Evaluate(float t)
         {
             var orient = Quaternion.identity;
             if (Spec.Rotate != null)
