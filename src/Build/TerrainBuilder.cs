@@ -652,7 +652,7 @@ namespace LorviNex.Build
             front.sharedMesh = mesh;
             // With the contact collider active, the main collider ignores all layers. Contact then
             // happens only through the top surfaces.
-            front.excludeLayers = doDoubled ? ~(int)0 : 0;
+            front.excludeLayers = doDoubled ? ~0 : 0;
 
             MeshCollider under = Contact(go, doDoubled);
             if (under != null)

@@ -51,7 +51,7 @@ public sealed class ForgeAbilities : ItemActionBase
     /// Fuel for entry i lives at key 41+i and uses at 45+i; the two ranges are four apart, which is
     /// why entries are clamped to indices 0..3.
     /// </summary>
-    internal const DataEntryKey FuelKey0 = (DataEntryKey)(byte)41, UsesKey0 = (DataEntryKey)(byte)45;
+    internal const DataEntryKey FuelKey0 = (DataEntryKey)41, UsesKey0 = (DataEntryKey)45;
     internal IReadOnlyList<AbilityDef> Defs => _defs;
 
     /// <summary>
