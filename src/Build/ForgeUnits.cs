@@ -140,9 +140,9 @@ namespace LorviNex.Build
             {
                 var p = ParentOf(map, unit, root, create: true)!;
                 var om = p.GetComponent<ForgeMotion>();
-                var us0 = SpecOf(map, unit);
+                var unitSpec = SpecOf(map, unit);
                 bool moves = Moves(map, unit);
-                ForgeVariants.Mark(p.gameObject, ForgeVariants.IsRolled(us0));
+                ForgeVariants.Mark(p.gameObject, ForgeVariants.IsRolled(unitSpec));
                 // Put the motion back to its rest pose first, otherwise the position and rotation
                 // checks would read a moved root.
                 if (om != null) om.RestBase();
@@ -150,7 +150,7 @@ namespace LorviNex.Build
                 bool displaced = (p.position - piv).sqrMagnitude > 1e-6f || p.rotation != Quaternion.identity;
                 // The motion is rebuilt if the unit stops moving, its motion spec is a different
                 // object, or the root has to be moved anyway.
-                bool specChanged = om != null && ((!moves || !ReferenceEquals(om.Spec, us0?.Motion)) || displaced);
+                bool specChanged = om != null && ((!moves || !ReferenceEquals(om.Spec, unitSpec?.Motion)) || displaced);
                 if (specChanged || displaced)
                 {
                     // Kinder abhängen, Wurzel auf den Drehpunkt setzen, Kinder
@@ -163,7 +163,7 @@ namespace LorviNex.Build
                     p.SetPositionAndRotation(piv, Quaternion.identity);
                     foreach (var k in kids) k.SetParent(p, true);
                 }
-                ForgePlanet.Attach(p.gameObject, us0?.Planet, report, $"Verbund {unit}", unit);
+                ForgePlanet.Attach(p.gameObject, unitSpec?.Planet, report, $"Verbund {unit}", unit);
                 if (moves)
                 {
                     // Each part's own motion is removed, because it would stack on top of the
@@ -176,7 +176,7 @@ namespace LorviNex.Build
                     }
                     // An existing motion is reused if it was kept; a new one is attached only
                     // after a rebuild or on first setup.
-                    if (om == null) ForgeMotion.Attach(p.gameObject, us0!.Motion, report, $"Verbund {unit}");
+                    if (om == null) ForgeMotion.Attach(p.gameObject, unitSpec!.Motion, report, $"Verbund {unit}");
                 }
             }
             // Varianten-Vorschau nur außerhalb des Spiel-Aufbaus.
