@@ -113,7 +113,7 @@ namespace LorviNex.Build
                 var parameters = new QueryParameters(LayerMask.GetMask("Terrain", "Map", "Default"), false, QueryTriggerInteraction.Ignore, false);
                 float reach = Mathf.Max(500f, box.size.magnitude);
                 int perDispatch = (int)Math.Max(1, Math.Min(plan.MaxDispatchVoxels, 65536 / Math.Max(1, plan.Rays)));
-                long done2 = 0;
+                long voxelsDone = 0;
                 for (int section = 0; section < plan.Sections; section++)
                 {
                     LightBakeCompute.Progress(plan, section, mapId);
@@ -151,8 +151,8 @@ namespace LorviNex.Build
                         finally { cmds.Dispose(); hits.Dispose(); }
                         dispatches++;
                         slowest = Math.Max(slowest, pass.Elapsed.TotalSeconds);
-                        done2 += count;
-                        progress?.Invoke(total > 0 ? (float)done2 / total * 0.9f : 0.9f);
+                        voxelsDone += count;
+                        progress?.Invoke(total > 0 ? (float)voxelsDone / total * 0.9f : 0.9f);
                         yield return null;
                     }
                 }
