@@ -83,17 +83,17 @@ namespace LorviNex.Build
                 {
                     Vector3 centroid = tr.TransformPoint(
                         (verts[primary[i]] + verts[primary[i + 1]] + verts[primary[i + 2]]) / 3f);
-                    bool cut3 = false;
+                    bool cutTriangle = false;
                     foreach (var (rock, bounds) in masses)
                     {
                         // nur ganz im Inneren, mit dem Abstand des Rands
                         if (bounds.Contains(centroid) && RockBuilder.HullDistance(rock, centroid) < -Margin(rock))
                         {
-                            cut3 = true;
+                            cutTriangle = true;
                             break;
                         }
                     }
-                    if (cut3) removed++;
+                    if (cutTriangle) removed++;
                     else
                     {
                         kept.Add(primary[i]);
