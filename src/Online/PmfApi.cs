@@ -231,15 +231,15 @@ namespace LorviNex.Online
 
                 if (raw.Error != null)
                 {
-                    // Bytes the failed request appended may be partial or wrong, so the part is
-                    // cut back to the head that existed before this attempt, and progress is
-                    // pulled back by the same amount.
                     // The error body went into the part file, so its code is read from there.
                     if (raw.Status == 401 && raw.Error.Code == "http_401")
                     {
                         string bodyCode = ReadErrorCode(part, startAt);
                         if (!string.IsNullOrEmpty(bodyCode)) raw.Error.Code = bodyCode;
                     }
+                    // Bytes the failed request appended may be partial or wrong, so the part is
+                    // cut back to the head that existed before this attempt, and progress is
+                    // pulled back by the same amount.
                     TruncateTo(part, startAt);     // keep the valid head
                     progress?.Add(startAt - counted); counted = startAt;
                     // A 416, or a 200 to a Range request, means the part cannot be resumed. It
