@@ -168,7 +168,7 @@ namespace LorviNex.Bridge
             }
             foreach (var q in points) EditorSession.PaintRockScatter(sp, q, radius, erase);
 
-            // facing wie im Inspektor (#72): Name, [min, max] oder weg.
+            // facing wie im Inspektor: Name, [min, max] oder weg.
             if (p["facing"] is JArray fa && fa.Count >= 2)
             {
                 var a = Mathf.Clamp(fa[0].Value<float>(), 0f, 180f);
