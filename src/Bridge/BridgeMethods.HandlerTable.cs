@@ -51,7 +51,7 @@ namespace LorviNex.Bridge
             ["catalog.textures"] = (p, j) => j.Complete(new JObject
             {
                 ["textures"] = new JArray(LorviNex.Build.LookApplier.ListTextures().Select(t => (JObject)new JObject { ["name"] = t.Name, ["source"] = t.Source })),
-                ["mapFolder"] = string.IsNullOrEmpty(Editor.EditorSession.MapDir) ? null : System.IO.Path.Combine(Editor.EditorSession.MapDir, "textures"),
+                ["mapFolder"] = string.IsNullOrEmpty(Editor.EditorSession.MapDir) ? null : Path.Combine(Editor.EditorSession.MapDir, "textures"),
                 ["libraryFolder"] = LorviNex.Build.LookApplier.LibraryTextures,
                 ["patterns"] = new JArray(LorviNex.Build.LookApplier.Patterns),
                 ["shapes"] = new JArray(LorviNex.Build.Primitives.Names),
@@ -76,12 +76,12 @@ namespace LorviNex.Bridge
                         ["error"] = e.Error,
                         ["warnings"] = new JArray(e.Warnings),
                         ["animated"] = e.Animated,
-                        ["clips"] = clips == null ? null : new JArray(System.Linq.Enumerable.Cast<UnityEngine.AnimationState>(clips)
+                        ["clips"] = clips == null ? null : new JArray(Enumerable.Cast<UnityEngine.AnimationState>(clips)
                             .Select(s => (JObject)new JObject { ["name"] = s.name, ["length"] = System.Math.Round(s.length, 2) })),
                         ["defaultClip"] = e.Animated && e.Template != null ? e.Template.GetComponentInChildren<UnityEngine.Animation>(true)?.clip?.name : null,
                     };
                 })),
-                ["mapFolder"] = string.IsNullOrEmpty(Editor.EditorSession.MapDir) ? null : System.IO.Path.Combine(Editor.EditorSession.MapDir, "models"),
+                ["mapFolder"] = string.IsNullOrEmpty(Editor.EditorSession.MapDir) ? null : Path.Combine(Editor.EditorSession.MapDir, "models"),
                 ["libraryFolder"] = LorviNex.Build.Models.ModelLibrary.LibraryDir,
                 ["formats"] = new JArray(LorviNex.Build.Models.ModelLibrary.Extensions),
             }),

@@ -33,7 +33,7 @@ internal static partial class BridgeMethods
             ["loaded"] = !SegmentFocus.IsOff(slot),
             ["moved"] = SegmentPlacer.IsMoved(map, slot),
             ["offset"] = Vec(offset),
-            ["yaw"] = System.Math.Round(yaw, 1),
+            ["yaw"] = Math.Round(yaw, 1),
             ["pivot"] = SegmentPlacer.PivotWorld(map, slot) is { } pw ? Vec(pw) : null,
             ["pivotOriginal"] = SegmentPlacer.PivotOriginal(slot) is { } so ? Vec(so) : null,
             ["bounds"] = b == null ? null : new JObject
@@ -53,9 +53,9 @@ internal static partial class BridgeMethods
             ["isEnd"]     = map.Base.EndSegment == slot,
             ["fog"] = SegmentPlacer.FogState(slot) is var fs && fs != null ? new JObject
             {
-                ["enabled"] = fs.Value.on, ["size"] = System.Math.Round(fs.Value.size),
-                ["moveOnHeight"] = System.Math.Round(fs.Value.height),
-                ["moveOnForward"] = System.Math.Round(fs.Value.forward),
+                ["enabled"] = fs.Value.on, ["size"] = Math.Round(fs.Value.size),
+                ["moveOnHeight"] = Math.Round(fs.Value.height),
+                ["moveOnForward"] = Math.Round(fs.Value.forward),
                 ["origin"] = SegmentPlacer.FogOf(slot) is { } fr ? Vec(fr.Origin.transform.position) : null
             } : null
         };

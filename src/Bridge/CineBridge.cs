@@ -272,10 +272,10 @@ internal static class CineBridge
         {
             ["vSyncCount"] = QualitySettings.vSyncCount,
             ["targetFrameRate"] = Application.targetFrameRate,
-            ["refreshRate"] = System.Math.Round(rate.value, 3),
+            ["refreshRate"] = Math.Round(rate.value, 3),
             ["screen"] = $"{Screen.width}x{Screen.height}",
             ["fullScreenMode"] = Screen.fullScreenMode.ToString(),
-            ["fps"] = System.Math.Round(1f / Mathf.Max(0.0001f, Time.smoothDeltaTime), 1),
+            ["fps"] = Math.Round(1f / Mathf.Max(0.0001f, Time.smoothDeltaTime), 1),
             ["saved"] = _vsyncBefore.HasValue
                 ? new JObject { ["vSyncCount"] = _vsyncBefore, ["targetFrameRate"] = _fpsBefore }
                 : null,
@@ -318,10 +318,10 @@ internal static class CineBridge
         }
         job.Complete(new JObject
         {
-            ["yaw"] = System.Math.Round(cur.x, 2),
-            ["pitch"] = System.Math.Round(cur.y, 2),
+            ["yaw"] = Math.Round(cur.x, 2),
+            ["pitch"] = Math.Round(cur.y, 2),
             ["target"] = target.HasValue
-                ? new JArray(System.Math.Round(target.Value.x, 2), System.Math.Round(target.Value.y, 2))
+                ? new JArray(Math.Round(target.Value.x, 2), Math.Round(target.Value.y, 2))
                 : null,
         });
     }
@@ -423,15 +423,15 @@ internal static class CineBridge
             foreach (var t in types)
             {
                 if (t == null || !typeof(MonoBehaviour).IsAssignableFrom(t)) continue;
-                System.Reflection.MethodInfo on;
+                MethodInfo on;
                 try
                 {
                     // DeclaredOnly with no parameters finds only an OnGUI declared on the class
                     // itself, so a base method is patched once on its own class and not once for
                     // every subclass.
                     on = t.GetMethod("OnGUI",
-                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic
-                        | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly,
+                        BindingFlags.Public | BindingFlags.NonPublic
+                        | BindingFlags.Instance | BindingFlags.DeclaredOnly,
                         null, Type.EmptyTypes, null);
                 }
                 catch { continue; }
@@ -493,5 +493,5 @@ internal static class CineBridge
     }
 
     internal static JArray J(Vector3 v) =>
-        new JArray(System.Math.Round(v.x, 2), System.Math.Round(v.y, 2), System.Math.Round(v.z, 2));
+        new JArray(Math.Round(v.x, 2), Math.Round(v.y, 2), Math.Round(v.z, 2));
 }

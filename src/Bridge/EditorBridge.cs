@@ -255,7 +255,7 @@ namespace LorviNex.Bridge
         {
             // Shown in place of a missing header value.
             if (text == null) return "–";
-            var sb = new System.Text.StringBuilder(Math.Min(text.Length, 80));
+            var sb = new StringBuilder(Math.Min(text.Length, 80));
             foreach (var c in text)
             {
                 // The ellipsis is added only when text is left over, so the result is at most 81

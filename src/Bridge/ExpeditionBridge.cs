@@ -246,10 +246,10 @@ internal static class ExpeditionBridge
                 HarmonyLib.AccessTools.Inner(clientType, "CallbackTargetChange"), "Target");
             int queueDestroyed = 0;
             if (queue != null) foreach (var change in queue)
-                if (targetField.GetValue(change) is UnityEngine.Object obj && obj == null) queueDestroyed++;
+                if (targetField.GetValue(change) is Object obj && obj == null) queueDestroyed++;
             int targetsDestroyed = 0;
             if (targets != null) foreach (var target in targets)
-                if (target is UnityEngine.Object obj && obj == null) targetsDestroyed++;
+                if (target is Object obj && obj == null) targetsDestroyed++;
             // The flush runs after counting, so the reported numbers show the state before the
             // flush.
             if (p.Value<bool?>("flush") == true) LorviNex.Net.OfflineCallbackFlush.Flush();

@@ -99,7 +99,7 @@ internal static class LightBridge
         LightStore.Data? data = null;
         // With no map or no light file, probes still report the sky field but no baked values.
         string? path = EditorSession.HasMap ? LightStore.PathOf(EditorSession.MapDir!) : null;
-        if (path != null && System.IO.File.Exists(path))
+        if (path != null && File.Exists(path))
         {
             data = LightStore.Load(path, out _);
         }

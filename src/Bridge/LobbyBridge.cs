@@ -48,7 +48,7 @@ namespace LorviNex.Bridge
                     ["lobbyId"] = Online.LobbyRegistry.LobbyId,
                     ["joinCode"] = Online.LobbyRegistry.JoinCode,
                     ["status"] = Online.LobbyRegistry.StatusText(),
-                    ["secondsSinceOk"] = System.Math.Round(Online.LobbyRegistry.SecondsSinceOk, 1),
+                    ["secondsSinceOk"] = Math.Round(Online.LobbyRegistry.SecondsSinceOk, 1),
                     ["lastError"] = OnlineBridge.Err(Online.LobbyRegistry.LastError),
                 },
                 ["browser"] = new JObject
@@ -76,8 +76,8 @@ namespace LorviNex.Bridge
             };
             if (Airport.LobbyArm.HasNote) o["noteDe"] = Airport.LobbyArm.NoteDe;
             if (!Airport.LobbyArm.Armed) return o;
-            o["elapsedSeconds"] = System.Math.Round(Airport.LobbyArm.Elapsed, 1);
-            o["remainingSeconds"] = System.Math.Round(Airport.LobbyArm.Remaining, 1);
+            o["elapsedSeconds"] = Math.Round(Airport.LobbyArm.Elapsed, 1);
+            o["remainingSeconds"] = Math.Round(Airport.LobbyArm.Remaining, 1);
             var waiting = new JArray();
             var notWaited = new JArray();
             foreach (var peer in Airport.LobbyArm.Waiting)
@@ -493,7 +493,7 @@ namespace LorviNex.Bridge
             return new JObject
             {
                 ["stage"] = Net.JoinFlow.Stage.ToString(),
-                ["stageSince"] = System.Math.Round(Net.JoinFlow.StageSince, 1),
+                ["stageSince"] = Math.Round(Net.JoinFlow.StageSince, 1),
                 ["source"] = j?.Source,
                 ["lobbyId"] = j?.LobbyId,
                 ["region"] = j?.Region,
@@ -555,7 +555,7 @@ namespace LorviNex.Bridge
             // The test switch reports false outside a running round as host; that is raised as an
             // exception rather than a job failure.
             if (!Net.LateJoin.SetSpectatorForTest(actor, on))
-                throw new System.InvalidOperationException("Nur der Host in einer laufenden Runde (Forge-Sitzung, nicht am Flughafen).");
+                throw new InvalidOperationException("Nur der Host in einer laufenden Runde (Forge-Sitzung, nicht am Flughafen).");
             // A local player who is dead when leaving the spectator side is revived above the
             // spawn point, shortly after the switch.
             if (!on && actor == PhotonNetwork.LocalPlayer.ActorNumber
@@ -578,16 +578,16 @@ namespace LorviNex.Bridge
         [BridgeMethod("lobby.kick")]
         private static void KickPlayer(JObject p, EditorBridge.Job job)
         {
-            var actor = p.Value<int?>("actor") ?? throw new System.ArgumentException("actor fehlt (ActorNumber aus net.state bzw. lobby.state).");
+            var actor = p.Value<int?>("actor") ?? throw new ArgumentException("actor fehlt (ActorNumber aus net.state bzw. lobby.state).");
             // The room is checked first, so an unknown actor is reported even for a client who is
             // not master.
             var player = Photon.Pun.PhotonNetwork.CurrentRoom?.GetPlayer(actor);
             if (player == null)
-                throw new System.InvalidOperationException($"Kein Spieler mit Actor {actor} im Raum.");
+                throw new InvalidOperationException($"Kein Spieler mit Actor {actor} im Raum.");
             if (!Photon.Pun.PhotonNetwork.IsMasterClient)
-                throw new System.InvalidOperationException("Nur der Host kann rauswerfen oder bannen.");
+                throw new InvalidOperationException("Nur der Host kann rauswerfen oder bannen.");
             if (player.IsLocal)
-                throw new System.InvalidOperationException("Sich selbst kann man nicht rauswerfen.");
+                throw new InvalidOperationException("Sich selbst kann man nicht rauswerfen.");
             var reason = p.Value<string>("reason") ?? "";
             var ban = p.Value<bool?>("ban") == true;
             // Bans last 60 minutes unless minutes is given.
@@ -608,7 +608,7 @@ namespace LorviNex.Bridge
             var add = p["add"] as JObject;
             if (add != null)
             {
-                var steamId = add.Value<string>("steamId") ?? throw new System.ArgumentException("add.steamId fehlt.");
+                var steamId = add.Value<string>("steamId") ?? throw new ArgumentException("add.steamId fehlt.");
                 var minutes = add.Value<int?>("minutes") ?? 60;
                 Net.LobbyBans.AddBan(steamId, add.Value<string>("name") ?? "", add.Value<string>("reason") ?? "",
                     minutes > 0 ? Net.LobbyBans.NowMs + minutes * 60000L : 0L);

@@ -103,7 +103,7 @@ namespace LorviNex.Bridge
                 // Arsenal (mode: runtime): was der Emitter gerade unterwegs hat
                 ["emitted"] = LorviNex.Build.ForgeEmitter.Thrown,  // Projektile insgesamt
                 ["rocks"] = new JArray(System.Linq.Enumerable.Select(       // Momentaufnahme
-                    LorviNex.Build.ForgeEmitter.Live(), (System.ValueTuple<UnityEngine.Vector3, float> r)
+                    LorviNex.Build.ForgeEmitter.Live(), (System.ValueTuple<Vector3, float> r)
                     => (JToken)($"{r.Item1.x:0.0} {r.Item1.y:0.0} {r.Item1.z:0.0} v{r.Item2:0.0}"))),
                 // Abwurf (dropMode plane): null, solange kein Abwurf läuft
                 ["drop"] = LorviNex.Teams.RoyaleDrop.State == LorviNex.Teams.RoyaleDrop.Stage.None ? null
@@ -243,7 +243,7 @@ namespace LorviNex.Bridge
             // The hold is stored as an absolute deadline on Time.time rather than as a duration,
             // so a repeated call replaces the earlier deadline instead of adding to it; 0 or a
             // negative value still holds for 0.1 seconds.
-            LorviNex.Teams.MatchTactic.TestHoldUntil = UnityEngine.Time.time
+            LorviNex.Teams.MatchTactic.TestHoldUntil = Time.time
                 + Mathf.Clamp(secs, 0.1f, 30f);
             job.Complete(new JObject { ["holding"] = secs,
                 ["canDo"] = LorviNex.Teams.MatchTactic.CanDo,  // 1 legen (Bombenzone) / 2 entschärfen (an der Bombe)
@@ -438,7 +438,7 @@ namespace LorviNex.Bridge
             { job.Fail("Nicht in einem Raum."); return; }
             // A GameOverHandler exists only in an island scene, which is why a lookup failure
             // means the player is not on the island.
-            var go = UnityEngine.Object.FindFirstObjectByType<GameOverHandler>();
+            var go = Object.FindFirstObjectByType<GameOverHandler>();
             if (go == null)
             { job.Fail("Kein GameOverHandler in der Szene (nur auf der Insel)."); return; }
             try

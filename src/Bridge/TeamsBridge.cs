@@ -395,7 +395,7 @@ namespace LorviNex.Bridge
             int unassigned = 0;
             // The host's assignment table in the room, or null when it is missing or not a
             // dictionary.
-            System.Collections.IDictionary assigned = props != null ? PmfProps.Get(props, "pmf.teams") as System.Collections.IDictionary : null;
+            IDictionary assigned = props != null ? PmfProps.Get(props, "pmf.teams") as IDictionary : null;
             JObject me = null;
             if (inRoom)
                 foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerList.OrderBy(x => x.ActorNumber))
@@ -1165,16 +1165,16 @@ namespace LorviNex.Bridge
                 case long n: return n;
                 case float f: return Math.Round(f, 3);
                 case double d: return Math.Round(d, 3);
-                case System.Collections.IDictionary dict:
+                case IDictionary dict:
                     var pairs = new List<(string k, object v)>();
                     // Keys are turned into strings and sorted, so the output stays the same from
                     // call to call.
-                    foreach (System.Collections.DictionaryEntry e in dict) pairs.Add((Convert.ToString(e.Key, CultureInfo.InvariantCulture), e.Value));
+                    foreach (DictionaryEntry e in dict) pairs.Add((Convert.ToString(e.Key, CultureInfo.InvariantCulture), e.Value));
                     pairs.Sort((a, b) => string.CompareOrdinal(a.k, b.k));
                     var o = new JObject();
                     foreach ((string k, object val) in pairs) o[k] = ToJson(val);
                     return o;
-                case System.Array arr:
+                case Array arr:
                     var jarr = new JArray();
                     foreach (object x in arr) jarr.Add(ToJson(x));
                     return jarr;

@@ -298,7 +298,7 @@ namespace LorviNex.Bridge
             OnlineRunner.Run(OptimizeRoutine(all, job));
         }
 
-        private static System.Collections.IEnumerator OptimizeRoutine(List<(string kind, string dir, object origin,
+        private static IEnumerator OptimizeRoutine(List<(string kind, string dir, object origin,
             List<ContentOptimizer.Pending> pend)> work, EditorBridge.Job job)
         {
             var done = new JArray();

@@ -47,14 +47,14 @@ internal static class ConsoleQuickEdit
             return;
         try
         {
-            if (GetConsoleWindow() == System.IntPtr.Zero)
+            if (GetConsoleWindow() == IntPtr.Zero)
                 return; // kein Konsolenfenster
             // CONIN$ opens the console input buffer even when stdin is redirected; that buffer
             // carries the QuickEdit mode.
             nint stdin = CreateFile("CONIN$", GenericRead | GenericWrite, ShareRead | ShareWrite,
-                System.IntPtr.Zero, OpenExisting, 0, System.IntPtr.Zero);
+                IntPtr.Zero, OpenExisting, 0, IntPtr.Zero);
             // CreateFile signals failure with INVALID_HANDLE_VALUE (-1); zero is also rejected.
-            if (stdin == InvalidHandle || stdin == System.IntPtr.Zero)
+            if (stdin == InvalidHandle || stdin == IntPtr.Zero)
                 return;
             try
             {
@@ -69,7 +69,7 @@ internal static class ConsoleQuickEdit
                 CloseHandle(stdin);
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Plugin.Log.LogWarning($"[Forge] BepInEx-Konsole: QuickEdit nicht geändert: {ex.Message}");
         }

@@ -158,7 +158,7 @@ namespace LorviNex.Net
             _inputDirty = true;
             // IME composition is turned on while typing so inputString can deliver composed
             // characters, and set back to Auto afterwards.
-            UnityEngine.Input.imeCompositionMode = IMECompositionMode.On;
+            Input.imeCompositionMode = IMECompositionMode.On;
         }
 
         private void StopTyping()
@@ -166,7 +166,7 @@ namespace LorviNex.Net
             Typing = false;
             _composing.Clear();
             _inputDirty = true;
-            UnityEngine.Input.imeCompositionMode = IMECompositionMode.Auto;
+            Input.imeCompositionMode = IMECompositionMode.Auto;
         }
 
         private void ReadTyping()
@@ -385,7 +385,7 @@ namespace LorviNex.Net
         {
             // The capacity is capped so a long incoming string does not reserve more than max
             // characters.
-            var sb = new System.Text.StringBuilder(Math.Min(s.Length, max));
+            var sb = new StringBuilder(Math.Min(s.Length, max));
             foreach (char c in s)
             {
                 if (c < ' ' || c == 127) continue; // keine Zeilenumbrüche, keine Steuerzeichen

@@ -246,7 +246,7 @@ internal static class NetBoot
     internal static BootContext Context { get; private set; }
 
     internal static void Install(
-        HarmonyLib.Harmony harmony, UnityEngine.GameObject host,
+        HarmonyLib.Harmony harmony, GameObject host,
         BepInEx.Configuration.ConfigFile config)
     {
         // Repeat calls are ignored. The flag is set before any work, so a call after a failed
@@ -310,13 +310,13 @@ internal static class NetBoot
     }
 
     // Types that actually load – a broken file may not take the scan out.
-    private static System.Collections.Generic.List<System.Type> LoadableTypes(System.Reflection.Assembly assembly)
+    private static System.Collections.Generic.List<Type> LoadableTypes(Assembly assembly)
     {
         try
         {
             return assembly.GetTypes().ToList();
         }
-        catch (System.Reflection.ReflectionTypeLoadException e)
+        catch (ReflectionTypeLoadException e)
         {
             // For classes that failed to load, ReflectionTypeLoadException leaves null slots in
             // Types. Only the non-null ones are kept, and the difference in count is the number
@@ -329,20 +329,20 @@ internal static class NetBoot
         }
     }
 
-    private static System.Collections.Generic.List<(int Order, string Name, System.Reflection.MethodInfo Method)>
-        FindBoots(System.Collections.Generic.List<System.Type> types)
+    private static System.Collections.Generic.List<(int Order, string Name, MethodInfo Method)>
+        FindBoots(System.Collections.Generic.List<Type> types)
     {
         // DeclaredOnly stops inherited methods from being seen again on each subclass, which would
         // run them more than once.
-        const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Static
-            | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-            | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly;
-        var found = new System.Collections.Generic.List<(int Order, string Name, System.Reflection.MethodInfo Method)>();
+        const BindingFlags flags = BindingFlags.Static
+            | BindingFlags.Instance | BindingFlags.Public
+            | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+        var found = new System.Collections.Generic.List<(int Order, string Name, MethodInfo Method)>();
         foreach (var type in types)
         {
-            System.Reflection.MethodInfo[] methods;
+            MethodInfo[] methods;
             try { methods = type.GetMethods(flags); }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 NetDiag.Warn("Mehrspieler-Start: Methoden von " + Short(type) + " nicht lesbar: " + e.Message);
                 continue;
@@ -358,7 +358,7 @@ internal static class NetBoot
                     if (!method.IsDefined(typeof(PmfBootAttribute), false)) continue;
                     attribute = method.GetCustomAttribute<PmfBootAttribute>(false);
                 }
-                catch (System.Exception e)
+                catch (Exception e)
                 {
                     NetDiag.Warn("Mehrspieler-Start: Attribute von " + Short(type) + "." + method.Name
                                  + " nicht lesbar: " + e.Message);
@@ -378,13 +378,13 @@ internal static class NetBoot
         }
         // Lower Order runs first. Equal Orders are sorted by ordinal name, so the run order
         // doesn't depend on reflection order or culture.
-        return found.OrderBy(b => b.Order).ThenBy(b => b.Name, System.StringComparer.Ordinal).ToList();
+        return found.OrderBy(b => b.Order).ThenBy(b => b.Name, StringComparer.Ordinal).ToList();
     }
 
     /// <summary>
     /// Returns the first rule broken, or null if the method can be invoked as a boot method.
     /// </summary>
-    private static string CheckBootSignature(System.Reflection.MethodInfo m)
+    private static string CheckBootSignature(MethodInfo m)
     {
         if (!m.IsStatic) return "muss static sein";
         if (m.ContainsGenericParameters) return "darf nicht generisch sein";
@@ -395,10 +395,10 @@ internal static class NetBoot
         return "Signatur muss (BootContext ctx) oder () sein";
     }
 
-    private static System.Collections.Generic.List<(string Area, System.Type Type)> FindPatches(
-        System.Collections.Generic.List<System.Type> types)
+    private static System.Collections.Generic.List<(string Area, Type Type)> FindPatches(
+        System.Collections.Generic.List<Type> types)
     {
-        var found = new System.Collections.Generic.List<(string Area, System.Type Type)>();
+        var found = new System.Collections.Generic.List<(string Area, Type Type)>();
         foreach (var type in types)
         {
             PmfPatchAttribute attribute;
@@ -408,7 +408,7 @@ internal static class NetBoot
                     ? type.GetCustomAttribute<PmfPatchAttribute>(false)
                     : null;
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 NetDiag.Warn("Mehrspieler-Start: Attribute von " + Short(type) + " nicht lesbar: " + e.Message);
                 continue;
@@ -426,11 +426,11 @@ internal static class NetBoot
             found.Add((area, type));
         }
         // Sorting by area, then full type name, gives a fixed patch order between runs.
-        return found.OrderBy(p => p.Area, System.StringComparer.Ordinal)
-            .ThenBy(p => p.Type.FullName, System.StringComparer.Ordinal).ToList();
+        return found.OrderBy(p => p.Area, StringComparer.Ordinal)
+            .ThenBy(p => p.Type.FullName, StringComparer.Ordinal).ToList();
     }
 
-    private static bool RunBoot(System.Reflection.MethodInfo m)
+    private static bool RunBoot(MethodInfo m)
     {
         var name = Short(m.DeclaringType) + "." + m.Name;
         try
@@ -445,7 +445,7 @@ internal static class NetBoot
             Plugin.Trace("[Forge/Net] Mehrspieler-Start: " + name + " gelaufen.");
             return true;
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             var inner = Unwrap(e);
             Add(BootArea, name, false, inner.GetType().Name + ": " + inner.Message);
@@ -456,7 +456,7 @@ internal static class NetBoot
         }
     }
 
-    private static int ApplyPatch(HarmonyLib.Harmony harmony, System.Type type, string area)
+    private static int ApplyPatch(HarmonyLib.Harmony harmony, Type type, string area)
     {
         var name = Short(type);
         try
@@ -478,7 +478,7 @@ internal static class NetBoot
             Plugin.Trace($"[Forge/Net] Mehrspieler-Start: Patch {area}/{name} angemeldet ({count} Methode(n)).");
             return count;
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             var inner = Unwrap(e);
             Add(area, name, false, inner.GetType().Name + ": " + inner.Message);
@@ -492,24 +492,24 @@ internal static class NetBoot
     private static void Add(string area, string type, bool ok, string error)
         => Entries.Add((area, type, ok, error));
 
-    private static System.Exception Unwrap(System.Exception e)
+    private static Exception Unwrap(Exception e)
     {
         // Peels only wrapper exception types and stops at the last one that has no inner
         // exception, so it never returns null.
-        while ((e is System.Reflection.TargetInvocationException
+        while ((e is TargetInvocationException
                 || e is HarmonyLib.HarmonyException
-                || e is System.TypeInitializationException) && e.InnerException != null)
+                || e is TypeInitializationException) && e.InnerException != null)
             e = e.InnerException;
         return e;
     }
 
-    private static string Short(System.Type t)
+    private static string Short(Type t)
     {
         if (t == null) return "?";
         // Nested types use '+' in FullName. For example "LorviNex.Net.A+B" becomes "Net.A.B"
         // once the prefix is stripped.
         var name = (t.FullName ?? t.Name).Replace('+', '.');
         const string ns = "LorviNex.";
-        return name.StartsWith(ns, System.StringComparison.Ordinal) ? name.Substring(ns.Length) : name;
+        return name.StartsWith(ns, StringComparison.Ordinal) ? name.Substring(ns.Length) : name;
     }
 }

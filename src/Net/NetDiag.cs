@@ -47,7 +47,7 @@ internal sealed class NetDiag : MonoBehaviour, IConnectionCallbacks, IMatchmakin
     static string _path;
     static int _mainThread = -1;
     static readonly object FileLock = new object();
-    static readonly int Pid = System.Diagnostics.Process.GetCurrentProcess().Id;
+    static readonly int Pid = Process.GetCurrentProcess().Id;
 
     static readonly object RingLock = new object();        // die letzten Ereignisse für den Rauswurf-Bericht
     static readonly string[] Ring = new string[RingSize];

@@ -48,7 +48,7 @@ namespace LorviNex.Net
                 if (c == null) return -1;
                 // Returns -1 rather than 0 when the field could not be resolved, so callers can
                 // tell "unknown" from "empty".
-                var list = _changes?.GetValue(c) as System.Collections.ICollection;
+                var list = _changes?.GetValue(c) as ICollection;
                 return list == null ? -1 : list.Count;
             }
         }
@@ -60,7 +60,7 @@ namespace LorviNex.Net
             var client = PhotonNetwork.NetworkingClient;
             // Nothing is invoked when the client is missing, the field is not a collection, or the
             // queue is empty, so an idle queue costs one reflection read.
-            if (client == null || !(_changes.GetValue(client) is System.Collections.ICollection c) || c.Count == 0)
+            if (client == null || !(_changes.GetValue(client) is ICollection c) || c.Count == 0)
                 return false;
             // The exception is not rethrown: after one failure the latch disables every later
             // flush for the rest of the process.

@@ -530,7 +530,7 @@ internal sealed class SessionState : MonoBehaviour, IInRoomCallbacks, IMatchmaki
             return;
         }
 
-        float now = UnityEngine.Time.realtimeSinceStartup;
+        float now = Time.realtimeSinceStartup;
         // LastSent starts at negative infinity, so the first call for a key is always sent
         // immediately.
         if (now - t.LastSent >= t.MinSeconds)
@@ -563,7 +563,7 @@ internal sealed class SessionState : MonoBehaviour, IInRoomCallbacks, IMatchmaki
             return;
         }
 
-        float now = UnityEngine.Time.realtimeSinceStartup;
+        float now = Time.realtimeSinceStartup;
         // Due entries are collected first because Send() changes the throttles through SetMine()
         // while the dictionary is still being iterated.
         var due = new List<KeyValuePair<string, Throttle>>();

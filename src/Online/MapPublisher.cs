@@ -594,7 +594,7 @@ namespace LorviNex.Online {
 
         // This is created before downscaling because the copies go under stageDir/tex. The finally
         // block removes it.
-        System.IO.Directory.CreateDirectory(stageDir);
+        Directory.CreateDirectory(stageDir);
 
         // ---- 2c. optional texture downscaling — upload copies only, local files and fingerprint untouched
         var overrides = new Dictionary<string, string>(System.StringComparer.Ordinal);

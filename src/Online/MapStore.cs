@@ -217,7 +217,7 @@ internal static class MapStore
                 // The manifest paths are compared as written, case-sensitively, against the staged
                 // files' paths made relative with forward slashes; a file named with different
                 // case counts as unwanted and is deleted.
-                var wanted = new System.Collections.Generic.HashSet<string>(m.Files.Select(f => f.Path), StringComparer.Ordinal);
+                var wanted = new HashSet<string>(m.Files.Select(f => f.Path), StringComparer.Ordinal);
                 string src = Full(stagingDir);
                 foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
                 {
@@ -544,8 +544,8 @@ internal static class MapStore
         try
         {
             LoadFileIndex();
-            path = System.IO.Path.GetFullPath(path);
-            var fi = new System.IO.FileInfo(path);
+            path = Path.GetFullPath(path);
+            var fi = new FileInfo(path);
             // The digest is trusted as given, since the caller has already verified the download;
             // nothing is rehashed here.
             if (fi.Exists && !string.IsNullOrEmpty(sha256))

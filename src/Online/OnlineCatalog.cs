@@ -35,7 +35,7 @@ internal static class OnlineCatalog
     internal static int Version;
 
     /// <summary>Ein Regal je Art.</summary>
-    private static readonly System.Collections.Generic.Dictionary<string, Shelf> Shelves = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, Shelf> Shelves = new(StringComparer.OrdinalIgnoreCase)
     {
         ["map"] = new Shelf(), ["biome"] = new Shelf(), ["asset"] = new Shelf(), ["item"] = new Shelf(), ["npc"] = new Shelf(),
     };
@@ -44,11 +44,11 @@ internal static class OnlineCatalog
     /// Empfehlungen je Art aus dem Server-Endpunkt <c>/featured</c> – Modus („auto“ oder manuell) und die empfohlenen Ids
     /// in der Server-Reihenfolge.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<string, FeaturedSet> _featured = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, FeaturedSet> _featured = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Die aufgelösten <see cref="Remote"/>-Einträge des Empfehlungsblatts je Art, exakt in der Server-Reihenfolge.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<Remote>> _featuredRemotes = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, List<Remote>> _featuredRemotes = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Set far in the past so the first FetchFeatured is never throttled.
     /// </summary>
@@ -93,7 +93,7 @@ internal static class OnlineCatalog
             // Ids and the resolved list are replaced for every kind, so a kind missing from the
             // reply ends up with no picks and mode "auto".
             f.Ids.Clear();
-            System.Collections.Generic.List<Remote> freshRemotes = new();
+            List<Remote> freshRemotes = new();
             if (feat[kind] is JObject g)
             {
                 f.Mode = g.Value<string>("mode") ?? "auto";
@@ -135,7 +135,7 @@ internal static class OnlineCatalog
     /// <summary>Kartenartige Einträge (Karte und Biom).</summary>
     internal static bool MapLike(string kind) => Norm(kind) == "map" || Norm(kind) == "biome";
     internal static string Plural(string kind) => Norm(kind) + "s";
-    internal static System.Collections.Generic.IReadOnlyList<Remote> Items(string kind) => Of(kind).List;
+    internal static IReadOnlyList<Remote> Items(string kind) => Of(kind).List;
     internal static Remote Find(string kind, string id)
         => string.IsNullOrEmpty(id) || !Of(kind).ById.TryGetValue(id, out Remote r) ? null : r;
     internal static bool Loading(string kind) => Of(kind).Loading || Of(kind).SearchBusy;
@@ -335,7 +335,7 @@ internal static class OnlineCatalog
         }
         // Rebuilds the shelf from this run's results, reusing existing Remote instances so open
         // views holding references see the new values instead of stale copies.
-        var keep = new System.Collections.Generic.Dictionary<string, Remote>(StringComparer.OrdinalIgnoreCase);
+        var keep = new Dictionary<string, Remote>(StringComparer.OrdinalIgnoreCase);
         foreach (Remote r in got)
         {
             if (s.ById.TryGetValue(r.Id, out Remote old))
@@ -346,13 +346,13 @@ internal static class OnlineCatalog
             else keep[r.Id] = r;
         }
         // Einträge, die diesmal nicht kamen, bleiben nur bei unvollständigem Abruf oder als Suchtreffer (fremde Inhalte) stehen
-        foreach (System.Collections.Generic.KeyValuePair<string, Remote> kv in s.ById)
+        foreach (KeyValuePair<string, Remote> kv in s.ById)
             if (!keep.ContainsKey(kv.Key) && (partial || (!kv.Value.Mine && s.DoneQuery.Length > 0)))
                 keep[kv.Key] = kv.Value;
         // ById is cleared and refilled rather than replaced, because the field is readonly and
         // other code reads it.
         s.ById.Clear();
-        foreach (System.Collections.Generic.KeyValuePair<string, Remote> kv in keep) s.ById[kv.Key] = kv.Value;
+        foreach (KeyValuePair<string, Remote> kv in keep) s.ById[kv.Key] = kv.Value;
         s.List = s.ById.Values.ToList();
         s.Loading = false; s.Loaded = true; Version++;
         Plugin.Log.LogInfo($"[Forge/Online] Katalog {plural}: {s.List.Count} Einträge (öffentlich {s.PublicLoaded}/{s.PublicTotal} in {s.PagesLoaded} Seite(n), eigene {s.List.Count(r => r.Mine)}) – {requests} Anfrage(n) in {t.ElapsedMilliseconds} ms.");
@@ -434,7 +434,7 @@ internal static class OnlineCatalog
         {
             List<Remote> chunk = list.Skip(i).Take(200).ToList();
             JObject body = null;
-            yield return PmfApi.Get<JObject>("/me/votes?ids=" + string.Join(",", chunk.Select(r => System.Uri.EscapeDataString(r.Id))),
+            yield return PmfApi.Get<JObject>("/me/votes?ids=" + string.Join(",", chunk.Select(r => Uri.EscapeDataString(r.Id))),
                 v => body = v, x => Plugin.Trace("[Forge/Online] /me/votes: " + x), true);
             if (body?["votes"] is JObject votes)
                 foreach (Remote r in chunk) { r.MyVote = votes.Value<int?>(r.Id) ?? 0; r.VoteKnown = true; }
@@ -946,7 +946,7 @@ internal static class OnlineCatalog
         internal int PagesLoaded;
         internal ApiError Error;
         internal float QueryAt;
-        internal readonly System.Collections.Generic.Dictionary<string, Remote> ById = new(StringComparer.OrdinalIgnoreCase);
+        internal readonly Dictionary<string, Remote> ById = new(StringComparer.OrdinalIgnoreCase);
         internal List<Remote> List = new();
         /// <summary>
         /// -1 means no mine count has been received yet.

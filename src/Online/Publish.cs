@@ -20,7 +20,7 @@ namespace LorviNex.Online
         /// </summary>
         internal volatile bool CancelRequested;
         internal string Error = "";
-        internal System.Collections.Generic.List<string> Warnings  = new System.Collections.Generic.List<string>();
+        internal List<string> Warnings  = new List<string>();
         internal string MapDir = "";
         internal string Visibility = "public";
         internal string Kind = "map";
