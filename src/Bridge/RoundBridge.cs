@@ -103,7 +103,7 @@ namespace LorviNex.Bridge
                 // Arsenal (mode: runtime): was der Emitter gerade unterwegs hat
                 ["emitted"] = LorviNex.Build.ForgeEmitter.Thrown,  // Projektile insgesamt
                 ["rocks"] = new JArray(System.Linq.Enumerable.Select(       // Momentaufnahme
-                    LorviNex.Build.ForgeEmitter.Live(), (System.ValueTuple<Vector3, float> r)
+                    LorviNex.Build.ForgeEmitter.Live(), ((Vector3, float) r)
                     => (JToken)($"{r.Item1.x:0.0} {r.Item1.y:0.0} {r.Item1.z:0.0} v{r.Item2:0.0}"))),
                 // Abwurf (dropMode plane): null, solange kein Abwurf läuft
                 ["drop"] = LorviNex.Teams.RoyaleDrop.State == LorviNex.Teams.RoyaleDrop.Stage.None ? null
