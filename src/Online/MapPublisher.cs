@@ -134,11 +134,11 @@ namespace LorviNex.Online {
         }
         var load = NetViews.ReadLoadReport(mapDir);
         if (load != null) {
-          var lote = NetViews.LoadText(load.Views, load.Unassigned, load.Top, true);
-          var lote2 = NetViews.LoadText(load.Views, load.Unassigned, load.Top, false);
+          var loadDe = NetViews.LoadText(load.Views, load.Unassigned, load.Top, true);
+          var loadEn = NetViews.LoadText(load.Views, load.Unassigned, load.Top, false);
           if (load.Views > 105990)
-            P("too_many_networked", lote + " Weniger Gegenstände streuen, danach die Karte einmal im Editor fliegen.", lote2 + " Scatter fewer items, then fly the map once in the editor.");
-          else if (lote != null) c.Notes.Add((lote, lote2));
+            P("too_many_networked", loadDe + " Weniger Gegenstände streuen, danach die Karte einmal im Editor fliegen.", loadEn + " Scatter fewer items, then fly the map once in the editor.");
+          else if (loadDe != null) c.Notes.Add((loadDe, loadEn));
         }
         if (c.UnpackedBytes > limits.MaxUnpackedBytes)
           P("too_large", "Die Karte ist entpackt " + ByteText.Size(c.UnpackedBytes) + " groß – erlaubt sind " + ByteText.Size(limits.MaxUnpackedBytes) + ".",
