@@ -794,10 +794,10 @@ internal sealed class NetDiag : MonoBehaviour, IConnectionCallbacks, IMatchmakin
             var sh = GameHandler.Instance != null ? GameHandler.Instance.SettingsHandler : null;
             var type = AccessTools.TypeByName("CrossPlatformSetting");
             if (sh == null || type == null) return "?";
-            var sh2 = sh.GetType();
+            var handlerType = sh.GetType();
             // The setting type is found only by name, so it is reached through reflection. Any
             // missing part returns "?" instead of throwing.
-            MethodInfo gen = AccessTools.Method(sh2, "GetSetting")?.MakeGenericMethod(type);
+            MethodInfo gen = AccessTools.Method(handlerType, "GetSetting")?.MakeGenericMethod(type);
             object setting = gen?.Invoke(sh, null);
             if (setting == null) return "?";
             var t = setting.GetType();
