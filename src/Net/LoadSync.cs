@@ -756,10 +756,10 @@ namespace LorviNex.Net
             if (string.IsNullOrEmpty(world) || run <= 0) return -1L;
             string[] parts = world.Split('|');
             if (parts.Length < 5) return -1L;
-            int wR;
+            int worldRun;
             // Field 0 must match the run and field 4 holds the build time in ms; fewer than 5
             // fields or a mismatched run give -1.
-            if (!int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out wR) || wR != run) return -1L;
+            if (!int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out worldRun) || worldRun != run) return -1L;
             long ms;
             if (!long.TryParse(parts[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out ms)) return -1L;
             return ms;
