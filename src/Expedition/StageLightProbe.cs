@@ -9,7 +9,7 @@ using Debug = UnityEngine.Debug;
 
 namespace LorviNex.Expedition
 {
-    /// <summary>Akzeptanztest S5: liest das LightVolume einer Level-Szene aus, schaltet die globale
+    /// <summary>Akzeptanztest: liest das LightVolume einer Level-Szene aus, schaltet die globale
     /// Beleuchtung der Karte darauf um und tastet es an beliebigen Weltpunkten ab.</summary>
     internal static class StageLightProbe
     {

@@ -18,7 +18,7 @@ using Zorro.Core;
 namespace LorviNex.Expedition;
 
 /// <summary>
-/// P3: Lange Expeditionen bauen beim Abflug nur die ersten Etappen und die Startetappe; die übrigen
+/// Lange Expeditionen bauen beim Abflug nur die ersten Etappen und die Startetappe; die übrigen
 /// entstehen unterwegs, wenn man sich nähert, und weit zurückliegende werden wieder abgebaut.
 ///
 /// Nachgeladen wird Etappe für Etappe: Gelände, Felsen, Objekte, Streuflächen und Gefahren,

@@ -27,7 +27,7 @@ namespace LorviNex.Teams
         private float _next;
         private string _lastError;
 
-        // Die Sichtung, vom letzten Refresh gemerkt (OPT-1): jeden Belebungsstand, jeden Koth-Punkt
+        // Die Sichtung, vom letzten Refresh gemerkt: jeden Belebungsstand, jeden Koth-Punkt
         // und jede Phase hat OnGUI so viele Male erneut ausgewertet, wie es Bilder gab.
         private readonly List<Member> _members = new List<Member>();
         /// <summary>
@@ -120,7 +120,7 @@ namespace LorviNex.Teams
                 _members.Clear();
                 // Only the previous message is compared, so two alternating errors are each logged
                 // every time they swap.
-                if (e.Message != _lastError)  // eine Meldung je Fehlerart, nie je Bildschirmaufbau (OPT-5)
+                if (e.Message != _lastError)  // eine Meldung je Fehlerart, nie je Bildschirmaufbau
                 {
                     _lastError = e.Message;
                     Plugin.Log.LogWarning("[Forge/Teams] Team-Übersicht: " + e.Message);
@@ -334,13 +334,13 @@ namespace LorviNex.Teams
                 TeamUi.Style(12, TextAnchor.MiddleRight), EditorUi.Pal.Faint);
         }
 
-        /// <summary>Der Fazit-, Grace- und Geltungshinweis, von Draw geholt (B10).</summary>
+        /// <summary>Der Fazit-, Grace- und Geltungshinweis, von Draw geholt.</summary>
         private List<KeyValuePair<string, Color>> Notes(bool ffa)
         {
             var notes = new List<KeyValuePair<string, Color>>();
             bool teams = _cfg.Mode == "teams";
 
-            // Das Fazit. Ziel erreicht oder die Uhr ausgelaufen (OPT-3) — die aktuelle Lage der
+            // Das Fazit. Ziel erreicht oder die Uhr ausgelaufen — die aktuelle Lage der
             // Lebendigen liegt hier nicht bei.
             if (_winner >= 0)
             {

@@ -85,7 +85,7 @@ namespace LorviNex.Teams
         internal static void Pop()
         {
             // An unmatched Pop leaves the depth at zero instead of going negative.
-            if (_depth <= 0) { _depth = 0; WarnLimited("pop", "Angreifer-Kontext: Pop ohne passenden Push – ignoriert."); return; }  // OPT-24: nicht still
+            if (_depth <= 0) { _depth = 0; WarnLimited("pop", "Angreifer-Kontext: Pop ohne passenden Push – ignoriert."); return; }  // nicht still
             _depth--;
             // The slot is cleared so the array holds no reference to a past attacker. Slots beyond
             // capacity were never written.
@@ -116,7 +116,7 @@ namespace LorviNex.Teams
             return null;
         }
 
-        /// <summary>Ob gerade Teams gelten (frame-gecacht, OPT-6).</summary>
+        /// <summary>Ob gerade Teams gelten (frame-gecacht).</summary>
         internal static bool TeamsActive
         {
             get
@@ -243,7 +243,7 @@ namespace LorviNex.Teams
         internal static void Pop()
         {
             // The same zero clamp as in TeamScope.Pop.
-            if (_depth <= 0) { _depth = 0; TeamScope.WarnLimited("rpc-pop", "RPC-Absender: Pop ohne passenden Push – ignoriert."); return; }  // OPT-24: nicht still
+            if (_depth <= 0) { _depth = 0; TeamScope.WarnLimited("rpc-pop", "RPC-Absender: Pop ohne passenden Push – ignoriert."); return; }  // nicht still
             _depth--;
             if (_depth < Capacity) Senders[_depth] = null;
         }
