@@ -30,7 +30,7 @@ internal static class MatchObjective {
         internal float Hp = 1f;
         internal float MaxHp = 1f;
         internal float Progress;
-        internal UnityEngine.Vector3 Pos;
+        internal Vector3 Pos;
         internal int Segment;
         internal float T;                 // Anteil im aktuellen Segment
     }
@@ -43,14 +43,14 @@ internal static class MatchObjective {
     private static bool _master;
     private static bool _dirty;
     private static float _nextTick, _nextPublish, _nextHome;
-    private static UnityEngine.GameObject _cart;
+    private static GameObject _cart;
     private static string _cartKey;
     private static int _declaredRun = int.MinValue;
     private static readonly List<Vector3> Path = new List<Vector3>();
 
     internal static bool Active {
         get {
-            try { return TeamState.Config.Engine == "objective" && Photon.Pun.PhotonNetwork.InRoom && SessionState.Room.Phase == SessionPhase.Running && LaunchPlan.FlightMode != "edit"; } catch { return false; }
+            try { return TeamState.Config.Engine == "objective" && PhotonNetwork.InRoom && SessionState.Room.Phase == SessionPhase.Running && LaunchPlan.FlightMode != "edit"; } catch { return false; }
         }
     }
 
@@ -74,7 +74,7 @@ internal static class MatchObjective {
     private static void BuildPath() {
         Path.Clear();
         var pts = ZonesOf("escort")
-            .Select(x => (order: UnityEngine.Mathf.Max(1, UnityEngine.Mathf.RoundToInt(x.fx.Amount)), p: Floor(x.zone)))
+            .Select(x => (order: Mathf.Max(1, Mathf.RoundToInt(x.fx.Amount)), p: Floor(x.zone)))
             .GroupBy(x => x.order).OrderBy(g => g.Key).Select(g => g.First().Item2);
         Path.AddRange(pts);
     }
@@ -82,8 +82,8 @@ internal static class MatchObjective {
     /// <summary>
     /// The ground point sits half a metre above the zone's bottom, centered on x and z.
     /// </summary>
-    private static UnityEngine.Vector3 Floor(ForgeEffectZone z)
-        => new UnityEngine.Vector3(z.Bounds.center.x, z.Bounds.min.y + 0.5f, z.Bounds.center.z);
+    private static Vector3 Floor(ForgeEffectZone z)
+        => new Vector3(z.Bounds.center.x, z.Bounds.min.y + 0.5f, z.Bounds.center.z);
 
     private static void MasterTick(float dt) {
         var room = SessionState.Room;
@@ -140,7 +140,7 @@ internal static class MatchObjective {
         int here = enemies.Count(n => zone.Inside(n.Center) || zone.Inside(n.transform.position));
         if (here == 0) { if (_m.Status != StIdle) { _m.Status = StIdle; _dirty = true; } return; }
         _m.Status = StBlocked;
-        _m.Hp = UnityEngine.Mathf.Max(0, _m.Hp - here * r.Damage * dt);
+        _m.Hp = Mathf.Max(0, _m.Hp - here * r.Damage * dt);
         _dirty = true;
         // _declaredRun makes the defeat fire once per run; if DeclareWinner refuses, it is reset
         // so the next tick tries again.
@@ -176,7 +176,7 @@ internal static class MatchObjective {
             var a = Path[_m.Segment]; var b = Path[_m.Segment + 1];
             // Length is measured flat on x and z, so climbs do not slow the cart; the 0.01 minimum
             // keeps coincident waypoints from dividing by zero.
-            float len = UnityEngine.Mathf.Max(0.01f, UnityEngine.Vector3.Distance(Flat(a), Flat(b)));
+            float len = Mathf.Max(0.01f, Vector3.Distance(Flat(a), Flat(b)));
             float left = (1f - _m.T) * len;
             if (budget < left) { _m.T += budget / len; budget = 0; }
             else { budget -= left; _m.Segment++; _m.T = 0; TeamLog.Info($"Eskorte: Wegpunkt {_m.Segment + 1}/{Path.Count} erreicht."); }
@@ -197,7 +197,7 @@ internal static class MatchObjective {
             }
         } else {
             var a = Path[_m.Segment]; var b = Path[_m.Segment + 1];
-            _m.Pos = Ground(UnityEngine.Vector3.Lerp(a, b, _m.T));
+            _m.Pos = Ground(Vector3.Lerp(a, b, _m.T));
             _m.Progress = TotalProgress();
             _dirty = true;
         }
@@ -206,23 +206,23 @@ internal static class MatchObjective {
     private static float TotalProgress() {
         float tot = 0, done = 0;
         for (int i = 0; i < Path.Count - 1; i++) {
-            float len = UnityEngine.Vector3.Distance(Flat(Path[i]), Flat(Path[i + 1]));
+            float len = Vector3.Distance(Flat(Path[i]), Flat(Path[i + 1]));
             tot += len;
             if (i < _m.Segment) done += len; else if (i == _m.Segment) done += len * _m.T;
         }
         // Progress is the flat distance covered over the total flat distance, for example segments
         // 10 and 30 with Segment 1 and T 0.5 give (10 + 15) / 40 = 0.625.
-        return tot > 0 ? UnityEngine.Mathf.Clamp01(done / tot) : 0;
+        return tot > 0 ? Mathf.Clamp01(done / tot) : 0;
     }
 
-    private static UnityEngine.Vector3 Flat(UnityEngine.Vector3 v) => new UnityEngine.Vector3(v.x, 0, v.z);
+    private static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0, v.z);
 
     // Boden unter einem Punkt: der Treffer, der dem Punkt in der Höhe am nächsten liegt.
-    private static UnityEngine.Vector3 Ground(UnityEngine.Vector3 p) {
+    private static Vector3 Ground(Vector3 p) {
         // The ray starts 6 m above the point and reaches 20 m, so ground between 6 m above and 14
         // m below counts; with no valid hit the point itself is returned.
-        var hits = UnityEngine.Physics.RaycastAll(p + UnityEngine.Vector3.up * 6f, UnityEngine.Vector3.down, 20f, ~0, UnityEngine.QueryTriggerInteraction.Ignore);
-        float best = float.MaxValue; UnityEngine.Vector3 res = p;
+        var hits = Physics.RaycastAll(p + Vector3.up * 6f, Vector3.down, 20f, ~0, QueryTriggerInteraction.Ignore);
+        float best = float.MaxValue; Vector3 res = p;
         foreach (var h in hits) {
             if (h.collider == null) continue;
             // Characters and NPCs are skipped so a player or monster standing on the route does
@@ -231,7 +231,7 @@ internal static class MatchObjective {
             if (h.collider.GetComponentInParent<ForgeNpc>() != null) continue;
             // der Wagen selbst zählt nicht als Boden (sonst liefert der Strahl seine eigene Höhe)
             if (_cart != null && h.collider.transform.IsChildOf(_cart.transform)) continue;
-            float d = UnityEngine.Mathf.Abs(h.point.y - p.y);
+            float d = Mathf.Abs(h.point.y - p.y);
             if (d < best) { best = d; res = h.point; }
         }
         return res;
@@ -249,7 +249,7 @@ internal static class MatchObjective {
     }
 
     private static void Publish(bool force) {
-        float now = UnityEngine.Time.unscaledTime;
+        float now = Time.unscaledTime;
         // Unforced publishes are throttled to one every 0.2 s of unscaled time and only when
         // something changed; a forced publish ignores both so the final state reaches clients
         // before the winner is declared.
@@ -273,7 +273,7 @@ internal static class MatchObjective {
         // real run, so Draw hides the cart; T at index 10 is optional and stays 0 without it.
         if (v is float[] a && a.Length >= 10) {
             s.Run = (int)a[0]; s.Status = (int)a[1]; s.Hp = a[2]; s.MaxHp = a[3]; s.Progress = a[4];
-            s.Pos = new UnityEngine.Vector3(a[5], a[6], a[7]); s.Segment = (int)a[8]; if (a.Length >= 11) s.T = a[10];
+            s.Pos = new Vector3(a[5], a[6], a[7]); s.Segment = (int)a[8]; if (a.Length >= 11) s.T = a[10];
         }
         _r = s;
     }
@@ -289,16 +289,16 @@ internal static class MatchObjective {
             _cartKey = prefab;
             _cart = !string.IsNullOrEmpty(prefab) ? VisualClone.FromPrefabName(prefab, "LorviNex_EscortCart") : null;
             if (_cart == null) {
-                _cart = new UnityEngine.GameObject("LorviNex_EscortCart");
+                _cart = new GameObject("LorviNex_EscortCart");
                 UnityEngine.Object.DontDestroyOnLoad(_cart);
-                var wood = new UnityEngine.Color(0.55f, 0.36f, 0.2f);
-                MatchObjects.Part(_cart, UnityEngine.PrimitiveType.Cube, new UnityEngine.Vector3(0, 0.75f, 0), new UnityEngine.Vector3(1.6f, 0.6f, 2.4f), wood);
-                MatchObjects.Part(_cart, UnityEngine.PrimitiveType.Cube, new UnityEngine.Vector3(0, 1.15f, 0), new UnityEngine.Vector3(1.4f, 0.3f, 2.2f), new UnityEngine.Color(0.85f, 0.75f, 0.45f));
+                var wood = new Color(0.55f, 0.36f, 0.2f);
+                MatchObjects.Part(_cart, PrimitiveType.Cube, new Vector3(0, 0.75f, 0), new Vector3(1.6f, 0.6f, 2.4f), wood);
+                MatchObjects.Part(_cart, PrimitiveType.Cube, new Vector3(0, 1.15f, 0), new Vector3(1.4f, 0.3f, 2.2f), new Color(0.85f, 0.75f, 0.45f));
                 foreach (var (x, z) in new[] { (-0.85f, -0.8f), (0.85f, -0.8f), (-0.85f, 0.8f), (0.85f, 0.8f) }) {
-                    var wheel = new UnityEngine.GameObject("Rad"); wheel.transform.SetParent(_cart.transform, false);
-                    wheel.transform.localPosition = new UnityEngine.Vector3(x, 0.4f, z);
-                    wheel.transform.localRotation = UnityEngine.Quaternion.Euler(0, 0, 90);
-                    MatchObjects.Part(wheel, UnityEngine.PrimitiveType.Cylinder, UnityEngine.Vector3.zero, new UnityEngine.Vector3(0.8f, 0.08f, 0.8f), new UnityEngine.Color(0.25f, 0.18f, 0.12f));
+                    var wheel = new GameObject("Rad"); wheel.transform.SetParent(_cart.transform, false);
+                    wheel.transform.localPosition = new Vector3(x, 0.4f, z);
+                    wheel.transform.localRotation = Quaternion.Euler(0, 0, 90);
+                    MatchObjects.Part(wheel, PrimitiveType.Cylinder, Vector3.zero, new Vector3(0.8f, 0.08f, 0.8f), new Color(0.25f, 0.18f, 0.12f));
                 }
             }
         }
@@ -308,10 +308,10 @@ internal static class MatchObjective {
         var d = target - cur; d.y = 0;
         // Turning is skipped below 2 cm of flat movement so LookRotation never gets a near-zero
         // vector.
-        if (d.sqrMagnitude > 0.0004f) _cart.transform.rotation = UnityEngine.Quaternion.Slerp(_cart.transform.rotation, UnityEngine.Quaternion.LookRotation(d.normalized, UnityEngine.Vector3.up), 0.15f);
+        if (d.sqrMagnitude > 0.0004f) _cart.transform.rotation = Quaternion.Slerp(_cart.transform.rotation, Quaternion.LookRotation(d.normalized, Vector3.up), 0.15f);
         // A jump of more than 10 m (sqrMagnitude 100) snaps the cart; smaller moves are smoothed
         // at a rate of 6 per second.
-        _cart.transform.position = (target - cur).sqrMagnitude > 100f ? target : UnityEngine.Vector3.Lerp(cur, target, UnityEngine.Mathf.Clamp01(UnityEngine.Time.deltaTime * 6f));
+        _cart.transform.position = (target - cur).sqrMagnitude > 100f ? target : Vector3.Lerp(cur, target, Mathf.Clamp01(Time.deltaTime * 6f));
     }
 
     internal static void Reset() {
@@ -323,11 +323,11 @@ internal static class MatchObjective {
     [PmfBoot(120)]
     internal static void Boot(BootContext ctx) {
         var host = ctx != null ? ctx.Host : null;
-        if (host == null) { host = new UnityEngine.GameObject("LorviNex_Objective"); UnityEngine.Object.DontDestroyOnLoad(host); }
+        if (host == null) { host = new GameObject("LorviNex_Objective"); UnityEngine.Object.DontDestroyOnLoad(host); }
         host.AddComponent<Runner>();
     }
 
-    private sealed class Runner : UnityEngine.MonoBehaviour {
+    private sealed class Runner : MonoBehaviour {
         private float _warnAt;
 
         private void Update() {
@@ -350,7 +350,7 @@ internal static class MatchObjective {
                         // The master steps at most every 0.1 s, and dt is capped at 0.5 s, so
                         // after a stall of several seconds the cart moves at most Speed * 0.5 and
                         // the object loses at most half a second of damage.
-                        if (el >= 0.1f) { _nextTick = Time.time; MasterTick(UnityEngine.Mathf.Min(el, 0.5f)); }
+                        if (el >= 0.1f) { _nextTick = Time.time; MasterTick(Mathf.Min(el, 0.5f)); }
                     } else { _master = false; ReadRoom(); }
                 }
                 Draw();
