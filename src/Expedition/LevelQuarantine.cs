@@ -47,7 +47,7 @@ namespace LorviNex.Expedition
         internal static JArray GuardLog = new JArray();
 
         static long _prefixCalls, _prefixTicks;
-        static UnityEngine.SceneManagement.Scene _loaded;
+        static Scene _loaded;
         static double _deactivateMs;
         static long _loadedAt;
         static int _qHandle;
@@ -138,7 +138,7 @@ namespace LorviNex.Expedition
         /// </summary>
         static bool SharesCode(Type t) => t.IsGenericType && t.GetGenericArguments().Any(a => !a.IsValueType);
 
-        static bool LoadedPrefix(UnityEngine.SceneManagement.Scene scene)
+        static bool LoadedPrefix(Scene scene)
         {
             if (_name == null || scene.name != _name) return true;
             long start = Stopwatch.GetTimestamp();
@@ -156,7 +156,7 @@ namespace LorviNex.Expedition
         /// Withholds sceneUnloaded for the quarantine scene. This still matches during teardown
         /// because UnloadRoutine clears _name only afterwards.
         /// </summary>
-        static bool UnloadedPrefix(UnityEngine.SceneManagement.Scene scene) => _name == null || scene.name != _name;
+        static bool UnloadedPrefix(Scene scene) => _name == null || scene.name != _name;
 
         static int PatchAll()
         {
@@ -219,7 +219,7 @@ namespace LorviNex.Expedition
         /// The caller drives the returned routine. Unlike Load, it skips the object count and may
         /// hold activation behind gate.
         /// </summary>
-        internal static IEnumerator LoadFor(int level, ThreadPriority priority, System.Func<bool> gate = null)
+        internal static IEnumerator LoadFor(int level, ThreadPriority priority, Func<bool> gate = null)
         {
             Ensure();
             return _i.LoadRoutine(level, priority, false, gate);
@@ -228,10 +228,10 @@ namespace LorviNex.Expedition
         internal static float LoadProgress { get; private set; }
         internal static IEnumerator UnloadFor() { Ensure(); return _i.UnloadRoutine(); }
         internal static bool IsLoaded => (string)Result["state"] == "loaded";
-        internal static UnityEngine.SceneManagement.Scene LoadedScene
+        internal static Scene LoadedScene
             => Result["level"] != null ? SceneManager.GetSceneByName((string)Result["level"]) : default;
 
-        IEnumerator LoadRoutine(int level, ThreadPriority priority, bool count, System.Func<bool> gate)
+        IEnumerator LoadRoutine(int level, ThreadPriority priority, bool count, Func<bool> gate)
         {
             int errors = 0;
             Application.LogCallback sink = (c, s, type) => { if (type == LogType.Error || type == LogType.Exception) errors++; };
@@ -369,7 +369,7 @@ namespace LorviNex.Expedition
                  }
             }
             DebugFrames.End("take.drop", t); t = DebugFrames.Begin();
-            var wake = new System.Collections.Generic.List<MonoBehaviour>();
+            var wake = new List<MonoBehaviour>();
             if (scripts)
               foreach (var mb in go.GetComponentsInChildren<MonoBehaviour>(true))
                 {
@@ -396,7 +396,7 @@ namespace LorviNex.Expedition
             DebugFrames.End("take.umhaengen", t); t = DebugFrames.Begin();
 
             int woke = 0, undone = 0, errors = 0, views = 0;
-            var gone = new System.Collections.Generic.List<string>();
+            var gone = new List<string>();
             if (scripts)
             {
                 // Records static Unity references before any Awake runs, for GuardRestoreLater to
@@ -568,7 +568,7 @@ namespace LorviNex.Expedition
             // Requires an earlier Snapshot.
             if (_snapshot == null) throw new InvalidOperationException("Erst {snapshot:true}.");
             var all = Resources.FindObjectsOfTypeAll<UnityEngine.Object>();
-            var leaked = new System.Collections.Generic.Dictionary<int, UnityEngine.Object>();
+            var leaked = new Dictionary<int, UnityEngine.Object>();
             foreach (var n in all)
                 if (n != null && !_snapshot.Contains(n.GetInstanceID())) leaked[n.GetInstanceID()] = n;
             // First: what are they?
@@ -579,17 +579,17 @@ namespace LorviNex.Expedition
             // Instance fields, walk up to MonoBehaviour/ScriptableObject
             FieldInfo[] InstFields(Type t)
             {
-                var list = new System.Collections.Generic.List<FieldInfo>();
+                var list = new List<FieldInfo>();
                 // Stops at the Unity base types, so only script-declared fields are read.
                 for (var ty = t; ty != null && ty != typeof(MonoBehaviour) && ty != typeof(ScriptableObject) && ty != typeof(UnityEngine.Object); ty = ty.BaseType)
                     list.AddRange(ty.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly).Where(f => !f.FieldType.IsPrimitive && f.FieldType != typeof(string)));
                 return list.ToArray();
             }
 
-            var hits = new System.Collections.Generic.Dictionary<string, int>();
+            var hits = new Dictionary<string, int>();
             // Compares by reference, so types that override Equals, such as Unity objects, are
             // neither merged nor asked to compare.
-            var seen = new System.Collections.Generic.HashSet<object>(RefEq.Instance);
+            var seen = new HashSet<object>(RefEq.Instance);
 
             void Note(string where) { hits.TryGetValue(where, out var c); hits[where] = c + 1; }
 
@@ -617,8 +617,8 @@ namespace LorviNex.Expedition
 
                 // Dictionaries and enumerables stop after about 20000 entries. Enumerators that
                 // throw are ignored.
-                if (o is System.Collections.IDictionary dict) { int n = 0; foreach (System.Collections.DictionaryEntry e in dict) { if (n++ > 20000) break; Visit(e.Key, where + "[k]", depth + 1); Visit(e.Value, where + "[v]", depth + 1); } return; }
-                if (o is System.Collections.IEnumerable en) { int n = 0; try { foreach (var x in en) { if (n++ > 20000) break; Visit(x, where + "[]", depth + 1); } } catch { } return; }
+                if (o is IDictionary dict) { int n = 0; foreach (DictionaryEntry e in dict) { if (n++ > 20000) break; Visit(e.Key, where + "[k]", depth + 1); Visit(e.Value, where + "[v]", depth + 1); } return; }
+                if (o is IEnumerable en) { int n = 0; try { foreach (var x in en) { if (n++ > 20000) break; Visit(x, where + "[]", depth + 1); } } catch { } return; }
                 if (depth >= 4) return;
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
                     if (!f.FieldType.IsPrimitive && f.FieldType != typeof(string))
@@ -626,7 +626,7 @@ namespace LorviNex.Expedition
             }
 
             // MonoBehaviours & ScriptableObjects (but NOT leaked objects themselves – those are the leaked ones)
-            var cache = new System.Collections.Generic.Dictionary<Type, FieldInfo[]>();
+            var cache = new Dictionary<Type, FieldInfo[]>();
             int holders = 0, errors = 0;
             foreach (var co in all)
             {
@@ -738,16 +738,16 @@ namespace LorviNex.Expedition
                         if (v == null) continue;
                         fields++;
                         var where = t.FullName + "." + f.Name;
-                        var hits = new System.Collections.Generic.Dictionary<string, int>();
+                        var hits = new Dictionary<string, int>();
                         // Null keys are ignored, so only copies and destroyed objects count. Each
                         // field reports its top four.
                         void Note(string key) { if (key == null) return; hits.TryGetValue(key, out var c); hits[key] = c + 1; }
                         Note(What(v));
                         if (v is Delegate del)
                         { foreach (var inv in del.GetInvocationList()) { var tw = What(inv.Target); Note(tw != null ? "Ereignis " + inv.Method.Name + " → " + tw : null); } }
-                        else if (v is System.Collections.IDictionary dict)
-                        { int k = 0; foreach (System.Collections.DictionaryEntry e in dict) { if (k++ > 20000) break; Note(What(e.Key)); Note(What(e.Value)); } }
-                        else if (v is System.Collections.IEnumerable en && !(v is string))
+                        else if (v is IDictionary dict)
+                        { int k = 0; foreach (DictionaryEntry e in dict) { if (k++ > 20000) break; Note(What(e.Key)); Note(What(e.Value)); } }
+                        else if (v is IEnumerable en && !(v is string))
                         { int k = 0; foreach (var x in en) { if (k++ > 20000) break; Note(What(x)); } }
                         if (hits.Count > 0)
                             holders.Add(where + ": " + string.Join(", ", hits.OrderByDescending(h => h.Value).Take(4).Select(h => h.Key + " ×" + h.Value)));
@@ -761,18 +761,18 @@ namespace LorviNex.Expedition
         {
             // Instanzfelder der Behaviours, die noch auf Bundle-Kopien von Items oder zerstörte Objekte zeigen.
             var known = new HashSet<Item>(Zorro.Core.SingletonAsset<ItemDatabase>.Instance.Objects);
-            var copies = new System.Collections.Generic.HashSet<UnityEngine.Object>();
+            var copies = new HashSet<UnityEngine.Object>();
             foreach (var it in Resources.FindObjectsOfTypeAll<Item>())
                 if (!it.gameObject.scene.IsValid() && !known.Contains(it))
                 {
                     copies.Add(it); copies.Add(it.gameObject);
                 }
 
-            var hits = new System.Collections.Generic.Dictionary<string, int>();
+            var hits = new Dictionary<string, int>();
             void Note(string key) { hits.TryGetValue(key, out var c); hits[key] = c + 1; }
             string What(object o) { if (!(o is UnityEngine.Object uo)) return null; if (copies.Contains(uo)) return "Kopie"; if (uo == null && o is UnityEngine.Object) return "zerstört"; return null; }
 
-            var cache = new System.Collections.Generic.Dictionary<Type, FieldInfo[]>();
+            var cache = new Dictionary<Type, FieldInfo[]>();
             int behaviours = 0, errors = 0;
             foreach (var mono in Resources.FindObjectsOfTypeAll<MonoBehaviour>())
             {
@@ -785,7 +785,7 @@ namespace LorviNex.Expedition
                     var ty = mono.GetType();
                     if (!cache.TryGetValue(ty, out var fs))
                     {
-                        var list = new System.Collections.Generic.List<FieldInfo>();
+                        var list = new List<FieldInfo>();
                         for (var t = ty; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
                             list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly).Where(f => !f.FieldType.IsPrimitive && f.FieldType != typeof(string) && !f.FieldType.IsEnum));
                         cache[ty] = fs = list.ToArray();
@@ -799,7 +799,7 @@ namespace LorviNex.Expedition
                         if (w != null) { Note(where + " → " + w); continue; }
                         if (v is Delegate del)
                         { foreach (var inv in del.GetInvocationList()) { var tw = What(inv.Target); if (tw != null) Note(where + " (Ereignis) → " + tw); } continue; }
-                        if (v is System.Collections.IEnumerable en && !(v is string) && !(v is UnityEngine.Object))
+                        if (v is IEnumerable en && !(v is string) && !(v is UnityEngine.Object))
                         { int n = 0; try { foreach (var x in en) { if (n++ > 5000) break; var tw = What(x); if (tw != null) Note(where + "[] → " + tw); } } catch { } }
                     }
                 }
@@ -883,7 +883,7 @@ namespace LorviNex.Expedition
             }
         }
 
-        sealed class RefEq : System.Collections.Generic.IEqualityComparer<object>
+        sealed class RefEq : IEqualityComparer<object>
         {
             internal static readonly RefEq Instance = new RefEq();
             public new bool Equals(object a, object b) => ReferenceEquals(a, b);
