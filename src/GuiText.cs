@@ -25,7 +25,7 @@ internal static class GuiText
     private static readonly Dictionary<Key, string> KeyNames = new Dictionary<Key, string>();
 
     // CalcSize depends on more than (style, text): also the style's font, font size and font style.
-    private struct SizeKey : System.IEquatable<SizeKey>
+    private struct SizeKey : IEquatable<SizeKey>
     {
         internal GUIStyle Style;
         internal string Text;

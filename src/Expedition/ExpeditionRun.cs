@@ -215,7 +215,7 @@ namespace LorviNex.Expedition
         /// Returns the closest non-null component within radius, or null; with equal distances the
         /// later one in the list wins because of &lt;=.
         /// </summary>
-        private static T Nearest<T>(List<T> list, Vector3 at, float radius) where T : UnityEngine.Component
+        private static T Nearest<T>(List<T> list, Vector3 at, float radius) where T : Component
         {
             T best = null;
             float bestD = radius * radius;
@@ -544,6 +544,6 @@ namespace LorviNex.Expedition
                 })),
             };
         }
-        internal static string crc(UnityEngine.Component c) => c != null ? TerrainBuilder.Fmt(c.transform.position) : null;
+        internal static string crc(Component c) => c != null ? TerrainBuilder.Fmt(c.transform.position) : null;
     }
 }

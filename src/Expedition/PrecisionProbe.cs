@@ -121,7 +121,7 @@ namespace LorviNex.Expedition
 
         /// <summary>Geschwindigkeit in mm/s, je Achse</summary>
         static JArray Crl(Vector3 d, float dt) => new JArray(
-            System.Math.Round(d.x / dt * 1000f, 1), System.Math.Round(d.y / dt * 1000f, 1), System.Math.Round(d.z / dt * 1000f, 1));
+            Math.Round(d.x / dt * 1000f, 1), Math.Round(d.y / dt * 1000f, 1), Math.Round(d.z / dt * 1000f, 1));
 
         /// <summary>Abstand von |v| zur nächstgrößeren darstellbaren float-Zahl.</summary>
         static float Ulp(float v)
@@ -140,8 +140,8 @@ namespace LorviNex.Expedition
         /// </summary>
         static JObject Stat(List<float> steps) => steps.Count == 0 ? new JObject { ["n"] = 0 } : new JObject
         {
-            ["rmsMm"] = System.Math.Round(System.Math.Sqrt(steps.Average(s => (double)s * s)) * 1000.0, 3),
-            ["maxMm"] = System.Math.Round(steps.Max() * 1000.0, 3)
+            ["rmsMm"] = Math.Round(Math.Sqrt(steps.Average(s => (double)s * s)) * 1000.0, 3),
+            ["maxMm"] = Math.Round(steps.Max() * 1000.0, 3)
         };
 
         IEnumerator Measure(float seconds, Action<JObject> done)
@@ -189,20 +189,20 @@ namespace LorviNex.Expedition
 
             var pos = bodyPos.Count > 0 ? bodyPos[bodyPos.Count - 1] : ch.Center;
             result["pos"] = $"{pos.x:0.0}, {pos.y:0.0}, {pos.z:0.0}";
-            result["distanceKm"] = System.Math.Round(pos.magnitude / 1000.0, 2);
+            result["distanceKm"] = Math.Round(pos.magnitude / 1000.0, 2);
             // The coarsest axis sets the resolution. Example: at x = 20000 the float gap is
             // 2^14·2^-23 ≈ 1.95 mm.
-            result["ulpMm"] = System.Math.Round(Mathf.Max(Ulp(pos.x), Mathf.Max(Ulp(pos.y), Ulp(pos.z))) * 1000.0, 3);
+            result["ulpMm"] = Math.Round(Mathf.Max(Ulp(pos.x), Mathf.Max(Ulp(pos.y), Ulp(pos.z))) * 1000.0, 3);
             result["frames"] = bodyPos.Count;
             result["grounded"] = ch.data.isGrounded;
             result["body"] = Stat(bodySteps);
             // Drift is the largest distance of any frame from the mean position over the window,
             // not the distance from start to end.
-            result["bodyDriftMm"] = bodyPos.Count > 0 ? System.Math.Round(bodyPos.Max(p => (p - (bodyPos.Count > 0 ? bodyPos.Aggregate(Vector3.zero, (a, b) => a + b) / bodyPos.Count : pos)).magnitude) * 1000.0, 2) : 0.0;
+            result["bodyDriftMm"] = bodyPos.Count > 0 ? Math.Round(bodyPos.Max(p => (p - (bodyPos.Count > 0 ? bodyPos.Aggregate(Vector3.zero, (a, b) => a + b) / bodyPos.Count : pos)).magnitude) * 1000.0, 2) : 0.0;
             result["limbsRelHip"] = Stat(limbSteps);
             result["cameraRelHead"] = Stat(crelSteps);
-            result["cameraRotRmsDeg"] = rotSteps.Count > 0 ? System.Math.Round(System.Math.Sqrt(rotSteps.Average(s => (double)s * s)), 4) : 0.0;
-            result["cameraRotMaxDeg"] = rotSteps.Count > 0 ? System.Math.Round(rotSteps.Max(), 4) : 0.0;
+            result["cameraRotRmsDeg"] = rotSteps.Count > 0 ? Math.Round(Math.Sqrt(rotSteps.Average(s => (double)s * s)), 4) : 0.0;
+            result["cameraRotMaxDeg"] = rotSteps.Count > 0 ? Math.Round(rotSteps.Max(), 4) : 0.0;
             done(result);
             Destroy(gameObject);
         }

@@ -121,16 +121,16 @@ namespace LorviNex.Expedition
                 if (!_levelActive)
                 {
                     // Die Ausgangslage der Karte einmalig festhalten:
-                    var shader = UnityEngine.Shader.GetGlobalTexture("_LightMap") as UnityEngine.Texture3D;
+                    var shader = Shader.GetGlobalTexture("_LightMap") as Texture3D;
                     var scene = LightVolume.Instance();
                     _map = new Volume
                     {
                         Tex = shader, Res = scene != null ? scene.gridRes : default,
-                        Offset = UnityEngine.Shader.GetGlobalVector("_GridOffset"),
-                        Spacing = UnityEngine.Shader.GetGlobalFloat("_RaySpacing"),
-                        Brightness = UnityEngine.Shader.GetGlobalFloat("_Brightness"),
-                        Ambience = UnityEngine.Shader.GetGlobalFloat("_AmbienceStrength"),
-                        AmbienceMin = UnityEngine.Shader.GetGlobalFloat("_AmbienceMin")
+                        Offset = Shader.GetGlobalVector("_GridOffset"),
+                        Spacing = Shader.GetGlobalFloat("_RaySpacing"),
+                        Brightness = Shader.GetGlobalFloat("_Brightness"),
+                        Ambience = Shader.GetGlobalFloat("_AmbienceStrength"),
+                        AmbienceMin = Shader.GetGlobalFloat("_AmbienceMin")
                     };
                 }
                 Apply(_level, _shift);
@@ -150,14 +150,14 @@ namespace LorviNex.Expedition
 
         static void Apply(Volume v, Vector3 shift)
         {
-            UnityEngine.Shader.SetGlobalTexture("_LightMap", v.Tex);
-            UnityEngine.Shader.SetGlobalVector("_GridRes", new Vector4(v.Res.x, v.Res.y, v.Res.z));
+            Shader.SetGlobalTexture("_LightMap", v.Tex);
+            Shader.SetGlobalVector("_GridRes", new Vector4(v.Res.x, v.Res.y, v.Res.z));
             // Die Verschiebung geht in den Gitterversatz ein:
-            UnityEngine.Shader.SetGlobalVector("_GridOffset", v.Offset + shift);
-            UnityEngine.Shader.SetGlobalFloat("_RaySpacing", v.Spacing);
-            UnityEngine.Shader.SetGlobalFloat("_Brightness", v.Brightness);
-            UnityEngine.Shader.SetGlobalFloat("_AmbienceStrength", v.Ambience);
-            UnityEngine.Shader.SetGlobalFloat("_AmbienceMin", v.AmbienceMin);
+            Shader.SetGlobalVector("_GridOffset", v.Offset + shift);
+            Shader.SetGlobalFloat("_RaySpacing", v.Spacing);
+            Shader.SetGlobalFloat("_Brightness", v.Brightness);
+            Shader.SetGlobalFloat("_AmbienceStrength", v.Ambience);
+            Shader.SetGlobalFloat("_AmbienceMin", v.AmbienceMin);
         }
 
         /// <summary>Tastet die ausgelesene Beleuchtung am Weltort ab (Zelle des Gitters, ohne Filterung);
@@ -213,7 +213,7 @@ namespace LorviNex.Expedition
                 float ma = float.NaN;
                 if (TrySampleLevel(pos, out var lc)) ma = lc.a;
                 rows.Add(new JObject { ["pos"] = $"{pos.x:0.0}, {pos.y:0.0}, {pos.z:0.0}",
-                    ["game"] = System.Math.Round(ga, 3), ["level"] = System.Math.Round(ma, 3) });
+                    ["game"] = Math.Round(ga, 3), ["level"] = Math.Round(ma, 3) });
             }
             return rows;
         }

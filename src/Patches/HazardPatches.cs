@@ -209,7 +209,7 @@ namespace LorviNex.Patches
             [HarmonyFinalizer]
             private static Exception Finalizer(Exception __exception)
             {
-                if (__exception is System.NullReferenceException && OnForgeMap)
+                if (__exception is NullReferenceException && OnForgeMap)
                 {
                     if (!_frogWarned)
                     {

@@ -301,7 +301,7 @@ namespace LorviNex.Patches;
                 // Exceptions are collected so one failing handler does not stop the join from
                 // being processed; only the first is logged, with the total count.
                 if (first != null)
-                    UnityEngine.Debug.LogException(new AggregateException(
+                    Debug.LogException(new AggregateException(
                         "Caught " + failed + " exception(s) in methods called by DispatchIncomingCommands() (Peak Workshop, " +
                         "Beitritt im Aufbau). Rethrowing first only (see above).", first));
 

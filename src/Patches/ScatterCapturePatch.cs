@@ -29,7 +29,7 @@ namespace LorviNex.Patches
             // every machine.
             var targets = ScatterBuilder.TransformOnly
                 .Where(t => t != null)
-                .OrderBy(t => t.FullName ?? t.Name, System.StringComparer.Ordinal)
+                .OrderBy(t => t.FullName ?? t.Name, StringComparer.Ordinal)
                 .ToList();
             foreach (var t in targets)
             {

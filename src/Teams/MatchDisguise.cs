@@ -132,7 +132,7 @@ namespace LorviNex.Teams
         private sealed class ThirdPersonCam : MonoBehaviour
         {
             private static readonly RaycastHit[] Hits = new RaycastHit[16];
-            private UnityEngine.Camera _cam;
+            private Camera _cam;
             private Vector3 _gamePos, _tpPos;
             private Quaternion _gameRot, _tpRot;
             private bool _applied;
@@ -201,7 +201,7 @@ namespace LorviNex.Teams
                 catch { _applied = false; }
             }
 
-            private void Begin(ScriptableRenderContext ctx, UnityEngine.Camera cam)
+            private void Begin(ScriptableRenderContext ctx, Camera cam)
             {
                 // The offset pose is applied only while this camera renders and restored in End,
                 // so game code that reads the camera transform during the frame still sees the
@@ -209,7 +209,7 @@ namespace LorviNex.Teams
                 if (_applied && cam == _cam && cam != null)
                     cam.transform.SetPositionAndRotation(_tpPos, _tpRot);
             }
-            private void End(ScriptableRenderContext ctx, UnityEngine.Camera cam)
+            private void End(ScriptableRenderContext ctx, Camera cam)
             {
                 if (_applied && cam == _cam && cam != null)
                     cam.transform.SetPositionAndRotation(_gamePos, _gameRot);

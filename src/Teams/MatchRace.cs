@@ -215,7 +215,7 @@ namespace LorviNex.Teams
             }
             else
             {
-                e.FinishMs = System.Math.Max(0, ms);
+                e.FinishMs = Math.Max(0, ms);
                 // Place is the count of finishers including this one, so the first report gets 1,
                 // the next 2, and so on in arrival order at the host.
                 e.Place = Mine.Values.Count(x => x.FinishMs >= 0);

@@ -278,7 +278,7 @@ namespace LorviNex.Teams
             if (swapped != _m.Swapped)   // Seitenwechsel – Money und Serie mitwechseln
             {
                 _m.Swapped = swapped;
-                System.Array.Clear(_m.Streak, 0, _m.Streak.Length);
+                Array.Clear(_m.Streak, 0, _m.Streak.Length);
                 if (Game.HasMoney)
                     foreach (var pl in PhotonNetwork.PlayerList)
                         if (pl != null) MatchMoney.Award(pl.ActorNumber, Game.MoneyRules.Start - MatchMoney.Of(pl.ActorNumber), "Seitenwechsel");

@@ -2055,7 +2055,7 @@ namespace LorviNex.Teams
 
                     // The amount is made negative, so TeamEffects treats the subtraction as a heal
                     // whatever sign the caller used.
-                    return Allowed(__instance.character, TeamEffects.OfStatus(statusType, -System.Math.Abs(amount)),
+                    return Allowed(__instance.character, TeamEffects.OfStatus(statusType, -Math.Abs(amount)),
                         "heal.", NameOf(StatusNames, (int)statusType));
                 }
             }
@@ -2230,7 +2230,7 @@ namespace LorviNex.Teams
                 [HarmonyTargetMethod]
                 private static MethodBase TargetMethod()
                 {
-                    return Guards.Need(typeof(Breakable), "RPC_BroadcastBreak", System.Array.Empty<Type>());
+                    return Guards.Need(typeof(Breakable), "RPC_BroadcastBreak", Array.Empty<Type>());
                 }
 
                 [HarmonyPrefix]
@@ -2267,7 +2267,7 @@ namespace LorviNex.Teams
                 [HarmonyTargetMethod]
                 private static MethodBase TargetMethod()
                 {
-                    return Guards.Need(typeof(Dynamite), "RPC_Explode", System.Array.Empty<Type>());
+                    return Guards.Need(typeof(Dynamite), "RPC_Explode", Array.Empty<Type>());
                 }
 
                 [HarmonyPrefix]
@@ -2306,7 +2306,7 @@ namespace LorviNex.Teams
                 [HarmonyTargetMethod]
                 private static MethodBase TargetMethod()
                 {
-                    return Guards.Need(typeof(ItemCooking), "CookingExplodeImpl", System.Array.Empty<Type>());
+                    return Guards.Need(typeof(ItemCooking), "CookingExplodeImpl", Array.Empty<Type>());
                 }
 
                 [HarmonyPrefix]
