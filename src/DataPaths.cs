@@ -95,7 +95,7 @@ internal static class DataPaths
 
             var movedNow = 0;
             var leftNow = 0;
-            var plugins = BepInEx.Paths.PluginPath;
+            var plugins = Paths.PluginPath;
             // Earlier map folders; the same folder reached by different paths is handled once.
             var oldMapHomes = new List<string>
             {

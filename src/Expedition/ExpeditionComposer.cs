@@ -68,7 +68,7 @@ namespace LorviNex.Expedition
             internal string Dir;               // null bei vanilla
             internal string Title;
             internal string Size;
-            internal LorviNex.Format.PeakMap Map;  // null bei vanilla
+            internal PeakMap Map;  // null bei vanilla
             internal Vector3 Start, End, Offset, Box, BoxCenter;
             internal int Native = -1;          // >=0: eingebautes Segment
             internal int Level = -1;           // >=0: Vanilla-Stück aus einer Tageskarte
@@ -416,7 +416,7 @@ namespace LorviNex.Expedition
             // either one fails.
             if (problems.Count > 0) return null;
 
-            var map = new LorviNex.Format.PeakMap
+            var map = new PeakMap
             {
                 Id = "exp_" + SafeId(plan.Id),
                 Title = string.IsNullOrWhiteSpace(plan.Title) ? "Expedition" : plan.Title,
@@ -562,7 +562,7 @@ namespace LorviNex.Expedition
             return res;
         }
 
-        private static void AddContent(LorviNex.Format.PeakMap map, StageInfo s, int k, List<string> warnings)
+        private static void AddContent(PeakMap map, StageInfo s, int k, List<string> warnings)
         {
             var src = s.Map;
             // Every id, unit, group and name copied from stage k gets a stage prefix. Example: k =
@@ -692,7 +692,7 @@ namespace LorviNex.Expedition
                 warnings.Add(string.Format("Etappe {0}: „Musik des Spiels aus“ gilt nur im einzelnen Biom, nicht in der Expedition.", k + 1));
         }
 
-        private static void AddTransition(LorviNex.Format.PeakMap map, StageInfo s, int k, bool last,
+        private static void AddTransition(PeakMap map, StageInfo s, int k, bool last,
                                           CampPlatformSpec plat, bool ascentNext)
         {
             string group = last ? "Gipfel" : string.Format("Lager {0}", k + 1);
@@ -789,7 +789,7 @@ namespace LorviNex.Expedition
                 });
         }
 
-        private static void AddCrashSite(LorviNex.Format.PeakMap map, StageInfo first, CampPlatformSpec plat)
+        private static void AddCrashSite(PeakMap map, StageInfo first, CampPlatformSpec plat)
         {
             // With a custom platform, its spawns and crash-site props replace the defaults.
             // Luggage, wreck and trail appear only when the platform has no start site of its own.
@@ -843,7 +843,7 @@ namespace LorviNex.Expedition
             }
         }
 
-        private static void AddWreck(LorviNex.Format.PeakMap map, Vector3 top)
+        private static void AddWreck(PeakMap map, Vector3 top)
         {
             void P(string prim, Vector3 pos, Vector3 rot, Vector3 scale, string color)
             {
@@ -879,7 +879,7 @@ namespace LorviNex.Expedition
             P("prim:cube", new Vector3(14.2f, 0.2f, -6.2f), new Vector3(0f, 50f, -8f), new Vector3(1.6f, 0.12f, 1f), "#38332E");
         }
 
-        private static void CampDressing(LorviNex.Format.PeakMap map, Vector3 top, int k, List<int> also, string group)
+        private static void CampDressing(PeakMap map, Vector3 top, int k, List<int> also, string group)
         {
             string g = group + " · Lager";
 
@@ -916,7 +916,7 @@ namespace LorviNex.Expedition
             Color = "#5A4330", Color2 = "#3B2B1E", Pattern = "stripes", PatternSize = 0.35f,
         };
 
-        private static void Flag(LorviNex.Format.PeakMap map, Vector3 foot, float height, string color, int k,
+        private static void Flag(PeakMap map, Vector3 foot, float height, string color, int k,
                                  List<int> also, string group)
         {
             void P(string prefab, Vector3 pos, Vector3 rot, Vector3 scale, string c)
@@ -932,7 +932,7 @@ namespace LorviNex.Expedition
             P("prim:cube", new Vector3(0.95f, height - 0.75f, 0f), new Vector3(0f, 0f, -4f), new Vector3(1.8f, 1.1f, 0.05f), color);
         }
 
-        private static void Summit(LorviNex.Format.PeakMap map, Vector3 top, int k, string character)
+        private static void Summit(PeakMap map, Vector3 top, int k, string character)
         {
             const string group = "Gipfel · Steinmann";
             string rock = PlatformRock(character);
@@ -1012,7 +1012,7 @@ namespace LorviNex.Expedition
             });
         }
 
-        private static void AddWreckTrail(LorviNex.Format.PeakMap map, StageInfo first)
+        private static void AddWreckTrail(PeakMap map, StageInfo first)
         {
             var trail = new (float Along, float Side, string Prefab, Vector3 Scale, string Color)[]
             {
@@ -1040,7 +1040,7 @@ namespace LorviNex.Expedition
             }
         }
 
-        private static void CampFrame(LorviNex.Format.PeakMap map, Vector3 top, int k, List<int> also, string group, string character)
+        private static void CampFrame(PeakMap map, Vector3 top, int k, List<int> also, string group, string character)
         {
             string[] prefabs;
             int count;
@@ -1121,7 +1121,7 @@ namespace LorviNex.Expedition
             }
         }
 
-        private static void CampGround(LorviNex.Format.PeakMap map, Vector3 top, int k, List<int> also, string group,
+        private static void CampGround(PeakMap map, Vector3 top, int k, List<int> also, string group,
                                        float width, string character, int seed, float zMin = -16f)
         {
             const float cell = 2f;
@@ -1289,7 +1289,7 @@ namespace LorviNex.Expedition
             }
         }
 
-        private static void PlatformSkirt(LorviNex.Format.PeakMap map, Vector3 top, int k, List<int> also, string group, string character)
+        private static void PlatformSkirt(PeakMap map, Vector3 top, int k, List<int> also, string group, string character)
         {
             var (rocks, material) = SkirtRocks(character);
             const float width = 30f;
@@ -1377,7 +1377,7 @@ namespace LorviNex.Expedition
             }
         }
 
-        private static void ResumeSpawns(LorviNex.Format.PeakMap map, StageInfo before, CampPlatformSpec plat)
+        private static void ResumeSpawns(PeakMap map, StageInfo before, CampPlatformSpec plat)
         {
             Vector3 world = before.End + before.Offset;
             map.Spawns.Points.Clear();
@@ -1467,7 +1467,7 @@ namespace LorviNex.Expedition
             return RockLook.DefaultRockName(character) ?? PlatformMaterial;
         }
 
-        private static void Platform(LorviNex.Format.PeakMap map, Vector3 top, int k, List<int> also, string group,
+        private static void Platform(PeakMap map, Vector3 top, int k, List<int> also, string group,
                                      string character = null, bool socket = true)
         {
             string rock = PlatformRock(character);
@@ -1684,7 +1684,7 @@ namespace LorviNex.Expedition
         {
             internal string Dir;                 // der verschmolzene Ordner unter maps/_exp/
             internal string MapId;               // "_exp/{plan}" – relativ unter maps/
-            internal LorviNex.Format.PeakMap Map;
+            internal PeakMap Map;
             internal List<StageInfo> Stages = new List<StageInfo>();
             internal List<string> Warnings = new List<string>();
             internal float Length, Height;        // gesamter Weg

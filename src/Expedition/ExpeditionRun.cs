@@ -25,7 +25,7 @@ namespace LorviNex.Expedition
         /// <summary>
         /// Always false while the editor is active, even though the stages exist.
         /// </summary>
-        internal static bool Running => _i != null && _i._stages.Count > 0 && !LorviNex.Editor.EditorMode.Active;
+        internal static bool Running => _i != null && _i._stages.Count > 0 && !EditorMode.Active;
         internal static int Current => _i != null ? _i._current : 0;
         internal static int Count => _i != null ? _i._stages.Count : 0;
         internal static bool Busy => _i != null && _i._busy;
@@ -33,7 +33,7 @@ namespace LorviNex.Expedition
         internal static RespawnChest EarlyStatue()
         {
             var map = RuntimeGenerator.ActiveMap;
-            if (!IsExpedition(map) || !ForgeSession.Active || LorviNex.Editor.EditorMode.Active) return null;
+            if (!IsExpedition(map) || !ForgeSession.Active || EditorMode.Active) return null;
             var mh = Singleton<MapHandler>.Instance;
             var root = mh != null ? MapBuilder.FindRoot(mh) : null;
             if (root == null) return null;
@@ -270,7 +270,7 @@ namespace LorviNex.Expedition
                     // Spawners and campfire items are filled only once per stage, only on the
                     // master, and only after the game's own first fill, so items are not spawned
                     // twice or on every client.
-                    if (keep && !st.NativeFilled && seg.segmentParent != null && Photon.Pun.PhotonNetwork.IsMasterClient && ForgeSpawnerFill.InitialDone(h))
+                    if (keep && !st.NativeFilled && seg.segmentParent != null && PhotonNetwork.IsMasterClient && ForgeSpawnerFill.InitialDone(h))
                     {
                         st.NativeFilled = true;
                         ForgeSpawnerFill.FillNew(seg.segmentParent.transform);
@@ -283,7 +283,7 @@ namespace LorviNex.Expedition
         /// Lässt das Spiel die Gegenstände am Lagerfeuer legen.
         private static void SpawnCampfireItems(GameObject camp)
         {
-            try { HarmonyLib.AccessTools.Method(typeof(MapHandler), "SpawnCampfireItems")?.Invoke(null, new object[] { camp, false }); }
+            try { AccessTools.Method(typeof(MapHandler), "SpawnCampfireItems")?.Invoke(null, new object[] { camp, false }); }
             catch (Exception e) { Plugin.Log.LogWarning($"[Forge/Expedition] Lagerfeuer-Gegenstände: {e.Message}"); }
         }
 
@@ -325,7 +325,7 @@ namespace LorviNex.Expedition
 
         private void Update()
         {
-            if (_stages.Count == 0 || LorviNex.Editor.EditorMode.Active) return;
+            if (_stages.Count == 0 || EditorMode.Active) return;
             var fog = Singleton<OrbFogHandler>.Instance;
             // The game can swap its own origins into the fog handler; when the array is no longer
             // ours, it is put back, except during a change, where Advance reapplies the fog itself

@@ -184,7 +184,7 @@ namespace LorviNex.Expedition
                 if (math.all(fhi >= flo))
                 {
                     var fsize = fhi - flo + 1;
-                    var sub = new Unity.Collections.NativeArray<byte>(fsize.x * fsize.y * fsize.z, Allocator.Persistent);
+                    var sub = new NativeArray<byte>(fsize.x * fsize.y * fsize.z, Allocator.Persistent);
                     try
                     {
                         for (int z = 0; z < fsize.z; z++)

@@ -181,7 +181,7 @@ namespace LorviNex.Generation
         {
             get
             {
-                LorviNex.Format.PeakMap map = RuntimeGenerator.ActiveMap;
+                PeakMap map = RuntimeGenerator.ActiveMap;
                 // The map that was active when the session began counts as stale and yields an
                 // empty key. Times and weights are then not attributed to the previous map.
                 if (map == null || map == _staleMap) return "";
@@ -190,7 +190,7 @@ namespace LorviNex.Generation
         }
 
         /// <summary>Startet diese Karte gemeinsam? (Karte vor Grundlage, Vorgabe an.)</summary>
-        internal static bool StartTogetherFor(LorviNex.Format.PeakMap map)
+        internal static bool StartTogetherFor(PeakMap map)
         {
             // No map means the default applies: start together. An explicit false on the map wins;
             // otherwise the base decides, defaulting to on when there is none.
@@ -323,7 +323,7 @@ namespace LorviNex.Generation
         static long _stageStart;
         static double _done, _curWeight, _curFraction, _total, _etaAt;
         static bool _stageErrorLogged, _endErrorLogged, _holdErrorLogged;
-        static LorviNex.Format.PeakMap _staleMap;
+        static PeakMap _staleMap;
         static readonly HashSet<string> _announced = new HashSet<string>(StringComparer.Ordinal);
 
         internal static float Progress { get; private set; }
@@ -338,7 +338,7 @@ namespace LorviNex.Generation
         /// <summary>Stufe mit Detail für die Anzeige.</summary>
         internal static string Where => Detail.Length > 0 ? StageDe + " · " + Detail : StageDe;
 
-        // --- Host-Schritt je Bild (LorviNex.Net.LoadSync.HostTick) --------
+        // --- Host-Schritt je Bild (LoadSync.HostTick) --------
         internal static bool ShouldTickHost()
         {
             try
@@ -352,8 +352,8 @@ namespace LorviNex.Generation
                 // Otherwise it runs only while the room snapshot still reports a LorviNex load
                 // in progress.
                 if (WaitingForPlayers || Character.localCharacter == null) return true;
-                var snapshot = LorviNex.Net.SessionState.Room;
-                return snapshot != null && snapshot.IsPmf && snapshot.Phase == LorviNex.Net.SessionPhase.Loading;
+                var snapshot = SessionState.Room;
+                return snapshot != null && snapshot.IsPmf && snapshot.Phase == SessionPhase.Loading;
             }
             catch { return false; }
         }
@@ -449,10 +449,10 @@ namespace LorviNex.Generation
             if (!aborted)
             {
                 // Den fertigen Stand in den Raum melden.
-                try { LorviNex.Net.LoadSync.PublishProgress(); }
+                try { LoadSync.PublishProgress(); }
                 catch (Exception e) { Plugin.Log.LogWarning("[Forge/Load] Fortschritt melden (pmf.load): " + e.Message); }
                 // Gemeinsamer Start: der Host prüft gleich die Freigabe.
-                try { if (ShouldTickHost()) LorviNex.Net.LoadSync.HostTick(); }
+                try { if (ShouldTickHost()) LoadSync.HostTick(); }
                 catch (Exception e) { Plugin.Log.LogWarning("[Forge/Load] Gemeinsamer Start (HostTick): " + e.Message); }
             }
 
@@ -656,13 +656,13 @@ namespace LorviNex.Generation
                 bool multi = room != null && !room.IsOffline && room.PlayerCount > 1;
 
                 var curMap = RuntimeGenerator.ActiveMap;
-                if (LorviNex.Expedition.ExpeditionRun.IsExpedition(curMap)
+                if (ExpeditionRun.IsExpedition(curMap)
                     && (room == null || PhotonNetwork.IsMasterClient))
                 {
                     // Expedition starts are reported by the host or in solo play, except in edit
                     // flight mode.
-                    if (LorviNex.Launch.LaunchPlan.FlightMode != "edit")   // im Edit-Modus nicht melden
-                    LorviNex.Online.ExpeditionApi.ReportStart(RuntimeGenerator.ActiveMapDir, curMap, multi, room != null ? room.PlayerCount : 1);
+                    if (LaunchPlan.FlightMode != "edit")   // im Edit-Modus nicht melden
+                    ExpeditionApi.ReportStart(RuntimeGenerator.ActiveMapDir, curMap, multi, room != null ? room.PlayerCount : 1);
                 }
                 OnlineCatalog.CountPlay(RuntimeGenerator.ActiveMapDir, multi);
             }

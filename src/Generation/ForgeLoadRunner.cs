@@ -371,7 +371,7 @@ namespace LorviNex.Generation
 
             try
             {
-                LorviNex.Net.LoadSync.PublishProgress();
+                LoadSync.PublishProgress();
             }
             catch (Exception e)
             {

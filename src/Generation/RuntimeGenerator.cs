@@ -39,9 +39,9 @@ namespace LorviNex.Generation
             if (levelGen == null) { Plugin.Log.LogWarning("[Forge] Keine LevelGeneration in der Scene – Aufbau übersprungen."); yield break; }
 
             var watch = System.Diagnostics.Stopwatch.StartNew();
-            LorviNex.Build.BuildClock.Begin();
+            BuildClock.Begin();
             InBuild = true;
-            LorviNex.Build.NetKeepAlive.Begin();
+            NetKeepAlive.Begin();
             // RunSteps is yielded as an IEnumerator, so the driver walks it as a nested sequence,
             // and the finally block runs whether it ends, breaks or throws.
             try { yield return RunSteps(mapHandler, levelGen, watch); }
@@ -53,7 +53,7 @@ namespace LorviNex.Generation
                 // runs.
                 try { var nd = ScatterBuilder.ReleaseDrops(); if (nd > 0) Plugin.Trace($"[Forge] {nd} Abwurf-Kiste(n) nach dem Aufbau scharf geschaltet."); }
                 catch (System.Exception ex) { Plugin.Log.LogWarning($"[Forge] Abwurf freigeben: {ex.Message}"); }
-                LorviNex.Build.NetKeepAlive.End();
+                NetKeepAlive.End();
             }
         }
 
@@ -157,7 +157,7 @@ namespace LorviNex.Generation
                 yield return ForgeLoad.Frame;
             }
             float t = UnityEngine.Time.realtimeSinceStartup - start;
-            if (Photon.Pun.PhotonNetwork.InRoom)
+            if (PhotonNetwork.InRoom)
                 Plugin.Log.LogInfo($"[Forge/Net] Im Raum nach {t:0.0} s – der Aufbau läuft als Mehrspielerflug weiter.");
             else
                 Plugin.Log.LogWarning($"[Forge/Net] Nach {t:0.0} s noch nicht im Raum – Aufbau ohne Raum, die Welt kann vom Host abweichen.");
@@ -212,7 +212,7 @@ namespace LorviNex.Generation
             {
                 // Already in a room means nothing is pending, even if a resolver CID or join stage
                 // is still set.
-                if (Photon.Pun.PhotonNetwork.InRoom) return false;
+                if (PhotonNetwork.InRoom) return false;
                 if (!string.IsNullOrEmpty(LorviNex.Net.MapResolver.PendingCid?.Invoke())) return true;
                 return LorviNex.Net.JoinFlow.Stage == LorviNex.Net.JoinStage.Connecting;
             }
@@ -236,7 +236,7 @@ namespace LorviNex.Generation
             bool frozen = false;
             yield return ForgeLoad.Stage("Karte lesen", "Reading map", WeightMap);
 
-            LorviNex.Build.BuildClock.Mark("Karte lesen");
+            BuildClock.Mark("Karte lesen");
             using (Step("Netz-IDs vorbereiten"))
             {
                 try { LorviNex.Net.NetViews.BeginScene(); }
@@ -298,7 +298,7 @@ namespace LorviNex.Generation
             // pruning. The array is kept so the same objects are restored, and destroyed ones are
             // skipped by the null check.
             foreach (var peak in peaks) peak.gameObject.SetActive(false);
-            LorviNex.Build.BuildClock.Mark("Biome & Varianten");
+            BuildClock.Mark("Biome & Varianten");
             using (Step("Biome wählen")) SelectBiomes(levelGen, spec.Biomes);
             IGenConfigStep[] configSteps;
             using (Step("Varianten festschreiben"))
@@ -315,7 +315,7 @@ namespace LorviNex.Generation
             Plugin.Trace($"[Forge] {configSteps.Length} GenConfigSteps ausgeführt.");
             yield return ForgeLoad.Stage("Bausteine laden", "Loading assets", WeightAssets);
 
-            LorviNex.Build.BuildClock.Mark("Kataloge");
+            BuildClock.Mark("Kataloge");
             using (Step("eigene Assets"))
             {
                 try { AssetLibrary.LoadAll(ActiveMapDir, null); }
@@ -340,7 +340,7 @@ namespace LorviNex.Generation
             }
             yield return ForgeLoad.Stage("Insel ausdünnen", "Pruning island", WeightPrune);
 
-            LorviNex.Build.BuildClock.Mark("Biome ausdünnen");
+            BuildClock.Mark("Biome ausdünnen");
             // PruneBeforeGeneration decides whether unchosen biomes are destroyed now or after
             // game generation. Exactly one of the two prune calls runs.
             if (spec.PruneBeforeGeneration)
@@ -358,7 +358,7 @@ namespace LorviNex.Generation
                     catch (System.Exception ex) { Plugin.Log.LogError("[Forge] Basiskarte fehlgeschlagen: " + ex); }
                 }
             }
-            LorviNex.Build.BuildClock.Mark("Originalinsel räumen");
+            BuildClock.Mark("Originalinsel räumen");
             using (Step("Originalinsel räumen"))
             {
                 if (map != null)
@@ -396,7 +396,7 @@ namespace LorviNex.Generation
             }
             yield return ForgeLoad.Stage("Gelände bauen", "Building terrain", ContentWeight(map));
 
-            LorviNex.Build.BuildClock.Mark("eigener Inhalt");
+            BuildClock.Mark("eigener Inhalt");
             LorviNex.Expedition.StageOffsets.Forget();
             LorviNex.Expedition.FlowRecording.Forget();
             using (Step("Inhalt bauen"))
@@ -426,7 +426,7 @@ namespace LorviNex.Generation
             }
             yield return ForgeLoad.Stage("Offenheit backen", "Baking openness", WeightSky);
 
-            LorviNex.Build.BuildClock.Mark("Offenheit backen");
+            BuildClock.Mark("Offenheit backen");
             if (map != null)
             {
                 using (Step("Offenheit backen"))
@@ -481,7 +481,7 @@ namespace LorviNex.Generation
             // they are scattered only once, later, by ScatterBuilder.
             if (map != null && map.Base.ScatterOnce)
                 parked = ScatterBuilder.Park(MapBuilder.FindRoot(mapHandler));
-            LorviNex.Build.BuildClock.Mark("Generierung des Spiels");
+            BuildClock.Mark("Generierung des Spiels");
             Plugin.Trace("[Forge] PropGrouper.RunImmediatelySimple() …");
             using (Step("Generierung des Spiels")) grouper.RunImmediatelySimple();
             if (parked > 0)
@@ -509,7 +509,7 @@ namespace LorviNex.Generation
             }
             yield return ForgeLoad.Stage("Flächen streuen", "Scattering areas", 50f + WeightSky * (map?.Scatters?.Count ?? 0));
 
-            LorviNex.Build.BuildClock.Mark("eigene Flächen streuen");
+            BuildClock.Mark("eigene Flächen streuen");
             if (map != null)
             {
                 if (SegmentOff.Any(map))
@@ -664,7 +664,7 @@ namespace LorviNex.Generation
             }
             yield return ForgeLoad.Stage("Nacharbeit", "Finishing", WeightFinish);
 
-            LorviNex.Build.BuildClock.Mark("Nacharbeit");
+            BuildClock.Mark("Nacharbeit");
             using (Step("Nacharbeit"))
             {
                 if (FakeItemManager.Instance != null) FakeItemManager.Instance.RefreshList();
@@ -696,7 +696,7 @@ namespace LorviNex.Generation
                     }
                     catch (System.Exception ex) { Plugin.Log.LogError("[Forge] Segmente abschalten: " + ex); }
                 }
-                LorviNex.Build.BuildClock.Mark("Lichtvolumen");
+                BuildClock.Mark("Lichtvolumen");
                 using (Step("Lichtvolumen erweitern"))
                     yield return Guarded(LightVolumeExtender.ApplySteps(map, false), error => Plugin.Log.LogError("[Forge] Lichtvolumen erweitern: " + error));
             }
@@ -706,14 +706,14 @@ namespace LorviNex.Generation
             // outer finally clears it again either way.
             InBuild = false;
             Plugin.Log.LogInfo($"[Forge] Aufbau fertig in {watch.ElapsedMilliseconds} ms. Biome: " + string.Join(", ", mapHandler.biomes));
-            string summary = LorviNex.Build.BuildClock.Summary();
-            string details = LorviNex.Build.BuildClock.Details();
+            string summary = BuildClock.Summary();
+            string details = BuildClock.Details();
             var lines = new[]
             {
                 summary,
                 details,
-                Diagnose ? LorviNex.Build.BuildClock.Slowest(6) : null,
-                Diagnose ? LorviNex.Build.BuildClock.Misfits() : null,
+                Diagnose ? BuildClock.Slowest(6) : null,
+                Diagnose ? BuildClock.Misfits() : null,
             };
             foreach (var line in lines)
                 if (!string.IsNullOrEmpty(line)) Plugin.Log.LogInfo("[Forge] " + line);
@@ -725,13 +725,13 @@ namespace LorviNex.Generation
                 var exportWatch = System.Diagnostics.Stopwatch.StartNew();
                 try
                 {
-                    LorviNex.Build.NetKeepAlive.Pump("Export Summary/Gameplay");
+                    NetKeepAlive.Pump("Export Summary/Gameplay");
                     MapExporter.Export(new[] { ExportLevel.Summary, ExportLevel.Gameplay });
                     if (HeightfieldNow)
                     {
-                        LorviNex.Build.NetKeepAlive.Pump("Export Höhenfeld");
+                        NetKeepAlive.Pump("Export Höhenfeld");
                         TerrainProbe.ExportSurface();
-                        LorviNex.Build.NetKeepAlive.Pump("Export Landmarken");
+                        NetKeepAlive.Pump("Export Landmarken");
                         LandmarkExporter.Export();
                     }
                 }
@@ -880,14 +880,14 @@ namespace LorviNex.Generation
             {
                 // Every step pumps the network keep-alive on entry and on exit, so long
                 // synchronous steps do not starve the connection.
-                LorviNex.Build.NetKeepAlive.Pump(name);
-                _clock = LorviNex.Build.BuildClock.Step(name);
+                NetKeepAlive.Pump(name);
+                _clock = BuildClock.Step(name);
             }
 
             public void Dispose()
             {
                 _clock?.Dispose();
-                LorviNex.Build.NetKeepAlive.Pump(false);
+                NetKeepAlive.Pump(false);
             }
         }
     }

@@ -255,7 +255,7 @@ internal sealed class ForgeInteractUi : MonoBehaviour
         if (Event.current.type != EventType.Repaint || _message == null || Time.unscaledTime >= _messageUntil) return;
         // Editor and Workshop own the screen — no message from the outside world.
         if (LorviNex.Editor.EditorMode.Active || LorviNex.Airport.WorkshopPanel.IsOpen
-            || LoadingScreenHandler.loading || !LorviNex.Build.WorldUi.InIsland) return;
+            || LoadingScreenHandler.loading || !WorldUi.InIsland) return;
         using var _ = Loc.UiNumbers();
         var s = Teams.TeamUi.UiScale;
         var style = Teams.TeamUi.Style(Mathf.RoundToInt(18 * s), TextAnchor.MiddleCenter, false, true);

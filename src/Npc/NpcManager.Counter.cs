@@ -165,7 +165,7 @@ namespace LorviNex.Npc
 
         /// <summary>Aktionen ohne Dialogkörper (Host, z. B. beim Aufheben): give, flag, unflag,
         /// waves, add, sub – andere werden gemeldet.</summary>
-        internal void RunHostActions(System.Collections.Generic.IEnumerable<string> actions, Character who)
+        internal void RunHostActions(IEnumerable<string> actions, Character who)
         {
             if (actions == null) return;
             foreach (var raw in actions)

@@ -358,7 +358,7 @@ namespace LorviNex.Npc
         }
 
         private static WavesSpec JsonCloneWaves(WavesSpec s) =>
-            Newtonsoft.Json.JsonConvert.DeserializeObject<WavesSpec>(Newtonsoft.Json.JsonConvert.SerializeObject(s));
+            JsonConvert.DeserializeObject<WavesSpec>(JsonConvert.SerializeObject(s));
 
         /// <summary>Master-Wechsel: der Neue übernimmt die Wellenrechnung an der Stelle,
         /// an der der alte im Puls stand. NPCs ohne Spawnpunkt zählen als Wellengegner.</summary>

@@ -88,12 +88,12 @@ namespace LorviNex.Patches
             if (!RuntimeGenerator.InBuild) LorviNex.Net.NetViews.AssignLive(c.gameObject);
         }
 
-        private static readonly HarmonyLib.AccessTools.FieldRef<TriggerEvent, PhotonView> TriggerView =
-            HarmonyLib.AccessTools.FieldRefAccess<TriggerEvent, PhotonView>("view");
-        private static readonly HarmonyLib.AccessTools.FieldRef<TriggerRelay, PhotonView> RelayView =
-            HarmonyLib.AccessTools.FieldRefAccess<TriggerRelay, PhotonView>("view");
-        private static readonly HarmonyLib.AccessTools.FieldRef<SlipperyJellyfish, TriggerRelay> JellyRelay =
-            HarmonyLib.AccessTools.FieldRefAccess<SlipperyJellyfish, TriggerRelay>("relay");
+        private static readonly AccessTools.FieldRef<TriggerEvent, PhotonView> TriggerView =
+            AccessTools.FieldRefAccess<TriggerEvent, PhotonView>("view");
+        private static readonly AccessTools.FieldRef<TriggerRelay, PhotonView> RelayView =
+            AccessTools.FieldRefAccess<TriggerRelay, PhotonView>("view");
+        private static readonly AccessTools.FieldRef<SlipperyJellyfish, TriggerRelay> JellyRelay =
+            AccessTools.FieldRefAccess<SlipperyJellyfish, TriggerRelay>("relay");
 
         [HarmonyPatch(typeof(Spider), "Start")]
         internal static class SpiderStart

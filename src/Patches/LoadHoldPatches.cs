@@ -225,7 +225,7 @@ namespace LorviNex.Patches;
             private static bool _joinCut;
 
             private static MethodBase TargetMethod() =>
-                AccessTools.Method(typeof(Photon.Pun.PhotonHandler), "Dispatch");
+                AccessTools.Method(typeof(PhotonHandler), "Dispatch");
 
             /// <summary>
             /// Skipping PhotonHandler.Dispatch leaves incoming messages queued for a guest until

@@ -461,7 +461,7 @@ namespace LorviNex.Teams
             if (me == null || me.data == null || me.data.dead) yield break;
             foreach (var a in new[] { CharacterAfflictions.STATUSTYPE.Injury, CharacterAfflictions.STATUSTYPE.Poison, CharacterAfflictions.STATUSTYPE.Cold,
                                       CharacterAfflictions.STATUSTYPE.Hot, CharacterAfflictions.STATUSTYPE.Hunger, CharacterAfflictions.STATUSTYPE.Drowsy })
-                LorviNex.Build.Items.ForgeEffects.ChangeStatus(me, a, -1f);
+                ForgeEffects.ChangeStatus(me, a, -1f);
             if (!fresh) yield break;   // „behalten" – Inventar bleibt drin
             ClearInventory(me);        // ehrlich gleiche Ausrüstung, kein Liegenlassen/Abbauen
             yield return new WaitForSeconds(0.3f);
@@ -540,8 +540,8 @@ namespace LorviNex.Teams
 
         // ---- Boot ----
 
-        [LorviNex.Net.PmfBoot(117)]
-        internal static void Boot(LorviNex.Net.BootContext ctx)
+        [PmfBoot(117)]
+        internal static void Boot(BootContext ctx)
         {
             var host = ctx?.Host;
             if (host == null) { host = new GameObject("LorviNex_Rounds"); UnityEngine.Object.DontDestroyOnLoad(host); }

@@ -45,7 +45,7 @@ namespace LorviNex.Teams
         private bool _headTeams, _headFf;
         private int _headLoc = -1, _aliveLoc = -1, _aliveA = -1, _aliveT = -1;
 
-        internal static BepInEx.Configuration.ConfigEntry<bool> ShowEnemyNames;
+        internal static ConfigEntry<bool> ShowEnemyNames;
 
         internal static TeamHud Instance { get; private set; }
 
