@@ -60,7 +60,7 @@ namespace LorviNex.Teams
             if (!string.IsNullOrWhiteSpace(sc.Lose) && ForgeFlagGate.CheckStrict(sc.Lose))
             {
                 TeamLog.Info($"Szenario verloren: „{sc.Lose}“ gilt.");
-                TeamMatch.DeclareWinner(16, "scenario");
+                TeamMatch.DeclareWinner(TeamConfig.NoWinner, "scenario");
                 return;
             }
             if (string.IsNullOrWhiteSpace(sc.Win))
@@ -86,7 +86,7 @@ namespace LorviNex.Teams
                 limit = cfg.Game.Combat.Ladder.Count * Math.Max(1, cfg.Game.Combat.KillPoints);
             if (limit <= 0 || TeamState.Winner >= 0) return; // unbegrenzt → Zeitlimit entscheidet
             int leader = ScoreLeader(out int best, out bool tie);
-            if (leader == 16 || best < limit) return;
+            if (leader == TeamConfig.NoWinner || best < limit) return;
             TeamLog.Info($"Punktelimit {limit} erreicht: {TeamState.LogName(leader)} mit {best}.");
             TeamMatch.DeclareWinner(leader, "score");
         }
@@ -95,13 +95,13 @@ namespace LorviNex.Teams
         internal static int ScoreLeader(out int best, out bool tie)
         {
             best = 0; tie = false;
-            int bestTeam = 16;
+            int bestTeam = TeamConfig.NoWinner;
             foreach (var kv in MatchScore.SideTotals())
             {
                 if (kv.Value > best) { best = kv.Value; bestTeam = kv.Key; tie = false; }
                 else if (kv.Value == best && best > 0) tie = true;
             }
-            return !tie && best > 0 ? bestTeam : 16;
+            return !tie && best > 0 ? bestTeam : TeamConfig.NoWinner;
         }
 
         private static int _scenarioWarnRun = int.MinValue;

@@ -148,7 +148,7 @@ internal static class MatchObjective {
             _declaredRun = _m.Run;
             Publish(true);        // sofort veröffentlichen
             TeamLog.Info("Verteidigung gescheitert: Objekt zerstört.");
-            if (!TeamMatch.DeclareWinner(16, "objective")) _declaredRun = int.MinValue;
+            if (!TeamMatch.DeclareWinner(TeamConfig.NoWinner, "objective")) _declaredRun = int.MinValue;
         }
     }
 
@@ -242,7 +242,7 @@ internal static class MatchObjective {
         if (Mode == "defend") {
             bool held = S.Hp > 0;
             how = held ? $"Objekt gehalten ({S.Hp:0}/{S.MaxHp:0})" : "Objekt zerstört";
-            return held ? 0 : 16;
+            return held ? 0 : TeamConfig.NoWinner;
         }
         how = $"Zeit abgelaufen – Wagen bei {S.Progress * 100f:0} %";
         return 16;

@@ -340,7 +340,7 @@ namespace LorviNex.Teams
                 }
                 // 16 is the value returned when there is no single side; it stays unless some team
                 // scores above 0.
-                int best = 0, side = 16;
+                int best = 0, side = TeamConfig.NoWinner;
                 bool tie = false;
                 foreach (var kv in tally)
                 {
@@ -351,14 +351,14 @@ namespace LorviNex.Teams
                 }
                 how = tie || best == 0 ? "Gleichstand bei den Platzpunkten"
                     : $"meiste Platzpunkte ({best})";
-                return tie || best == 0 ? 16 : side;
+                return tie || best == 0 ? TeamConfig.NoWinner : side;
             }
             var first = Ranking().FirstOrDefault();
             if (first.Key == null || first.Value.FinishMs < 0)
-            { how = "niemand im Ziel"; return 16; }
+            { how = "niemand im Ziel"; return TeamConfig.NoWinner; }
             how = "Erster im Ziel";
             int s = TeamRules.TeamOf(first.Key);
-            return s < 0 ? 16 : s;
+            return s < 0 ? TeamConfig.NoWinner : s;
         }
 
         /// <summary>
@@ -387,16 +387,16 @@ namespace LorviNex.Teams
                 int t = WinnerSide(cfg, out how);
                 // A team tie or empty tally falls through to the individual leader instead of
                 // showing no leader.
-                if (t != 16) return t;
+                if (t != TeamConfig.NoWinner) return t;
             }
             var first = Ranking().FirstOrDefault();
             // A runner with no checkpoint and no finish counts as no progress.
             if (first.Key == null || first.Value.Out || (first.Value.Cp == 0 && first.Value.FinishMs < 0))
-            { how = "kein Fortschritt"; return 16; }
+            { how = "kein Fortschritt"; return TeamConfig.NoWinner; }
             how = first.Value.FinishMs >= 0 ? "Erster im Ziel"
                 : $"weitester Fortschritt (Checkpoint {first.Value.Cp})";
             int s = TeamRules.TeamOf(first.Key);
-            return s < 0 ? 16 : s;
+            return s < 0 ? TeamConfig.NoWinner : s;
         }
 
         internal static bool DecidesWinners

@@ -155,7 +155,7 @@ namespace LorviNex.Teams
                 // Without team rules the HUD shows only for a running timer, winner 16, or a
                 // survival reason with a winner. _timeOnly hides the list and selects the survival
                 // headlines in DrawBanner.
-                _timeOnly = _show = _timeLeft >= 0f || _winner == 16
+                _timeOnly = _show = _timeLeft >= 0f || _winner == TeamConfig.NoWinner
                     || (survivalBanner && _winner >= 0);
                 _teamsMode = _ffa = false;
                 _grace = _kothOn = false;
@@ -352,7 +352,7 @@ namespace LorviNex.Teams
             string name = TeamUi.TeamName(_winner);
             string headline;
             Color c;
-            if (_winner == 16)
+            if (_winner == TeamConfig.NoWinner)
             {
                 headline = _why == "scenario" || _why == "objective"
                     ? Loc.Tr("Mission gescheitert!", "Mission failed!")
@@ -400,7 +400,7 @@ namespace LorviNex.Teams
             if (_teamsMode || _ffa)
             {
                 // The personal line is skipped without an own team (-1) and for winner 16.
-                if (_myTeam >= 0 && _winner != 16)
+                if (_myTeam >= 0 && _winner != TeamConfig.NoWinner)
                 {
                     bool mine = _myTeam == _winner;
                     string sub = mine ? (_ffa ? Loc.Tr("Du hast gewonnen!", "You won!") : Loc.Tr("Dein Team hat gewonnen!", "Your team won!"))

@@ -199,12 +199,12 @@ namespace LorviNex.Teams
                 winner = MatchObjective.TimeOutWinner(out why);
             else if (cfg.Game?.Mode == "rescue")
             {
-                winner = 16;
+                winner = TeamConfig.NoWinner;
                 why = $"Zeit abgelaufen – {MatchObjects.Rescued}/{MatchObjects.RescueTotal} gerettet";
             }
             else if (cfg.Engine == "race")
             {
-                if (cfg.TimeWin == "draw") { winner = 16; why = "Unentschieden"; }
+                if (cfg.TimeWin == "draw") { winner = TeamConfig.NoWinner; why = "Unentschieden"; }
                 else winner = MatchRace.ProgressLeader(cfg, out why);
             }
             else if (cfg.Engine == "scenario" || cfg.Engine == "waves")
@@ -220,7 +220,7 @@ namespace LorviNex.Teams
                 bool halten = cfg.TimeWin == "alive" && people;
                 // In team play, holding out counts as 16 (nobody), and solo play gives 0; without
                 // survivors it is always 16.
-                winner = halten ? (cfg.IsTeamPlay ? 16 : 0) : 16;
+                winner = halten ? (cfg.IsTeamPlay ? TeamConfig.NoWinner : 0) : TeamConfig.NoWinner;
                 why = halten ? "durchgehalten" : "Zeit abgelaufen, alle verloren";
             }
             else if (cfg.Mode == "coop")
@@ -235,7 +235,7 @@ namespace LorviNex.Teams
                 }
                 // Co-op can only be won by team 0 and only when TimeWin is "alive"; in every other
                 // case the result is 16.
-                winner = cfg.TimeWin == "alive" && mensch ? 0 : 16;
+                winner = cfg.TimeWin == "alive" && mensch ? 0 : TeamConfig.NoWinner;
                 why = cfg.TimeWin == "alive" && mensch ? "Koop überlebt"
                     : cfg.TimeWin == "alive" ? "Koop: niemand lebt" : "Koop: Zeit abgelaufen, alle verloren";
             }
@@ -253,12 +253,12 @@ namespace LorviNex.Teams
                     if (t >= 0 && IsAlive(c)) counts[t] = counts.TryGetValue(t, out int n) ? n + 1 : 1;
                 }
                 winner = UniqueBest(counts, out int most);
-                why = winner == 16 ? (most > 0 ? $"Gleichstand bei {most} Lebenden" : "niemand lebt") : $"meiste Lebende ({most})";
+                why = winner == TeamConfig.NoWinner ? (most > 0 ? $"Gleichstand bei {most} Lebenden" : "niemand lebt") : $"meiste Lebende ({most})";
             }
             else if (cfg.TimeWin == "score")
             {
                 winner = MatchModes.ScoreLeader(out int best, out bool unique);
-                why = winner == 16 ? (unique ? $"Gleichstand bei {best} Punkten" : "niemand hat gepunktet") : $"meiste Punkte ({best})";
+                why = winner == TeamConfig.NoWinner ? (unique ? $"Gleichstand bei {best} Punkten" : "niemand hat gepunktet") : $"meiste Punkte ({best})";
             }
             else if (cfg.TimeWin == "koth")
             {
@@ -269,12 +269,12 @@ namespace LorviNex.Teams
                 // 12.3 s. Teams with zero hold time are left out, so they never tie with a leader.
                 for (int t = 0; t < k.Length; t++) if (k[t] > 0f) hold[t] = Mathf.FloorToInt(k[t] * EliminationGrace);
                 winner = UniqueBest(hold, out int best);
-                why = winner == 16 ? (best > 0 ? "Gleichstand bei der Haltezeit" : "niemand hat gehalten")
+                why = winner == TeamConfig.NoWinner ? (best > 0 ? "Gleichstand bei der Haltezeit" : "niemand hat gehalten")
                                    : $"meiste Haltezeit ({best / EliminationGrace:0.#} s)";
             }
             else
             {
-                winner = 16;
+                winner = TeamConfig.NoWinner;
                 why = "Unentschieden";
             }
 
@@ -287,7 +287,7 @@ namespace LorviNex.Teams
         private static int UniqueBest(System.Collections.Generic.Dictionary<int, int> values, out int best)
         {
             best = 0;
-            int winner = 16;
+            int winner = TeamConfig.NoWinner;
             bool tie = false;
             foreach (var kv in values)
             {
@@ -298,7 +298,7 @@ namespace LorviNex.Teams
             }
             // A tie at the top or a best of zero yields 16 (nobody). Example: {0:3, 1:3} gives 16
             // with best 3; {0:3, 1:2} gives team 0; an empty dictionary gives 16 with best 0.
-            return tie || best <= 0 ? 16 : winner;
+            return tie || best <= 0 ? TeamConfig.NoWinner : winner;
         }
 
         /// <summary>
@@ -351,9 +351,9 @@ namespace LorviNex.Teams
                     return false;
                 }
                 // Valid teams run from 0 to 16, with 16 meaning nobody wins.
-                if (team < 0 || team > 16)
+                if (team < 0 || team > TeamConfig.NoWinner)
                 {
-                    TeamLog.Warn($"Sieg verworfen: Team {team} gibt es nicht ({16} = niemand).");
+                    TeamLog.Warn($"Sieg verworfen: Team {team} gibt es nicht ({TeamConfig.NoWinner} = niemand).");
                     return false;
                 }
                 RoomSnapshot room = SessionState.Room;

@@ -213,7 +213,7 @@ namespace LorviNex.Teams
         {
             if (team < 0) return Loc.Tr("ohne Team", "no team");
             // 16 is the "nobody" result (tie) of Winner.
-            if (team == 16) return Loc.Tr("Niemand", "Nobody");
+            if (team == TeamConfig.NoWinner) return Loc.Tr("Niemand", "Nobody");
             TeamConfig c = Current.Config;
             if (c.Mode == "coop") return Loc.Tr("Alle", "Everyone");
             if (c.Mode == "ffa")
@@ -231,7 +231,7 @@ namespace LorviNex.Teams
 
         internal static string LogName(int team)
         {
-            if (team == 16) return "niemand (Unentschieden)";
+            if (team == TeamConfig.NoWinner) return "niemand (Unentschieden)";
             return LogName(team, Current.Config);
         }
 
