@@ -477,7 +477,7 @@ namespace LorviNex.Teams
                 Snapshot cur = Current;
                 TeamConfig c = cur.Config;
                 // FFA always has 16 slots; team modes have Count.
-                int slots = c.Mode == "ffa" ? 16 : c.Count;
+                int slots = c.Mode == "ffa" ? TeamConfig.MaxSlots : c.Count;
                 if (team < -1 || team >= slots)
                 {
                     TeamLog.Warn("Zuteilung " + PlayerLabel(userId) + ": Team " + team + " gibt es nicht (0–" + (slots - 1) + ", −1 = entfernen).");
@@ -1205,7 +1205,7 @@ namespace LorviNex.Teams
             {
                 string key = TeamRules.KeyOf(arr[i]);
                 if (key == null) continue;
-                if (ffa && i >= 16) continue; // teamless
+                if (ffa && i >= TeamConfig.MaxSlots) continue; // teamless
                 // In team mode, shuffled positions go round robin: with 3 teams, positions 0 to 5
                 // get 0,1,2,0,1,2. In FFA the position is the slot.
                 table[key] = ffa ? i : i % cfg.Count;
@@ -1227,13 +1227,13 @@ namespace LorviNex.Teams
                 int t;
                 // A slot outside 0..15, or one already claimed by an earlier player in actor
                 // order, goes to fix. With duplicates, the lower ActorNumber keeps the slot.
-                if (!table.TryGetValue(key, out t) || t < 0 || t >= 16 || !taken.Add(t)) fix.Add(p);
+                if (!table.TryGetValue(key, out t) || t < 0 || t >= TeamConfig.MaxSlots || !taken.Add(t)) fix.Add(p);
             }
             if (fix.Count == 0) return "alle haben einen eigenen Platz";
             // Slots still held by players who are no longer active.
             HashSet<int> freed = new HashSet<int>();
             foreach (KeyValuePair<string, int> kv in table)
-                if (!active.Contains(kv.Key) && kv.Value >= 0 && kv.Value < 16) freed.Add(kv.Value);
+                if (!active.Contains(kv.Key) && kv.Value >= 0 && kv.Value < TeamConfig.MaxSlots) freed.Add(kv.Value);
             List<string> log = new List<string>();
             foreach (Player p in fix)
             {
@@ -1241,9 +1241,9 @@ namespace LorviNex.Teams
                 int slot = -1;
                 // Untouched slots are preferred, so a departed player's slot survives for their
                 // return as long as free ones remain.
-                for (int i = 0; i < 16 && slot < 0; i++) if (!taken.Contains(i) && !freed.Contains(i)) slot = i;
-                for (int i = 0; i < 16 && slot < 0; i++) if (!taken.Contains(i)) slot = i; // no untouched one: reuse a departed player's slot
-                if (slot < 0) { table.Remove(key); log.Add(Nick(p) + " → kein Platz frei (mehr als " + 16 + " Spieler)"); }
+                for (int i = 0; i < TeamConfig.MaxSlots && slot < 0; i++) if (!taken.Contains(i) && !freed.Contains(i)) slot = i;
+                for (int i = 0; i < TeamConfig.MaxSlots && slot < 0; i++) if (!taken.Contains(i)) slot = i; // no untouched one: reuse a departed player's slot
+                if (slot < 0) { table.Remove(key); log.Add(Nick(p) + " → kein Platz frei (mehr als " + TeamConfig.MaxSlots + " Spieler)"); }
                 else
                 {
                     // Reusing a departed player's slot removes every inactive holder of it, so one
@@ -1330,7 +1330,7 @@ namespace LorviNex.Teams
         /// <summary>Per-team listing of the active players plus "ohne Team: …" (for log lines).</summary>
         private static string Describe(Dictionary<string, int> table, List<Player> players, TeamConfig cfg)
         {
-            int count = cfg.Mode == "ffa" ? 16 : cfg.Count;
+            int count = cfg.Mode == "ffa" ? TeamConfig.MaxSlots : cfg.Count;
             SortedDictionary<int, List<string>> groups = new SortedDictionary<int, List<string>>();
             List<string> none = new List<string>();
             foreach (Player p in players)
