@@ -437,7 +437,7 @@ namespace LorviNex.Teams
                 // Head may throw for a character; that character is skipped.
                 try { head = c.Head; } catch { continue; }
                 float dist = Vector3.Distance(origin, head);        // nah pfuschen Marker & Banner nur rein
-                if (dist < 8f) continue;
+                if (dist < MarkerMinDistance) continue;
                 Vector3 sp = unity.WorldToScreenPoint(head + Vector3.up * 0.45f);
                 // z ≤ 0 means the point lies behind the camera, where the x/y values would be
                 // mirrored onto the screen.
@@ -447,7 +447,7 @@ namespace LorviNex.Teams
                 float y = Screen.height - sp.y;
                 // Opacity runs from 0.95 at 8 m to 0.4 at 250 m and beyond, since InverseLerp
                 // clamps. At 129 m it is 0.675.
-                float f = Mathf.Lerp(0.95f, 0.4f, Mathf.InverseLerp(8f, MarkerFadeDistance, dist));
+                float f = Mathf.Lerp(0.95f, 0.4f, Mathf.InverseLerp(MarkerMinDistance, MarkerFadeDistance, dist));
                 float r = 6f * s;
                 // The shadow disc is 2 px larger on every side and half as opaque as the marker.
                 TeamUi.Fill(new Rect(x - r - 2f, y - r - 2f, 2f * r + 4f, 2f * r + 4f), new Color(0f, 0f, 0f, 0.5f * f), r + 2f);
