@@ -196,10 +196,10 @@ namespace LorviNex.Teams
                 string self = f.Killer == null ? Loc.Tr("  (selbst)", "  (self)") : "";
                 // Layout runs right to left: the victim text sits against the right edge and the
                 // killer text ends where the victim text begins.
-                var ks = st.CalcSize(new GUIContent(vname + self)); var as2 = st.CalcSize(new GUIContent(kname + arrow));
+                var victimSize = st.CalcSize(new GUIContent(vname + self)); var killerSize = st.CalcSize(new GUIContent(kname + arrow));
                 float right = x + w - 10f;
-                TeamUi.Text(new Rect(right - ks.x, y, ks.x, 26), vname + self, st, Tint(SideColor(f.VictimSide), a));
-                if (f.Killer != null) TeamUi.Text(new Rect(right - ks.x - as2.x, y, as2.x, 26), kname + arrow, st, Tint(SideColor(f.KillerSide), a));
+                TeamUi.Text(new Rect(right - victimSize.x, y, victimSize.x, 26), vname + self, st, Tint(SideColor(f.VictimSide), a));
+                if (f.Killer != null) TeamUi.Text(new Rect(right - victimSize.x - killerSize.x, y, killerSize.x, 26), kname + arrow, st, Tint(SideColor(f.KillerSide), a));
                 y += 30;
             }
         }
@@ -601,7 +601,7 @@ namespace LorviNex.Teams
             // Kopfzeile: jeder sieht den für ihn gültigen Stand
             string line;
             if (_teams) line = $"{SideName(0)}  {s.Wins[0]}  :  {s.Wins[1]}  {SideName(1)}";
-            else { int my2 = my >= 0 && my < s.Wins.Length ? s.Wins[my] : 0; line = Loc.Tr($"Du {my2}  ·  Führung {s.Wins.Max()}", $"You {my2}  ·  Lead {s.Wins.Max()}"); }
+            else { int myWins = my >= 0 && my < s.Wins.Length ? s.Wins[my] : 0; line = Loc.Tr($"Du {myWins}  ·  Führung {s.Wins.Max()}", $"You {myWins}  ·  Lead {s.Wins.Max()}"); }
             line += "   ·   " + Loc.Tr($"Runde {s.Round}", $"Round {s.Round}") + $"   ·   {Loc.Tr("Erster mit", "First to")} {r.ToWin}";
             TeamUi.Plate(new Rect(0, 124, sw, 24), line, TeamUi.Style(17, TextAnchor.MiddleCenter, false, true), new Color(1, 1, 1, 0.95f));
 
@@ -620,12 +620,12 @@ namespace LorviNex.Teams
             {
                 var bomb = MatchTactic.TheBomb;
                 bool attacker = my == MatchRounds.AttackTeam;
-                int me32 = PhotonNetwork.LocalPlayer.ActorNumber;
+                int myActor = PhotonNetwork.LocalPlayer.ActorNumber;
                 if (bomb.State == BombPlanted)
                 { bannerLine = Loc.Tr($"BOMBE GELEGT – {Letter(bomb.Site)} – {Mathf.CeilToInt(MatchTactic.FuseLeft)} s", $"BOMB PLANTED – {Letter(bomb.Site)} – {Mathf.CeilToInt(MatchTactic.FuseLeft)} s"); bannerCol = LorviNex.Editor.EditorUi.Pal.Red; }
                 else if (attacker)
                 {
-                    if (bomb.State == BombCarried && bomb.Carrier == me32) { bannerLine = Loc.Tr("Du trägst die Bombe – leg sie in einer Bombenzone", "You carry the bomb – plant it at a bomb site"); bannerCol = LorviNex.Editor.EditorUi.Pal.Accent; }
+                    if (bomb.State == BombCarried && bomb.Carrier == myActor) { bannerLine = Loc.Tr("Du trägst die Bombe – leg sie in einer Bombenzone", "You carry the bomb – plant it at a bomb site"); bannerCol = LorviNex.Editor.EditorUi.Pal.Accent; }
                     else if (bomb.State == BombCarried) bannerLine = Loc.Tr("Bombe: " + (MatchObjects.CharOfActor(bomb.Carrier)?.photonView?.Owner?.NickName ?? "?"), "Bomb: " + (MatchObjects.CharOfActor(bomb.Carrier)?.photonView?.Owner?.NickName ?? "?"));
                     else if (bomb.State == BombLoose) { bannerLine = Loc.Tr("Die Bombe liegt am Boden – aufheben!", "The bomb is on the ground – pick it up!"); bannerCol = LorviNex.Editor.EditorUi.Pal.Accent; }
                 }
@@ -877,8 +877,8 @@ namespace LorviNex.Teams
                     if (bomb != null)
                     {
                         var c = MatchObjects.CharOfActor(bomb.Carrier);
-                        string who2 = bomb.Carrier == me ? Loc.Tr("DU", "YOU") : (c?.photonView?.Owner?.NickName ?? "?");
-                        lines.Add(Loc.Tr("Bombe: " + who2, "Bomb: " + who2));
+                        string carrierName = bomb.Carrier == me ? Loc.Tr("DU", "YOU") : (c?.photonView?.Owner?.NickName ?? "?");
+                        lines.Add(Loc.Tr("Bombe: " + carrierName, "Bomb: " + carrierName));
                     }
                     else lines.Add(Loc.Tr("Nächste Bombe kommt …", "Next bomb incoming …"));
                     break;

@@ -486,15 +486,15 @@ internal static class MatchObjects
         if (run != SessionState.Room.Run) return;
         ForgeHud.Show("BUMM!", "BOOM!", new Color(1f, 0.45f, 0.2f), 2.0f);
         // Die Kartoffel muss bei ALLEN hochgehen — sonst sieht nur der Träger die Explosion.
-        var who0 = CharOfActor(who);
-        if (who0 != null) MatchTactic.DynamiteFx(who0.Center);
+        var carrier = CharOfActor(who);
+        if (carrier != null) MatchTactic.DynamiteFx(carrier.Center);
         if (who == PhotonNetwork.LocalPlayer.ActorNumber) MatchCombat.Eliminate("Heiße Kartoffel");
         else
         {
             // Wer im Wirkradius daneben stand, scheidet ebenfalls aus.
             float rad = TeamState.Config.Game?.ObjectR.PotatoRadius ?? 0f;
             var me = Character.localCharacter;
-            var src = who0;
+            var src = carrier;
             if (rad > 0 && src != null && me != null && me.data != null && !me.data.dead)
                 if ((me.Center - src.Center).magnitude <= rad)
                     MatchCombat.Eliminate("Heiße Kartoffel (daneben gestanden)");

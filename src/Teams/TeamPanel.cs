@@ -277,12 +277,12 @@ namespace LorviNex.Teams
             float w = cols * ColW + (cols - 1) * Gap + 2f * Pad;
             // Title block, one 24-unit line per note, the taller column, and 40 at the bottom for
             // the footer line.
-            float h2 = Pad * 2f + 28f + notes.Count * Pad + extra + 40f;
+            float height = Pad * 2f + 28f + notes.Count * Pad + extra + 40f;
             // Centred horizontally. The top sits at 12 % of the height but moves up to keep 20
             // below the box, and never goes above 20. At 1080 high with a 600-tall box that is
             // min(129.6, 460), rounded to 130.
             Rect box = new Rect(Mathf.Round((sw - w) * 0.5f),
-                Mathf.Round(Mathf.Max(20f, Mathf.Min(sh * 0.12f, sh - h2 - 20f))), w, h2);
+                Mathf.Round(Mathf.Max(20f, Mathf.Min(sh * 0.12f, sh - height - 20f))), w, height);
             // Schatten, dann die Fläche in der Editor-Farbe.
             TeamUi.Fill(new Rect(box.x - 1f, box.y - 1f, box.width + 2f, box.height + 2f),
                 new Color(0f, 0f, 0f, 0.35f), 15f);
@@ -316,9 +316,9 @@ namespace LorviNex.Teams
 
             for (int i = 0; i < groups.Count; i++)
             {
-                var place1 = place[i];
-                int col = place1.Key;
-                float top = place1.Value;
+                var spot = place[i];
+                int col = spot.Key;
+                float top = spot.Value;
                 // Each column shifts right by its width plus the gap. The top offset comes from
                 // the placement loop.
                 DrawGroup(x + col * (ColW + Gap), y + top, ColW,

@@ -379,11 +379,11 @@ namespace LorviNex.Teams
             // The manifest's write time is part of the key, so saving map.json re-reads it. A
             // missing file gives stamp 0 and a load error.
             long stamp = File.Exists(manifest) ? File.GetLastWriteTimeUtc(manifest).Ticks : 0L;
-            string key2 = "airport:" + id + ":" + stamp.ToString(CultureInfo.InvariantCulture);
-            if (old != null && old.Key == key2) return old;
+            string airportKey = "airport:" + id + ":" + stamp.ToString(CultureInfo.InvariantCulture);
+            if (old != null && old.Key == airportKey) return old;
             if (!MapLoader.TryLoad(dir, out PeakMap map, out List<string> errs) || map == null)
-                return new MapRuleSource { MapId = id, Where = "error", Key = key2, Problem = (errs != null && errs.Count > 0) ? errs[0] : "map.json nicht lesbar" };
-            return FromSpec(map, "airport", key2);
+                return new MapRuleSource { MapId = id, Where = "error", Key = airportKey, Problem = (errs != null && errs.Count > 0) ? errs[0] : "map.json nicht lesbar" };
+            return FromSpec(map, "airport", airportKey);
         }
 
         private static MapRuleSource FromSpec(PeakMap map, string where, string key)
