@@ -168,8 +168,8 @@ namespace LorviNex.Expedition
                     {
                         var l = Online.MapPublisher.ReadLink(d);
                         if (l == null) continue;
-                        string sid2 = !string.IsNullOrWhiteSpace(l.OnlineId) ? l.OnlineId : l.Id;
-                        if (!string.Equals(sid2, st.Id, StringComparison.OrdinalIgnoreCase)) continue;
+                        string linkId = !string.IsNullOrWhiteSpace(l.OnlineId) ? l.OnlineId : l.Id;
+                        if (!string.Equals(linkId, st.Id, StringComparison.OrdinalIgnoreCase)) continue;
                         string lp = Online.MapStore.NormPkg(l.Installed) ?? Online.MapStore.NormPkg(l.Pkg);
                         if (!string.IsNullOrEmpty(st.Pkg)
                             && string.Equals(lp, st.Pkg, StringComparison.OrdinalIgnoreCase))
@@ -191,9 +191,9 @@ namespace LorviNex.Expedition
                                 || !File.Exists(Path.Combine(d, "map.json"))) continue;
                             var l = Online.MapPublisher.ReadLink(d);
                             if (l == null) continue;
-                            string sid2 = !string.IsNullOrWhiteSpace(l.OnlineId)
+                            string linkId = !string.IsNullOrWhiteSpace(l.OnlineId)
                                 ? l.OnlineId.Trim() : l.Id;
-                            if (!string.Equals(sid2, st.Id, StringComparison.OrdinalIgnoreCase)) continue;
+                            if (!string.Equals(linkId, st.Id, StringComparison.OrdinalIgnoreCase)) continue;
                             if (!string.Equals(
                                     Online.MapStore.NormPkg(l.Pkg), st.Pkg,
                                     StringComparison.OrdinalIgnoreCase)) continue;

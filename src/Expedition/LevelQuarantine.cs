@@ -907,7 +907,7 @@ namespace LorviNex.Expedition
             // sceneUnloaded of the departing scene stay suppressed.
             _handle = -1; _name = null; _qHandle = 0;   // die Karten-Szene ist fort
             DebugFrames.Enter("q.assetsEntladen");
-            var op2 = Resources.UnloadUnusedAssets(); while (!op2.isDone) yield return null;
+            var assetsOp = Resources.UnloadUnusedAssets(); while (!assetsOp.isDone) yield return null;
             DebugFrames.Exit("q.assetsEntladen");
             Result["unloadMs"] = sw.ElapsedMilliseconds;
             Result["memAfterUnloadMB"] = Profiler.GetTotalAllocatedMemoryLong() / 1048576;

@@ -673,8 +673,8 @@ internal sealed class VanillaStages : MonoBehaviour
         _shown = want;
         var yieldAt = Until();
         var raWs = DebugFrames.Begin();
-        _taken.TryGetValue(OwnerOf(want), out var want2);
-        if (want2 != null && want2.Root == null) want2 = null;
+        _taken.TryGetValue(OwnerOf(want), out var wanted);
+        if (wanted != null && wanted.Root == null) wanted = null;
         Taken early = null;
         // A stage announced ahead of the current one is switched on early, but only after the
         // current island is fully shown. Once the run reaches it, _early is cleared.
@@ -683,28 +683,28 @@ internal sealed class VanillaStages : MonoBehaviour
             _taken.TryGetValue(OwnerOf(_early), out early);
             // The early stage is dropped when it shares an island with the current stage, so the
             // same island is not stepped twice in one frame.
-            if (early != null && (early.Root == null || early == want2)) early = null;
+            if (early != null && (early.Root == null || early == wanted)) early = null;
         }
         else _early = -1;
 
-        foreach (var arrived in new[] { want2, early })
+        foreach (var arrived in new[] { wanted, early })
             if (arrived != null)
                 foreach (var (p, st) in arrived.StageOnly)
                     if (p != null && p.enabled != (st == want)) p.enabled = st == want;
         var busy = false;
-        if (want2 != null)
+        if (wanted != null)
         {
-            if (!ShowSteps(want2, yieldAt)) busy = true;
-            else if (!FillSteps(want2, yieldAt)) busy = true;
+            if (!ShowSteps(wanted, yieldAt)) busy = true;
+            else if (!FillSteps(wanted, yieldAt)) busy = true;
         }
-        if (early != null && (want2 == null || want2.Shown))
+        if (early != null && (wanted == null || wanted.Shown))
             if (!ShowSteps(early, yieldAt)) busy = true;
         // Other islands are hidden only once the current one stands, so the player never sees a
         // frame with no terrain. Hiding stops at the first unfinished island and continues next
         // frame.
-        if (want2 == null || want2.Shown)
+        if (wanted == null || wanted.Shown)
             foreach (var (_, t) in _taken)
-                if (t != want2 && t != early && t.Root != null && t.Root.activeSelf
+                if (t != wanted && t != early && t.Root != null && t.Root.activeSelf
                     && !HideSteps(t, yieldAt)) { busy = true; break; }
         // As long as any step is unfinished Switch runs every frame, even when the stage has not
         // changed.

@@ -128,9 +128,9 @@ internal sealed class NpcHud : MonoBehaviour
             return;
         // Fades in over 0.25 s and out between 2.2 s and 2.8 s, using the same color as the phase
         // line.
-        float alpha2 = fp < 0.25f ? fp / 0.25f : fp > 2.2f ? 1f - (fp - 2.2f) / 0.6f : 1f;
+        float bannerAlpha = fp < 0.25f ? fp / 0.25f : fp > 2.2f ? 1f - (fp - 2.2f) / 0.6f : 1f;
         var bStyle = TeamUi.Style(Mathf.RoundToInt(72f * s), TextAnchor.MiddleCenter, bold: true, wrap: false);
-        TeamUi.Shadowed(new Rect(0, Screen.height * 0.28f, Screen.width, 110f * s), banner, bStyle, new Color(color.r, color.g, color.b, alpha2), 4f);
+        TeamUi.Shadowed(new Rect(0, Screen.height * 0.28f, Screen.width, 110f * s), banner, bStyle, new Color(color.r, color.g, color.b, bannerAlpha), 4f);
     }
 
     // Trefferleisten über den Köpfen verletzter oder kürzlich getroffener NPCs; hinter Gelände verdeckt.

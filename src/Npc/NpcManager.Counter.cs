@@ -240,10 +240,10 @@ namespace LorviNex.Npc
                 case "loot":           // Stelle: InteractPos, sonst vor dem Spieler
                 {
                     var from = InteractPos ?? (who != null ? who.Center + who.transform.forward : Vector3.zero);
-                    string arg2 = arg + "@" + string.Join(",", new[] { from.x, from.y, from.z }
+                    string lootArg = arg + "@" + string.Join(",", new[] { from.x, from.y, from.z }
                         .Select(v => v.ToString("0.###", CultureInfo.InvariantCulture)));
-                    if (IsHost) HostAction("loot", arg2, who, npc);
-                    else Send(EvAction, new object[] { "loot", arg2, npc != null ? npc.Id : 0 },
+                    if (IsHost) HostAction("loot", lootArg, who, npc);
+                    else Send(EvAction, new object[] { "loot", lootArg, npc != null ? npc.Id : 0 },
                          ReceiverGroup.MasterClient, true);
                     break;
                 }

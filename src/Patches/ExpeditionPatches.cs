@@ -289,10 +289,10 @@ namespace LorviNex.Patches
                     || (zone.transform.position - center).sqrMagnitude > 1f)
                 {
                     zone.transform.position = center;
-                    var target5 = Array.IndexOf(__instance.cutoutZones, zone);
-                    __instance.setFogCutoutZone(target5);
+                    var zoneIndex = Array.IndexOf(__instance.cutoutZones, zone);
+                    __instance.setFogCutoutZone(zoneIndex);
                     // Index points past the active zone, capped at the array length.
-                    __instance.index = Mathf.Min(target5 + 1, __instance.cutoutZones.Length);
+                    __instance.index = Mathf.Min(zoneIndex + 1, __instance.cutoutZones.Length);
                     if (zi != _lastZone || station != _lastStation)
                         Plugin.Trace($"[Forge] Nebel-Aussparung: Etappe {station + 1}, Zone '{zone.name}' bei {TerrainBuilder.Fmt(center)}.");
                     _lastZone = zi;
@@ -339,9 +339,9 @@ namespace LorviNex.Patches
                 || (zone.transform.position - target).sqrMagnitude > 1f)
                 {
                     zone.transform.position = target;
-                    var target1 = Array.IndexOf(__instance.cutoutZones, zone);
-                    __instance.setFogCutoutZone(target1);
-                    __instance.index = Mathf.Min(target1 + 1, __instance.cutoutZones.Length);
+                    var zoneIndex = Array.IndexOf(__instance.cutoutZones, zone);
+                    __instance.setFogCutoutZone(zoneIndex);
+                    __instance.index = Mathf.Min(zoneIndex + 1, __instance.cutoutZones.Length);
                     if (zi != _lastZone || station != _lastStation)
                         Plugin.Trace($"[Forge] Nebel-Aussparung: Segment {seg + 1}, Station {SegmentPlacer.Name(station)}, " +
                                   $"Zone '{zone.name}' bei {TerrainBuilder.Fmt(target)}.");
