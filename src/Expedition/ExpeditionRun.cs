@@ -512,11 +512,11 @@ namespace LorviNex.Expedition
             string Safe(Func<string> f) { try { return f(); } catch (Exception e) { return "Fehler: " + e.GetType().Name; } }
             return new JObject
             {
-                ["currentCampfire"] = Safe(() => crc(MapHandler.CurrentCampfire)),
-                ["previousCampfire"] = Safe(() => crc(MapHandler.PreviousCampfire)),
-                ["currentStatue"] = Safe(() => crc(MapHandler.CurrentScoutStatue)),
-                ["previousStatue"] = Safe(() => crc(MapHandler.PreviousScoutStatue)),
-                ["baseCampSpawn"] = Safe(() => crc(MapHandler.CurrentBaseCampSpawnPoint)),
+                ["currentCampfire"] = Safe(() => PositionOf(MapHandler.CurrentCampfire)),
+                ["previousCampfire"] = Safe(() => PositionOf(MapHandler.PreviousCampfire)),
+                ["currentStatue"] = Safe(() => PositionOf(MapHandler.CurrentScoutStatue)),
+                ["previousStatue"] = Safe(() => PositionOf(MapHandler.PreviousScoutStatue)),
+                ["baseCampSpawn"] = Safe(() => PositionOf(MapHandler.CurrentBaseCampSpawnPoint)),
                 ["baseCampHasRevived"] = Safe(() => MapHandler.BaseCampHasRevived.ToString()),
             };
         }
@@ -544,6 +544,6 @@ namespace LorviNex.Expedition
                 })),
             };
         }
-        internal static string crc(Component c) => c != null ? TerrainBuilder.Fmt(c.transform.position) : null;
+        internal static string PositionOf(Component c) => c != null ? TerrainBuilder.Fmt(c.transform.position) : null;
     }
 }

@@ -103,11 +103,11 @@ namespace LorviNex.Expedition
             // between the two reads.
             float dt = Mathf.Max(0.01f, Time.time - t0);
             result["pos"] = $"{c.Center.x:0.0}, {c.Center.y:0.0}, {c.Center.z:0.0}";
-            result["characterMmPerS"] = Crl(c.Center - p0, dt);
+            result["characterMmPerS"] = MmPerSecond(c.Center - p0, dt);
             result["grounded"] = c.data.isGrounded;
             if (cube != null)
             {
-                result["cubeMmPerS"] = Crl(cube.position - kc0, dt);
+                result["cubeMmPerS"] = MmPerSecond(cube.position - kc0, dt);
                 result["cubeSleeping"] = cube.IsSleeping();
                 UnityEngine.Object.Destroy(cube.gameObject);
             }
@@ -120,7 +120,7 @@ namespace LorviNex.Expedition
         }
 
         /// <summary>Geschwindigkeit in mm/s, je Achse</summary>
-        static JArray Crl(Vector3 d, float dt) => new JArray(
+        static JArray MmPerSecond(Vector3 d, float dt) => new JArray(
             Math.Round(d.x / dt * 1000f, 1), Math.Round(d.y / dt * 1000f, 1), Math.Round(d.z / dt * 1000f, 1));
 
         /// <summary>Abstand von |v| zur nächstgrößeren darstellbaren float-Zahl.</summary>
