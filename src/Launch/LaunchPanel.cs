@@ -14,7 +14,7 @@ using LorviNex.Patches;
 using LorviNex.Teams;
 using Photon.Pun;
 using UnityEngine;
-using p = LorviNex.Editor.EditorUi.Pal;
+using Pal = LorviNex.Editor.EditorUi.Pal;
 
 namespace LorviNex.Launch
 {
@@ -743,17 +743,17 @@ namespace LorviNex.Launch
         {
             // Styles are built once; only the panel and its texture are checked.
             if (_panel != null && _panelTex != null) return;
-            // p: the editor palette (EditorUi.Pal, a static class), named by the alias at the top
+            // Pal: the editor palette (EditorUi.Pal, a static class), named by the alias at the top
             // HideAndDontSave keeps the 1×1 textures from being unloaded with scene changes.
             Texture2D Solid(Color c) { var t = new Texture2D(1, 1) { hideFlags = HideFlags.HideAndDontSave }; t.SetPixel(0, 0, c); t.Apply(); return t; }
-            Color faint = p.Text, active = p.AccentInk;
-            _panelTex = Solid(new Color(p.Bg.r, p.Bg.g, p.Bg.b, 0.97f));
-            Texture2D btn = Solid(p.Bg3), btnH = Solid(p.Hover), btnA = Solid(p.Accent), 
-                      row = Solid(p.Bg2), inset = Solid(p.Inset);
+            Color faint = Pal.Text, active = Pal.AccentInk;
+            _panelTex = Solid(new Color(Pal.Bg.r, Pal.Bg.g, Pal.Bg.b, 0.97f));
+            Texture2D btn = Solid(Pal.Bg3), btnH = Solid(Pal.Hover), btnA = Solid(Pal.Accent), 
+                      row = Solid(Pal.Bg2), inset = Solid(Pal.Inset);
             _panel = new GUIStyle(GUI.skin.box) { normal = { background = _panelTex }, padding = new RectOffset(14, 14, 12, 12) };
             _head = new GUIStyle(GUI.skin.label) { fontSize = 15, fontStyle = FontStyle.Bold, richText = true, normal = { textColor = faint } };
-            _small = new GUIStyle(GUI.skin.label) { fontSize = 12, richText = true, wordWrap = true, normal = { textColor = Color.Lerp(p.Muted, p.Text, 0.45f) } };
-            _button = new GUIStyle(GUI.skin.button) { fontSize = 13, richText = true, normal = { background = btn, textColor = faint }, hover = { background = btnH, textColor = p.AccentHover }, active = { background = btnA, textColor = active }, padding = new RectOffset(8, 8, 7, 7) };
+            _small = new GUIStyle(GUI.skin.label) { fontSize = 12, richText = true, wordWrap = true, normal = { textColor = Color.Lerp(Pal.Muted, Pal.Text, 0.45f) } };
+            _button = new GUIStyle(GUI.skin.button) { fontSize = 13, richText = true, normal = { background = btn, textColor = faint }, hover = { background = btnH, textColor = Pal.AccentHover }, active = { background = btnA, textColor = active }, padding = new RectOffset(8, 8, 7, 7) };
             _buttonActive = new GUIStyle(_button) { normal = { background = btnA, textColor = active }, hover = { background = btnA, textColor = active } };
             _buttonSmall = new GUIStyle(_button) { fontSize = 11, padding = new RectOffset(6, 6, 4, 4) };
             _buttonSmallActive = new GUIStyle(_buttonActive) { fontSize = 11, padding = new RectOffset(6, 6, 4, 4) };
