@@ -887,7 +887,7 @@ namespace LorviNex.Npc
             if (IsHost && Running) WavesResume();
         }
         public void OnPlayerLeftRoom(Photon.Realtime.Player otherPlayer) { }
-        public void OnRoomPropertiesUpdate(ExitGames.Client.Photon.Hashtable propertiesThatChanged) { }
-        public void OnPlayerPropertiesUpdate(Photon.Realtime.Player targetPlayer, ExitGames.Client.Photon.Hashtable changedProps) { }
+        public void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged) { }
+        public void OnPlayerPropertiesUpdate(Photon.Realtime.Player targetPlayer, Hashtable changedProps) { }
     }
 }

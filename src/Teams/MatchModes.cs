@@ -206,7 +206,7 @@ namespace LorviNex.Teams
         }
 
         // ---------- Kauf ----------
-        internal static int PriceOf(Format.InteractSpec spec)
+        internal static int PriceOf(InteractSpec spec)
             => spec == null || !spec.Price.HasValue || spec.Price.Value <= 0 || !Active ? 0 : spec.Price.Value;
 
         /// <summary>Anfrage stellen (lokal): "busy", "denied" oder "pending".</summary>
@@ -295,8 +295,8 @@ namespace LorviNex.Teams
         }
 
         // ---------- Boot ----------
-        [Net.PmfBoot(116)]
-        internal static void Boot(Net.BootContext ctx)
+        [PmfBoot(116)]
+        internal static void Boot(BootContext ctx)
         {
             var host = ctx?.Host;
             if (host == null) { host = new GameObject("LorviNex_Money"); UnityEngine.Object.DontDestroyOnLoad(host); }

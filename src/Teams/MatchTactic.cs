@@ -471,7 +471,7 @@ namespace LorviNex.Teams
                 hs[i * 5 + 2] = h.Pos.x; hs[i * 5 + 3] = h.Pos.y; hs[i * 5 + 4] = h.Pos.z;
             }
             object[] arr = { _m.Run, _m.Round, b.State, b.Carrier, b.Site, new[] { b.Pos.x, b.Pos.y, b.Pos.z }, b.FuseEnd, _m.Rescued, _m.Total, hs };
-            SessionState.SetRoom(new ExitGames.Client.Photon.Hashtable { { PmfKeys.Tactic, arr } });
+            SessionState.SetRoom(new Hashtable { { PmfKeys.Tactic, arr } });
         }
 
         private static void ReadRoom()

@@ -88,7 +88,7 @@ namespace LorviNex.Teams
         }
 
         /// <summary>Wer beitritt, bekommt sein Team, bevor der erste Takt läuft.</summary>
-        internal static void OnPlayerEntered(Photon.Realtime.Player p)
+        internal static void OnPlayerEntered(Player p)
         {
             try
             {
@@ -427,7 +427,7 @@ namespace LorviNex.Teams
             catch (System.Exception e) { WarnOnce("Siegmeldung lesen", e); }
         }
 
-        private static void OnPlayerLeft(Photon.Realtime.Player p)
+        private static void OnPlayerLeft(Player p)
         {
             _nextTick = 0f;
         }
@@ -436,7 +436,7 @@ namespace LorviNex.Teams
         /// Der Master ist gewechselt: wird dieser Client der neue, übernimmt er Zuteilung,
         /// Ausscheidung und Sieg und holt ein ausstehendes Rundenende nach.
         /// </summary>
-        private static void OnMasterSwitched(Photon.Realtime.Player newMaster)
+        private static void OnMasterSwitched(Player newMaster)
         {
             try
             {

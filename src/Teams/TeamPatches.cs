@@ -582,7 +582,7 @@ namespace LorviNex.Teams
 
                         // overridePhotonPlayer comes before the view owner, matching the player
                         // the customization stands for.
-                        Photon.Realtime.Player owner = cc.overridePhotonPlayer
+                        Player owner = cc.overridePhotonPlayer
                             ?? (character.photonView != null ? character.photonView.Owner : null);
                         if (owner == null)
                         {
@@ -1409,7 +1409,7 @@ namespace LorviNex.Teams
                     {
                         return holder;
                     }
-                    Photon.Realtime.Player sender = RpcContext.Sender;
+                    Player sender = RpcContext.Sender;
                     return sender == null ? null : PlayerHandler.GetPlayerCharacter(sender);
                 }
             }
@@ -1960,11 +1960,11 @@ namespace LorviNex.Teams
                 [HarmonyTargetMethod]
                 private static MethodBase TargetMethod()
                 {
-                    return Guards.Need(typeof(PhotonNetwork), "ExecuteRpc", typeof(Hashtable), typeof(Photon.Realtime.Player));
+                    return Guards.Need(typeof(PhotonNetwork), "ExecuteRpc", typeof(Hashtable), typeof(Player));
                 }
 
                 [HarmonyPrefix]
-                private static void Prefix(Photon.Realtime.Player sender, out bool __state)
+                private static void Prefix(Player sender, out bool __state)
                 {
                     // The sender is known for the whole RPC, including nested RPCs, through a
                     // push/pop stack.
