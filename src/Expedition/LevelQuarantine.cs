@@ -339,7 +339,7 @@ namespace LorviNex.Expedition
             Result["mapHandlerScene"] = Zorro.Core.Singleton<MapHandler>.Instance ? Zorro.Core.Singleton<MapHandler>.Instance.gameObject.scene.name : null;
             Result["listenersSkipped"] = true;
             Result["state"] = "loaded";
-            Plugin.Log.LogInfo("[Forge/S4] " + name + " in Quarantäne geladen: " + ((JToken)Result).ToString(Formatting.None));
+            Plugin.Log.LogInfo("[Forge/S4] " + name + " in Quarantäne geladen: " + Result.ToString(Formatting.None));
         }
 
         /// Holt ein Objekt der Quarantäne-Szene in die aktive Szene und weckt

@@ -372,12 +372,12 @@ namespace LorviNex.Export
             if (spawner.modifiers != null)
             {
                 record["modifiers"] = spawner.modifiers.Where(m => m != null)
-                    .Select(m => (object)FieldDumper.Convert(m, 1)).ToArray();
+                    .Select(m => FieldDumper.Convert(m, 1)).ToArray();
             }
             if (spawner.constraints != null)
             {
                 record["constraints"] = spawner.constraints.Where(c => c != null)
-                    .Select(c => (object)FieldDumper.Convert(c, 1)).ToArray();
+                    .Select(c => FieldDumper.Convert(c, 1)).ToArray();
             }
             return record;
         }
@@ -488,7 +488,7 @@ namespace LorviNex.Export
                 result["lightVolume"] = new Dictionary<string, object>
                 {
                     ["path"] = Path(lightVolume.transform),
-                    ["gridRes"] = new[] { (int)lightVolume.gridRes.x, (int)lightVolume.gridRes.y, (int)lightVolume.gridRes.z },
+                    ["gridRes"] = new[] { lightVolume.gridRes.x, lightVolume.gridRes.y, lightVolume.gridRes.z },
                     ["gridOffset"] = FieldDumper.Vec(lightVolume.gridOffset),
                     ["raySpacing"] = FieldDumper.Round(lightVolume.raySpacing),
                     ["hasCompressedData"] = lightVolume.lightMapData.HasCompressedData

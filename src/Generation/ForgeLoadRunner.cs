@@ -637,7 +637,7 @@ namespace LorviNex.Generation
                     }
 
                     // Die Kameras des Deckbilds zeichnen weiter.
-                    if (screenRoot != null && ((Component)cam).transform.IsChildOf(screenRoot))
+                    if (screenRoot != null && cam.transform.IsChildOf(screenRoot))
                     {
                         continue;
                     }

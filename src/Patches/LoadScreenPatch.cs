@@ -54,7 +54,7 @@ namespace LorviNex.Patches;
             // again.
             if (_errors >= 3) return;
             
-            if ((Object)__instance == null || !ForgeSession.Active) return;
+            if (__instance == null || !ForgeSession.Active) return;
 
             try
             {
@@ -63,7 +63,7 @@ namespace LorviNex.Patches;
                 // animation is left alone.
                 if (own < 0f) return;
 
-                if ((Object)_for != (Object)__instance)
+                if (_for != __instance)
                 {
                     _for = __instance;
                     // On a new animation instance, the bar continues from where the game left it
@@ -76,11 +76,11 @@ namespace LorviNex.Patches;
                 // 0.6 × 0.5 = 0.7.
                 var progress = Mathf.Clamp01(_from + (1f - _from) * Mathf.Clamp01(own));
 
-                if ((Object)__instance.barFill != (Object)null)
+                if (__instance.barFill != null)
                     __instance.barFill.fillAmount = Mathf.Lerp(
                         __instance.barFillMinMax.x, __instance.barFillMinMax.y, progress);
 
-                if ((Object)__instance.planeRotation != (Object)null)
+                if (__instance.planeRotation != null)
                     __instance.planeRotation.localEulerAngles = new Vector3(
                         0f, 0f, Mathf.Lerp(
                             __instance.planeRotationMinMax.x, __instance.planeRotationMinMax.y,
@@ -88,7 +88,7 @@ namespace LorviNex.Patches;
 
                 var label = __instance.loadingText;
                 var full = __instance.loadingString;
-                if ((Object)label != (Object)null && !string.IsNullOrEmpty(full))
+                if (label != null && !string.IsNullOrEmpty(full))
                 {
                     int shown = Mathf.Clamp(
                         Mathf.RoundToInt(__instance.defaultLoadingStringLength * progress),

@@ -115,7 +115,7 @@ namespace LorviNex.Teams
                     // Event layout is kind, run, direction x, y, z, power; OnEvent requires at
                     // least six entries, and OnHit reads only the x and z components and the power
                     // at index 5.
-                    var ev = new object[] { EvKickHit, SessionState.Room.Run, (float)dir.x, (float)dir.y, (float)dir.z, power };
+                    var ev = new object[] { EvKickHit, SessionState.Room.Run, dir.x, dir.y, dir.z, power };
                     // A hit on the local player's own figure is applied directly, because a raised
                     // event would not reach its own sender here.
                     if (who.IsLocal) OnHit(ev, c.photonView != null && c.photonView.Owner != null

@@ -217,7 +217,7 @@ namespace LorviNex.Teams
             _pending = target; _pendingAt = Time.unscaledTime;
             int run = SessionState.Room.Run;
             if (PhotonNetwork.IsMasterClient) MasterBuy(PhotonNetwork.LocalPlayer.ActorNumber, run, price);
-            else PhotonNetwork.RaiseEvent(EvPurchase, (object)new object[] { EvBuy, run, price }, new Photon.Realtime.RaiseEventOptions { Receivers = Photon.Realtime.ReceiverGroup.MasterClient }, ExitGames.Client.Photon.SendOptions.SendReliable);
+            else PhotonNetwork.RaiseEvent(EvPurchase, new object[] { EvBuy, run, price }, new Photon.Realtime.RaiseEventOptions { Receivers = Photon.Realtime.ReceiverGroup.MasterClient }, ExitGames.Client.Photon.SendOptions.SendReliable);
             return "pending";
         }
 
@@ -226,7 +226,7 @@ namespace LorviNex.Teams
             bool ok = Active && run == SessionState.Room.Run && price > 0 && Of(actor) >= price && TeamState.Winner < 0;
             if (ok) { Award(actor, -price, "Kauf"); Publish(true); }   // Abbuchen NUR bei Erfolg
             if (actor == PhotonNetwork.LocalPlayer.ActorNumber) OnBuyResult(ok, price);
-            else PhotonNetwork.RaiseEvent(EvPurchase, (object)new object[] { EvBuyResult, run, ok, price }, new Photon.Realtime.RaiseEventOptions { TargetActors = new[] { actor } }, ExitGames.Client.Photon.SendOptions.SendReliable);
+            else PhotonNetwork.RaiseEvent(EvPurchase, new object[] { EvBuyResult, run, ok, price }, new Photon.Realtime.RaiseEventOptions { TargetActors = new[] { actor } }, ExitGames.Client.Photon.SendOptions.SendReliable);
         }
 
         private static void OnBuyResult(bool ok, int price)
