@@ -25,7 +25,7 @@ namespace LorviNex.Expedition
         internal bool FieldWritten;
 
         /// <summary>Zeitbudget je Schritt: auf dem Ladebildschirm mehr, im Spiel wenig.</summary>
-        private static long BudgetMs => global::LoadingScreenHandler.loading ? 40L : 6L;
+        private static long BudgetMs => LoadingScreenHandler.loading ? 40L : 6L;
 
         /// <summary>Liest das Lichtvolumen aus der geladenen Szene in den Ausschnitt, Scheibe für
         /// Scheibe im Zeitbudget.</summary>
