@@ -40,7 +40,7 @@ namespace LorviNex.Teams
                 case "objective": return true;
                 // Objektmodi: Hotpotato regelt sich selbst, Rettung zählt Überlebende, sonst Punktelimit.
                 case "objects":
-                    if (cfg.Game.Mode == "hotpotato") return false;   // die Rolle tickt selbst (MatchHotPotato), kein Punktelimit noetig
+                    if (cfg.Game.Mode == "hotpotato") return false;   // die Rolle tickt selbst (MatchObjects), kein Punktelimit noetig
                     if (cfg.Game.Mode == "rescue") { MatchObjects.Evaluate(room, cfg); return true; }
                     EvaluateScoreLimit(cfg);
                     return true;
