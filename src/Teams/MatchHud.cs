@@ -406,7 +406,7 @@ namespace LorviNex.Teams
             string myKey = TeamRules.KeyOf(PhotonNetwork.LocalPlayer);
             // FindIndex returns -1 when the player is not in the ranking, so pos is 0 and the
             // place text is omitted.
-            int pos = ranking.FindIndex(r => r.Item1 == myKey) + 1;
+            int pos = ranking.FindIndex(r => r.Key == myKey) + 1;
             // myKey can be null, and a null key cannot be looked up in a dictionary, so an empty
             // string is used instead.
             MatchRace.Table.TryGetValue(myKey ?? "", out var me);

@@ -75,7 +75,7 @@ internal static class MatchObjective {
         Path.Clear();
         var pts = ZonesOf("escort")
             .Select(x => (order: Mathf.Max(1, Mathf.RoundToInt(x.fx.Amount)), p: Floor(x.zone)))
-            .GroupBy(x => x.order).OrderBy(g => g.Key).Select(g => g.First().Item2);
+            .GroupBy(x => x.order).OrderBy(g => g.Key).Select(g => g.First().p);
         Path.AddRange(pts);
     }
 
