@@ -613,19 +613,7 @@ internal sealed class ForgeFlow : MonoBehaviour
             AddPoint(at + Vector3.forward * 0.5f, atN, 0f, 0f);
         }
         Recount();
-        _bounds = new Bounds(Path[0], Vector3.one);
-        foreach (Vector3 point in Path)
-        {
-            _bounds.Encapsulate(point);
-        }
-        // The bounds are padded by the width plus 4 m sideways and 6 m vertically, so player
-        // checks catch someone standing beside the stream. Endpoints inside a gravity field get 6
-        // m more in every direction.
-        _bounds.Expand(new Vector3(_width + 4f, 6f, _width + 4f));
-        if (ForgeUp.InField(Path[0]) || ForgeUp.InField(Path[Path.Count - 1]))
-        {
-            _bounds.Expand(6f);
-        }
+        ComputeBounds();
         Plugin.Trace(string.Format("[Forge] {0}: {1:0} m, {2} Punkte, endet: {3}.", Lava ? "Lavastrom" : "Wasserlauf", Total, Path.Count, EndReason));
 
         void AddPoint(Vector3 q, Vector3 nq, float steep, float free)
@@ -731,6 +719,23 @@ internal sealed class ForgeFlow : MonoBehaviour
         }
     }
 
+    private void ComputeBounds()
+    {
+        _bounds = new Bounds(Path[0], Vector3.one);
+        foreach (Vector3 point in Path)
+        {
+            _bounds.Encapsulate(point);
+        }
+        // The bounds are padded by the width plus 4 m sideways and 6 m vertically, so player
+        // checks catch someone standing beside the stream. Endpoints inside a gravity field get 6
+        // m more in every direction.
+        _bounds.Expand(new Vector3(_width + 4f, 6f, _width + 4f));
+        if (ForgeUp.InField(Path[0]) || ForgeUp.InField(Path[Path.Count - 1]))
+        {
+            _bounds.Expand(6f);
+        }
+    }
+
     private void Recount()
     {
         _dist.Clear();
@@ -812,16 +817,7 @@ internal sealed class ForgeFlow : MonoBehaviour
         EndReason = rec.End ?? "";
         ComputeSteep();
         Recount();
-        _bounds = new Bounds(Path[0], Vector3.one);
-        foreach (Vector3 point in Path)
-        {
-            _bounds.Encapsulate(point);
-        }
-        _bounds.Expand(new Vector3(_width + 4f, 6f, _width + 4f));
-        if (ForgeUp.InField(Path[0]) || ForgeUp.InField(Path[Path.Count - 1]))
-        {
-            _bounds.Expand(6f);
-        }
+        ComputeBounds();
         return true;
     }
 

@@ -395,8 +395,7 @@ namespace LorviNex.Net
             // Breaking a literal closing noparse tag keeps text from ending the noparse wrapper in
             // Add and injecting rich-text markup. Trimming happens after the cap, so the result
             // can be shorter than max.
-            return System.Text.RegularExpressions.Regex.Replace(sb.ToString(), "</noparse>", "</ noparse>",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase).Trim();
+            return BreakNoparse(sb.ToString()).Trim();
         }
 
         private void Local(string text) => Add("<color=#B8C2D1><noparse>" + Clean(text, 300) + "</noparse></color>");
@@ -665,8 +664,11 @@ namespace LorviNex.Net
         }
 
         // Zeile zitieren, damit eine Klammer der Eingabe keine Auszeichnung wird.
-        private static string Quote(string s) => "<noparse>" + System.Text.RegularExpressions.Regex.Replace(s, "</noparse>", "</ noparse>",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase) + "</noparse>";
+        private static string Quote(string s) => "<noparse>" + BreakNoparse(s) + "</noparse>";
+
+        // A closing noparse tag in any letter case is broken, so text cannot end the wrapper.
+        private static string BreakNoparse(string s) => System.Text.RegularExpressions.Regex.Replace(s, "</noparse>", "</ noparse>",
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
         public ForgeChat() { }
         private sealed class Entry
