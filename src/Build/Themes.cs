@@ -268,14 +268,19 @@ namespace LorviNex.Build
             {
                 // A hall shell.
                 Vector3 localCenter = new Vector3(-totalW * 0.5f + gap + (hallW * 0.5f) + (i * (hallW + gap)), 0, 0);
-                // The hall corners are turned into world space before being passed to Room.
-                Vector3 lo = x.World(localCenter + new Vector3(-hallW * 0.5f, 0, -hallD * 0.5f));
-                Vector3 hi = x.World(localCenter + new Vector3(hallW * 0.5f, 0, hallD * 0.5f));
+                // Room builds axis-aligned shells, so the hall is laid out unturned around its world
+                // centre and each piece is then turned about that centre by the factory's yaw.
+                Vector3 hall = x.World(localCenter);
+                Vector3 lo = hall + new Vector3(-hallW * 0.5f, 0, -hallD * 0.5f);
+                Vector3 hi = hall + new Vector3(hallW * 0.5f, 0, hallD * 0.5f);
                 float roof = climb + (i * 3f);
                 foreach (TerrainSpec room in Generators.Room(lo, hi, roof, "", false))
                 {
                     // Room's pieces get new ids of their own, so hall pieces never share an id.
                     room.Id = EditorSession.UniqueId("fabrik_halle_1");
+                    Vector3 o = hall + (x.Rot * (new Vector3(room.Origin[0], room.Origin[1], room.Origin[2]) - hall));
+                    room.Origin = new float[] { R(o.x), R(o.y), R(o.z) };
+                    room.Rot[1] = R(Mathf.Repeat(room.Rot[1] + yaw, 360));
                     x.Out.Terrain.Add(room);
                 }
 

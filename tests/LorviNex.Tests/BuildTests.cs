@@ -135,6 +135,16 @@ namespace LorviNex.Tests
         }
 
         [Fact]
+        public void Theme_TurnedFactoryTurnsItsHalls()
+        {
+            // Past the yard, the hall's floor, four walls and roof turn with the factory and keep
+            // the hall's 24 × 16 m floor.
+            var output = Themes.Factory(Vector3.zero, 45, 1, 1, 0.5f);
+            Assert.All(output.Terrain.Where(t => t.Id.StartsWith("fabrik_halle")), t => Assert.Equal(45f, Mathf.Repeat(t.Rot[1], 90f), 1));
+            Assert.Equal(new[] { 13, 9 }, output.Terrain.First(t => t.Id.StartsWith("fabrik_halle")).Size);
+        }
+
+        [Fact]
         public void Segments_MoveCopyAndOff()
         {
             JObject map = Map("b-seg");
