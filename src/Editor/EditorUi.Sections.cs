@@ -207,8 +207,6 @@ namespace LorviNex.Editor
         if (!CanPaintGround(s) || Selection.Count != 1) return;
         // Bei Stapeln wählt der Pinsel die Objekte der Ebene darunter statt des Bodens.
         if (PicksObjects(s)) { ScPaintObjects(s); return; }
-        // Without a Paint array the section is not drawn at all.
-        if (s.Paint == null) return;
         var t = Tools;
         // Paint holds four floats per stroke, so a length of 12 means 3 strokes.
         int strokes = s.Paint == null ? 0 : s.Paint.Length / 4;

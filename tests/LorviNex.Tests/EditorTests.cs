@@ -275,6 +275,29 @@ namespace LorviNex.Tests
         }
 
         [Fact]
+        public void Select_OffersTheBrushForAnAreaNeverPainted()
+        {
+            Call("map.set", new JObject { ["map"] = new JObject
+            {
+                ["title"] = "Ungemalt",
+                ["scatters"] = new JArray(new JObject { ["name"] = "stones", ["prefabs"] = new JArray("prim:sphere"), ["count"] = 5, ["center"] = new JArray(0, 20, 40), ["size"] = new JArray(20, 20) }),
+            } });
+            Assert.Null(EditorSession.Map.Scatters[0].Paint);
+            Call("editor.enter");
+            try
+            {
+                Call("editor.ui", new JObject { ["sections"] = "open" });
+                Call("editor.select", new JObject { ["kind"] = "scatter", ["index"] = 0 });
+                _game.Frames(3);
+                // The brush size field stands in the paint section: it takes the focus only when that section is drawn.
+                GUI.FocusControl("forge_num_Rsl:" + Loc.Tr("Pinselgröße", "Brush size") + "#0");
+                _game.Frames(2);
+                Assert.NotEqual(0, GUIUtility.keyboardControl);
+            }
+            finally { GUI.FocusControl(null); Call("editor.ui", new JObject { ["sections"] = "remembered" }); Call("editor.leave"); }
+        }
+
+        [Fact]
         public void Rescatter_TakesOnlyLaterScattersOutOfTheWay()
         {
             Call("map.set", new JObject { ["map"] = new JObject
